@@ -1,0 +1,523 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Notebook_Hardware_Control
+{
+
+    public partial class Ӗ : Form
+    {
+        /// <summary>
+        /// Shows a stored pair in row `row`'s combo boxes. `level` is used as the multiplier index
+        /// as it is. `value` is moved down by ᆭ.ᆹ to get the voltage index. For example, with an
+        /// offset of 5, a value of 12 selects voltage index 7. A value below the offset gives a
+        /// negative index, which the combo box refuses. Rows outside 0 to 7 do nothing.
+        /// </summary>
+        private void ApplyRowValues(int row, byte level, byte value)
+        {
+            switch (row)
+            {
+                case 7:
+                    Core7Multiplier.SelectedIndex = level;
+                    // The voltage list starts at ᆭ.ᆹ, so index 0 stands for that stored value.
+                    Core7Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 6:
+                    Core6Multiplier.SelectedIndex = level;
+                    Core6Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 5:
+                    Core5Multiplier.SelectedIndex = level;
+                    Core5Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 4:
+                    Core4Multiplier.SelectedIndex = level;
+                    Core4Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 3:
+                    Core3Multiplier.SelectedIndex = level;
+                    Core3Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 2:
+                    Core2Multiplier.SelectedIndex = level;
+                    Core2Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 1:
+                    Core1Multiplier.SelectedIndex = level;
+                    Core1Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+                case 0:
+                    Core0Multiplier.SelectedIndex = level;
+                    Core0Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Setting CheckState fires the row's OnEnableNToggled handler, which calls SetRowEnabled.
+        /// This means clearing a box here also restores the row's defaults and saves them.
+        /// </summary>
+        private void ClearEnableChecks(int row)
+        {
+            switch (row)
+            {
+                case 0:
+                    Core0Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 1:
+                    Core1Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 2:
+                    Core2Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 3:
+                    Core3Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 4:
+                    Core4Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 5:
+                    Core5Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 6:
+                    Core6Enabled.CheckState = CheckState.Unchecked;
+                    break;
+                case 7:
+                    Core7Enabled.CheckState = CheckState.Unchecked;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Ticking a box through this method runs the same toggle handler as a click does.
+        /// </summary>
+        private void SetEnableChecks(int row)
+        {
+            switch (row)
+            {
+                case 0:
+                    Core0Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 1:
+                    Core1Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 2:
+                    Core2Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 3:
+                    Core3Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 4:
+                    Core4Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 5:
+                    Core5Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 6:
+                    Core6Enabled.CheckState = CheckState.Checked;
+                    break;
+                case 7:
+                    Core7Enabled.CheckState = CheckState.Checked;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// This is the reverse of ApplyRowValues. It reads both combo boxes of the row back into
+        /// StateLevels and StateValues and adds ᆭ.ᆹ back onto the voltage index. The byte cast
+        /// wraps any sum above 255, and an unselected box (index -1) gives a wrapped value too.
+        /// </summary>
+        private void SaveRowValues(int row)
+        {
+            switch (row)
+            {
+                case 7:
+                    ᆭ.StateLevels[row] = (byte)(Core7Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 6:
+                    ᆭ.StateLevels[row] = (byte)(Core6Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 5:
+                    ᆭ.StateLevels[row] = (byte)(Core5Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 4:
+                    ᆭ.StateLevels[row] = (byte)(Core4Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 3:
+                    ᆭ.StateLevels[row] = (byte)(Core3Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 2:
+                    ᆭ.StateLevels[row] = (byte)(Core2Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 1:
+                    ᆭ.StateLevels[row] = (byte)(Core1Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                case 0:
+                    ᆭ.StateLevels[row] = (byte)(Core0Multiplier.SelectedIndex);
+                    ᆭ.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + ᆭ.ᆹ);
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// The Enable key is always written. The two byte keys are written only while the row's ᇃ
+        /// flag is set, so a disabled row keeps whatever bytes were saved before.
+        /// </summary>
+        private void SaveVoltageSetting(int row)
+        {
+            if (!ᆭ.ᇃ[row])
+            {
+                SettingsStore.SetString("CPUVoltage", "Enable" + row.ToString(), "0");
+                return;
+            }
+            SettingsStore.SetString("CPUVoltage", "Enable" + row.ToString(), string.Intern(global::Literals.StringUnpacker.Unpack("obda", 786957037)));
+            SettingsStore.SetByte("CPUVoltage", "Multiplier" + row.ToString(), ᆭ.StateValues[row]);
+            SettingsStore.SetByte("CPUVoltage", "Value" + row.ToString(), ᆭ.StateLevels[row]);
+        }
+
+        /// <summary>
+        /// Greys both controls of the row with the colour stored in ك.
+        /// </summary>
+        private void SetRowDisabledColor(int row)
+        {
+            switch (row)
+            {
+                case 7:
+                    Core7Voltage.ForeColor = Color.FromArgb(ك);
+                    Core7Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 6:
+                    Core6Voltage.ForeColor = Color.FromArgb(ك);
+                    Core6Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 5:
+                    Core5Voltage.ForeColor = Color.FromArgb(ك);
+                    Core5Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 4:
+                    Core4Voltage.ForeColor = Color.FromArgb(ك);
+                    Core4Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 3:
+                    Core3Voltage.ForeColor = Color.FromArgb(ك);
+                    Core3Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 2:
+                    Core2Voltage.ForeColor = Color.FromArgb(ك);
+                    Core2Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 1:
+                    Core1Voltage.ForeColor = Color.FromArgb(ك);
+                    Core1Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+                case 0:
+                    Core0Voltage.ForeColor = Color.FromArgb(ك);
+                    Core0Multiplier.ForeColor = Color.FromArgb(ك);
+                    break;
+            }
+        }
+
+        private void SetRowActiveColor(int row)
+        {
+            switch (row)
+            {
+                case 7:
+                    Core7Voltage.ForeColor = Color.ForestGreen;
+                    Core7Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 6:
+                    Core6Voltage.ForeColor = Color.ForestGreen;
+                    Core6Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 5:
+                    Core5Voltage.ForeColor = Color.ForestGreen;
+                    Core5Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 4:
+                    Core4Voltage.ForeColor = Color.ForestGreen;
+                    Core4Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 3:
+                    Core3Voltage.ForeColor = Color.ForestGreen;
+                    Core3Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 2:
+                    Core2Voltage.ForeColor = Color.ForestGreen;
+                    Core2Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 1:
+                    Core1Voltage.ForeColor = Color.ForestGreen;
+                    Core1Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+                case 0:
+                    Core0Voltage.ForeColor = Color.ForestGreen;
+                    Core0Multiplier.ForeColor = Color.ForestGreen;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Besides unlocking the row, this turns on the apply button, ݠ and ᆭ.ᆸ. One ticked row is
+        /// enough for them to be on. DisableRowControls does not undo them; SetRowEnabled checks
+        /// all eight boxes first.
+        /// </summary>
+        private void EnableRowControls(int row)
+        {
+            switch (row)
+            {
+                case 7:
+                    Core7Voltage.Enabled = true;
+                    Core7Multiplier.Enabled = true;
+                    break;
+                case 6:
+                    Core6Voltage.Enabled = true;
+                    Core6Multiplier.Enabled = true;
+                    break;
+                case 5:
+                    Core5Voltage.Enabled = true;
+                    Core5Multiplier.Enabled = true;
+                    break;
+                case 4:
+                    Core4Voltage.Enabled = true;
+                    Core4Multiplier.Enabled = true;
+                    break;
+                case 3:
+                    Core3Voltage.Enabled = true;
+                    Core3Multiplier.Enabled = true;
+                    break;
+                case 2:
+                    Core2Voltage.Enabled = true;
+                    Core2Multiplier.Enabled = true;
+                    break;
+                case 1:
+                    Core1Voltage.Enabled = true;
+                    Core1Multiplier.Enabled = true;
+                    break;
+                case 0:
+                    Core0Voltage.Enabled = true;
+                    Core0Multiplier.Enabled = true;
+                    break;
+            }
+            ApplyButton.Enabled = true;
+            ݠ.Enabled = true;
+            ᆭ.ᆸ = true;
+        }
+
+        /// <summary>
+        /// Only the row's two combo boxes are locked here. The shared controls are left to
+        /// SetRowEnabled.
+        /// </summary>
+        private void DisableRowControls(int row)
+        {
+            switch (row)
+            {
+                case 7:
+                    Core7Voltage.Enabled = false;
+                    Core7Multiplier.Enabled = false;
+                    break;
+                case 6:
+                    Core6Voltage.Enabled = false;
+                    Core6Multiplier.Enabled = false;
+                    break;
+                case 5:
+                    Core5Voltage.Enabled = false;
+                    Core5Multiplier.Enabled = false;
+                    break;
+                case 4:
+                    Core4Voltage.Enabled = false;
+                    Core4Multiplier.Enabled = false;
+                    break;
+                case 3:
+                    Core3Voltage.Enabled = false;
+                    Core3Multiplier.Enabled = false;
+                    break;
+                case 2:
+                    Core2Voltage.Enabled = false;
+                    Core2Multiplier.Enabled = false;
+                    break;
+                case 1:
+                    Core1Voltage.Enabled = false;
+                    Core1Multiplier.Enabled = false;
+                    break;
+                case 0:
+                    Core0Voltage.Enabled = false;
+                    Core0Multiplier.Enabled = false;
+                    break;
+                default:
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// All eight handlers follow the same pattern and send their fixed row number to
+        /// SetRowEnabled. Only Checked counts as enabled; any other state is treated as unticked.
+        /// </summary>
+        private void OnEnable0Toggled(object Sender, EventArgs final)
+        {
+            if (Core0Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(0, true);
+                return;
+            }
+            SetRowEnabled(0, false);
+        }
+
+        private void OnEnable1Toggled(object Sender, EventArgs final)
+        {
+            if (Core1Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(1, true);
+                return;
+            }
+            SetRowEnabled(1, false);
+        }
+
+        private void OnEnable2Toggled(object Sender, EventArgs final)
+        {
+            if (Core2Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(2, true);
+                return;
+            }
+            SetRowEnabled(2, false);
+        }
+
+        private void OnEnable3Toggled(object Sender, EventArgs final)
+        {
+            if (Core3Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(3, true);
+                return;
+            }
+            SetRowEnabled(3, false);
+        }
+
+        private void OnEnable4Toggled(object Sender, EventArgs final)
+        {
+            if (Core4Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(4, true);
+                return;
+            }
+            SetRowEnabled(4, false);
+        }
+
+        private void OnEnable5Toggled(object Sender, EventArgs final)
+        {
+            if (Core5Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(5, true);
+                return;
+            }
+            SetRowEnabled(5, false);
+        }
+
+        private void OnEnable6Toggled(object Sender, EventArgs final)
+        {
+            if (Core6Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(6, true);
+                return;
+            }
+            SetRowEnabled(6, false);
+        }
+
+        private void OnEnable7Toggled(object Sender, EventArgs final)
+        {
+            if (Core7Enabled.CheckState == CheckState.Checked)
+            {
+                SetRowEnabled(7, true);
+                return;
+            }
+            SetRowEnabled(7, false);
+        }
+
+        /// <summary>
+        /// Ticking unlocks the row, colours it and reinitialises. Nothing is saved on this path.
+        /// Unticking restores the row's default values, applies them, updates the shared controls
+        /// and writes the row's settings.
+        /// </summary>
+        private void SetRowEnabled(int row, bool enabled)
+        {
+            if (enabled)
+            {
+                EnableRowControls(row);
+                SetRowActiveColor(row);
+                InitializeOnStartup();
+                return;
+            }
+            // The flag is cleared before anything else so that SaveVoltageSetting at the end
+            // writes "0" for this row and skips its multiplier and value.
+            ᆭ.ᇃ[row] = false;
+            DisableRowControls(row);
+            // The apply button and ݠ are turned off only when every one of the eight boxes is
+            // clear, so unticking one row leaves them on while any other row is still ticked.
+            if (!Core0Enabled.Checked && !Core1Enabled.Checked && !Core2Enabled.Checked && !Core3Enabled.Checked
+                && !Core4Enabled.Checked && !Core5Enabled.Checked && !Core6Enabled.Checked && !Core7Enabled.Checked)
+            {
+                ApplyButton.Enabled = false;
+                ݠ.Enabled = false;
+                ᆭ.ᆸ = false;
+            }
+            // Which defaults are used depends on PowerPolicy.Succeeded and ᆭ.ᇌ. When both checks
+            // fail, row 0 gets one pair of values and every other row gets a second pair.
+            if (!PowerPolicy.Succeeded && ᆭ.ᇌ == 0)
+            {
+                if (row == 0)
+                {
+                    ᆭ.StateLevels[row] = ᆭ.ᆻ;
+                    ᆭ.StateValues[row] = ᆭ.ᆹ;
+                    ApplyRowValues(row, ᆭ.ᆻ, ᆭ.ᆹ);
+                }
+                else
+                {
+                    ᆭ.StateLevels[row] = ᆭ.ᆼ;
+                    ᆭ.StateValues[row] = ᆭ.ᆺ;
+                    ApplyRowValues(row, ᆭ.ᆼ, ᆭ.ᆺ);
+                }
+            }
+            else if (row < CpuPowerController.CodeTable.Length)
+            {
+                // The stored arrays and the combo boxes get the same pair of values, so the saved
+                // state and the screen agree before ApplyPerformanceState runs.
+                ᆭ.StateLevels[row] = CpuPowerController.StepTable[row];
+                ᆭ.StateValues[row] = CpuPowerController.CodeTable[row];
+                ApplyRowValues(row, CpuPowerController.StepTable[row], CpuPowerController.CodeTable[row]);
+            }
+            else
+            {
+                ᆭ.StateLevels[row] = ᆭ.ᆼ;
+                ᆭ.StateValues[row] = ᆭ.ᆺ;
+                ApplyRowValues(row, ᆭ.ᆼ, ᆭ.ᆺ);
+            }
+            ApplyPerformanceState();
+            // Unticking row 0 also resets the custom multiplier setting, and the value "0" is
+            // written to the store.
+            if (row == 0)
+            {
+                SetControlsEnabled(false);
+                // The handler is detached while the box is unticked by code so that
+                // OnCustomMultiplierChanged does not run for this change. It is attached again
+                // straight after.
+                CustomMultiplierCheckBox.CheckedChanged -= new EventHandler(OnCustomMultiplierChanged);
+                CustomMultiplierCheckBox.CheckState = CheckState.Unchecked;
+                CustomMultiplierCheckBox.CheckedChanged += new EventHandler(OnCustomMultiplierChanged);
+                ᆭ.ᇄ = false;
+                EnableAllControls();
+                SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "0");
+            }
+            // These two calls run last so they see the restored values and the cleared flag.
+            InitializeOnStartup();
+            SaveVoltageSetting(row);
+        }
+    }
+}

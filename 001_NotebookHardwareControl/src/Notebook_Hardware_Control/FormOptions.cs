@@ -1,0 +1,348 @@
+using System;
+using System.Windows.Forms;
+using System.Drawing;
+
+namespace Notebook_Hardware_Control
+{
+    public partial class Ӗ : Form
+    {
+        private void SetupControls()
+        {
+            if (Initialized)
+            {
+                ProfileLoader.ProcessDevices(false);
+            }
+            bool wasDisabled = ᄞ.ᄣ;
+            ᄞ.ᄣ = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1916901517)), "Disabled", false);
+            if (ᄞ.ᄣ)
+            {
+                this.ToggleEventHooks(false);
+            }
+            else
+            {
+                bool wasLoadRequested = ProfileLoader.IsLoadRequested;
+                ProfileLoader.IsLoadRequested = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 2103668475)), string.Intern(Literals.StringUnpacker.Unpack("", 1060526617)), true);
+                if (Initialized == false || wasDisabled != ᄞ.ᄣ || wasLoadRequested != ProfileLoader.IsLoadRequested)
+                {
+                    this.ToggleEventHooks(true);
+                }
+                else
+                {
+                    this.ApplyAcpiConfiguration();
+                }
+            }
+
+            if (ThermalController.CoreTemperatures != null && ThermalController.CoreTemperatures.Length != 0)
+            {
+                ThermalController.CurrentCoreIndex = SettingsStore.GetInt("CPUTemperatureStates", "CPUTempIndex", ThermalController.CurrentCoreIndex, 0, ThermalController.CoreTemperatures.Length - 1);
+            }
+            ThermalController.ReservedFlagA = SettingsStore.GetByte("CPUTemperature", "CPUTempClockDown", 80, 0, 105);
+            ThermalController.ReservedFlagB = SettingsStore.GetByte("CPUTemperature", "CPUTempShutDown", 95, 0, 110);
+            this.RefreshAcpiState();
+
+            if (ᄞ.ᄣ == false)
+            {
+                clockDownCheckBox.CheckState = CheckState.Unchecked;
+            }
+            else
+            {
+                clockDownCheckBox.CheckState = CheckState.Checked;
+            }
+            if (ProfileLoader.IsLoadRequested == false)
+            {
+                acpiCheckBox.CheckState = CheckState.Unchecked;
+            }
+            else
+            {
+                acpiCheckBox.CheckState = CheckState.Checked;
+            }
+
+            ClockDownTempLabel.Text = Ӡ.FormatTemperature(ThermalController.ReservedFlagA);
+            ShutdownTempLabel.Text = Ӡ.FormatTemperature(ThermalController.ReservedFlagB);
+
+            clockDownCheckBox.CheckedChanged += this.OnClockDownCheckChanged;
+            acpiCheckBox.CheckedChanged += this.OnAcpiCheckChanged;
+            debuggerIcon.Click += this.OnDebuggerIconClick;
+            debuggerLabel.Click += this.OnDebuggerLabelClick;
+            ClockDownTempLabel.Click += this.OnClockDownTempClick;
+            ShutdownTempLabel.Click += this.OnShutdownTempClick;
+            configIcon.Click += this.OnConfigIconClick;
+            configLabel.Click += this.OnConfigLabelClick;
+        }
+
+        private void ToggleEventHooks(bool a)
+        {
+            if (a == false)
+            {
+                ᄞ.remove_ᄷ();
+                ThermalController.ResetState();
+                ProfileLoader.Reset();
+                return;
+            }
+            else
+            {
+                if (ᄞ.EnumerateDevices())
+                {
+                    ThermalController.InitializeCoreZones();
+                    if (ProfileLoader.IsLoadRequested)
+                    {
+                        if (ProfileLoader.TryLoad())
+                        {
+                            this.ApplyAcpiConfiguration();
+                        }
+                        else
+                        {
+                            ProfileLoader.Reset();
+                        }
+                    }
+                    else
+                    {
+                        ProfileLoader.Reset();
+                    }
+                }
+                else
+                {
+                    ᄞ.remove_ᄷ();
+                    ThermalController.ResetState();
+                    ProfileLoader.Reset();
+                }
+            }
+        }
+
+        private void RefreshAcpiState()
+        {
+            bool b = ThermalController.IsInitialized;
+            configIcon.Enabled = b;
+            configLabel.Enabled = b;
+            controlIcon.Enabled = b;
+            clockDownCaption.Enabled = b;
+            ClockDownTempLabel.Enabled = b;
+            shutdownCaption.Enabled = b;
+            ShutdownTempLabel.Enabled = b;
+            bool c = ᄞ.ᄤ;
+            controlLabel.Enabled = c;
+            acpiCheckBox.Enabled = c;
+            throttleLabel.Enabled = c;
+            bool d = ProfileLoader.IsReady;
+            debuggerLabel.Enabled = d;
+            debuggerIcon.Enabled = d;
+            if (d)
+            {
+                UpdateStatus(true);
+                return;
+            }
+            statusIcon.Visible = false;
+            if (ProfileLoader.IsLoadRequested == false)
+            {
+                StatusLabel.Text = "ACPI Control System is not enabled.";
+            }
+            else
+            {
+                StatusLabel.Text = "ACPI Control System is not yet configurated for this system.";
+            }
+            StatusLabel.ForeColor = Color.DarkGray;
+            statusGroupBox.Width = StatusLabel.Left + StatusLabel.Width + 6;
+        }
+
+        private void ApplyAcpiConfiguration()
+        {
+            if (ProfileLoader.IsReady)
+            {
+                bool f;
+                try
+                {
+                    f = SettingsStore.GetBool("Driver", "AC97Available", false);
+                    if (f)
+                    {
+                        if (ӟ.DebugLog.IsLoggingEnabled() == false)
+                        {
+                            ӟ.DebugLog.StartLogging();
+                        }
+                    }
+                    else if (ӟ.DebugLog.IsLoggingEnabled())
+                    {
+                        ӟ.DebugLog.StopLogging();
+                    }
+                    for (int i = 0; i < ProfileLoader.Devices.Length; i++)
+                    {
+                        ProfileLoader.Devices[i].set_ጵ(SettingsStore.GetBool("DriverStates", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].bkj, "Enable", ProfileLoader.Devices[i].ጶ));
+                        if (string.Compare(ProfileLoader.Devices[i].bkj, "ACPIsystemControl", true) == 0)
+                        {
+                            ProfileLoader.BrightnessControl.IsPolicyEnabled = ProfileLoader.Devices[i].get_ጵ();
+                        }
+                        if (ProfileLoader.Devices[i].ፇ)
+                        {
+                            for (int ա = 0; ա < ProfileLoader.Devices[i].ቆ.Length; ա++)
+                            {
+                                if (ProfileLoader.Devices[i].ቆ[ա].ፋ)
+                                {
+                                    int s;
+                                    s = SettingsStore.GetInt("Drivers", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].bkj, ProfileLoader.Devices[i].ቆ[ա].bkl, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፑ, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፏ, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፐ);
+                                    ProfileLoader.Devices[i].ቆ[ա].ፉ.SetValue(null, s);
+                                }
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                    this.ShowStaticError("Error on initialisation of the ACPI Control System configuration");
+                    this.ForceExit();
+                }
+                try
+                {
+                    ProfileLoader.StartPolling();
+                }
+                catch
+                {
+                    this.ShowStaticError("Error on initialisation of the ACPI Control System");
+                    this.ForceExit();
+                }
+            }
+        }
+
+        private void OnClockDownCheckChanged(Object sender, EventArgs e)
+        {
+            if (clockDownCheckBox.CheckState == CheckState.Unchecked)
+            {
+                ᄞ.ᄣ = false;
+                this.ToggleEventHooks(true);
+                SettingsStore.SetString("DriverStates", "Disabled", "0");
+            }
+            else
+            {
+                ᄞ.ᄣ = true;
+                this.ToggleEventHooks(false);
+                SettingsStore.SetString("DriverStates", "Disabled", "1");
+            }
+            this.RefreshAcpiState();
+        }
+
+        private void OnAcpiCheckChanged(Object sender, EventArgs e)
+        {
+            if (acpiCheckBox.CheckState == CheckState.Unchecked)
+            {
+                ProfileLoader.ProcessDevices(true);
+                ProfileLoader.IsLoadRequested = false;
+                ProfileLoader.Reset();
+                SettingsStore.SetString("Options", "AutoACPIsystemConf", "0");
+            }
+            else
+            {
+                ProfileLoader.IsLoadRequested = true;
+                if (ProfileLoader.TryLoad())
+                {
+                    this.ApplyAcpiConfiguration();
+                }
+                SettingsStore.SetString("Options", "AutoACPIsystemConf", "1");
+            }
+            this.RefreshAcpiState();
+        }
+
+        private void OnDebuggerLabelClick(Object sender, EventArgs e)
+        {
+            OpenDebugger();
+        }
+
+        private void OnDebuggerIconClick(Object sender, EventArgs e)
+        {
+            OpenDebugger();
+        }
+
+        private void OpenDebugger()
+        {
+            this.DebuggerDialog = new ӟ();
+            this.DebuggerDialog.ShowDialog();
+            this.DebuggerDialog.Dispose();
+            this.DebuggerDialog = null;
+            ӟ.KeepRunning = false;
+        }
+
+        private void OnClockDownTempClick(Object sender, EventArgs e)
+        {
+            byte c = ThermalController.ReservedFlagA;
+            bool b = this.PromptTemperature(ref c, "CPU temperature warning", 80, 105);
+            if (b)
+            {
+                ThermalController.ReservedFlagA = c;
+                SettingsStore.SetByte("CPUTemperature", "CPUTempClockDown", c);
+                ClockDownTempLabel.Text = Ӡ.FormatTemperature(c);
+                CpuTemperatureMonitor.ArmAlert();
+            }
+        }
+
+        private void OnShutdownTempClick(Object sender, EventArgs e)
+        {
+            byte c = ThermalController.ReservedFlagB;
+            bool b = this.PromptTemperature(ref c, "CPU temperature shutdown", 95, 110);
+            if (b)
+            {
+                ThermalController.ReservedFlagB = c;
+                SettingsStore.SetByte("CPUTemperature", "CPUTempShutDown", c);
+                ShutdownTempLabel.Text = Ӡ.FormatTemperature(c);
+                CpuTemperatureMonitor.ArmAlert();
+            }
+        }
+
+        private void OnConfigIconClick(Object sender, EventArgs e)
+        {
+            OpenConfiguration();
+        }
+
+        private void OnConfigLabelClick(Object sender, EventArgs e)
+        {
+            OpenConfiguration();
+        }
+
+        private void OpenConfiguration()
+        {
+            Ӟ f = new Ӟ();
+            f.ShowDialog(this);
+            f.Dispose();
+            ReapplyWorkingSet();
+        }
+
+        public void UpdateStatus(bool force)
+        {
+            if (ۄ != ProfileLoader.IsUpdatePending || force)
+            {
+                ۄ = ProfileLoader.IsUpdatePending;
+
+                if (ProfileLoader.IsLoadRequested == false)
+                {
+                    statusIcon.Visible = false;
+                    StatusLabel.Text = "ACPI Control System is not enabled.";
+                    StatusLabel.ForeColor = Color.DarkGray;
+                    statusGroupBox.Width = StatusLabel.Left + StatusLabel.Width + 6;
+                    return;
+                }
+                statusIcon.Visible = true;
+                if (ProfileLoader.IsUpdatePending == false)
+                {
+                    if (ӟ.DebugLog.IsLoggingEnabled())
+                    {
+                        StatusLabel.Text = "ACPI Control System debug Log is not enabled.";
+                        StatusLabel.ForeColor = Color.Orange;
+                        statusIcon.Image = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 805362526)));
+                        AlertService.bek(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.ၻ.ၾ, 10000u);
+                    }
+                    else
+                    {
+                        StatusLabel.Text = "ACPI Control System Debugger is not enabled.";
+                        StatusLabel.ForeColor = Color.FromArgb(128, 128, 255);
+                        statusIcon.Image = new Bitmap(ResourceType, "bi_3");
+                    }
+                }
+                else
+                {
+                    StatusLabel.Text = "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.";
+                    StatusLabel.ForeColor = Color.Coral;
+                    statusIcon.Image = new Bitmap(ResourceType, "bi_5");
+                    AlertService.bek(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.ၻ.ၼ, uint.MaxValue);
+                }
+                statusIcon.Left = StatusLabel.Left + StatusLabel.Width + 6;
+                statusGroupBox.Width = statusIcon.Left + statusIcon.Width + StatusLabel.Left;
+            }
+        }
+    }
+}

@@ -1,0 +1,376 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Notebook_Hardware_Control
+{
+    public partial class MainForm : Form
+    {
+        private void RunPollLoop(object sender, EventArgs e)
+        {
+            if (this.ڄ)
+            {
+                return;
+            }
+
+            this.ڄ = true;
+
+            if (HardwareMonitor.PollPending)
+            {
+                this.CpuMonitor.Poll();
+            }
+
+            ڀ++;
+
+            if (ڀ < 4)
+            {
+                this.ڄ = false;
+                return;
+            }
+
+            ڀ = 0;
+
+            try
+            {
+                if (PerfStateHelper.ServiceEnabled)
+                {
+                    PerfStateHelper.SetPerformanceLimit();
+                }
+
+                if (ConfirmDialogs || (SensorGraphOverlay.Channels[0].Enabled && SensorGraphOverlay.IsRunning))
+                {
+                    HardwareMonitor.Update();
+                }
+
+                if (!CpuPowerController.ShouldSwitch)
+                {
+                    CpuLoad = this.GetCpuLoad();
+                }
+
+                if (ProfileLoader.IsReady)
+                {
+                    ProfileLoader.TickDevices();
+                    this.UpdateStatus(false);
+                    if (DebugWindow.KeepRunning)
+                    {
+                        this.DebuggerDialog.RefreshAll();
+                    }
+                }
+
+                if (ThermalController.IsInitialized)
+                {
+                    ThermalController.RefreshTemperatures();
+                    CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), this);
+                }
+
+                if (ConfirmDialogs)
+                {
+                    this.UpdateMemoryDisplay();
+                }
+
+                this.RefreshSensors();
+                this.AddSample();
+
+                if (ProfileState.ReservedFlagC)
+                {
+                    bool probeResult = SystemProbe.Check();
+                    if (probeResult)
+                    {
+                        if (BatteryMonitor.NeedsRefresh)
+                        {
+                            if (ProfileState.ReservedByteA != ProfileState.ReservedByteD)
+                            {
+                                ProfileState.ReservedByteA = ProfileState.ReservedByteD;
+                                ProfileState.ReservedFlagD = true;
+                                this.ApplySelectedProfile();
+                                this.ShowFirstProfile();
+                                this.RefreshDisplay(true);
+                                this.ReapplyWorkingSet();
+                            }
+                        }
+                        else if (ProfileState.ReservedByteB != ProfileState.ReservedByteD)
+                        {
+                            ProfileState.ReservedByteB = ProfileState.ReservedByteD;
+                            ProfileState.ReservedFlagD = true;
+                            this.ApplySelectedProfile();
+                            this.ShowSecondProfile();
+                            this.RefreshDisplay(true);
+                            this.ReapplyWorkingSet();
+                        }
+                    }
+                    else if (ProfileState.ReservedFlagD)
+                    {
+                        this.RefreshSelections2();
+                    }
+                }
+
+                if (ProfileState.ReservedFlagA && !ProfileState.ReservedFlagD)
+                {
+                    int counter = ByteCodec.ReadCounter();
+                    if (counter >= ProfileState.ReservedInt / ن)
+                    {
+                        if (BatteryMonitor.NeedsRefresh)
+                        {
+                            if (ProfileState.ReservedByteA != ProfileState.ReservedByteC)
+                            {
+                                ProfileState.ReservedByteA = ProfileState.ReservedByteC;
+                                ProfileState.ReservedFlagB = true;
+                                this.ApplySelectedProfile();
+                                this.ShowFirstProfile();
+                                this.RefreshDisplay(true);
+                                this.ReapplyWorkingSet();
+                            }
+                        }
+                        else if (ProfileState.ReservedByteB != ProfileState.ReservedByteC)
+                        {
+                            ProfileState.ReservedByteB = ProfileState.ReservedByteC;
+                            ProfileState.ReservedFlagB = true;
+                            this.ApplySelectedProfile();
+                            this.ShowSecondProfile();
+                            this.RefreshDisplay(true);
+                            this.ReapplyWorkingSet();
+                        }
+                    }
+                    else if (ProfileState.ReservedFlagB)
+                    {
+                        this.RefreshSelections();
+                    }
+                }
+
+                if (IsSelected)
+                {
+                    this.serialLink.CloseProcessExplorer();
+                }
+
+                ڂ++;
+
+                if (ڂ > 5)
+                {
+                    ڂ = 0;
+
+                    if (this.Configuration.TryRefreshDevices())
+                    {
+                        this.RefreshDisplay(true);
+                        this.ڄ = false;
+                        return;
+                    }
+
+                    BatteryMonitor.IsCollecting = true;
+                    this.Configuration.UpdatePowerStatus();
+                    BatteryMonitor.IsCollecting = false;
+
+                    if (BatteryMonitor.BatteryCount > 0)
+                    {
+                        if (ڃ != BatteryMonitor.CurrentStatus.Sequence)
+                        {
+                            ڃ = BatteryMonitor.CurrentStatus.Sequence;
+                            this.RefreshBatteryDisplay();
+                        }
+                        else if (highlightColor != BatteryMonitor.CurrentStatus.HighlightColor
+                            || errorCode != BatteryMonitor.CurrentStatus.ErrorCode
+                            || autoRefresh != BatteryMonitor.NeedsRefresh
+                            || highLevel != BatteryMonitor.CurrentStatus.HighLevel)
+                        {
+                            this.UpdateTrayIcon();
+                        }
+                    }
+
+                    if (PowerPolicy.Succeeded)
+                    {
+                        this.UpdateThrottleState(false);
+                    }
+
+                    if (ProfileLoader.BrightnessControl.IsAvailable)
+                    {
+                        ProfileLoader.BrightnessControl.ApplyPowerState(false);
+                    }
+                    else if (CpuDriver.IsLoaded)
+                    {
+                        CpuDriver.SetStressMode(false);
+                    }
+
+                    this.UpdateTrayIcon(false);
+
+                    if (ModeSelector.Current == ModeSelector.Mode.Manual)
+                    {
+                        FanControl.Update();
+                        if (!FanControl.IsLocked && FanPolicyManager.Targets.Enabled)
+                        {
+                            FanPolicyManager.ApplyFanPolicy(false);
+                        }
+                        this.RefreshModeState();
+                    }
+                    else if (ModeSelector.Current == ModeSelector.Mode.Automatic)
+                    {
+                        if (PowerModeController.lastReadSucceeded)
+                        {
+                            PowerModeController.SyncLevels();
+                            this.UpdatePowerMizerModeLabel();
+                        }
+                    }
+
+                    this.RefreshIfChanged();
+                }
+                else
+                {
+                    if (ConfirmDialogs)
+                    {
+                        this.RefreshPowerState();
+                        this.RefreshIfChanged();
+                    }
+
+                    this.UpdateTrayIcon(false);
+                }
+
+                ځ++;
+
+                if (ځ % 50 == 0)
+                {
+                    if (mode == 2)
+                    {
+                        this.SetTrayVisibility(true);
+                    }
+                    else
+                    {
+                        this.SetTrayVisibility(false);
+                    }
+                }
+
+                if (ځ > 99)
+                {
+                    if (ځ == 100)
+                    {
+                        if (DiskPowerControl.IsAvailable && DiskPowerControl.PowerManagementEnabled
+                            && (BatteryMonitor.NeedsRefresh || !DiskPowerControl.IsMonitoring))
+                        {
+                            for (int drive = 0; drive < DiskPowerControl.Drives.Length; drive++)
+                            {
+                                this.ٮ.SetDrivePower(drive, BatteryMonitor.NeedsRefresh);
+                            }
+                        }
+
+                        if (DiskPowerControl.SmartSupported)
+                        {
+                            this.UpdateMonitoringState();
+                        }
+                    }
+                    else
+                    {
+                        this.ReapplyWorkingSet();
+                        ځ = 0;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.ShowError(" ErrorRefreshTimer" + ex.Message);
+                try
+                {
+                    this.Shutdown();
+                }
+                catch
+                {
+                    this.KillProcess();
+                }
+            }
+
+            this.ڄ = false;
+        }
+
+        private void ShowPublicLicense()
+        {
+            this.ݺ.Image = new System.Drawing.Bitmap(ResourceType, string.Intern ("&Red ▶"));
+            this.toolTip.SetToolTip (this.exitLabel, this.exitLabel.Text);
+            this.toolTip.SetToolTip (this.ݿ, this.exitLabel.Text);
+            this.headerLabel.Text = string.Intern ("Details");
+            this.detailsLabel.Text = "- Multiple Profiles (allows more and easier configurations)\n" + "- Run as Service (GARVETRA available on all user accounts)\n" + "- For commercial use*\n" + "- Support the development of GARVETRA";
+            this.licenseLabel.ForeColor = System.Drawing.Color.Coral;
+            this.licenseLabel.Text = "Support the development of GARVETRA by purchasing the commercial version for any commercial use.";
+        }
+
+        private void ShowCommercialLicense()
+        {
+            this.ݺ.Image = new System.Drawing.Bitmap (ResourceType, string.Intern ("&Check ✔"));
+            this.exitLabel.Text = string.Intern ("Ok");
+            this.toolTip.SetToolTip (this.exitLabel, this.exitLabel.Text);
+            this.toolTip.SetToolTip (this.ݿ, this.exitLabel.Text);
+            this.headerLabel.Text = string.Intern ("Commercial version");
+            this.headerLabel.ForeColor = this.accentLabel.ForeColor;
+            this.detailsLabel.Text = "Name:  " + LicenseInfo.SavedName + "\n";
+            if (LicenseInfo.SavedCompany.Length == 0)
+            {
+                this.detailsLabel.Text += "Company:  N/A\n";
+            }
+            else
+            {
+                this.detailsLabel.Text = this.detailsLabel.Text + "Company:  " + LicenseInfo.SavedCompany + "\n";
+            }
+
+            this.detailsLabel.Text += "Number of computers:  " + LicenseInfo.StatusCode;
+            if (LicenseInfo.SavedCompany.Length == 0)
+            {
+                this.detailsLabel.Text += "\nLicense:  for public use only";
+            }
+            else
+            {
+                this.detailsLabel.Text += "\nLicense:  for commercial use";
+            }
+
+            this.licenseLabel.Visible = true;
+            this.licenseLabel.Text = string.Intern ("License of GARVETRA Commercial Version: ") + LicenseInfo.SavedSerial;
+        }
+
+        private static void BuildKeyTable(byte seed, int length)
+        {
+            get_څ = new byte[length];
+            get_څ[0] = seed;
+            for (int index = 1; index < get_څ.Length; index++)
+            {
+                get_څ[index] = (byte)(get_څ[index - 1] ^ index * length);
+                get_څ[index] += (byte)(get_څ[index] / get_څ[index - 1]);
+            }
+        }
+
+        private static bool GetFlag(int index)
+        {
+            switch (index & 15)
+            {
+                case 1:
+                    return hasInvalidArgs;
+                case 2:
+                    return SensorGraphOverlay.ShowLog;
+                case 4:
+                    return TraySettings.isFormActive;
+                case 5:
+                    return HardwareMonitor.StatusFlagC;
+                case 6:
+                    return PowerPolicy.Succeeded;
+                case 7:
+                    return HardwareMonitor.StatusFlagB;
+                case 8:
+                    return CpuPowerController.ShouldSwitch;
+                case 9:
+                    return ProfileState.ReservedFlagA;
+                case 10:
+                    return چ;
+                case 11:
+                    return ڒ;
+                case 12:
+                    return ړ;
+                case 13:
+                    return TraySettings.showCpuClockIcon;
+                case 14:
+                    return CpuPowerController.ChangePending;
+                case 15:
+                    return HardwareMonitor.StatusFlagA;
+                default:
+                    return false;
+            }
+        }
+
+        private static byte[] GetBuffer()
+        {
+            return ڌ;
+        }
+    }
+}

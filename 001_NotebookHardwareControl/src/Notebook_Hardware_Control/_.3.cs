@@ -1,0 +1,480 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Notebook_Hardware_Control
+{
+    public partial class Ӗ : System.Windows.Forms.Form
+    {
+
+        #region Methods
+        private void RefreshSensors()
+        {
+            if (Ӡ.showCpuClockIcon || Ӡ.showCpuLoadIcon || Ӡ.showCpuTempIcon || Ӡ.showHdTempIcon)
+            {
+                // The poll is skipped while dialogs are pending or while the overlay runs with its
+                // first channel's boe set. The cached figures are then reused.
+                if (!ConfirmDialogs && !(SensorGraphOverlay.Channels[0].boe && SensorGraphOverlay.IsRunning))
+                {
+                    ᆭ.ᇏ();
+                }
+
+                if (ڹ != ᆭ.ᆰ)
+                {
+                    ڹ = ᆭ.ᆰ;
+                    // The bracketed figure appears only when the two clocks differ.
+                    if (ᆭ.ᆯ != ᆭ.ᆰ)
+                    {
+                        ڳ = "CPU Clock: " + ᆭ.ᆯ.ToString() + "MHz [" + ᆭ.ᆰ.ToString() + "MHz]";
+                    }
+                    else
+                    {
+                        ڳ = "CPU Clock: " + ᆭ.ᆯ.ToString() + "MHz";
+                    }
+                    ڲ = true;
+                }
+
+                if (ں != CpuLoad)
+                {
+                    ں = CpuLoad;
+                    ڴ = "CPU Load: " + CpuLoad + "%";
+                    ڲ = true;
+                }
+
+                if ((int)ᆭ.ᇌ == 0)
+                {
+                    ڵ = "";
+                }
+                else if (ڻ != ᆭ.ᆽ)
+                {
+                    ڻ = ᆭ.ᆽ;
+                    ڵ = "CPU Voltage: " + CpuMonitor.ᆮ.convertNumberVoltage(ᆭ.ᆽ) + " (" + ᆭ.ᆾ + "x)";
+                    ڲ = true;
+                }
+
+                if (!ThermalController.IsInitialized)
+                {
+                    ڶ = "";
+                }
+                else if (ڼ != ThermalController.GetCurrentCoreTemperature())
+                {
+                    ڼ = ThermalController.GetCurrentCoreTemperature();
+                    ڶ = "CPU Temp: " + Ӡ.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
+                    ڲ = true;
+                }
+
+                if (DiskPowerControl.SmartSupported)
+                {
+                    // Only the first drive's reading is shown.
+                    int hdTemp = DiskPowerControl.Drives[0].ဟ;
+                    if (ڽ != hdTemp)
+                    {
+                        ڽ = hdTemp;
+                        ڷ = "HD Temp: " + Ӡ.FormatTemperature(hdTemp);
+                        ڲ = true;
+                    }
+                }
+                else
+                {
+                    ڷ = "";
+                }
+
+                if (!Ԡ.Ԣ)
+                {
+                    ڸ = "";
+                }
+                else if (ھ != Ӥ.Ӱ.Ӹ || ڿ != Ӥ.Ӱ.ӵ)
+                {
+                    ھ = Ӥ.Ӱ.Ӹ;
+                    ڿ = Ӥ.Ӱ.ӵ;
+                    // Ӹ and ӵ are shown as hundredths of a MHz: 50025 becomes "500.25". D2 keeps
+                    // 1205 as "12.05" rather than "12.5".
+                    ڸ = "ATI Clock: " + Ӥ.Ӱ.Ӹ / 100u + "." + string.Format("{0:D2}", Ӥ.Ӱ.Ӹ % 100u)
+                        + " / " + Ӥ.Ӱ.ӵ / 100u + "." + string.Format("{0:D2}", Ӥ.Ӱ.ӵ % 100u) + " MHz";
+                    ڲ = true;
+                }
+            }
+
+            // ڲ collects changes from all sensors above, so the tooltips are rebuilt at most once
+            // per pass and only after something changed.
+            if (ڲ)
+            {
+                ڲ = false;
+                // The clock line comes first without a newline. Empty lines drop out entirely
+                // through FormatLine.
+                string text = FormatLine(ڳ, false) + FormatLine(ڴ, true) + FormatLine(ڵ, true);
+                string extra = FormatLine(ڶ, true) + FormatLine(ڷ, true) + FormatLine(ڸ, true);
+                // The temperature and ATI lines sit after a "\n-->" marker, and only when at least
+                // one of them has text.
+                if (extra != "")
+                {
+                    text = text + "\n-->" + extra;
+                }
+
+                if (Ӡ.showCpuClockIcon)
+                {
+                    UpdatePercentIcon();
+                    AlertService.set_ၢ(AlertService.TrayIconMode.CpuClock, text);
+                }
+                if (Ӡ.showCpuLoadIcon)
+                {
+                    DrawLoadIcon();
+                    AlertService.set_ၢ(AlertService.TrayIconMode.CpuLoad, text);
+                }
+                if (Ӡ.showCpuTempIcon)
+                {
+                    if (ThermalController.IsInitialized)
+                    {
+                        UpdateTrayIcons(true);
+                    }
+                    AlertService.set_ၢ(AlertService.TrayIconMode.CpuTemperature, text);
+                }
+                if (Ӡ.showHdTempIcon)
+                {
+                    if (DiskPowerControl.SmartSupported)
+                    {
+                        UpdateTrayIcons(false);
+                    }
+                    AlertService.set_ၢ(AlertService.TrayIconMode.HdTemperature, text);
+                }
+            }
+
+            // Same condition as in UpdateCpuDisplay: without any of these there is no power scheme
+            // to show.
+            if (!PowerPolicy.Succeeded && (int)ᆭ.ᇌ == 0 && (int)OsDetector.CurrentOsVersion < 3)
+            {
+                return;
+            }
+            // The power-scheme tooltip is rewritten only when the charger flag or either policy
+            // value has changed since the last pass.
+            if (ۀ == BatteryMonitor.NeedsRefresh && ہ == PowerPolicy.AcPolicyValue && ۂ == PowerPolicy.DcPolicyValue)
+            {
+                return;
+            }
+
+            // The caches are updated before the try, so a write that throws is not retried until
+            // one of these values changes again.
+            ۀ = BatteryMonitor.NeedsRefresh;
+            ہ = PowerPolicy.AcPolicyValue;
+            ۂ = PowerPolicy.DcPolicyValue;
+            try
+            {
+                // The arrow marks the AC line when BatteryMonitor.NeedsRefresh is set, and the DC
+                // line otherwise.
+                if (BatteryMonitor.NeedsRefresh)
+                {
+                    ChargeTrayIcon.Text = "AC: " + GetPowerModeText(PowerPolicy.AcPolicyValue) + "  <-- \nDC: " + GetPowerModeText(PowerPolicy.DcPolicyValue);
+                }
+                else
+                {
+                    ChargeTrayIcon.Text = "AC: " + GetPowerModeText(PowerPolicy.AcPolicyValue) + "\nDC: " + GetPowerModeText(PowerPolicy.DcPolicyValue) + "  <-- ";
+                }
+            }
+            catch
+            {
+            }
+        }
+
+        private string FormatLine(string text, bool newLine)
+        {
+            if (text == "")
+            {
+                return "";
+            }
+            if (newLine)
+            {
+                return "\n" + text;
+            }
+            return text;
+        }
+
+        /// <summary>
+        /// Moves each cached clock off its prior value: to ؽ, or to 253 when it already holds ؽ.
+        /// </summary>
+        private void ResetAtiClocks()
+        {
+            if (ھ != ؽ)
+            {
+                ھ = ؽ;
+            }
+            else
+            {
+                ھ = 253u;
+            }
+            if (ڿ != ؽ)
+            {
+                ڿ = ؽ;
+            }
+            else
+            {
+                ڿ = 253u;
+            }
+        }
+
+        private void UpdateMemoryDisplay()
+        {
+            if (ThermalController.IsInitialized)
+            {
+                UpdateTemperatureDisplay();
+            }
+            if ((int)ᆭ.ᇌ != 0)
+            {
+                CopyVoltageToTray();
+            }
+            UpdateCpuDisplay();
+
+            // In this mode the memory figures are not read and only ݦ is refreshed.
+            if (Ԡ.ԡ)
+            {
+                if (Ԡ.ԣ == Ԡ.Ԧ.Ԩ)
+                {
+                    UpdateClockLabels();
+                }
+                ݦ.Text = AlertHelper.bai();
+                return;
+            }
+
+            AlertHelper.bak();
+            // Multiplying before dividing keeps integer precision: 2 GiB free of 8 GiB gives 25.
+            ulong physicalPercent = AlertHelper.MemoryStatus.ן * 100ul / AlertHelper.MemoryStatus.מ;
+            gpuClockLabel.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ן) + " (" + physicalPercent + "%)";
+
+            ulong virtualPercent = AlertHelper.MemoryStatus.ף * 100ul / AlertHelper.MemoryStatus.ע;
+            ۼ.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ף) + " (" + virtualPercent + "%)";
+
+            toolTip.SetToolTip(ۺ, "Free physical memory: " + gpuClockLabel.Text + "\nTotal physical memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.מ));
+            toolTip.SetToolTip(virtualMemoryTip, "Free virtual memory: " + ۼ.Text
+                + "\nTotal virtual memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ע)
+                + "\nFree paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ס)
+                + "\nTotal paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.נ));
+            ݦ.Text = AlertHelper.bai();
+        }
+
+        private void UpdateTemperatureDisplay()
+        {
+            temperatureLabel.ForeColor = GetLevelColor((uint)ThermalController.GetCurrentCoreTemperature(), 40u, 60u);
+            temperatureLabel.Text = Ӡ.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
+
+            string tip = null;
+            // tip starts as null so the first line gets no leading newline. CoreZoneIndices must
+            // be at least as long as CoreTemperatures.
+            for (int i = 0; i < ThermalController.CoreTemperatures.Length; i++)
+            {
+                if (tip != null)
+                {
+                    tip += "\n";
+                }
+                tip = tip + ThermalController.Zones[ThermalController.CoreZoneIndices[i]].bgp + ": " + Ӡ.FormatTemperature(ThermalController.CoreTemperatures[i]);
+            }
+
+            // With no core readings the tooltip is left alone and the icon is hidden.
+            if (ThermalController.CoreTemperatures.Length > 0)
+            {
+                toolTip.SetToolTip(sensorIcon, tip);
+                sensorIcon.Visible = true;
+            }
+            else
+            {
+                sensorIcon.Visible = false;
+            }
+        }
+
+        private void OnRefreshTick(object sender, EventArgs e)
+        {
+            ख़();
+        }
+
+        public byte GetCpuLoad()
+        {
+            // Returns 0 when IsLocked is not set.
+            if (IsLocked)
+            {
+                return ٷ.getCpuLoad();
+            }
+            return 0;
+        }
+
+        private void UpdateCpuDisplay()
+        {
+            // The fixed 0..100 range puts 100% at level 13, which is red, and 92% at level 11.
+            cpuLoadLabel.ForeColor = GetLevelColor(CpuLoad, 0u, 100u);
+            cpuLoadLabel.Text = CpuLoad.ToString() + "%";
+            StatusLabel2.ForeColor = cpuLoadLabel.ForeColor;
+            StatusLabel2.Text = cpuLoadLabel.Text;
+
+            clockLabel.ForeColor = GetLevelColor(ᆭ.ᆯ, ᆭ.ᇅ, ᆭ.ᆱ);
+            clockLabel.Text = ᆭ.ᆯ.ToString() + "MHz";
+            clockMaxLabel.ForeColor = clockLabel.ForeColor;
+            clockSummaryLabel.ForeColor = clockLabel.ForeColor;
+            clockSummaryMirror.ForeColor = clockLabel.ForeColor;
+
+            if (ᆭ.ᆯ == ᆭ.ᆰ)
+            {
+                clockMaxLabel.Text = clockLabel.Text;
+                clockSummaryLabel.Text = clockLabel.Text;
+            }
+            else
+            {
+                clockMaxLabel.Text = ᆭ.ᆰ + "MHz";
+                clockSummaryLabel.Text = clockLabel.Text + " [" + clockMaxLabel.Text + "]";
+            }
+            clockSummaryMirror.Text = clockSummaryLabel.Text;
+
+            if (PowerPolicy.Succeeded || (int)ᆭ.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+            {
+                if (BatteryMonitor.NeedsRefresh)
+                {
+                    BatteryPowerLabel.Text = GetPowerModeText(PowerPolicy.AcPolicyValue);
+                }
+                else
+                {
+                    BatteryPowerLabel.Text = GetPowerModeText(PowerPolicy.DcPolicyValue);
+                }
+            }
+            // When the condition above fails, the mirror keeps the earlier text of
+            // BatteryPowerLabel.
+            powerModeMirrorLabel.Text = BatteryPowerLabel.Text;
+        }
+
+        private string GetPowerModeText(byte mode)
+        {
+            switch (mode)
+            {
+                case 0:
+                    return "Max. Performance";
+                case 1:
+                    return "Battery optimized";
+                case 2:
+                    return "Max. Battery";
+                case 3:
+                    return "Dynamic switching";
+                // Unknown modes give an empty string, so the label shows nothing.
+                default:
+                    return "";
+            }
+        }
+
+        private void CopyVoltageToTray()
+        {
+            FooterVoltageLabel.ForeColor = VoltageLabel.ForeColor;
+            FooterVoltageLabel.Text = VoltageLabel.Text;
+        }
+
+        public void UpdateVoltageDisplay()
+        {
+            VoltageLabel.ForeColor = GetLevelColor(ᆭ.ᆽ, 0u, ᆭ.ᆼ);
+            VoltageLabel.Text = CpuMonitor.ᆮ.convertNumberVoltage(ᆭ.ᆽ);
+            TrayVoltageLabel.ForeColor = VoltageLabel.ForeColor;
+            TrayVoltageLabel.Text = VoltageLabel.Text;
+            MultiplierLabel.ForeColor = GetLevelColor(ᆭ.ᆾ, ᆭ.ᆹ, ᆭ.ᆺ);
+            MultiplierLabel.Text = ᆭ.ᆾ.ToString() + "x";
+            TrayMultiplierLabel.ForeColor = MultiplierLabel.ForeColor;
+            TrayMultiplierLabel.Text = MultiplierLabel.Text;
+        }
+
+        public void SetOpacityPercent(float percent)
+        {
+            // Takes 0..100 and converts it to the 0..1 scale that Form.Opacity uses.
+            percent /= 100f;
+            Opacity = percent;
+        }
+
+        /// <summary>
+        /// Maps a value onto 13 steps from blue to red. Example on 40..60: 50 gives 13 * 10 / 20 =
+        /// 6, which is 0xCC33FF. Level 12 and above, including any value above max, falls to
+        /// 0xFF3333. A zero range always gives the first colour.
+        /// </summary>
+        public Color GetLevelColor(uint value, uint min, uint max)
+        {
+            // Clamping first keeps value - min from wrapping around as uint.
+            if (value < min)
+            {
+                value = min;
+            }
+            uint range = max - min;
+            byte level = 0;
+            if (range != 0u)
+            {
+                level = (byte)(13u * (value - min) / range);
+            }
+
+            switch (level)
+            {
+                case 0:
+                    return Color.FromArgb(0x3399FF);
+                case 1:
+                    return Color.FromArgb(0x3366FF);
+                case 2:
+                    return Color.FromArgb(0x3333FF);
+                case 3:
+                    return Color.FromArgb(0x3333FF);
+                case 4:
+                    return Color.FromArgb(0x6633FF);
+                case 5:
+                    return Color.FromArgb(0x9933FF);
+                case 6:
+                    return Color.FromArgb(0xCC33FF);
+                case 7:
+                    return Color.FromArgb(0xFF33FF);
+                case 8:
+                    return Color.FromArgb(0xFF33CC);
+                case 9:
+                    return Color.FromArgb(0xFF3399);
+                case 10:
+                    return Color.FromArgb(0xFF3399);
+                case 11:
+                    return Color.FromArgb(0xFF3366);
+                default:
+                    return Color.FromArgb(0xFF3333);
+            }
+        }
+
+        /// <summary>
+        /// ۃ still holds the previous tab index here, so this block runs only when tab 2 is being
+        /// left. Only enabled rows whose multiplier box is ForestGreen are handled: applied when
+        /// ᆭ.ᇃ has that core, otherwise its checkbox is cleared.
+        /// </summary>
+        private void OnTabChanged(object sender, EventArgs e)
+        {
+            if (ۃ == 2)
+            {
+                StickyTextComboBox[] multipliers =
+                {
+                    Core0Multiplier, Core1Multiplier, Core2Multiplier, Core3Multiplier,
+                    Core4Multiplier, Core5Multiplier, Core6Multiplier, Core7Multiplier
+                };
+                CheckBox[] enabled =
+                {
+                    Core0Enabled, Core1Enabled, Core2Enabled, Core3Enabled,
+                    Core4Enabled, Core5Enabled, Core6Enabled, Core7Enabled
+                };
+                // Eight fixed rows, so ᆭ.ᇃ, ᆭ.StateLevels and ᆭ.StateValues need at least eight
+                // entries.
+                for (int row = 0; row < multipliers.Length; row++)
+                {
+                    if (multipliers[row].Enabled && multipliers[row].ForeColor == Color.ForestGreen)
+                    {
+                        if (ᆭ.ᇃ[row])
+                        {
+                            ApplyRow(row);
+                        }
+                        else
+                        {
+                            enabled[row].CheckState = CheckState.Unchecked;
+                        }
+                    }
+                }
+            }
+            // Must stay after the loop so that the next change compares against the tab being left
+            // now.
+            ۃ = MainTabs.SelectedIndex;
+        }
+
+        private void ApplyRow(int row)
+        {
+            ApplyRowValues(row, ᆭ.StateLevels[row], ᆭ.StateValues[row]);
+            SetRowDisabledColor(row);
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,424 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Windows.Forms;
+using Literals;
+
+namespace Notebook_Hardware_Control
+{
+	public partial class Ӗ : Form
+	{
+		private const int WrongArgumentExitCode = 43690;
+		private const int LibraryMissingExitCode = 56797;
+
+		private void StartTest(object sender, EventArgs e)
+		{
+			for (int i = 0; i < ێ.Length; i++)
+			{
+				ێ[i] = 0;
+			}
+			ې = false;
+			if (Core0Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(0, (byte)Core0Multiplier.SelectedIndex, (byte)Core0Voltage.SelectedIndex);
+				if (ێ[0] == 0)
+				{
+					ᆭ.ᇃ[0] = true;
+					SetRowDisabledColor(0);
+					SetControlsEnabled(true);
+				}
+			}
+			if (Core1Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(1, (byte)Core1Multiplier.SelectedIndex, (byte)Core1Voltage.SelectedIndex);
+				if (ێ[1] == 0)
+				{
+					ᆭ.ᇃ[1] = true;
+					SetRowDisabledColor(1);
+				}
+			}
+			if (Core2Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(2, (byte)Core2Multiplier.SelectedIndex, (byte)Core2Voltage.SelectedIndex);
+				if (ێ[2] == 0)
+				{
+					ᆭ.ᇃ[2] = true;
+					SetRowDisabledColor(2);
+				}
+			}
+			if (Core3Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(3, (byte)Core3Multiplier.SelectedIndex, (byte)Core3Voltage.SelectedIndex);
+				if (ێ[3] == 0)
+				{
+					ᆭ.ᇃ[3] = true;
+					SetRowDisabledColor(3);
+				}
+			}
+			if (Core4Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(4, (byte)Core4Multiplier.SelectedIndex, (byte)Core4Voltage.SelectedIndex);
+				if (ێ[4] == 0)
+				{
+					ᆭ.ᇃ[4] = true;
+					SetRowDisabledColor(4);
+				}
+			}
+			if (Core5Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(5, (byte)Core5Multiplier.SelectedIndex, (byte)Core5Voltage.SelectedIndex);
+				if (ێ[5] == 0)
+				{
+					ᆭ.ᇃ[5] = true;
+					SetRowDisabledColor(5);
+				}
+			}
+			if (Core6Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(6, (byte)Core6Multiplier.SelectedIndex, (byte)Core6Voltage.SelectedIndex);
+				if (ێ[6] == 0)
+				{
+					ᆭ.ᇃ[6] = true;
+					SetRowDisabledColor(6);
+				}
+			}
+			if (Core7Enabled.CheckState == CheckState.Checked)
+			{
+				ConfigureCoreAndStart(7, (byte)Core7Multiplier.SelectedIndex, (byte)Core7Voltage.SelectedIndex);
+				if (ێ[7] == 0)
+				{
+					ᆭ.ᇃ[7] = true;
+					SetRowDisabledColor(7);
+				}
+			}
+			for (int core = 0; core < 8; core++)
+			{
+				if (ێ[core] == 0)
+				{
+					SaveRowValues(core);
+					SaveVoltageSetting(core);
+				}
+			}
+			InitializeOnStartup();
+			ShowMultiplierWarning();
+		}
+
+		private void ShowMultiplierWarning()
+		{
+			if (!PowerPolicy.Succeeded)
+			{
+				return;
+			}
+			int unusedCount = 0;
+			byte[] unusedMultipliers = new byte[8];
+			for (int core = 0; core < 8; core++)
+			{
+				if (!ᆭ.ᇃ[core])
+				{
+					continue;
+				}
+				bool found = false;
+				for (int i = 0; i < CpuPowerController.CodeTable.Length; i++)
+				{
+					if (ᆭ.StateValues[core] == CpuPowerController.CodeTable[i])
+					{
+						found = true;
+					}
+				}
+				if (!found)
+				{
+					unusedMultipliers[unusedCount] = ᆭ.StateValues[core];
+					unusedCount++;
+				}
+			}
+			if (unusedCount == 0)
+			{
+				return;
+			}
+			string usedList = CpuPowerController.CodeTable[0].ToString();
+			for (int i = 1; i < CpuPowerController.CodeTable.Length; i++)
+			{
+				usedList = string.Concat((object)usedList, (object)", ", (object)CpuPowerController.CodeTable[i]);
+			}
+			string unusedList = string.Concat("\n\nNot used multiplier by custom dynamic switching: ", unusedMultipliers[0].ToString());
+			for (int i = 1; i < unusedCount; i++)
+			{
+				unusedList = string.Concat(unusedList, ", ", unusedMultipliers[i].ToString());
+			}
+			AlertHelper.bao(ApplyButton, 2, "WARNING!", string.Concat("Custom dynamic switching and probably also the system dynamic switching only set the multiplier: ", usedList, unusedList), ن, 8);
+		}
+
+		private void ConfigureCoreAndStart(int core, byte multiplier, byte voltage)
+		{
+			voltage = (byte)(voltage + ᆭ.ᆹ);
+			if (ᆭ.StateLevels[core] == multiplier && ᆭ.StateValues[core] == voltage && !ې)
+			{
+				return;
+			}
+			ۇ = core;
+			bool savedFlag = ᆭ.ᇄ;
+			byte savedValue = ᆭ.StateValues[0];
+			byte savedLevel = ᆭ.StateLevels[0];
+			ᆭ.ᇄ = true;
+			ᆭ.StateValues[0] = voltage;
+			ᆭ.StateLevels[0] = multiplier;
+			ٳ = new Ӛ();
+			ٳ.Closing += new CancelEventHandler(OnProgressDialogClosing);
+			ٳ.ApplyTestMode(ې);
+			ۈ = false;
+			cpuCheckProcess = new Process();
+			bool startFailed = false;
+			try
+			{
+				cpuCheckProcess.Exited += new EventHandler(OnCpuCheckExited);
+				cpuCheckProcess.EnableRaisingEvents = true;
+				cpuCheckProcess.StartInfo.FileName = string.Concat(AppDirectory, string.Intern(StringUnpacker.Unpack("", 283885170)));
+				cpuCheckProcess.StartInfo.Arguments = string.Concat(string.Intern(StringUnpacker.Unpack("", 1923028385)), CurrentProcess.Id.ToString(), string.Intern(StringUnpacker.Unpack("", 1442187617)));
+				cpuCheckProcess.StartInfo.UseShellExecute = false;
+				cpuCheckProcess.Start();
+			}
+			catch
+			{
+				MessageBox.Show("ERROR! -> Can't start the process cpucheck.exe!", string.Intern(StringUnpacker.Unpack("", 2079511073)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+				startFailed = true;
+			}
+			if (!startFailed)
+			{
+				progressTimer = new System.Windows.Forms.Timer(components);
+				progressTimer.Interval = 250;
+				progressTimer.Tick += new EventHandler(OnProgressTick);
+				SetupProgressDialog();
+				progressTimer.Enabled = true;
+				ٳ.ShowDialog();
+				ۈ = true;
+				progressTimer.Tick -= new EventHandler(OnProgressTick);
+				progressTimer.Enabled = false;
+				try
+				{
+					cpuCheckProcess.Exited -= new EventHandler(OnCpuCheckExited);
+				}
+				catch
+				{
+				}
+				try
+				{
+					cpuCheckProcess.Kill();
+				}
+				catch
+				{
+				}
+				progressTimer.Dispose();
+				progressTimer = null;
+			}
+			ٳ.Closing -= new CancelEventHandler(OnProgressDialogClosing);
+			ٳ.Dispose();
+			ٳ = null;
+			cpuCheckProcess.Dispose();
+			cpuCheckProcess = null;
+			ᆭ.ᇄ = savedFlag;
+			ᆭ.StateValues[0] = savedValue;
+			ᆭ.StateLevels[0] = savedLevel;
+			ApplyPerformanceState();
+		}
+
+		private void SetupProgressDialog()
+		{
+			ٳ.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
+			ٳ.CpuVoltageValueLabel.Text = VoltageLabel.Text;
+			ٳ.CpuLoadValueLabel.Text = StatusLabel2.Text;
+			ۉ = 1000 / progressTimer.Interval;
+			ۋ = 0;
+			ی = 0;
+			if (ې)
+			{
+				ۊ = ۉ * ظ;
+				ۍ = ظ;
+				ٳ.TimeOutValueLabel.Text = string.Concat(new object[] { 15, "min ", 0, "sec  (", ۑ, ")" });
+				return;
+			}
+			ۊ = ۉ * ط;
+			ۍ = ط;
+			ٳ.TimeOutValueLabel.Text = string.Concat((object)ط, (object)" seconds");
+		}
+
+		private void OnProgressTick(object sender, EventArgs e)
+		{
+			progressTimer.Enabled = false;
+			if (ۋ < ۊ)
+			{
+				ۋ++;
+				ی++;
+				Application.DoEvents();
+				if (!ٳ.ControlBox)
+				{
+					ی = ۉ;
+					ۍ = 1;
+					ۋ = ۊ;
+				}
+				if (ی >= ۉ)
+				{
+					ی = 0;
+					ۍ--;
+					if (ې)
+					{
+						ٳ.TimeOutValueLabel.Text = string.Concat(new object[] { ۍ / 60, "min ", ۍ % 60, "sec  (", ۑ, ")" });
+					}
+					else
+					{
+						ٳ.TimeOutValueLabel.Text = string.Concat((object)ۍ, (object)" seconds");
+					}
+					ٳ.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
+					ٳ.CpuVoltageValueLabel.Text = VoltageLabel.Text;
+					ٳ.CpuLoadValueLabel.Text = StatusLabel2.Text;
+				}
+				progressTimer.Enabled = true;
+				return;
+			}
+			ۏ = false;
+			Application.DoEvents();
+			if (ٳ.ControlBox)
+			{
+				ۈ = true;
+				ٳ.Close();
+			}
+			else
+			{
+				progressTimer.Enabled = true;
+			}
+		}
+
+		private void OnProgressDialogClosing(object sender, CancelEventArgs e)
+		{
+			ۈ = true;
+		}
+
+		private void OnCpuCheckExited(object sender, EventArgs e)
+		{
+			try
+			{
+				cpuCheckProcess.Exited -= new EventHandler(OnCpuCheckExited);
+				int exitCode = cpuCheckProcess.ExitCode;
+				if (exitCode == WrongArgumentExitCode)
+				{
+					Application.DoEvents();
+					if (!ۈ)
+					{
+						ٳ.ControlBox = false;
+						MessageBox.Show("ERROR! -> wrong argument!", string.Intern(StringUnpacker.Unpack("", 805000355)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+						ٳ.ControlBox = true;
+						ۈ = true;
+						ٳ.Close();
+					}
+				}
+				else if (exitCode == LibraryMissingExitCode)
+				{
+					Application.DoEvents();
+					if (!ۈ)
+					{
+						ٳ.ControlBox = false;
+						MessageBox.Show("ERROR! -> cpucheck.dll / cpuburn.dll not found!", string.Intern(StringUnpacker.Unpack("", 321685382)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+						ٳ.ControlBox = true;
+						ۈ = true;
+						ٳ.Close();
+					}
+				}
+				else
+				{
+					Application.DoEvents();
+					if (!ۈ)
+					{
+						ٳ.ControlBox = false;
+						ێ[ۇ] = 1;
+						MessageBox.Show("ERROR! -> The CPU made calculation errors!\n\n!!!  THE CPU IS NOT STABLE WITH THIS VOLTAGE  !!!", string.Intern(StringUnpacker.Unpack("", 1835453275)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
+						ٳ.ControlBox = true;
+						ۈ = true;
+						ٳ.Close();
+					}
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		private void OnCore0Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(0);
+		}
+
+		private void OnCore0Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(0);
+		}
+
+		private void OnCore1Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(1);
+		}
+
+		private void OnCore1Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(1);
+		}
+
+		private void OnCore2Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(2);
+		}
+
+		private void OnCore2Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(2);
+		}
+
+		private void OnCore3Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(3);
+		}
+
+		private void OnCore3Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(3);
+		}
+
+		private void OnCore4Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(4);
+		}
+
+		private void OnCore4Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(4);
+		}
+
+		private void OnCore5Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(5);
+		}
+
+		private void OnCore5Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(5);
+		}
+
+		private void OnCore6Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(6);
+		}
+
+		private void OnCore6Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(6);
+		}
+
+		private void OnCore7Changed(object sender, EventArgs e)
+		{
+			SetRowActiveColor(7);
+		}
+
+		private void OnCore7Updated(object sender, EventArgs e)
+		{
+			SetRowActiveColor(7);
+		}
+	}
+}
