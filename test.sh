@@ -1,0 +1,19 @@
+#!/bin/sh
+# Builds everything (build.sh) and runs the tests under Mono, with Xvfb for the tests that make windows.
+set -e
+cd "$(dirname "$0")"
+./build.sh
+if [ -z "$DISPLAY" ]; then
+	Xvfb :97 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
+	xvfb=$!
+	trap 'kill $xvfb' EXIT
+	export DISPLAY=:97
+	sleep 1
+fi
+export MONO_IOMAP=all
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/tests.dll -noshadow -parallel none | tee bin/test.log
+sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test.log | tail -1 | {
+	read total errors failed skipped
+	echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
+	[ "$failed" = 0 ] && [ "$errors" = 0 ]
+}
