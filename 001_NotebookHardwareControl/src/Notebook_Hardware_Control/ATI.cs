@@ -7,7 +7,7 @@ namespace Notebook_Hardware_Control
   /// <summary>
   /// Class ATI
   /// </summary>
-  public partial class ATI : Form
+  public partial class Ӗ : Form
   {
     /// <summary>
     /// Enables the ATI controls according to the POWERPLAY state and shows whether clock control is locked.
@@ -24,13 +24,13 @@ namespace Notebook_Hardware_Control
       bool supported = false;
       bool enabled = false;
       bool requested = false;
-      if (Api.PowerplaySupported)
+      if (ClockControl.PowerPlaySupported)
       {
           supported = true;
-          if (Api.PowerplayEnabled)
+          if (ClockControl.Enabled)
           {
               enabled = true;
-              if (Api.PowerplayRequested)
+              if (ClockControl.PowerPlayRequested)
               {
                   requested = true;
               }
@@ -44,7 +44,7 @@ namespace Notebook_Hardware_Control
       bool clockControl = false;
       if (AtiClockControl.DataLoaded)
       {
-          clockControl = !Api.PowerplayActive;
+          clockControl = !ClockControl.PowerPlayEnabled;
       }
       clock01Check.Enabled = clockControl;
       clock01Caption.Enabled = clockControl;
@@ -54,7 +54,7 @@ namespace Notebook_Hardware_Control
       clock02Caption.Enabled = clockControl;
       batteryTitleLabel.Enabled = clockControl;
       clock02FrequencyLabel.Enabled = clockControl;
-      if (Api.PowerplayActive)
+      if (ClockControl.PowerPlayEnabled)
       {
           clockStatusIcon.Image = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 250668971)));
           toolTip.SetToolTip(clockStatusIcon, "ATI Clock Control is locked because ATI's POWERPLAY(tm) is active.");
@@ -93,32 +93,32 @@ namespace Notebook_Hardware_Control
           showTrayCheck.Checked = Api_ATI.ShowClockTray;
           showTrayCheck.CheckedChanged += new EventHandler(OnShowClockTrayChanged);
       }
-      if (Api.PowerplaySupported)
+      if (ClockControl.PowerPlaySupported)
       {
-          Api.PowerplayEnabled = SettingsStore.GetBool("ATI", "PowerplayEnable", true);
-          powerplayEnableCheck.Checked = Api.PowerplayEnabled;
-          Api.PowerplayRequested = SettingsStore.GetBool("ATI", "Powerplay", Api.PowerplayActive);
-          powerplayCheck.Checked = Api.PowerplayRequested;
-          if (Api.PowerSaveSupported)
+          ClockControl.Enabled = SettingsStore.GetBool("ATI", "PowerplayEnable", true);
+          powerplayEnableCheck.Checked = ClockControl.Enabled;
+          ClockControl.PowerPlayRequested = SettingsStore.GetBool("ATI", "Powerplay", ClockControl.PowerPlayEnabled);
+          powerplayCheck.Checked = ClockControl.PowerPlayRequested;
+          if (ClockControl.PerformanceStatesSupported)
           {
-              byte maxLevel = (byte)(Api.PowerSaveLevelCount - 1);
-              Api.PowerSaveOnline = SettingsStore.GetByte("ATI", "PowerSaveOnline", (byte)0, (byte)0, maxLevel);
+              byte maxLevel = (byte)(ClockControl.PerformanceStateCount - 1);
+              ClockControl.AcState = SettingsStore.GetByte("ATI", "PowerSaveOnline", (byte)0, (byte)0, maxLevel);
               onlineTrack.Maximum = maxLevel;
-              onlineTrack.Value = maxLevel - Api.PowerSaveOnline;
-              Api.PowerSaveHighBattery = SettingsStore.GetByte("ATI", "PowerSaveHighBattery", (byte)1, (byte)0, maxLevel);
+              onlineTrack.Value = maxLevel - ClockControl.AcState;
+              ClockControl.DcState = SettingsStore.GetByte("ATI", "PowerSaveHighBattery", (byte)1, (byte)0, maxLevel);
               highBatteryTrack.Maximum = maxLevel;
-              highBatteryTrack.Value = maxLevel - Api.PowerSaveHighBattery;
-              Api.PowerSaveLowBattery = SettingsStore.GetByte("ATI", "PowerSaveLowBattery", maxLevel, (byte)0, maxLevel);
+              highBatteryTrack.Value = maxLevel - ClockControl.DcState;
+              ClockControl.LowBatteryState = SettingsStore.GetByte("ATI", "PowerSaveLowBattery", maxLevel, (byte)0, maxLevel);
               lowBatteryTrack.Maximum = maxLevel;
-              lowBatteryTrack.Value = maxLevel - Api.PowerSaveLowBattery;
-              ShowBatteryMode(onlineValueLabel, Api.PowerSaveOnline);
-              ShowBatteryMode(highBatteryValueLabel, Api.PowerSaveHighBattery);
-              ShowBatteryMode(lowBatteryValueLabel, Api.PowerSaveLowBattery);
+              lowBatteryTrack.Value = maxLevel - ClockControl.LowBatteryState;
+              ShowBatteryMode(onlineValueLabel, ClockControl.AcState);
+              ShowBatteryMode(highBatteryValueLabel, ClockControl.DcState);
+              ShowBatteryMode(lowBatteryValueLabel, ClockControl.LowBatteryState);
           }
-          Api.Apply();
+          ClockControl.Apply();
           powerplayEnableCheck.CheckedChanged += new EventHandler(OnPowerplayEnableChanged);
           powerplayCheck.CheckedChanged += new EventHandler(OnPowerplayChanged);
-          if (Api.PowerSaveSupported)
+          if (ClockControl.PerformanceStatesSupported)
           {
               onlineTrack.Scroll += new EventHandler(OnOnlineSaveScrolled);
               highBatteryTrack.Scroll += new EventHandler(OnHighBatteryScrolled);
@@ -197,12 +197,12 @@ namespace Notebook_Hardware_Control
     {
       if (powerplayEnableCheck.CheckState == CheckState.Checked)
       {
-          Api.PowerplayEnabled = true;
+          ClockControl.Enabled = true;
           SettingsStore.SetString("ATI", "PowerplayEnable", string.Intern(Literals.StringUnpacker.Unpack("", 420963785)));
       }
       else
       {
-          Api.PowerplayEnabled = false;
+          ClockControl.Enabled = false;
           SettingsStore.SetString("ATI", "PowerplayEnable", "0");
       }
       RefreshAll();
@@ -216,12 +216,12 @@ namespace Notebook_Hardware_Control
     {
       if (powerplayCheck.CheckState == CheckState.Checked)
       {
-          Api.PowerplayRequested = true;
+          ClockControl.PowerPlayRequested = true;
           SettingsStore.SetString("ATI", "Powerplay", string.Intern(Literals.StringUnpacker.Unpack("", 1898500570)));
       }
       else
       {
-          Api.PowerplayRequested = false;
+          ClockControl.PowerPlayRequested = false;
           SettingsStore.SetString("ATI", "Powerplay", "0");
       }
       RefreshAll();
@@ -231,9 +231,9 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void OnOnlineSaveScrolled(object sender, EventArgs args)
     {
-      Api.PowerSaveOnline = (byte)(onlineTrack.Maximum - onlineTrack.Value);
-      SettingsStore.SetByte("ATI", "PowerSaveOnline", Api.PowerSaveOnline);
-      ShowBatteryMode(onlineValueLabel, Api.PowerSaveOnline);
+      ClockControl.AcState = (byte)(onlineTrack.Maximum - onlineTrack.Value);
+      SettingsStore.SetByte("ATI", "PowerSaveOnline", ClockControl.AcState);
+      ShowBatteryMode(onlineValueLabel, ClockControl.AcState);
       RefreshAll();
     }
     /// <summary>
@@ -241,9 +241,9 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void OnHighBatteryScrolled(object sender, EventArgs args)
     {
-      Api.PowerSaveHighBattery = (byte)(highBatteryTrack.Maximum - highBatteryTrack.Value);
-      SettingsStore.SetByte("ATI", "PowerSaveHighBattery", Api.PowerSaveHighBattery);
-      ShowBatteryMode(highBatteryValueLabel, Api.PowerSaveHighBattery);
+      ClockControl.DcState = (byte)(highBatteryTrack.Maximum - highBatteryTrack.Value);
+      SettingsStore.SetByte("ATI", "PowerSaveHighBattery", ClockControl.DcState);
+      ShowBatteryMode(highBatteryValueLabel, ClockControl.DcState);
       RefreshAll();
     }
     /// <summary>
@@ -251,9 +251,9 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void OnLowBatteryScrolled(object sender, EventArgs args)
     {
-      Api.PowerSaveLowBattery = (byte)(lowBatteryTrack.Maximum - lowBatteryTrack.Value);
-      SettingsStore.SetByte("ATI", "PowerSaveLowBattery", Api.PowerSaveLowBattery);
-      ShowBatteryMode(lowBatteryValueLabel, Api.PowerSaveLowBattery);
+      ClockControl.LowBatteryState = (byte)(lowBatteryTrack.Maximum - lowBatteryTrack.Value);
+      SettingsStore.SetByte("ATI", "PowerSaveLowBattery", ClockControl.LowBatteryState);
+      ShowBatteryMode(lowBatteryValueLabel, ClockControl.LowBatteryState);
       RefreshAll();
     }
     /// <summary>
@@ -261,7 +261,7 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void ShowBatteryMode(Label label, byte level)
     {
-      if (Api.PowerSaveLevelCount == 2)
+      if (ClockControl.PerformanceStateCount == 2)
       {
           if (level == 0)
               label.Text = "Performance";
@@ -277,7 +277,7 @@ namespace Notebook_Hardware_Control
               default: label.Text = "Battery optimized"; break;
           }
       }
-      uint maxLevel = Api.PowerSaveLevelCount - 1u;
+      uint maxLevel = ClockControl.PerformanceStateCount - 1u;
       label.ForeColor = GetLevelColor(maxLevel - level, 0u, maxLevel);
     }
     /// <summary>
@@ -285,7 +285,7 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void RefreshAll()
     {
-      Api.Apply();
+      ClockControl.Apply();
       UpdateMemoryDisplay();
       clockLockState = 0;
       RefreshModeState();
@@ -305,7 +305,7 @@ namespace Notebook_Hardware_Control
           dialog.ShowDialog(this);
           dialog.Dispose();
           UpdateClock01Text();
-          Api.Apply();
+          ClockControl.Apply();
           UpdateMemoryDisplay();
       }
     }
@@ -319,9 +319,9 @@ namespace Notebook_Hardware_Control
           uint engine = AtiClockControl.Targets.Clock01XClk / (AtiClockControl.State.DefaultXClk / 100u);
           uint memory = AtiClockControl.Targets.Clock01MClk / (AtiClockControl.State.DefaultMClk / 100u);
           if (engine > memory)
-              clock01FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock01XClk, AtiClockControl.State.DefaultXClk, Api.Clocks.MaxEngineClock);
+              clock01FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock01XClk, AtiClockControl.State.DefaultXClk, ClockControl.Clocks.EngineClockMax);
           else
-              clock01FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock01MClk, AtiClockControl.State.DefaultMClk, Api.Clocks.MaxMemoryClock);
+              clock01FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock01MClk, AtiClockControl.State.DefaultMClk, ClockControl.Clocks.MemoryClockMax);
       }
       clock01FrequencyLabel.Text = string.Concat(new object[] { (float)AtiClockControl.Targets.Clock01XClk / 100f, ".00 MHz / ", (float)AtiClockControl.Targets.Clock01MClk / 100f, ".00 MHz" });
     }
@@ -336,7 +336,7 @@ namespace Notebook_Hardware_Control
           dialog.ShowDialog(this);
           dialog.Dispose();
           UpdateClock02Text();
-          Api.Apply();
+          ClockControl.Apply();
           UpdateMemoryDisplay();
       }
     }
@@ -350,9 +350,9 @@ namespace Notebook_Hardware_Control
           uint engine = AtiClockControl.Targets.Clock02XClk / (AtiClockControl.State.DefaultXClk / 100u);
           uint memory = AtiClockControl.Targets.Clock02MClk / (AtiClockControl.State.DefaultMClk / 100u);
           if (engine > memory)
-              clock02FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock02XClk, AtiClockControl.State.DefaultXClk, Api.Clocks.MaxEngineClock);
+              clock02FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock02XClk, AtiClockControl.State.DefaultXClk, ClockControl.Clocks.EngineClockMax);
           else
-              clock02FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock02MClk, AtiClockControl.State.DefaultMClk, Api.Clocks.MaxMemoryClock);
+              clock02FrequencyLabel.ForeColor = GetLevelColor(AtiClockControl.Targets.Clock02MClk, AtiClockControl.State.DefaultMClk, ClockControl.Clocks.MemoryClockMax);
       }
       clock02FrequencyLabel.Text = string.Concat(new object[] { (float)AtiClockControl.Targets.Clock02XClk / 100f, ".00 MHz / ", (float)AtiClockControl.Targets.Clock02MClk / 100f, ".00 MHz" });
     }
@@ -415,10 +415,10 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void UpdateClockLabels()
     {
-      gpuClockLabel.ForeColor = GetLevelColor(Api.Clocks.EngineClock, Api.Clocks.MinEngineClock, Api.Clocks.MaxEngineClock);
-      gpuClockLabel.Text = string.Concat(new object[] { Api.Clocks.EngineClock / 100u, ".", string.Format("{0:D2}", Api.Clocks.EngineClock % 100u), "MHz" });
-      memoryClockLabel.ForeColor = GetLevelColor(Api.Clocks.MemoryClock, Api.Clocks.MinMemoryClock, Api.Clocks.MaxMemoryClock);
-      memoryClockLabel.Text = string.Concat(new object[] { Api.Clocks.MemoryClock / 100u, ".", string.Format("{0:D2}", Api.Clocks.MemoryClock % 100u), "MHz" });
+      gpuClockLabel.ForeColor = GetLevelColor(ClockControl.Clocks.EngineClock, ClockControl.Clocks.EngineClockMin, ClockControl.Clocks.EngineClockMax);
+      gpuClockLabel.Text = string.Concat(new object[] { ClockControl.Clocks.EngineClock / 100u, ".", string.Format("{0:D2}", ClockControl.Clocks.EngineClock % 100u), "MHz" });
+      memoryClockLabel.ForeColor = GetLevelColor(ClockControl.Clocks.MemoryClock, ClockControl.Clocks.MemoryClockMin, ClockControl.Clocks.MemoryClockMax);
+      memoryClockLabel.Text = string.Concat(new object[] { ClockControl.Clocks.MemoryClock / 100u, ".", string.Format("{0:D2}", ClockControl.Clocks.MemoryClock % 100u), "MHz" });
       gpuClockMirror.Text = gpuClockLabel.Text;
       memoryClockMirror.Text = memoryClockLabel.Text;
     }
@@ -427,7 +427,7 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void RefreshModeState()
     {
-      if (Api.PowerplayActive)
+      if (ClockControl.PowerPlayEnabled)
       {
           if (clockLockState != 1)
           {

@@ -13,7 +13,7 @@ namespace Notebook_Hardware_Control
 { 
     public class AboutForm : System.Windows.Forms.Form
     {
-        private Ӗ mainForm = Ӗ.get_ؖ();
+        private Ӗ mainForm = Ӗ.Instance;
         private System.Windows.Forms.Button okButton; 
         public System.Windows.Forms.PictureBox LogoPictureBox;
         private System.Windows.Forms.Label infoLabel;
@@ -199,7 +199,7 @@ namespace Notebook_Hardware_Control
 
         private void CheckUpdatesButton_Click(object sender, System.EventArgs e)
         {
-            Thread thread1 = new Thread(new ThreadStart(this.mainForm.ࢴ));
+            Thread thread1 = new Thread(new ThreadStart(this.mainForm.CheckForUpdate));
             thread1.Start();
         }
     }

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class AcpiBrightnessLevelControl : System.Windows.Forms.Form
+    public partial class Ӗ : System.Windows.Forms.Form
     {
         #region Methods
 
@@ -436,7 +436,7 @@ namespace Notebook_Hardware_Control
 
                     // A stored zero is ignored and the current MinMultiplier is kept.
                     if (tmpValue != 0)
-                        VoltageSettings.MinMultiplier = tmpValue;
+                        ᆭ.ᆹ = tmpValue;
                 }
                 catch { }
             }
@@ -453,8 +453,8 @@ namespace Notebook_Hardware_Control
 
                     // A maximum that is equal to or below the minimum is dropped, so MaxMultiplier
                     // keeps its previous value.
-                    if (cpuVoltageMax > VoltageSettings.MinMultiplier)
-                        VoltageSettings.MaxMultiplier = cpuVoltageMax;
+                    if (cpuVoltageMax > ᆭ.ᆹ)
+                        ᆭ.ᆺ = cpuVoltageMax;
                 }
                 catch { }
             }
@@ -477,10 +477,10 @@ namespace Notebook_Hardware_Control
             // number as a suffix.
             for (i = 0; i < 8; i++)
             {
-                VoltageSettings.MultiplierEnabled[i] = SettingsStore.GetBool("CPUVoltage", "Enable" + Convert.ToString(i), false);
+                ᆭ.ᇃ[i] = SettingsStore.GetBool("CPUVoltage", "Enable" + Convert.ToString(i), false);
 
                 // Disabled rows are cleared and greyed without reading their values.
-                if (!VoltageSettings.MultiplierEnabled[i])
+                if (!ᆭ.ᇃ[i])
                 {
                     ClearEnableChecks(i);
                     DisableRowControls(i);
@@ -501,10 +501,10 @@ namespace Notebook_Hardware_Control
                     // MinMultiplier..MaxMultiplier, both ends included, and the voltage value is
                     // at most MaxVoltageValue. This relies on LoadMultiplierRange having run
                     // first.
-                    if (tmpValue < VoltageSettings.MinMultiplier || tmpValue > VoltageSettings.MaxMultiplier)
+                    if (tmpValue < ᆭ.ᆹ || tmpValue > ᆭ.ᆺ)
                         invalid = true;
                     else
-                        invalid = cpuV > VoltageSettings.MaxVoltageValue;
+                        invalid = cpuV > ᆭ.ᆼ;
                 }
                 catch
                 {
@@ -515,7 +515,7 @@ namespace Notebook_Hardware_Control
                 {
                     // An invalid row is turned off in memory, and its stored Enable flag is not
                     // rewritten here.
-                    VoltageSettings.MultiplierEnabled[i] = false;
+                    ᆭ.ᇃ[i] = false;
                     ClearEnableChecks(i);
                     DisableRowControls(i);
                 }
@@ -527,18 +527,18 @@ namespace Notebook_Hardware_Control
                     // Valid rows are written back after they are applied, so the store holds what
                     // the page shows.
                     SaveRowValues(i);
-                    VoltageSettings.MultiplierEnabled[i] = true;
+                    ᆭ.ᇃ[i] = true;
                     SetRowDisabledColor(i);
                 }
             }
 
             #endregion
 
-            VoltageSettings.CustomMultiplier = SettingsStore.GetBool("CPUVoltage", "CustomMultiplier", false);
+            ᆭ.ᇄ = SettingsStore.GetBool("CPUVoltage", "CustomMultiplier", false);
 
             // CustomMultiplier takes effect only when row 0 is enabled. Otherwise the box is
             // unchecked and all controls stay enabled.
-            if (VoltageSettings.CustomMultiplier && VoltageSettings.MultiplierEnabled[0])
+            if (ᆭ.ᇄ && ᆭ.ᇃ[0])
             {
                 CustomMultiplierCheckBox.CheckState = System.Windows.Forms.CheckState.Checked;
                 DisableAllControls();
@@ -550,7 +550,7 @@ namespace Notebook_Hardware_Control
             }
 
             // The custom multiplier checkbox and label are usable only while row 0 is enabled.
-            SetControlsEnabled(VoltageSettings.MultiplierEnabled[0]);
+            SetControlsEnabled(ᆭ.ᇃ[0]);
         }
 
         #endregion

@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class BatteryForm : Form
+    public partial class Ӗ : Form
     {
         private void RefreshDisplay()
         {
@@ -30,7 +30,7 @@ namespace Notebook_Hardware_Control
             if (BatteryMonitor.CurrentStatus.Percent == 255)
             {
                 PowerLabel.ForeColor = GetLevelColor(0, 0, 100);
-                Placeholders.PercentText = "Unknown";
+                Placeholders.PlaceholderB = "Unknown";
             }
             else
             {
@@ -38,12 +38,12 @@ namespace Notebook_Hardware_Control
                 // 70. A Percent above 100 would turn negative before the uint cast.
                 int usedLevel = (BatteryMonitor.CurrentStatus.Percent - 100) * -1;
                 PowerLabel.ForeColor = GetLevelColor((uint)usedLevel, 0, 100);
-                Placeholders.PercentText = BatteryMonitor.CurrentStatus.Percent.ToString() + "%";
+                Placeholders.PlaceholderB = BatteryMonitor.CurrentStatus.Percent.ToString() + "%";
             }
 
             ݡ.ForeColor = PowerLabel.ForeColor;
-            PowerLabel.Text = Placeholders.PercentText;
-            ݡ.Text = Placeholders.PercentText;
+            PowerLabel.Text = Placeholders.PlaceholderB;
+            ݡ.Text = Placeholders.PlaceholderB;
 
             // uint.MaxValue means no estimate. Otherwise EstimatedTime is in seconds: 5430 s is 90
             // min, shown as "1h, 30min".
@@ -52,15 +52,15 @@ namespace Notebook_Hardware_Control
                 uint minutes = BatteryMonitor.CurrentStatus.EstimatedTime / 60;
                 uint remainingMinutes = minutes % 60;
                 uint hours = minutes / 60;
-                Placeholders.TimeText = string.Concat(new object[] { hours, "h, ", remainingMinutes, "min" });
+                Placeholders.PlaceholderD = string.Concat(new object[] { hours, "h, ", remainingMinutes, "min" });
             }
             else
             {
-                Placeholders.TimeText = "Unavailable";
+                Placeholders.PlaceholderD = "Unavailable";
             }
 
-            remainingTimeValueLabel.Text = Placeholders.TimeText;
-            ݟ.Text = Placeholders.TimeText;
+            remainingTimeValueLabel.Text = Placeholders.PlaceholderD;
+            ݟ.Text = Placeholders.PlaceholderD;
 
             // When NeedsRefresh is true, AC is shown as "Online".
             if (BatteryMonitor.NeedsRefresh)
@@ -122,7 +122,7 @@ namespace Notebook_Hardware_Control
                     // The percent thresholds run when ACLineStatus is known or BatteryFlag is
                     // unknown. Below ه is Low (2), below 60 is Middle (3), and any other value
                     // except 255 is High (4). A percent of 255 leaves the state at 0.
-                    if (BatteryMonitor.SystemPower.ACLineStatus != 255 || BatteryMonitor.SystemPower.BatteryFlag == 255)
+                    if (BatteryMonitor.SystemPower.צ != 255 || BatteryMonitor.SystemPower.BatteryFlag == 255)
                     {
                         if (BatteryMonitor.CurrentStatus.Percent < ه)
                             BatterySettingsForm.auxByteValue = 2;
@@ -226,7 +226,7 @@ namespace Notebook_Hardware_Control
 
             // HideSystemBatteryIcon is read only on systems older than Vista. On newer systems the
             // flag keeps whatever value it already had.
-            if (!OsDetector.IsAtLeast(OsDetector.WindowsVersion.Vista))
+            if (!OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsVista))
                 BatterySettingsForm.hideSystemBatteryChecked = SettingsStore.GetBool("Battery", "HideSystemBatteryIcon", false);
 
             BatterySettingsForm.useAlternativeFunctionChecked = SettingsStore.GetBool("Battery", "UseAlternativeFunction", false);
@@ -499,8 +499,8 @@ namespace Notebook_Hardware_Control
             if (dimColor != active)
             {
                 dimColor = active;
-                PowerLabel.Text = Placeholders.PercentText;
-                ݡ.Text = Placeholders.PercentText;
+                PowerLabel.Text = Placeholders.PlaceholderB;
+                ݡ.Text = Placeholders.PlaceholderB;
             }
         }
     }

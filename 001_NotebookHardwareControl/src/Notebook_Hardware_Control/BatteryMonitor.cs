@@ -228,13 +228,13 @@ namespace Notebook_Hardware_Control
     /// Control codes for the status, information and tag requests. They are computed once per
     /// instance.
     /// </summary>
-    private uint queryStatusCode = Interop.ab.hz(41u, 19u, 0u, 1u);
+    private uint queryStatusCode = Interop.IoControl.CtlCode(41u, 19u, 0u, 1u);
 
     private const uint UnknownCapacity = uint.MaxValue;
 
-    private uint queryInformationCode = Interop.ab.hz(41u, 17u, 0u, 1u);
+    private uint queryInformationCode = Interop.IoControl.CtlCode(41u, 17u, 0u, 1u);
 
-    private uint queryTagCode = Interop.ab.hz(41u, 16u, 0u, 1u);
+    private uint queryTagCode = Interop.IoControl.CtlCode(41u, 16u, 0u, 1u);
 
     private const uint UnknownRate = uint.MaxValue;
 
@@ -309,39 +309,39 @@ namespace Notebook_Hardware_Control
       // Starts with one slot and grows by exactly one per battery found, so the last slot is
       // always the newest path.
       DevicePaths = new string[1];
-      Interop.ᅶ.ᆊ classGuid = default(Interop.ᅶ.ᆊ);
-      classGuid = Interop.ᅶ.ᅾ(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
-      Marshal.StructureToPtr((object)classGuid, Interop.gm, fDeleteOld: true);
-      int deviceInfo = Interop.ᅶ.SetupDiGetClassDevs(Interop.gm, IntPtr.Zero, IntPtr.Zero, 18u);
+      Interop.SetupApi.ᆊ classGuid = default(Interop.SetupApi.ᆊ);
+      classGuid = Interop.SetupApi.ᅾ(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
+      Marshal.StructureToPtr((object)classGuid, Interop.QueryBuffer, fDeleteOld: true);
+      int deviceInfo = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (deviceInfo == -1)
       {
         return;
       }
-      Interop.ᅶ._Ꮱ interfaceData = default(Interop.ᅶ._Ꮱ);
-      interfaceData.ஒ = (uint)Marshal.SizeOf(typeof(Interop.ᅶ._Ꮱ));
-      Marshal.StructureToPtr((object)interfaceData, Interop.gn, fDeleteOld: true);
+      Interop.SetupApi._Ꮱ interfaceData = default(Interop.SetupApi._Ꮱ);
+      interfaceData.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮱ));
+      Marshal.StructureToPtr((object)interfaceData, Interop.InputBuffer, fDeleteOld: true);
       // BatteryCount doubles as the enumeration index, so interfaces are visited 0, 1, 2 and so on
       // until the call fails.
-      while (Interop.ᅶ.SetupDiEnumDeviceInterfaces(deviceInfo, IntPtr.Zero, Interop.gm, BatteryCount, Interop.gn))
+      while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(deviceInfo, IntPtr.Zero, Interop.QueryBuffer, BatteryCount, Interop.InputBuffer))
       {
         int requiredSize = 0;
         // The first call only asks for the required size. A size of zero ends enumeration rather
         // than risking a read of an empty detail.
-        Interop.ᅶ.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.gn, IntPtr.Zero, 0, out requiredSize, IntPtr.Zero);
+        Interop.SetupApi.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.InputBuffer, IntPtr.Zero, 0, out requiredSize, IntPtr.Zero);
         if (requiredSize == 0)
         {
           break;
         }
-        Interop.ᅶ._Ꮴ detail = default(Interop.ᅶ._Ꮴ);
-        detail.ஒ = (uint)Marshal.SizeOf(typeof(Interop.ᅶ._Ꮴ));
-        Marshal.StructureToPtr((object)detail, Interop.go, fDeleteOld: true);
-        if (!Interop.ᅶ.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.gn, Interop.go, requiredSize, out requiredSize, IntPtr.Zero))
+        Interop.SetupApi._Ꮴ detail = default(Interop.SetupApi._Ꮴ);
+        detail.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮴ));
+        Marshal.StructureToPtr((object)detail, Interop.OutputBuffer, fDeleteOld: true);
+        if (!Interop.SetupApi.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.InputBuffer, Interop.OutputBuffer, requiredSize, out requiredSize, IntPtr.Zero))
         {
           break;
         }
         // Skips the leading 4-byte size field of the detail structure to reach the device path
         // string. The int cast assumes addresses fit in 32 bits.
-        IntPtr devicePath = (IntPtr)((int)Interop.go + 4);
+        IntPtr devicePath = (IntPtr)((int)Interop.OutputBuffer + 4);
         BatteryCount++;
         // Grows the array by one while keeping the existing paths. For example, with 1 slot and a
         // count of 2, the array becomes 2 slots.
@@ -360,7 +360,7 @@ namespace Notebook_Hardware_Control
         }
         DevicePaths[DevicePaths.Length - 1] = Marshal.PtrToStringAuto(devicePath);
       }
-      Interop.ᅶ.SetupDiDestroyDeviceInfoList(deviceInfo);
+      Interop.SetupApi.SetupDiDestroyDeviceInfoList(deviceInfo);
     }
 
     /// <summary>
@@ -371,21 +371,21 @@ namespace Notebook_Hardware_Control
     public bool TryRefreshDevices()
     {
       uint count = 0u;
-      Interop.ᅶ.ᆊ structure = default(Interop.ᅶ.ᆊ);
-      structure = Interop.ᅶ.ᅾ(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
-      Marshal.StructureToPtr((object)structure, Interop.gm, fDeleteOld: true);
-      int num = Interop.ᅶ.SetupDiGetClassDevs(Interop.gm, IntPtr.Zero, IntPtr.Zero, 18u);
+      Interop.SetupApi.ᆊ structure = default(Interop.SetupApi.ᆊ);
+      structure = Interop.SetupApi.ᅾ(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
+      Marshal.StructureToPtr((object)structure, Interop.QueryBuffer, fDeleteOld: true);
+      int num = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (num != -1)
       {
-        Interop.ᅶ._Ꮱ structure2 = default(Interop.ᅶ._Ꮱ);
-        structure2.ஒ = (uint)Marshal.SizeOf(typeof(Interop.ᅶ._Ꮱ));
-        Marshal.StructureToPtr((object)structure2, Interop.gn, fDeleteOld: true);
-        while (Interop.ᅶ.SetupDiEnumDeviceInterfaces(num, IntPtr.Zero, Interop.gm, count, Interop.gn))
+        Interop.SetupApi._Ꮱ structure2 = default(Interop.SetupApi._Ꮱ);
+        structure2.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮱ));
+        Marshal.StructureToPtr((object)structure2, Interop.InputBuffer, fDeleteOld: true);
+        while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(num, IntPtr.Zero, Interop.QueryBuffer, count, Interop.InputBuffer))
         {
           count++;
         }
       }
-      Interop.ᅶ.SetupDiDestroyDeviceInfoList(num);
+      Interop.SetupApi.SetupDiDestroyDeviceInfoList(num);
       if (count != BatteryCount)
       {
         Initialize();
@@ -424,10 +424,10 @@ namespace Notebook_Hardware_Control
     {
       // Writes the wait time sent with the tag request. A returned tag of zero counts as failure
       // even when the call itself succeeds.
-      Marshal.WriteInt32(Interop.gn, 10);
+      Marshal.WriteInt32(Interop.InputBuffer, 10);
       uint lpBytesReturned = 0u;
-      bool result = Interop.Kernel32.DeviceIoControl(handle, queryTagCode, Interop.gn, 4u, Interop.go, 4u, ref lpBytesReturned, IntPtr.Zero);
-      tag = (uint)Marshal.ReadInt32(Interop.go);
+      bool result = Interop.Kernel32.DeviceIoControl(handle, queryTagCode, Interop.InputBuffer, 4u, Interop.OutputBuffer, 4u, ref lpBytesReturned, IntPtr.Zero);
+      tag = (uint)Marshal.ReadInt32(Interop.OutputBuffer);
       if (tag == 0)
       {
         return false;
@@ -458,14 +458,14 @@ namespace Notebook_Hardware_Control
       structure.Tag = tag;
       ClearEntry(index);
       num = (uint)Marshal.SizeOf(typeof(BatteryMonitor.QueryRequest));
-      Batteries[index].DeviceName = QueryString(handle, num, Interop.gn, Interop.go, ref structure, BatteryMonitor.QueryCommand.Rates);
-      Batteries[index].Manufacturer = QueryString(handle, num, Interop.gn, Interop.go, ref structure, BatteryMonitor.QueryCommand.DeviceName);
-      Batteries[index].UniqueId = QueryString(handle, num, Interop.gn, Interop.go, ref structure, BatteryMonitor.QueryCommand.Manufacturer);
-      Batteries[index].SerialNumber = QueryString(handle, num, Interop.gn, Interop.go, ref structure, BatteryMonitor.QueryCommand.SerialNumber);
-      ReadInformation(index, handle, num, Interop.gn, ref structure);
-      if (QueryBuffer(handle, num, Interop.gn, ref structure, Interop.go, 4u, BatteryMonitor.QueryCommand.Temperature))
+      Batteries[index].DeviceName = QueryString(handle, num, Interop.InputBuffer, Interop.OutputBuffer, ref structure, BatteryMonitor.QueryCommand.Rates);
+      Batteries[index].Manufacturer = QueryString(handle, num, Interop.InputBuffer, Interop.OutputBuffer, ref structure, BatteryMonitor.QueryCommand.DeviceName);
+      Batteries[index].UniqueId = QueryString(handle, num, Interop.InputBuffer, Interop.OutputBuffer, ref structure, BatteryMonitor.QueryCommand.Manufacturer);
+      Batteries[index].SerialNumber = QueryString(handle, num, Interop.InputBuffer, Interop.OutputBuffer, ref structure, BatteryMonitor.QueryCommand.SerialNumber);
+      ReadInformation(index, handle, num, Interop.InputBuffer, ref structure);
+      if (QueryBuffer(handle, num, Interop.InputBuffer, ref structure, Interop.OutputBuffer, 4u, BatteryMonitor.QueryCommand.Temperature))
       {
-        uint value = (uint)Marshal.ReadInt32(Interop.go);
+        uint value = (uint)Marshal.ReadInt32(Interop.OutputBuffer);
         // Converts the device reading, dividing by 10 after subtracting 2732. For example, 3032
         // becomes 30.
         value = (value - 2732) / 10;
@@ -473,9 +473,9 @@ namespace Notebook_Hardware_Control
       }
       uint num2 = (uint)Marshal.SizeOf(typeof(ManufactureDate));
       ManufactureDate structure2 = default(ManufactureDate);
-      if (QueryBuffer(handle, num, Interop.gn, ref structure, Interop.go, num2, BatteryMonitor.QueryCommand.ManufactureDate))
+      if (QueryBuffer(handle, num, Interop.InputBuffer, ref structure, Interop.OutputBuffer, num2, BatteryMonitor.QueryCommand.ManufactureDate))
       {
-        structure2 = (ManufactureDate)Marshal.PtrToStructure(Interop.go, typeof(ManufactureDate));
+        structure2 = (ManufactureDate)Marshal.PtrToStructure(Interop.OutputBuffer, typeof(ManufactureDate));
         // Shown as DD.MM.YYYY, for example 07.03.2015.
         Batteries[index].ManufactureDateText = structure2.Day.ToString("00") + "." + structure2.Month.ToString("00") + "." + structure2.Year.ToString("0000");
       }
@@ -491,7 +491,7 @@ namespace Notebook_Hardware_Control
         Marshal.StructureToPtr((object)request, inBuffer, fDeleteOld: true);
         // The output buffer is prepared before every string request. The reply length in bytes is
         // handed to PtrToStringAuto and trailing NUL characters are trimmed.
-        Interop.gu(outBuffer, 32);
+        Interop.ZeroMemory(outBuffer, 32);
         result = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, outBuffer, 128u, ref lpBytesReturned, IntPtr.Zero);
       }
       catch
@@ -523,17 +523,17 @@ namespace Notebook_Hardware_Control
 
     private void ReadInformation(int index, int handle, uint inSize, IntPtr inBuffer, ref BatteryMonitor.QueryRequest request)
     {
-      // Command None (0) asks for the static information block, which is read into the gm buffer
-      // rather than go.
+      // Command None (0) asks for the static information block, which is read into the query buffer
+      // rather than the output buffer.
       request.Command = BatteryMonitor.QueryCommand.None;
       Marshal.StructureToPtr((object)request, inBuffer, fDeleteOld: true);
       uint size = (uint)Marshal.SizeOf(typeof(BatteryMonitor.BatteryStaticData));
       uint lpBytesReturned = 0u;
-      if (!Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, Interop.gm, size, ref lpBytesReturned, IntPtr.Zero))
+      if (!Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, Interop.QueryBuffer, size, ref lpBytesReturned, IntPtr.Zero))
       {
         return;
       }
-      BatteryMonitor.BatteryStaticData structure = (BatteryMonitor.BatteryStaticData)Marshal.PtrToStructure(Interop.gm, typeof(BatteryMonitor.BatteryStaticData));
+      BatteryMonitor.BatteryStaticData structure = (BatteryMonitor.BatteryStaticData)Marshal.PtrToStructure(Interop.QueryBuffer, typeof(BatteryMonitor.BatteryStaticData));
       Batteries[index].Chemistry = GetChemistryName(structure);
       if (structure.RechargeableFlag == 0)
       {
@@ -639,7 +639,7 @@ namespace Notebook_Hardware_Control
       CurrentStatus.DischargeRate = 0u;
       // When the alternative mode is on, the system status is never queried and all its fields
       // stay unknown, so per-battery data decides the result.
-      if (ӓ.useAlternativeFunctionChecked)
+      if (BatterySettingsForm.useAlternativeFunctionChecked)
       {
         ResetPowerStatus();
       }
@@ -759,7 +759,7 @@ namespace Notebook_Hardware_Control
     private void ResetPowerStatus()
     {
       SystemPower.צ = byte.MaxValue;
-      SystemPower.ק = byte.MaxValue;
+      SystemPower.BatteryFlag = byte.MaxValue;
       SystemPower.ר = byte.MaxValue;
       SystemPower.ת = -1;
       SystemPower.hl = -1;
@@ -802,15 +802,15 @@ namespace Notebook_Hardware_Control
       uint nOutBufferSize = (uint)Marshal.SizeOf(typeof(BatteryMonitor.BatteryInfo));
       waitStatus.BatteryTag = tag;
       waitStatus.InformationLevel = 0u;
-      Marshal.StructureToPtr((object)waitStatus, Interop.gn, fDeleteOld: true);
+      Marshal.StructureToPtr((object)waitStatus, Interop.InputBuffer, fDeleteOld: true);
       uint lpBytesReturned = 0u;
-      bool num2 = Interop.Kernel32.DeviceIoControl(handle, queryStatusCode, Interop.gn, num, Interop.go, nOutBufferSize, ref lpBytesReturned, IntPtr.Zero);
+      bool num2 = Interop.Kernel32.DeviceIoControl(handle, queryStatusCode, Interop.InputBuffer, num, Interop.OutputBuffer, nOutBufferSize, ref lpBytesReturned, IntPtr.Zero);
       if (!num2)
       {
         return num2;
       }
       bool invalidCapacity = false;
-      BatteryInfos[index] = (BatteryMonitor.BatteryInfo)Marshal.PtrToStructure(Interop.go, typeof(BatteryMonitor.BatteryInfo));
+      BatteryInfos[index] = (BatteryMonitor.BatteryInfo)Marshal.PtrToStructure(Interop.OutputBuffer, typeof(BatteryMonitor.BatteryInfo));
       // uint.MaxValue and int.MinValue are the device's unknown markers. They are replaced with 0
       // so the totals are not corrupted.
       if (BatteryInfos[index].Threshold == uint.MaxValue)
@@ -917,11 +917,11 @@ namespace Notebook_Hardware_Control
       // read as seconds, and failure stores uint.MaxValue.
       estimatedTimeRequest.Command = BatteryMonitor.QueryCommand.Capacity;
       uint size = (uint)Marshal.SizeOf(typeof(BatteryMonitor.QueryRequest));
-      Marshal.StructureToPtr((object)estimatedTimeRequest, Interop.gn, fDeleteOld: true);
-      bool flag = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, Interop.gn, size, Interop.go, 4u, ref lpBytesReturned, IntPtr.Zero);
+      Marshal.StructureToPtr((object)estimatedTimeRequest, Interop.InputBuffer, fDeleteOld: true);
+      bool flag = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, Interop.InputBuffer, size, Interop.OutputBuffer, 4u, ref lpBytesReturned, IntPtr.Zero);
       if (flag)
       {
-        Batteries[index].TimeLeft = (uint)Marshal.ReadInt32(Interop.go);
+        Batteries[index].TimeLeft = (uint)Marshal.ReadInt32(Interop.OutputBuffer);
       }
       else
       {

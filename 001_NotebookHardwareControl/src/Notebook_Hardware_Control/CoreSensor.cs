@@ -16,7 +16,7 @@ namespace Notebook_Hardware_Control
 
             public static void RefreshSamples()
             {
-                if (CpuAccess.TryCopyState(412u, ref rawStatus, ref rawAux))
+                if (ᇴ.TryCopyState(412u, ref rawStatus, ref rawAux))
                 {
                     _UpdateTemperatures();
                 }
@@ -58,7 +58,7 @@ namespace Notebook_Hardware_Control
                 {
                     return;
                 }
-                CoreCount = CpuAccess.CoreCount;
+                CoreCount = ᇴ.CoreCount;
                 rawStatus = new uint[CoreCount];
                 rawAux = new uint[CoreCount];
                 uint low = 0;
@@ -70,7 +70,7 @@ namespace Notebook_Hardware_Control
                         TjMax = 85;
                     }
                 }
-                if (!CpuAccess.TryCopyState(412u, ref rawStatus, ref rawAux))
+                if (!ᇴ.TryCopyState(412u, ref rawStatus, ref rawAux))
                 {
                     CoreCount = 0;
                     Enabled = false;

@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
         public DiskPowerControl.SmartSector SmartBlock;
         public DiskPowerControl.DeviceControlBlock ControlBlock;
 
-        private MainForm mainForm = MainForm.Instance;
+        private Ӗ mainForm = Ӗ.Instance;
         private uint RescanBusCode = Interop.IoControl.CtlCode(4u, 1031u, 0u, 0u);
         private uint AtaPassThroughCode = Interop.IoControl.CtlCode(4u, 1035u, 0u, 3u);
         private uint AtaPassThroughDirectCode = Interop.IoControl.CtlCode(4u, 1036u, 0u, 3u);
@@ -67,7 +67,7 @@ namespace Notebook_Hardware_Control
             {
                 Drives = new DiskPowerControl.DriveEntry[1];
                 Drives[0].Number = 0;
-                Drives[0].DevicePath = string.Intern(StringTable.StringLookup.Unpack("", 15231429));
+                Drives[0].DevicePath = string.Intern(Literals.StringUnpacker.Unpack("", 15231429));
             }
 
             for (int i = 0; i < Drives.Length; i++)
@@ -171,7 +171,7 @@ namespace Notebook_Hardware_Control
 
         public static int OpenDrive(string fileName, uint desiredAccess, uint shareMode, nint securityAttributes, uint creationDisposition, uint flagsAndAttributes, nint templateFile)
         {
-            if (MainForm.IsAdmin)
+            if (Ӗ.IsAdmin)
                 return Interop.Kernel32.CreateFile(fileName, desiredAccess, shareMode, securityAttributes, creationDisposition, flagsAndAttributes, templateFile);
 
             int handle = -1;
@@ -195,7 +195,7 @@ namespace Notebook_Hardware_Control
 
         public static bool IssueDeviceControl(int handle, uint ioControlCode, nint inBuffer, uint inBufferSize, [System.Runtime.InteropServices.Out] nint outBuffer, uint outBufferSize, ref uint bytesReturned, nint overlapped)
         {
-            if (MainForm.IsAdmin)
+            if (Ӗ.IsAdmin)
                 return Interop.Kernel32.DeviceIoControl(handle, ioControlCode, inBuffer, inBufferSize, outBuffer, outBufferSize, ref bytesReturned, overlapped);
 
             System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3084, 0);
@@ -230,7 +230,7 @@ namespace Notebook_Hardware_Control
 
         public static bool CloseDrive(int handle)
         {
-            if (MainForm.IsAdmin)
+            if (Ӗ.IsAdmin)
                 return Interop.Kernel32.CloseHandle(handle);
 
             bool result = false;
@@ -268,7 +268,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                if (MainForm.IsAdmin)
+                if (Ӗ.IsAdmin)
                 {
                     sendBuffer = Interop.InputBuffer;
                     receiveBuffer = Interop.OutputBuffer;
@@ -399,11 +399,11 @@ namespace Notebook_Hardware_Control
                         if (Drives[drive].Temperature >= CriticalTemperature)
                         {
                             WarningNotifier notifier = new WarningNotifier();
-                            notifier.Show("WARNING! -> The Hard Disk temperature reaches " + Units.FormatTemperature(CriticalTemperature), "\nTo avoid Hard Disk overheating Windows ");
+                            notifier.Show("WARNING! -> The Hard Disk temperature reaches " + Ӡ.FormatTemperature(CriticalTemperature), "\nTo avoid Hard Disk overheating Windows ");
                         }
                         else if (Drives[drive].Temperature >= WarningTemperature && (!Drives[drive].TemperatureAlarm || !AlertsEnabled))
                         {
-                            AlertService.ShowBalloon(mainForm.Text, "WARNING! -> Hard Disk " + Drives[drive].Number + " temperature equal or higher than " + Units.FormatTemperature(WarningTemperature), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
+                            AlertService.ShowBalloon(mainForm.Text, "WARNING! -> Hard Disk " + Drives[drive].Number + " temperature equal or higher than " + Ӡ.FormatTemperature(WarningTemperature), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
                         }
                     }
                 }

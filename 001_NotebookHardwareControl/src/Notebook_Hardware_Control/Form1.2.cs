@@ -182,7 +182,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void ApplyPerformanceState()
         {
-            if (OsDetector.CurrentOsVersion < 3)
+            if ((int)OsDetector.CurrentOsVersion < 3)
             {
                 if (ᆭ.ᇌ != 0)
                 {
@@ -339,7 +339,7 @@ namespace Notebook_Hardware_Control
                 {
                     SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ဖ);
                 }
-                else if (DiskPowerControl.Drives[diskIndex].ဖ != value && !ٮ.set_ື(value, diskIndex))
+                else if (DiskPowerControl.Drives[diskIndex].ဖ != value && !ٮ.SetAcousticLevel(value, diskIndex))
                 {
                     SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ဖ);
                 }
@@ -361,7 +361,7 @@ namespace Notebook_Hardware_Control
             }
 
             // This runs for every drive, whether or not acoustic or APM is supported.
-            ٮ.set_ຶ(diskIndex, BatteryMonitor.NeedsRefresh);
+            ٮ.SetPowerTimer(diskIndex, BatteryMonitor.NeedsRefresh);
         }
 
         private void OnDiskSelectionChanged(object sender, EventArgs e)

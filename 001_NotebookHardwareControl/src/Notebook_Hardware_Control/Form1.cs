@@ -12,7 +12,7 @@ using Literals;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Form1 : System.Windows.Forms.Form
+	public partial class Ӗ : System.Windows.Forms.Form
 	{
 		public void CheckForUpdate() 
 		{
@@ -36,14 +36,14 @@ namespace Notebook_Hardware_Control
 				}
 			}
 
-			if ( AppSettings.autoUpdateEnabled || ٹ )
+			if ( Ӗ.autoUpdateEnabled || ٹ )
 			{
 				try
 				{
 					tPriority = Thread.CurrentThread.Priority;
 					Thread.CurrentThread.Priority = System.Threading.ThreadPriority.BelowNormal;
 
-					newVersion = ByteCodec.GetVersion(string.Intern(StringUnpacker.Unpack("", 1699588946)), ط);
+					newVersion = AlertHelper.GetVersion(string.Intern(StringUnpacker.Unpack("", 1699588946)), ط);
 
 					Thread.CurrentThread.Priority = tPriority;
 
@@ -213,7 +213,7 @@ namespace Notebook_Hardware_Control
 					return;
 				}
 
-				if ( WindowMessages.RegisterShowMessage() && NativeMethods.PostMessage((IntPtr)0xFFFF, WindowMessages.WM_SHOWAPP, 0xFFFF0000u, 1u) )
+				if ( WindowMessages.Register() && NativeMethods.PostMessage((IntPtr)0xFFFF, WindowMessages.ᑿ, 0xFFFF0000u, 1u) )
 				{
 					return;
 				}
@@ -236,7 +236,7 @@ namespace Notebook_Hardware_Control
 
 			if ( TestFonts() )
 			{
-				Application.Run(new Form1());
+				Application.Run(new Ӗ());
 			}
 		}
 
@@ -254,7 +254,7 @@ namespace Notebook_Hardware_Control
 				mutexName = string.Intern(StringUnpacker.Unpack("", 1819867489));
 			}
 
-			InstanceMutex = ByteCodec.CreateMutex(mutexName, ref createdNew);
+			InstanceMutex = AlertHelper.CreateMutex(mutexName, ref createdNew);
 			return createdNew;
 		}
 

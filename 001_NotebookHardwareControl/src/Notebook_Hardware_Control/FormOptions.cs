@@ -12,9 +12,9 @@ namespace Notebook_Hardware_Control
             {
                 ProfileLoader.ProcessDevices(false);
             }
-            bool wasDisabled = ᄞ.ᄣ;
-            ᄞ.ᄣ = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1916901517)), "Disabled", false);
-            if (ᄞ.ᄣ)
+            bool wasDisabled = HardwareAccess.CompatibilityMode;
+            HardwareAccess.CompatibilityMode = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1916901517)), "Disabled", false);
+            if (HardwareAccess.CompatibilityMode)
             {
                 this.ToggleEventHooks(false);
             }
@@ -22,7 +22,7 @@ namespace Notebook_Hardware_Control
             {
                 bool wasLoadRequested = ProfileLoader.IsLoadRequested;
                 ProfileLoader.IsLoadRequested = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 2103668475)), string.Intern(Literals.StringUnpacker.Unpack("", 1060526617)), true);
-                if (Initialized == false || wasDisabled != ᄞ.ᄣ || wasLoadRequested != ProfileLoader.IsLoadRequested)
+                if (Initialized == false || wasDisabled != HardwareAccess.CompatibilityMode || wasLoadRequested != ProfileLoader.IsLoadRequested)
                 {
                     this.ToggleEventHooks(true);
                 }
@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
             ThermalController.ReservedFlagB = SettingsStore.GetByte("CPUTemperature", "CPUTempShutDown", 95, 0, 110);
             this.RefreshAcpiState();
 
-            if (ᄞ.ᄣ == false)
+            if (HardwareAccess.CompatibilityMode == false)
             {
                 clockDownCheckBox.CheckState = CheckState.Unchecked;
             }
@@ -74,14 +74,14 @@ namespace Notebook_Hardware_Control
         {
             if (a == false)
             {
-                ᄞ.remove_ᄷ();
+                HardwareAccess.ResetState();
                 ThermalController.ResetState();
                 ProfileLoader.Reset();
                 return;
             }
             else
             {
-                if (ᄞ.EnumerateDevices())
+                if (HardwareAccess.EnumerateDevices())
                 {
                     ThermalController.InitializeCoreZones();
                     if (ProfileLoader.IsLoadRequested)
@@ -102,7 +102,7 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    ᄞ.remove_ᄷ();
+                    HardwareAccess.ResetState();
                     ThermalController.ResetState();
                     ProfileLoader.Reset();
                 }
@@ -119,7 +119,7 @@ namespace Notebook_Hardware_Control
             ClockDownTempLabel.Enabled = b;
             shutdownCaption.Enabled = b;
             ShutdownTempLabel.Enabled = b;
-            bool c = ᄞ.ᄤ;
+            bool c = HardwareAccess.DriverReady;
             controlLabel.Enabled = c;
             acpiCheckBox.Enabled = c;
             throttleLabel.Enabled = c;
@@ -154,12 +154,12 @@ namespace Notebook_Hardware_Control
                     f = SettingsStore.GetBool("Driver", "AC97Available", false);
                     if (f)
                     {
-                        if (ӟ.DebugLog.IsLoggingEnabled() == false)
+                        if (ӟ.DebugLog.IsLoggingEnabled == false)
                         {
                             ӟ.DebugLog.StartLogging();
                         }
                     }
-                    else if (ӟ.DebugLog.IsLoggingEnabled())
+                    else if (ӟ.DebugLog.IsLoggingEnabled)
                     {
                         ӟ.DebugLog.StopLogging();
                     }
@@ -186,7 +186,7 @@ namespace Notebook_Hardware_Control
                 }
                 catch
                 {
-                    this.ShowStaticError("Error on initialisation of the ACPI Control System configuration");
+                    ShowStaticError("Error on initialisation of the ACPI Control System configuration");
                     this.ForceExit();
                 }
                 try
@@ -195,7 +195,7 @@ namespace Notebook_Hardware_Control
                 }
                 catch
                 {
-                    this.ShowStaticError("Error on initialisation of the ACPI Control System");
+                    ShowStaticError("Error on initialisation of the ACPI Control System");
                     this.ForceExit();
                 }
             }
@@ -205,13 +205,13 @@ namespace Notebook_Hardware_Control
         {
             if (clockDownCheckBox.CheckState == CheckState.Unchecked)
             {
-                ᄞ.ᄣ = false;
+                HardwareAccess.CompatibilityMode = false;
                 this.ToggleEventHooks(true);
                 SettingsStore.SetString("DriverStates", "Disabled", "0");
             }
             else
             {
-                ᄞ.ᄣ = true;
+                HardwareAccess.CompatibilityMode = true;
                 this.ToggleEventHooks(false);
                 SettingsStore.SetString("DriverStates", "Disabled", "1");
             }
@@ -319,12 +319,12 @@ namespace Notebook_Hardware_Control
                 statusIcon.Visible = true;
                 if (ProfileLoader.IsUpdatePending == false)
                 {
-                    if (ӟ.DebugLog.IsLoggingEnabled())
+                    if (ӟ.DebugLog.IsLoggingEnabled)
                     {
                         StatusLabel.Text = "ACPI Control System debug Log is not enabled.";
                         StatusLabel.ForeColor = Color.Orange;
                         statusIcon.Image = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 805362526)));
-                        AlertService.bek(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.ၻ.ၾ, 10000u);
+                        AlertService.ShowBalloon(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.BalloonIcon.Warning, 10000u);
                     }
                     else
                     {
@@ -338,7 +338,7 @@ namespace Notebook_Hardware_Control
                     StatusLabel.Text = "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.";
                     StatusLabel.ForeColor = Color.Coral;
                     statusIcon.Image = new Bitmap(ResourceType, "bi_5");
-                    AlertService.bek(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.ၻ.ၼ, uint.MaxValue);
+                    AlertService.ShowBalloon(this.Text, "ACPI Control System Debugger is enabled. The debugger slows down the system. Use the debugger only if necessary.", Interop.ShellMethods.BalloonIcon.None, uint.MaxValue);
                 }
                 statusIcon.Left = StatusLabel.Left + StatusLabel.Width + 6;
                 statusGroupBox.Width = statusIcon.Left + statusIcon.Width + StatusLabel.Left;

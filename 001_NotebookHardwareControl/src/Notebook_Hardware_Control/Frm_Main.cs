@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Frm_Main : Form
+    public partial class Ӗ : Form
     {
         #region commons
         private void AlarmsToolTipUpdate()
@@ -27,7 +27,7 @@ namespace Notebook_Hardware_Control
                 {
                     Placeholders.PlaceholderC = "  +" + BatteryMonitor.CurrentStatus.Rate.ToString() + "W";
                 }
-                PowerLabel.Text = Placeholders.PowerCaption + Placeholders.PlaceholderC;
+                PowerLabel.Text = Placeholders.PlaceholderB + Placeholders.PlaceholderC;
                 ݡ.Text = PowerLabel.Text;
             }
         }
@@ -60,18 +60,18 @@ namespace Notebook_Hardware_Control
 
         public void SetTrayVisibility(bool remove_monitoring)
         {
-            if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.Vista))
+            if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsVista))
             {
                 return;
             }
 
-            if (!Frm_Settings.hideSystemBatteryChecked || BatteryMonitor.NeedsRefresh)
+            if (!BatterySettingsForm.hideSystemBatteryChecked || BatteryMonitor.NeedsRefresh)
             {
                 mode = 3;
             }
             else
             {
-                mode = ByteCodec.GetTrayMode(remove_monitoring);
+                mode = AlertHelper.GetTrayMode(remove_monitoring);
             }
 
             if (mode != 1)
@@ -135,7 +135,7 @@ namespace Notebook_Hardware_Control
 
         public void InitializeGraph(Bitmap a)
         {
-            graphTemplate = new Bitmap(ResourceType, string.Intern(StringTable.StringLookup.Unpack("", 499511908)));
+            graphTemplate = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 499511908)));
             ۦ = new Pen(Color.FromArgb(100, 241, 170, 44), 2);
             ۥ = new Pen(Color.FromArgb(90, 241, 170, 44), 4);
             ۦ.EndCap = System.Drawing.Drawing2D.LineCap.Round;
@@ -205,10 +205,10 @@ namespace Notebook_Hardware_Control
         private void LoadOptions()
         {
             byte b = SettingsStore.GetByte("Monitoring", "Interval", 0, 0, 21);
-            Frm_Sensors.ApplyMonitoringInterval(b);
+            MonitorOptions.ApplyMonitoringInterval(b);
 
             b = SettingsStore.GetByte("Monitoring", "Transparency", 5, 0, 9);
-            Frm_Sensors.ApplyTransparency(b);
+            MonitorOptions.ApplyTransparency(b);
 
             string s_data = SettingsStore.GetString("Monitoring", "BackColor", "");
             if (s_data.Length < 3)
@@ -246,7 +246,7 @@ namespace Notebook_Hardware_Control
                 {
                     string ThisString = s_data.Substring(int1, 1);
                     bool value = false;
-                    if (ThisString == string.Intern(StringTable.StringLookup.Unpack("", 429053586)))
+                    if (ThisString == string.Intern(Literals.StringUnpacker.Unpack("", 429053586)))
                     {
                         value = true;
                     }
@@ -293,7 +293,7 @@ namespace Notebook_Hardware_Control
                 {
                     if (SensorGraphOverlay.Channels[int1].Supported)
                     {
-                        s_data += string.Intern(StringTable.StringLookup.Unpack("", 789292173));
+                        s_data += string.Intern(Literals.StringUnpacker.Unpack("", 789292173));
                         SensorGraphOverlay.Channels[int1].Enabled = true;
                     }
                     else
@@ -310,7 +310,7 @@ namespace Notebook_Hardware_Control
             for (int int1 = 0; int1 < SensorGraphOverlay.Channels.Length; int1++)
             {
                 string ThisString = s_data.Substring(int1, 1);
-                if (ThisString == string.Intern(StringTable.StringLookup.Unpack("", 576020344)))
+                if (ThisString == string.Intern(Literals.StringUnpacker.Unpack("", 576020344)))
                 {
                     if (SensorGraphOverlay.Channels[int1].Supported)
                     {
@@ -428,7 +428,7 @@ namespace Notebook_Hardware_Control
 
         private void StartMonitoring()
         {
-            ToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(StringTable.StringLookup.Unpack("", 1274676063)));
+            ToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1274676063)));
             toolTip.SetToolTip(ToggleButton, "Stop GARVETRA monitoring");
             if (SensorGraphOverlay.ShowClock)
             {
@@ -451,9 +451,9 @@ namespace Notebook_Hardware_Control
                 ٴ.StopMonitoring();
                 ٴ = null;
             }
-            ToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(StringTable.StringLookup.Unpack("", 1915698160)));
+            ToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1915698160)));
             toolTip.SetToolTip(ToggleButton, "Start GARVETRA monitoring");
-            SecondaryToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(StringTable.StringLookup.Unpack("", 1169381202)));
+            SecondaryToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1169381202)));
             toolTip.SetToolTip(SecondaryToggleButton, (string)null);
             isMonitoring = false;
         }
@@ -472,7 +472,7 @@ namespace Notebook_Hardware_Control
 
         private void RunOptionsDialog()
         {
-            Frm_Sensors sensor_window = new Frm_Sensors();
+            MonitorOptions sensor_window = new MonitorOptions();
 
             sensor_window.ShowDialog();
             sensor_window.Dispose();

@@ -8,7 +8,7 @@ using System.Management;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class GARVETRA_Options : Form
+    public partial class Ӗ : Form
     {
         private void UpdateGraphToggleImage(bool show)
         {
@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
 
         private void ShowFirstDialog()
         {
-            About about = new About();
+            AboutForm about = new AboutForm();
             about.ShowDialog(this);
             about.Dispose();
             ReapplyWorkingSet();
@@ -71,12 +71,12 @@ namespace Notebook_Hardware_Control
                 return;
             }
             dialogOpen = true;
-            Licence licence = new Licence();
+            RegistrationForm licence = new RegistrationForm();
             licence.ShowDialog(this);
             licence.Dispose();
             if (ConfirmDialogs)
             {
-                ByteCodec.bal(this);
+                AlertHelper.bal(this);
             }
             dialogOpen = false;
         }
@@ -99,15 +99,15 @@ namespace Notebook_Hardware_Control
         {
             try
             {
-                switch (CPU_Control.Processor)
+                switch (ᆭ.ᇌ)
                 {
-                    case CPU_Control.CPUs.Sonoma:
+                    case ᆭ.ᇠ.ᇣ:
                         Help_CPU("Voltage_Sonoma.htm");
                         break;
-                    case CPU_Control.CPUs.Dothan:
+                    case ᆭ.ᇠ.ᇢ:
                         Help_CPU("Voltage_Dothan.htm");
                         break;
-                    case CPU_Control.CPUs.Banias:
+                    case ᆭ.ᇠ.ᇡ:
                         Help_CPU("Voltage_Banias.htm");
                         break;
                 }

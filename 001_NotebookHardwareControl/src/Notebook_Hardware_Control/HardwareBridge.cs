@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using Notebook_Hardware_Control;
+using DebugLog = Notebook_Hardware_Control.ӟ.DebugLog;
 
 namespace Notebook_Hardware_Control
 {
@@ -41,7 +42,7 @@ namespace Notebook_Hardware_Control
             bool flag = SimpleMethod(method);
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !flag))
             {
-                DebugLog.AddEntry(DebugLog.EntryKind.Call, flag, method, null, 0, 0, 0);
+                DebugLog.AddEntry(DebugLog.EntryKind.Buffer, flag, method, null, 0, 0, 0);
             }
             if (!flag)
             {
@@ -55,7 +56,7 @@ namespace Notebook_Hardware_Control
             bool flag = RefValueMethod(method, ref value);
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !flag))
             {
-                DebugLog.AddEntry(DebugLog.EntryKind.CallRef, flag, method, null, value, 0, 0);
+                DebugLog.AddEntry(DebugLog.EntryKind.Package, flag, method, null, value, 0, 0);
             }
             if (!flag)
             {
@@ -263,7 +264,7 @@ namespace Notebook_Hardware_Control
             }
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldValue, result, name, null, value, 0, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation14, result, name, null, value, 0, num);
             }
             if (!result)
             {
@@ -282,7 +283,7 @@ namespace Notebook_Hardware_Control
             }
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldValueOverwrite, result, name, overwrite_function, value, 0, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation15, result, name, overwrite_function, value, 0, num);
             }
             if (!result)
             {
@@ -302,7 +303,7 @@ namespace Notebook_Hardware_Control
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
                 string data = string.Format("{0:X2}", dataSize) + string.Format("{0:X2}", fieldFlags);
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldBitsRead, result, name, data, value, offset, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation16, result, name, data, value, offset, num);
             }
             if (!result)
             {
@@ -322,7 +323,7 @@ namespace Notebook_Hardware_Control
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
                 string text = overwrite_function + string.Format("{0:X2}", dataSize) + string.Format("{0:X2}", fieldFlags);
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldBitsReadOverwrite, result, name, text, value, offset, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation17, result, name, text, value, offset, num);
             }
             if (!result)
             {
@@ -342,7 +343,7 @@ namespace Notebook_Hardware_Control
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
                 string text = string.Format("{0:X2}", dataSize) + string.Format("{0:X2}", fieldFlags);
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldBitsWrite, result, name, text, value, offset, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation18, result, name, text, value, offset, num);
             }
             if (!result)
             {
@@ -362,7 +363,7 @@ namespace Notebook_Hardware_Control
             if (DebugLog.IsLoggingEnabled && (!DebugLog.ShowOnlyErrors || !result))
             {
                 string text = overwrite_function + string.Format("{0:X2}", dataSize) + string.Format("{0:X2}", fieldFlags);
-                DebugLog.AddEntry(DebugLog.EntryKind.FieldBitsWriteOverwrite, result, name, text, value, offset, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation19, result, name, text, value, offset, num);
             }
             if (!result)
             {
@@ -413,7 +414,7 @@ namespace Notebook_Hardware_Control
                     }
                 }
                 string data = string.Format("{0:X4}", index) + path;
-                DebugLog.AddEntry(DebugLog.EntryKind.IndexedRef, result, text, data, value, type, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation20, result, text, data, value, type, num);
             }
             if (!result)
             {
@@ -461,7 +462,7 @@ namespace Notebook_Hardware_Control
 
                 string data = string.Format("{0:X4}", index) + path;
 
-                DebugLog.AddEntry(DebugLog.EntryKind.IndexedValue, result, text, data, value, type, num);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation21, result, text, data, value, type, num);
             }
             if (!result)
             {

@@ -272,7 +272,7 @@ namespace Notebook_Hardware_Control
 				}
 
 				AlertHelper.UpdateMemoryStatus();
-				ulong mz = AlertHelper.MemoryStatus.TotalPhysical;
+				ulong mz = AlertHelper.MemoryStatus.מ;
 				HardwareInfo.OperatingSystemInfo.TotalMemory = FormatSize(mz);
 				return;
 			}
@@ -319,7 +319,7 @@ namespace Notebook_Hardware_Control
 			if (totalMemory < 1048576uL)
 			{
 				AlertHelper.UpdateMemoryStatus();
-				totalMemory = AlertHelper.MemoryStatus.TotalPhysical;
+				totalMemory = AlertHelper.MemoryStatus.מ;
 			}
 			HardwareInfo.OperatingSystemInfo.TotalMemory = FormatSize(totalMemory);
 

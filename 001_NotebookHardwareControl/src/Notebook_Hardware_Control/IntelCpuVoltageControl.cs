@@ -6,7 +6,7 @@ namespace Notebook_Hardware_Control
     /// <summary>
     /// Pentium 4 Mobile/Intel Pentium D Multiplier Change Class
     /// </summary>
-    internal sealed class IntelCpuVoltageControl : VoltageControl
+    internal sealed class IntelCpuVoltageControl : CpuPerformanceControl
     {
         #region variables
 
@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
             get { return _voltageStrings; }
         }
 
-        MainController mainController = MainController.Instance;
+        Ӗ mainController = Ӗ.Instance;
 
         #region Voltage ID Table
 
@@ -185,7 +185,7 @@ namespace Notebook_Hardware_Control
             byte ratio = 0;
 
             // Core clock ratio
-            if (Ring0.TryGetResult(0x2Cu, ref read1, ref read2))
+            if (ᇴ.TryGetResult(0x2Cu, ref read1, ref read2))
                 ratio = (byte)read1;
 
             getCurrentPerformanceState();
@@ -194,7 +194,7 @@ namespace Notebook_Hardware_Control
             read2 = 0;
 
             // Get the value of IA32_PERF_STATUS MSR.
-            if (!Ring0.TryGetResult(0x198u, ref read1, ref read2))
+            if (!ᇴ.TryGetResult(0x198u, ref read1, ref read2))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -202,73 +202,73 @@ namespace Notebook_Hardware_Control
                 mainController.Shutdown();
             }
 
-            if (SharedMemory.processorType == SharedMemory.ProcessorType.MobilePentium4)
+            if (ᆭ.processorType == ᆭ.ProcessorType.MobilePentium4)
             {
-                SharedMemory.nominalMultiplier = 14;
-                SharedMemory.maximumMultiplier = (byte)(read2 >> 8);
-                SharedMemory.perfStatusByte2 = (byte)(read2 >> 16);
-                SharedMemory.perfStatusByte0 = (byte)read2;
-                SharedMemory.BuildMultiplierTable();
+                ᆭ.ᆹ = 14;
+                ᆭ.ᆺ = (byte)(read2 >> 8);
+                ᆭ.ᆻ = (byte)(read2 >> 16);
+                ᆭ.ᆼ = (byte)read2;
+                ᆭ._ᇓ();
 
-                if (ratio != 0 && ratio <= SharedMemory.maximumMultiplier)
-                    SharedMemory.nominalMultiplier = ratio;
+                if (ratio != 0 && ratio <= ᆭ.ᆺ)
+                    ᆭ.ᆹ = ratio;
 
-                SharedMemory.maxFrequency = 1860u;
-                SharedMemory.busClock = 133u;
-                SharedMemory.frontSideBus = 533u;
+                ᆭ.ᇅ = 1860u;
+                ᆭ.ᇆ = 133u;
+                ᆭ.ᇇ = 533u;
 
-                if (SharedMemory.cpuInfo.features.hyperThreading != 0)
-                    SharedMemory.processorName = MobilePentium4HT;
+                if (SystemInfo.HardwareInfo.HyperThreading)
+                    ᆭ.ᆳ = MobilePentium4HT;
                 else
-                    SharedMemory.processorName = MobilePentium4_90nm;
+                    ᆭ.ᆳ = MobilePentium4_90nm;
             }
-            else if (SharedMemory.processorType == SharedMemory.ProcessorType.PentiumD ||
-                SharedMemory.processorType == SharedMemory.ProcessorType.Pentium4_6x1 ||
-                SharedMemory.processorType == SharedMemory.ProcessorType.Pentium4HT ||
-                SharedMemory.processorType == SharedMemory.ProcessorType.Xeon ||
-                SharedMemory.processorType == SharedMemory.ProcessorType.XeonDualCore)
+            else if (ᆭ.processorType == ᆭ.ProcessorType.PentiumD ||
+                ᆭ.processorType == ᆭ.ProcessorType.Pentium4_6x1 ||
+                ᆭ.processorType == ᆭ.ProcessorType.Pentium4HT ||
+                ᆭ.processorType == ᆭ.ProcessorType.Xeon ||
+                ᆭ.processorType == ᆭ.ProcessorType.XeonDualCore)
             {
-                SharedMemory.nominalMultiplier = 14;
-                SharedMemory.maximumMultiplier = (byte)(read2 >> 8);
-                SharedMemory.perfStatusByte2 = (byte)(read2 >> 16);
-                SharedMemory.perfStatusByte0 = (byte)read2;
-                SharedMemory.BuildMultiplierTable();
+                ᆭ.ᆹ = 14;
+                ᆭ.ᆺ = (byte)(read2 >> 8);
+                ᆭ.ᆻ = (byte)(read2 >> 16);
+                ᆭ.ᆼ = (byte)read2;
+                ᆭ._ᇓ();
 
-                if (ratio != 0 && ratio <= SharedMemory.maximumMultiplier)
-                    SharedMemory.nominalMultiplier = ratio;
+                if (ratio != 0 && ratio <= ᆭ.ᆺ)
+                    ᆭ.ᆹ = ratio;
 
-                SharedMemory.maxFrequency = SharedMemory.nominalMultiplier * 200u;
-                SharedMemory.busClock = 200u;
-                SharedMemory.frontSideBus = 800u;
+                ᆭ.ᇅ = ᆭ.ᆹ * 200u;
+                ᆭ.ᇆ = 200u;
+                ᆭ.ᇇ = 800u;
 
-                if (SharedMemory.processorType == SharedMemory.ProcessorType.PentiumD)
-                    SharedMemory.processorName = PentiumD;
-                else if (SharedMemory.processorType == SharedMemory.ProcessorType.Pentium4_6x1)
-                    SharedMemory.processorName = Pentium4_6x1;
-                else if (SharedMemory.processorType == SharedMemory.ProcessorType.Pentium4HT)
-                    SharedMemory.processorName = Pentium4HT;
-                else if (SharedMemory.processorType == SharedMemory.ProcessorType.Xeon)
+                if (ᆭ.processorType == ᆭ.ProcessorType.PentiumD)
+                    ᆭ.ᆳ = PentiumD;
+                else if (ᆭ.processorType == ᆭ.ProcessorType.Pentium4_6x1)
+                    ᆭ.ᆳ = Pentium4_6x1;
+                else if (ᆭ.processorType == ᆭ.ProcessorType.Pentium4HT)
+                    ᆭ.ᆳ = Pentium4HT;
+                else if (ᆭ.processorType == ᆭ.ProcessorType.Xeon)
                 {
-                    if (SharedMemory.cpuInfo.features.em64t == 0)
-                        SharedMemory.processorName = Xeon;
+                    if (!SystemInfo.HardwareInfo.Em64t)
+                        ᆭ.ᆳ = Xeon;
                     else
-                        SharedMemory.processorName = Xeon64;
+                        ᆭ.ᆳ = Xeon64;
                 }
                 else
                 {
-                    SharedMemory.processorName = XeonDualCore;
+                    ᆭ.ᆳ = XeonDualCore;
 
-                    if (SharedMemory.maximumMultiplier >= 16)
+                    if (ᆭ.ᆺ >= 16)
                     {
-                        SharedMemory.maxFrequency = (uint)(SharedMemory.nominalMultiplier * 166.666f);
-                        SharedMemory.busClock = 166u;
-                        SharedMemory.frontSideBus = 666u;
+                        ᆭ.ᇅ = (uint)(ᆭ.ᆹ * 166.666f);
+                        ᆭ.ᇆ = 166u;
+                        ᆭ.ᇇ = 666u;
                     }
                 }
             }
 
-            SharedMemory.processorName = SharedMemory.processorName + " " + SharedMemory.frequencyText +
-                "MHz (" + SharedMemory.frontSideBus + "MHz FSB)";
+            ᆭ.ᆳ = ᆭ.ᆳ + " " + ᆭ.ᆱ +
+                "MHz (" + ᆭ.ᇇ + "MHz FSB)";
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
             uint read2 = 0;
 
             // Get the value of IA32_PERF_STATUS MSR. 
-            if (!Ring0.TryGetResult(0x198u, ref read1, ref read2))
+            if (!ᇴ.TryGetResult(0x198u, ref read1, ref read2))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -292,13 +292,13 @@ namespace Notebook_Hardware_Control
             byte leastsignificant = (byte)read1;
 
             // Multiplier
-            SharedMemory.currentMultiplier = (byte)(read1 >> 8);
+            ᆭ.ᆾ = (byte)(read1 >> 8);
 
             // Voltage VR Output OFF, Pentium 4 Based
             if (leastsignificant == 31 || leastsignificant > 62)
             {
                 voltageVROFF = true;
-                SharedMemory.voltageID = (byte)
+                ᆭ.ᆽ = (byte)
                      (_voltageStrings.Length - 1);
                 return;
             }
@@ -306,7 +306,7 @@ namespace Notebook_Hardware_Control
             voltageVROFF = false;
 
             // Voltage ID
-            SharedMemory.voltageID = voltageIdIndex[leastsignificant];
+            ᆭ.ᆽ = voltageIdIndex[leastsignificant];
         }
 
         /// <summary>
@@ -314,10 +314,10 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public override void getCurrentPerformanceStateVista()
         {
-            if (!Ring0.TryCopyState(
+            if (!ᇴ.TryCopyState(
                 0x198u,
-                ref SharedMemory.perfStatus_C2_Vista,
-                ref SharedMemory.perfStatus_C2_Vista_h))
+                ref ᆭ.ᇁ,
+                ref ᆭ.ᇂ))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -325,22 +325,22 @@ namespace Notebook_Hardware_Control
                 mainController.Shutdown();
             }
 
-            SharedMemory.currentMultiplier = 0;
+            ᆭ.ᆾ = 0;
 
             // Processor Loop
-            for (int processors = 0; processors < SharedMemory.perfStatus_C2_Vista.Length; processors++)
+            for (int processors = 0; processors < ᆭ.ᇁ.Length; processors++)
             {
-                byte leastsignificant = (byte)SharedMemory.perfStatus_C2_Vista[processors];
+                byte leastsignificant = (byte)ᆭ.ᇁ[processors];
 
                 // Multiplier
-                SharedMemory.currentC2[processors] =
-                      (byte)(SharedMemory.perfStatus_C2_Vista[processors] >> 8);
+                ᆭ.ᇀ[processors] =
+                      (byte)(ᆭ.ᇁ[processors] >> 8);
 
                 // Voltage VR Output OFF, Pentium 4 Based
                 if (leastsignificant == 31 || leastsignificant > 62)
                 {
                     voltageVROFF = true;
-                    SharedMemory.voltageC2VROFF_Vista[processors] =
+                    ᆭ.ᆿ[processors] =
                         (byte)(_voltageStrings.Length - 1);
                 }
                 else
@@ -348,15 +348,15 @@ namespace Notebook_Hardware_Control
                     voltageVROFF = false;
 
                     // Voltage ID
-                    SharedMemory.voltageC2VROFF_Vista[processors] =
+                    ᆭ.ᆿ[processors] =
                          voltageIdIndex[leastsignificant];
                 }
 
                 // Report the processor with the highest multiplier
-                if (SharedMemory.currentMultiplier < SharedMemory.currentC2[processors])
+                if (ᆭ.ᆾ < ᆭ.ᇀ[processors])
                 {
-                    SharedMemory.currentMultiplier = SharedMemory.currentC2[processors];
-                    SharedMemory.voltageID = SharedMemory.voltageC2VROFF_Vista[processors];
+                    ᆭ.ᆾ = ᆭ.ᇀ[processors];
+                    ᆭ.ᆽ = ᆭ.ᆿ[processors];
                 }
             }
         }
@@ -382,7 +382,7 @@ namespace Notebook_Hardware_Control
             #endregion
 
             // IA32_PERF_CTL
-            if (!Ring0.TryPublish(0x199u, msrvalue, 0))
+            if (!ᇴ.TryPublish(0x199u, msrvalue, 0))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -424,18 +424,18 @@ namespace Notebook_Hardware_Control
                     Voltagecalc = voltageIdCodes[voltageIdCodes.Length - 1];
                 else Voltagecalc = voltageIdCodes[(byte)Voltage[processors]];
 
-                SharedMemory.perfStatus_C2_Vista[processors] =
+                ᆭ.ᇁ[processors] =
                     (uint)Voltagecalc | ((uint)Multiplier[processors] << 8);
-                SharedMemory.perfStatus_C2_Vista_h[processors] = 0;
+                ᆭ.ᇂ[processors] = 0;
 
                 #endregion
             }
 
             // IA32_PERF_CTL
-            if (!Ring0.TryStoreState(
+            if (!ᇴ.TryStoreState(
                 0x199u, 
-                SharedMemory.perfStatus_C2_Vista, 
-                SharedMemory.perfStatus_C2_Vista_h))
+                ᆭ.ᇁ, 
+                ᆭ.ᇂ))
             {
                 mainController.ShowError(
                     string.Intern(

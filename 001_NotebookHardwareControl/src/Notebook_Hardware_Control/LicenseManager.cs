@@ -15,14 +15,14 @@ namespace Notebook_Hardware_Control
 
 		private const int MaxSerialCount = 1000;
 
-		private Ӗ application = Ӗ.get_ؖ();
+		private Ӗ application = Ӗ.Instance;
 
 		public LicenseManager()
 		{
 			if (licenseValid)
 			{
 				nativeBuffer = Marshal.AllocHGlobal(2048);
-				this.BuildNativeBuffer(ӝ.SavedName, ӝ.SavedCompany, ӝ.StatusCode);
+				this.BuildNativeBuffer(RegistrationForm.SavedName, RegistrationForm.SavedCompany, RegistrationForm.StatusCode);
 			}
 		}
 
@@ -222,10 +222,10 @@ namespace Notebook_Hardware_Control
 			bool valid = false;
 			try
 			{
-				if (File.Exists(Ӗ.AppDirectory + string.Intern(StringTable.StringUnpacker.Unpack("", 1856637445))))
+				if (File.Exists(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1856637445))))
 				{
 					LicenseFromFile = true;
-					using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(StringTable.StringUnpacker.Unpack("", 1129861882)), FileMode.Open, FileAccess.Read, FileShare.Read))
+					using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1129861882)), FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
 						using (BinaryReader binaryReader = new BinaryReader(fileStream))
 						{
@@ -275,7 +275,7 @@ namespace Notebook_Hardware_Control
 		{
 			try
 			{
-				File.Delete(Ӗ.AppDirectory + string.Intern(StringTable.StringUnpacker.Unpack("", 583530519)));
+				File.Delete(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 583530519)));
 			}
 			catch
 			{
@@ -373,7 +373,7 @@ namespace Notebook_Hardware_Control
 			bool saved;
 			try
 			{
-				using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(StringTable.StringUnpacker.Unpack("", 202973837)), FileMode.Create, FileAccess.Write, FileShare.None))
+				using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 202973837)), FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
 					{

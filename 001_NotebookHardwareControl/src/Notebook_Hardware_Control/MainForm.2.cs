@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class MainForm : Form
+	public partial class Ӗ : Form
 	{
 		public void LoadAllSettings(bool reload)
 		{
@@ -18,15 +18,15 @@ namespace Notebook_Hardware_Control
 					this.DelayTimer.Enabled = false;
 					this.Enabled = false;
 					this.TrayMenu.Enabled = false;
-					if (TrayIconOptions.isFormActive)
+					if (Ӡ.isFormActive)
 					{
 						this.trayIconOptions.Enabled = false;
 					}
-					if (SettingsPage.isInitializing)
+					if (BatterySettingsForm.isInitializing)
 					{
 						this.settingsPage.Enabled = false;
 					}
-					if (DebuggerWindow.KeepRunning)
+					if (ӟ.KeepRunning)
 					{
 						this.DebuggerDialog.Enabled = false;
 					}
@@ -142,7 +142,7 @@ namespace Notebook_Hardware_Control
 
 				LoadSettings2();
 				LoadSettings3();
-				if (ProcessorInfo.VoltageControl != 0)
+				if (ᆭ.ᇌ != 0)
 				{
 					LoadMultiplierRange();
 					CpuMonitor.Start();
@@ -150,10 +150,10 @@ namespace Notebook_Hardware_Control
 
 				if (!reload)
 				{
-					if (ProcessorInfo.VoltageControl != 0)
+					if (ᆭ.ᇌ != 0)
 					{
-						this.VoltageSpecLabel.Text = ProcessorInfo.VoltageSpecText;
-						if (ProcessorInfo.HasVoltageSpecLink)
+						this.VoltageSpecLabel.Text = ᆭ.VoltageSpecText;
+						if (ᆭ.HasVoltageSpecLink)
 						{
 							this.VoltageSpecLabel.Font = new Font("Verdana", 8.25f, FontStyle.Underline);
 							this.QuinaryActionBox.Cursor = Cursors.Hand;
@@ -189,7 +189,7 @@ namespace Notebook_Hardware_Control
 					}
 				}
 
-				if (ProfileStore.ProfileCount != 0)
+				if (Ә.ProfileCount != 0)
 				{
 					Interlocked.Exchange(ref BatteryOverlayController.SharedState.ModeChanged, 1L);
 				}
@@ -200,7 +200,7 @@ namespace Notebook_Hardware_Control
 					this.contentPanel.Visible = false;
 					this.canvasPanel.Visible = false;
 					LoadPolicyAndBindEvents();
-					TrayIconOptions.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
+					Ӡ.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
 				}
 				else
 				{
@@ -208,10 +208,10 @@ namespace Notebook_Hardware_Control
 					this.contentPanel.Visible = true;
 					this.canvasPanel.Visible = true;
 					PowerPolicy.Initialize();
-					if (PowerPolicy.Succeeded || ProcessorInfo.VoltageControl != 0)
+					if (PowerPolicy.Succeeded || ᆭ.ᇌ != 0)
 					{
 						InitializePowerSettings();
-						TrayIconOptions.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
+						Ӡ.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
 					}
 					else
 					{
@@ -244,7 +244,7 @@ namespace Notebook_Hardware_Control
 					this.pageGroup.Enabled = false;
 				}
 
-				if (ProcessorInfo.VoltageControl != 0)
+				if (ᆭ.ᇌ != 0)
 				{
 					LoadVoltageTable();
 					this.VoltageSpecLabel.Click += OpenVoltageHelpClick;
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
 
 				if ((int)OsDetector.CurrentOsVersion < 3)
 				{
-					if (ProcessorInfo.VoltageControl != 0)
+					if (ᆭ.ᇌ != 0)
 					{
 						LoadDynamicSwitchingSettings();
 					}
@@ -291,7 +291,7 @@ namespace Notebook_Hardware_Control
 						SetControlsEnabled2(false);
 					}
 				}
-				else if (ProcessorInfo.VoltageControl != 0)
+				else if (ᆭ.ᇌ != 0)
 				{
 					CpuPowerController.RefreshControlStates(this);
 				}
@@ -320,21 +320,21 @@ namespace Notebook_Hardware_Control
 					this.toolTip.SetToolTip(this.wearLevelLabel, "Indicates how much Full Charge Capacity has become less compared with\nDesigned Capacity. A battery wears gradually as it goes through charge\nand discharge cycles or secular charge, and its capacity decreases.");
 				}
 
-				this.DischargeTrayIcon.Visible = TrayIconOptions.showCpuClockIcon;
+				this.DischargeTrayIcon.Visible = Ӡ.showCpuClockIcon;
 
-				if (PowerPolicy.Succeeded || ProcessorInfo.VoltageControl != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+				if (PowerPolicy.Succeeded || ᆭ.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
 				{
-					this.ChargeTrayIcon.Visible = TrayIconOptions.showCpuSpeedIcon;
+					this.ChargeTrayIcon.Visible = Ӡ.showCpuSpeedIcon;
 				}
-				this.FirstStatusIcon.Visible = TrayIconOptions.showCpuLoadIcon;
-				this.ThirdStatusIcon.Visible = TrayIconOptions.showCpuTempIcon;
-				this.SecondStatusIcon.Visible = TrayIconOptions.showHdTempIcon;
+				this.FirstStatusIcon.Visible = Ӡ.showCpuLoadIcon;
+				this.ThirdStatusIcon.Visible = Ӡ.showCpuTempIcon;
+				this.SecondStatusIcon.Visible = Ӡ.showHdTempIcon;
 
-				if (!TrayIconOptions.showCpuClockIcon && !TrayIconOptions.showCpuLoadIcon && !TrayIconOptions.showCpuSpeedIcon && !TrayIconOptions.showCpuTempIcon && !TrayIconOptions.showHdTempIcon)
+				if (!Ӡ.showCpuClockIcon && !Ӡ.showCpuLoadIcon && !Ӡ.showCpuSpeedIcon && !Ӡ.showCpuTempIcon && !Ӡ.showHdTempIcon)
 				{
-					TrayIconOptions.showCpuClockIcon = true;
+					Ӡ.showCpuClockIcon = true;
 					this.DischargeTrayIcon.Visible = true;
-					SettingsStore.SetString("Taskbar", "ShowCPUclockIcon", string.Intern(global::StringTable.StringUnpacker.Unpack("", 1955140260)));
+					SettingsStore.SetString("Taskbar", "ShowCPUclockIcon", string.Intern(global::Literals.StringUnpacker.Unpack("", 1955140260)));
 					ResetThresholds(true);
 				}
 
@@ -344,7 +344,7 @@ namespace Notebook_Hardware_Control
 
 				if (!reload)
 				{
-					if (ProfileStore.ProfileCount != 0)
+					if (Ә.ProfileCount != 0)
 					{
 						ShowProfileMenu();
 						ShowProfileButtons();
@@ -355,7 +355,7 @@ namespace Notebook_Hardware_Control
 						HideProfileButtons();
 					}
 					DeviceConfigurator.ConfigureDevice();
-					this.summaryLabel.Text = ByteCodec.GetSummary();
+					this.summaryLabel.Text = AlertHelper.GetSummary();
 				}
 
 				if (GraphicsAdapter.Vendor == GraphicsAdapter.VendorKind.Ati)
@@ -462,11 +462,11 @@ namespace Notebook_Hardware_Control
 					{
 						while (isDialogOpen)
 						{
-							OptionsDialog.CloseRequested = true;
+							MonitorOptions.CloseRequested = true;
 							Application.DoEvents();
 							Thread.Sleep(dialogWaitInterval);
 						}
-						OptionsDialog.CloseRequested = false;
+						MonitorOptions.CloseRequested = false;
 						ShowOptionsDialog();
 					}
 				}
@@ -475,17 +475,17 @@ namespace Notebook_Hardware_Control
 
 				if (Initialized)
 				{
-					if (TrayIconOptions.isFormActive)
+					if (Ӡ.isFormActive)
 					{
 						this.trayIconOptions.ApplySettings();
 						this.trayIconOptions.Enabled = true;
 					}
-					if (SettingsPage.isInitializing)
+					if (BatterySettingsForm.isInitializing)
 					{
 						this.settingsPage.LoadSettingsIntoControls();
 						this.settingsPage.Enabled = true;
 					}
-					if (DebuggerWindow.KeepRunning)
+					if (ӟ.KeepRunning)
 					{
 						if (ProfileLoader.IsLoadRequested)
 						{
@@ -506,15 +506,15 @@ namespace Notebook_Hardware_Control
 			}
 			catch (Exception ex)
 			{
-				ShowError(string.Concat(string.Intern(global::StringTable.StringUnpacker.Unpack("", 605248110)), ex.Message));
+				ShowError(string.Concat(string.Intern(global::Literals.StringUnpacker.Unpack("", 605248110)), ex.Message));
 				try
 				{
 					Shutdown();
 				}
 				catch
 				{
-					Platform.ReleaseResources();
-					DriverService.Unload();
+					Platform.Shutdown();
+					ᇴ.ᇸ();
 					base.Dispose();
 					KillProcess();
 				}

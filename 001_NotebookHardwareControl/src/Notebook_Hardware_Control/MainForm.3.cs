@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 namespace Notebook_Hardware_Control
 {
-    public partial class MainForm : Form
+    public partial class Ӗ : Form
     {
         void OnMainFormLoad(object sender, EventArgs e)
         {
@@ -174,7 +174,7 @@ namespace Notebook_Hardware_Control
 
            public  static void ShowStaticError(string s)
         {
-            MessageBox.Show(s, string.Intern(global::StringTable.StringUnpacker.Unpack("", 2072830010)), MessageBoxButtons.OK, MessageBoxIcon.Error,
+            MessageBox.Show(s, string.Intern(global::Literals.StringUnpacker.Unpack("", 2072830010)), MessageBoxButtons.OK, MessageBoxIcon.Error,
                                 MessageBoxDefaultButton.Button1,MessageBoxOptions.ServiceNotification);
         }
 
@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
             {
                 Shutdown();
             }catch{
-                Interop.gq();
+                Interop.Shutdown();
 		  ᇴ.ᇸ();
                 try{
                     base.Dispose();
@@ -342,7 +342,7 @@ namespace Notebook_Hardware_Control
                     BatteryTrayIcon=null;
             }catch{}
 
-	Interop.gq();
+	Interop.Shutdown();
 	ᇴ.ᇸ();
 
 	if (unloadDriver)
@@ -405,7 +405,7 @@ namespace Notebook_Hardware_Control
                 {
                     StartInfo =
                     {
-                        FileName= AppDirectory + string.Intern(global::StringTable.StringUnpacker.Unpack("", 878290777)),
+                        FileName= AppDirectory + string.Intern(global::Literals.StringUnpacker.Unpack("", 878290777)),
                         Arguments = "",
                         UseShellExecute = false
                     }
@@ -418,7 +418,7 @@ namespace Notebook_Hardware_Control
             }
             catch (Exception msg2)
             {
-             MessageBox.Show(string.Intern(global::StringTable.StringUnpacker.Unpack("", 1184087365))+msg2.Message,Text ,
+             MessageBox.Show(string.Intern(global::Literals.StringUnpacker.Unpack("", 1184087365))+msg2.Message,Text ,
                              MessageBoxButtons.OK, MessageBoxIcon.Error,
                              MessageBoxDefaultButton.Button1,MessageBoxOptions.ServiceNotification);
             }
@@ -559,7 +559,7 @@ namespace Notebook_Hardware_Control
                         x = 0;
                         while(x < DiskPowerControl.Drives.Length)
                         {
-                            ٮ.set_ຶ(x, BatteryMonitor.NeedsRefresh);
+                            ٮ.SetPowerTimer(x, BatteryMonitor.NeedsRefresh);
                             x++;
                         }
                   }

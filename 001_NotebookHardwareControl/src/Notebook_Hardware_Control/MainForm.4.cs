@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class MainForm : Form
+    public partial class Ӗ : Form
     {
         private void RunPollLoop(object sender, EventArgs e)
         {
@@ -51,7 +51,7 @@ namespace Notebook_Hardware_Control
                 {
                     ProfileLoader.TickDevices();
                     this.UpdateStatus(false);
-                    if (DebugWindow.KeepRunning)
+                    if (ӟ.KeepRunning)
                     {
                         this.DebuggerDialog.RefreshAll();
                     }
@@ -71,67 +71,67 @@ namespace Notebook_Hardware_Control
                 this.RefreshSensors();
                 this.AddSample();
 
-                if (ProfileState.ReservedFlagC)
+                if (Ә.ReservedFlagC)
                 {
-                    bool probeResult = SystemProbe.Check();
+                    bool probeResult = ForegroundProcessMonitor.Update();
                     if (probeResult)
                     {
                         if (BatteryMonitor.NeedsRefresh)
                         {
-                            if (ProfileState.ReservedByteA != ProfileState.ReservedByteD)
+                            if (Ә.ReservedByteA != Ә.ReservedByteD)
                             {
-                                ProfileState.ReservedByteA = ProfileState.ReservedByteD;
-                                ProfileState.ReservedFlagD = true;
+                                Ә.ReservedByteA = Ә.ReservedByteD;
+                                Ә.ReservedFlagD = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
                                 this.RefreshDisplay(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
-                        else if (ProfileState.ReservedByteB != ProfileState.ReservedByteD)
+                        else if (Ә.ReservedByteB != Ә.ReservedByteD)
                         {
-                            ProfileState.ReservedByteB = ProfileState.ReservedByteD;
-                            ProfileState.ReservedFlagD = true;
+                            Ә.ReservedByteB = Ә.ReservedByteD;
+                            Ә.ReservedFlagD = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
                             this.RefreshDisplay(true);
                             this.ReapplyWorkingSet();
                         }
                     }
-                    else if (ProfileState.ReservedFlagD)
+                    else if (Ә.ReservedFlagD)
                     {
                         this.RefreshSelections2();
                     }
                 }
 
-                if (ProfileState.ReservedFlagA && !ProfileState.ReservedFlagD)
+                if (Ә.ReservedFlagA && !Ә.ReservedFlagD)
                 {
-                    int counter = ByteCodec.ReadCounter();
-                    if (counter >= ProfileState.ReservedInt / ن)
+                    int counter = AlertHelper.ReadCounter();
+                    if (counter >= Ә.ReservedInt / ن)
                     {
                         if (BatteryMonitor.NeedsRefresh)
                         {
-                            if (ProfileState.ReservedByteA != ProfileState.ReservedByteC)
+                            if (Ә.ReservedByteA != Ә.ReservedByteC)
                             {
-                                ProfileState.ReservedByteA = ProfileState.ReservedByteC;
-                                ProfileState.ReservedFlagB = true;
+                                Ә.ReservedByteA = Ә.ReservedByteC;
+                                Ә.ReservedFlagB = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
                                 this.RefreshDisplay(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
-                        else if (ProfileState.ReservedByteB != ProfileState.ReservedByteC)
+                        else if (Ә.ReservedByteB != Ә.ReservedByteC)
                         {
-                            ProfileState.ReservedByteB = ProfileState.ReservedByteC;
-                            ProfileState.ReservedFlagB = true;
+                            Ә.ReservedByteB = Ә.ReservedByteC;
+                            Ә.ReservedFlagB = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
                             this.RefreshDisplay(true);
                             this.ReapplyWorkingSet();
                         }
                     }
-                    else if (ProfileState.ReservedFlagB)
+                    else if (Ә.ReservedFlagB)
                     {
                         this.RefreshSelections();
                     }
@@ -245,7 +245,7 @@ namespace Notebook_Hardware_Control
                         {
                             for (int drive = 0; drive < DiskPowerControl.Drives.Length; drive++)
                             {
-                                this.ٮ.SetDrivePower(drive, BatteryMonitor.NeedsRefresh);
+                                this.ٮ.SetPowerTimer(drive, BatteryMonitor.NeedsRefresh);
                             }
                         }
 
@@ -270,7 +270,7 @@ namespace Notebook_Hardware_Control
                 }
                 catch
                 {
-                    this.KillProcess();
+                    KillProcess();
                 }
             }
 
@@ -296,18 +296,18 @@ namespace Notebook_Hardware_Control
             this.toolTip.SetToolTip (this.ݿ, this.exitLabel.Text);
             this.headerLabel.Text = string.Intern ("Commercial version");
             this.headerLabel.ForeColor = this.accentLabel.ForeColor;
-            this.detailsLabel.Text = "Name:  " + LicenseInfo.SavedName + "\n";
-            if (LicenseInfo.SavedCompany.Length == 0)
+            this.detailsLabel.Text = "Name:  " + RegistrationForm.SavedName + "\n";
+            if (RegistrationForm.SavedCompany.Length == 0)
             {
                 this.detailsLabel.Text += "Company:  N/A\n";
             }
             else
             {
-                this.detailsLabel.Text = this.detailsLabel.Text + "Company:  " + LicenseInfo.SavedCompany + "\n";
+                this.detailsLabel.Text = this.detailsLabel.Text + "Company:  " + RegistrationForm.SavedCompany + "\n";
             }
 
-            this.detailsLabel.Text += "Number of computers:  " + LicenseInfo.StatusCode;
-            if (LicenseInfo.SavedCompany.Length == 0)
+            this.detailsLabel.Text += "Number of computers:  " + RegistrationForm.StatusCode;
+            if (RegistrationForm.SavedCompany.Length == 0)
             {
                 this.detailsLabel.Text += "\nLicense:  for public use only";
             }
@@ -317,7 +317,7 @@ namespace Notebook_Hardware_Control
             }
 
             this.licenseLabel.Visible = true;
-            this.licenseLabel.Text = string.Intern ("License of GARVETRA Commercial Version: ") + LicenseInfo.SavedSerial;
+            this.licenseLabel.Text = string.Intern ("License of GARVETRA Commercial Version: ") + RegistrationForm.SavedSerial;
         }
 
         private static void BuildKeyTable(byte seed, int length)
@@ -340,7 +340,7 @@ namespace Notebook_Hardware_Control
                 case 2:
                     return SensorGraphOverlay.ShowLog;
                 case 4:
-                    return TraySettings.isFormActive;
+                    return Ӡ.isFormActive;
                 case 5:
                     return HardwareMonitor.StatusFlagC;
                 case 6:
@@ -350,7 +350,7 @@ namespace Notebook_Hardware_Control
                 case 8:
                     return CpuPowerController.ShouldSwitch;
                 case 9:
-                    return ProfileState.ReservedFlagA;
+                    return Ә.ReservedFlagA;
                 case 10:
                     return چ;
                 case 11:
@@ -358,7 +358,7 @@ namespace Notebook_Hardware_Control
                 case 12:
                     return ړ;
                 case 13:
-                    return TraySettings.showCpuClockIcon;
+                    return Ӡ.showCpuClockIcon;
                 case 14:
                     return CpuPowerController.ChangePending;
                 case 15:

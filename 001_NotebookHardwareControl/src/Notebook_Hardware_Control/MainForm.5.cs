@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class MainForm : Form
+    public partial class Ӗ : Form
     {
         private static bool SignatureMatches
         {
@@ -47,7 +47,7 @@ namespace Notebook_Hardware_Control
         {
             for (int i = 0; i < buffer.Length; i++)
             {
-                if (buffer[i] != SavedValues.SavedKey[i])
+                if (buffer[i] != RegistrationForm.SavedKey[i])
                 {
                     bufferValid = false;
                     bufferRejected = true;
@@ -82,7 +82,7 @@ namespace Notebook_Hardware_Control
 
         private static bool MatchesSignature()
         {
-            byte[] signature = (byte[])SavedValues.ChainedGetValueHandler.Invoke(13);
+            byte[] signature = (byte[])RegistrationForm.ChainedGetValueHandler.Invoke(13);
             beforeSignatureCheck.Invoke();
 
             for (int i = 0; i < buffer.Length; i++)
@@ -100,7 +100,7 @@ namespace Notebook_Hardware_Control
 
         private static bool ValidateBuffer()
         {
-            byte[] expected = (byte[])SavedValues.SecondChainedGetValueHandler.Invoke(13);
+            byte[] expected = (byte[])RegistrationForm.SecondChainedGetValueHandler.Invoke(13);
             beforeValidation.Invoke();
 
             for (int i = 0; i < buffer.Length; i++)
@@ -213,7 +213,7 @@ namespace Notebook_Hardware_Control
                     Application.DoEvents();
                 }
 
-                SavedValues.ClearSavedValues();
+                RegistrationForm.ClearSavedValues();
 
                 if (IsConnected)
                 {

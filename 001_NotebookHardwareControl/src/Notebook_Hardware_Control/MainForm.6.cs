@@ -5,7 +5,7 @@ using Interop;
 using Microsoft.Win32;
 namespace Notebook_Hardware_Control
 {
-    public partial class MainForm : Form
+    public partial class Ӗ : Form
     {
         private void LoadClockModulation()
         {
@@ -428,7 +428,7 @@ namespace Notebook_Hardware_Control
                     ࡸ.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
                     if (ShowNotice)
                     {
-                        AlertService.ShowNotification(this.Text, "New active power profile detected!\nDefault CPU speed of the new profile has been loaded.\nActive profile: " + ࡷ.Text, ShellMethods.BalloonIcon.Info, uint.MaxValue);
+                        AlertService.ShowBalloon(this.Text, "New active power profile detected!\nDefault CPU speed of the new profile has been loaded.\nActive profile: " + ࡷ.Text, ShellMethods.BalloonIcon.Info, uint.MaxValue);
                     }
                 }
             }

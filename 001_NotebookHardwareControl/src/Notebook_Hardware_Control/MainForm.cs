@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace Notebook_Hardware_Control;
 
-public partial class MainForm : Form
+public partial class Ӗ : Form
 {
     private byte iconSize = 16;
     private float dpiMetric1 = 6f;
@@ -44,7 +44,7 @@ public partial class MainForm : Form
     private uint lastLevelB = byte.MaxValue;
     private byte levelA = 175;
     private byte levelB = 175;
-    private byte[] buffer = new byte[8];
+    private static byte[] buffer = new byte[8];
     private byte opacity = 160;
     private StickyTextComboBox modeCombo = new();
     private byte highLevel = 254;
@@ -54,17 +54,17 @@ public partial class MainForm : Form
     private uint dimColor = 3221225471u;
     private uint[] history = new uint[20];
 
-    public MainForm()
+    public Ӗ()
     {
         ResourceType = GetType();
-        if (Instance == null)
+        if (ސ == null)
         {
-            if (!instanceSet)
+            if (!ޑ)
             {
                 try
                 {
                     if (Assembly.GetExecutingAssembly().EntryPoint!.DeclaringType == ResourceType)
-                        Instance = this;
+                        ސ = this;
                 }
                 catch
                 {
@@ -73,7 +73,7 @@ public partial class MainForm : Form
             }
             else
             {
-                Instance = this;
+                ސ = this;
             }
         }
 
@@ -84,16 +84,16 @@ public partial class MainForm : Form
         {
             Platform.Initialize();
             Context = new DriverInstaller();
-            LoadMonitor = CpuLoadMonitor.Create(ref IsLocked);
-            LicenseManager.LoadLicense(ref RegistrationData.SavedName, ref RegistrationData.SavedCompany,
-                                       ref RegistrationData.SavedSerial, ref RegistrationData.StatusCode,
-                                       ref RegistrationData.SavedKey);
+            LoadMonitor = CpuLoadMonitor.GetInstance(ref IsLocked);
+            LicenseManager.LoadLicense(ref RegistrationForm.SavedName, ref RegistrationForm.SavedCompany,
+                                       ref RegistrationForm.SavedSerial, ref RegistrationForm.StatusCode,
+                                       ref RegistrationForm.SavedKey);
             Probe = new ServiceLauncher();
             driverChannel = new DriverChannel();
             SystemInfo = new HardwareInfo();
             licenseManager = new LicenseManager();
             Configuration = new BatteryMonitor();
-            CpuMonitor = new CpuControl();
+            CpuMonitor = new ᆭ();
             DiskPower = new DiskPowerControl();
             InitializeAndStart();
             driverChannel = null;
@@ -106,7 +106,7 @@ public partial class MainForm : Form
                             MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1,
                             MessageBoxOptions.ServiceNotification);
             Platform.Shutdown();
-            ProcessorTopology.Cleanup();
+            ᇴ.ᇸ();
             base.Dispose();
             KillProcess();
         }
@@ -150,15 +150,15 @@ public partial class MainForm : Form
         UpdateStatusLoop();
         UpdateLayout(false);
         WindowMessages.Register();
-        if (CpuControl.FsbMode == 0)
+        if (ᆭ.ᇌ == 0)
         {
             systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + ",\n" + HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
         else
         {
-            int coreCount = ProcessorTopology.CoreCount;
+            int coreCount = ᇴ.CoreCount;
             string coreText = coreCount <= 1 ? "\n1 CPU core, " : "\n" + coreCount + " CPU cores, ";
-            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + CpuControl.FsbSpeed + "MHz FSB, " +
+            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + ᆭ.ᇇ + "MHz FSB, " +
                                    HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
 

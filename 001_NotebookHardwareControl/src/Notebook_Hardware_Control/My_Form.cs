@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class My_Form : Form
+    public partial class Ӗ : Form
     {
         void ApplyPolicyState(byte state, bool force)
         {
@@ -149,24 +149,24 @@ namespace Notebook_Hardware_Control
                 CheckBox_Low_Min_Speedup.CheckState = CheckState.Checked;
             }
 
-            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", T_class.MinMulti);
-            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", T_class.MaxMulti);
+            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", ᆭ.ᆹ);
+            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", ᆭ.ᆺ);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.AcLowThreshold, CpuPowerController.AcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", T_class.MinMulti);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", T_class.MaxMulti);
-                CpuPowerController.AcLowThreshold = T_class.MinMulti;
-                CpuPowerController.AcHighThreshold = T_class.MaxMulti;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", ᆭ.ᆹ);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", ᆭ.ᆺ);
+                CpuPowerController.AcLowThreshold = ᆭ.ᆹ;
+                CpuPowerController.AcHighThreshold = ᆭ.ᆺ;
             }
 
-            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", T_class.MinMulti);
-            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", T_class.MaxMulti);
+            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", ᆭ.ᆹ);
+            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", ᆭ.ᆺ);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.DcLowThreshold, CpuPowerController.DcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", T_class.MinMulti);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", T_class.MaxMulti);
-                CpuPowerController.DcLowThreshold = T_class.MinMulti;
-                CpuPowerController.DcHighThreshold = T_class.MaxMulti;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", ᆭ.ᆹ);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", ᆭ.ᆺ);
+                CpuPowerController.DcLowThreshold = ᆭ.ᆹ;
+                CpuPowerController.DcHighThreshold = ᆭ.ᆺ;
             }
 
             CpuPowerController.MinFrequency = SettingsStore.GetByte("CustomDynamicSwitching", "MinLoadAC", (byte)DefaultMinLoadAC);
@@ -208,8 +208,8 @@ namespace Notebook_Hardware_Control
                 CpuPowerController.DcSlowDownSteps = 0;
             }
 
-            CpuPowerController.UpdateAcTooltip(ActiveInstance);
-            CpuPowerController.UpdateDcTooltip(ActiveInstance);
+            CpuPowerController.UpdateAcTooltip(Instance);
+            CpuPowerController.UpdateDcTooltip(Instance);
             UpdateAcLabels();
             UpdateDcLabels();
 
@@ -292,8 +292,8 @@ namespace Notebook_Hardware_Control
             if (CheckBox_AutoTurbo_On.CheckState != CheckState.Unchecked)
             {
                 CpuPowerController.ChangePending = true;
-                CpuPowerController.UpdateAcTooltip(ActiveInstance);
-                CpuPowerController.UpdateDcTooltip(ActiveInstance);
+                CpuPowerController.UpdateAcTooltip(Instance);
+                CpuPowerController.UpdateDcTooltip(Instance);
 
                 PowerPolicy.ApplyProcessorPolicy(true);
 

@@ -5,7 +5,7 @@ namespace Notebook_Hardware_Control
 {
     public class NotebookControlForm : FormBase
     {
-        readonly Ӗ bof = Ӗ.get_ؖ();
+        readonly Ӗ bof = Ӗ.Instance;
 
         public NotebookControlForm(int formWidth, int formHeight, bool _TopMost)
         {

@@ -2,7 +2,7 @@ using Literals;
 
 namespace Notebook_Hardware_Control
 {
-internal sealed class Pentium4VoltageControl : ProcessorControl
+internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 {
 	private const string ProcessorFamily = "Mobile Intel Pentium 4";
 	private bool regulatorOff;
@@ -11,7 +11,7 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 		get { return VoltageStrings; }
 	}
 
-	private MainController controller = MainController.Instance;
+	private Ӗ controller = Ӗ.Instance;
 	public string[] VoltageStrings = new string[] {"1.100V", "1.125V", "1.150V", "1.175V", "1.200V", "1.225V", "1.250V", "1.275V", "1.300V", "1.325V", "1.350V", "1.375V", "1.400V", "1.425V", "1.450V", "1.475V", "1.500V", "1.525V", "1.550V", "1.575V", "1.600V", "1.625V", "1.650V"};
 
 	public float[] VoltageFloats = new float[] {1.100f, 1.125f, 1.150f, 1.175f, 1.200f, 1.225f, 1.250f, 1.275f, 1.300f, 1.325f, 1.350f, 1.375f, 1.400f, 1.425f, 1.450f, 1.475f, 1.500f, 1.525f, 1.550f, 1.575f, 1.600f, 1.625f, 1.650f};
@@ -24,20 +24,20 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 
 		uint low = 0;
 		uint high = 0;
-		if (!MsrAccess.TryGetResult(0x198, ref low, ref high))
+		if (!ᇴ.TryGetResult(0x198, ref low, ref high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("Z!aUU!ؑ", 2107524681)));
 			controller.Shutdown();
 		}
 
-		CpuState.MinMultiplier = 12;
-		CpuState.MaxMultiplier = (byte) (high >> 8);
-		CpuState.MinVoltageId = (byte) (high >> 0x10);
-		CpuState.MaxVoltageId = (byte) high;
-		CpuState.MaxClock = 0x640;
-		CpuState.BusClock = 133;
-		CpuState.FsbClock = 533;
-		CpuState.ProcessorName = "Mobile Intel Pentium 4 " + CpuState.ClockSpeed + "MHz (" + CpuState.FsbClock +
+		ᆭ.ᆹ = 12;
+		ᆭ.ᆺ = (byte) (high >> 8);
+		ᆭ.ᆻ = (byte) (high >> 0x10);
+		ᆭ.ᆼ = (byte) high;
+		ᆭ.ᇅ = 0x640;
+		ᆭ.ᇆ = 133;
+		ᆭ.ᇇ = 533;
+		ᆭ.ᆳ = "Mobile Intel Pentium 4 " + ᆭ.ᆱ + "MHz (" + ᆭ.ᇇ +
 			"MHz FSB)";
 	}
 
@@ -45,23 +45,23 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 	{
 		uint low = 0;
 		uint high = 0;
-		if (!MsrAccess.TryGetResult(0x198, ref low, ref high))
+		if (!ᇴ.TryGetResult(0x198, ref low, ref high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!Z!ؑ", 1526223457)));
 			controller.Shutdown();
 		}
 
 		byte vid = (byte) low;
-		CpuState.CurrentMultiplier = (byte) (low >> 8);
+		ᆭ.ᆾ = (byte) (low >> 8);
 		if (vid > 30)
 		{
 			regulatorOff = true;
-			CpuState.CurrentVoltage = (byte) (VoltageStrings.Length - 1);
+			ᆭ.ᆽ = (byte) (VoltageStrings.Length - 1);
 		}
 		else
 		{
 			regulatorOff = false;
-			CpuState.CurrentVoltage = vidToIndex[vid];
+			ᆭ.ᆽ = vidToIndex[vid];
 		}
 	}
 
@@ -79,7 +79,7 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 
 		uint low = vid | ((uint) Multiplier) << 8;
 		uint high = 0;
-		if (!MsrAccess.TryPublish(0x199, low, high))
+		if (!ᇴ.TryPublish(0x199, low, high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!Y!ؑ", 50870231)));
 			controller.Shutdown();
@@ -110,32 +110,32 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 
 	public override void getCurrentPerformanceStateVista()
 	{
-		if (!MsrAccess.TryCopyState(0x198, ref CpuState.StateControlLow, ref CpuState.StateControlHigh))
+		if (!ᇴ.TryCopyState(0x198, ref ᆭ.ᇁ, ref ᆭ.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!k!ؑ", 1319496612)));
 			controller.Shutdown();
 		}
 
-		CpuState.CurrentMultiplier = 0;
-		for (int i = 0; i < CpuState.StateControlLow.Length; i++)
+		ᆭ.ᆾ = 0;
+		for (int i = 0; i < ᆭ.ᇁ.Length; i++)
 		{
-			byte vid = (byte) CpuState.StateControlLow[i];
-			CpuState.StateMultipliers[i] = (byte) (CpuState.StateControlLow[i] >> 8);
+			byte vid = (byte) ᆭ.ᇁ[i];
+			ᆭ.ᇀ[i] = (byte) (ᆭ.ᇁ[i] >> 8);
 			if (vid > 30)
 			{
 				regulatorOff = true;
-				CpuState.StateVoltages[i] = (byte) (VoltageStrings.Length - 1);
+				ᆭ.ᆿ[i] = (byte) (VoltageStrings.Length - 1);
 			}
 			else
 			{
 				regulatorOff = false;
-				CpuState.StateVoltages[i] = vidToIndex[vid];
+				ᆭ.ᆿ[i] = vidToIndex[vid];
 			}
 
-			if (CpuState.CurrentMultiplier < CpuState.StateMultipliers[i])
+			if (ᆭ.ᆾ < ᆭ.ᇀ[i])
 			{
-				CpuState.CurrentMultiplier = CpuState.StateMultipliers[i];
-				CpuState.CurrentVoltage = CpuState.StateVoltages[i];
+				ᆭ.ᆾ = ᆭ.ᇀ[i];
+				ᆭ.ᆽ = ᆭ.ᆿ[i];
 			}
 		}
 	}
@@ -154,11 +154,11 @@ internal sealed class Pentium4VoltageControl : ProcessorControl
 				vid = vidTable[vidTable.Length - 1];
 			}
 
-			CpuState.StateControlLow[i] = vid | ((uint) Multiplier[i]) << 8;
-			CpuState.StateControlHigh[i] = 0;
+			ᆭ.ᇁ[i] = vid | ((uint) Multiplier[i]) << 8;
+			ᆭ.ᇂ[i] = 0;
 		}
 
-		if (!MsrAccess.TryStoreState(0x199, CpuState.StateControlLow, CpuState.StateControlHigh))
+		if (!ᇴ.TryStoreState(0x199, ᆭ.ᇁ, ᆭ.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU%Z!ؑ", 1688506819)));
 			controller.Shutdown();

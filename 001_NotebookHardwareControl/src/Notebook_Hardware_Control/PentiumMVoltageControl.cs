@@ -23,6 +23,26 @@ namespace Notebook_Hardware_Control
 	
 	public abstract void setTargetPerformanceStateVista(byte[] Voltage, byte[] Multiplier);
 	
+	// The CPU state of ᆭ under the names ProcessorVoltageControl reads as base.X.
+	protected byte CurrentVoltage { get { return ᆭ.ᆽ; } set { ᆭ.ᆽ = value; } }
+	protected byte CurrentMultiplier { get { return ᆭ.ᆾ; } set { ᆭ.ᆾ = value; } }
+	protected byte MinMultiplier { get { return ᆭ.ᆹ; } set { ᆭ.ᆹ = value; } }
+	protected byte MaxMultiplier { get { return ᆭ.ᆺ; } set { ᆭ.ᆺ = value; } }
+	protected byte MinVoltage { get { return ᆭ.ᆻ; } set { ᆭ.ᆻ = value; } }
+	protected byte MaxVoltage { get { return ᆭ.ᆼ; } set { ᆭ.ᆼ = value; } }
+	protected uint BaseFrequency { get { return ᆭ.ᇅ; } set { ᆭ.ᇅ = value; } }
+	protected uint BusClock { get { return ᆭ.ᇆ; } set { ᆭ.ᇆ = value; } }
+	protected uint FsbClock { get { return ᆭ.ᇇ; } set { ᆭ.ᇇ = value; } }
+	protected uint MaxFrequency { get { return ᆭ.ᆱ; } }
+	protected string ProcessorName { get { return ᆭ.ᆳ; } set { ᆭ.ᆳ = value; } }
+	protected ᆭ.ᇠ Family { get { return ᆭ.ᇌ; } }
+	protected SystemInfo.CpuId Cpu { get { return SystemInfo.HardwareInfo; } }
+	protected byte[] CoreVoltages { get { return ᆭ.ᆿ; } }
+	protected byte[] CoreMultipliers { get { return ᆭ.ᇀ; } }
+	protected ref uint[] _registerLow { get { return ref ᆭ.ᇁ; } }
+	protected ref uint[] _registerHigh { get { return ref ᆭ.ᇂ; } }
+	protected void InitializeStates() { ᆭ._ᇓ(); }
+	
 	public static CpuPerformanceControl GetInstance()
 	{
 		if (null == _instance)
@@ -61,7 +81,7 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	#endregion
 	
 	#region Felder
-	private Ӗ _application = Ӗ.get_ؖ();
+	private Ӗ _application = Ӗ.Instance;
 	// Die Tabelle
 	private string[] _voltageTable = new string[] { "0.700V", "0.716V", "0.732V", "0.748V", "0.764V", "0.780V", "0.796V", "0.812V", "0.828V", "0.844V", "0.860V", "0.876V", "0.892V", "0.908V", "0.924V", "0.940V", "0.956V", "0.972V", "0.988V", "1.004V", "1.020V", "1.036V", "1.052V", "1.068V", "1.084V", "1.100V", "1.116V", "1.132V", "1.148V", "1.164V", "1.180V", "1.196V", "1.212V", "1.228V", "1.244V", "1.260V", "1.276V", "1.292V", "1.308V", "1.324V", "1.340V", "1.356V", "1.372V", "1.388V", "1.404V", "1.420V", "1.436V", "1.452V", "1.468V", "1.484V", "1.500V", "1.516V", "1.532V", "1.548V", "1.564V", "1.580V", "1.596V", "1.612V", "1.628V", "1.644V", "1.660V", "1.676V", "1.692V", "1.708V" };
 	

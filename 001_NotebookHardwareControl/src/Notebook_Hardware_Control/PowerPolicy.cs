@@ -33,7 +33,7 @@ namespace Notebook_Hardware_Control
             // An admin always uses the API directly, even when the write check fails. Otherwise
             // direct access is used only when the user can already write schemes, and the helper
             // is asked as a fallback.
-            if (AppHost.IsAdmin)
+            if (Ӗ.IsAdmin)
             {
                 directAccess = true;
                 return NativePowerApi.CanUserWritePwrScheme();
@@ -437,8 +437,8 @@ namespace Notebook_Hardware_Control
 
             // A failed read is treated as fatal: the error is shown and the process is killed, so
             // the false return is only reached if KillProcess returns.
-            AppHost.ShowStaticError("ERROR! -> Read Processor Policy failed!");
-            AppHost.KillProcess();
+            Ӗ.ShowStaticError("ERROR! -> Read Processor Policy failed!");
+            Ӗ.KillProcess();
             return false;
         }
         public static void ApplyProcessorPolicy(bool refreshScheme)
@@ -534,8 +534,8 @@ namespace Notebook_Hardware_Control
             }
             catch { }
 
-            AppHost.ShowStaticError("ERROR! -> Processor Policy change failed!");
-            AppHost.KillProcess();
+            Ӗ.ShowStaticError("ERROR! -> Processor Policy change failed!");
+            Ӗ.KillProcess();
         }
     }
 }

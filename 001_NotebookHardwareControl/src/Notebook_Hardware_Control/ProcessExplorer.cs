@@ -9,7 +9,7 @@ namespace Notebook_Hardware_Control
     using System.Runtime.InteropServices;
     using System.Management;
     using System.Windows.Forms;
-    using Interop;
+    using global::Interop;
 
     public class ProcessExplorer : Form
     {
@@ -39,15 +39,15 @@ namespace Notebook_Hardware_Control
         private Options3Ddetection parent;
         private int[] tind;
         private int[] eind;
-        private Garvetra main_garvetra = Garvetra.Instance;
+        private Ӗ main_garvetra = Ӗ.Instance;
         private ShellMethods.ShellFileInfo shfi = new ShellMethods.ShellFileInfo();
 
         public ProcessExplorer(Options3Ddetection _Options3Ddetection)
         {
             parent = _Options3Ddetection;
             this.InitializeComponent();
-            Icon = new Icon(Garvetra.ResourceType, "garvetra2.ico");
-            nE_xpm = new Bitmap(Garvetra.ResourceType, "nE.png");
+            Icon = new Icon(Ӗ.ResourceType, "garvetra2.ico");
+            nE_xpm = new Bitmap(Ӗ.ResourceType, "nE.png");
             this.ClientSize = this.treeListView1.Size;
             this.Left = Screen.PrimaryScreen.WorkingArea.X + this.Left;
             this.Top = Screen.PrimaryScreen.WorkingArea.Y + this.Top;
@@ -351,7 +351,7 @@ namespace Notebook_Hardware_Control
                         item.Collapse();
                     }
                 }
-                else if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.Vista) && (this.pd[index].ModuleName != null) && (this.pd[index].ModuleName.ToLowerInvariant() == "wininit.exe"))
+                else if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsVista) && (this.pd[index].ModuleName != null) && (this.pd[index].ModuleName.ToLowerInvariant() == "wininit.exe"))
                 {
                     backColor = Color.MistyRose;
                     if (list.Contains(num))
@@ -520,15 +520,15 @@ namespace Notebook_Hardware_Control
 
         private int check_cwiseq(int index)
         {
-            if ((Detection3D.ActiveProcessId != 0) && (Detection3D.ActiveProcessId == this.pd[index].ProcessId))
+            if ((ForegroundProcessMonitor.ActiveProcessId != 0) && (ForegroundProcessMonitor.ActiveProcessId == this.pd[index].ProcessId))
             {
                 return 1;
             }
             if (!Options3Ddetection.onlyActiveApp)
             {
-                for (int pos = 0; pos < Detection3D.ProcessIds.Count; pos++)
+                for (int pos = 0; pos < ForegroundProcessMonitor.TrackedProcessIds.Count; pos++)
                 {
-                    if (Detection3D.ProcessIds[pos] == this.pd[index].ProcessId)
+                    if (ForegroundProcessMonitor.TrackedProcessIds[pos] == this.pd[index].ProcessId)
                     {
                         return 2;
                     }
@@ -543,9 +543,9 @@ namespace Notebook_Hardware_Control
             IntPtr result = ShellMethods.SHGetFileInfo(path, 0u, ref this.shfi, (uint) Marshal.SizeOf(this.shfi), SHGFI_ICON | SHGFI_SMALLICON);
             if (result != IntPtr.Zero)
             {
-                Icon icon = System.Drawing.Icon.FromHandle(this.shfi.hIcon);
+                Icon icon = System.Drawing.Icon.FromHandle(this.shfi.IconHandle);
                 image = icon.ToBitmap();
-                NativeMethods.DestroyIcon(this.shfi.hIcon);
+                NativeMethods.DestroyIcon(this.shfi.IconHandle);
             }
             return image;
         }
@@ -562,7 +562,7 @@ namespace Notebook_Hardware_Control
             {
                 return;
             }
-            if (Garvetra.IsActive)
+            if (Ӗ.IsActive)
             {
                 ServiceClient.Connection.KillProcess(this.processes[index].Id);
             }
@@ -605,10 +605,10 @@ namespace Notebook_Hardware_Control
                 return;
             }
             int index = (int) selected[0].Tag;
-            ProcessInfoWindow window = null;
+            ProcessProperties window = null;
             try
             {
-                window = new ProcessInfoWindow(this.pd[index], this.processes[index]);
+                window = new ProcessProperties(this.pd[index], this.processes[index]);
                 window.ShowDialog();
             }
             catch

@@ -68,7 +68,7 @@ namespace Notebook_Hardware_Control
             return null;
         }
 
-        private MainForm mainForm = MainForm.Instance;
+        private Ӗ mainForm = Ӗ.Instance;
 
         public delegate void ClearHandler2();
 
@@ -99,7 +99,7 @@ namespace Notebook_Hardware_Control
         public RegistrationForm()
         {
             this.InitializeComponent();
-            base.Icon = new Icon(MainForm.ResourceType, "Untitled.ico");
+            base.Icon = new Icon(Ӗ.ResourceType, "Untitled.ico");
         }
 
         protected override void Dispose(bool disposing)
@@ -494,7 +494,7 @@ namespace Notebook_Hardware_Control
                 data[index] = data[data.Length - 2];
                 data[index + 1] = data[data.Length - 1];
                 ushort stored = (ushort) (low | (high << 8));
-                ushort computed = ByteCodec.ComputeSerialChecksum(ref data, data.Length - 2);
+                ushort computed = AlertHelper.ComputeSerialChecksum(ref data, data.Length - 2);
                 if (stored == computed)
                 {
                     valid = true;

@@ -65,7 +65,7 @@ namespace Notebook_Hardware_Control
         private float baselineY;
         private ushort logCounter;
         private bool stopRequested;
-        private MainController controller = MainController.GetInstance();
+        private Ӗ controller = Ӗ.Instance;
         private Pen gridPen = new Pen(Color.FromArgb(200, 255, 255, 255), 1.0f);
         private Pen gridShadowPen = new Pen(Color.FromArgb(50, 0, 0, 0), 1.0f);
         private SolidBrush shadowBrush = new SolidBrush(Color.FromArgb(60, 0, 0, 0));
@@ -79,12 +79,12 @@ namespace Notebook_Hardware_Control
 
         public static void InitializeChannels()
         {
-            if (CpuInfo.ClockMonitoringSupported)
+            if (ᆭ.ClockMonitoringSupported)
             {
                 Channels[0].Enabled = true;
             }
             Channels[1].Enabled = true;
-            if (CpuInfo.VoltageControl != VoltageControlType.None)
+            if (ᆭ.ᇌ != ᆭ.ᇠ.None)
             {
                 Channels[2].Enabled = true;
             }
@@ -111,7 +111,7 @@ namespace Notebook_Hardware_Control
 			});
             Channels[0].FileName = "_cpu_clock.csv";
             Channels[0].MinValue = 0f;
-            Channels[0].CurrentValue = (float)CpuInfo.MaxClock;
+            Channels[0].CurrentValue = (float)ᆭ.ᆱ;
             Channels[0].Color = Color.FromArgb(ColorAlpha, 102, 102, 255);
             Channels[1].Label = "CPU Load: ";
             Channels[1].Unit = "%";
@@ -163,7 +163,7 @@ namespace Notebook_Hardware_Control
             Channels[4].Color = Color.FromArgb(ColorAlpha, 102, 153, 51);
             Channels[4].IsReversed = true;
             Channels[5].Label = "CPU Temperature: ";
-            if (UserSettings.useFahrenheit)
+            if (Ӡ.useFahrenheit)
             {
                 Channels[5].Unit = "°F";
             }
@@ -187,7 +187,7 @@ namespace Notebook_Hardware_Control
             }
             Channels[5].Color = Color.FromArgb(ColorAlpha, 255, 102, 255);
             Channels[6].Label = "HD Temperature: ";
-            if (UserSettings.useFahrenheit)
+            if (Ӡ.useFahrenheit)
             {
                 Channels[6].Unit = "°F";
             }
@@ -298,7 +298,7 @@ namespace Notebook_Hardware_Control
             ApplyThreadPriority();
             if (ShowDesktopLayer)
             {
-                if (OsDetector.CurrentOsVersion < OsVersion.Vista)
+                if (OsDetector.CurrentOsVersion < OsDetector.WindowsVersion.WindowsVista)
                 {
                     if (KeepOnTop)
                     {
@@ -316,11 +316,11 @@ namespace Notebook_Hardware_Control
             {
                 if (Channels[2].MinValue == 0.7f)
                 {
-                    Channels[2].MinValue = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuInfo.MinVid);
+                    Channels[2].MinValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆻ);
                 }
                 if (Channels[2].CurrentValue == 2f)
                 {
-                    Channels[2].CurrentValue = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuInfo.MaxVid);
+                    Channels[2].CurrentValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆼ);
                 }
             }
         }
@@ -359,7 +359,7 @@ namespace Notebook_Hardware_Control
                 {
                     continue;
                 }
-                Image icon = new Bitmap(MainController.ResourceType, Channels[i].Key);
+                Image icon = new Bitmap(Ӗ.ResourceType, Channels[i].Key);
                 graphics.DrawImage(icon, (cursorX + GraphWidth - icon.Width) / 2f, cursorY);
                 DrawGridLine(cursorX + GraphWidth, cursorY, cursorX + GraphWidth, cursorY + GraphHeight);
                 DrawShadowText(ConvertTemperature(Channels[i].CurrentValue, i) + Channels[i].Unit, scaleFont, textBrush, cursorX + GraphWidth + TextGap, cursorY, defaultFormat);
@@ -466,7 +466,7 @@ namespace Notebook_Hardware_Control
         }
         private static float ConvertTemperature(float value, int channel)
         {
-            if (UserSettings.useFahrenheit)
+            if (Ӡ.useFahrenheit)
             {
                 switch (channel)
                 {
@@ -490,7 +490,7 @@ namespace Notebook_Hardware_Control
             if (ShowDesktopLayer)
             {
                 cursorY += 12.5f;
-                Image image = new Bitmap(MainController.ResourceType, "mainfree.jpg");
+                Image image = new Bitmap(Ӗ.ResourceType, "mainfree.jpg");
                 graphics.DrawImage(image, cursorX, cursorY);
                 DrawShadowText(LoggingEnabledText, labelFont, highlightBrush, cursorX + image.Width + TextGap, cursorY - 1f, defaultFormat);
                 DrawShadowText("\n" + LogSizeText + GetLogSize(), labelFont, textBrush, cursorX + image.Width + TextGap, cursorY, defaultFormat);
@@ -501,15 +501,15 @@ namespace Notebook_Hardware_Control
         {
             try
             {
-                if (!Directory.Exists(MainController.AppDirectory + LogFolder))
+                if (!Directory.Exists(Ӗ.AppDirectory + LogFolder))
                 {
-                    Directory.CreateDirectory(MainController.AppDirectory + LogFolder);
+                    Directory.CreateDirectory(Ӗ.AppDirectory + LogFolder);
                 }
                 if (!Channels[channel].HasIcon)
                 {
                     return;
                 }
-                using (StreamWriter writer = new StreamWriter(MainController.AppDirectory + LogFolder + DateTime.Now.ToShortDateString() + Channels[channel].FileName, true))
+                using (StreamWriter writer = new StreamWriter(Ӗ.AppDirectory + LogFolder + DateTime.Now.ToShortDateString() + Channels[channel].FileName, true))
                 {
                     writer.WriteLine(string.Format("{0:D2}", DateTime.Now.Hour) + ":" + string.Format("{0:D2}", DateTime.Now.Minute) + ":" + string.Format("{0:D2}", DateTime.Now.Second) + ";" + samples[channel, sampleIndex]);
                 }
@@ -517,7 +517,7 @@ namespace Notebook_Hardware_Control
                 {
                     try
                     {
-                        DirectoryInfo directoryInfo = new DirectoryInfo(MainController.AppDirectory + LogFolder);
+                        DirectoryInfo directoryInfo = new DirectoryInfo(Ӗ.AppDirectory + LogFolder);
                         FileInfo[] files = directoryInfo.GetFiles("*.*");
                         if (files != null)
                         {
@@ -531,7 +531,7 @@ namespace Notebook_Hardware_Control
                                         DateTime dateTime = DateTime.Parse(s).AddDays(10.0);
                                         if (dateTime < DateTime.Now)
                                         {
-                                            File.Delete(MainController.AppDirectory + LogFolder + files[num].Name);
+                                            File.Delete(Ӗ.AppDirectory + LogFolder + files[num].Name);
                                         }
                                     }
                                     catch
@@ -562,7 +562,7 @@ namespace Notebook_Hardware_Control
                 {
                     if (Channels[i].HasIcon)
                     {
-                        FileInfo fileInfo = new FileInfo(MainController.AppDirectory + LogFolder + text + Channels[i].FileName);
+                        FileInfo fileInfo = new FileInfo(Ӗ.AppDirectory + LogFolder + text + Channels[i].FileName);
                         num += fileInfo.Length;
                     }
                 }
@@ -576,7 +576,7 @@ namespace Notebook_Hardware_Control
         {
             if (Channels[0].HasIcon)
             {
-                samples[0, sampleIndex] = (float)CpuInfo.CurrentClock;
+                samples[0, sampleIndex] = (float)ᆭ.ᆯ;
                 if (!(Channels[0].CurrentValue >= samples[0, sampleIndex]) && samples[0, sampleIndex] <= 100000f)
                 {
                     uint tens = (uint)samples[0, sampleIndex] / 10u;
@@ -594,7 +594,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[1].HasIcon)
             {
-                samples[1, sampleIndex] = MainController.CpuLoad;
+                samples[1, sampleIndex] = Ӗ.CpuLoad;
             }
             else
             {
@@ -602,7 +602,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[2].HasIcon)
             {
-                samples[2, sampleIndex] = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuInfo.CurrentVid);
+                samples[2, sampleIndex] = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆽ);
                 if (!(Channels[2].CurrentValue >= samples[2, sampleIndex]))
                 {
                     Channels[2].CurrentValue = samples[2, sampleIndex];
@@ -708,7 +708,7 @@ namespace Notebook_Hardware_Control
                     }
                     if (ShowDesktopLayer)
                     {
-                        overlayForm.SetBitmap(canvas, byte.MaxValue);
+                        overlayForm.ᑩ(canvas, byte.MaxValue);
                     }
                     sampleIndex++;
                     if (sampleIndex >= GraphWidth)

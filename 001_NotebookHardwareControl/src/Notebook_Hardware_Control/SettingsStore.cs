@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
             try
             {
                 xmldoc.Load(_filepath);
-                if (xmldoc.DocumentElement.Name != string.Intern(global::StringTable.StringUnpacker.Unpack("", 1813334356)))
+                if (xmldoc.DocumentElement.Name != string.Intern(global::Literals.StringUnpacker.Unpack("", 1813334356)))
                 {
                     xmldoc.RemoveAll();
                     CreateNewXML();
@@ -63,7 +63,7 @@ namespace Notebook_Hardware_Control
                 {
                     if (i >= 100)
                     {
-                        Diag.ShowStaticError("Problem with saving the XML configuration file settings.xml\n" + excep.Message);
+                        Ӗ.ShowStaticError("Problem with saving the XML configuration file settings.xml\n" + excep.Message);
                         return;
                     }
                     System.Threading.Thread.Sleep(10);
@@ -176,7 +176,7 @@ namespace Notebook_Hardware_Control
         public static bool GetBool(string section, string element, bool defaultValue)
         {
             string value = GetString(section, element, "");
-            if (value == string.Intern(global::StringTable.StringUnpacker.Unpack("", 1782217290)))
+            if (value == string.Intern(global::Literals.StringUnpacker.Unpack("", 1782217290)))
                 return true;
             if (value == "0")
                 return false;
@@ -336,7 +336,7 @@ namespace Notebook_Hardware_Control
         public static void SetBool(string section, string element, bool value)
         {
             if (value)
-                SetString(section, element, string.Intern(global::StringTable.StringUnpacker.Unpack("", 1766019825)));
+                SetString(section, element, string.Intern(global::Literals.StringUnpacker.Unpack("", 1766019825)));
             else
                 SetString(section, element, "0");
         }
@@ -393,7 +393,7 @@ namespace Notebook_Hardware_Control
         public static bool GetBool(string section, string subSection, string element, bool defaultValue)
         {
             string value = GetString(section + '/' + subSection, element, "");
-            if (value == string.Intern(global::StringTable.StringUnpacker.Unpack("", 327965603)))
+            if (value == string.Intern(global::Literals.StringUnpacker.Unpack("", 327965603)))
                 return true;
             if (value == "0")
                 return false;
@@ -405,7 +405,7 @@ namespace Notebook_Hardware_Control
         public static void SetBool(string section, string subSection, string element, bool value)
         {
             if (value)
-                SetString(section, subSection, element, string.Intern(global::StringTable.StringUnpacker.Unpack("", 583909836)));
+                SetString(section, subSection, element, string.Intern(global::Literals.StringUnpacker.Unpack("", 583909836)));
             else
                 SetString(section, subSection, element, "0");
         }
@@ -435,7 +435,7 @@ namespace Notebook_Hardware_Control
         public static bool GetBool(string section, string subSection, string category, string item, string element, bool defaultValue)
         {
             string value = GetString(section + '/' + subSection + '/' + category + '/' + item, element, "");
-            if (value == string.Intern(global::StringTable.StringUnpacker.Unpack("", 852314261)))
+            if (value == string.Intern(global::Literals.StringUnpacker.Unpack("", 852314261)))
                 return true;
             if (value == "0")
                 return false;
@@ -472,7 +472,7 @@ namespace Notebook_Hardware_Control
         public static void SetBool(string section, string subSection, string category, string item, string element, bool value)
         {
             if (value)
-                SetString(section, subSection, category, item, element, string.Intern(global::StringTable.StringUnpacker.Unpack("", 685820481)));
+                SetString(section, subSection, category, item, element, string.Intern(global::Literals.StringUnpacker.Unpack("", 685820481)));
             else
                 SetString(section, subSection, category, item, element, "0");
         }

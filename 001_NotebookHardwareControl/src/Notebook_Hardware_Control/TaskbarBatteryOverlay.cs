@@ -65,7 +65,7 @@ namespace Notebook_Hardware_Control
                 IsRunning = true;
                 mLastPercent = -1;
                 mLastLevel = -1;
-                IsSingleLayout = OsDetector.IsAtLeast(OsDetector.WindowsVersion.Vista);
+                IsSingleLayout = OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsVista);
 
                 topimg = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 980813808)));
                 levelMarker = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1172041506)));
@@ -296,13 +296,13 @@ namespace Notebook_Hardware_Control
                 }
 
                 string text = "Battery Status: " + Ӗ.Placeholders.PlaceholderA
-                    + "\nBattery Charge: " + Ӗ.Placeholders.ר + Ӗ.Placeholders.PlaceholderC
-                    + "\nBattery Life Time: " + Ӗ.Placeholders.ת
+                    + "\nBattery Charge: " + Ӗ.Placeholders.PlaceholderB + Ӗ.Placeholders.PlaceholderC
+                    + "\nBattery Life Time: " + Ӗ.Placeholders.PlaceholderD
                     + "\nAC Line Status: " + Ӗ.Placeholders.PlaceholderE;
 
                 int offset = isHorizontal ? -13 : 2;
                 int icon = 1;
-                if (ӓ.pendingByteValue == 1 || ӓ.pendingByteValue == 2)
+                if (BatterySettingsForm.pendingByteValue == 1 || BatterySettingsForm.pendingByteValue == 2)
                 {
                     icon = 2;
                 }
@@ -352,21 +352,21 @@ namespace Notebook_Hardware_Control
                     }
                 }
 
-                if (ӓ.tbLifeTimeChecked && mLastTime != BatteryMonitor.CurrentStatus.ת)
+                if (BatterySettingsForm.tbLifeTimeChecked && mLastTime != BatteryMonitor.CurrentStatus.ת)
                 {
                     mLastTime = BatteryMonitor.CurrentStatus.ת;
                     force = true;
                 }
 
-                if (ӓ.tbChargeChecked && mLastPercent != BatteryMonitor.CurrentStatus.Ꮐ)
+                if (BatterySettingsForm.tbChargeChecked && mLastPercent != BatteryMonitor.CurrentStatus.Ꮐ)
                 {
                     mLastPercent = BatteryMonitor.CurrentStatus.Ꮐ;
                     force = true;
                 }
 
-                if (ӓ.pendingByteValue != mLastState || BatteryMonitor.NeedsRefresh != mLastFlag)
+                if (BatterySettingsForm.pendingByteValue != mLastState || BatteryMonitor.NeedsRefresh != mLastFlag)
                 {
-                    mLastState = ӓ.pendingByteValue;
+                    mLastState = BatterySettingsForm.pendingByteValue;
                     mLastFlag = BatteryMonitor.NeedsRefresh;
                     force = true;
                 }
@@ -399,7 +399,7 @@ namespace Notebook_Hardware_Control
                     graphics.DrawImage(emptySegment, i + BarLeft + MarkerWidth, 0);
                 }
 
-                if (ӓ.auxByteValue == 5 || ӓ.auxByteValue == 1)
+                if (BatterySettingsForm.auxByteValue == 5 || BatterySettingsForm.auxByteValue == 1)
                 {
                     graphics.DrawImage(alertIcon, 0, 0);
                 }
@@ -407,12 +407,12 @@ namespace Notebook_Hardware_Control
                 {
                     graphics.DrawImage(idleIcon, 0, 0);
                 }
-                else if (ӓ.pendingByteValue == 3 || ӓ.pendingByteValue == 4)
+                else if (BatterySettingsForm.pendingByteValue == 3 || BatterySettingsForm.pendingByteValue == 4)
                 {
                     graphics.DrawImage(chargingIcon, 0, 0);
                 }
 
-                if (ӓ.tbChargeChecked)
+                if (BatterySettingsForm.tbChargeChecked)
                 {
                     if (BatteryMonitor.CurrentStatus.Ꮐ <= 100)
                     {
@@ -436,7 +436,7 @@ namespace Notebook_Hardware_Control
                         }
                     }
                 }
-                else if (ӓ.tbLifeTimeChecked && BatteryMonitor.CurrentStatus.ת != uint.MaxValue)
+                else if (BatterySettingsForm.tbLifeTimeChecked && BatteryMonitor.CurrentStatus.ת != uint.MaxValue)
                 {
                     uint totalMinutes = BatteryMonitor.CurrentStatus.ת / 60u;
                     uint minutes = totalMinutes % 60u;
@@ -457,12 +457,12 @@ namespace Notebook_Hardware_Control
                         overlayForm = new OverlayForm(topimg.Width, topimg.Height);
                         Interop.NativeMethods.SetParent(overlayForm.Handle, TaskbarHandle);
                         overlayForm.BringToFront();
-                        overlayForm.set_ᑣ(canvas);
+                        overlayForm.ᑣ = canvas;
                         overlayForm.Visible = true;
                     }
                     else
                     {
-                        overlayForm.set_ᑣ(canvas);
+                        overlayForm.ᑣ = canvas;
                     }
                 }
                 else

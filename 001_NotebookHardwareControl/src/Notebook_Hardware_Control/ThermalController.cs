@@ -26,7 +26,7 @@ namespace Notebook_Hardware_Control
         public static bool InitializeCoreZones()
         {
             bool found = false;
-            Acpi.AcpiObject[] objects = FindObjects(new uint[] { ThermalKeys.SampleSeedA });
+            HardwareAccess.Entry[] objects = FindObjects(new uint[] { ThermalKeys.SampleSeedA });
             if ((objects != null) && (objects.Length > 0))
             {
                 objects = AppendChildren(objects);
@@ -58,15 +58,15 @@ namespace Notebook_Hardware_Control
             {
                 for (int zone = 0; zone < objects.Length; zone++)
                 {
-                    Zones[zone].Status = objects[zone].Handle;
-                    Zones[zone].Label = ThermalKeys.DecodeFourCc(objects[zone].NameCode);
+                    Zones[zone].Status = objects[zone].Value;
+                    Zones[zone].Label = ThermalKeys.DecodeFourCc(objects[zone].Key);
                     Zones[zone].Settings = new ThermalController.ThermalSettings();
-                    Acpi.AcpiNode[] nodes = Acpi.GetNodes(Zones[zone].Status);
-                    if (nodes[0].ChildHandle == 0u)
+                    HardwareAccess.DeviceInfo[] nodes = HardwareAccess.GetDeviceInfo(Zones[zone].Status);
+                    if (nodes[0].Value03 == 0u)
                     {
                         continue;
                     }
-                    Acpi.AcpiObject[] methods = Acpi.Enumerate(nodes[0].ChildHandle, 0u, true, 524288u, 0);
+                    HardwareAccess.Entry[] methods = HardwareAccess.GetEntries(nodes[0].Value03, 0u, true, 524288u, 0);
                     if (methods == null)
                     {
                         continue;
@@ -75,8 +75,8 @@ namespace Notebook_Hardware_Control
                     uint zoneHandle = Zones[zone].Status;
                     for (int method = 0; method < methods.Length; method++)
                     {
-                        uint handle = methods[method].Handle;
-                        switch (methods[method].NameCode)
+                        uint handle = methods[method].Value;
+                        switch (methods[method].Key)
                         {
                             case ThermalKeys.ActiveCoolingKey:
                                 settings.ActiveCoolingData.Status = ReadSetting(ref settings.ActiveCoolingData.Value, settings.ActiveCoolingData.Key, handle, zoneHandle);
@@ -219,40 +219,40 @@ namespace Notebook_Hardware_Control
             CurrentCoreIndex = 0;
         }
 
-        private static Acpi.AcpiObject[] FindObjects(uint[] path)
+        private static HardwareAccess.Entry[] FindObjects(uint[] path)
         {
             bool partialMatch = false;
             uint depth = 0u;
             bool found = false;
             uint handle = 0u;
-            bool success = Acpi.FindPath(path, ref partialMatch, ref depth, ref found, ref handle);
+            bool success = HardwareAccess.QueryStatus(path, ref partialMatch, ref depth, ref found, ref handle);
             if (success == false || !found)
             {
                 return null;
             }
-            Acpi.AcpiNode[] nodes = Acpi.GetNodes(handle);
+            HardwareAccess.DeviceInfo[] nodes = HardwareAccess.GetDeviceInfo(handle);
             if (nodes == null)
             {
                 return null;
             }
-            if (nodes[0].ChildHandle != 0u)
+            if (nodes[0].Value03 != 0u)
             {
-                return Acpi.Enumerate(nodes[0].ChildHandle, 0u, true, 851968u, 0);
+                return HardwareAccess.GetEntries(nodes[0].Value03, 0u, true, 851968u, 0);
             }
             return null;
         }
 
-        private static Acpi.AcpiObject[] AppendChildren(Acpi.AcpiObject[] objects)
+        private static HardwareAccess.Entry[] AppendChildren(HardwareAccess.Entry[] objects)
         {
             int count = objects.Length;
             for (int index = 0; index < count; index++)
             {
-                Acpi.AcpiNode[] nodes = Acpi.GetNodes(objects[index].Handle);
-                if (nodes[0].ChildHandle == 0u)
+                HardwareAccess.DeviceInfo[] nodes = HardwareAccess.GetDeviceInfo(objects[index].Value);
+                if (nodes[0].Value03 == 0u)
                 {
                     continue;
                 }
-                Acpi.AcpiObject[] children = Acpi.Enumerate(nodes[0].ChildHandle, 0u, true, 851968u, 0);
+                HardwareAccess.Entry[] children = HardwareAccess.GetEntries(nodes[0].Value03, 0u, true, 851968u, 0);
                 if (children == null)
                 {
                     continue;
@@ -262,7 +262,7 @@ namespace Notebook_Hardware_Control
                     continue;
                 }
                 children = AppendChildren(children);
-                Acpi.AcpiObject[] merged = new Acpi.AcpiObject[objects.Length + children.Length];
+                HardwareAccess.Entry[] merged = new HardwareAccess.Entry[objects.Length + children.Length];
                 for (int position = 0; position < objects.Length; position++)
                 {
                     merged[position] = objects[position];
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
 
         private static uint ReadSetting(ref int value, uint key, uint handle, uint zoneHandle)
         {
-            return (Acpi.TryReadFlag(key, zoneHandle, ref value)) ? handle : 0u;
+            return (HardwareAccess.TryReadFlag(key, zoneHandle, ref value)) ? handle : 0u;
         }
 
         public static void RefreshTemperatures()
@@ -320,7 +320,7 @@ namespace Notebook_Hardware_Control
 
             if (Zones[zone].Status != 0)
             {
-                if (Acpi.TryReadFlag(Zones[zone].Settings.ActualTemperatureData.Key, Zones[zone].Status, ref Zones[zone].Settings.ActualTemperatureData.Value))
+                if (HardwareAccess.TryReadFlag(Zones[zone].Settings.ActualTemperatureData.Key, Zones[zone].Status, ref Zones[zone].Settings.ActualTemperatureData.Value))
                 {
                     return DeciKelvinToCelsius(Zones[zone].Settings.ActualTemperatureData.Value);
                 }

@@ -234,7 +234,7 @@ namespace Notebook_Hardware_Control
                 return;
             }
 
-            AlertHelper.bak();
+            AlertHelper.UpdateMemoryStatus();
             // Multiplying before dividing keeps integer precision: 2 GiB free of 8 GiB gives 25.
             ulong physicalPercent = AlertHelper.MemoryStatus.ן * 100ul / AlertHelper.MemoryStatus.מ;
             gpuClockLabel.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ן) + " (" + physicalPercent + "%)";

@@ -502,14 +502,14 @@ namespace Notebook_Hardware_Control
 
 			// The icon is hidden unless both flags are set. The battery status is still read and
 			// shown above first.
-			if (!ӓ.extraFlagOne || !ӓ.extraFlagThree)
+			if (!BatterySettingsForm.extraFlagOne || !BatterySettingsForm.extraFlagThree)
 			{
 				BatteryTrayIcon.Visible = false;
 				return;
 			}
 
 			// When NeedsRefresh is true the icon shows only if stIconOnAcChecked is set.
-			if (BatteryMonitor.NeedsRefresh && !ӓ.stIconOnAcChecked)
+			if (BatteryMonitor.NeedsRefresh && !BatterySettingsForm.stIconOnAcChecked)
 			{
 				BatteryTrayIcon.Visible = false;
 				return;

@@ -79,14 +79,14 @@ namespace Notebook_Hardware_Control {
 					try {
 						Process process = Process.GetProcessById(processId);
 						if (process != null) {
-							if (ProcessFilterSettings.processListChanged) {
+							if (Options3Ddetection.processListChanged) {
 								matched = false;
 								text = process.MainModule.ModuleName;
-								for (int i = 0; i < ProcessFilterSettings.processNames.Count; i++) {
-									if (ProcessFilterSettings.processNames[i] != text) continue;
+								for (int i = 0; i < Options3Ddetection.processNames.Count; i++) {
+									if (Options3Ddetection.processNames[i] != text) continue;
 									// With a non-empty description, a name match is enough. With
 									// an empty one, the product name must also equal it.
-									if (ProcessFilterSettings.processDescriptions[i] != "") {
+									if (Options3Ddetection.processDescriptions[i] != "") {
 										matched = true;
 										break;
 									}
@@ -96,13 +96,13 @@ namespace Notebook_Hardware_Control {
 									} catch { }
 									// If the version info cannot be read, productName stays null
 									// and this entry does not match.
-									if (productName != ProcessFilterSettings.processDescriptions[i]) continue;
+									if (productName != Options3Ddetection.processDescriptions[i]) continue;
 									matched = true;
 									break;
 								}
 							}
 							if (matched) {
-								if (ProcessFilterSettings.filterOutProcesses) {
+								if (Options3Ddetection.filterOutProcesses) {
 									flag = false;
 								} else {
 									flag = true;
@@ -113,12 +113,12 @@ namespace Notebook_Hardware_Control {
 									// Module names are lowercased here, so hookedModules entries
 									// must be stored in lower case to match.
 									text = processModuleCollection[j].ModuleName.ToLowerInvariant();
-									for (int k = 0; k < ProcessFilterSettings.hookedModules.Count; k++) {
-										if (ProcessFilterSettings.hookedModules[k] != text) continue;
+									for (int k = 0; k < Options3Ddetection.hookedModules.Count; k++) {
+										if (Options3Ddetection.hookedModules[k] != text) continue;
 										// Each process id is added only once. Tracked processes
 										// can keep the state active after another window takes the
 										// foreground.
-										if (!ProcessFilterSettings.onlyActiveApp && !TrackedProcessIds.Contains(process.Id))
+										if (!Options3Ddetection.onlyActiveApp && !TrackedProcessIds.Contains(process.Id))
 											TrackedProcessIds.Add(process.Id);
 										ActiveProcessId = processId;
 										flag = true;
@@ -132,7 +132,7 @@ namespace Notebook_Hardware_Control {
 			}
 			// When the foreground process did not set the flag, ids whose process can no longer be
 			// opened are dropped from the tracked list.
-			if (!flag && !ProcessFilterSettings.onlyActiveApp && TrackedProcessIds.Count > 0) {
+			if (!flag && !Options3Ddetection.onlyActiveApp && TrackedProcessIds.Count > 0) {
 				int removed = 0;
 				for (int i = 0; i < TrackedProcessIds.Count; i++) {
 					Process process = null;

@@ -49,7 +49,7 @@ namespace Notebook_Hardware_Control
       SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].ယ);
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.set_ຶ(driveIndex, BatteryMonitor.NeedsRefresh);
+      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.NeedsRefresh);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -97,7 +97,7 @@ namespace Notebook_Hardware_Control
       }
 
       DiskPowerControl.VerboseLogging = true;
-      bool applied = ٮ.set_ື(value, driveIndex);
+      bool applied = ٮ.SetAcousticLevel(value, driveIndex);
       DiskPowerControl.VerboseLogging = false;
 
       if (applied)
@@ -163,7 +163,7 @@ namespace Notebook_Hardware_Control
 
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.set_ຶ(driveIndex, BatteryMonitor.NeedsRefresh);
+      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.NeedsRefresh);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -383,7 +383,7 @@ namespace Notebook_Hardware_Control
 
     private void OpenAdvancedDialog()
     {
-      ٯ = new ӛ();
+      ٯ = new SmartForm();
       DialogOpen = true;
       ٯ.ShowDialog(this);
       DialogOpen = false;

@@ -18,9 +18,9 @@ namespace Notebook_Hardware_Control
             if (instance == null)
             {
                 bool useSystemTimes = false;
-                if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsXP))
+                if (OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsXp))
                 {
-                    if (OsDetector.CurrentOsVersion == OsDetector.WindowsVersion.WindowsXP)
+                    if (OsDetector.CurrentOsVersion == OsDetector.WindowsVersion.WindowsXp)
                     {
                         if (System.Environment.OSVersion.ServicePack != "")
                         {

@@ -110,7 +110,7 @@ namespace Notebook_Hardware_Control
                             caption += "Dynamic switching";
                             break;
                     }
-                    overlayBitmap = new Bitmap(Ӗ.ResourceType, string.Intern(global::StringTable.StringUnpacker.Unpack("", 804210723)) + fileName);
+                    overlayBitmap = new Bitmap(Ӗ.ResourceType, string.Intern(global::Literals.StringUnpacker.Unpack("", 804210723)) + fileName);
                 }
 
                 if (mode != 5)

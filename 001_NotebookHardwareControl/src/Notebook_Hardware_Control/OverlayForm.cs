@@ -1,0 +1,40 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Notebook_Hardware_Control
+{
+    /// <summary>
+    /// The battery gauge window that TaskbarBatteryOverlay places in the taskbar in the single layout.
+    /// </summary>
+    public class OverlayForm : FormBase
+    {
+        public OverlayForm(int formWidth, int formHeight)
+        {
+            ShowInTaskbar = false;
+            StartPosition = FormStartPosition.Manual;
+            MinimizeBox = false;
+            MaximizeBox = false;
+            ControlBox = false;
+            Width = formWidth;
+            Height = formHeight;
+        }
+
+        /// <summary>
+        /// The gauge bitmap, shown opaque.
+        /// </summary>
+        public Bitmap ᑣ
+        {
+            set { ᑩ(value, 255); }
+        }
+
+        /// <summary>
+        /// Brings the gauge back in front after the taskbar's rebar (at rebarRect) was moved or redrawn.
+        /// </summary>
+        public void ᑥ(Interop.NativeMethods.NativeRect rebarRect)
+        {
+            BringToFront();
+            Invalidate();
+        }
+    }
+}
