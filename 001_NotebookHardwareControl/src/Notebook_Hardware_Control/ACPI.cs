@@ -451,9 +451,9 @@ namespace Notebook_Hardware_Control
                     {
                         if (ThermalController.Zones[zone].Label == Devices[index].DeviceName)
                         {
-                            ThermalController.Zones[zone].Settings.ActualTemperatureData.IsAcpiSource = true;
+                            ThermalController.Zones[zone].Settings.ActualTemperatureData.UseProfile = true;
                             ThermalController.Zones[zone].Settings.ActualTemperatureData.DeviceIndex = index;
-                            ThermalController.Zones[zone].Settings.ActualTemperatureData.ValueIndex = child;
+                            ThermalController.Zones[zone].Settings.ActualTemperatureData.SensorIndex = child;
                             found = true;
                             break;
                         }
@@ -467,9 +467,9 @@ namespace Notebook_Hardware_Control
                         ThermalController.Zones = new ThermalController.ThermalZone[1];
                         ThermalController.Zones[0].Settings = new ThermalController.ThermalSettings();
                         ThermalController.Zones[0].Label = Devices[index].DeviceName;
-                        ThermalController.Zones[0].Settings.ActualTemperatureData.IsAcpiSource = true;
+                        ThermalController.Zones[0].Settings.ActualTemperatureData.UseProfile = true;
                         ThermalController.Zones[0].Settings.ActualTemperatureData.DeviceIndex = index;
-                        ThermalController.Zones[0].Settings.ActualTemperatureData.ValueIndex = child;
+                        ThermalController.Zones[0].Settings.ActualTemperatureData.SensorIndex = child;
                     }
                     else
                     {
@@ -482,9 +482,9 @@ namespace Notebook_Hardware_Control
                         int last = ThermalController.Zones.Length - 1;
                         ThermalController.Zones[last].Settings = new ThermalController.ThermalSettings();
                         ThermalController.Zones[last].Label = Devices[index].DeviceName;
-                        ThermalController.Zones[last].Settings.ActualTemperatureData.IsAcpiSource = true;
+                        ThermalController.Zones[last].Settings.ActualTemperatureData.UseProfile = true;
                         ThermalController.Zones[last].Settings.ActualTemperatureData.DeviceIndex = index;
-                        ThermalController.Zones[last].Settings.ActualTemperatureData.ValueIndex = child;
+                        ThermalController.Zones[last].Settings.ActualTemperatureData.SensorIndex = child;
                     }
                 }
                 ThermalController.BuildCoreMap();
@@ -1325,7 +1325,7 @@ namespace Notebook_Hardware_Control
                     powerState = 1;
                     return SetLevel(AcLevel);
                 }
-                if (BatteryMonitor.CurrentStatus.ChargePercent > 66)
+                if (BatteryMonitor.CurrentStatus.Percent > 66)
                 {
                     if (powerState == 2)
                     {
@@ -1334,7 +1334,7 @@ namespace Notebook_Hardware_Control
                     powerState = 2;
                     return SetLevel(BatteryLevel);
                 }
-                if (BatteryMonitor.CurrentStatus.ChargePercent <= 33)
+                if (BatteryMonitor.CurrentStatus.Percent <= 33)
                 {
                     if (powerState == 4)
                     {

@@ -543,13 +543,13 @@ namespace Notebook_Hardware_Control
     {
       switch (level)
       {
-          case PowerModeController.PowerLevel.Balanced:
+          case PowerModeController.PowerLevel.LevelTwo:
               label.Text = "Balanced";
               break;
-          case PowerModeController.PowerLevel.MaximumPowerSavings:
+          case PowerModeController.PowerLevel.LevelOne:
               label.Text = "Maximum power savings";
               break;
-          case PowerModeController.PowerLevel.MaximumPerformance:
+          case PowerModeController.PowerLevel.LevelThree:
               label.Text = "Maximum performance";
               break;
       }

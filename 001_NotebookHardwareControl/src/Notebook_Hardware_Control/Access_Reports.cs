@@ -37,6 +37,7 @@ namespace Notebook_Hardware_Control
             this.Controls.Add(this.closeButton);
             this.AcceptButton = this.closeButton;
             this.CancelButton = this.closeButton;
+            this.ActiveControl = this.closeButton;
             this.ClientSize = new Size(560, 455);
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterParent;

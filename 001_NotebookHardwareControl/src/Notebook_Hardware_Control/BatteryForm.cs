@@ -47,9 +47,9 @@ namespace Notebook_Hardware_Control
 
             // uint.MaxValue means no estimate. Otherwise EstimatedTime is in seconds: 5430 s is 90
             // min, shown as "1h, 30min".
-            if (BatteryMonitor.CurrentStatus.EstimatedTime != uint.MaxValue)
+            if (BatteryMonitor.CurrentStatus.TimeRemaining != uint.MaxValue)
             {
-                uint minutes = BatteryMonitor.CurrentStatus.EstimatedTime / 60;
+                uint minutes = BatteryMonitor.CurrentStatus.TimeRemaining / 60;
                 uint remainingMinutes = minutes % 60;
                 uint hours = minutes / 60;
                 Placeholders.PlaceholderD = string.Concat(new object[] { hours, "h, ", remainingMinutes, "min" });
@@ -106,10 +106,10 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    if ((BatteryMonitor.CurrentStatus.PowerState & 8u) != 0u)
+                    if ((BatteryMonitor.CurrentStatus.Flags & 8u) != 0u)
                         critical = true;
 
-                    if ((BatteryMonitor.CurrentStatus.PowerState & 4u) != 0u)
+                    if ((BatteryMonitor.CurrentStatus.Flags & 4u) != 0u)
                         charging = true;
                 }
 
@@ -355,28 +355,28 @@ namespace Notebook_Hardware_Control
             if (selected < 0)
                 selected = 0;
 
-            if (BatteryMonitor.BatteryInfos[selected].Voltage == 0)
+            if (BatteryMonitor.BatteryInfos[selected].Threshold == 0)
                 voltageLabel.Text = ". . .";
             else
-                voltageLabel.Text = BatteryMonitor.BatteryInfos[selected].Voltage.ToString() + " mV";
+                voltageLabel.Text = BatteryMonitor.BatteryInfos[selected].Threshold.ToString() + " mV";
 
-            if (BatteryMonitor.BatteryInfos[selected].Capacity == 0)
+            if (BatteryMonitor.BatteryInfos[selected].FullChargeCapacity == 0)
                 currentCapacityLabel.Text = ". . .";
-            else if (BatteryMonitor.Batteries[selected].IsRelativeCapacity)
-                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[selected].Capacity.ToString() + " units per hour";
+            else if (BatteryMonitor.Batteries[selected].IsCharging)
+                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[selected].FullChargeCapacity.ToString() + " units per hour";
             else
-                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[selected].Capacity.ToString() + " mWh";
+                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[selected].FullChargeCapacity.ToString() + " mWh";
 
-            if (BatteryMonitor.Batteries[selected].FullChargedCapacity == null)
+            if (BatteryMonitor.Batteries[selected].RateText == null)
                 designCapacityLabel.Text = ". . .";
             else
-                designCapacityLabel.Text = BatteryMonitor.Batteries[selected].FullChargedCapacity;
+                designCapacityLabel.Text = BatteryMonitor.Batteries[selected].RateText;
 
             // Chemistry is preferred over Technology.
             if (BatteryMonitor.Batteries[selected].Chemistry != null)
                 technologyLabel.Text = BatteryMonitor.Batteries[selected].Chemistry;
-            else if (BatteryMonitor.Batteries[selected].Technology != null)
-                technologyLabel.Text = BatteryMonitor.Batteries[selected].Technology;
+            else if (BatteryMonitor.Batteries[selected].BatteryType != null)
+                technologyLabel.Text = BatteryMonitor.Batteries[selected].BatteryType;
             else
                 technologyLabel.Text = ". . .";
 
@@ -385,10 +385,10 @@ namespace Notebook_Hardware_Control
             else
                 manufacturerLabel.Text = BatteryMonitor.Batteries[selected].Manufacturer;
 
-            if (BatteryMonitor.Batteries[selected].WearLevel == null)
+            if (BatteryMonitor.Batteries[selected].PercentText == null)
                 wearLevelLabel.Text = ". . .";
             else
-                wearLevelLabel.Text = BatteryMonitor.Batteries[selected].WearLevel;
+                wearLevelLabel.Text = BatteryMonitor.Batteries[selected].PercentText;
 
             BuildTooltipText();
         }
@@ -415,32 +415,32 @@ namespace Notebook_Hardware_Control
                     batteryDetails = batteryDetails + "\n   Device Name: " + BatteryMonitor.Batteries[index].DeviceName;
 
                 // This always uses the "mWh" unit, even for a relative-capacity battery.
-                if (BatteryMonitor.BatteryInfos[index].Capacity != 0)
-                    batteryDetails = batteryDetails + "\n   Current Capacity: " + BatteryMonitor.BatteryInfos[index].Capacity.ToString() + " mWh";
+                if (BatteryMonitor.BatteryInfos[index].FullChargeCapacity != 0)
+                    batteryDetails = batteryDetails + "\n   Current Capacity: " + BatteryMonitor.BatteryInfos[index].FullChargeCapacity.ToString() + " mWh";
 
-                if (BatteryMonitor.Batteries[index].DesignedCapacity != null)
-                    batteryDetails = batteryDetails + "\n   Designed Capacity: " + BatteryMonitor.Batteries[index].DesignedCapacity;
+                if (BatteryMonitor.Batteries[index].CapacityText != null)
+                    batteryDetails = batteryDetails + "\n   Designed Capacity: " + BatteryMonitor.Batteries[index].CapacityText;
 
-                if (BatteryMonitor.Batteries[index].FullChargedCapacity != null)
-                    batteryDetails = batteryDetails + "\n   Fully Charged Capacity: " + BatteryMonitor.Batteries[index].FullChargedCapacity;
+                if (BatteryMonitor.Batteries[index].RateText != null)
+                    batteryDetails = batteryDetails + "\n   Fully Charged Capacity: " + BatteryMonitor.Batteries[index].RateText;
 
-                if (BatteryMonitor.Batteries[index].WearLevel != null)
-                    batteryDetails = batteryDetails + "\n   Wear Level: " + BatteryMonitor.Batteries[index].WearLevel;
+                if (BatteryMonitor.Batteries[index].PercentText != null)
+                    batteryDetails = batteryDetails + "\n   Wear Level: " + BatteryMonitor.Batteries[index].PercentText;
 
-                if (BatteryMonitor.BatteryInfos[index].Voltage != 0)
-                    batteryDetails = batteryDetails + "\n   Voltage: " + BatteryMonitor.BatteryInfos[index].Voltage + " mV";
+                if (BatteryMonitor.BatteryInfos[index].Threshold != 0)
+                    batteryDetails = batteryDetails + "\n   Voltage: " + BatteryMonitor.BatteryInfos[index].Threshold + " mV";
 
                 if (BatteryMonitor.Batteries[index].Chemistry != null)
                     batteryDetails = batteryDetails + "\n   Chemistry: " + BatteryMonitor.Batteries[index].Chemistry;
 
-                if (BatteryMonitor.Batteries[index].Technology != null)
-                    batteryDetails = batteryDetails + "\n   Technology: " + BatteryMonitor.Batteries[index].Technology;
+                if (BatteryMonitor.Batteries[index].BatteryType != null)
+                    batteryDetails = batteryDetails + "\n   Technology: " + BatteryMonitor.Batteries[index].BatteryType;
 
                 if (BatteryMonitor.Batteries[index].Temperature != null)
                     batteryDetails = batteryDetails + "\n   Temperature: " + BatteryMonitor.Batteries[index].Temperature;
 
-                if (BatteryMonitor.Batteries[index].ManufactureDate != null)
-                    batteryDetails = batteryDetails + "\n   Manufacture Date: " + BatteryMonitor.Batteries[index].ManufactureDate;
+                if (BatteryMonitor.Batteries[index].ManufactureDateText != null)
+                    batteryDetails = batteryDetails + "\n   Manufacture Date: " + BatteryMonitor.Batteries[index].ManufactureDateText;
 
                 if (BatteryMonitor.Batteries[index].SerialNumber != null)
                     batteryDetails = batteryDetails + "\n   Serial Number: " + BatteryMonitor.Batteries[index].SerialNumber;
@@ -458,15 +458,15 @@ namespace Notebook_Hardware_Control
             if (BatteryMonitor.BatteryCount == 0)
                 return;
 
-            if (BatteryMonitor.BatteryInfos[0].Voltage != 0)
-                voltageLabel.Text = BatteryMonitor.BatteryInfos[0].Voltage.ToString() + " mV";
+            if (BatteryMonitor.BatteryInfos[0].Threshold != 0)
+                voltageLabel.Text = BatteryMonitor.BatteryInfos[0].Threshold.ToString() + " mV";
             else
                 voltageLabel.Text = ". . .";
 
-            if (BatteryMonitor.BatteryInfos[0].Capacity == 0)
+            if (BatteryMonitor.BatteryInfos[0].FullChargeCapacity == 0)
                 currentCapacityLabel.Text = ". . .";
             else
-                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[0].Capacity.ToString() + " mWh";
+                currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[0].FullChargeCapacity.ToString() + " mWh";
 
             UpdatePowerIndicators();
             BuildTooltipText();
@@ -483,7 +483,7 @@ namespace Notebook_Hardware_Control
 
             // Power is active if PowerState has bit 2 or 4 set, or if BatteryFlag is known and bit
             // 8 (charging) is set.
-            if ((BatteryMonitor.CurrentStatus.PowerState & 6u) != 0u)
+            if ((BatteryMonitor.CurrentStatus.Flags & 6u) != 0u)
                 active = 1;
             else if (BatteryMonitor.SystemPower.BatteryFlag != 255 && (BatteryMonitor.SystemPower.BatteryFlag & 8) != 0)
                 active = 1;

@@ -16,7 +16,7 @@ namespace Notebook_Hardware_Control
 
             public static void RefreshSamples()
             {
-                if (ᇴ.TryCopyState(412u, ref rawStatus, ref rawAux))
+                if (MsrAccess.TryCopyState(412u, ref rawStatus, ref rawAux))
                 {
                     _UpdateTemperatures();
                 }
@@ -58,19 +58,19 @@ namespace Notebook_Hardware_Control
                 {
                     return;
                 }
-                CoreCount = ᇴ.CoreCount;
+                CoreCount = MsrAccess.CoreCount;
                 rawStatus = new uint[CoreCount];
                 rawAux = new uint[CoreCount];
                 uint low = 0;
                 uint high = 0;
-                if (DeviceControl.ReadMemoryPair(238u, ref low, ref high, Platform.DriverHandle))
+                if (DeviceControl.ReadMemoryPair(238u, ref low, ref high, DeviceControl.DeviceHandle))
                 {
                     if ((low & 0x40000000) != 0)
                     {
                         TjMax = 85;
                     }
                 }
-                if (!ᇴ.TryCopyState(412u, ref rawStatus, ref rawAux))
+                if (!MsrAccess.TryCopyState(412u, ref rawStatus, ref rawAux))
                 {
                     CoreCount = 0;
                     Enabled = false;

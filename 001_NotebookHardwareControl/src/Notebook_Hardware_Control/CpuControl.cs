@@ -133,7 +133,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public static void _ᇓ()
         {
-            int count = ᇴ.ProcessorCount;
+            int count = MsrAccess.ProcessorCount;
             ᆿ = new byte[count];
             ᇀ = new byte[count];
             ᇁ = new uint[count];
@@ -158,7 +158,7 @@ namespace Notebook_Hardware_Control
             ᆯ = ᆰ;
             uint low = 0, high = 0;
             // Clock modulation on: bits 1-3 give the duty cycle in eighths.
-            if (ᇴ.TryGetResult(0x19A, ref low, ref high) && (low & 0x10) != 0 && (low & 0x0E) != 0)
+            if (MsrAccess.TryGetResult(0x19A, ref low, ref high) && (low & 0x10) != 0 && (low & 0x0E) != 0)
                 ᆯ = ᆰ * ((low & 0x0E) >> 1) / 8;
         }
 

@@ -49,7 +49,7 @@ namespace Notebook_Hardware_Control
             {
                 if (HardwareInfo.Disks.Length != 1)
                     found = true;
-                else if (HardwareInfo.Disks[0].DevicePath != null)
+                else if (HardwareInfo.Disks[0].DeviceId != null)
                     found = true;
             }
 
@@ -58,9 +58,9 @@ namespace Notebook_Hardware_Control
                 Drives = new DiskPowerControl.DriveEntry[HardwareInfo.DiskCount];
                 for (int i = 0; i < Drives.Length; i++)
                 {
-                    Drives[i].Number = HardwareInfo.Disks[i].Number;
-                    Drives[i].DevicePath = HardwareInfo.Disks[i].DevicePath;
-                    Drives[i].AlternatePath = HardwareInfo.Disks[i].AlternatePath;
+                    Drives[i].Number = HardwareInfo.Disks[i].DriveIndex;
+                    Drives[i].DevicePath = HardwareInfo.Disks[i].DeviceId;
+                    Drives[i].AlternatePath = HardwareInfo.Disks[i].SizeText;
                 }
             }
             else

@@ -307,13 +307,13 @@ namespace Notebook_Hardware_Control
             bool resetNeeded;
             byte value;
 
-            ݱ.Items.Add(DiskPowerControl.Drives[diskIndex].တ + "  [" + DiskPowerControl.Drives[diskIndex].bdh + "]");
+            ݱ.Items.Add(DiskPowerControl.Drives[diskIndex].Model + "  [" + DiskPowerControl.Drives[diskIndex].AlternatePath + "]");
 
             value = SettingsStore.GetByte("HDControl", "IdleTimeOnline" + diskIndex, 0);
             resetNeeded = false;
             // ResolveIdleValue sets resetNeeded when the saved byte cannot be used. The stored
             // value is then rewritten with the default, which is 0 for AC and 241 for battery.
-            DiskPowerControl.Drives[diskIndex].ဓ = ResolveIdleValue(value, ref resetNeeded, 0);
+            DiskPowerControl.Drives[diskIndex].StandbyLevel = ResolveIdleValue(value, ref resetNeeded, 0);
             if (resetNeeded)
             {
                 SettingsStore.SetByte("HDControl", "IdleTimeOnline" + diskIndex, 0);
@@ -321,7 +321,7 @@ namespace Notebook_Hardware_Control
 
             value = SettingsStore.GetByte("HDControl", "IdleTimeBattery" + diskIndex, 241);
             resetNeeded = false;
-            DiskPowerControl.Drives[diskIndex].န = ResolveIdleValue(value, ref resetNeeded, 241);
+            DiskPowerControl.Drives[diskIndex].IdleLevel = ResolveIdleValue(value, ref resetNeeded, 241);
             if (resetNeeded)
             {
                 SettingsStore.SetByte("HDControl", "IdleTimeBattery" + diskIndex, 241);
@@ -329,34 +329,34 @@ namespace Notebook_Hardware_Control
 
             // A ဘ value of 255 marks a drive without acoustic management, and its saved acoustic
             // setting is then neither read nor written.
-            if (DiskPowerControl.Drives[diskIndex].ဘ != 255)
+            if (DiskPowerControl.Drives[diskIndex].PowerState != 255)
             {
-                value = SettingsStore.GetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ဖ);
+                value = SettingsStore.GetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].AcousticLevel);
                 // A saved value of 255 or one from 1 to 127 is not accepted as an acoustic level
                 // and is replaced by the drive's current ဖ. Any other value that differs from ဖ is
                 // sent to the drive, and if that fails the saved value also falls back to ဖ.
                 if (value == 255 || (value >= 1 && value <= 127))
                 {
-                    SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ဖ);
+                    SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].AcousticLevel);
                 }
-                else if (DiskPowerControl.Drives[diskIndex].ဖ != value && !ٮ.SetAcousticLevel(value, diskIndex))
+                else if (DiskPowerControl.Drives[diskIndex].AcousticLevel != value && !ٮ.SetAcousticLevel(value, diskIndex))
                 {
-                    SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ဖ);
+                    SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].AcousticLevel);
                 }
             }
 
-            if (DiskPowerControl.Drives[diskIndex].မ)
+            if (DiskPowerControl.Drives[diskIndex].HasStandbyTimer)
             {
-                value = SettingsStore.GetByte("HDControl", "AdvancedPowerManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ယ);
+                value = SettingsStore.GetByte("HDControl", "AdvancedPowerManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].StandbyTime);
                 // A saved APM value of 0 or 255 is not used; the drive's current ယ is stored
                 // instead. Any other value, from 1 to 254, becomes the drive's ယ.
                 if (value == 0 || value == 255)
                 {
-                    SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].ယ);
+                    SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].StandbyTime);
                 }
                 else
                 {
-                    DiskPowerControl.Drives[diskIndex].ယ = value;
+                    DiskPowerControl.Drives[diskIndex].StandbyTime = value;
                 }
             }
 
@@ -372,7 +372,7 @@ namespace Notebook_Hardware_Control
 
         private void UpdateDiskTooltip(int diskIndex)
         {
-            toolTip.SetToolTip(DiskIcon, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].bdf + " details\n" + "  Model: " + DiskPowerControl.Drives[diskIndex].တ + "\n" + "  Serial Number: " + DiskPowerControl.Drives[diskIndex].ထ + "\n" + "  Firmware Revision: " + DiskPowerControl.Drives[diskIndex].ဒ);
+            toolTip.SetToolTip(DiskIcon, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + " details\n" + "  Model: " + DiskPowerControl.Drives[diskIndex].Model + "\n" + "  Serial Number: " + DiskPowerControl.Drives[diskIndex].SerialNumber + "\n" + "  Firmware Revision: " + DiskPowerControl.Drives[diskIndex].FirmwareRevision);
         }
 
         private void UpdateDiskControls(int diskIndex)
@@ -387,11 +387,11 @@ namespace Notebook_Hardware_Control
             // (IdleTimeOnline) fills BatteryStandbyCombo.
             BatteryStandbyCombo.SelectedIndexChanged -= new EventHandler(OnOnlineIdleChanged);
             AcStandbyCombo.SelectedIndexChanged -= new EventHandler(OnBatteryIdleChanged);
-            BatteryStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].ဓ);
-            AcStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].န);
+            BatteryStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].StandbyLevel);
+            AcStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].IdleLevel);
 
-            toolTip.SetToolTip(AcStandbyIcon, "Change the Standby Time on Line operation (AC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].bdf + ": " + DiskPowerControl.Drives[diskIndex].တ);
-            toolTip.SetToolTip(BatteryStandbyIcon, "Change the Standby Time on Battery operation (DC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].bdf + ": " + DiskPowerControl.Drives[diskIndex].တ);
+            toolTip.SetToolTip(AcStandbyIcon, "Change the Standby Time on Line operation (AC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model);
+            toolTip.SetToolTip(BatteryStandbyIcon, "Change the Standby Time on Battery operation (DC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model);
 
             BatteryStandbyCombo.SelectedIndexChanged += new EventHandler(OnOnlineIdleChanged);
             AcStandbyCombo.SelectedIndexChanged += new EventHandler(OnBatteryIdleChanged);
@@ -399,15 +399,15 @@ namespace Notebook_Hardware_Control
             ݫ.SelectedIndexChanged -= new EventHandler(OnAcousticChanged);
             ݫ.Items.Clear();
 
-            if (DiskPowerControl.Drives[diskIndex].ဘ != 255)
+            if (DiskPowerControl.Drives[diskIndex].PowerState != 255)
             {
                 acousticSupported = true;
-                toolTip.SetToolTip(ݪ, "Change the Acoustic Management properties on Hard Disk " + DiskPowerControl.Drives[diskIndex].bdf + ": " + DiskPowerControl.Drives[diskIndex].တ + "\n- default: Vendor’s recommended acoustic management value\n- quiet: Device power consumption may decrease with decreasing acoustic management levels\n- loud: Device performance may increase with increasing acoustic management levels");
+                toolTip.SetToolTip(ݪ, "Change the Acoustic Management properties on Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model + "\n- default: Vendor’s recommended acoustic management value\n- quiet: Device power consumption may decrease with decreasing acoustic management levels\n- loud: Device performance may increase with increasing acoustic management levels");
                 ݫ.Items.Clear();
-                ݫ.Items.Add("default (" + DiskPowerControl.Drives[diskIndex].ပ + ")");
+                ݫ.Items.Add("default (" + DiskPowerControl.Drives[diskIndex].PowerCode + ")");
                 ݫ.Items.Add("quiet (128)");
                 ݫ.Items.Add("loud (254)");
-                value = DiskPowerControl.Drives[diskIndex].ဘ;
+                value = DiskPowerControl.Drives[diskIndex].PowerState;
                 // ဘ values 0, 1 and 2 select default, quiet or loud. Any other value adds a fourth
                 // "custom (ဖ)" entry, sets ے to 2 and copies ဖ into ဗ.
                 switch (value)
@@ -425,10 +425,10 @@ namespace Notebook_Hardware_Control
                         ݫ.SelectedIndex = 2;
                         break;
                     default:
-                        ݫ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].ဖ + ")");
+                        ݫ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].AcousticLevel + ")");
                         ے = 2;
                         ݫ.SelectedIndex = 3;
-                        DiskPowerControl.Drives[diskIndex].ဗ = DiskPowerControl.Drives[diskIndex].ဖ;
+                        DiskPowerControl.Drives[diskIndex].AcousticDefault = DiskPowerControl.Drives[diskIndex].AcousticLevel;
                         break;
                 }
                 // There is always a fourth "custom" entry. When the drive value was not custom, it
@@ -436,29 +436,29 @@ namespace Notebook_Hardware_Control
                 if (ݫ.SelectedIndex != 3)
                 {
                     ݫ.Items.Add("custom (192)");
-                    DiskPowerControl.Drives[diskIndex].ဗ = 192;
+                    DiskPowerControl.Drives[diskIndex].AcousticDefault = 192;
                 }
                 ݫ.SelectedIndexChanged += new EventHandler(OnAcousticChanged);
             }
             else
             {
-                toolTip.SetToolTip(ݪ, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].တ + " doesn't support Acoustic Management.");
+                toolTip.SetToolTip(ݪ, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].Model + " doesn't support Acoustic Management.");
             }
 
-            apmSupported = DiskPowerControl.Drives[diskIndex].မ;
+            apmSupported = DiskPowerControl.Drives[diskIndex].HasStandbyTimer;
             ݮ.SelectedIndexChanged -= new EventHandler(OnApmChanged);
             ݮ.Items.Clear();
 
             if (apmSupported)
             {
-                toolTip.SetToolTip(ݭ, "Change the Advanced Power Management value on Hard Disk " + DiskPowerControl.Drives[diskIndex].bdf + ": " + DiskPowerControl.Drives[diskIndex].တ + "\n- Minimum power consumption with HD spin down (1)\n- Minimum power consumption without HD spin down (128)\n- Maximum performance (254)");
+                toolTip.SetToolTip(ݭ, "Change the Advanced Power Management value on Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model + "\n- Minimum power consumption with HD spin down (1)\n- Minimum power consumption without HD spin down (128)\n- Maximum performance (254)");
                 ݮ.Items.Add("Enable Spin Down (1)");
                 ݮ.Items.Add("Without Spin Down (128)");
                 ݮ.Items.Add("Max. Performance (254)");
                 // ယ values 1, 128 and 254 map to the three preset entries. Any other value, such
                 // as 200, is shown as "custom (200)" at index 3 and copied into ရ. Otherwise index
                 // 3 holds "custom (192)" and ရ is set to 192.
-                value = DiskPowerControl.Drives[diskIndex].ယ;
+                value = DiskPowerControl.Drives[diskIndex].StandbyTime;
                 if (value == 1)
                 {
                     ݮ.SelectedIndex = 0;
@@ -473,20 +473,20 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    DiskPowerControl.Drives[diskIndex].ရ = DiskPowerControl.Drives[diskIndex].ယ;
-                    ݮ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].ယ.ToString() + ")");
+                    DiskPowerControl.Drives[diskIndex].DefaultIdleTime = DiskPowerControl.Drives[diskIndex].StandbyTime;
+                    ݮ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].StandbyTime.ToString() + ")");
                     ݮ.SelectedIndex = 3;
                 }
                 if (ݮ.SelectedIndex != 3)
                 {
                     ݮ.Items.Add("custom (192)");
-                    DiskPowerControl.Drives[diskIndex].ရ = 192;
+                    DiskPowerControl.Drives[diskIndex].DefaultIdleTime = 192;
                 }
                 ݮ.SelectedIndexChanged += new EventHandler(OnApmChanged);
             }
             else
             {
-                toolTip.SetToolTip(ݭ, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].တ + " doesn't support Advanced Power Management.");
+                toolTip.SetToolTip(ݭ, "Physical Hard Disk " + DiskPowerControl.Drives[diskIndex].Model + " doesn't support Advanced Power Management.");
             }
 
             // The labels and combo boxes are enabled to match what the selected drive supports.

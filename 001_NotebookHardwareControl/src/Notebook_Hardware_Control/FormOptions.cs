@@ -165,20 +165,20 @@ namespace Notebook_Hardware_Control
                     }
                     for (int i = 0; i < ProfileLoader.Devices.Length; i++)
                     {
-                        ProfileLoader.Devices[i].set_ጵ(SettingsStore.GetBool("DriverStates", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].bkj, "Enable", ProfileLoader.Devices[i].ጶ));
-                        if (string.Compare(ProfileLoader.Devices[i].bkj, "ACPIsystemControl", true) == 0)
+                        ProfileLoader.Devices[i].IsActive = SettingsStore.GetBool("DriverStates", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].DeviceName, "Enable", ProfileLoader.Devices[i].DefaultEnable);
+                        if (string.Compare(ProfileLoader.Devices[i].DeviceName, "ACPIsystemControl", true) == 0)
                         {
-                            ProfileLoader.BrightnessControl.IsPolicyEnabled = ProfileLoader.Devices[i].get_ጵ();
+                            ProfileLoader.BrightnessControl.IsPolicyEnabled = ProfileLoader.Devices[i].IsActive;
                         }
-                        if (ProfileLoader.Devices[i].ፇ)
+                        if (ProfileLoader.Devices[i].HasChildren)
                         {
-                            for (int ա = 0; ա < ProfileLoader.Devices[i].ቆ.Length; ա++)
+                            for (int ա = 0; ա < ProfileLoader.Devices[i].Children.Length; ա++)
                             {
-                                if (ProfileLoader.Devices[i].ቆ[ա].ፋ)
+                                if (ProfileLoader.Devices[i].Children[ա].HasAccessor)
                                 {
                                     int s;
-                                    s = SettingsStore.GetInt("Drivers", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].bkj, ProfileLoader.Devices[i].ቆ[ա].bkl, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፑ, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፏ, ProfileLoader.Devices[i].ቆ[ա].ቈ.ፐ);
-                                    ProfileLoader.Devices[i].ቆ[ա].ፉ.SetValue(null, s);
+                                    s = SettingsStore.GetInt("Drivers", ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[i].DeviceName, ProfileLoader.Devices[i].Children[ա].OwnerName, ProfileLoader.Devices[i].Children[ա].Accessor.Count, ProfileLoader.Devices[i].Children[ա].Accessor.Offset, ProfileLoader.Devices[i].Children[ա].Accessor.Index);
+                                    ProfileLoader.Devices[i].Children[ա].ValueField.SetValue(null, s);
                                 }
                             }
                         }

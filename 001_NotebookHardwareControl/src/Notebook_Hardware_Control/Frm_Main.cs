@@ -10,13 +10,13 @@ namespace Notebook_Hardware_Control
         #region commons
         private void AlarmsToolTipUpdate()
         {
-            if (lastPowerState != BatteryMonitor.CurrentStatus.Rate)
+            if (lastPowerState != BatteryMonitor.CurrentStatus.Voltage)
             {
-                if (BatteryMonitor.CurrentStatus.Rate <= 0f)
+                if (BatteryMonitor.CurrentStatus.Voltage <= 0f)
                 {
-                    if (BatteryMonitor.CurrentStatus.Rate < 0f)
+                    if (BatteryMonitor.CurrentStatus.Voltage < 0f)
                     {
-                        Placeholders.PlaceholderC = "  " + BatteryMonitor.CurrentStatus.Rate.ToString() + "W";
+                        Placeholders.PlaceholderC = "  " + BatteryMonitor.CurrentStatus.Voltage.ToString() + "W";
                     }
                     else
                     {
@@ -25,7 +25,7 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    Placeholders.PlaceholderC = "  +" + BatteryMonitor.CurrentStatus.Rate.ToString() + "W";
+                    Placeholders.PlaceholderC = "  +" + BatteryMonitor.CurrentStatus.Voltage.ToString() + "W";
                 }
                 PowerLabel.Text = Placeholders.PlaceholderB + Placeholders.PlaceholderC;
                 ݡ.Text = PowerLabel.Text;
@@ -291,15 +291,15 @@ namespace Notebook_Hardware_Control
                 s_data = null;
                 for (int int1 = 0; int1 < SensorGraphOverlay.Channels.Length; int1++)
                 {
-                    if (SensorGraphOverlay.Channels[int1].Supported)
+                    if (SensorGraphOverlay.Channels[int1].Enabled)
                     {
                         s_data += string.Intern(Literals.StringUnpacker.Unpack("", 789292173));
-                        SensorGraphOverlay.Channels[int1].Enabled = true;
+                        SensorGraphOverlay.Channels[int1].HasIcon = true;
                     }
                     else
                     {
                         s_data += "0";
-                        SensorGraphOverlay.Channels[int1].Enabled = false;
+                        SensorGraphOverlay.Channels[int1].HasIcon = false;
                     }
                 }
                 SettingsStore.SetString("Monitoring", "Enable", s_data);
@@ -312,23 +312,23 @@ namespace Notebook_Hardware_Control
                 string ThisString = s_data.Substring(int1, 1);
                 if (ThisString == string.Intern(Literals.StringUnpacker.Unpack("", 576020344)))
                 {
-                    if (SensorGraphOverlay.Channels[int1].Supported)
+                    if (SensorGraphOverlay.Channels[int1].Enabled)
                     {
-                        SensorGraphOverlay.Channels[int1].Enabled = true;
+                        SensorGraphOverlay.Channels[int1].HasIcon = true;
                     }
                     else
                     {
                         changed = true;
-                        SensorGraphOverlay.Channels[int1].Enabled = false;
+                        SensorGraphOverlay.Channels[int1].HasIcon = false;
                     }
                 }
                 else if (ThisString == "0")
                 {
-                    SensorGraphOverlay.Channels[int1].Enabled = false;
+                    SensorGraphOverlay.Channels[int1].HasIcon = false;
                 }
                 else
                 {
-                    SensorGraphOverlay.Channels[int1].Enabled = SensorGraphOverlay.Channels[int1].Supported;
+                    SensorGraphOverlay.Channels[int1].HasIcon = SensorGraphOverlay.Channels[int1].Enabled;
                     changed = true;
                 }
             }
@@ -342,7 +342,7 @@ namespace Notebook_Hardware_Control
             string s_new_values = null;
             for (int int1 = 0; int1 < SensorGraphOverlay.Channels.Length; int1++)
             {
-                if (SensorGraphOverlay.Channels[int1].Enabled == false)
+                if (SensorGraphOverlay.Channels[int1].HasIcon == false)
                 {
                     s_new_values += "0";
                     continue;

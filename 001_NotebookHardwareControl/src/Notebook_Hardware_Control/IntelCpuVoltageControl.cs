@@ -185,7 +185,7 @@ namespace Notebook_Hardware_Control
             byte ratio = 0;
 
             // Core clock ratio
-            if (ᇴ.TryGetResult(0x2Cu, ref read1, ref read2))
+            if (MsrAccess.TryGetResult(0x2Cu, ref read1, ref read2))
                 ratio = (byte)read1;
 
             getCurrentPerformanceState();
@@ -194,7 +194,7 @@ namespace Notebook_Hardware_Control
             read2 = 0;
 
             // Get the value of IA32_PERF_STATUS MSR.
-            if (!ᇴ.TryGetResult(0x198u, ref read1, ref read2))
+            if (!MsrAccess.TryGetResult(0x198u, ref read1, ref read2))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
             uint read2 = 0;
 
             // Get the value of IA32_PERF_STATUS MSR. 
-            if (!ᇴ.TryGetResult(0x198u, ref read1, ref read2))
+            if (!MsrAccess.TryGetResult(0x198u, ref read1, ref read2))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -314,7 +314,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public override void getCurrentPerformanceStateVista()
         {
-            if (!ᇴ.TryCopyState(
+            if (!MsrAccess.TryCopyState(
                 0x198u,
                 ref ᆭ.ᇁ,
                 ref ᆭ.ᇂ))
@@ -382,7 +382,7 @@ namespace Notebook_Hardware_Control
             #endregion
 
             // IA32_PERF_CTL
-            if (!ᇴ.TryPublish(0x199u, msrvalue, 0))
+            if (!MsrAccess.TryPublish(0x199u, msrvalue, 0))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -432,7 +432,7 @@ namespace Notebook_Hardware_Control
             }
 
             // IA32_PERF_CTL
-            if (!ᇴ.TryStoreState(
+            if (!MsrAccess.TryStoreState(
                 0x199u, 
                 ᆭ.ᇁ, 
                 ᆭ.ᇂ))

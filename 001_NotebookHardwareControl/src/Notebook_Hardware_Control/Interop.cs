@@ -25,8 +25,6 @@ namespace Notebook_Hardware_Control
 		public static IntPtr OutputBuffer = IntPtr.Zero;
 		public static IntPtr QueryBuffer = IntPtr.Zero;
 
-		public static int DriverHandle;
-
 		public static void Initialize()
 		{
 			if (InputBuffer == IntPtr.Zero)

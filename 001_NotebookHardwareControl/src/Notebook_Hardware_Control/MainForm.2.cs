@@ -514,7 +514,7 @@ namespace Notebook_Hardware_Control
 				catch
 				{
 					Platform.Shutdown();
-					ᇴ.ᇸ();
+					MsrAccess.ᇸ();
 					base.Dispose();
 					KillProcess();
 				}

@@ -297,7 +297,7 @@ namespace Notebook_Hardware_Control
                 Shutdown();
             }catch{
                 Interop.Shutdown();
-		  ᇴ.ᇸ();
+		  MsrAccess.ᇸ();
                 try{
                     base.Dispose();
                 }catch{}
@@ -343,7 +343,7 @@ namespace Notebook_Hardware_Control
             }catch{}
 
 	Interop.Shutdown();
-	ᇴ.ᇸ();
+	MsrAccess.ᇸ();
 
 	if (unloadDriver)
 	{

@@ -161,15 +161,15 @@ namespace Notebook_Hardware_Control
 
                     if (BatteryMonitor.BatteryCount > 0)
                     {
-                        if (ڃ != BatteryMonitor.CurrentStatus.Sequence)
+                        if (ڃ != BatteryMonitor.CurrentStatus.Flags)
                         {
-                            ڃ = BatteryMonitor.CurrentStatus.Sequence;
+                            ڃ = BatteryMonitor.CurrentStatus.Flags;
                             this.RefreshBatteryDisplay();
                         }
-                        else if (highlightColor != BatteryMonitor.CurrentStatus.HighlightColor
-                            || errorCode != BatteryMonitor.CurrentStatus.ErrorCode
+                        else if (highlightColor != BatteryMonitor.CurrentStatus.TimeRemaining
+                            || errorCode != BatteryMonitor.CurrentStatus.DischargeRate
                             || autoRefresh != BatteryMonitor.NeedsRefresh
-                            || highLevel != BatteryMonitor.CurrentStatus.HighLevel)
+                            || highLevel != BatteryMonitor.CurrentStatus.Percent)
                         {
                             this.UpdateTrayIcon();
                         }

@@ -106,7 +106,7 @@ public partial class Ӗ : Form
                             MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1,
                             MessageBoxOptions.ServiceNotification);
             Platform.Shutdown();
-            ᇴ.ᇸ();
+            MsrAccess.ᇸ();
             base.Dispose();
             KillProcess();
         }
@@ -156,7 +156,7 @@ public partial class Ӗ : Form
         }
         else
         {
-            int coreCount = ᇴ.CoreCount;
+            int coreCount = MsrAccess.CoreCount;
             string coreText = coreCount <= 1 ? "\n1 CPU core, " : "\n" + coreCount + " CPU cores, ";
             systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + ᆭ.ᇇ + "MHz FSB, " +
                                    HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";

@@ -99,9 +99,9 @@ namespace Notebook_Hardware_Control
 
         private void LoadSettings()
         {
-            if (SensorGraphOverlay.Channels[0].IsAvailable)
+            if (SensorGraphOverlay.Channels[0].Enabled)
             {
-                if (SensorGraphOverlay.Channels[0].IsEnabled)
+                if (SensorGraphOverlay.Channels[0].HasIcon)
                 {
                     this.cpuClockCheckBox.CheckState = CheckState.Checked;
                 }
@@ -115,9 +115,9 @@ namespace Notebook_Hardware_Control
                 this.cpuClockCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[1].IsAvailable)
+            if (SensorGraphOverlay.Channels[1].Enabled)
             {
-                if (SensorGraphOverlay.Channels[1].IsEnabled)
+                if (SensorGraphOverlay.Channels[1].HasIcon)
                 {
                     this.cpuLoadCheckBox.CheckState = CheckState.Checked;
                 }
@@ -131,9 +131,9 @@ namespace Notebook_Hardware_Control
                 this.cpuLoadCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[2].IsAvailable)
+            if (SensorGraphOverlay.Channels[2].Enabled)
             {
-                if (SensorGraphOverlay.Channels[2].IsEnabled)
+                if (SensorGraphOverlay.Channels[2].HasIcon)
                 {
                     this.cpuVoltageCheckBox.CheckState = CheckState.Checked;
                 }
@@ -147,9 +147,9 @@ namespace Notebook_Hardware_Control
                 this.cpuVoltageCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[3].IsAvailable)
+            if (SensorGraphOverlay.Channels[3].Enabled)
             {
-                if (SensorGraphOverlay.Channels[3].IsEnabled)
+                if (SensorGraphOverlay.Channels[3].HasIcon)
                 {
                     this.batteryChargeCheckBox.CheckState = CheckState.Checked;
                 }
@@ -163,9 +163,9 @@ namespace Notebook_Hardware_Control
                 this.batteryChargeCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[4].IsAvailable)
+            if (SensorGraphOverlay.Channels[4].Enabled)
             {
-                if (SensorGraphOverlay.Channels[4].IsEnabled)
+                if (SensorGraphOverlay.Channels[4].HasIcon)
                 {
                     this.batteryChargeRateCheckBox.CheckState = CheckState.Checked;
                 }
@@ -179,9 +179,9 @@ namespace Notebook_Hardware_Control
                 this.batteryChargeRateCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[5].IsAvailable)
+            if (SensorGraphOverlay.Channels[5].Enabled)
             {
-                if (SensorGraphOverlay.Channels[5].IsEnabled)
+                if (SensorGraphOverlay.Channels[5].HasIcon)
                 {
                     this.cpuTemperatureCheckBox.CheckState = CheckState.Checked;
                 }
@@ -195,9 +195,9 @@ namespace Notebook_Hardware_Control
                 this.cpuTemperatureCheckBox.Enabled = false;
             }
 
-            if (SensorGraphOverlay.Channels[6].IsAvailable)
+            if (SensorGraphOverlay.Channels[6].Enabled)
             {
-                if (SensorGraphOverlay.Channels[6].IsEnabled)
+                if (SensorGraphOverlay.Channels[6].HasIcon)
                 {
                     this.hdTemperatureCheckBox.CheckState = CheckState.Checked;
                 }
@@ -293,11 +293,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.cpuClockCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[0].IsEnabled = true;
+                SensorGraphOverlay.Channels[0].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[0].IsEnabled = false;
+                SensorGraphOverlay.Channels[0].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -309,11 +309,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.cpuLoadCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[1].IsEnabled = true;
+                SensorGraphOverlay.Channels[1].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[1].IsEnabled = false;
+                SensorGraphOverlay.Channels[1].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -325,11 +325,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.cpuVoltageCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[2].IsEnabled = true;
+                SensorGraphOverlay.Channels[2].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[2].IsEnabled = false;
+                SensorGraphOverlay.Channels[2].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -341,11 +341,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.batteryChargeCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[3].IsEnabled = true;
+                SensorGraphOverlay.Channels[3].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[3].IsEnabled = false;
+                SensorGraphOverlay.Channels[3].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -357,11 +357,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.batteryChargeRateCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[4].IsEnabled = true;
+                SensorGraphOverlay.Channels[4].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[4].IsEnabled = false;
+                SensorGraphOverlay.Channels[4].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -373,11 +373,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.cpuTemperatureCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[5].IsEnabled = true;
+                SensorGraphOverlay.Channels[5].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[5].IsEnabled = false;
+                SensorGraphOverlay.Channels[5].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -389,11 +389,11 @@ namespace Notebook_Hardware_Control
         {
             if (this.hdTemperatureCheckBox.CheckState == CheckState.Checked)
             {
-                SensorGraphOverlay.Channels[6].IsEnabled = true;
+                SensorGraphOverlay.Channels[6].HasIcon = true;
             }
             else
             {
-                SensorGraphOverlay.Channels[6].IsEnabled = false;
+                SensorGraphOverlay.Channels[6].HasIcon = false;
             }
 
             this.settings.SaveEnabledFlags();
@@ -619,7 +619,7 @@ namespace Notebook_Hardware_Control
             }
 
             for (int index = 0; index < SensorGraphOverlay.Channels.Length; ++index)
-                SensorGraphOverlay.Channels[index].GraphColor = Color.FromArgb(SensorGraphOverlay.ColorAlpha, (int)SensorGraphOverlay.Channels[index].GraphColor.R, (int)SensorGraphOverlay.Channels[index].GraphColor.G, (int)SensorGraphOverlay.Channels[index].GraphColor.B);
+                SensorGraphOverlay.Channels[index].Color = Color.FromArgb(SensorGraphOverlay.ColorAlpha, (int)SensorGraphOverlay.Channels[index].Color.R, (int)SensorGraphOverlay.Channels[index].Color.G, (int)SensorGraphOverlay.Channels[index].Color.B);
         }
 
         public static int GetTransparencyIndex()

@@ -7,7 +7,7 @@ namespace Notebook_Hardware_Control
     /// and write on the processor the thread runs on; TryCopyState/TryStoreState do it on every
     /// processor in turn, the thread bound to each one.
     /// </summary>
-    public static class ᇴ
+    public static class MsrAccess
     {
         public static int ProcessorCount
         {
@@ -21,12 +21,12 @@ namespace Notebook_Hardware_Control
 
         public static bool TryGetResult(uint msr, ref uint low, ref uint high)
         {
-            return DeviceControl.ReadMemoryPair(msr, ref low, ref high, Platform.DriverHandle);
+            return DeviceControl.ReadMemoryPair(msr, ref low, ref high, DeviceControl.DeviceHandle);
         }
 
         public static bool TryPublish(uint msr, uint low, uint high)
         {
-            return DeviceControl.WriteMemoryPair(msr, low, high, Platform.DriverHandle);
+            return DeviceControl.WriteMemoryPair(msr, low, high, DeviceControl.DeviceHandle);
         }
 
         /// <summary>Writes only the bits of the masks; the others keep their value.</summary>

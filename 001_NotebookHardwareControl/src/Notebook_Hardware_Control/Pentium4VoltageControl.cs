@@ -24,7 +24,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 		uint low = 0;
 		uint high = 0;
-		if (!ᇴ.TryGetResult(0x198, ref low, ref high))
+		if (!MsrAccess.TryGetResult(0x198, ref low, ref high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("Z!aUU!ؑ", 2107524681)));
 			controller.Shutdown();
@@ -45,7 +45,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 	{
 		uint low = 0;
 		uint high = 0;
-		if (!ᇴ.TryGetResult(0x198, ref low, ref high))
+		if (!MsrAccess.TryGetResult(0x198, ref low, ref high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!Z!ؑ", 1526223457)));
 			controller.Shutdown();
@@ -79,7 +79,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 		uint low = vid | ((uint) Multiplier) << 8;
 		uint high = 0;
-		if (!ᇴ.TryPublish(0x199, low, high))
+		if (!MsrAccess.TryPublish(0x199, low, high))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!Y!ؑ", 50870231)));
 			controller.Shutdown();
@@ -110,7 +110,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 	public override void getCurrentPerformanceStateVista()
 	{
-		if (!ᇴ.TryCopyState(0x198, ref ᆭ.ᇁ, ref ᆭ.ᇂ))
+		if (!MsrAccess.TryCopyState(0x198, ref ᆭ.ᇁ, ref ᆭ.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!k!ؑ", 1319496612)));
 			controller.Shutdown();
@@ -158,7 +158,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 			ᆭ.ᇂ[i] = 0;
 		}
 
-		if (!ᇴ.TryStoreState(0x199, ᆭ.ᇁ, ᆭ.ᇂ))
+		if (!MsrAccess.TryStoreState(0x199, ᆭ.ᇁ, ᆭ.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU%Z!ؑ", 1688506819)));
 			controller.Shutdown();

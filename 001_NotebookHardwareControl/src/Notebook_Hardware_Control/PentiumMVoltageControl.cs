@@ -98,7 +98,7 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	public PentiumMVoltageControl()
 	{
 		uint eax = 0, edx = 0;
-		if (!ᇴ.TryGetResult(0x198, ref eax, ref edx))
+		if (!MsrAccess.TryGetResult(0x198, ref eax, ref edx))
 		{
 			_application.ShowError(string.Intern(StringUnpacker.Unpack("", 357198764)));
 			_application.Shutdown();
@@ -153,7 +153,7 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	public override void getCurrentPerformanceState()
 	{
 		uint eax = 0, edx = 0;
-		if (!ᇴ.TryGetResult(0x198, ref eax, ref edx))
+		if (!MsrAccess.TryGetResult(0x198, ref eax, ref edx))
 		{
 			_application.ShowError(string.Intern("Read MSR 0x198 "));
 			_application.Shutdown();
@@ -168,7 +168,7 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 		
 		uint FID = 0;
 		
-		if (!ᇴ.TryPublish(0x199, fValue, FID))
+		if (!MsrAccess.TryPublish(0x199, fValue, FID))
 		{
 			_application.ShowError(string.Intern("Write MSR 0x199 "));
 			_application.Shutdown();

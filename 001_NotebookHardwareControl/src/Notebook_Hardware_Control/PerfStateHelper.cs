@@ -19,7 +19,7 @@ namespace Notebook_Hardware_Control
             {
                 a = MaxVidIndex;
             }
-            return ᇴ.TryWriteBits(0x19a, a, 0, 0x1e, 0x00);
+            return MsrAccess.TryWriteBits(0x19a, a, 0, 0x1e, 0x00);
         }
 
         public static bool CalculateVidStep(byte step, bool maximum)

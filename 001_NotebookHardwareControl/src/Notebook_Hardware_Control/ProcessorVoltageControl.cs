@@ -152,7 +152,7 @@ namespace Notebook_Hardware_Control
 		{
 			uint low = 0u;
 			uint high = 0u;
-			if (!ᇴ.TryGetResult(408u, ref low, ref high))
+			if (!MsrAccess.TryGetResult(408u, ref low, ref high))
 			{
 				this.bns.ShowError(string.Intern(Literals.StringUnpacker.Unpack("", 1839630124)));
 				this.bns.Shutdown();
@@ -189,7 +189,7 @@ namespace Notebook_Hardware_Control
 				base.BusClock = 133u;
 				base.FsbClock = 533u;
 			}
-			if (base.Cpu.Cores <= 1 && ᇴ.ProcessorCount <= 1)
+			if (base.Cpu.Cores <= 1 && MsrAccess.ProcessorCount <= 1)
 			{
 				base.ProcessorName = CoreSoloName + " " + base.MaxFrequency + "MHz (" + base.FsbClock + "MHz FSB)";
 			}
@@ -206,7 +206,7 @@ namespace Notebook_Hardware_Control
 		{
 			uint num = 0u;
 			uint high = 0u;
-			if (!ᇴ.TryGetResult(408u, ref num, ref high))
+			if (!MsrAccess.TryGetResult(408u, ref num, ref high))
 			{
 				this.bns.ShowError("Operating Voltage: ");
 				this.bns.Shutdown();
@@ -218,7 +218,7 @@ namespace Notebook_Hardware_Control
 		public override void setTargetPerformanceState(byte Voltage, byte Multiplier)
 		{
 			uint num = (uint)(Voltage + (byte)this.voltageOffset | (int)Multiplier << 8);
-			if (!ᇴ.TryPublish(409u, num, 0u))
+			if (!MsrAccess.TryPublish(409u, num, 0u))
 			{
 				this.bns.ShowError("Target Voltage: ");
 				this.bns.Shutdown();
@@ -243,7 +243,7 @@ namespace Notebook_Hardware_Control
 		public override void getCurrentPerformanceStateVista()
 		{
 			int i;
-			if (!ᇴ.TryCopyState(408u, ref base._registerLow, ref base._registerHigh))
+			if (!MsrAccess.TryCopyState(408u, ref base._registerLow, ref base._registerHigh))
 			{
 				this.bns.ShowError(string.Intern(Literals.StringUnpacker.Unpack("", 47345600)));
 				this.bns.Shutdown();
@@ -268,7 +268,7 @@ namespace Notebook_Hardware_Control
 				base._registerLow[i] = (uint)((int)Voltage[i] + this.voltageOffset | (int)Multiplier[i] << 8);
 				base._registerHigh[i] = 0u;
 			}
-			if (!ᇴ.TryStoreState(409u, base._registerLow, base._registerHigh))
+			if (!MsrAccess.TryStoreState(409u, base._registerLow, base._registerHigh))
 			{
 				this.bns.ShowError("Target Voltage: ");
 				this.bns.Shutdown();

@@ -614,7 +614,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[3].HasIcon)
             {
-                samples[3, sampleIndex] = BatteryMonitor.CurrentStatus.ChargePercent;
+                samples[3, sampleIndex] = BatteryMonitor.CurrentStatus.Percent;
             }
             else
             {
@@ -622,7 +622,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[4].HasIcon)
             {
-                samples[4, sampleIndex] = BatteryMonitor.CurrentStatus.ChargeRate;
+                samples[4, sampleIndex] = BatteryMonitor.CurrentStatus.Voltage;
                 float sign = 1f;
                 if (!(samples[4, sampleIndex] >= 0f))
                 {

@@ -457,7 +457,7 @@ namespace Notebook_Hardware_Control
 		}
 		public void LoadAttributes(int driveIndex)
 		{
-			if (DiskPowerControl.Drives[driveIndex].HasSmartError)
+			if (DiskPowerControl.Drives[driveIndex].TemperatureAlarm)
 			{
 				this.driveErrorPictureBox.Visible = true;
 				this.driveOkPictureBox.Visible = false;
@@ -485,15 +485,15 @@ namespace Notebook_Hardware_Control
 			int num = driveIndex * 30;
 			for (int i = num; i < num + 30; i++)
 			{
-				if (DiskPowerControl.SmartAttributes[i].Id != 0)
+				if (DiskPowerControl.SmartAttributes[i].AttributeId != 0)
 				{
-					System.Windows.Forms.ListViewItem listViewItem = new System.Windows.Forms.ListViewItem(string.Format("{0:X2}", DiskPowerControl.SmartAttributes[i].Id));
+					System.Windows.Forms.ListViewItem listViewItem = new System.Windows.Forms.ListViewItem(string.Format("{0:X2}", DiskPowerControl.SmartAttributes[i].AttributeId));
 					listViewItem.UseItemStyleForSubItems = false;
 					System.Drawing.Color statusColor;
 					System.Drawing.Color textColor;
 					System.Drawing.Color valueColor;
 					string status;
-					if (DiskPowerControl.SmartAttributes[i].Value < DiskPowerControl.SmartAttributes[i].Threshold)
+					if (DiskPowerControl.SmartAttributes[i].Value < DiskPowerControl.SmartAttributes[i].Worst)
 					{
 						statusColor = System.Drawing.Color.Red;
 						textColor = System.Drawing.Color.Red;
@@ -517,15 +517,15 @@ namespace Notebook_Hardware_Control
 						listViewItem.BackColor = System.Drawing.Color.White;
 					}
 					listViewItem.Font = new System.Drawing.Font("Microsoft Sans Serif", 7.5f, System.Drawing.FontStyle.Regular);
-					listViewItem.SubItems.Add(this.GetAttributeName(DiskPowerControl.SmartAttributes[i].Id), textColor, listViewItem.BackColor, listViewItem.Font);
-					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Threshold.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
+					listViewItem.SubItems.Add(this.GetAttributeName(DiskPowerControl.SmartAttributes[i].AttributeId), textColor, listViewItem.BackColor, listViewItem.Font);
+					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Worst.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Value.ToString(), valueColor, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Worst.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(status, statusColor, listViewItem.BackColor, new System.Drawing.Font("Microsoft Sans Serif", 7.5f, System.Drawing.FontStyle.Bold));
 					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].RawValue.ToString(), System.Drawing.Color.Gray, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(string.Format("{0:X12}", DiskPowerControl.SmartAttributes[i].RawValue), System.Drawing.Color.Gray, listViewItem.BackColor, listViewItem.Font);
 					this.attributesListView.Items.Add(listViewItem);
-					if (DiskPowerControl.SmartAttributes[i].Id == 9)
+					if (DiskPowerControl.SmartAttributes[i].AttributeId == 9)
 					{
 						decimal d = DiskPowerControl.SmartAttributes[i].RawValue;
 						d *= (decimal)this.correctionValue;
@@ -579,10 +579,10 @@ namespace Notebook_Hardware_Control
 			this.driveComboBox.Items.Clear();
 			for (int i = 0; i < DiskPowerControl.Drives.Length; i++)
 			{
-				this.driveComboBox.Items.Add(DiskPowerControl.Drives[i].Model + "  [" + DiskPowerControl.Drives[i].Description + "]");
+				this.driveComboBox.Items.Add(DiskPowerControl.Drives[i].Model + "  [" + DiskPowerControl.Drives[i].AlternatePath + "]");
 				if (num == -1)
 				{
-					if (DiskPowerControl.Drives[i].IsSmartAvailable)
+					if (DiskPowerControl.Drives[i].SupportsApm)
 					{
 						num = i;
 					}

@@ -38,7 +38,7 @@ namespace Notebook_Hardware_Control
                 Ebx = 0;
                 Ecx = 0;
                 Edx = 0;
-                return DeviceControl.ReadCpuId(leaf, ref RegisterValue, ref Ebx, ref Ecx, ref Edx, Platform.DriverHandle);
+                return DeviceControl.ReadCpuId(leaf, ref RegisterValue, ref Ebx, ref Ecx, ref Edx, DeviceControl.DeviceHandle);
             }
         }
 

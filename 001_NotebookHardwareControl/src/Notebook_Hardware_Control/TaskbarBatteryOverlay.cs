@@ -352,15 +352,15 @@ namespace Notebook_Hardware_Control
                     }
                 }
 
-                if (BatterySettingsForm.tbLifeTimeChecked && mLastTime != BatteryMonitor.CurrentStatus.ת)
+                if (BatterySettingsForm.tbLifeTimeChecked && mLastTime != BatteryMonitor.CurrentStatus.TimeRemaining)
                 {
-                    mLastTime = BatteryMonitor.CurrentStatus.ת;
+                    mLastTime = BatteryMonitor.CurrentStatus.TimeRemaining;
                     force = true;
                 }
 
-                if (BatterySettingsForm.tbChargeChecked && mLastPercent != BatteryMonitor.CurrentStatus.Ꮐ)
+                if (BatterySettingsForm.tbChargeChecked && mLastPercent != BatteryMonitor.CurrentStatus.Percent)
                 {
-                    mLastPercent = BatteryMonitor.CurrentStatus.Ꮐ;
+                    mLastPercent = BatteryMonitor.CurrentStatus.Percent;
                     force = true;
                 }
 
@@ -372,9 +372,9 @@ namespace Notebook_Hardware_Control
                 }
 
                 int level = 0;
-                if (BatteryMonitor.CurrentStatus.Ꮐ <= 100)
+                if (BatteryMonitor.CurrentStatus.Percent <= 100)
                 {
-                    level = BatteryMonitor.CurrentStatus.Ꮐ / 5;
+                    level = BatteryMonitor.CurrentStatus.Percent / 5;
                 }
 
                 if (mLastLevel == level && !force)
@@ -414,31 +414,31 @@ namespace Notebook_Hardware_Control
 
                 if (BatterySettingsForm.tbChargeChecked)
                 {
-                    if (BatteryMonitor.CurrentStatus.Ꮐ <= 100)
+                    if (BatteryMonitor.CurrentStatus.Percent <= 100)
                     {
-                        if (BatteryMonitor.CurrentStatus.Ꮐ == 100)
+                        if (BatteryMonitor.CurrentStatus.Percent == 100)
                         {
-                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Ꮐ / 100u), 7, 7);
-                            graphics.DrawImageUnscaled(GetDigit((uint)(BatteryMonitor.CurrentStatus.Ꮐ / 10) % 10u), 12, 7);
-                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Ꮐ % 10u), 17, 7);
+                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Percent / 100u), 7, 7);
+                            graphics.DrawImageUnscaled(GetDigit((uint)(BatteryMonitor.CurrentStatus.Percent / 10) % 10u), 12, 7);
+                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Percent % 10u), 17, 7);
                             graphics.DrawImageUnscaled(GetPercent(), 22, 7);
                         }
-                        else if (BatteryMonitor.CurrentStatus.Ꮐ < 10)
+                        else if (BatteryMonitor.CurrentStatus.Percent < 10)
                         {
-                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Ꮐ), 15, 7);
+                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Percent), 15, 7);
                             graphics.DrawImageUnscaled(GetPercent(), 20, 7);
                         }
                         else
                         {
-                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Ꮐ / 10u), 10, 7);
-                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Ꮐ % 10u), 15, 7);
+                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Percent / 10u), 10, 7);
+                            graphics.DrawImageUnscaled(GetDigit(BatteryMonitor.CurrentStatus.Percent % 10u), 15, 7);
                             graphics.DrawImageUnscaled(GetPercent(), 20, 7);
                         }
                     }
                 }
-                else if (BatterySettingsForm.tbLifeTimeChecked && BatteryMonitor.CurrentStatus.ת != uint.MaxValue)
+                else if (BatterySettingsForm.tbLifeTimeChecked && BatteryMonitor.CurrentStatus.TimeRemaining != uint.MaxValue)
                 {
-                    uint totalMinutes = BatteryMonitor.CurrentStatus.ת / 60u;
+                    uint totalMinutes = BatteryMonitor.CurrentStatus.TimeRemaining / 60u;
                     uint minutes = totalMinutes % 60u;
                     uint hours = totalMinutes / 60u;
                     graphics.DrawImageUnscaled(GetDigit(hours / 10u), 7, 7);

@@ -305,9 +305,9 @@ namespace Notebook_Hardware_Control
                     int device = Zones[zone].Settings.ActualTemperatureData.DeviceIndex;
                     int sensor = Zones[zone].Settings.ActualTemperatureData.SensorIndex;
 
-                    if (ProfileLoader.Devices[device].IsReady)
+                    if (ProfileLoader.Devices[device].IsActive)
                     {
-                        return (int)ProfileLoader.Devices[device].Sensors[sensor].Field.GetValue(null);
+                        return (int)ProfileLoader.Devices[device].Children[sensor].ValueField.GetValue(null);
                     }
                 }
             }

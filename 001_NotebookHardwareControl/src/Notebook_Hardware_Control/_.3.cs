@@ -14,7 +14,7 @@ namespace Notebook_Hardware_Control
             {
                 // The poll is skipped while dialogs are pending or while the overlay runs with its
                 // first channel's boe set. The cached figures are then reused.
-                if (!ConfirmDialogs && !(SensorGraphOverlay.Channels[0].boe && SensorGraphOverlay.IsRunning))
+                if (!ConfirmDialogs && !(SensorGraphOverlay.Channels[0].HasIcon && SensorGraphOverlay.IsRunning))
                 {
                     ᆭ.ᇏ();
                 }
@@ -66,7 +66,7 @@ namespace Notebook_Hardware_Control
                 if (DiskPowerControl.SmartSupported)
                 {
                     // Only the first drive's reading is shown.
-                    int hdTemp = DiskPowerControl.Drives[0].ဟ;
+                    int hdTemp = DiskPowerControl.Drives[0].Temperature;
                     if (ڽ != hdTemp)
                     {
                         ڽ = hdTemp;
@@ -264,7 +264,7 @@ namespace Notebook_Hardware_Control
                 {
                     tip += "\n";
                 }
-                tip = tip + ThermalController.Zones[ThermalController.CoreZoneIndices[i]].bgp + ": " + Ӡ.FormatTemperature(ThermalController.CoreTemperatures[i]);
+                tip = tip + ThermalController.Zones[ThermalController.CoreZoneIndices[i]].Label + ": " + Ӡ.FormatTemperature(ThermalController.CoreTemperatures[i]);
             }
 
             // With no core readings the tooltip is left alone and the icon is hidden.

@@ -300,10 +300,10 @@ namespace Notebook_Hardware_Control
 			dcModeLabel.Text = GetPowerModeText(PowerPolicy.DcPolicyValue);
 
 			int b = PowerPlanManager.CurrentPowerPlane;
-			ࢋ.Text = PowerPlanManager.PlanSettingsList[b].ᕬ + "%";
-			ࢊ.Text = PowerPlanManager.PlanSettingsList[b].ᕭ + "%";
-			ࢇ.Text = PowerPlanManager.PlanSettingsList[b].ᕮ + "%";
-			ࢆ.Text = PowerPlanManager.PlanSettingsList[b].ᕯ + "%";
+			ࢋ.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicAc + "%";
+			ࢊ.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicAc + "%";
+			ࢇ.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicDc + "%";
+			ࢆ.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicDc + "%";
 		}
 		
 		private void ApplyModeEnabled(bool enabled)
@@ -470,19 +470,19 @@ namespace Notebook_Hardware_Control
 			switch (step)
 			{
 				case 0:
-					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].ᕬ;
+					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].MinDynamicAc;
 					pendingStep = 52;
 					break;
 				case 1:
-					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].ᕭ;
+					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].MaxDynamicAc;
 					pendingStep = 53;
 					break;
 				case 2:
-					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].ᕮ;
+					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].MinDynamicDc;
 					pendingStep = 54;
 					break;
 				case 3:
-					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].ᕯ;
+					modeCombo.SelectedIndex = (int)PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane].MaxDynamicDc;
 					pendingStep = 55;
 					break;
 			}
@@ -491,10 +491,10 @@ namespace Notebook_Hardware_Control
 		
 		public void UpdateTrayIcon()
 		{
-			highlightColor = BatteryMonitor.CurrentStatus.ת;
-			errorCode = BatteryMonitor.CurrentStatus.bmo;
+			highlightColor = BatteryMonitor.CurrentStatus.TimeRemaining;
+			errorCode = BatteryMonitor.CurrentStatus.DischargeRate;
 			autoRefresh = BatteryMonitor.NeedsRefresh;
-			highLevel = BatteryMonitor.CurrentStatus.Ꮐ;
+			highLevel = BatteryMonitor.CurrentStatus.Percent;
 			UpdateChargeState();
 			RefreshDisplay();
 

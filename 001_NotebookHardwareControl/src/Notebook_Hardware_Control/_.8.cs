@@ -103,20 +103,20 @@ namespace Notebook_Hardware_Control
 
             for (int device = 0; device < ProfileLoader.Devices.Length; device++)
             {
-                string description = ProfileLoader.Devices[device].Description;
+                string description = ProfileLoader.Devices[device].DescriptionText;
                 string icon = GetIconResource(ProfileLoader.Devices[device].IconIndex);
                 int rows = 4;
-                if (ProfileLoader.Devices[device].HasMembers)
+                if (ProfileLoader.Devices[device].HasChildren)
                 {
-                    rows += ProfileLoader.Devices[device].Members.Length * 2;
+                    rows += ProfileLoader.Devices[device].Children.Length * 2;
                 }
 
                 panelStack.AddPanel(panel_status, description, new Bitmap(Ӗ.ResourceType, icon), rows, 10, null);
                 AddEnableCheckBox(device, device + 1);
 
-                if (ProfileLoader.Devices[device].HasMembers)
+                if (ProfileLoader.Devices[device].HasChildren)
                 {
-                    for (int member = 0; member < ProfileLoader.Devices[device].Members.Length; member++)
+                    for (int member = 0; member < ProfileLoader.Devices[device].Children.Length; member++)
                     {
                         AddValueLabel(device, member, device + 1);
                     }
@@ -138,7 +138,7 @@ namespace Notebook_Hardware_Control
                 int panel = device + 1;
                 enableCheckBoxes[device].CheckedChanged -= new EventHandler(EnableCheckBox_CheckedChanged);
 
-                if (ProfileLoader.Devices[device].IsEnabled)
+                if (ProfileLoader.Devices[device].IsActive)
                 {
                     enableCheckBoxes[device].CheckState = CheckState.Checked;
                     panelStack.Panels[panel].BackColor = Color.White;
@@ -152,7 +152,7 @@ namespace Notebook_Hardware_Control
                 }
 
                 enableCheckBoxes[device].CheckedChanged += new EventHandler(EnableCheckBox_CheckedChanged);
-                SetDeviceControlsEnabled(device, ProfileLoader.Devices[device].IsEnabled);
+                SetDeviceControlsEnabled(device, ProfileLoader.Devices[device].IsActive);
             }
 
             checkBox_ShowConfigDetails.CheckedChanged -= new EventHandler(ShowConfigDetails_CheckedChanged);
@@ -272,10 +272,10 @@ namespace Notebook_Hardware_Control
             {
                 for (int member = 0; member < valueLabels[device].Count; member++)
                 {
-                    var item = ProfileLoader.Devices[device].Members[member];
-                    int value = (int)item.Field.GetValue(null);
+                    var item = ProfileLoader.Devices[device].Children[member];
+                    int value = (int)item.ValueField.GetValue(null);
                     valueLabels[device][member].Text = FormatValue(device, member);
-                    configTrees[device].Nodes[2].Nodes[member].Nodes[2].Text = string.Concat(new object[] { item.Field.Name, " = ", value, item.Unit });
+                    configTrees[device].Nodes[2].Nodes[member].Nodes[2].Text = string.Concat(new object[] { item.ValueField.Name, " = ", value, item.UnitName });
                 }
             }
         }
@@ -413,7 +413,7 @@ namespace Notebook_Hardware_Control
             tag.PanelIndex = panel;
             label.Tag = tag;
 
-            if (ProfileLoader.Devices[device].Members[member].IsEditable)
+            if (ProfileLoader.Devices[device].Children[member].HasAccessor)
             {
                 label.Font = new Font("Verdana", 8.25f, FontStyle.Underline, GraphicsUnit.Point, (byte)0);
                 label.ForeColor = Color.DarkTurquoise;
@@ -434,12 +434,12 @@ namespace Notebook_Hardware_Control
         private void ValueLabel_Click(object sender, EventArgs e)
         {
             LabelTag tag = (LabelTag)((Label)sender).Tag;
-            var member = ProfileLoader.Devices[tag.GroupIndex].Members[tag.ItemIndex];
-            int value = (int)member.Field.GetValue(null);
+            var member = ProfileLoader.Devices[tag.GroupIndex].Children[tag.ItemIndex];
+            int value = (int)member.ValueField.GetValue(null);
             bool isSwitch = false;
             int result = 0;
 
-            if (member.IsEditable && member.Range.Minimum == 0 && member.Range.Maximum == 1)
+            if (member.HasAccessor && member.Accessor.Offset == 0 && member.Accessor.Index == 1)
             {
                 isSwitch = true;
             }
@@ -457,17 +457,17 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                string input = InputBox.ShowInputBox(member.Description, string.Concat(new object[] { "Default: ", member.Range.Default, member.Unit, ")" }), member.Name, value.ToString());
+                string input = InputBox.ShowInputBox(member.DisplayName, string.Concat(new object[] { "Default: ", member.Accessor.Count, member.UnitName, ")" }), member.OwnerName, value.ToString());
                 if (input != "")
                 {
                     try
                     {
                         int entered = Convert.ToInt32(input);
-                        if (entered < member.Range.Minimum)
+                        if (entered < member.Accessor.Offset)
                         {
                             result = 2;
                         }
-                        else if (entered > member.Range.Maximum)
+                        else if (entered > member.Accessor.Index)
                         {
                             result = 3;
                         }
@@ -485,21 +485,21 @@ namespace Notebook_Hardware_Control
 
             if (result == 0)
             {
-                member.Field.SetValue(null, value);
+                member.ValueField.SetValue(null, value);
                 ProfileLoader.ApplyChildDevice(tag.GroupIndex, tag.ItemIndex);
                 ((Label)sender).Text = FormatValue(tag.GroupIndex, tag.ItemIndex);
-                SettingsStore.SetInt(string.Intern(StringUnpacker.Unpack("", 1096248327)), ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[tag.GroupIndex].Name, member.Name, value);
+                SettingsStore.SetInt(string.Intern(StringUnpacker.Unpack("", 1096248327)), ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[tag.GroupIndex].DeviceName, member.OwnerName, value);
                 return;
             }
 
             string message;
             if (result == 2)
             {
-                message = string.Concat("\nThis value is to small. The minimum input value is ", member.Range.Minimum, member.Unit);
+                message = string.Concat("\nThis value is to small. The minimum input value is ", member.Accessor.Offset, member.UnitName);
             }
             else if (result == 3)
             {
-                message = string.Concat("\nThis value is to large. The maximum input value is ", member.Range.Maximum, member.Unit);
+                message = string.Concat("\nThis value is to large. The maximum input value is ", member.Accessor.Index, member.UnitName);
             }
             else
             {
@@ -511,24 +511,24 @@ namespace Notebook_Hardware_Control
 
         private string FormatValue(int device, int member)
         {
-            var item = ProfileLoader.Devices[device].Members[member];
+            var item = ProfileLoader.Devices[device].Children[member];
             int separator = -1;
 
-            if (item.IsEditable && item.Range.Minimum == 0 && item.Range.Maximum == 1
-                && item.Unit != null && item.Unit.Length > 2)
+            if (item.HasAccessor && item.Accessor.Offset == 0 && item.Accessor.Index == 1
+                && item.UnitName != null && item.UnitName.Length > 2)
             {
-                separator = item.Unit.IndexOf("|");
+                separator = item.UnitName.IndexOf("|");
             }
 
-            string text = item.Description + ": ";
+            string text = item.DisplayName + ": ";
             if (separator == -1)
             {
-                text = string.Concat(text, item.Field.GetValue(null), item.Unit);
+                text = string.Concat(text, item.ValueField.GetValue(null), item.UnitName);
             }
             else
             {
-                string unit = item.Unit;
-                if ((int)item.Field.GetValue(null) != 0)
+                string unit = item.UnitName;
+                if ((int)item.ValueField.GetValue(null) != 0)
                 {
                     text += unit.Substring(separator + 1, unit.Length - (separator + 1));
                 }
@@ -567,26 +567,26 @@ namespace Notebook_Hardware_Control
             {
                 panelStack.Panels[tag.PanelIndex].BackColor = Color.White;
                 panelStack.Panels[tag.PanelIndex].SetTitleColor(Color.FromArgb(128, 128, 255));
-                ProfileLoader.Devices[tag.GroupIndex].IsEnabled = true;
+                ProfileLoader.Devices[tag.GroupIndex].IsActive = true;
                 state = string.Intern(StringUnpacker.Unpack("", 1390378377));
             }
             else
             {
                 panelStack.Panels[tag.PanelIndex].BackColor = Color.FromArgb(240, 240, 240);
                 panelStack.Panels[tag.PanelIndex].SetTitleColor(Color.DarkGray);
-                ProfileLoader.Devices[tag.GroupIndex].IsEnabled = false;
+                ProfileLoader.Devices[tag.GroupIndex].IsActive = false;
                 state = "0";
             }
 
-            if (string.Compare(ProfileLoader.Devices[tag.GroupIndex].Name, string.Intern(StringUnpacker.Unpack("", 1028169588)), true) == 0)
+            if (string.Compare(ProfileLoader.Devices[tag.GroupIndex].DeviceName, string.Intern(StringUnpacker.Unpack("", 1028169588)), true) == 0)
             {
-                ProfileLoader.BrightnessControl.IsPolicyEnabled = ProfileLoader.Devices[tag.GroupIndex].IsEnabled;
+                ProfileLoader.BrightnessControl.IsPolicyEnabled = ProfileLoader.Devices[tag.GroupIndex].IsActive;
                 mainForm.BrightnessMenuItem.Enabled = ProfileLoader.BrightnessControl.ApplyPowerState(true);
             }
 
-            SettingsStore.SetString(string.Intern(StringUnpacker.Unpack("", 393888108)), ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[tag.GroupIndex].Name, "Enable", state);
+            SettingsStore.SetString(string.Intern(StringUnpacker.Unpack("", 393888108)), ProfileLoader.ManufacturerName, ProfileLoader.ProductClassName, ProfileLoader.Devices[tag.GroupIndex].DeviceName, "Enable", state);
             ProfileLoader.ApplyDevice(tag.GroupIndex, false);
-            SetDeviceControlsEnabled(tag.GroupIndex, ProfileLoader.Devices[tag.GroupIndex].IsEnabled);
+            SetDeviceControlsEnabled(tag.GroupIndex, ProfileLoader.Devices[tag.GroupIndex].IsActive);
         }
 
         private void ShowConfigDetails(bool show)
@@ -642,18 +642,18 @@ namespace Notebook_Hardware_Control
             tree.Top = rows * 10 + panelStack.Panels[panel].ContentTop;
 
             bool isBrightness = false;
-            if (string.Compare(profile.Name, string.Intern(StringUnpacker.Unpack("", 555871946)), true) == 0
+            if (string.Compare(profile.DeviceName, string.Intern(StringUnpacker.Unpack("", 555871946)), true) == 0
                 && ProfileLoader.BrightnessControl.IsAvailable)
             {
                 isBrightness = true;
             }
 
             tree.Nodes.Add("Settings");
-            tree.Nodes[0].Nodes.Add(string.Concat("name = ", profile.Name));
-            tree.Nodes[0].Nodes.Add(string.Concat("description = ", profile.Description));
+            tree.Nodes[0].Nodes.Add(string.Concat("name = ", profile.DeviceName));
+            tree.Nodes[0].Nodes.Add(string.Concat("description = ", profile.DescriptionText));
             tree.Nodes[0].Nodes.Add(string.Concat("default_enable = ", profile.DefaultEnable.ToString().ToLower()));
             tree.Nodes[0].Nodes.Add(string.Concat("Icon = ", GetIconDescription(profile.IconIndex)));
-            if (profile.UsesBoolInitialisation)
+            if (profile.HasInitialisation)
             {
                 tree.Nodes[0].Nodes.Add("use 'bool initialisation'");
             }
@@ -666,26 +666,26 @@ namespace Notebook_Hardware_Control
 
             tree.Nodes.Add("Functions");
             int function = 0;
-            if (profile.RunsAtStartup)
+            if (profile.HasInit)
             {
                 tree.Nodes[1].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 309572237)));
                 function++;
             }
-            if (profile.RunsAtExit)
+            if (profile.HasClose)
             {
                 tree.Nodes[1].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 2020812405)));
                 function++;
             }
-            if (profile.RunsPeriodically)
+            if (profile.HasRefresh)
             {
                 tree.Nodes[1].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 1816410098)));
-                tree.Nodes[1].Nodes[function].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1093801252)), profile.RefreshInterval, " sec"));
+                tree.Nodes[1].Nodes[function].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1093801252)), profile.RefreshCount, " sec"));
                 function++;
             }
-            if (profile.RunsHighSpeed)
+            if (profile.HasHighspeedRefresh)
             {
                 tree.Nodes[1].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 1603869569)));
-                tree.Nodes[1].Nodes[function].Nodes.Add(string.Concat("highspeed_refresh_interval = ", profile.HighSpeedRefreshInterval, " msec"));
+                tree.Nodes[1].Nodes[function].Nodes.Add(string.Concat("highspeed_refresh_interval = ", profile.HighspeedInterval, " msec"));
                 function++;
             }
             if (isBrightness)
@@ -695,32 +695,32 @@ namespace Notebook_Hardware_Control
             }
 
             tree.Nodes.Add("Members");
-            if (profile.HasMembers)
+            if (profile.HasChildren)
             {
-                for (int member = 0; member < profile.Members.Length; member++)
+                for (int member = 0; member < profile.Children.Length; member++)
                 {
-                    var item = profile.Members[member];
-                    TreeNode node = tree.Nodes[2].Nodes.Add(item.Name);
-                    node.Nodes.Add(string.Concat("description = ", item.Description));
+                    var item = profile.Children[member];
+                    TreeNode node = tree.Nodes[2].Nodes.Add(item.OwnerName);
+                    node.Nodes.Add(string.Concat("description = ", item.DisplayName));
                     node.Nodes.Add(string.Intern(StringUnpacker.Unpack("", 587771811)));
-                    node.Nodes.Add(string.Concat(new object[] { item.Field.Name, " = ", item.Field.GetValue(null), item.Unit }));
-                    if (item.Unit != null)
+                    node.Nodes.Add(string.Concat(new object[] { item.ValueField.Name, " = ", item.ValueField.GetValue(null), item.UnitName }));
+                    if (item.UnitName != null)
                     {
-                        node.Nodes.Add(string.Concat("unit = ", item.Unit));
+                        node.Nodes.Add(string.Concat("unit = ", item.UnitName));
                     }
                     else
                     {
                         node.Nodes.Add("unit = (none)");
                     }
 
-                    if (item.IsEditable)
+                    if (item.HasAccessor)
                     {
                         node.Nodes.Add(string.Intern(StringUnpacker.Unpack("", 1435753047)));
                         node.Nodes[4].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 667150722)));
-                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1061887841)), item.Range.Minimum));
-                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1671172172)), item.Range.Maximum));
-                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 270097681)), item.Range.Default));
-                        if (item.Range.IsSigned)
+                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1061887841)), item.Accessor.Offset));
+                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 1671172172)), item.Accessor.Index));
+                        node.Nodes[4].Nodes.Add(string.Concat(string.Intern(StringUnpacker.Unpack("", 270097681)), item.Accessor.Count));
+                        if (item.Accessor.HasMethod)
                         {
                             node.Nodes[4].Nodes.Add(string.Intern(StringUnpacker.Unpack("", 1178141323)));
                         }
@@ -821,7 +821,7 @@ namespace Notebook_Hardware_Control
             if (ProfileLoader.PollScheduler.CurrentIndex != -1 && !pollMethodLogged)
             {
                 pollMethodLogged = true;
-                DebugLog.AddEntry(DebugLog.EntryKind.Operation26, false, ProfileLoader.ToDottedName(ProfileLoader.Devices[ProfileLoader.PollScheduler.CurrentIndex].PollMethod.ReflectedType.FullName), null, 0, 0, 0);
+                DebugLog.AddEntry(DebugLog.EntryKind.Operation26, false, ProfileLoader.ToDottedName(ProfileLoader.Devices[ProfileLoader.PollScheduler.CurrentIndex].HighspeedRefreshMethod.ReflectedType.FullName), null, 0, 0, 0);
             }
 
             bool appended = false;

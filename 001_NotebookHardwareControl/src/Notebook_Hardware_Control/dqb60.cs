@@ -11,12 +11,12 @@ namespace Notebook_Hardware_Control
 
       switch (ݮ.SelectedIndex)
       {
-        case 0: DiskPowerControl.Drives[driveIndex].ယ = 1; break;
-        case 1: DiskPowerControl.Drives[driveIndex].ယ = 128; break;
-        case 2: DiskPowerControl.Drives[driveIndex].ယ = 254; break;
+        case 0: DiskPowerControl.Drives[driveIndex].StandbyTime = 1; break;
+        case 1: DiskPowerControl.Drives[driveIndex].StandbyTime = 128; break;
+        case 2: DiskPowerControl.Drives[driveIndex].StandbyTime = 254; break;
         default:
-          DiskPowerControl.Drives[driveIndex].ယ = DiskPowerControl.Drives[driveIndex].ရ;
-          byte value = DiskPowerControl.Drives[driveIndex].ရ;
+          DiskPowerControl.Drives[driveIndex].StandbyTime = DiskPowerControl.Drives[driveIndex].DefaultIdleTime;
+          byte value = DiskPowerControl.Drives[driveIndex].DefaultIdleTime;
           bool invalid = false;
           try
           {
@@ -36,7 +36,7 @@ namespace Notebook_Hardware_Control
             ShowStaticError("ERROR! -> Wrong Advanced Power Management value!");
           else
           {
-            DiskPowerControl.Drives[driveIndex].ယ = DiskPowerControl.Drives[driveIndex].ရ = value;
+            DiskPowerControl.Drives[driveIndex].StandbyTime = DiskPowerControl.Drives[driveIndex].DefaultIdleTime = value;
             ݮ.SelectedIndexChanged -= new System.EventHandler(OnApmChanged);
             ݮ.Items.RemoveAt(3);
             ݮ.Items.Add("custom (" + value + ")");
@@ -46,7 +46,7 @@ namespace Notebook_Hardware_Control
           break;
       }
 
-      SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].ယ);
+      SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].StandbyTime);
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
       ٮ.SetPowerTimer(driveIndex, BatteryMonitor.NeedsRefresh);
@@ -61,11 +61,11 @@ namespace Notebook_Hardware_Control
 
       switch (ݫ.SelectedIndex)
       {
-        case 0: value = DiskPowerControl.Drives[driveIndex].ပ; break;
+        case 0: value = DiskPowerControl.Drives[driveIndex].PowerCode; break;
         case 1: value = 128; break;
         case 2: value = 254; break;
         default:
-          value = DiskPowerControl.Drives[driveIndex].ဗ;
+          value = DiskPowerControl.Drives[driveIndex].AcousticDefault;
           byte custom = value;
           bool invalid = false;
           try
@@ -103,7 +103,7 @@ namespace Notebook_Hardware_Control
       if (applied)
       {
         ے = ݫ.SelectedIndex;
-        SettingsStore.SetByte("HDControl", "AcousticManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].ဖ);
+        SettingsStore.SetByte("HDControl", "AcousticManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].AcousticLevel);
       }
       else    // restoring the previous selection
       {
@@ -152,12 +152,12 @@ namespace Notebook_Hardware_Control
 
       if (onBattery)
       {
-        DiskPowerControl.Drives[driveIndex].န = idleValue;
+        DiskPowerControl.Drives[driveIndex].IdleLevel = idleValue;
         SettingsStore.SetByte("HDControl", "IdleTimeBattery" + driveIndex, idleValue);
       }
       else
       {
-        DiskPowerControl.Drives[driveIndex].ဓ = idleValue;
+        DiskPowerControl.Drives[driveIndex].StandbyLevel = idleValue;
         SettingsStore.SetByte("HDControl", "IdleTimeOnline" + driveIndex, idleValue);
       }
 
@@ -331,17 +331,17 @@ namespace Notebook_Hardware_Control
       int count = 0;
       string details = null;
 
-      ApmLabel.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[0].ဟ);
+      ApmLabel.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[0].Temperature);
 
       for (int index = 0; index < DiskPowerControl.Drives.Length; index++)
       {
-        if (DiskPowerControl.Drives[index].ဟ >= maximum)
-          maximum = DiskPowerControl.Drives[index].ဟ;
+        if (DiskPowerControl.Drives[index].Temperature >= maximum)
+          maximum = DiskPowerControl.Drives[index].Temperature;
         count++;
 
         if (details != null)
           details += "\n";
-        details = details + DiskPowerControl.Drives[index].တ + ": " + Ӡ.FormatTemperature(DiskPowerControl.Drives[index].ဟ);
+        details = details + DiskPowerControl.Drives[index].Model + ": " + Ӡ.FormatTemperature(DiskPowerControl.Drives[index].Temperature);
       }
 
       ApmLabel.ForeColor = GetLevelColor(maximum, 20u, DiskPowerControl.WarningTemperature);
@@ -355,8 +355,8 @@ namespace Notebook_Hardware_Control
       }
 
       int selected = ݱ.SelectedIndex;
-      ݴ.ForeColor = GetLevelColor(DiskPowerControl.Drives[selected].ဟ, 20u, DiskPowerControl.WarningTemperature);
-      ݴ.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[selected].ဟ);
+      ݴ.ForeColor = GetLevelColor(DiskPowerControl.Drives[selected].Temperature, 20u, DiskPowerControl.WarningTemperature);
+      ݴ.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[selected].Temperature);
 
       if (DialogOpen)
         ٯ.LoadAttributes(ٯ.driveComboBox.SelectedIndex);
@@ -466,11 +466,11 @@ namespace Notebook_Hardware_Control
           ݶ.Enabled = true;
         }
         for (int index = 0; index < DiskPowerControl.Drives.Length; index++)
-          if (DiskPowerControl.Drives[index].လ)
+          if (DiskPowerControl.Drives[index].SupportsApm)
           {
-            if (!DiskPowerControl.Drives[index].ဝ)
+            if (!DiskPowerControl.Drives[index].SmartHealthy)
               ٮ.ReadSmartStatus(index);
-            if (DiskPowerControl.Drives[index].ဝ)
+            if (DiskPowerControl.Drives[index].SmartHealthy)
               ٮ.MonitorTemperature(index);
           }
       }
