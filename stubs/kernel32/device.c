@@ -5,6 +5,7 @@
    The machine is a plain key=value file, /dev/shm/nhc_device (or $NHC_DEVICE_STATE), shared by every
    process; it is written with the defaults below when missing. Every answer comes from it and every
    write goes back into it (a write to MSR 0x199 also sets the low word of 0x198).
+     driver.device=<name>                    the driver's device node (setupapi lists it)
      acpi.<name>.<name>...=<kind> [values]   a namespace node; kinds scope, device, thermalzone, method,
                                              name, package, buffer, field
      msr.<hex>[.<core>]=<hex>                an MSR of the package, or of one core
@@ -73,13 +74,14 @@
 #define CMD_ENTRY_POINT 2322871100u
 #define CMD_TABLE_CHUNK 2319919386u
 
-#define EVAL_SIGNATURE 0x426F6541u /* 'AeoB', the ACPI evaluation output signature */
+#define EVAL_SIGNATURE 0x426F6541u /* 'BoeA', the signature of ACPI's evaluation output */
 #define STATUS_NOT_FOUND 5
 #define STATUS_BAD_TYPE 6
 #define STATUS_RANGE 7
 
 static const char default_state[] =
 	"# The notebook behind the device stand-in (stubs/kernel32/device.c); edit a value to change the machine.\n"
+	"driver.device=\\Device\\00000041\n"
 	"cpu.cores=2\n"
 	"cpu.temperature=52\n"
 	"cpuid.0=0000000A 756E6547 6C65746E 49656E69\n"
@@ -178,7 +180,6 @@ struct entry {
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static struct entry *entries;
 static int entry_count;
-static struct stat loaded;
 static int driver_mode;
 
 static const char *state_path(void)
@@ -198,6 +199,7 @@ static void free_entries(void)
 	entry_count = 0;
 }
 
+/* Comment lines are kept (with no value) so that a write leaves them in the file. */
 static void parse(char *text)
 {
 	int capacity = 0;
@@ -207,21 +209,27 @@ static void parse(char *text)
 		size_t n = strlen(line);
 		if (n > 0 && line[n - 1] == '\r')
 			line[n - 1] = 0;
-		if (line[0] == '#' || eq == NULL)
+		if (line[0] != '#' && eq == NULL)
 			continue;
-		*eq = 0;
 		if (entry_count == capacity) {
 			capacity = capacity ? capacity * 2 : 128;
 			entries = realloc(entries, capacity * sizeof(*entries));
 		}
-		entries[entry_count].key = strdup(line);
-		entries[entry_count].value = strdup(eq + 1);
+		if (line[0] == '#') {
+			entries[entry_count].key = strdup(line);
+			entries[entry_count].value = NULL;
+		} else {
+			*eq = 0;
+			entries[entry_count].key = strdup(line);
+			entries[entry_count].value = strdup(eq + 1);
+		}
 		entry_count++;
 	}
 }
 
-/* Writes the defaults when there is no file, then rereads the file when it has changed. */
-static void load(int force)
+/* Writes the defaults when there is no file, then reads the file, as it is on every request: a
+   test or another process may have changed it. */
+static void load(void)
 {
 	const char *path = state_path();
 	struct stat now;
@@ -238,28 +246,27 @@ static void load(int force)
 			return;
 		}
 		unlink(temp);
-		if (stat(path, &now) != 0)
-			return;
 	}
-	if (!force && entries != NULL && now.st_ino == loaded.st_ino && now.st_size == loaded.st_size &&
-	    now.st_mtim.tv_sec == loaded.st_mtim.tv_sec && now.st_mtim.tv_nsec == loaded.st_mtim.tv_nsec)
-		return;
 	FILE *f = fopen(path, "r");
 	if (f == NULL)
 		return;
-	char *text = malloc(now.st_size + 1);
-	size_t n = fread(text, 1, now.st_size, f);
+	size_t size = 0, n;
+	char *text = NULL;
+	do {
+		text = realloc(text, size + 4097);
+		n = fread(text + size, 1, 4096, f);
+		size += n;
+	} while (n == 4096);
 	fclose(f);
-	text[n] = 0;
+	text[size] = 0;
 	parse(text);
 	free(text);
-	loaded = now;
 }
 
 static const char *get(const char *key)
 {
 	for (int i = 0; i < entry_count; i++)
-		if (strcmp(entries[i].key, key) == 0)
+		if (entries[i].value != NULL && strcmp(entries[i].key, key) == 0)
 			return entries[i].value;
 	return NULL;
 }
@@ -291,10 +298,10 @@ static void put(const char *key, const char *value)
 	int fd = open(lockpath, O_CREAT | O_RDWR, 0666);
 	if (fd >= 0)
 		flock(fd, LOCK_EX);
-	load(1);
+	load();
 	int i;
 	for (i = 0; i < entry_count; i++)
-		if (strcmp(entries[i].key, key) == 0)
+		if (entries[i].value != NULL && strcmp(entries[i].key, key) == 0)
 			break;
 	if (i == entry_count) {
 		entries = realloc(entries, (entry_count + 1) * sizeof(*entries));
@@ -307,11 +314,13 @@ static void put(const char *key, const char *value)
 	FILE *f = fopen(temp, "w");
 	if (f != NULL) {
 		for (i = 0; i < entry_count; i++)
-			fprintf(f, "%s=%s\n", entries[i].key, entries[i].value);
+			if (entries[i].value != NULL)
+				fprintf(f, "%s=%s\n", entries[i].key, entries[i].value);
+			else
+				fprintf(f, "%s\n", entries[i].key);
 		fclose(f);
 		rename(temp, path);
 	}
-	stat(path, &loaded);
 	if (fd >= 0) {
 		flock(fd, LOCK_UN);
 		close(fd);
@@ -536,6 +545,8 @@ static int evaluate(int index, const int32_t *args, int argc, int32_t *out, int 
 	return 0;
 }
 
+/* A node's information: its handle, name, ACPI type, first child, parent, next peer, number of
+   values and first value. */
 static void node_info(int index, uint32_t *v)
 {
 	memset(v, 0, 17 * sizeof(uint32_t));
@@ -544,8 +555,8 @@ static void node_info(int index, uint32_t *v)
 	v[0] = handle_of(index);
 	v[1] = nodes[index].name;
 	v[2] = kind_types[nodes[index].kind];
-	v[3] = handle_of(nodes[index].parent);
-	v[4] = handle_of(first_child(index));
+	v[3] = handle_of(first_child(index));
+	v[4] = handle_of(nodes[index].parent);
 	v[5] = handle_of(next_peer(index));
 	v[6] = (uint32_t)nodes[index].count;
 	v[7] = nodes[index].count > 0 ? (uint32_t)nodes[index].values[0] : 0;
@@ -558,16 +569,22 @@ static int driver_request(const unsigned char *in, uint32_t insize, unsigned cha
 	uint32_t command = rd32(in, 0);
 	build_namespace();
 	switch (command) {
-	case CMD_INITIALIZE:
+	case CMD_INITIALIZE: {
+		/* [4] the mode, [8] the length of the name of the driver's device node, the name from 12;
+		   the driver starts only for its own node */
+		const char *device = get("driver.device");
+		uint32_t length = insize >= 12 ? rd32(in, 8) : 0;
 		if (outsize < 16)
 			return 0;
 		driver_mode = (int)rd32(in, 4);
-		wr32(out, 0, 0);
+		wr32(out, 0, device != NULL && length <= insize - 12 && strnlen((const char *)in + 12, length) == strlen(device) &&
+			strncmp((const char *)in + 12, device, length) == 0 ? 0 : STATUS_NOT_FOUND);
 		wr32(out, 4, (uint32_t)node_count);
 		wr32(out, 8, handle_of(0));
 		wr32(out, 12, (uint32_t)driver_mode);
 		*returned = 16;
 		return 1;
+	}
 	case CMD_QUERY: {
 		/* a path of names from the root: [0] 1 when a part is found, [4] names found, [8] 1 when all
 		   are found, [12] the handle of the last one found */
@@ -1129,7 +1146,7 @@ int nhc_power_status(struct system_power_status *s)
 	long long full = 0, remaining = 0, rate = 0;
 	int online = 0, charging = 0, count;
 	pthread_mutex_lock(&lock);
-	load(0);
+	load();
 	count = battery_count();
 	for (int n = 0; n < count; n++) {
 		full += number(getf("battery.%d.full", n), 0);
@@ -1148,6 +1165,22 @@ int nhc_power_status(struct system_power_status *s)
 	s->battery_life_time = rate < 0 ? (int32_t)(remaining * 3600 / -rate) : -1;
 	s->battery_full_life_time = rate < 0 ? (int32_t)(full * 3600 / -rate) : -1;
 	return 1;
+}
+
+/* For setupapi.c: the device node of the product's driver, listed by its enumerator; gives the
+   node's physical device object name, which the driver's initialise request then names. */
+int nhc_driver_device(char *pdo_name, int size)
+{
+	const char *device;
+	int found;
+	pthread_mutex_lock(&lock);
+	load();
+	device = get("driver.device");
+	found = device != NULL;
+	if (found)
+		snprintf(pdo_name, size, "%s", device);
+	pthread_mutex_unlock(&lock);
+	return found;
 }
 
 /* ---- disks ---- */
@@ -1424,7 +1457,7 @@ static int open_path(const char *path)
 {
 	int n;
 	pthread_mutex_lock(&lock);
-	load(0);
+	load();
 	if (strcasestr(path, "{72631e54-78a4-11d0-bcf7-00aa00b7b32a}") != NULL) {
 		n = path_index(path, "pnp0c0a#");
 		if (n < 0 || n >= battery_count())
@@ -1478,7 +1511,7 @@ int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t insize, v
 	if (out == NULL)
 		outsize = 0;
 	pthread_mutex_lock(&lock);
-	load(0);
+	load();
 	int n = h - HANDLE_BASE;
 	switch (code) {
 	case IOCTL_DRIVER:

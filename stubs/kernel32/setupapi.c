@@ -6,7 +6,8 @@
      is present while CreateFileA (or CreateFile) of device.c opens its path;
    - the devices of an enumerator: "ACPI" lists Linux's ACPI devices (/sys/bus/acpi/devices), with
      their physical device object name "\Device\%08u" (property 14) and hardware id (property 1);
-     another enumerator name is not known (INVALID_HANDLE_VALUE, ERROR_INVALID_DATA), as on Windows.
+     another enumerator is the product driver's (the code's name for it does not decode to a known
+     one): its one device, whose physical device object name device.c gives (nhc_driver_device).
    Strings are UTF-8 (the C# declarations use CharSet.Auto, which is ANSI under Mono here). */
 #include <dirent.h>
 #include <errno.h>
@@ -59,6 +60,7 @@ static struct set sets[MAX_SETS];
 __attribute__((weak)) int CreateFileA(const char *name, unsigned int access, unsigned int share, void *security, unsigned int disposition, unsigned int flags, void *template_file);
 __attribute__((weak)) int CreateFile(const char *name, unsigned int access, unsigned int share, void *security, unsigned int disposition, unsigned int flags, void *template_file);
 BOOL CloseHandle(int handle);
+__attribute__((weak)) int nhc_driver_device(char *pdo_name, int size);
 
 static int new_set(int interfaces)
 {
@@ -163,6 +165,16 @@ int SetupDiGetClassDevsEx(const GUID *class_guid, const char *enumerator, void *
 	}
 	if (flags & DIGCF_DEVICEINTERFACE)
 		return SetupDiGetClassDevs(class_guid, enumerator, parent, flags);
+	if (enumerator != NULL && strcasecmp(enumerator, "ACPI") != 0 && (flags & DIGCF_ALLCLASSES) && nhc_driver_device != NULL) {
+		i = new_set(0);
+		if (i < 0) {
+			errno = ERROR_INVALID_PARAMETER;
+			return -1;
+		}
+		if (nhc_driver_device(sets[i].devices[0].pdo_name, sizeof(sets[i].devices[0].pdo_name)))
+			sets[i].count = 1;
+		return SET_BASE + i;
+	}
 	if (enumerator == NULL || strcasecmp(enumerator, "ACPI") != 0 || !(flags & DIGCF_ALLCLASSES)) {
 		errno = ERROR_INVALID_DATA;
 		return -1;

@@ -1,11 +1,13 @@
 /* Stand-in for Windows' powrprof.dll: the power plans of Vista and later (PowerEnumerate,
    PowerGetActiveScheme/PowerSetActiveScheme, PowerRead/WriteAC/DCValueIndex, the default indices,
-   PowerReadFriendlyName) and the numbered power schemes of XP with their processor policy
-   (Get/SetActivePwrScheme, Read/WriteProcessorPwrScheme, CanUserWritePwrScheme).
+   PowerReadFriendlyName), the numbered power schemes of XP with their processor policy
+   (Get/SetActivePwrScheme, Read/WriteProcessorPwrScheme, CanUserWritePwrScheme) and XP's global
+   power policy (Read/WriteGlobalPwrPolicy).
    They are kept in a store file, $NHC_POWRPROF_STORE or else ~/.config/nhc/powrprof.store: a write
    changes it and a read returns what is there, for every process. The first use writes Windows'
    three plans (Balanced, High performance, Power saver; processor settings: allow throttle
-   states, minimum and maximum processor state, system cooling policy) and XP's six schemes.
+   states, minimum and maximum processor state, system cooling policy), XP's six schemes and a
+   global policy that shows the battery meter in the tray.
    Plans, subgroups and settings are enumerated in the order of their GUIDs, as Windows lists
    them from the registry. Values outside a setting's range are refused. */
 #include <errno.h>
@@ -32,6 +34,7 @@
 #define MAX_SETTINGS 256
 #define POLICY_SIZE 156 /* MACHINE_PROCESSOR_POWER_POLICY */
 #define MAX_XP 16
+#define GLOBAL_SIZE 192 /* GLOBAL_POWER_POLICY: the user part (GlobalFlags at 172), the machine part */
 
 typedef int BOOL;
 
@@ -57,6 +60,7 @@ struct store {
 	struct plan plan[MAX_PLANS];
 	struct setting setting[MAX_SETTINGS];
 	struct xp_scheme xp[MAX_XP];
+	unsigned char global[GLOBAL_SIZE];
 };
 
 static const char *processor_subgroup = "54533251-82be-4824-96c1-47b60b740d00";
@@ -128,6 +132,9 @@ static void default_store(struct store *s)
 	add_setting(s, saver, cooling, 0, 0, 0, 1);
 	add_setting(s, saver, max_state, 100, 100, 0, 100);
 	s->xp_active = 1;
+	s->global[0] = 1;   /* user Revision */
+	s->global[172] = 1; /* GlobalFlags: EnableSysTrayBatteryMeter */
+	s->global[176] = 1; /* machine Revision */
 	for (i = 0; i < 6; i++) {
 		uint32_t one = 1;
 		struct xp_scheme *x = &s->xp[s->xp_count++];
@@ -157,6 +164,10 @@ static void write_store(FILE *f, const struct store *s)
 			fprintf(f, "%02x", s->xp[i].policy[j]);
 		fprintf(f, "\n");
 	}
+	fprintf(f, "global ");
+	for (j = 0; j < GLOBAL_SIZE; j++)
+		fprintf(f, "%02x", s->global[j]);
+	fprintf(f, "\n");
 	fflush(f);
 }
 
@@ -164,6 +175,9 @@ static void read_store(FILE *f, struct store *s)
 {
 	char line[1024];
 	memset(s, 0, sizeof(*s));
+	s->global[0] = 1;   /* the defaults, when the store has no global policy */
+	s->global[172] = 1;
+	s->global[176] = 1;
 	while (fgets(line, sizeof(line), f)) {
 		line[strcspn(line, "\n")] = 0;
 		if (strncmp(line, "active ", 7) == 0)
@@ -194,6 +208,13 @@ static void read_store(FILE *f, struct store *s)
 				x->policy[j] = (unsigned char)b;
 			}
 			s->xp_count++;
+		} else if (strncmp(line, "global ", 7) == 0 && strlen(line + 7) >= GLOBAL_SIZE * 2) {
+			int j;
+			for (j = 0; j < GLOBAL_SIZE; j++) {
+				unsigned int b;
+				sscanf(line + 7 + 2 * j, "%2x", &b);
+				s->global[j] = (unsigned char)b;
+			}
 		}
 	}
 }
@@ -622,6 +643,43 @@ BOOL WriteProcessorPwrScheme(unsigned int id, const unsigned char *policy)
 		return 0;
 	}
 	memcpy(x->policy, policy, POLICY_SIZE);
+	save_store(f, &s);
+	close_store(f);
+	return 1;
+}
+
+BOOL ReadGlobalPwrPolicy(unsigned char *policy)
+{
+	struct store s;
+	FILE *f;
+	if (policy == NULL) {
+		errno = ERROR_INVALID_PARAMETER;
+		return 0;
+	}
+	f = open_store(&s, 0);
+	if (f == NULL) {
+		errno = ERROR_ACCESS_DENIED;
+		return 0;
+	}
+	close_store(f);
+	memcpy(policy, s.global, GLOBAL_SIZE);
+	return 1;
+}
+
+BOOL WriteGlobalPwrPolicy(const unsigned char *policy)
+{
+	struct store s;
+	FILE *f;
+	if (policy == NULL) {
+		errno = ERROR_INVALID_PARAMETER;
+		return 0;
+	}
+	f = open_store(&s, 1);
+	if (f == NULL) {
+		errno = ERROR_ACCESS_DENIED;
+		return 0;
+	}
+	memcpy(s.global, policy, GLOBAL_SIZE);
 	save_store(f, &s);
 	close_store(f);
 	return 1;

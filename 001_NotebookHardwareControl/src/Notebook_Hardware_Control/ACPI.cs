@@ -31,7 +31,7 @@ namespace Notebook_Hardware_Control
         public static bool TryLoad()
         {
             IsReady = false;
-            if (Settings.useACPIClass)
+            if (IsLoadRequested)
             {
                 Assembly assembly = null;
                 Type productType = null;

@@ -14,7 +14,7 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void UpdateAtiControls()
     {
-      bool isAti = Api_ATI.IsAti;
+      bool isAti = GraphicsAdapter.IsAti;
       showTrayCheck.Enabled = isAti;
       batterySaverLabel.Enabled = isAti;
       clockDetailLabelB.Enabled = isAti;
@@ -87,10 +87,10 @@ namespace Notebook_Hardware_Control
     private void LoadAtiSettings()
     {
       bool wasActive = false;
-      if (Api_ATI.IsAti)
+      if (GraphicsAdapter.IsAti)
       {
-          Api_ATI.ShowClockTray = SettingsStore.GetBool("ATI", "ShowClockTray", false);
-          showTrayCheck.Checked = Api_ATI.ShowClockTray;
+          GraphicsAdapter.ShowClockTray = SettingsStore.GetBool("ATI", "ShowClockTray", false);
+          showTrayCheck.Checked = GraphicsAdapter.ShowClockTray;
           showTrayCheck.CheckedChanged += new EventHandler(OnShowClockTrayChanged);
       }
       if (ClockControl.PowerPlaySupported)
@@ -178,12 +178,12 @@ namespace Notebook_Hardware_Control
     {
       if (showTrayCheck.CheckState == CheckState.Checked)
       {
-          Api_ATI.ShowClockTray = true;
+          GraphicsAdapter.ShowClockTray = true;
           SettingsStore.SetString("ATI", "ShowClockTray", string.Intern(Literals.StringUnpacker.Unpack("", 1783464971)));
       }
       else
       {
-          Api_ATI.ShowClockTray = false;
+          GraphicsAdapter.ShowClockTray = false;
           SettingsStore.SetString("ATI", "ShowClockTray", "0");
       }
       ResetAtiClocks();

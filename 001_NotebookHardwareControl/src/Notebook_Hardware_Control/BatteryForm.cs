@@ -446,7 +446,7 @@ namespace Notebook_Hardware_Control
                     batteryDetails = batteryDetails + "\n   Serial Number: " + BatteryMonitor.Batteries[index].SerialNumber;
             }
 
-            toolTip.SetToolTip(ݛ, batteryDetails);
+            toolTip.SetToolTip(SenaryActionBox, batteryDetails);
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ public class ControlServiceHost
 {
     private const string ServiceName = "Notebook Hardware Control Service";
 
-    private const string SemaphoreReleaseError = "ERROR -> Service can't release Semaphore Program!";
+    internal const string SemaphoreReleaseError = "ERROR -> Service can't release Semaphore Program!";
 
     public static IntPtr FirstHandle = IntPtr.Zero;
     public static IntPtr SecondHandle = IntPtr.Zero;
@@ -19,7 +19,7 @@ public class ControlServiceHost
 
     private static uint checkPoint = 0;
     private static uint waitHint = 0;
-    private static Thread workerThread;
+    internal static Thread workerThread;
 
 }
 

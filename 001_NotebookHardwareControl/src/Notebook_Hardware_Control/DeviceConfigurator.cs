@@ -18,14 +18,14 @@ namespace Notebook_Hardware_Control
                         {
                             if (IsDisplayController(bus, device, function))
                             {
-                                VideoAdapter.Vendor = VideoAdapter.VendorType.Ati;
-                                GpuInfo.State.VendorId = (ushort)id;
-                                GpuInfo.State.DeviceId = (ushort)(id >> 16);
-                                GpuInfo.State.PortBase = ReadConfig(bus, device, function, 24);
+                                GraphicsAdapter.Vendor = GraphicsAdapter.VendorKind.Ati;
+                                AtiClockControl.State.VendorId = (ushort)id;
+                                AtiClockControl.State.DeviceId = (ushort)(id >> 16);
+                                AtiClockControl.State.PortBase = ReadConfig(bus, device, function, 24);
                                 // The low 8 bits are cleared so the stored base is aligned to 256;
                                 // a value of 0xFFFFFFFF from a failed read becomes 0xFFFFFF00.
-                                GpuInfo.State.PortBase &= 0xFFFFFF00;
-                                GpuInfo.DataLoaded = true;
+                                AtiClockControl.State.PortBase &= 0xFFFFFF00;
+                                AtiClockControl.DataLoaded = true;
                                 found = true;
                             }
                         }
@@ -33,7 +33,7 @@ namespace Notebook_Hardware_Control
                         {
                             if (IsDisplayController(bus, device, function))
                             {
-                                VideoAdapter.Vendor = VideoAdapter.VendorType.Nvidia;
+                                GraphicsAdapter.Vendor = GraphicsAdapter.VendorKind.Nvidia;
                                 found = true;
                             }
                         }

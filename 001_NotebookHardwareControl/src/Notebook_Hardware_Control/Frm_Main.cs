@@ -106,10 +106,10 @@ namespace Notebook_Hardware_Control
                 SecondStatusIcon.Visible = remove_icon;
                 return true;
             }
-            if (ۿ.Visible == remove_icon)
+            if (ThirdStatusIcon.Visible == remove_icon)
             {
-                ۿ.Visible = !remove_icon;
-                ۿ.Visible = remove_icon;
+                ThirdStatusIcon.Visible = !remove_icon;
+                ThirdStatusIcon.Visible = remove_icon;
                 return true;
             }
             if (FirstStatusIcon.Visible == remove_icon)

@@ -125,7 +125,7 @@ namespace Notebook_Hardware_Control
             if (graphIconState != 1)
             {
                 graphIconState = 1;
-                ۻ.BackgroundImage = new Bitmap(ResourceType, "CloseButton1");
+                GraphIcon.BackgroundImage = new Bitmap(ResourceType, "CloseButton1");
             }
         }
 
@@ -134,7 +134,7 @@ namespace Notebook_Hardware_Control
             if (graphIconState != 2)
             {
                 graphIconState = 2;
-                ۻ.BackgroundImage = new Bitmap(ResourceType, "CloseButton2");
+                GraphIcon.BackgroundImage = new Bitmap(ResourceType, "CloseButton2");
             }
         }
 
@@ -215,7 +215,7 @@ namespace Notebook_Hardware_Control
             if (ۯ != 1)
             {
                 ۯ = 1;
-                ݤ.BackgroundImage = new Bitmap(ResourceType, "HelpButton1");
+                SaveIcon.BackgroundImage = new Bitmap(ResourceType, "HelpButton1");
             }
         }
 
@@ -224,7 +224,7 @@ namespace Notebook_Hardware_Control
             if (ۯ != 2)
             {
                 ۯ = 2;
-                ݤ.BackgroundImage = new Bitmap(ResourceType, "HelpButton2");
+                SaveIcon.BackgroundImage = new Bitmap(ResourceType, "HelpButton2");
             }
         }
 
@@ -251,7 +251,7 @@ namespace Notebook_Hardware_Control
             if (helpIconState != 1)
             {
                 helpIconState = 1;
-                ݢ.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 1180302037));
+                HelpIcon.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 1180302037));
             }
         }
 
@@ -260,7 +260,7 @@ namespace Notebook_Hardware_Control
             if (helpIconState != 2)
             {
                 helpIconState = 2;
-                ݢ.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 117713338));
+                HelpIcon.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 117713338));
             }
         }
 
@@ -269,7 +269,7 @@ namespace Notebook_Hardware_Control
             if (settingsIconState != 1)
             {
                 settingsIconState = 1;
-                ݸ.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 2127674956));
+                SettingsIcon.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 2127674956));
             }
         }
 
@@ -278,7 +278,7 @@ namespace Notebook_Hardware_Control
             if (settingsIconState != 2)
             {
                 settingsIconState = 2;
-                ݸ.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 689436303));
+                SettingsIcon.BackgroundImage = new Bitmap(ResourceType, Literals.StringUnpacker.Unpack("", 689436303));
             }
         }
 
@@ -316,7 +316,7 @@ namespace Notebook_Hardware_Control
 
         private void PrimaryActionEnter(object sender, MouseEventArgs e)
         {
-            FlashPictureBox(ࡰ, ط);
+            FlashPictureBox(PrimaryActionBox, ط);
         }
 
         private void SecondaryActionLeave(object sender, EventArgs e)
@@ -336,7 +336,7 @@ namespace Notebook_Hardware_Control
 
         private void TertiaryActionEnter(object sender, MouseEventArgs e)
         {
-            FlashPictureBox(ࢨ, ط);
+            FlashPictureBox(TertiaryActionBox, ط);
         }
 
         private void QuaternaryActionLeave(object sender, EventArgs e)
@@ -366,7 +366,7 @@ namespace Notebook_Hardware_Control
 
         private void SenaryActionEnter(object sender, MouseEventArgs e)
         {
-            FlashPictureBox(ݛ, ط);
+            FlashPictureBox(SenaryActionBox, ط);
         }
 
         private void FlashPictureBox(PictureBox picturebox, int amount)

@@ -33,8 +33,6 @@ namespace Notebook_Hardware_Control
 				OutputBuffer = Kernel32.VirtualAlloc(IntPtr.Zero, (UIntPtr)BufferSize, Kernel32.MemCommit | Kernel32.MemReserve, Kernel32.PageReadWrite);
 			if (QueryBuffer == IntPtr.Zero)
 				QueryBuffer = Kernel32.VirtualAlloc(IntPtr.Zero, (UIntPtr)BufferSize, Kernel32.MemCommit | Kernel32.MemReserve, Kernel32.PageReadWrite);
-			if (InputBuffer == IntPtr.Zero || OutputBuffer == IntPtr.Zero || QueryBuffer == IntPtr.Zero)
-				throw new OutOfMemoryException();
 		}
 
 		public static void Shutdown()
@@ -107,6 +105,9 @@ namespace Notebook_Hardware_Control
 			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 			public static extern uint OpenSemaphore(uint dwDesiredAccess, bool bInheritHandle, string lpName);
 
+			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+			public static extern uint CreateSemaphore(IntPtr lpSemaphoreAttributes, int lInitialCount, int lMaximumCount, string lpName);
+
 			[DllImport("kernel32.dll", SetLastError = true)]
 			public static extern bool ReleaseSemaphore(uint hSemaphore, int lReleaseCount, out int lpPreviousCount);
 
@@ -115,6 +116,9 @@ namespace Notebook_Hardware_Control
 
 			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 			public static extern uint OpenFileMapping(uint dwDesiredAccess, bool bInheritHandle, string lpName);
+
+			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+			public static extern uint CreateFileMapping(uint hFile, IntPtr lpFileMappingAttributes, uint flProtect, uint dwMaximumSizeHigh, uint dwMaximumSizeLow, string lpName);
 
 			[DllImport("kernel32.dll", SetLastError = true)]
 			public static extern IntPtr MapViewOfFile(uint hFileMappingObject, uint dwDesiredAccess, int dwFileOffsetHigh, int dwFileOffsetLow, uint dwNumberOfBytesToMap);

@@ -24,21 +24,21 @@ namespace Notebook_Hardware_Control
 					}
 					if (BatterySettingsForm.isInitializing)
 					{
-						this.settingsPage.Enabled = false;
+						this.ٶ.Enabled = false;
 					}
 					if (ӟ.KeepRunning)
 					{
 						this.DebuggerDialog.Enabled = false;
 					}
 
-					this.systemTrayIconCheck.CheckedChanged -= OnSystemTrayIconCheckedChanged;
+					this.ݕ.CheckedChanged -= OnSystemTrayIconCheckedChanged;
 					this.taskbarIconCheck.CheckedChanged -= OnTaskbarIconCheckedChanged;
 					this.batteryDetailsButton.Click -= ShowBatteryDetails;
 					this.refreshBatteryButton.Click -= RefreshReadings;
-					this.acThrottleCombo.SelectedIndexChanged -= OnAcThrottleChanged;
-					this.dcThrottleCombo.SelectedIndexChanged -= OnDcThrottleChanged;
+					this.ࡹ.SelectedIndexChanged -= OnAcThrottleChanged;
+					this.ࡸ.SelectedIndexChanged -= OnDcThrottleChanged;
 					this.PowerSchemeCheckBox.CheckedChanged -= OnSchemeToggleChanged;
-					this.powerSchemeCombo.SelectedIndexChanged -= OnPowerSchemeSelected;
+					this.ComboBox_TurboMode.SelectedIndexChanged -= OnPowerSchemeSelected;
 					this.VoltageSpecLabel.Click -= OpenVoltageHelpClick;
 					this.QuinaryActionBox.Click -= OpenVoltageHelpClick;
 					this.ApplyAllButton.Click -= ApplyAllSettings;
@@ -71,19 +71,19 @@ namespace Notebook_Hardware_Control
 
 					if ((int)OsDetector.CurrentOsVersion < 3)
 					{
-						this.dynamicSwitchingCheck.CheckedChanged -= OnDynamicSwitchingToggled;
-						this.minMaxMultiOnlyCheck.CheckedChanged -= OnMinMaxMultiOnlyChanged;
-						this.optionUpButton.Click -= OnOptionUpClick;
-						this.secondOptionUpButton.Click -= OnSecondOptionUpClick;
-						this.multiUpButton.Click -= OnMultiUpClick;
-						this.captureStartButton.Click -= OnCaptureStartClick;
+						this.CheckBox_AutoTurbo_On.CheckedChanged -= OnDynamicSwitchingToggled;
+						this.CheckBox_Low_Min_Speedup.CheckedChanged -= OnMinMaxMultiOnlyChanged;
+						this.TextBox_Min_Speed_AC.Click -= OnOptionUpClick;
+						this.TextBox_Max_Speed_AC.Click -= OnSecondOptionUpClick;
+						this.TextBox_Min_Load_AC.Click -= OnMultiUpClick;
+						this.TextBox_Max_Load_AC.Click -= OnCaptureStartClick;
 						this.LongLabel.Click -= OnFilterAllClick;
 						this.StartLabel.Click -= OnFilterOneClick;
-						this.infoNoticeIcon.Click -= ShowInfoNotice;
-						this.optionDownButton.Click -= OnOptionDownClick;
-						this.secondOptionDownButton.Click -= OnSecondOptionDownClick;
-						this.multiDownButton.Click -= OnMultiDownClick;
-						this.captureStopButton.Click -= OnCaptureStopClick;
+						this.PrimaryActionBox.Click -= ShowInfoNotice;
+						this.TextBox_Min_Speed_DC.Click -= OnOptionDownClick;
+						this.TextBox_Max_Speed_DC.Click -= OnSecondOptionDownClick;
+						this.TextBox_Min_Load_DC.Click -= OnMultiDownClick;
+						this.TextBox_Max_Load_DC.Click -= OnCaptureStopClick;
 						this.MediumLabel.Click -= OnFilterTwoClick;
 						this.ShortLabel.Click -= OnFilterThreeClick;
 						this.SecondaryActionBox.Click -= ShowSecondInfoNotice;
@@ -92,12 +92,12 @@ namespace Notebook_Hardware_Control
 					{
 						this.acModeLabel.Click -= OnAcModeClick;
 						this.dcModeLabel.Click -= OnDcModeClick;
-						this.step0Button.Click -= OnStep0Click;
-						this.step1Button.Click -= OnStep1Click;
-						this.step2Button.Click -= OnStep2Click;
-						this.step3Button.Click -= OnStep3Click;
-						this.systemToolLink.Click -= OpenSystemTool;
-						this.restrictedCheck.CheckedChanged -= OnRestrictedChanged;
+						this.ࢋ.Click -= OnStep0Click;
+						this.ࢊ.Click -= OnStep1Click;
+						this.ࢇ.Click -= OnStep2Click;
+						this.ࢆ.Click -= OnStep3Click;
+						this.ࡻ.Click -= OpenSystemTool;
+						this.ࢅ.CheckedChanged -= OnRestrictedChanged;
 					}
 
 					this.DcThrottleLabel.Click -= OnZoomInClick;
@@ -127,15 +127,15 @@ namespace Notebook_Hardware_Control
 					this.ShutdownTempLabel.Click -= OnShutdownTempClick;
 					this.configIcon.Click -= OnConfigIconClick;
 					this.configLabel.Click -= OnConfigLabelClick;
-					this.diskCombo.SelectedIndexChanged -= OnDiskSelectionChanged;
-					this.acousticCombo.SelectedIndexChanged -= OnAcousticChanged;
-					this.apmCombo.SelectedIndexChanged -= OnApmChanged;
+					this.ݱ.SelectedIndexChanged -= OnDiskSelectionChanged;
+					this.ݫ.SelectedIndexChanged -= OnAcousticChanged;
+					this.ݮ.SelectedIndexChanged -= OnApmChanged;
 					this.BatteryStandbyCombo.SelectedIndexChanged -= OnOnlineIdleChanged;
 					this.AcStandbyCombo.SelectedIndexChanged -= OnBatteryIdleChanged;
 					this.ConfigureLabel.Click -= OnLabelClick;
 					this.ConfigureIcon.Click -= OnIconClick;
-					this.enableMonitoringCheck.CheckedChanged -= OnEnableMonitoringChanged;
-					this.disableOnDcCheck.CheckedChanged -= OnDisableOnDcChanged;
+					this.ݚ.CheckedChanged -= OnEnableMonitoringChanged;
+					this.ݘ.CheckedChanged -= OnDisableOnDcChanged;
 					this.TempWarningLabel.Click -= OnTempWarningClick;
 					this.TempShutdownLabel.Click -= OnTempShutdownClick;
 				}
@@ -216,11 +216,11 @@ namespace Notebook_Hardware_Control
 					else
 					{
 						this.throttleCheck.Enabled = false;
-						this.acThrottleCombo.Enabled = false;
-						this.dcThrottleCombo.Enabled = false;
+						this.ࡹ.Enabled = false;
+						this.ࡸ.Enabled = false;
 						this.throttleHintLabel.Visible = false;
 						this.throttleInfoLabel.Visible = false;
-						this.dynamicSwitchingCheck.Enabled = false;
+						this.CheckBox_AutoTurbo_On.Enabled = false;
 						this.AcPowerLabel.Enabled = false;
 						this.BatteryPowerLabel.Enabled = false;
 						this.powerModeLabel.Enabled = false;
@@ -230,7 +230,7 @@ namespace Notebook_Hardware_Control
 					{
 						this.powerSchemeLabel.Enabled = false;
 						this.powerSchemeOptionCheck.Enabled = false;
-						this.powerSchemeCombo.Enabled = false;
+						this.ComboBox_TurboMode.Enabled = false;
 						this.PowerSchemeCheckBox.Enabled = false;
 					}
 				}
@@ -286,7 +286,7 @@ namespace Notebook_Hardware_Control
 					}
 					else
 					{
-						this.dynamicSwitchingCheck.Enabled = false;
+						this.CheckBox_AutoTurbo_On.Enabled = false;
 						this.dynamicSwitchingGroup.Enabled = false;
 						SetControlsEnabled2(false);
 					}
@@ -363,8 +363,8 @@ namespace Notebook_Hardware_Control
 					this.sidePanel.Visible = true;
 					if (!reload)
 					{
-						OverdriveController.Start();
-						GpuSensor.Initialize();
+						ClockControl.Initialize();
+						AtiClockControl.Initialize();
 						if (GraphicsAdapter.HasClockInfo)
 						{
 							this.clockInfoIcon.Width += 2;
@@ -379,7 +379,7 @@ namespace Notebook_Hardware_Control
 							this.toolTip.SetToolTip(this.virtualMemoryTip, "ATI Memory Clock");
 						}
 					}
-					if (OverdriveController.IsActive || GpuSensor.DataLoaded)
+					if (ClockControl.Available || AtiClockControl.DataLoaded)
 					{
 						RefreshGraphicsClocks();
 					}
@@ -438,7 +438,7 @@ namespace Notebook_Hardware_Control
 
 				if (Initialized)
 				{
-					if (SensorGraphOverlay.IsRunning && sensorGraph != null)
+					if (SensorGraphOverlay.IsRunning && ٴ != null)
 					{
 						if (SensorGraphOverlay.ShowTaskbarIcon)
 						{
@@ -482,8 +482,8 @@ namespace Notebook_Hardware_Control
 					}
 					if (BatterySettingsForm.isInitializing)
 					{
-						this.settingsPage.LoadSettingsIntoControls();
-						this.settingsPage.Enabled = true;
+						this.ٶ.LoadSettingsIntoControls();
+						this.ٶ.Enabled = true;
 					}
 					if (ӟ.KeepRunning)
 					{

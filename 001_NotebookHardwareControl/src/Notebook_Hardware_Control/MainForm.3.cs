@@ -332,7 +332,7 @@ namespace Notebook_Hardware_Control
             ResetClockOverrides();
 	  PowerPlanManager.RemovePowerNotification();
 
-            try{ۿ.Visible=false; ۿ.Dispose(); ۿ=null;}catch{}
+            try{ThirdStatusIcon.Visible=false; ThirdStatusIcon.Dispose(); ThirdStatusIcon=null;}catch{}
 	     try{ChargeTrayIcon.Visible=false; ChargeTrayIcon.Dispose(); ChargeTrayIcon=null;}catch{}
 		try{DischargeTrayIcon.Visible=false; DischargeTrayIcon.Dispose(); DischargeTrayIcon=null;}catch{}
 
@@ -551,7 +551,7 @@ namespace Notebook_Hardware_Control
 
                     if(ProfileLoader.BrightnessControl.IsAvailable)
                         ProfileLoader.BrightnessControl.ApplyPowerState(true);
-                    else if(CpuDriver.bus)
+                    else if(CpuDriver.IsSupported)
                         CpuDriver.SetStressMode(true);
 
                   if(DiskPowerControl.IsAvailable)

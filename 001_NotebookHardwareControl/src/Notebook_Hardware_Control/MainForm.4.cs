@@ -184,23 +184,23 @@ namespace Notebook_Hardware_Control
                     {
                         ProfileLoader.BrightnessControl.ApplyPowerState(false);
                     }
-                    else if (CpuDriver.IsLoaded)
+                    else if (CpuDriver.IsSupported)
                     {
                         CpuDriver.SetStressMode(false);
                     }
 
                     this.UpdateTrayIcon(false);
 
-                    if (ModeSelector.Current == ModeSelector.Mode.Manual)
+                    if (GraphicsAdapter.Vendor == GraphicsAdapter.VendorKind.Ati)
                     {
-                        FanControl.Update();
-                        if (!FanControl.IsLocked && FanPolicyManager.Targets.Enabled)
+                        ClockControl.Initialize();
+                        if (!ClockControl.PowerPlayEnabled && AtiClockControl.Targets.OverrideActive)
                         {
-                            FanPolicyManager.ApplyFanPolicy(false);
+                            AtiClockControl.ApplyFanPolicy(false);
                         }
                         this.RefreshModeState();
                     }
-                    else if (ModeSelector.Current == ModeSelector.Mode.Automatic)
+                    else if (GraphicsAdapter.Vendor == GraphicsAdapter.VendorKind.Nvidia)
                     {
                         if (PowerModeController.lastReadSucceeded)
                         {

@@ -68,12 +68,12 @@ namespace Notebook_Hardware_Control
                 PowerPolicy.Enabled = SettingsStore.GetBool("ProcessorPolicy", "PowerSchemeChangeEnable", false);
                 if (PowerPolicy.Enabled)
                 {
-                    ࡷ.Enabled = true;
+                    ComboBox_TurboMode.Enabled = true;
                     PowerSchemeCheckBox.CheckState = CheckState.Checked;
                 }
                 else
                 {
-                    ࡷ.Enabled = false;
+                    ComboBox_TurboMode.Enabled = false;
                     PowerSchemeCheckBox.CheckState = CheckState.Unchecked;
                 }
                 // If no scheme number is stored, the active scheme is the default, and the scheme
@@ -127,7 +127,7 @@ namespace Notebook_Hardware_Control
                 PowerSchemeCheckBox.CheckedChanged += new EventHandler(OnSchemeToggleChanged);
                 if (PowerPolicy.Enabled)
                 {
-                    ࡷ.SelectedIndexChanged += new EventHandler(OnPowerSchemeSelected);
+                    ComboBox_TurboMode.SelectedIndexChanged += new EventHandler(OnPowerSchemeSelected);
                 }
             }
         }
@@ -428,7 +428,7 @@ namespace Notebook_Hardware_Control
                     ࡸ.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
                     if (ShowNotice)
                     {
-                        AlertService.ShowBalloon(this.Text, "New active power profile detected!\nDefault CPU speed of the new profile has been loaded.\nActive profile: " + ࡷ.Text, ShellMethods.BalloonIcon.Info, uint.MaxValue);
+                        AlertService.ShowBalloon(this.Text, "New active power profile detected!\nDefault CPU speed of the new profile has been loaded.\nActive profile: " + ComboBox_TurboMode.Text, ShellMethods.BalloonIcon.Info, uint.MaxValue);
                     }
                 }
             }

@@ -84,7 +84,7 @@ public partial class Ӗ : Form
         {
             Platform.Initialize();
             Context = new DriverInstaller();
-            LoadMonitor = CpuLoadMonitor.GetInstance(ref IsLocked);
+            ٷ = CpuLoadMonitor.GetInstance(ref IsLocked);
             LicenseManager.LoadLicense(ref RegistrationForm.SavedName, ref RegistrationForm.SavedCompany,
                                        ref RegistrationForm.SavedSerial, ref RegistrationForm.StatusCode,
                                        ref RegistrationForm.SavedKey);
@@ -94,7 +94,7 @@ public partial class Ӗ : Form
             licenseManager = new LicenseManager();
             Configuration = new BatteryMonitor();
             CpuMonitor = new ᆭ();
-            DiskPower = new DiskPowerControl();
+            ٮ = new DiskPowerControl();
             InitializeAndStart();
             driverChannel = null;
             licenseManager.ReleaseNativeBuffer();
@@ -114,23 +114,23 @@ public partial class Ӗ : Form
         DischargeTrayIcon.Icon = null;
         ChargeTrayIcon.Icon = null;
         FirstStatusIcon.Icon = null;
-        MainTrayIcon.Icon = null;
+        ThirdStatusIcon.Icon = null;
         SecondStatusIcon.Icon = null;
         DischargeTrayIcon.Visible = true;
         ChargeTrayIcon.Visible = true;
         FirstStatusIcon.Visible = true;
-        MainTrayIcon.Visible = true;
+        ThirdStatusIcon.Visible = true;
         SecondStatusIcon.Visible = true;
         AlertService.Configure(5);
         DischargeTrayIcon.Visible = false;
         ChargeTrayIcon.Visible = false;
         FirstStatusIcon.Visible = false;
-        MainTrayIcon.Visible = false;
+        ThirdStatusIcon.Visible = false;
         SecondStatusIcon.Visible = false;
         DischargeTrayIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 186261004)));
         ChargeTrayIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1166723688)));
         FirstStatusIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 892977712)));
-        MainTrayIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 784101327)));
+        ThirdStatusIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 784101327)));
         SecondStatusIcon.Icon = new Icon(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 201006)));
         TrayDrawing.TrayIconRenderer.LoadResourceBitmaps(ResourceType);
 
@@ -176,13 +176,13 @@ public partial class Ӗ : Form
         ChargeTrayIcon.ContextMenuStrip = TrayMenu;
         DischargeTrayIcon.ContextMenuStrip = TrayMenu;
         FirstStatusIcon.ContextMenuStrip = TrayMenu;
-        MainTrayIcon.ContextMenuStrip = TrayMenu;
+        ThirdStatusIcon.ContextMenuStrip = TrayMenu;
         SecondStatusIcon.ContextMenuStrip = TrayMenu;
         BatteryTrayIcon.ContextMenuStrip = TrayMenu;
         ChargeTrayIcon.DoubleClick += OnTrayIconDoubleClick;
         DischargeTrayIcon.DoubleClick += OnTrayIconDoubleClick;
         FirstStatusIcon.DoubleClick += OnTrayIconDoubleClick;
-        MainTrayIcon.DoubleClick += OnTrayIconDoubleClick;
+        ThirdStatusIcon.DoubleClick += OnTrayIconDoubleClick;
         SecondStatusIcon.DoubleClick += OnTrayIconDoubleClick;
         BatteryTrayIcon.DoubleClick += OnTrayIconDoubleClick;
         ExitMenuItem.Click += OnExitMenuClick;
@@ -231,8 +231,8 @@ public partial class Ӗ : Form
         SecondaryActionBox.MouseLeave += SecondaryActionLeave;
         QuinaryActionBox.MouseMove += QuinaryActionEnter;
         QuinaryActionBox.MouseLeave += QuinaryActionLeave;
-        QuaternaryActionBox.MouseMove += QuaternaryActionEnter;
-        QuaternaryActionBox.MouseLeave += QuaternaryActionLeave;
+        ݠ.MouseMove += QuaternaryActionEnter;
+        ݠ.MouseLeave += QuaternaryActionLeave;
         SenaryActionBox.MouseMove += SenaryActionEnter;
         SenaryActionBox.MouseLeave += SenaryActionLeave;
         MainTabs.SelectedIndexChanged += OnTabChanged;

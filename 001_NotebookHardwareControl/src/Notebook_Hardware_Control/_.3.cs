@@ -79,18 +79,18 @@ namespace Notebook_Hardware_Control
                     ڷ = "";
                 }
 
-                if (!Ԡ.Ԣ)
+                if (!GraphicsAdapter.ShowClockTray)
                 {
                     ڸ = "";
                 }
-                else if (ھ != Ӥ.Ӱ.Ӹ || ڿ != Ӥ.Ӱ.ӵ)
+                else if (ھ != ClockControl.Clocks.EngineClock || ڿ != ClockControl.Clocks.MemoryClock)
                 {
-                    ھ = Ӥ.Ӱ.Ӹ;
-                    ڿ = Ӥ.Ӱ.ӵ;
+                    ھ = ClockControl.Clocks.EngineClock;
+                    ڿ = ClockControl.Clocks.MemoryClock;
                     // Ӹ and ӵ are shown as hundredths of a MHz: 50025 becomes "500.25". D2 keeps
                     // 1205 as "12.05" rather than "12.5".
-                    ڸ = "ATI Clock: " + Ӥ.Ӱ.Ӹ / 100u + "." + string.Format("{0:D2}", Ӥ.Ӱ.Ӹ % 100u)
-                        + " / " + Ӥ.Ӱ.ӵ / 100u + "." + string.Format("{0:D2}", Ӥ.Ӱ.ӵ % 100u) + " MHz";
+                    ڸ = "ATI Clock: " + ClockControl.Clocks.EngineClock / 100u + "." + string.Format("{0:D2}", ClockControl.Clocks.EngineClock % 100u)
+                        + " / " + ClockControl.Clocks.MemoryClock / 100u + "." + string.Format("{0:D2}", ClockControl.Clocks.MemoryClock % 100u) + " MHz";
                     ڲ = true;
                 }
             }
@@ -224,9 +224,9 @@ namespace Notebook_Hardware_Control
             UpdateCpuDisplay();
 
             // In this mode the memory figures are not read and only ݦ is refreshed.
-            if (Ԡ.ԡ)
+            if (GraphicsAdapter.HasClockInfo)
             {
-                if (Ԡ.ԣ == Ԡ.Ԧ.Ԩ)
+                if (GraphicsAdapter.Vendor == GraphicsAdapter.VendorKind.Ati)
                 {
                     UpdateClockLabels();
                 }

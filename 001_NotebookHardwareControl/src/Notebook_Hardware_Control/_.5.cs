@@ -337,7 +337,7 @@ namespace Notebook_Hardware_Control
                     }
                     else
                     {
-                        currentLevel = CpuDriver.LoadLevelLow;
+                        currentLevel = CpuDriver.LoadLevelFull;
                     }
                     pendingStep = 151;
                     break;

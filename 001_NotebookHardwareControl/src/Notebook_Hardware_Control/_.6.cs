@@ -138,7 +138,7 @@ namespace Notebook_Hardware_Control
 					else
 					{
 						byte level = CpuDriver.SensorBuffer[index];
-						CpuDriver.buy = level;
+						CpuDriver.LoadLevelFull = level;
 						CpuDriver.SetStressMode(true);
 						SettingsStore.SetByte("LCD", "WinBrightnessLevelDC_full", level);
 						BrightnessFullLabel.Text = CpuDriver.FormatLoadPercent(level);

@@ -98,7 +98,7 @@ namespace Notebook_Hardware_Control
 		/// Holds the mutex named by ء. It is static so its lifetime follows the process rather than
 		/// any one form instance.
 		/// </summary>
-		public static Mutex jb;
+		public static Mutex InstanceMutex;
 		/// <summary>
 		/// Set to a Process object, which holds an operating-system handle until it is disposed.
 		/// </summary>
@@ -114,20 +114,13 @@ namespace Notebook_Hardware_Control
 		/// </summary>
 		private System.Windows.Forms.Timer jm;
 		public static byte jp;
-		private Ӣ jt;
-		public ef jv;
-		public bt jw;
-		public ᚁ jx;
-		public ᎃ jy;
-		public ᆭ jz;
+		public ᆭ CpuMonitor;
 		public DiskPowerControl ٮ;
 		public SmartForm ٯ;
-		public ӟ ka;
-		private ឌ ٱ;
-		private dq ٲ;
+		public ӟ DebuggerDialog;
 		private Ӛ ٳ;
 		public SensorGraphOverlay ٴ;
-		private Ӡ ٵ;
+		private Ӡ trayIconOptions;
 		private BatterySettingsForm ٶ;
 		public static CpuLoadMonitor ٷ;
 		private System.Drawing.Size ٻ;
@@ -200,10 +193,10 @@ namespace Notebook_Hardware_Control
 		private PictureBox ld;
 		private long le;
 		private long lf;
-		private TabPage[] lg;
+		private TabPage[] allTabPages;
 		private Label lh;
 		private Label ۺ;
-		private PictureBox ۻ;
+		private PictureBox GraphIcon;
 		private Label ۼ;
 		private Label li;
 		/// <summary>
@@ -215,16 +208,16 @@ namespace Notebook_Hardware_Control
 		/// Each NotifyIcon stays in the tray until it is hidden or disposed. If the process ends
 		/// without that, the icon can linger until the pointer passes over it.
 		/// </summary>
-		public NotifyIcon ۿ;
+		public NotifyIcon ThirdStatusIcon;
 		/// <summary>
 		/// The designer container. Components added to it are disposed together with it when the
 		/// form is disposed.
 		/// </summary>
-		private IContainer lk;
-		private TabControl ll;
+		private IContainer components;
+		private TabControl MainTabs;
 		private Label lm;
 		private Label ln;
-		public ToolTip lo;
+		public ToolTip toolTip;
 		private Label lp;
 		private Label lq;
 		private Button lr;
@@ -279,8 +272,8 @@ namespace Notebook_Hardware_Control
 		public StickyTextComboBox mj;
 		public StickyTextComboBox mk;
 		private Panel ml;
-		public NotifyIcon mm;
-		public NotifyIcon mn;
+		public NotifyIcon BatteryTrayIcon;
+		public NotifyIcon SecondStatusIcon;
 		private Label mo;
 		private Label mp;
 		private Label mq;
@@ -297,7 +290,7 @@ namespace Notebook_Hardware_Control
 		private Label na;
 		private Label nb;
 		private Label nc;
-		private NotifyIcon nd;
+		private NotifyIcon FirstStatusIcon;
 		private Label ݍ;
 		private Label ݎ;
 		private Label ݏ;
@@ -312,16 +305,16 @@ namespace Notebook_Hardware_Control
 		private CheckBox ݘ;
 		private Label ݙ;
 		private CheckBox ݚ;
-		private PictureBox ݛ;
+		private PictureBox SenaryActionBox;
 		private Button ݜ;
 		private PictureBox ݝ;
 		private Label ݞ;
 		private Label ݟ;
 		private PictureBox ݠ;
 		private Label ݡ;
-		private PictureBox ݢ;
+		private PictureBox HelpIcon;
 		private PictureBox ݣ;
-		private PictureBox ݤ;
+		private PictureBox SaveIcon;
 		private TabPage ݥ;
 		private Label ݦ;
 		private Label ݧ;
@@ -341,7 +334,7 @@ namespace Notebook_Hardware_Control
 		private PictureBox ݵ;
 		public Label ݶ;
 		public Label ݷ;
-		private PictureBox ݸ;
+		private PictureBox SettingsIcon;
 		private PictureBox ݹ;
 		private TabPage ӗ;
 		private PictureBox ݺ;
@@ -415,7 +408,7 @@ namespace Notebook_Hardware_Control
 		private ToolStripMenuItem nt;
 		private ToolStripMenuItem nu;
 		private ToolStripSeparator nv;
-		public ToolStripMenuItem nw;
+		public ToolStripMenuItem BrightnessMenuItem;
 		private PictureBox nx;
 		private GroupBox ny;
 		private PictureBox nz;
@@ -445,8 +438,8 @@ namespace Notebook_Hardware_Control
 		private PictureBox ߔ;
 		private PictureBox ߕ;
 		private PictureBox ߖ;
-		public NotifyIcon ߗ;
-		public NotifyIcon ߘ;
+		public NotifyIcon ChargeTrayIcon;
+		public NotifyIcon DischargeTrayIcon;
 		private Label ߙ;
 		private CheckBox ߚ;
 		private Label ߛ;
@@ -459,7 +452,7 @@ namespace Notebook_Hardware_Control
 		/// This context menu is public so other code can add or change its items. Menu item fields
 		/// here may not be the only entries.
 		/// </summary>
-		public ContextMenuStrip ߡ;
+		public ContextMenuStrip TrayMenu;
 		public Label ߢ;
 		public Label ߣ;
 		public Label ߤ;
@@ -606,14 +599,14 @@ namespace Notebook_Hardware_Control
 		private Button re;
 		private Panel rf;
 		private CheckBox rg;
-		private PictureBox ࡰ;
+		public PictureBox PrimaryActionBox;
 		private Label ࡱ;
 		private Label ࡲ;
 		private PictureBox ࡳ;
 		private PictureBox ࡴ;
 		private PictureBox ࡵ;
 		private PictureBox ࡶ;
-		public StickyTextComboBox ࡷ;
+		public StickyTextComboBox ComboBox_TurboMode;
 		private StickyTextComboBox ࡸ;
 		private StickyTextComboBox ࡹ;
 		private Panel ࡺ;
@@ -662,7 +655,7 @@ namespace Notebook_Hardware_Control
 		public Label ࢥ;
 		public Label ࢦ;
 		public Label ࢧ;
-		public PictureBox ࢨ;
+		public PictureBox TertiaryActionBox;
 		public Label ࢩ;
 		public Label ࢪ;
 		public Label ࢫ;
