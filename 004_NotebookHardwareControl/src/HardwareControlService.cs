@@ -174,7 +174,13 @@ namespace Notebook_Hardware_Control
             TickCount++;
             if (TickCount > 100)
             {
-                TrimWorkingSet();
+                try
+                {
+                    TrimWorkingSet();
+                }
+                catch
+                {
+                }
                 TickCount = 0;
             }
             MaintenanceTimer.Enabled = true;

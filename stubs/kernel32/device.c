@@ -3,7 +3,7 @@
    requests (DeviceControl.cs, SmbiosParser.cs), the battery IOCTLs (BatteryMonitor.cs) and the
    ATA/SMART IOCTLs (DiskPowerControl.cs, SmartForm.cs).
    The machine is a plain key=value file, /dev/shm/nhc_device (or $NHC_DEVICE_STATE), shared by every
-   process; it is written with the defaults below when missing. Every answer comes from it and every
+   process (of every user); it is written with the defaults below when missing. Every answer comes from it and every
    write goes back into it (a write to MSR 0x199 also sets the low word of 0x198).
      driver.device=<name>                    the driver's device node (setupapi lists it)
      acpi.<name>.<name>...=<kind> [values]   a namespace node; kinds scope, device, thermalzone, method,
@@ -12,8 +12,13 @@
      cpuid.<hex leaf>[.<subleaf>]=eax ebx ecx edx
      cpu.cores, cpu.temperature[.<core>]     MSR 0x19C is read from the temperature unless msr.19C is set
      pci.<bus>.<dev>.<fn>.<offset>=<hex>     configuration dwords (hex); others read as all ones
+     gpu.index, gpu.pll.<hex>=<hex>          the ATI card's CLOCK_CNTL_INDEX and the PLL registers behind
+                                             CLOCK_CNTL_DATA, at its I/O ports (the BAR at 0x18)
+     io.<hex port>=<hex>                     other I/O ports; others read as all ones
      battery.count, battery.<n>.*            one entry per battery
-     disk.count, disk.<n>.*                  one entry per ATA disk, disk.<n>.attr.<id>=flags value worst raw
+     disk.count, disk.<n>.*                  one entry per ATA disk; its SMART attributes are
+                                             disk.<n>.attr.<hex id>=<hex flags> value worst raw and
+                                             disk.<n>.thresh.<hex id>=threshold
    A handle is 0x4E480000 plus the index of the battery or disk it names (0 for the driver), which
    kernel32's CloseHandle does not hold as its own. The driver's mode (set by its initialise request)
    is kept per process. */
@@ -45,6 +50,8 @@
 #define IOCTL_WRITE_MSR CTL_CODE(0x22, 0x804, 0, 0)
 #define IOCTL_READ_PCI CTL_CODE(0x22, 0x805, 0, 0)
 #define IOCTL_CPUID CTL_CODE(0x22, 0x806, 0, 0)
+#define IOCTL_READ_PORT CTL_CODE(0x22, 0x807, 0, 0)
+#define IOCTL_WRITE_PORT CTL_CODE(0x22, 0x808, 0, 0)
 /* Windows' battery, storage and SMART requests. */
 #define IOCTL_BATTERY_QUERY_TAG CTL_CODE(0x29, 0x10, 0, 1)
 #define IOCTL_BATTERY_QUERY_INFORMATION CTL_CODE(0x29, 0x11, 0, 1)
@@ -108,6 +115,10 @@ static const char default_state[] =
 	"pci.1.0.0.0=71C51002\n"
 	"pci.1.0.0.8=03000000\n"
 	"pci.1.0.0.18=00003001\n"
+	"gpu.index=0\n"
+	"gpu.pll.A=00D1AD0C\n"
+	"gpu.pll.D=00000001\n"
+	"gpu.pll.12=00000001\n"
 	"acpi._SB_=scope\n"
 	"acpi._SB_.PCI0=device\n"
 	"acpi._SB_.PCI0._ADR=name 0\n"
@@ -239,6 +250,7 @@ static void load(void)
 		FILE *f = fopen(temp, "w");
 		if (f == NULL)
 			return;
+		fchmod(fileno(f), 0666);
 		fputs(default_state, f);
 		fclose(f);
 		if (link(temp, path) != 0 && errno != EEXIST) {
@@ -296,8 +308,10 @@ static void put(const char *key, const char *value)
 	snprintf(lockpath, sizeof(lockpath), "%s.lock", path);
 	snprintf(temp, sizeof(temp), "%s.%d", path, (int)getpid());
 	int fd = open(lockpath, O_CREAT | O_RDWR, 0666);
-	if (fd >= 0)
+	if (fd >= 0) {
+		fchmod(fd, 0666);
 		flock(fd, LOCK_EX);
+	}
 	load();
 	int i;
 	for (i = 0; i < entry_count; i++)
@@ -313,6 +327,7 @@ static void put(const char *key, const char *value)
 	entries[i].value = strdup(value);
 	FILE *f = fopen(temp, "w");
 	if (f != NULL) {
+		fchmod(fileno(f), 0666);
 		for (i = 0; i < entry_count; i++)
 			if (entries[i].value != NULL)
 				fprintf(f, "%s=%s\n", entries[i].key, entries[i].value);
@@ -1006,6 +1021,56 @@ static int cpuid(uint32_t leaf, uint32_t subleaf, uint32_t *regs)
 	return 1;
 }
 
+/* ---- I/O ports ---- */
+
+/* The I/O base of the ATI display controller: the BAR at 0x18 of the PCI function with vendor
+   0x1002 and base class 3. */
+static int gpu_port_base(uint32_t *base)
+{
+	for (int e = 0; e < entry_count; e++) {
+		unsigned bus, device, function, offset;
+		int n = 0;
+		if (entries[e].value == NULL || sscanf(entries[e].key, "pci.%x.%x.%x.%x%n", &bus, &device, &function, &offset, &n) != 4 ||
+		    entries[e].key[n] != 0 || offset != 0 || (strtoul(entries[e].value, NULL, 16) & 0xFFFF) != 0x1002)
+			continue;
+		const char *class_code = getf("pci.%X.%X.%X.8", bus, device, function);
+		const char *bar = getf("pci.%X.%X.%X.18", bus, device, function);
+		if (class_code != NULL && strtoul(class_code, NULL, 16) >> 24 == 3 && bar != NULL) {
+			*base = (uint32_t)strtoul(bar, NULL, 16) & ~0xFFu;
+			return 1;
+		}
+	}
+	return 0;
+}
+
+static void port_access(uint32_t port, int write, uint32_t *value)
+{
+	char key[64];
+	uint32_t base;
+	if (gpu_port_base(&base) && (port == base + 0x08 || port == base + 0x0C)) {
+		uint32_t index = (uint32_t)strtoul(get("gpu.index") != NULL ? get("gpu.index") : "0", NULL, 16);
+		if (port == base + 0x08) { /* CLOCK_CNTL_INDEX: the PLL register, 0x80 enables writes */
+			if (write)
+				putf("gpu.index", "%X", *value & 0xFF);
+			else
+				*value = index;
+			return;
+		}
+		snprintf(key, sizeof(key), "gpu.pll.%X", index & 0x3F); /* CLOCK_CNTL_DATA */
+		if (write) {
+			if (index & 0x80)
+				putf(key, "%08X", *value);
+		} else
+			*value = get(key) != NULL ? (uint32_t)strtoul(get(key), NULL, 16) : 0;
+		return;
+	}
+	snprintf(key, sizeof(key), "io.%X", port);
+	if (write)
+		putf(key, "%08X", *value);
+	else
+		*value = get(key) != NULL ? (uint32_t)strtoul(get(key), NULL, 16) : 0xFFFFFFFFu;
+}
+
 /* ---- batteries ---- */
 
 static int battery_count(void)
@@ -1554,6 +1619,27 @@ int DeviceIoControl(intptr_t handle, uint32_t code, void *in, uint32_t insize, v
 		if (insize >= 4 && outsize >= 16 && cpuid(rd32(in, 0), insize >= 8 ? rd32(in, 4) : 0, regs)) {
 			memcpy(out, regs, 16);
 			count = 16;
+			ok = 1;
+		}
+		break;
+	}
+	case IOCTL_READ_PORT: {
+		/* in: the port; out: the dword read */
+		uint32_t value;
+		if (insize >= 4 && outsize >= 4) {
+			port_access(rd32(in, 0), 0, &value);
+			wr32(out, 0, value);
+			count = 4;
+			ok = 1;
+		}
+		break;
+	}
+	case IOCTL_WRITE_PORT: {
+		/* in: the port and the dword to write */
+		uint32_t value;
+		if (insize >= 8) {
+			value = rd32(in, 4);
+			port_access(rd32(in, 0), 1, &value);
 			ok = 1;
 		}
 		break;

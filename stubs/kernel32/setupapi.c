@@ -6,8 +6,9 @@
      is present while CreateFileA (or CreateFile) of device.c opens its path;
    - the devices of an enumerator: "ACPI" lists Linux's ACPI devices (/sys/bus/acpi/devices), with
      their physical device object name "\Device\%08u" (property 14) and hardware id (property 1);
-     another enumerator is the product driver's (the code's name for it does not decode to a known
-     one): its one device, whose physical device object name device.c gives (nhc_driver_device).
+     another enumerator is the product driver's (the enumerator string in the code is not one this
+     stand-in knows): its one device, whose physical device object name device.c gives
+     (nhc_driver_device).
    Strings are UTF-8 (the C# declarations use CharSet.Auto, which is ANSI under Mono here). */
 #include <dirent.h>
 #include <errno.h>

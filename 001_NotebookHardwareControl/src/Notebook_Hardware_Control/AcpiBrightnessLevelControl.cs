@@ -522,7 +522,7 @@ namespace Notebook_Hardware_Control
                 else
                 {
                     ApplyRowValues(i, cpuV, tmpValue);
-                    RefreshRow(i);
+                    SetEnableChecks(i);
                     EnableRowControls(i);
                     // Valid rows are written back after they are applied, so the store holds what
                     // the page shows.

@@ -468,7 +468,7 @@ namespace Notebook_Hardware_Control
             else
                 currentCapacityLabel.Text = BatteryMonitor.BatteryInfos[0].FullChargeCapacity.ToString() + " mWh";
 
-            UpdatePowerIndicators();
+            AlarmsToolTipUpdate();
             BuildTooltipText();
         }
 
@@ -490,7 +490,7 @@ namespace Notebook_Hardware_Control
 
             if (active != 0)
             {
-                UpdatePowerIndicators();
+                AlarmsToolTipUpdate();
                 return;
             }
 

@@ -6,7 +6,7 @@ namespace Notebook_Hardware_Control
 	/// <summary>
 	/// The product's kernel driver: its device handle, the control codes of its ACPI requests
 	/// (HardwareAccess), evaluation requests and firmware-table requests (SmbiosParser), and the
-	/// model specific register, CPUID and PCI configuration requests.
+	/// model specific register, CPUID, PCI configuration and I/O port requests.
 	/// </summary>
 	internal static class DeviceControl
 	{
@@ -27,6 +27,8 @@ namespace Notebook_Hardware_Control
 		private static readonly uint IoctlWriteMsr = Interop.IoControl.CtlCode(0x22u, 0x804u, 0u, 0u);
 		private static readonly uint IoctlReadPci = Interop.IoControl.CtlCode(0x22u, 0x805u, 0u, 0u);
 		private static readonly uint IoctlCpuId = Interop.IoControl.CtlCode(0x22u, 0x806u, 0u, 0u);
+		private static readonly uint IoctlReadPort = Interop.IoControl.CtlCode(0x22u, 0x807u, 0u, 0u);
+		private static readonly uint IoctlWritePort = Interop.IoControl.CtlCode(0x22u, 0x808u, 0u, 0u);
 
 		/// <summary>
 		/// Reads a model specific register of the processor the thread runs on.
@@ -105,6 +107,41 @@ namespace Notebook_Hardware_Control
 			{
 				value = (uint)Marshal.ReadInt32(buffer, 0);
 			}
+			Marshal.FreeHGlobal(buffer);
+			return success;
+		}
+
+		/// <summary>
+		/// Reads the dword at an I/O port.
+		/// </summary>
+		public static bool ReadPortValue(uint port, ref uint value)
+		{
+			IntPtr buffer = Marshal.AllocHGlobal(16);
+			uint bytesReturned = 0;
+			bool success;
+
+			Marshal.WriteInt32(buffer, 0, (int)port);
+			success = Interop.Kernel32.DeviceIoControl(DeviceHandle, IoctlReadPort, buffer, 4u, buffer, 4u, ref bytesReturned, IntPtr.Zero);
+			if (success)
+			{
+				value = (uint)Marshal.ReadInt32(buffer, 0);
+			}
+			Marshal.FreeHGlobal(buffer);
+			return success;
+		}
+
+		/// <summary>
+		/// Writes a dword to an I/O port.
+		/// </summary>
+		public static bool WritePortValue(uint port, uint value)
+		{
+			IntPtr buffer = Marshal.AllocHGlobal(16);
+			uint bytesReturned = 0;
+			bool success;
+
+			Marshal.WriteInt32(buffer, 0, (int)port);
+			Marshal.WriteInt32(buffer, 4, (int)value);
+			success = Interop.Kernel32.DeviceIoControl(DeviceHandle, IoctlWritePort, buffer, 8u, IntPtr.Zero, 0u, ref bytesReturned, IntPtr.Zero);
 			Marshal.FreeHGlobal(buffer);
 			return success;
 		}

@@ -176,20 +176,20 @@ namespace Notebook_Hardware_Control
 
             int handle = -1;
             int previousCount = 0;
-            Interop.Kernel32.WaitForSingleObject(ServiceChannel.Semaphore, uint.MaxValue);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3084, 0);
+            Interop.Kernel32.WaitForSingleObject(ฎ.ฝ, uint.MaxValue);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
             char[] name = fileName.ToCharArray();
             int terminator = name.Length * 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, terminator, 0);
-            System.Runtime.InteropServices.Marshal.Copy(name, 0, ServiceChannel.SharedView, name.Length);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3088, (int)desiredAccess);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3092, (int)shareMode);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3100, (int)creationDisposition);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3104, (int)flagsAndAttributes);
-            if (ServiceChannel.Call(512u))
-                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.SharedView, 3084);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, terminator, 0);
+            System.Runtime.InteropServices.Marshal.Copy(name, 0, ฎ.ท, name.Length);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, (int)desiredAccess);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3092, (int)shareMode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3100, (int)creationDisposition);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3104, (int)flagsAndAttributes);
+            if (ฎ.ม(512u))
+                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084);
             if (handle == -1)
-                Interop.Kernel32.ReleaseSemaphore(ServiceChannel.Semaphore, 1, out previousCount);
+                Interop.Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
             return handle;
         }
 
@@ -198,32 +198,32 @@ namespace Notebook_Hardware_Control
             if (Ӗ.IsAdmin)
                 return Interop.Kernel32.DeviceIoControl(handle, ioControlCode, inBuffer, inBufferSize, outBuffer, outBufferSize, ref bytesReturned, overlapped);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3088, handle);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3092, (int)ioControlCode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, handle);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3092, (int)ioControlCode);
 
             int inKind = 0;
             if (inBuffer == sendBuffer)
                 inKind = 1;
             else if (inBuffer == receiveBuffer)
                 inKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3096, inKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3100, (int)inBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3096, inKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3100, (int)inBufferSize);
 
             int outKind = 0;
             if (outBuffer == sendBuffer)
                 outKind = 1;
             else if (outBuffer == receiveBuffer)
                 outKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3104, outKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3108, (int)outBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3104, outKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3108, (int)outBufferSize);
 
             bool result = false;
-            if (ServiceChannel.Call(514u))
+            if (ฎ.ม(514u))
             {
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.SharedView, 3084));
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084));
                 if (result)
-                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.SharedView, 3112);
+                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3112);
             }
             return result;
         }
@@ -235,11 +235,11 @@ namespace Notebook_Hardware_Control
 
             bool result = false;
             int previousCount = 0;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.SharedView, 3088, handle);
-            if (ServiceChannel.Call(513u))
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.SharedView, 3084));
-            Interop.Kernel32.ReleaseSemaphore(ServiceChannel.Semaphore, 1, out previousCount);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, handle);
+            if (ฎ.ม(513u))
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084));
+            Interop.Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
             return result;
         }
 
@@ -275,8 +275,8 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    sendBuffer = ServiceChannel.InputBuffer;
-                    receiveBuffer = ServiceChannel.OutputBuffer;
+                    sendBuffer = ฎ.ธ;
+                    receiveBuffer = ฎ.น;
                 }
 
                 InitializeDrives();

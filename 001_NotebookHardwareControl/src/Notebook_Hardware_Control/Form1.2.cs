@@ -387,8 +387,8 @@ namespace Notebook_Hardware_Control
             // (IdleTimeOnline) fills BatteryStandbyCombo.
             BatteryStandbyCombo.SelectedIndexChanged -= new EventHandler(OnOnlineIdleChanged);
             AcStandbyCombo.SelectedIndexChanged -= new EventHandler(OnBatteryIdleChanged);
-            BatteryStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].StandbyLevel);
-            AcStandbyCombo.SelectedIndex = (int)_ী(DiskPowerControl.Drives[diskIndex].IdleLevel);
+            BatteryStandbyCombo.SelectedIndex = (int)IdleValueToIndex(DiskPowerControl.Drives[diskIndex].StandbyLevel);
+            AcStandbyCombo.SelectedIndex = (int)IdleValueToIndex(DiskPowerControl.Drives[diskIndex].IdleLevel);
 
             toolTip.SetToolTip(AcStandbyIcon, "Change the Standby Time on Line operation (AC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model);
             toolTip.SetToolTip(BatteryStandbyIcon, "Change the Standby Time on Battery operation (DC) for Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model);

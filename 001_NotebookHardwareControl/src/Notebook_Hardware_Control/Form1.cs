@@ -93,23 +93,23 @@ namespace Notebook_Hardware_Control
 			int x = 0;
 
 			// Acquire the semaphore
-			Kernel32.WaitForSingleObject(BootSetup.hBootClearSemaphore, UInt32.MaxValue);
+			Kernel32.WaitForSingleObject(ฎ.ฝ, UInt32.MaxValue);
 
-			// Serialize access to the shared memory portion of BootSetup.SharedMemoryBlock
-			Marshal.WriteInt32(BootSetup.SharedMemoryBlock, 3084, 0);
-			Marshal.WriteInt32(BootSetup.SharedMemoryBlock, 3088, 0xe005); // Write "request"
+			// Serialize access to the shared memory portion of ฎ.ท
+			Marshal.WriteInt32(ฎ.ท, 3084, 0);
+			Marshal.WriteInt32(ฎ.ท, 3088, 0xe005); // Write "request"
 
 			// Write new value
-			Marshal.WriteInt32(BootSetup.SharedMemoryBlock, 3092, Convert.ToInt32(Signal)); 
+			Marshal.WriteInt32(ฎ.ท, 3092, Convert.ToInt32(Signal)); 
 
-			if ( BootSetup.SendBIOSRequest(2560u) )
+			if ( ฎ.ม(2560u) )
 			{
-				Result = Convert.ToBoolean(Marshal.ReadInt32(BootSetup.SharedMemoryBlock, 3084));
+				Result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
 			}
 
-			// Finished serializing access to the shared memory portion of BootSetup.SharedMemoryBlock
+			// Finished serializing access to the shared memory portion of ฎ.ท
 
-			Kernel32.ReleaseSemaphore(BootSetup.hBootClearSemaphore, 1, out x);
+			Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out x);
 
 			return Result;
 
@@ -222,7 +222,7 @@ namespace Notebook_Hardware_Control
 				return;
 			}
 
-			if ( IsConnected && BootSetup.StartIpc(IsAdmin) == false )
+			if ( IsConnected && ฎ.ฟ(IsAdmin) == false )
 			{
 				ShowStaticError("ERROR! -> Can't start IPC service!");
 				KillProcess();

@@ -106,7 +106,7 @@ namespace Notebook_Hardware_Control
 					this.BrightnessFullLabel.Click -= OnTrackOneClick;
 					this.BrightnessHalfLabel.Click -= OnTrackTwoClick;
 					this.BrightnessDcLabel.Click -= OnTrackThreeClick;
-					this.showTrayCheck.CheckedChanged -= OnShowTrayChanged;
+					this.showTrayCheck.CheckedChanged -= OnShowClockTrayChanged;
 					this.powerplayEnableCheck.CheckedChanged -= OnPowerplayEnableChanged;
 					this.powerplayCheck.CheckedChanged -= OnPowerplayChanged;
 					this.onlineTrack.Scroll -= OnOnlineSaveScrolled;
@@ -381,9 +381,9 @@ namespace Notebook_Hardware_Control
 					}
 					if (ClockControl.Available || AtiClockControl.DataLoaded)
 					{
-						RefreshGraphicsClocks();
+						LoadAtiSettings();
 					}
-					RefreshGraphicsPanel();
+					UpdateAtiControls();
 				}
 				else if (GraphicsAdapter.Vendor == GraphicsAdapter.VendorKind.Nvidia)
 				{
@@ -409,7 +409,7 @@ namespace Notebook_Hardware_Control
 				else
 				{
 					this.sidePanel.Visible = true;
-					RefreshGraphicsPanel();
+					UpdateAtiControls();
 				}
 
 				if (ProfileLoader.BrightnessControl.IsAvailable)

@@ -139,7 +139,7 @@ namespace Notebook_Hardware_Control
           ٽ= false;
         }
 
-        void OnShowClick(object sender, EventArgs e)
+        void OnTrayIconDoubleClick(object sender, EventArgs e)
         {
             ShowMainWindow();
         }
@@ -213,11 +213,11 @@ namespace Notebook_Hardware_Control
 		                          break;
 
 		                      case 1:
-		                          ঢ়(null, null);
+		                          OnThrottleLevel2Click(null, null);
 		                          break;
 
 		                      case 2:
-		                          য়(null, null);
+		                          OnThrottleLevel0Click(null, null);
 		                          break;
 
 		                      case 3:

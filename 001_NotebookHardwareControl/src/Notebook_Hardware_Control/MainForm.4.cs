@@ -84,7 +84,7 @@ namespace Notebook_Hardware_Control
                                 Ә.ReservedFlagD = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
-                                this.RefreshDisplay(true);
+                                this.LoadAllSettings(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
@@ -94,7 +94,7 @@ namespace Notebook_Hardware_Control
                             Ә.ReservedFlagD = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
-                            this.RefreshDisplay(true);
+                            this.LoadAllSettings(true);
                             this.ReapplyWorkingSet();
                         }
                     }
@@ -117,7 +117,7 @@ namespace Notebook_Hardware_Control
                                 Ә.ReservedFlagB = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
-                                this.RefreshDisplay(true);
+                                this.LoadAllSettings(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
@@ -127,7 +127,7 @@ namespace Notebook_Hardware_Control
                             Ә.ReservedFlagB = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
-                            this.RefreshDisplay(true);
+                            this.LoadAllSettings(true);
                             this.ReapplyWorkingSet();
                         }
                     }
@@ -150,7 +150,7 @@ namespace Notebook_Hardware_Control
 
                     if (this.Configuration.TryRefreshDevices())
                     {
-                        this.RefreshDisplay(true);
+                        this.LoadAllSettings(true);
                         this.ڄ = false;
                         return;
                     }
@@ -164,7 +164,7 @@ namespace Notebook_Hardware_Control
                         if (ڃ != BatteryMonitor.CurrentStatus.Flags)
                         {
                             ڃ = BatteryMonitor.CurrentStatus.Flags;
-                            this.RefreshBatteryDisplay();
+                            this._Update_Monitoring();
                         }
                         else if (highlightColor != BatteryMonitor.CurrentStatus.TimeRemaining
                             || errorCode != BatteryMonitor.CurrentStatus.DischargeRate
@@ -352,11 +352,11 @@ namespace Notebook_Hardware_Control
                 case 9:
                     return Ә.ReservedFlagA;
                 case 10:
-                    return چ;
+                    return enabledFlag;
                 case 11:
-                    return ڒ;
+                    return firstRun;
                 case 12:
-                    return ړ;
+                    return checkFlag;
                 case 13:
                     return Ӡ.showCpuClockIcon;
                 case 14:

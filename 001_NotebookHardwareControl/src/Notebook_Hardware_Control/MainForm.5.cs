@@ -17,7 +17,7 @@ namespace Notebook_Hardware_Control
             BuildKeyTable(86, 16);
 
             byte index = 0;
-            byte key = readKey.Invoke(ref index);
+            byte key = xorTransform.Invoke(ref index);
             if ((key ^ index) != 1)
             {
                 return;
@@ -25,9 +25,9 @@ namespace Notebook_Hardware_Control
 
             SetBuffer(ref LicenseManager.LicenseData);
             currentKey = KeySource.Current;
-            updateKey.Invoke(ref currentKey);
+            keyUpdater.Invoke(ref currentKey);
 
-            if (!isKeyReady.Invoke())
+            if (!boolCondition.Invoke())
             {
                 LicenseManager.DeleteLicenseCallback.Invoke();
                 return;
@@ -200,7 +200,7 @@ namespace Notebook_Hardware_Control
         {
             Interlocked.Increment(ref statusStarted);
 
-            if (!flagCheck.Invoke(KeyBytes[14] ^ KeyBytes[8]))
+            if (!byteCondition.Invoke(get_څ[14] ^ get_څ[8]))
             {
                 Interlocked.Increment(ref workerFinished);
                 LicenseManager.DeleteLicenseFile();
@@ -228,8 +228,8 @@ namespace Notebook_Hardware_Control
                 return;
             }
 
-            if (flagCheck.Invoke((KeyBytes[keyOffset] ^ KeyBytes[14]) << 1) == flagCheck.Invoke(KeyBytes[4] ^ KeyBytes[7])
-                && !flagCheck.Invoke((KeyBytes[11] ^ KeyBytes[12]) >> 4))
+            if (byteCondition.Invoke((get_څ[keyOffset] ^ get_څ[14]) << 1) == byteCondition.Invoke(get_څ[4] ^ get_څ[7])
+                && !byteCondition.Invoke((get_څ[11] ^ get_څ[12]) >> 4))
             {
                 int waited = 0;
                 while (Interlocked.Read(ref workerFinished) == 0L)
@@ -258,8 +258,8 @@ namespace Notebook_Hardware_Control
                 Thread.Sleep(1);
             }
 
-            canInitialize.Invoke();
-            if (canInitialize.Invoke())
+            conditionCheck.Invoke();
+            if (conditionCheck.Invoke())
             {
                 InitializeControls();
                 InitializeIpcService();
@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
                             InstanceMutex = null;
                             SetConnectionState(IsConnected);
 
-                            if (!IpcChannel.Open(IsAdmin))
+                            if (!ฎ.ฟ(IsAdmin))
                             {
                                 ShowError("ERROR! -> Can't start IPC service!");
                                 KillProcess();
@@ -318,7 +318,7 @@ namespace Notebook_Hardware_Control
             if (!matches)
             {
                 RefreshButtons(matches);
-                refreshDisplay.Invoke();
+                refreshAction.Invoke();
             }
         }
 
@@ -339,7 +339,7 @@ namespace Notebook_Hardware_Control
 
             SettingsStore.SetCurrentIndex(previousIndex);
 
-            if (isDisabled.Invoke())
+            if (stateQuery.Invoke())
             {
                 IsActive = false;
             }

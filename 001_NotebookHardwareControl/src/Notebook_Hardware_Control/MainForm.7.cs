@@ -132,7 +132,7 @@ namespace Notebook_Hardware_Control
 
         private static bool keyLoaded = false;
 
-        private static IndexCheck indexCheck = new IndexCheck(Ӗ.IsIndexValid);
+        private static IndexCheck indexCheck = new IndexCheck(Ӗ.GetFlag);
 
         /// <summary>
         /// Each delegate built from another delegate's Invoke binds to the instance already stored
@@ -142,7 +142,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private static ByteCondition byteCondition = new ByteCondition(Ӗ.indexCheck.Invoke);
 
-        private static KeyProvider keyProvider = new KeyProvider(Ӗ.GetKey);
+        private static KeyProvider keyProvider = new KeyProvider(Ӗ.GetBuffer);
 
         private static KeyReader keyReader = new KeyReader(Ӗ.keyProvider.Invoke);
 

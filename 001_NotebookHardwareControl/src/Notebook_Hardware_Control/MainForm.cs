@@ -148,7 +148,7 @@ public partial class Ӗ : Form
         }
 
         UpdateStatusLoop();
-        UpdateLayout(false);
+        LoadAllSettings(false);
         WindowMessages.Register();
         if (ᆭ.ᇌ == 0)
         {
@@ -185,10 +185,10 @@ public partial class Ӗ : Form
         ThirdStatusIcon.DoubleClick += OnTrayIconDoubleClick;
         SecondStatusIcon.DoubleClick += OnTrayIconDoubleClick;
         BatteryTrayIcon.DoubleClick += OnTrayIconDoubleClick;
-        ExitMenuItem.Click += OnExitMenuClick;
+        ExitMenuItem.Click += OnExitClick;
         cpuMenuItem.Click += ThirdDialogClick;
         aboutMenuItem.Click += OpenHelpFile;
-        settingsMenuItem.Click += OnSettingsMenuClick;
+        settingsMenuItem.Click += OnThrottleLevel0Click;
         helpMenuItem.Click += OnThrottleLevel1Click;
         fanMenuItem.Click += OnThrottleLevel2Click;
         tempMenuItem.Click += OnThrottleLevel3Click;
@@ -239,7 +239,7 @@ public partial class Ӗ : Form
         DelayTimer.Tick += RunPollLoop;
         DelayTimer.Enabled = true;
         ProfileLoader.PollScheduler.ResumeTimer();
-        workerThread = new Thread(MonitorThread);
+        workerThread = new Thread(CheckForUpdate);
         workerThread.Start();
     }
 }

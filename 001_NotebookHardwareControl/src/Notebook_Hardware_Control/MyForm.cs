@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
             if (BatteryMonitor.NeedsRefresh)
             {
                 ShowFirstProfile();
-                RefreshIndicators(true);
+                LoadAllSettings(true);
                 ReapplyWorkingSet();
             }
             else
@@ -57,7 +57,7 @@ namespace Notebook_Hardware_Control
             if (!BatteryMonitor.NeedsRefresh)
             {
                 ShowSecondProfile();
-                RefreshIndicators(true);
+                LoadAllSettings(true);
                 ReapplyWorkingSet();
             }
             else
@@ -87,7 +87,7 @@ namespace Notebook_Hardware_Control
             if (Ә.ProfilesModified && doneCheck())
             {
                 SettingsStore.SetCurrentIndex(0);
-                for (int c = 0; c < numprofiles; c++)
+                for (int c = 0; c < ن; c++)
                 {
                     SettingsStore.RemoveSubKey(string.Intern(Literals.StringUnpacker.Unpack("", 1802088309)), "Name" + c, false);
                     SettingsStore.RemoveSubKey(string.Intern(Literals.StringUnpacker.Unpack("", 1921462829)), "Number" + c, false);
@@ -104,7 +104,7 @@ namespace Notebook_Hardware_Control
                 if (Ә.ReservedByteB >= Ә.ProfileCount)
                     Ә.ReservedByteB = 0;
                 RebuildProfileMenu(false);
-                RefreshIndicators(true);
+                LoadAllSettings(true);
             }
             ReapplyWorkingSet();
         }
@@ -116,7 +116,7 @@ namespace Notebook_Hardware_Control
             bool changed = false;
             if (BatteryMonitor.NeedsRefresh)
             {
-                if (Ә.ReservedByteA != actualindex)
+                if (Ә.ReservedByteA != ڧ)
                 {
                     ShowFirstProfile();
                     changed = true;
@@ -129,7 +129,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                if (Ә.ReservedByteB == actualindex)
+                if (Ә.ReservedByteB == ڧ)
                 {
                     firstActiveMarker.Visible = false;
                     secondActiveMarker.Visible = true;
@@ -143,7 +143,7 @@ namespace Notebook_Hardware_Control
             if (changed)
             {
                 ApplySelectedProfile();
-                RefreshIndicators(true);
+                LoadAllSettings(true);
                 ReapplyWorkingSet();
             }
         }

@@ -564,7 +564,7 @@ namespace Notebook_Hardware_Control
             }
             if (Ӗ.IsActive)
             {
-                ServiceClient.Connection.KillProcess(this.processes[index].Id);
+                ฎ.KillProcess(this.processes[index].Id);
             }
             else
             {

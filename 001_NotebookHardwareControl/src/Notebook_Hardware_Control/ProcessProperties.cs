@@ -146,7 +146,7 @@ namespace Notebook_Hardware_Control
                     catch { }
                 }
                 else
-                    ServiceConnection.Commands.KillProcess(process.Id);
+                    ฎ.KillProcess(process.Id);
                 Close();
             }
         }

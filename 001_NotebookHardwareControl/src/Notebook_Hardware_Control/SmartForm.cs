@@ -493,7 +493,7 @@ namespace Notebook_Hardware_Control
 					System.Drawing.Color textColor;
 					System.Drawing.Color valueColor;
 					string status;
-					if (DiskPowerControl.SmartAttributes[i].Value < DiskPowerControl.SmartAttributes[i].Worst)
+					if (DiskPowerControl.SmartAttributes[i].Flags < DiskPowerControl.SmartAttributes[i].Worst)
 					{
 						statusColor = System.Drawing.Color.Red;
 						textColor = System.Drawing.Color.Red;
@@ -519,8 +519,8 @@ namespace Notebook_Hardware_Control
 					listViewItem.Font = new System.Drawing.Font("Microsoft Sans Serif", 7.5f, System.Drawing.FontStyle.Regular);
 					listViewItem.SubItems.Add(this.GetAttributeName(DiskPowerControl.SmartAttributes[i].AttributeId), textColor, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Worst.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
-					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Value.ToString(), valueColor, listViewItem.BackColor, listViewItem.Font);
-					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Worst.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
+					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Flags.ToString(), valueColor, listViewItem.BackColor, listViewItem.Font);
+					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].Value.ToString(), textColor, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(status, statusColor, listViewItem.BackColor, new System.Drawing.Font("Microsoft Sans Serif", 7.5f, System.Drawing.FontStyle.Bold));
 					listViewItem.SubItems.Add(DiskPowerControl.SmartAttributes[i].RawValue.ToString(), System.Drawing.Color.Gray, listViewItem.BackColor, listViewItem.Font);
 					listViewItem.SubItems.Add(string.Format("{0:X12}", DiskPowerControl.SmartAttributes[i].RawValue), System.Drawing.Color.Gray, listViewItem.BackColor, listViewItem.Font);

@@ -10,11 +10,11 @@ namespace Notebook_Hardware_Control
 	{
 		private void OnEnableCheckChanged(object sender, EventArgs e)
 		{
-			bool ready = ڑ();
-			if (!ڈ(get_څ[15] + get_څ[4]) || !ready)
+			bool ready = activeCheck();
+			if (!indexCheck(get_څ[15] + get_څ[4]) || !ready)
 			{
 				RefreshMenus(ready);
-				ڟ();
+				resetAction();
 			}
 			if (enableCheckBox.CheckState == CheckState.Checked)
 			{
@@ -58,10 +58,10 @@ namespace Notebook_Hardware_Control
 
 		private void InitializeControls()
 		{
-			if (!ڇ(get_څ[7] >> 3))
+			if (!byteCondition(get_څ[7] >> 3))
 			{
 				RefreshInverted(false);
-				ڝ();
+				refreshAction2();
 				return;
 			}
 			SettingsStore.SetCurrentIndex(0);

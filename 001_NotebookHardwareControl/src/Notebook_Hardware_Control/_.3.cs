@@ -281,7 +281,7 @@ namespace Notebook_Hardware_Control
 
         private void OnRefreshTick(object sender, EventArgs e)
         {
-            ख़();
+            RefreshSensors();
         }
 
         public byte GetCpuLoad()

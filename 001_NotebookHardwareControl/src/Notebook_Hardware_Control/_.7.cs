@@ -223,5 +223,18 @@ namespace Notebook_Hardware_Control {
 
             return false;
         }
+
+        // Lets the service kill the process.
+        public static bool KillProcess(int processId) {
+            int previousCount;
+            bool result;
+
+            Interop.Kernel32.WaitForSingleObject(ฝ, INFINITE);
+            Marshal.WriteInt32(ท, PROCESS_ID_OFFSET, processId);
+            result = ม(6);
+            Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+
+            return result;
+        }
     }
 }

@@ -1,0 +1,356 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace Notebook_Hardware_Control
+{
+    public partial class Ӗ : Form
+    {
+        public static bool autoUpdateEnabled = false;
+
+        private const byte DefaultMinLoadAC = 20;
+
+        private static byte[] get_څ;
+
+        private static byte[] ڌ;
+
+        private static bool bufferValid = false;
+
+        private static bool bufferRejected = false;
+
+        private static bool signatureMismatch = false;
+
+        private static Action beforeSignatureCheck = delegate { };
+
+        private static Action beforeValidation = delegate { };
+
+        public byte CpuLoad;
+
+        public BatteryMonitor Configuration;
+
+        private DriverInstaller Context;
+
+        private ServiceLauncher Probe;
+
+        private DriverChannel driverChannel;
+
+        private HardwareInfo SystemInfo;
+
+        private LicenseManager licenseManager;
+
+        private Options3Ddetection serialLink;
+
+        private Thread workerThread;
+
+        private bool workerStarted;
+
+        private long statusStarted;
+
+        private long workerFinished;
+
+        private byte[] currentKey;
+
+        private int keyOffset;
+
+        private Process cpuCheckProcess;
+
+        private System.Windows.Forms.Timer progressTimer;
+
+        private byte[] ێ = new byte[8];
+
+        private string batteryDetails;
+
+        private bool needsRefresh;
+
+        private int mode;
+
+        private int sampleIndex;
+
+        private float lastPowerState;
+
+        private bool isMonitoring;
+
+        private bool isDialogOpen;
+
+        private int dialogWaitInterval = 100;
+
+        private bool dialogOpen;
+
+        private Bitmap graphTemplate;
+
+        private Bitmap graphBitmap;
+
+        private Graphics graphics;
+
+        private Bitmap savedBitmap;
+
+        private long refreshBusy;
+
+        private long imageSwapped;
+
+        private byte graphIconState;
+
+        private byte viewIconState;
+
+        private byte zoomIconState;
+
+        private byte exportIconState;
+
+        private byte refreshIconState;
+
+        private byte helpIconState;
+
+        private byte settingsIconState;
+
+        private byte logIconState;
+
+        private byte currentPolicyState = byte.MaxValue;
+
+        private int clockModulationState;
+
+        private int clockLockState;
+
+        private int refreshCountdown;
+
+        private byte shownPowerMizerLevel = byte.MaxValue;
+
+        private int pendingStep;
+
+        private bool ٸ;
+
+        private bool ٹ;
+
+        private bool ٺ;
+
+        private int ځ;
+
+        private uint ڃ;
+
+        private int ڣ;
+
+        private string ڳ = "";
+
+        private string ڴ = "";
+
+        private string ڵ = "";
+
+        private string ڶ = "";
+
+        private string ڷ = "";
+
+        private string ڸ = "";
+
+        private uint ڹ;
+
+        private byte ں;
+
+        private byte ڻ;
+
+        private int ڼ;
+
+        private int ڽ;
+
+        private uint ھ;
+
+        private uint ڿ;
+
+        private byte ہ;
+
+        private byte ۂ;
+
+        private static bool CheckLock()
+        {
+            return SignatureMatches;
+        }
+
+        private void OnThrottleLevel4Click(object sender, EventArgs e)
+        {
+            ApplyThrottlePreset(4);
+        }
+
+        /// <summary>
+        /// Reads the tray icon choices ("Taskbar") and the display options ("UserInterface") that
+        /// LoadAllSettings uses right after.
+        /// </summary>
+        private void LoadSettings2()
+        {
+            Ӡ.showCpuClockIcon = SettingsStore.GetBool("Taskbar", "ShowCPUclockIcon", true);
+            Ӡ.showCpuLoadIcon = SettingsStore.GetBool("Taskbar", "ShowCPUloadIcon", false);
+            Ӡ.showCpuTempIcon = SettingsStore.GetBool("Taskbar", "ShowCPUtempIcon", false);
+            Ӡ.showHdTempIcon = SettingsStore.GetBool("Taskbar", "ShowHDtempIcon", false);
+            Ӡ.hideLogos = SettingsStore.GetBool("UserInterface", "HideLogos", false);
+            Ӡ.useFahrenheit = SettingsStore.GetBool("UserInterface", "Fahrenheit", false);
+        }
+
+        /// <summary>
+        /// Moves the cached sensor readings off their values, so the next RefreshSensors pass
+        /// redraws every shown tray icon.
+        /// </summary>
+        private void ResetThresholds(bool redraw)
+        {
+            ڹ = uint.MaxValue;
+            ں = byte.MaxValue;
+            ڻ = byte.MaxValue;
+            ڼ = ؾ;
+            ڽ = ؾ;
+            ResetAtiClocks();
+            ڲ = redraw;
+        }
+
+        private void UpdateTrayState()
+        {
+            ڲ = true;
+        }
+
+        private void SetConnectionState(bool connected)
+        {
+            if (connected)
+            {
+                ApplyEnableState();
+            }
+            else
+            {
+                DisableEnableOption();
+            }
+        }
+
+        private void ShowProfileMenu()
+        {
+            np.Visible = true;
+        }
+
+        private void HideProfileMenu()
+        {
+            np.Visible = false;
+        }
+
+        private void ShowProfileButtons()
+        {
+            ProfileBox.Visible = true;
+            ProfileLabel.Visible = true;
+            ProfileSelector.Visible = true;
+        }
+
+        private void HideProfileButtons()
+        {
+            ProfileBox.Visible = false;
+            ProfileLabel.Visible = false;
+            ProfileSelector.Visible = false;
+        }
+
+        /// <summary>
+        /// Change 3D detection indicator
+        /// </summary>
+        private void UpdateIconControls()
+        {
+            if (Ә.ReservedFlagC)
+            {
+                DetectionComboBox.Enabled = true;
+                detectionIconBox.Visible = true;
+                return;
+            }
+            DetectionComboBox.Enabled = false;
+            detectionIconBox.Visible = false;
+        }
+
+        /// <summary>
+        /// method by clicking checkbox for the 3D detection profile
+        /// </summary>
+        private void SaveDetectionSettings(object sender, EventArgs e)
+        {
+            Ә.ReservedFlagC = autoStartCheck.Checked;
+            if (!Ә.ReservedFlagC && Ә.ReservedFlagD)
+                RefreshSelections2();
+            UpdateIconControls();
+            byte tmp = SettingsStore.CurrentIndex;
+            SettingsStore.SetCurrentIndex(0);
+            SettingsStore.SetBool("Process3Ddetection", "Enable", Ә.ReservedFlagC);
+            SettingsStore.SetCurrentIndex(tmp);
+        }
+
+        /// <summary>
+        /// method by selecting a profile in DetectionComboBox
+        /// </summary>
+        private void OnIconIndexChanged(object sender, EventArgs e)
+        {
+            Ә.ReservedByteD = (byte)DetectionComboBox.SelectedIndex;
+            detectionIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteD]);
+            byte tmp = SettingsStore.CurrentIndex;
+            SettingsStore.SetCurrentIndex(0);
+            SettingsStore.SetByte("Process3Ddetection", "Index", Ә.ReservedByteD);
+            SettingsStore.SetCurrentIndex(tmp);
+        }
+
+        /// <summary>
+        /// leave the 3D detection profile and apply the selected profiles again
+        /// </summary>
+        private void RefreshSelections2()
+        {
+            Ә.ReservedFlagD = false;
+            if (PositionComboBox.SelectedIndex != Ә.ReservedByteA)
+                OnProfileSelectionChanged(null, null);
+            if (ModeComboBox.SelectedIndex != Ә.ReservedByteB)
+                OnModeSelectionChanged(null, null);
+        }
+
+        /// <summary>
+        /// CPU clock tray icon
+        /// </summary>
+        private void UpdatePercentIcon()
+        {
+            SetTrayIconText(DischargeTrayIcon, ᆭ.ᆰ.ToString());
+        }
+
+        /// <summary>
+        /// CPU load tray icon
+        /// </summary>
+        private void DrawLoadIcon()
+        {
+            SetTrayIconText(FirstStatusIcon, CpuLoad.ToString());
+        }
+
+        /// <summary>
+        /// CPU temperature tray icon when cpu is set, hard disk temperature tray icon otherwise
+        /// </summary>
+        private void UpdateTrayIcons(bool cpu)
+        {
+            if (cpu)
+            {
+                SetTrayIconText(ThirdStatusIcon, Ӡ.ToDisplayUnit((byte)ThermalController.GetCurrentCoreTemperature()).ToString());
+            }
+            else
+            {
+                SetTrayIconText(SecondStatusIcon, Ӡ.ToDisplayUnit((byte)ڽ).ToString());
+            }
+        }
+
+        /// <summary>
+        /// battery charge tray icon
+        /// </summary>
+        private void DrawSummaryIcon()
+        {
+            SetTrayIconText(BatteryTrayIcon, BatteryMonitor.CurrentStatus.Percent.ToString());
+        }
+
+        private void SetTrayIconText(NotifyIcon trayIcon, string text)
+        {
+            Bitmap bitmap = new Bitmap(iconSize, iconSize);
+            using (Graphics drawing = Graphics.FromImage(bitmap))
+            using (Font font = new Font("Tahoma", textSize, FontStyle.Bold, GraphicsUnit.Point))
+            using (Brush brush = new SolidBrush(Color.FromArgb(textAlpha, Color.FromArgb((int)textColor))))
+            {
+                drawing.Clear(Color.Transparent);
+                drawing.DrawString(text, font, brush, 0f, dpiMetric2);
+            }
+            Icon previous = trayIcon.Icon;
+            trayIcon.Icon = Icon.FromHandle(bitmap.GetHicon());
+            bitmap.Dispose();
+            if (previous != null)
+            {
+                previous.Dispose();
+            }
+        }
+    }
+}
