@@ -423,7 +423,7 @@ namespace Notebook_Hardware_Control
             IsDirty = !IsDirty;
             UpdateShowAllToggle();
             ApplyTabVisibility(IsDirty, false);
-            byte index = SettingsStore.CurrentIndex;
+            byte index = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetBool("UserInterface", "ShowAllOptions", IsDirty);
             SettingsStore.SetCurrentIndex(index);
@@ -436,7 +436,7 @@ namespace Notebook_Hardware_Control
             {
                 allTabPages[index] = MainTabs.TabPages[index];
             }
-            byte current = SettingsStore.CurrentIndex;
+            byte current = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             IsDirty = SettingsStore.GetBool("UserInterface", "ShowAllOptions", false);
             SettingsStore.SetCurrentIndex(current);

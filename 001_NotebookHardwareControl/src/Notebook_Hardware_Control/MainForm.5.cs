@@ -23,7 +23,7 @@ namespace Notebook_Hardware_Control
                 return;
             }
 
-            SetBuffer(ref LicenseManager.LicenseData);
+            SetBuffer(ref LicenseManager.LicenseSignature);
             currentKey = KeySource.Current;
             keyUpdater.Invoke(ref currentKey);
 
@@ -324,7 +324,7 @@ namespace Notebook_Hardware_Control
 
         private bool LoadSettings()
         {
-            byte previousIndex = SettingsStore.CurrentIndex;
+            byte previousIndex = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             IsActive = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1010136642)), "Enable", true);
 

@@ -26,7 +26,7 @@ namespace Notebook_Hardware_Control
 
         private static Action beforeValidation = delegate { };
 
-        public byte CpuLoad;
+        public static byte CpuLoad;
 
         public BatteryMonitor Configuration;
 
@@ -264,7 +264,7 @@ namespace Notebook_Hardware_Control
             if (!Ә.ReservedFlagC && Ә.ReservedFlagD)
                 RefreshSelections2();
             UpdateIconControls();
-            byte tmp = SettingsStore.CurrentIndex;
+            byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetBool("Process3Ddetection", "Enable", Ә.ReservedFlagC);
             SettingsStore.SetCurrentIndex(tmp);
@@ -277,7 +277,7 @@ namespace Notebook_Hardware_Control
         {
             Ә.ReservedByteD = (byte)DetectionComboBox.SelectedIndex;
             detectionIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteD]);
-            byte tmp = SettingsStore.CurrentIndex;
+            byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetByte("Process3Ddetection", "Index", Ә.ReservedByteD);
             SettingsStore.SetCurrentIndex(tmp);

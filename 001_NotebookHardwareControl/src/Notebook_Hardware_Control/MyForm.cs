@@ -302,7 +302,7 @@ namespace Notebook_Hardware_Control
                 return;
             }
             ApplyIdleTime(t);
-            byte tmp = SettingsStore.CurrentIndex;
+            byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetUShort(string.Intern(Literals.StringUnpacker.Unpack("", 57066054)), "IdleTime", t);
             SettingsStore.SetCurrentIndex(tmp);
@@ -326,7 +326,7 @@ namespace Notebook_Hardware_Control
             if (!Ә.ReservedFlagA && Ә.ReservedFlagB)
                 RefreshSelections();
             UpdateIdleControls();
-            byte tmp = SettingsStore.CurrentIndex;
+            byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetBool("Software\\notebook_hardware_control", "Enable", Ә.ReservedFlagA);
             SettingsStore.SetCurrentIndex(tmp);
@@ -363,7 +363,7 @@ namespace Notebook_Hardware_Control
         {
             Ә.ReservedByteC = (byte)IdleComboBox.SelectedIndex;
             idleIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteC]);
-            byte tmp = SettingsStore.CurrentIndex;
+            byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
             SettingsStore.SetByte("Software\\notebook_hardware_control", "Index", Ә.ReservedByteC);
             SettingsStore.SetCurrentIndex(tmp);

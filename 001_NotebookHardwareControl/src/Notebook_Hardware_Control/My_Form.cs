@@ -221,7 +221,7 @@ namespace Notebook_Hardware_Control
             else
             {
                 CheckBox_AutoTurbo_On.CheckState = CheckState.Checked;
-                Configuration.Reload();
+                Configuration.UpdatePowerStatus();
                 if (PowerPolicy.Succeeded)
                 {
                     PowerPolicy.ApplyProcessorPolicy(true);
@@ -287,7 +287,7 @@ namespace Notebook_Hardware_Control
 
         void OnDynamicSwitchingToggled(object sender, System.EventArgs e)
         {
-            Configuration.Reload();
+            Configuration.UpdatePowerStatus();
 
             if (CheckBox_AutoTurbo_On.CheckState != CheckState.Unchecked)
             {

@@ -22,7 +22,7 @@ namespace Notebook_Hardware_Control
 				if (dialogResult == DialogResult.OK)
 				{
 					IsActive = true;
-					byte b = SettingsStore.get_ං();
+					byte b = SettingsStore.m_lastStoredProfileID;
 					SettingsStore.SetCurrentIndex(0);
 					SettingsStore.SetString(Resources.RegKey4, "Enable", Resources.Text9);
 					SettingsStore.SetCurrentIndex(b);
@@ -41,7 +41,7 @@ namespace Notebook_Hardware_Control
 				if (dialogResult2 == DialogResult.OK)
 				{
 					IsActive = false;
-					byte b2 = SettingsStore.get_ං();
+					byte b2 = SettingsStore.m_lastStoredProfileID;
 					SettingsStore.SetCurrentIndex(0);
 					SettingsStore.SetString(Resources.RegKey4, "Enable", "0");
 					SettingsStore.SetCurrentIndex(b2);
@@ -106,7 +106,7 @@ namespace Notebook_Hardware_Control
 				Ә.ProfileCount = 1;
 			}
 			RebuildProfileMenu(true);
-			byte b = SettingsStore.get_ං();
+			byte b = SettingsStore.m_lastStoredProfileID;
 			SettingsStore.SetCurrentIndex(0);
 			LoadDetectionSettings();
 			LoadIdleSettings();

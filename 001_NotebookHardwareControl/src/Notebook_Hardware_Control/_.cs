@@ -290,7 +290,7 @@ namespace Notebook_Hardware_Control
 		private Label na;
 		private Label nb;
 		private Label nc;
-		private NotifyIcon FirstStatusIcon;
+		public NotifyIcon FirstStatusIcon;
 		private Label ݍ;
 		private Label ݎ;
 		private Label ݏ;
