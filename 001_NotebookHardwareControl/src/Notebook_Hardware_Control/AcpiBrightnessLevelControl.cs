@@ -460,6 +460,8 @@ namespace Notebook_Hardware_Control
             }
 
             #endregion
+
+            FillCoreLists();
         }
 
         private void LoadVoltageTable()

@@ -275,7 +275,10 @@ namespace Notebook_Hardware_Control
 		{
 			try
 			{
-				File.Delete(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 583530519)));
+				string file = Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 583530519));
+				// Mono: Windows refuses to delete a running program's file, Linux does not; this path can name the mono binary
+				if (file != Ӗ.CurrentProcess.MainModule.FileName)
+					File.Delete(file);
 			}
 			catch
 			{

@@ -296,6 +296,38 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
+        /// Fills the rows of the CPU voltage page as ApplyRowValues and CpuPowerController.LockState
+        /// index them: the CoreNVoltage lists hold the multipliers from ᆭ.ᆹ to ᆭ.ᆺ (index = value -
+        /// ᆭ.ᆹ), the CoreNMultiplier lists the voltage levels from 0 to ᆭ.ᆼ (index = level).
+        /// </summary>
+        private void FillCoreLists()
+        {
+            StickyTextComboBox[] multipliers =
+            {
+                Core0Voltage, Core1Voltage, Core2Voltage, Core3Voltage,
+                Core4Voltage, Core5Voltage, Core6Voltage, Core7Voltage
+            };
+            StickyTextComboBox[] levels =
+            {
+                Core0Multiplier, Core1Multiplier, Core2Multiplier, Core3Multiplier,
+                Core4Multiplier, Core5Multiplier, Core6Multiplier, Core7Multiplier
+            };
+            for (int row = 0; row < multipliers.Length; row++)
+            {
+                multipliers[row].Items.Clear();
+                for (int value = ᆭ.ᆹ; value <= ᆭ.ᆺ; value++)
+                {
+                    multipliers[row].Items.Add(value + "x");
+                }
+                levels[row].Items.Clear();
+                for (int level = 0; level <= ᆭ.ᆼ; level++)
+                {
+                    levels[row].Items.Add(level.ToString());
+                }
+            }
+        }
+
+        /// <summary>
         /// CPU clock tray icon
         /// </summary>
         private void UpdatePercentIcon()

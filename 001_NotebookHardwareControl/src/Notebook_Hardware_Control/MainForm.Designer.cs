@@ -681,6 +681,11 @@ namespace Notebook_Hardware_Control
             this.ࡹ.Items.AddRange(new object[] { "Battery", "Optimized", "Performance", "Dynamic", "Default" });
             this.ࡸ.DropDownStyle = ComboBoxStyle.DropDownList;
             this.ࡸ.Items.AddRange(new object[] { "Battery", "Optimized", "Performance", "Dynamic", "Default" });
+            //
+            // the standby times of ApplyIdleTime and IdleValueToIndex, index 13 = none
+            //
+            this.AcStandbyCombo.Items.AddRange(new object[] { "1 min", "2 min", "3 min", "5 min", "10 min", "15 min", "20 min", "30 min", "1 hour", "2 hours", "3 hours", "4 hours", "5 hours", "Disabled" });
+            this.BatteryStandbyCombo.Items.AddRange(new object[] { "1 min", "2 min", "3 min", "5 min", "10 min", "15 min", "20 min", "30 min", "1 hour", "2 hours", "3 hours", "4 hours", "5 hours", "Disabled" });
             this.Core0Multiplier.DropDownStyle = ComboBoxStyle.DropDownList;
             this.Core0Voltage.DropDownStyle = ComboBoxStyle.DropDownList;
             this.Core1Multiplier.DropDownStyle = ComboBoxStyle.DropDownList;
