@@ -12,10 +12,18 @@ namespace Tests
 		readonly string state = Path.Combine(Path.GetTempPath(), "nhc_cpu_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		readonly string previous = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 
+		// The CPU control, made once the machine is there: MSR 0x198 06160C26_00000C26 gives
+		// multipliers 6..12 and voltage ids 0x16..0x26.
+		public readonly ᆭ Cpu;
+
 		public CpuMachine()
 		{
 			File.Delete(state);
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", state);
+			Interop.Initialize();
+			// ᆭ's voltage control takes Ӗ.Instance, which would build a whole main window: a bare one.
+			typeof(Ӗ).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ)));
+			Cpu = new ᆭ();
 		}
 
 		// Sets key=value in the state file (a new file, so the stand-in reads it again).
@@ -26,6 +34,11 @@ namespace Tests
 			File.WriteAllLines(state + ".new", lines);
 			File.Delete(state);
 			File.Move(state + ".new", state);
+		}
+
+		public string Get(string key)
+		{
+			return File.ReadAllLines(state).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
 		}
 
 		public void Dispose()
@@ -42,18 +55,128 @@ namespace Tests
 		public CpuTests(CpuMachine machine)
 		{
 			this.machine = machine;
+			Cpu = machine.Cpu;
+		}
+
+		readonly ᆭ Cpu;
+
+		[Fact]
+		public void DetectsTheCore2WithItsMultipliersAndVoltages()
+		{
+			Assert.Equal(ᆭ.ᇠ.ᇥ, ᆭ.ᇌ);
+			Assert.Equal(6, ᆭ.ᆹ);
+			Assert.Equal(12, ᆭ.ᆺ);
+			Assert.Equal("0.9875V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆻ));
+			Assert.Equal("1.1875V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆼ));
+			Assert.Equal("Intel Core 2 Duo Processor 2000MHz (666MHz FSB)", ᆭ.ᆳ);
 		}
 
 		[Fact]
-		public void CpuIdGivesTheCore2()
+		public void TargetStateReadsBack()
 		{
-			SystemInfo.Read();
-			Assert.Equal(1u, SystemInfo.HardwareInfo.VendorId);
-			Assert.Equal(6u, SystemInfo.HardwareInfo.Family);
-			Assert.Equal(15u, SystemInfo.HardwareInfo.Model);
-			Assert.Equal(2, SystemInfo.HardwareInfo.Cores);
-			Assert.True(SystemInfo.HardwareInfo.Eist);
-			Assert.Contains("T7200", SystemInfo.HardwareInfo.BrandString);
+			Cpu.ᆮ.setTargetPerformanceState(3, 8);
+			ᆭ.ᇏ();
+			Assert.Equal(8, ᆭ.ᆾ);
+			Assert.Equal(3, ᆭ.ᆽ);
+			Assert.Equal("1.0250V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆽ));
+			Assert.Equal(1333u, ᆭ.ᆰ);
+		}
+
+		[Fact]
+		public void ClockModulationLowersTheEffectiveClockOnly()
+		{
+			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+			machine.Set("msr.19A", "0000000000000018");
+			try
+			{
+				ᆭ.ᇏ();
+				Assert.Equal(2000u, ᆭ.ᆰ);
+				Assert.Equal(1000u, ᆭ.ᆯ);
+			}
+			finally
+			{
+				machine.Set("msr.19A", "0000000000000000");
+			}
+		}
+
+		[Fact]
+		public void TemperaturePastTheClockDownLimitClocksDown()
+		{
+			var form = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
+			form.CpuMonitor = Cpu;
+			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+			ThermalController.ReservedFlagA = 80;
+			ThermalController.ReservedFlagB = 95;
+			machine.Set("cpu.temperature", "85");
+			try
+			{
+				Assert.True(ThermalController.InitializeCoreZones());
+				ThermalController.RefreshTemperatures();
+				Assert.Equal(85, ThermalController.GetCurrentCoreTemperature());
+				CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), form);
+				ᆭ.ᇏ();
+				Assert.Equal(ᆭ.ᆹ, ᆭ.ᆾ);
+				Assert.Equal(ᆭ.ᆻ, ᆭ.ᆽ);
+			}
+			finally
+			{
+				machine.Set("cpu.temperature", "52");
+			}
+		}
+
+		[Fact]
+		public void PollKeepsTheVoltageOfAStateThatIsOn()
+		{
+			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, 10);
+			ᆭ.StateValues[1] = 10;
+			ᆭ.StateLevels[1] = 5;
+			ᆭ.ᇃ[1] = true;
+			try
+			{
+				Cpu.Poll();
+				ᆭ.ᇏ();
+				Assert.Equal(10, ᆭ.ᆾ);
+				Assert.Equal(5, ᆭ.ᆽ);
+			}
+			finally
+			{
+				ᆭ.ᇃ[1] = false;
+			}
+		}
+
+		// The ATI card of the machine: PLL reference divider 12, feedback dividers 0xD1 (engine)
+		// and 0xAD (memory), post dividers 2, from 27 MHz.
+		[Fact]
+		public void AtiClockOverrideSetsTheEngineClockOnAc()
+		{
+			DeviceConfigurator.ConfigureDevice();
+			AtiClockControl.Initialize();
+			Assert.Equal(47025u, AtiClockControl.State.DefaultXClk);
+			Assert.Equal(38925u, AtiClockControl.State.DefaultMClk);
+			AtiClockControl.Targets.Clock01XClk = 40000;
+			AtiClockControl.Targets.Clock01MClk = 38925;
+			AtiClockControl.Targets.UseClock01 = true;
+			AtiClockControl.Targets.OverrideActive = true;
+			AtiClockControl.ApplyFanPolicy(true);
+			Assert.Equal("00B1AD0C", machine.Get("gpu.pll.A"));
+			AtiClockControl.Targets.OverrideActive = false;
+			AtiClockControl.ApplyFanPolicy(true);
+			Assert.Equal("00D1AD0C", machine.Get("gpu.pll.A"));
+		}
+
+		// What a loaded ACPI profile calls (ProfileLoader hands these to HardwareBridge).
+		[Fact]
+		public void ProfileCallsReachTheAcpiObjects()
+		{
+			int value = 0;
+			Assert.True(RegisterBindings.ReadValueHandler("\\_TZ.THRM._TMP", ref value));
+			Assert.Equal(3252, value);
+			Assert.True(RegisterBindings.ReadNamedValueHandler("\\_SB.PCI0.GFX0.LCD0._BCL", "2", ref value));
+			Assert.Equal(20, value);
+			Assert.Equal(1, RegisterBindings.WriteFieldAtHandler("\\_SB.PCI0.LPCB.EC0.ECRM", 5, 1, 8, 4));
+			Assert.Equal(1, RegisterBindings.ReadFieldAtHandler("\\_SB.PCI0.LPCB.EC0.ECRM", ref value, 1, 8, 4));
+			Assert.Equal(5, value);
+			Assert.False(RegisterBindings.CheckMethodExists("\\_SB.PCI0.LPCB.EC0.NONE"));
 		}
 
 		[Fact]

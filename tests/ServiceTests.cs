@@ -16,6 +16,15 @@ namespace Tests
 {
 	public class ServiceTests
 	{
+		[DllImport("user32.dll")]
+		static extern IntPtr FindWindow(string className, string title);
+
+		[DllImport("user32.dll")]
+		static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string className, string title);
+
+		[DllImport("user32.dll")]
+		static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
 		static int[] ObjectsOf(int pid)
 		{
 			// The kernel32 stand-in keeps unnamed objects in unlinked POSIX shared memory named after the process.
@@ -23,14 +32,20 @@ namespace Tests
 			return names.Cast<Match>().Select(m => int.Parse(m.Groups[1].Value)).Distinct().ToArray();
 		}
 
+		static Process StartService(string state, string lockFile)
+		{
+			var info = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe -l:" + lockFile + " \"" + Path.Combine(NhcmsgTests.Bin, "nhcservice.exe") + "\"") { UseShellExecute = false };
+			info.EnvironmentVariables["NHC_DEVICE_STATE"] = state;
+			return Process.Start(info);
+		}
+
 		[Fact]
-		public void ServiceRunsUnderMonoServiceWithItsIpcObjectsUntilStopped()
+		public void ServiceRunsOnceUnderMonoServiceWithItsIpcObjectsUntilStopped()
 		{
 			string state = Path.GetTempFileName(), lockFile = state + ".lock";
 			File.Delete(state);
-			var info = new ProcessStartInfo("mono", "/usr/lib/mono/4.5/mono-service.exe -l:" + lockFile + " \"" + Path.Combine(NhcmsgTests.Bin, "nhcservice.exe") + "\"") { UseShellExecute = false };
-			info.EnvironmentVariables["NHC_DEVICE_STATE"] = state;
-			var service = Process.Start(info);
+			var service = StartService(state, lockFile);
+			Process second = null;
 			try
 			{
 				var watch = Stopwatch.StartNew();
@@ -43,6 +58,17 @@ namespace Tests
 				Assert.Equal(0u, Interop.Kernel32.OpenSemaphore(0x00100002, false, Literals.StringUnpacker.Unpack("", 1365961014)));
 				Assert.Equal(123, Marshal.GetLastWin32Error());
 				Assert.False(service.HasExited);
+
+				// A second copy under another lock file shows the service's "already running" box; OK ends it.
+				second = StartService(state, lockFile + "2");
+				IntPtr box = IntPtr.Zero;
+				watch.Restart();
+				while ((box = FindWindow(null, "Notebook Hardware Control Service")) == IntPtr.Zero && watch.ElapsedMilliseconds < 60000 && !second.HasExited)
+					Thread.Sleep(200);
+				Assert.NotEqual(IntPtr.Zero, box);
+				PostMessage(FindWindowEx(box, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE
+				Assert.True(second.WaitForExit(15000), "the second copy did not end");
+				Assert.False(service.HasExited);
 				Process.Start("kill", "-TERM " + service.Id).WaitForExit();
 				Assert.True(service.WaitForExit(15000), "the service did not stop");
 			}
@@ -50,8 +76,11 @@ namespace Tests
 			{
 				if (!service.HasExited)
 					service.Kill();
+				if (second != null && !second.HasExited)
+					second.Kill();
 				File.Delete(state);
 				File.Delete(lockFile);
+				File.Delete(lockFile + "2");
 			}
 		}
 

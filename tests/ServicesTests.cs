@@ -31,7 +31,7 @@ static class SecondStart
 	}
 }";
 
-		static string CompileInBin(string name, string source, params string[] references)
+		internal static string CompileInBin(string name, string source, params string[] references)
 		{
 			string exe = Path.Combine(NhcmsgTests.Bin, name);
 			var options = new CompilerParameters(references) { GenerateExecutable = true, OutputAssembly = exe };
@@ -49,7 +49,7 @@ static class SecondStart
 			AlertHelper.CreateMutex(name, ref createdNew);
 			Assert.True(createdNew);
 			Assert.True(WindowMessages.Register());
-			string exe = CompileInBin("secondstart.exe", SecondStart, Path.Combine(NhcmsgTests.Bin, "garvetra.dll"));
+			string exe = CompileInBin("secondstart.exe", SecondStart, Path.Combine(NhcmsgTests.Bin, "garvetra.exe"));
 			var window = MessageWindow.Open();
 			try
 			{

@@ -2,6 +2,7 @@ namespace Notebook_Hardware_Control
 {
     using System;
     using System.Diagnostics;
+    using System.Runtime.InteropServices;
     using System.ServiceProcess;
     using System.Windows.Forms;
     using System.Threading;
@@ -75,7 +76,13 @@ namespace Notebook_Hardware_Control
             {
                 try
                 {
-                    mutex = new Mutex(true, name, out createdNew);
+                    // Mono keeps a named Mutex within its process: the name is made through kernel32, which every process sees.
+                    uint handle = Interop.Kernel32.CreateMutex(IntPtr.Zero, true, name);
+                    if (handle != 0)
+                    {
+                        createdNew = Marshal.GetLastWin32Error() != 183;
+                        mutex = new Mutex(createdNew);
+                    }
                 }
                 catch
                 {

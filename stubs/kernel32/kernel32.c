@@ -5,6 +5,9 @@
    VirtualAlloc (below 2 GB, as in the 32-bit process the code was written for), LocalFree, and the
    SMBIOS firmware table from /sys/firmware/dmi/tables when readable.
    Handles made here are 0x7A000000 + slot; CloseHandle of any other handle returns TRUE.
+   A named object lives while some process holds a handle or view of it: each object's header
+   counts them per process, and the counts of processes that ended without closing them (killed)
+   are dropped when the object is next opened or created, as Windows closes a process's handles.
    Strings: the plain and A names take UTF-8, the W names UTF-16. Handle and size parameters are
    32-bit, as the C# declarations pass them. Errors are left in errno, which Mono reads for
    SetLastError = true, as Windows' error codes. */
@@ -14,6 +17,7 @@
 #include <pthread.h>
 #include <sched.h>
 #include <semaphore.h>
+#include <signal.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -50,6 +54,7 @@
 #define MAX_VIEWS 256
 #define HEADER 4096 /* the shared header in front of every object's data */
 #define MAGIC 0x4E484331u
+#define HOLDERS 128
 
 typedef int BOOL;
 
@@ -64,6 +69,11 @@ struct shared {
 	uint64_t size;
 	sem_t sem;
 	pthread_mutex_t mutex;
+	volatile int32_t lock; /* guards refs and holders: the pid of the process that holds it, else 0 */
+	struct {
+		int32_t pid, count; /* a process and its handles and views */
+		uint64_t start; /* its start time, which tells it from a later process with the same pid */
+	} holders[HOLDERS];
 };
 
 struct handle {
@@ -166,10 +176,90 @@ static struct handle *lookup(unsigned int h, enum kind kind)
 	return &handles[i];
 }
 
+/* A lock that a process killed while holding it leaves to the others. */
+static void lock_header(struct shared *sh)
+{
+	int32_t holder;
+	while ((holder = __sync_val_compare_and_swap(&sh->lock, 0, (int32_t)getpid())) != 0) {
+		if (kill(holder, 0) != 0 && errno == ESRCH)
+			__sync_bool_compare_and_swap(&sh->lock, holder, 0);
+		else
+			usleep(100);
+	}
+}
+
+static void unlock_header(struct shared *sh)
+{
+	__sync_lock_release(&sh->lock);
+}
+
+/* Whether process pid runs; its start time (field 22 of /proc/pid/stat) in *start. */
+static int process_start(int pid, uint64_t *start)
+{
+	char path[64], buf[1024], *p;
+	FILE *f;
+	size_t n;
+	int i;
+	snprintf(path, sizeof(path), "/proc/%d/stat", pid);
+	f = fopen(path, "r");
+	if (f == NULL)
+		return 0;
+	n = fread(buf, 1, sizeof(buf) - 1, f);
+	fclose(f);
+	buf[n] = 0;
+	p = strrchr(buf, ')');
+	if (p == NULL || p[1] != ' ' || p[2] == 'Z' || p[2] == 'X')
+		return 0;
+	for (i = 0; i < 20 && p != NULL; i++)
+		p = strchr(p + 1, ' ');
+	*start = p ? strtoull(p + 1, NULL, 10) : 0;
+	return 1;
+}
+
+/* Adds delta (1 or -1) to this process's handles and views of the object (header locked).
+   Returns the references of all processes. */
+static int32_t count_ref(struct shared *sh, int delta)
+{
+	static uint64_t own_start;
+	int pid = (int)getpid(), i, free_entry = -1;
+	for (i = 0; i < HOLDERS && sh->holders[i].pid != pid; i++)
+		if (free_entry < 0 && sh->holders[i].count == 0)
+			free_entry = i;
+	if (i == HOLDERS && delta > 0 && free_entry >= 0) {
+		if (own_start == 0)
+			process_start(pid, &own_start);
+		i = free_entry;
+		sh->holders[i].pid = pid;
+		sh->holders[i].start = own_start;
+	}
+	if (i < HOLDERS && (sh->holders[i].count += delta) <= 0) {
+		sh->holders[i].count = 0;
+		sh->holders[i].pid = 0;
+	}
+	return sh->refs += delta;
+}
+
+/* Drops the references of processes that ended without closing them (header locked). Returns
+   the references left. */
+static int32_t drop_dead(struct shared *sh)
+{
+	uint64_t start;
+	int i;
+	for (i = 0; i < HOLDERS; i++)
+		if (sh->holders[i].count > 0 && (!process_start(sh->holders[i].pid, &start) || start != sh->holders[i].start)) {
+			sh->refs -= sh->holders[i].count;
+			sh->holders[i].count = 0;
+			sh->holders[i].pid = 0;
+		}
+	return sh->refs;
+}
+
 static void drop_ref(struct shared *sh, size_t length, const char *name)
 {
-	if (__sync_sub_and_fetch(&sh->refs, 1) == 0 && name[0])
+	lock_header(sh);
+	if (count_ref(sh, -1) == 0 && name[0])
 		shm_unlink(name);
+	unlock_header(sh);
 	munmap(sh, length);
 }
 
@@ -180,11 +270,12 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 {
 	char shm[256];
 	int named = shm_name(name, shm, sizeof(shm));
-	int fd = -1, slot, created = 0;
+	int fd = -1, slot, created = 0, attempts = 0, removed;
 	struct shared *sh;
 	struct stat st;
 	size_t length = HEADER;
 
+again:
 	*existed = 0;
 	if (!named && !create) {
 		set_error(name == NULL ? ERROR_INVALID_PARAMETER : ERROR_INVALID_NAME);
@@ -207,6 +298,8 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 		if (fd < 0) {
 			fd = shm_open(shm, O_RDWR, 0666);
 			if (fd < 0) {
+				if (create && ++attempts < 100) /* its last handle closed meanwhile */
+					goto again;
 				set_error(ERROR_FILE_NOT_FOUND);
 				return 0;
 			}
@@ -234,6 +327,10 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 				break;
 			usleep(1000);
 		}
+		if (tries == 1000) { /* its creator ended before sizing it */
+			shm_unlink(shm);
+			goto gone;
+		}
 	}
 	sh = mmap(NULL, HEADER, PROT_READ | PROT_WRITE, MAP_SHARED, fd, 0);
 	if (sh == MAP_FAILED) {
@@ -245,7 +342,7 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 		memset(sh, 0, sizeof(*sh));
 		sh->kind = kind;
 		sh->size = size;
-		sh->refs = 1;
+		count_ref(sh, 1);
 		if (init)
 			init(sh, arg);
 		__sync_synchronize();
@@ -254,13 +351,30 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 		int tries;
 		for (tries = 0; tries < 1000 && sh->magic != MAGIC; tries++)
 			usleep(1000);
-		if (sh->magic != MAGIC || sh->kind != (uint32_t)kind) {
+		if (sh->magic != MAGIC) { /* its creator ended before filling it */
+			munmap(sh, HEADER);
+			shm_unlink(shm);
+			goto gone;
+		}
+		lock_header(sh);
+		removed = fstat(fd, &st) == 0 && st.st_nlink == 0;
+		if (removed || drop_dead(sh) == 0) {
+			/* Its last handle closed meanwhile, or only ended processes held it. */
+			if (!removed)
+				shm_unlink(shm);
+			unlock_header(sh);
+			munmap(sh, HEADER);
+			goto gone;
+		}
+		if (sh->kind != (uint32_t)kind) {
+			unlock_header(sh);
 			munmap(sh, HEADER);
 			close(fd);
-			set_error(sh->magic != MAGIC ? ERROR_FILE_NOT_FOUND : ERROR_INVALID_HANDLE);
+			set_error(ERROR_INVALID_HANDLE);
 			return 0;
 		}
-		__sync_add_and_fetch(&sh->refs, 1);
+		count_ref(sh, 1);
+		unlock_header(sh);
 		*existed = 1;
 	}
 	pthread_mutex_lock(&table_lock);
@@ -279,6 +393,14 @@ static unsigned int open_object(enum kind kind, const char *name, int create, ui
 	pthread_mutex_unlock(&table_lock);
 	set_error(*existed ? ERROR_ALREADY_EXISTS : 0);
 	return HANDLE_BASE + (unsigned int)slot;
+
+gone:
+	/* The object is gone, as on Windows: made anew, or not found. */
+	close(fd);
+	if (create && ++attempts < 100)
+		goto again;
+	set_error(ERROR_FILE_NOT_FOUND);
+	return 0;
 }
 
 /* Semaphores */
@@ -600,9 +722,11 @@ void *MapViewOfFile(unsigned int h, unsigned int access, unsigned int offset_hig
 	}
 	views[i].base = base;
 	views[i].length = (length + 4095) & ~(size_t)4095;
-	views[i].sh = hd->sh;
+	views[i].sh = (struct shared *)base; /* the view maps the header too, so it outlives the handle */
 	snprintf(views[i].name, sizeof(views[i].name), "%s", hd->name);
-	__sync_add_and_fetch(&hd->sh->refs, 1);
+	lock_header(hd->sh);
+	count_ref(hd->sh, 1);
+	unlock_header(hd->sh);
 	pthread_mutex_unlock(&table_lock);
 	set_error(0);
 	return base + HEADER + offset;
@@ -618,9 +742,7 @@ BOOL UnmapViewOfFile(void *address)
 			struct view v = views[i];
 			views[i].base = NULL;
 			pthread_mutex_unlock(&table_lock);
-			munmap(v.base, v.length);
-			if (__sync_sub_and_fetch(&v.sh->refs, 1) == 0 && v.name[0])
-				shm_unlink(v.name);
+			drop_ref(v.sh, v.length, v.name);
 			set_error(0);
 			return 1;
 		}

@@ -281,6 +281,30 @@ namespace Notebook_Hardware_Control
 			return isAdmin;
 		}
 
+		public static string SettingsFile { get { GetAppLocation(); return AppDirectory + iz; } }
+
+		public static string DefaultSetting { get { SettingsStore.Load(SettingsFile, 0); return SettingsStore.GetString(Resources.RegKey5, "Name0", null); } }
+
+		public static string LastSetting { get { SettingsStore.Load(SettingsFile, 0); return SettingsStore.GetString(Resources.RegKey5, "Name" + SettingsStore.GetByte(Resources.RegKey2, "Number0", 0), null); } }
+
+		public static void RestartElevated(string message)
+		{
+			ShowStaticError(message);
+			try{System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(Application.ExecutablePath, string.Join(" ", Environment.GetCommandLineArgs(), 1, Environment.GetCommandLineArgs().Length - 1)) { Verb = "runas" });}catch{}
+		}
+
+		public static void ApplySettings(string file, IWin32Window owner, bool show)
+		{
+			SettingsStore.Load(file, 0);
+			IsAdmin = IsAdministrator();
+			OsDetector.DetectOperatingSystem();
+			Ӗ form = new Ӗ();
+			if ( show )
+			{
+				form.Show(owner);
+			}
+		}
+
 	}
 
 }

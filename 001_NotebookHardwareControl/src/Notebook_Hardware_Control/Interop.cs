@@ -108,6 +108,9 @@ namespace Notebook_Hardware_Control
 			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
 			public static extern uint CreateSemaphore(IntPtr lpSemaphoreAttributes, int lInitialCount, int lMaximumCount, string lpName);
 
+			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
+			public static extern uint CreateMutex(IntPtr lpMutexAttributes, bool bInitialOwner, string lpName);
+
 			[DllImport("kernel32.dll", SetLastError = true)]
 			public static extern bool ReleaseSemaphore(uint hSemaphore, int lReleaseCount, out int lpPreviousCount);
 

@@ -382,7 +382,7 @@ namespace Notebook_Hardware_Control
 
             if (removeService && IsConnected)
             {
-                ฉ.ญ();
+                QuickBootClear(false);
                 ฎ.remove_࣒();
 
                 LaunchGarvetraProcess();

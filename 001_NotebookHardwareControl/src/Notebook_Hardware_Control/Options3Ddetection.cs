@@ -163,12 +163,17 @@ namespace Notebook_Hardware_Control
             SettingsStore.SetBool(Section, "OnlyActiveApp", onlyActiveApp);
         }
 
-        protected override void OnFormClosed(FormClosedEventArgs e)
+        public void CloseProcessExplorer()
         {
             if ((this.explorer != null) && !this.explorer.IsDisposed)
             {
                 this.explorer.Close();
             }
+        }
+
+        protected override void OnFormClosed(FormClosedEventArgs e)
+        {
+            this.CloseProcessExplorer();
             base.OnFormClosed(e);
         }
     }

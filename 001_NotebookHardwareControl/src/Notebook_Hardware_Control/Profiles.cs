@@ -993,7 +993,7 @@ namespace Notebook_Hardware_Control
 				if (i >= oldCount)
 				{
 					this.removedSections[tag] = false;
-					SettingsStore.CopySection(SettingsStore.CurrentSection, tag);
+					SettingsStore.CopySection(SettingsStore.m_lastStoredProfileID, tag);
 				}
 				Ә.ProfileIconIds[i] = tag;
 				Ә.ProfileNames[i] = this.ProfileList.Items[i].Text;

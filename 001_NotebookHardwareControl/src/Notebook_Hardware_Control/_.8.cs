@@ -403,7 +403,7 @@ namespace Notebook_Hardware_Control
         {
             Label label = new Label();
             label.Left = 22;
-            label.Top = 30 + member * RowHeight + panelStack.Panels[panel].ContentTop;
+            label.Top = 30 + member * RowHeight + panelStack.Panels[panel].TitleHeight;
             label.Text = FormatValue(device, member);
             label.AutoSize = true;
 
@@ -546,7 +546,7 @@ namespace Notebook_Hardware_Control
             checkBox.Font = checkBox_debugWindow.Font;
             checkBox.ForeColor = checkBox_debugWindow.ForeColor;
             checkBox.Left = 6;
-            checkBox.Top = 5 + panelStack.Panels[panel].ContentTop;
+            checkBox.Top = 5 + panelStack.Panels[panel].TitleHeight;
             checkBox.Text = "Enable";
 
             CheckBoxTag tag = default(CheckBoxTag);
@@ -639,7 +639,7 @@ namespace Notebook_Hardware_Control
             tree.Width = 492;
             tree.Height = 140;
             tree.Left = 23;
-            tree.Top = rows * 10 + panelStack.Panels[panel].ContentTop;
+            tree.Top = rows * 10 + panelStack.Panels[panel].TitleHeight;
 
             bool isBrightness = false;
             if (string.Compare(profile.DeviceName, string.Intern(StringUnpacker.Unpack("", 555871946)), true) == 0
@@ -1849,6 +1849,11 @@ namespace Notebook_Hardware_Control
                 }
 
                 LastTicks++;
+            }
+
+            public static string BytesToHex(byte[] data)
+            {
+                return "{ " + string.Join(", ", Array.ConvertAll(data, b => string.Format("{0:X2}", b))) + " }";
             }
 
         }

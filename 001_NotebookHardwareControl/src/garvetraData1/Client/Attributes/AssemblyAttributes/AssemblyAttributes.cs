@@ -1,5 +1,6 @@
 using System;
 using System.Runtime ;
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("tests")]
 
 namespace garvetraData1.Client.Attributes.AssemblyAttributes 
 {

@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Notebook_Hardware_Control;
+using Xunit;
+
+namespace Tests
+{
+	// Needs BatterySettingsForm, Ӡ, Options3Ddetection and SettingsStore in the build.
+	public class FormsSettingsTests
+	{
+		static void LoadSettings() => SettingsStore.Load(Path.Combine(Path.GetTempPath(), "forms-settings-" + Guid.NewGuid() + ".xml"), 0);
+
+		static CheckBox Box(Control parent, string text) =>
+			parent.Controls.OfType<CheckBox>().FirstOrDefault(c => c.Text == text)
+			?? parent.Controls.Cast<Control>().Select(c => Box(c, text)).FirstOrDefault(c => c != null);
+
+		// Ticking "Show the remaining time" saves it and clears and saves "Show the charge" (the taskbar
+		// icon shows one of them).
+		[Fact]
+		public void BatterySettingsFormSavesTaskbarChoiceToSettings()
+		{
+			LoadSettings();
+			BatterySettingsForm.tbChargeChecked = true;
+			BatterySettingsForm.tbLifeTimeChecked = false;
+			using (var form = new BatterySettingsForm())
+			{
+				Assert.True(BatterySettingsForm.isInitializing);
+				Assert.True(Box(form, "Show the charge").Checked);
+				Box(form, "Show the remaining time").Checked = true;
+			}
+			Assert.False(BatterySettingsForm.tbChargeChecked);
+			Assert.True(BatterySettingsForm.tbLifeTimeChecked);
+			Assert.False(SettingsStore.GetBool("Battery", "ShowChargeTB", true));
+			Assert.True(SettingsStore.GetBool("Battery", "ShowLifeTimeTB", false));
+		}
+
+		[Fact]
+		public void TrayIconOptionsTemperatureUnitFollowsSetting()
+		{
+			LoadSettings();
+			SettingsStore.SetBool("UserInterface", "Fahrenheit", true);
+			using (var form = new Ӡ())
+			{
+				Assert.Equal("122°F", Ӡ.FormatTemperature(50));
+				Assert.Equal(51, Ӡ.FromDisplayUnit(Ӡ.ToDisplayUnit(51)));
+				form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<RadioButton>()).First(r => r.Text == "°C").Checked = true;
+			}
+			Assert.False(Ӡ.useFahrenheit);
+			Assert.False(SettingsStore.GetBool("UserInterface", "Fahrenheit", true));
+			Assert.Equal("50°C", Ӡ.FormatTemperature(50));
+		}
+
+		// The process filter written by RefreshProcessList(true) is what LoadSettings reads back.
+		[Fact]
+		public void ProcessFilterIsSavedAndLoaded()
+		{
+			LoadSettings();
+			Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
+			Options3Ddetection.processCompanies.Clear(); Options3Ddetection.processFilePaths.Clear();
+			using (var form = new Options3Ddetection())
+			{
+				Options3Ddetection.processNames.Add("game.exe");
+				Options3Ddetection.processDescriptions.Add("Game");
+				Options3Ddetection.processCompanies.Add("Maker");
+				Options3Ddetection.processFilePaths.Add("/opt/game.exe");
+				form.RefreshProcessList(true);
+			}
+			Options3Ddetection.processNames.Clear();
+			Options3Ddetection.LoadSettings();
+			Assert.True(Options3Ddetection.processListChanged);
+			Assert.Equal(new[] { "game.exe" }, Options3Ddetection.processNames);
+			Assert.Equal(new[] { "/opt/game.exe" }, Options3Ddetection.processFilePaths);
+		}
+	}
+}
