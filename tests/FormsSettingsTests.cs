@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	// Needs BatterySettingsForm, Ӡ, Options3Ddetection and SettingsStore in the build.
+	// The settings forms on the settings file: BatterySettingsForm, Ӡ, Options3Ddetection.
 	public class FormsSettingsTests
 	{
 		static void LoadSettings() => SettingsStore.Load(Path.Combine(Path.GetTempPath(), "forms-settings-" + Guid.NewGuid() + ".xml"), 0);

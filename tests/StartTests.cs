@@ -5,6 +5,8 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
+using Notebook_Hardware_Control;
 using Xunit;
 
 namespace Tests
@@ -77,6 +79,7 @@ namespace Tests
 		[Fact]
 		public void GarvetraStopsAtTheEmptiedSettingsSectionShowsTheErrorAndEnds()
 		{
+			ServiceLauncher.StopAndDeleteService(); // not connected: the start goes on to the main window
 			using (var garvetra = new Run("garvetra.exe", ""))
 			{
 				IntPtr[] boxes = WaitForBoxes(Title, 1, garvetra.Process);
@@ -95,6 +98,7 @@ namespace Tests
 		[Fact]
 		public void SecondGarvetraDoesNotFindTheFirstThroughItsEmptiedMutexName()
 		{
+			ServiceLauncher.StopAndDeleteService(); // not connected: the instance mutex is the machine-wide one
 			using (var first = new Run("garvetra.exe", ""))
 			{
 				Assert.Single(WaitForBoxes(Title, 1, first.Process));
@@ -108,6 +112,40 @@ namespace Tests
 		}
 
 		[Fact]
+		public void WithTheServiceInstalledASecondStartFindsTheFirstAndShowsItsWindow()
+		{
+			ServiceLauncher.StopAndDeleteService();
+			Assert.True(new ServiceLauncher().EnsureServiceExecutable());
+			Assert.True(WindowMessages.Register());
+			var window = MessageWindow.Open();
+			try
+			{
+				using (var first = new Run("garvetra.exe", ""))
+				{
+					// Main starts the service; its per-user instance mutex is a named one, but the IPC objects'
+					// names are emptied, so ฎ.ฟ fails at OpenSemaphore (error 123) and shows it.
+					IntPtr[] boxes = WaitForBoxes(null, 1, first.Process);
+					Assert.Single(boxes);
+					Assert.True(AlertHelper.IsRunning(Ӗ.iw));
+					using (var second = new Run("garvetra.exe", ""))
+					{
+						Assert.True(second.Process.WaitForExit(30000), "the second start did not end");
+						Assert.Equal(0, second.Process.ExitCode);
+					}
+					Message? m = window.WaitFor((int)WindowMessages.ᑿ, 10000);
+					Assert.True(m.HasValue, "WM_SHOWAPP did not arrive");
+					Assert.Equal(0xFFFF0000L, m.Value.WParam.ToInt64() & 0xFFFFFFFFL);
+					Assert.Equal(1, m.Value.LParam.ToInt64());
+				}
+			}
+			finally
+			{
+				window.CloseWindow();
+				ServiceLauncher.StopAndDeleteService();
+			}
+		}
+
+		[Fact]
 		public void TalteTecStartStopsAtTheEmptiedProfileSectionWithoutAWindow()
 		{
 			using (var taltetec = new Run("TalteTec.exe", "start"))
@@ -116,6 +154,18 @@ namespace Tests
 				Assert.Equal(1, taltetec.Process.ExitCode);
 				Assert.Contains("XPathException", taltetec.Output);
 				Assert.Contains("Ӗ.get_LastSetting", taltetec.Output);
+			}
+		}
+
+		[Fact]
+		public void TalteTecWithoutArgumentsEndsInTheMainWindowWithoutItsSettingsLoaded()
+		{
+			using (var taltetec = new Run("TalteTec.exe", ""))
+			{
+				Assert.True(taltetec.Process.WaitForExit(30000), "TalteTec did not end");
+				Assert.Equal(1, taltetec.Process.ExitCode);
+				Assert.Contains("NullReferenceException", taltetec.Output);
+				Assert.Contains("Ӗ.InitializeTabPages", taltetec.Output);
 			}
 		}
 
@@ -139,6 +189,8 @@ namespace Tests
 				}
 				Assert.NotEqual(0, again);
 				Process.GetProcessById(again).Kill();
+				while (Directory.Exists("/proc/" + again))
+					Thread.Sleep(100);
 			}
 		}
 	}
