@@ -1,13 +1,15 @@
 /* Stand-in for Windows' user32.dll, the window calls of Interop.NativeMethods, on the X display that
    Mono's WinForms uses (a handle is an X window):
-   GetWindowRect, MoveWindow, SetParent, FindWindow/FindWindowEx (by WM_CLASS or WM_NAME),
+   GetWindowRect, MoveWindow, SetParent (of the window with its frame), FindWindow/FindWindowEx (by WM_CLASS or WM_NAME),
    GetForegroundWindow (_NET_ACTIVE_WINDOW, 0 without a window manager), GetWindowThreadProcessId
-   (_NET_WM_PID of the window or its parents), DestroyIcon (no Windows icons exist here: FALSE),
+   (_NET_WM_PID of the window or its parents, else the X-Resource extension's client pid),
+   DestroyIcon (no Windows icons exist here: FALSE),
    Register/UnregisterPowerSettingNotification (a registration handle; no WM_POWERBROADCAST is
    sent). */
 #include <X11/Xlib.h>
 #include <X11/Xatom.h>
 #include <X11/Xutil.h>
+#include <X11/extensions/XRes.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -54,13 +56,34 @@ BOOL MoveWindow(uintptr_t hwnd, int x, int y, int width, int height, BOOL repain
 	return 1;
 }
 
+/* A Windows window includes its frame; X keeps a frame as a window of its own around the window,
+   of which the window is the only child (Mono's "whole" window around a control's client window,
+   the handle; or a window manager's frame). The frame is what moves with the window. */
+static Window frame_of(Display *d, Window w)
+{
+	Window root, parent, up, *children = NULL;
+	unsigned int n;
+	if (!XQueryTree(d, w, &root, &parent, &children, &n))
+		return w;
+	if (children)
+		XFree(children);
+	if (parent == root || !XQueryTree(d, parent, &root, &up, &children, &n))
+		return w;
+	if (children)
+		XFree(children);
+	return n == 1 ? parent : w;
+}
+
 /* Returns the previous parent; a null new parent means the desktop (the root window). */
 uintptr_t SetParent(uintptr_t child, uintptr_t parent)
 {
 	Display *d = display();
 	Window root, old, *children = NULL;
 	unsigned int n;
-	if (d == NULL || child == 0 || !XQueryTree(d, (Window)child, &root, &old, &children, &n))
+	if (d == NULL || child == 0)
+		return 0;
+	child = frame_of(d, (Window)child);
+	if (!XQueryTree(d, (Window)child, &root, &old, &children, &n))
 		return 0;
 	if (children)
 		XFree(children);
@@ -161,13 +184,15 @@ uintptr_t GetForegroundWindow(void)
 	return (uintptr_t)w;
 }
 
-/* The owning process's id; it also stands for the thread id returned. */
+/* The owning process's id; it also stands for the thread id returned. Windows without _NET_WM_PID
+   (Mono's WinForms sets none) are asked of the X server's X-Resource extension. */
 unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 {
 	Display *d = display();
 	Window w = (Window)hwnd, root, parent, *children;
 	unsigned int n;
 	unsigned long pid = 0;
+	int event, error;
 	while (d != NULL && w != 0 && !window_cardinal(d, w, "_NET_WM_PID", &pid)) {
 		children = NULL;
 		if (!XQueryTree(d, w, &root, &parent, &children, &n))
@@ -175,6 +200,17 @@ unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 		if (children)
 			XFree(children);
 		w = parent == root ? 0 : parent;
+	}
+	if (pid == 0 && d != NULL && hwnd != 0 && XResQueryExtension(d, &event, &error)) {
+		XResClientIdSpec spec = { (XID)hwnd, XRES_CLIENT_ID_PID_MASK };
+		XResClientIdValue *values = NULL;
+		long count = 0, i;
+		if (XResQueryClientIds(d, 1, &spec, &count, &values) == Success) {
+			for (i = 0; i < count && pid == 0; i++)
+				if (XResGetClientPid(&values[i]) > 0)
+					pid = (unsigned long)XResGetClientPid(&values[i]);
+			XResClientIdsDestroy(count, values);
+		}
 	}
 	if (process_id)
 		*process_id = (int)pid;

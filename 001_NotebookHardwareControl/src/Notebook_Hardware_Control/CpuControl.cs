@@ -180,7 +180,7 @@ namespace Notebook_Hardware_Control
             control.getCurrentPerformanceState();
             if (ᇄ)
             {
-                if (ᇃ[0] && (ᆾ != StateValues[0] || ᆽ != StateLevels[0]))
+                if (ᆾ != StateValues[0] || ᆽ != StateLevels[0])
                     control.setTargetPerformanceState(StateLevels[0], StateValues[0]);
                 return;
             }

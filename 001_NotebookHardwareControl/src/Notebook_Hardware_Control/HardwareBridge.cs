@@ -11,13 +11,13 @@ namespace Notebook_Hardware_Control
         {
             bool flag = false;
             int i = 0;
-            Type type = assembly.GetType("Notebook_Hardware_Control.FormMain", false, false);
+            Type type = assembly.GetType("ACPI", false, false);
             MethodInfo methodInfo = null;
             if (type == null)
             {
                 return false;
             }
-            flag = ProfileLoader.TryGetMethod(type, "GetType", ref methodInfo, new Type[]
+            flag = ProfileLoader.TryGetMethod(type, "_int", ref methodInfo, new Type[]
             {
                 typeof(Type),
                 typeof(string[])

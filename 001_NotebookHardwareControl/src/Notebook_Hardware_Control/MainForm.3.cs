@@ -160,10 +160,15 @@ namespace Notebook_Hardware_Control
 
         void ReapplyWorkingSet()
         {
-            IntPtr maxWorkingSet = CurrentProcess.MaxWorkingSet;
-            IntPtr minWorkingSet = CurrentProcess.MinWorkingSet;
-            CurrentProcess.MaxWorkingSet = maxWorkingSet;
-            CurrentProcess.MinWorkingSet = minWorkingSet;
+            // Mono: MaxWorkingSet/MinWorkingSet throw (README); the update check calls this on its own thread
+            try
+            {
+                IntPtr maxWorkingSet = CurrentProcess.MaxWorkingSet;
+                IntPtr minWorkingSet = CurrentProcess.MinWorkingSet;
+                CurrentProcess.MaxWorkingSet = maxWorkingSet;
+                CurrentProcess.MinWorkingSet = minWorkingSet;
+            }
+            catch { }
         }
 
          public void ShowError(string s) // message box

@@ -48,7 +48,7 @@ namespace Notebook_Hardware_Control
             [DllImport("nvcpl.dll")]
             private static extern bool nvSetPwrMzrLevel(ref uint pdwBatteryLevel, ref uint pdwACLevel);
 
-            public static bool TryGetLevels(ref PowerModeController.PowerLevel acValue, ref PowerModeController.PowerLevel batteryValue)
+            public static bool TryGetLevels(ref PowerModeController.PowerLevel batteryValue, ref PowerModeController.PowerLevel acValue)
             {
                 bool succeeded = false;
                 try
@@ -73,7 +73,7 @@ namespace Notebook_Hardware_Control
                 return succeeded;
             }
 
-            public static bool TrySetLevels(PowerModeController.PowerLevel acValue, PowerModeController.PowerLevel batteryValue)
+            public static bool TrySetLevels(PowerModeController.PowerLevel batteryValue, PowerModeController.PowerLevel acValue)
             {
                 bool succeeded;
                 uint acRaw, batteryRaw = default;
