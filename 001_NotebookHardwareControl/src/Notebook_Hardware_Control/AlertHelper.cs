@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
+using static Notebook_Hardware_Control.Interop.Advapi32;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -43,23 +44,8 @@ namespace Notebook_Hardware_Control
 			public ulong AvailableExtendedVirtual;
 		}
 
-		[StructLayout(LayoutKind.Sequential)]
-		private struct ServiceStatus
-		{
-			public uint ServiceType;
-			public uint CurrentState;
-			public uint ControlsAccepted;
-			public uint Win32ExitCode;
-			public uint ServiceSpecificExitCode;
-			public uint CheckPoint;
-			public uint WaitHint;
-		}
-
 		[DllImport("kernel32.dll", SetLastError = true)]
 		private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx lpBuffer);
-
-		[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
-		private static extern uint CreateMutex(IntPtr lpMutexAttributes, bool bInitialOwner, string lpName);
 
 		[StructLayout(LayoutKind.Sequential)]
 		private struct LastInputInfo
@@ -79,18 +65,6 @@ namespace Notebook_Hardware_Control
 
 		[DllImport("powrprof.dll", SetLastError = true)]
 		private static extern bool WriteGlobalPwrPolicy(byte[] pGlobalPowerPolicy);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenSCManager(string lpMachineName, string lpDatabaseName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool QueryServiceStatus(IntPtr hService, ref ServiceStatus lpServiceStatus);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool CloseServiceHandle(IntPtr hSCObject);
 
 		public static MemoryStatusEx MemoryStatus;
 
@@ -227,7 +201,7 @@ namespace Notebook_Hardware_Control
 		/// </summary>
 		public static Mutex CreateMutex(string name, ref bool createdNew)
 		{
-			uint handle = CreateMutex(IntPtr.Zero, true, name);
+			uint handle = Kernel32.CreateMutex(IntPtr.Zero, true, name);
 			createdNew = handle != 0 && Marshal.GetLastWin32Error() != ErrorAlreadyExists;
 			if (createdNew)
 			{

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
+using static Notebook_Hardware_Control.Interop.Advapi32;
 
 namespace Notebook_Hardware_Control
 {
@@ -17,39 +18,6 @@ namespace Notebook_Hardware_Control
 		private const uint ServiceDemandStart = 3;
 		private const uint ServiceErrorNormal = 1;
 		private const uint ServiceControlStop = 1;
-
-		[StructLayout(LayoutKind.Sequential)]
-		private struct ServiceStatus
-		{
-			public uint ServiceType;
-			public uint CurrentState;
-			public uint ControlsAccepted;
-			public uint Win32ExitCode;
-			public uint ServiceSpecificExitCode;
-			public uint CheckPoint;
-			public uint WaitHint;
-		}
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenSCManager(string lpMachineName, string lpDatabaseName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName, uint dwDesiredAccess, uint dwServiceType, uint dwStartType, uint dwErrorControl, string lpBinaryPathName, string lpLoadOrderGroup, IntPtr lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool StartService(IntPtr hService, uint dwNumServiceArgs, string[] lpServiceArgVectors);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool ControlService(IntPtr hService, uint dwControl, ref ServiceStatus lpServiceStatus);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool DeleteService(IntPtr hService);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool CloseServiceHandle(IntPtr hSCObject);
 
 		/// <summary>
 		/// Installs the driver service from the driver file beside the program unless it is

@@ -438,5 +438,44 @@ namespace Notebook_Hardware_Control
 			[DllImport("powrprof.dll")]
 			public static extern uint PowerWriteDCValueIndex(IntPtr RootPowerKey, byte[] SchemeGuid, byte[] SubGroupOfPowerSettingsGuid, byte[] PowerSettingGuid, uint DcValueIndex);
 		}
+
+		public static class Advapi32
+		{
+			[StructLayout(LayoutKind.Sequential)]
+			public struct ServiceStatus
+			{
+				public uint ServiceType;
+				public uint CurrentState;
+				public uint ControlsAccepted;
+				public uint Win32ExitCode;
+				public uint ServiceSpecificExitCode;
+				public uint CheckPoint;
+				public uint WaitHint;
+			}
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern IntPtr OpenSCManager(string lpMachineName, string lpDatabaseName, uint dwDesiredAccess);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName, uint dwDesiredAccess, uint dwServiceType, uint dwStartType, uint dwErrorControl, string lpBinaryPathName, string lpLoadOrderGroup, IntPtr lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern bool StartService(IntPtr hService, uint dwNumServiceArgs, string[] lpServiceArgVectors);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern bool ControlService(IntPtr hService, uint dwControl, ref ServiceStatus lpServiceStatus);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern bool QueryServiceStatus(IntPtr hService, ref ServiceStatus lpServiceStatus);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern bool DeleteService(IntPtr hService);
+
+			[DllImport("advapi32.dll", SetLastError = true)]
+			public static extern bool CloseServiceHandle(IntPtr hSCObject);
+		}
 	}
 }

@@ -7,17 +7,10 @@ namespace Notebook_Hardware_Control
     /// <summary>
     /// The battery gauge window that TaskbarBatteryOverlay places in the taskbar in the single layout.
     /// </summary>
-    public class OverlayForm : FormBase
+    public class OverlayForm : LayeredOverlay
     {
-        public OverlayForm(int formWidth, int formHeight)
+        public OverlayForm(int formWidth, int formHeight) : base(formWidth, formHeight)
         {
-            ShowInTaskbar = false;
-            StartPosition = FormStartPosition.Manual;
-            MinimizeBox = false;
-            MaximizeBox = false;
-            ControlBox = false;
-            Width = formWidth;
-            Height = formHeight;
         }
 
         /// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading;
+using static Notebook_Hardware_Control.Interop.Advapi32;
 
 namespace Notebook_Hardware_Control
 {
@@ -21,42 +22,6 @@ namespace Notebook_Hardware_Control
 		private const uint ServiceRunning = 4;
 		private const int ErrorServiceAlreadyRunning = 1056;
 		private const int StartWaitMilliseconds = 30000;
-
-		[StructLayout(LayoutKind.Sequential)]
-		private struct ServiceStatus
-		{
-			public uint ServiceType;
-			public uint CurrentState;
-			public uint ControlsAccepted;
-			public uint Win32ExitCode;
-			public uint ServiceSpecificExitCode;
-			public uint CheckPoint;
-			public uint WaitHint;
-		}
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenSCManager(string lpMachineName, string lpDatabaseName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr CreateService(IntPtr hSCManager, string lpServiceName, string lpDisplayName, uint dwDesiredAccess, uint dwServiceType, uint dwStartType, uint dwErrorControl, string lpBinaryPathName, string lpLoadOrderGroup, IntPtr lpdwTagId, string lpDependencies, string lpServiceStartName, string lpPassword);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, uint dwDesiredAccess);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool StartService(IntPtr hService, uint dwNumServiceArgs, string[] lpServiceArgVectors);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool ControlService(IntPtr hService, uint dwControl, ref ServiceStatus lpServiceStatus);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool QueryServiceStatus(IntPtr hService, ref ServiceStatus lpServiceStatus);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool DeleteService(IntPtr hService);
-
-		[DllImport("advapi32.dll", SetLastError = true)]
-		private static extern bool CloseServiceHandle(IntPtr hSCObject);
 
 		/// <summary>
 		/// The name the service is installed under; the settings' CustomName replaces it.
