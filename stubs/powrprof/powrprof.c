@@ -263,6 +263,16 @@ static void close_store(FILE *f)
 	fclose(f);
 }
 
+/* Reads the store into s for a caller that only reads it. */
+static int load_store(struct store *s)
+{
+	FILE *f = open_store(s, 0);
+	if (f == NULL)
+		return 0;
+	close_store(f);
+	return 1;
+}
+
 static int save_store(FILE *f, const struct store *s)
 {
 	rewind(f);
@@ -350,13 +360,10 @@ unsigned int PowerEnumerate(void *root, const unsigned char *scheme, const unsig
 	static char names[MAX_SETTINGS][37];
 	char want_scheme[37], want_subgroup[37], found[37];
 	int count = 0, i;
-	FILE *f;
 	if (size == NULL || index < 0)
 		return ERROR_INVALID_PARAMETER;
-	f = open_store(&s, 0);
-	if (f == NULL)
+	if (!load_store(&s))
 		return ERROR_ACCESS_DENIED;
-	close_store(f);
 	if (access == ACCESS_SCHEME) {
 		for (i = 0; i < s.plans; i++)
 			memcpy(names[count++], s.plan[i].guid, 37);
@@ -394,14 +401,11 @@ unsigned int PowerEnumerate(void *root, const unsigned char *scheme, const unsig
 unsigned int PowerGetActiveScheme(void *root, unsigned char **active)
 {
 	struct store s;
-	FILE *f;
 	unsigned char *g;
 	if (active == NULL)
 		return ERROR_INVALID_PARAMETER;
-	f = open_store(&s, 0);
-	if (f == NULL)
+	if (!load_store(&s))
 		return ERROR_ACCESS_DENIED;
-	close_store(f);
 	if (find_plan(&s, s.active) < 0)
 		return ERROR_FILE_NOT_FOUND;
 	g = malloc(16); /* freed by the caller with LocalFree */
@@ -438,15 +442,12 @@ unsigned int PowerReadFriendlyName(void *root, const unsigned char *scheme, cons
 {
 	struct store s;
 	char guid[37];
-	FILE *f;
 	int p, n, i;
 	if (scheme == NULL || size == NULL || subgroup != NULL || setting != NULL)
 		return ERROR_INVALID_PARAMETER;
 	guid_text(scheme, guid);
-	f = open_store(&s, 0);
-	if (f == NULL)
+	if (!load_store(&s))
 		return ERROR_ACCESS_DENIED;
-	close_store(f);
 	p = find_plan(&s, guid);
 	if (p < 0)
 		return ERROR_FILE_NOT_FOUND;
@@ -473,13 +474,10 @@ static unsigned int read_index(const unsigned char *scheme, const unsigned char 
 {
 	struct store s;
 	struct setting *t;
-	FILE *f;
 	if (scheme == NULL || subgroup == NULL || setting == NULL || value == NULL)
 		return ERROR_INVALID_PARAMETER;
-	f = open_store(&s, 0);
-	if (f == NULL)
+	if (!load_store(&s))
 		return ERROR_ACCESS_DENIED;
-	close_store(f);
 	t = find_setting(&s, scheme, subgroup, setting);
 	if (t == NULL)
 		return ERROR_FILE_NOT_FOUND;
@@ -555,17 +553,14 @@ BOOL CanUserWritePwrScheme(void)
 BOOL GetActivePwrScheme(unsigned int *id)
 {
 	struct store s;
-	FILE *f;
 	if (id == NULL) {
 		errno = ERROR_INVALID_PARAMETER;
 		return 0;
 	}
-	f = open_store(&s, 0);
-	if (f == NULL) {
+	if (!load_store(&s)) {
 		errno = ERROR_ACCESS_DENIED;
 		return 0;
 	}
-	close_store(f);
 	*id = s.xp_active;
 	return 1;
 }
@@ -602,17 +597,14 @@ BOOL ReadProcessorPwrScheme(unsigned int id, unsigned char *policy)
 {
 	struct store s;
 	struct xp_scheme *x;
-	FILE *f;
 	if (policy == NULL) {
 		errno = ERROR_INVALID_PARAMETER;
 		return 0;
 	}
-	f = open_store(&s, 0);
-	if (f == NULL) {
+	if (!load_store(&s)) {
 		errno = ERROR_ACCESS_DENIED;
 		return 0;
 	}
-	close_store(f);
 	x = find_xp(&s, id);
 	if (x == NULL) {
 		errno = ERROR_FILE_NOT_FOUND;
@@ -651,17 +643,14 @@ BOOL WriteProcessorPwrScheme(unsigned int id, const unsigned char *policy)
 BOOL ReadGlobalPwrPolicy(unsigned char *policy)
 {
 	struct store s;
-	FILE *f;
 	if (policy == NULL) {
 		errno = ERROR_INVALID_PARAMETER;
 		return 0;
 	}
-	f = open_store(&s, 0);
-	if (f == NULL) {
+	if (!load_store(&s)) {
 		errno = ERROR_ACCESS_DENIED;
 		return 0;
 	}
-	close_store(f);
 	memcpy(policy, s.global, GLOBAL_SIZE);
 	return 1;
 }
