@@ -22,8 +22,16 @@ namespace Tests
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", state);
 			Interop.Initialize();
 			// ᆭ's voltage control takes Ӗ.Instance, which would build a whole main window: a bare one.
-			typeof(Ӗ).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ)));
+			CpuMachine.PutBareMainWindow();
 			Cpu = new ᆭ();
+		}
+
+		// A main window without its constructor (which starts the whole program), put in as Ӗ.Instance.
+		internal static Ӗ PutBareMainWindow()
+		{
+			var window = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
+			typeof(Ӗ).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, window);
+			return window;
 		}
 
 		// Sets key=value in the state file (a new file, so the stand-in reads it again).

@@ -27,7 +27,7 @@ namespace Tests
 			SettingsStore.Load(prefix + "_settings.xml", 0);
 			Interop.Initialize();
 			// ᆭ's voltage control takes Ӗ.Instance: a bare window, as in CpuTests.
-			typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ)));
+			CpuMachine.PutBareMainWindow();
 			Cpu = new ᆭ();
 		}
 

@@ -31,7 +31,7 @@ namespace Tests
 			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", Path.Combine(dir, "powrprof"));
 			Ӗ.ResourceType = typeof(Ӗ);
 			Ӗ.AppDirectory = dir + "/";
-			typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ)));
+			CpuMachine.PutBareMainWindow();
 			SettingsStore.Load(Path.Combine(dir, "settings.xml"), 0);
 		}
 

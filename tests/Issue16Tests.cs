@@ -26,7 +26,7 @@ namespace Tests
 			File.Delete(state);
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", state);
 			Interop.Initialize();
-			typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ)));
+			CpuMachine.PutBareMainWindow();
 			Ӗ.ResourceType = typeof(Ӗ);
 			// Main's AppDirectory is the program's path (its separator emptied), and the licence
 			// file's name is emptied: the licence file is this path itself.

@@ -1,7 +1,5 @@
-using System.CodeDom.Compiler;
 using System.Diagnostics;
 using System.IO;
-using Microsoft.CSharp;
 using Notebook_Hardware_Control;
 using Xunit;
 
@@ -32,10 +30,7 @@ static class Holder
 		public void NamedMutexOfAKilledProcessIsGone()
 		{
 			string name = "Tests.Holder." + Process.GetCurrentProcess().Id;
-			string exe = Path.Combine(NhcmsgTests.Bin, "holder.exe");
-			var options = new CompilerParameters(new[] { typeof(AlertHelper).Assembly.Location }) { GenerateExecutable = true, OutputAssembly = exe };
-			Assert.False(new CSharpCodeProvider().CompileAssemblyFromSource(options, Holder).Errors.HasErrors);
-			File.Copy(Path.Combine(NhcmsgTests.Bin, "tests.dll.config"), exe + ".config", true);
+			string exe = ServicesTests.CompileInBin("holder.exe", Holder, typeof(AlertHelper).Assembly.Location);
 			var holder = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + name) { UseShellExecute = false, RedirectStandardOutput = true });
 			try
 			{

@@ -54,8 +54,7 @@ namespace Tests
 		public void BalloonShowsOnTheFirstShownTrayIcon()
 		{
 			// A bare main window (its constructor starts the whole program) with its first status icon.
-			var form = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
-			typeof(Ӗ).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, form);
+			var form = CpuMachine.PutBareMainWindow();
 			NotifyIcon icon = form.FirstStatusIcon = new NotifyIcon();
 			icon.Icon = SystemIcons.Information;
 			icon.Visible = true;
