@@ -52,14 +52,17 @@ namespace Tests
 			}
 		}
 
-		// The top-level windows titled title (null: any) that hold an "OK" button (a message box).
-		static IntPtr[] Boxes(string title)
+		// The top-level windows titled title (null: any) that hold an "OK" button (a message box);
+		// with an owner, only that process's own.
+		static IntPtr[] Boxes(string title, Process owner)
 		{
 			var boxes = new System.Collections.Generic.List<IntPtr>();
 			for (IntPtr top = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, title); top != IntPtr.Zero; top = FindWindowEx(IntPtr.Zero, top, null, title))
 			{
 				IntPtr client = FindWindowEx(top, IntPtr.Zero, null, null);
-				if (client != IntPtr.Zero && FindWindowEx(client, IntPtr.Zero, null, "OK") != IntPtr.Zero)
+				int pid = 0;
+				if (client != IntPtr.Zero && FindWindowEx(client, IntPtr.Zero, null, "OK") != IntPtr.Zero
+					&& (owner == null || Interop.NativeMethods.GetWindowThreadProcessId(client, ref pid) != 0 && pid == owner.Id))
 					boxes.Add(client);
 			}
 			return boxes.ToArray();
@@ -69,7 +72,8 @@ namespace Tests
 		{
 			var watch = Stopwatch.StartNew();
 			IntPtr[] boxes;
-			while ((boxes = Boxes(title)).Length < count && watch.ElapsedMilliseconds < 60000 && !process.HasExited)
+			// A box without a known title is told from other programs' boxes by its process.
+			while ((boxes = Boxes(title, title == null ? process : null)).Length < count && watch.ElapsedMilliseconds < 60000 && !process.HasExited)
 				Thread.Sleep(200);
 			return boxes;
 		}
