@@ -6,8 +6,14 @@ cd "$(dirname "$0")"
 if [ -z "$DISPLAY" ]; then
 	Xvfb :97 -screen 0 1280x1024x24 -nolisten tcp >/dev/null 2>&1 &
 	xvfb=$!
-	trap 'kill $xvfb' EXIT
 	export DISPLAY=:97
+	sleep 1
+	# the desktop that Windows gives: a window manager and a tray host for the tray icons (README)
+	openbox >/dev/null 2>&1 &
+	wm=$!
+	trayer --edge top --align left --widthtype request --height 24 >/dev/null 2>&1 &
+	tray=$!
+	trap 'kill $tray $wm $xvfb' EXIT
 	sleep 1
 fi
 export MONO_IOMAP=all

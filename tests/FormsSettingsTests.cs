@@ -52,6 +52,26 @@ namespace Tests
 			Assert.Equal("50°C", Ӡ.FormatTemperature(50));
 		}
 
+		// An emptied (hidden) section or element name makes no step: the value sits in the node above it,
+		// and removing by an emptied name never removes the profile node or the section.
+		[Fact]
+		public void EmptiedNamesMakeNoStepInTheSettingsFile()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "forms-settings-" + Guid.NewGuid() + ".xml");
+			SettingsStore.Load(file, 0);
+			SettingsStore.SetString("", "Name0", "Default Profile");
+			SettingsStore.SetString("Battery", "", "7");
+			SettingsStore.SetString("", "ProcessorPolicy", "", "", "Level", "2");
+			Assert.Contains("<settings><Name0 value=\"Default Profile\" /><Battery value=\"7\" /><ProcessorPolicy><Level value=\"2\" />", File.ReadAllText(file).Replace("\r", "").Replace("\n", "").Replace("  ", ""));
+			Assert.Equal("2", SettingsStore.GetString("ProcessorPolicy", "Level", null));
+			SettingsStore.RemoveKey("");
+			SettingsStore.RemoveSubKey("Battery", "", false);
+			Assert.Equal("Default Profile", SettingsStore.GetString("", "Name0", null));
+			Assert.Equal("7", SettingsStore.GetString("Battery", "", null));
+			SettingsStore.RemoveSubKey("", "Name0", false);
+			Assert.Null(SettingsStore.GetString("", "Name0", null));
+		}
+
 		// The process filter written by RefreshProcessList(true) is what LoadSettings reads back.
 		[Fact]
 		public void ProcessFilterIsSavedAndLoaded()

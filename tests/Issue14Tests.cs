@@ -191,13 +191,18 @@ namespace Tests
 			[DllImport("libX11.so.6")] public static extern IntPtr XDefaultRootWindow(IntPtr display);
 			[DllImport("libX11.so.6")] static extern IntPtr XCreateSimpleWindow(IntPtr display, IntPtr parent, int x, int y, uint width, uint height, uint border, UIntPtr borderColor, UIntPtr background);
 			[DllImport("libX11.so.6")] static extern int XSetClassHint(IntPtr display, IntPtr window, string[] hint);
+			[DllImport("libX11.so.6")] static extern int XChangeWindowAttributes(IntPtr display, IntPtr window, UIntPtr mask, byte[] attributes);
 			[DllImport("libX11.so.6")] static extern int XMapWindow(IntPtr display, IntPtr window);
 			[DllImport("libX11.so.6")] static extern int XSync(IntPtr display, bool discard);
 
-			// A window of the given class, as Explorer's taskbar windows are found by theirs.
+			// A window of the given class, as Explorer's taskbar windows are found by theirs; like a
+			// taskbar, the window manager leaves it unframed (override_redirect of XSetWindowAttributes).
 			public static IntPtr Window(IntPtr display, IntPtr parent, string name, int x, int y, uint width, uint height)
 			{
 				IntPtr window = XCreateSimpleWindow(display, parent, x, y, width, height, 0, UIntPtr.Zero, UIntPtr.Zero);
+				var attributes = new byte[112];
+				attributes[88] = 1;
+				XChangeWindowAttributes(display, window, (UIntPtr)(1 << 9), attributes);
 				XSetClassHint(display, window, new[] { name, name });
 				XMapWindow(display, window);
 				XSync(display, false);

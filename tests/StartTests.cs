@@ -25,10 +25,11 @@ namespace Tests
 			public readonly Process Process;
 			readonly StringBuilder output = new StringBuilder();
 			public string Output { get { lock (output) return output.ToString(); } }
+			public readonly string PowerStore = Path.Combine(Path.GetTempPath(), "nhc_start_tests.powrprof");
 
 			public Run(string exe, string args, string user = null)
 			{
-				string command = "--debug --trace=E:System.Xml.XPath.XPathException \"" + Path.Combine(NhcmsgTests.Bin, exe) + "\" " + args;
+				string command = "--debug \"" + Path.Combine(NhcmsgTests.Bin, exe) + "\" " + args;
 				var info = user == null ? new ProcessStartInfo("mono", command)
 					: new ProcessStartInfo("setpriv", "--reuid=" + user + " --regid=" + user + " --clear-groups mono " + command);
 				info.UseShellExecute = false;
@@ -36,6 +37,7 @@ namespace Tests
 				info.RedirectStandardOutput = info.RedirectStandardError = true;
 				info.EnvironmentVariables["HOME"] = user == null ? Environment.GetEnvironmentVariable("HOME") : Path.GetTempPath();
 				info.EnvironmentVariables["NHC_DEVICE_STATE"] = Path.Combine(Path.GetTempPath(), "nhc_start_tests");
+				info.EnvironmentVariables["NHC_POWRPROF_STORE"] = PowerStore;
 				Process = Process.Start(info);
 				Process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
 				Process.ErrorDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
@@ -49,6 +51,7 @@ namespace Tests
 					Process.Kill();
 				Process.WaitForExit(5000);
 				File.Delete(Path.Combine(Path.GetTempPath(), "nhc_start_tests"));
+				File.Delete(PowerStore);
 			}
 		}
 
@@ -80,22 +83,103 @@ namespace Tests
 
 		const string Title = "Notebook Hardware Control";
 
+		static int OwnerOf(IntPtr window)
+		{
+			int pid = 0;
+			Interop.NativeMethods.GetWindowThreadProcessId(window, ref pid);
+			return pid;
+		}
+
+		// The process's icons in the tray host's panel (trayer, started with the display as the README says).
+		static IntPtr[] TrayIcons(Process owner)
+		{
+			var icons = new System.Collections.Generic.List<IntPtr>();
+			IntPtr panel = FindWindowEx(IntPtr.Zero, IntPtr.Zero, "trayer", "panel");
+			for (IntPtr socket = FindWindowEx(panel, IntPtr.Zero, null, null); panel != IntPtr.Zero && socket != IntPtr.Zero; socket = FindWindowEx(panel, socket, null, null))
+			{
+				IntPtr icon = FindWindowEx(socket, IntPtr.Zero, null, null);
+				if (icon != IntPtr.Zero && OwnerOf(icon) == owner.Id)
+					icons.Add(icon);
+			}
+			return icons.ToArray();
+		}
+
+		static bool Until(Func<bool> condition, Process process, int milliseconds = 60000)
+		{
+			var watch = Stopwatch.StartNew();
+			while (!condition() && watch.ElapsedMilliseconds < milliseconds && !process.HasExited)
+				Thread.Sleep(200);
+			return condition();
+		}
+
+		// The process's first top-level window of that title; without a title, the first shown one that
+		// is not except and is taller than a tooltip (a menu).
+		static IntPtr TopWindow(string title, Process owner, IntPtr except = default(IntPtr))
+		{
+			var r = new Interop.NativeMethods.NativeRect();
+			for (IntPtr top = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, title); top != IntPtr.Zero; top = FindWindowEx(IntPtr.Zero, top, null, title))
+				if (OwnerOf(top) == owner.Id && (title != null || top != except && Viewable(top) && Interop.NativeMethods.GetWindowRect(top, ref r) && r.aem - r.aek > 80))
+					return top;
+			return IntPtr.Zero;
+		}
+
+		static string Tool(string tool, string args)
+		{
+			var info = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true };
+			using (var process = Process.Start(info))
+			{
+				string output = process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return output;
+			}
+		}
+
+		static bool Viewable(IntPtr window) => Tool("xwininfo", "-id " + window).Contains("IsViewable");
+
+		// A user's click on the window (xdotool), at offsets from its top left corner (negative: from its bottom right).
+		static void Click(IntPtr window, int x, int y, string click)
+		{
+			var r = new Interop.NativeMethods.NativeRect();
+			Assert.True(Interop.NativeMethods.GetWindowRect(window, ref r)); // left, top, right, bottom
+			Tool("xdotool", "mousemove --sync " + (x >= 0 ? r.க + x : r.ael + x) + " " + (y >= 0 ? r.aek + y : r.aem + y) + " " + click);
+		}
+
+		// A double-click on the process's first tray icon, again (as a user does) while the start still
+		// hides the window at its first activation.
+		static bool DoubleClickShows(IntPtr window, Process owner)
+		{
+			for (int i = 0; i < 3; i++)
+			{
+				Click(TrayIcons(owner)[0], 12, 11, "click --repeat 2 --delay 100 1");
+				if (Until(() => Viewable(window), owner, 5000))
+					return true;
+			}
+			return false;
+		}
+
 		[Fact]
-		public void GarvetraStopsAtTheEmptiedSettingsSectionShowsTheErrorAndEnds()
+		public void GarvetraStartsInTheTrayShowsItsWindowTakesACommandAndExitsFromItsMenu()
 		{
 			ServiceLauncher.StopAndDeleteService(); // not connected: the start goes on to the main window
 			using (var garvetra = new Run("garvetra.exe", ""))
 			{
-				IntPtr[] boxes = WaitForBoxes(Title, 1, garvetra.Process);
-				Assert.Single(boxes);
-				// SettingsStore.GetBool(emptied section) builds the XPath "settings/" in SetupControls.
-				Assert.Contains("XPathException", garvetra.Output);
-				Assert.Contains("Ӗ.SetupControls", garvetra.Output);
-				Assert.Contains("Ӗ.LoadAllSettings", garvetra.Output);
-				PostMessage(boxes[0], 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: the box returns, Shutdown ends the process
-				Assert.True(garvetra.Process.WaitForExit(30000), "garvetra did not end");
-				Assert.Equal(137, garvetra.Process.ExitCode); // KillProcess: Process.Kill of itself
-				Assert.True(File.Exists("/usr/bin/mono-sgen"));
+				Assert.True(Until(() => TrayIcons(garvetra.Process).Length > 0, garvetra.Process), "no tray icons");
+				IntPtr window = TopWindow(Title, garvetra.Process);
+				Assert.NotEqual(IntPtr.Zero, window);
+				Assert.True(DoubleClickShows(window, garvetra.Process), "a double-click did not show the window");
+
+				// -cb: maximum battery, level 2 (0 % processor state) of the active plan in the powrprof stand-in
+				Tool("mono", Path.Combine(NhcmsgTests.Bin, "nhcmsg.exe") + " -cb");
+				Assert.True(Until(() => File.ReadAllLines(garvetra.PowerStore).Any(l => l.Contains("bc5038f7-23e0-4960-96da-33abaf5935ec") && l.Split(' ').Skip(4).Take(2).Contains("0")), garvetra.Process, 20000), "-cb did not set the CPU speed");
+
+				PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: back to the tray
+				Assert.True(Until(() => !Viewable(window), garvetra.Process), "closing did not hide the window");
+				Click(TrayIcons(garvetra.Process)[0], 12, 11, "click 3");
+				IntPtr menu = IntPtr.Zero;
+				Assert.True(Until(() => (menu = TopWindow(null, garvetra.Process, window)) != IntPtr.Zero, garvetra.Process, 10000), "no tray menu");
+				Click(menu, 30, -12, "click 1"); // Exit, the last item
+				Assert.True(garvetra.Process.WaitForExit(30000), "Exit did not end garvetra");
+				Assert.Equal(137, garvetra.Process.ExitCode); // Shutdown: the hardware released, then Process.Kill of itself
 			}
 		}
 
@@ -105,11 +189,11 @@ namespace Tests
 			ServiceLauncher.StopAndDeleteService(); // not connected: the instance mutex is the machine-wide one
 			using (var first = new Run("garvetra.exe", ""))
 			{
-				Assert.Single(WaitForBoxes(Title, 1, first.Process));
+				Assert.True(Until(() => TrayIcons(first.Process).Length > 0, first.Process), "no tray icons");
 				using (var second = new Run("garvetra.exe", ""))
 				{
 					// A second start that found the first would post WM_SHOWAPP and return; it starts as the first did.
-					Assert.Equal(2, WaitForBoxes(Title, 2, second.Process).Length);
+					Assert.True(Until(() => TrayIcons(second.Process).Length > 0, second.Process), "the second start has no tray icons");
 					Assert.False(second.Process.HasExited);
 				}
 			}
@@ -150,26 +234,28 @@ namespace Tests
 		}
 
 		[Fact]
-		public void TalteTecStartStopsAtTheEmptiedProfileSectionWithoutAWindow()
+		public void TalteTecStartEndsWithoutAWindow()
 		{
 			using (var taltetec = new Run("TalteTec.exe", "start"))
 			{
+				// Each SettingsStore.Load begins a new document (its root-name check compares with an emptied
+				// string), so no last profile is found and nothing is applied (README).
 				Assert.True(taltetec.Process.WaitForExit(30000), "TalteTec start did not end");
-				Assert.Equal(1, taltetec.Process.ExitCode);
-				Assert.Contains("XPathException", taltetec.Output);
-				Assert.Contains("Ӗ.get_LastSetting", taltetec.Output);
+				Assert.Equal(0, taltetec.Process.ExitCode);
 			}
 		}
 
 		[Fact]
-		public void TalteTecWithoutArgumentsEndsInTheMainWindowWithoutItsSettingsLoaded()
+		public void TalteTecWithoutArgumentsRunsTheMainWindowInTheTray()
 		{
 			using (var taltetec = new Run("TalteTec.exe", ""))
 			{
-				Assert.True(taltetec.Process.WaitForExit(30000), "TalteTec did not end");
-				Assert.Equal(1, taltetec.Process.ExitCode);
-				Assert.Contains("NullReferenceException", taltetec.Output);
-				Assert.Contains("Ӗ.InitializeTabPages", taltetec.Output);
+				Assert.True(Until(() => TrayIcons(taltetec.Process).Length > 0, taltetec.Process), "no tray icons");
+				IntPtr window = TopWindow(Title, taltetec.Process);
+				Assert.True(DoubleClickShows(window, taltetec.Process), "a double-click did not show the window");
+				Thread.Sleep(3000); // the poll loop runs in it without an error box
+				Assert.Empty(Boxes(Title, taltetec.Process));
+				Assert.False(taltetec.Process.HasExited);
 			}
 		}
 
@@ -188,7 +274,7 @@ namespace Tests
 				while (again == 0 && watch.ElapsedMilliseconds < 30000)
 				{
 					again = Directory.GetDirectories("/proc").Select(d => Path.GetFileName(d)).Where(p => p.All(char.IsDigit)).Select(int.Parse)
-						.FirstOrDefault(p => { try { string cmdline = File.ReadAllText("/proc/" + p + "/cmdline"); return cmdline.Contains(Path.Combine(NhcmsgTests.Bin, "TalteTec.exe")) && !cmdline.Contains("--trace"); } catch (IOException) { return false; } });
+						.FirstOrDefault(p => { try { string cmdline = File.ReadAllText("/proc/" + p + "/cmdline"); return cmdline.Contains(Path.Combine(NhcmsgTests.Bin, "TalteTec.exe")) && !cmdline.Contains("--debug"); } catch (IOException) { return false; } });
 					Thread.Sleep(200);
 				}
 				Assert.NotEqual(0, again);

@@ -33,7 +33,8 @@ namespace TalteTec
 
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.Run(new MainForm());
+            MainForm.LoadSettingsFile(MainForm.SettingsFile);
+            Application.Run(MainForm.Instance);
         }
 
         private static bool IsAdministrator()

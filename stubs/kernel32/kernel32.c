@@ -888,7 +888,7 @@ static int fill_memory_status(struct memory_status_ex *m)
 	m->avail_phys = avail;
 	m->total_page_file = total + swap_total;
 	m->avail_page_file = avail + swap_free;
-	m->total_virtual = 0x80000000ull; /* the user address space of a 32-bit process */
+	m->total_virtual = 0x7FFFFFFE0000ull; /* the user address space of a 64-bit process, as Mono runs here */
 	m->avail_virtual = vm < m->total_virtual ? m->total_virtual - vm : 0;
 	m->avail_extended_virtual = 0;
 	return 1;

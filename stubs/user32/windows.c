@@ -1,8 +1,9 @@
 /* Stand-in for Windows' user32.dll, the window calls of Interop.NativeMethods, on the X display that
    Mono's WinForms uses (a handle is an X window):
-   GetWindowRect, MoveWindow, SetParent (of the window with its frame), FindWindow/FindWindowEx (by WM_CLASS or WM_NAME),
+   GetWindowRect, MoveWindow, SetParent (of the window with its frame), FindWindow/FindWindowEx (by WM_CLASS or WM_NAME;
+   the top-level windows are those of user32.c, also inside a window manager's frames),
    GetForegroundWindow (_NET_ACTIVE_WINDOW, 0 without a window manager), GetWindowThreadProcessId
-   (_NET_WM_PID of the window or its parents, else the X-Resource extension's client pid),
+   (the X-Resource extension's client pid, else _NET_WM_PID of the window or its parents),
    DestroyIcon (no Windows icons exist here: FALSE),
    Register/UnregisterPowerSettingNotification (a registration handle; no WM_POWERBROADCAST is
    sent). */
@@ -119,6 +120,8 @@ static int matches(Display *d, Window w, const char *class_name, const char *tit
 	return 1;
 }
 
+unsigned int nhc_top_level_windows(Display *dpy, Window **list);
+
 uintptr_t FindWindowEx(uintptr_t parent, uintptr_t after, const char *class_name, const char *title)
 {
 	Display *d = display();
@@ -127,7 +130,18 @@ uintptr_t FindWindowEx(uintptr_t parent, uintptr_t after, const char *class_name
 	int started;
 	if (d == NULL)
 		return 0;
-	if (!XQueryTree(d, parent ? (Window)parent : DefaultRootWindow(d), &root, &up, &children, &n))
+	if (parent == 0) {
+		n = nhc_top_level_windows(d, &children);
+		for (i = 0, started = after == 0; i < n && found == 0; i++) {
+			if (!started)
+				started = children[i] == (Window)after;
+			else if (matches(d, children[i], class_name, title))
+				found = children[i];
+		}
+		free(children);
+		return (uintptr_t)found;
+	}
+	if (!XQueryTree(d, (Window)parent, &root, &up, &children, &n))
 		return 0;
 	started = after == 0;
 	for (i = 0; i < n && found == 0; i++) {
@@ -184,8 +198,9 @@ uintptr_t GetForegroundWindow(void)
 	return (uintptr_t)w;
 }
 
-/* The owning process's id; it also stands for the thread id returned. Windows without _NET_WM_PID
-   (Mono's WinForms sets none) are asked of the X server's X-Resource extension. */
+/* The owning process's id; it also stands for the thread id returned: the X server's X-Resource
+   extension names the client that made the window; without it, _NET_WM_PID of the window or its
+   parents (Mono's WinForms sets none). */
 unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 {
 	Display *d = display();
@@ -193,15 +208,7 @@ unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 	unsigned int n;
 	unsigned long pid = 0;
 	int event, error;
-	while (d != NULL && w != 0 && !window_cardinal(d, w, "_NET_WM_PID", &pid)) {
-		children = NULL;
-		if (!XQueryTree(d, w, &root, &parent, &children, &n))
-			break;
-		if (children)
-			XFree(children);
-		w = parent == root ? 0 : parent;
-	}
-	if (pid == 0 && d != NULL && hwnd != 0 && XResQueryExtension(d, &event, &error)) {
+	if (d != NULL && hwnd != 0 && XResQueryExtension(d, &event, &error)) {
 		XResClientIdSpec spec = { (XID)hwnd, XRES_CLIENT_ID_PID_MASK };
 		XResClientIdValue *values = NULL;
 		long count = 0, i;
@@ -211,6 +218,14 @@ unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 					pid = (unsigned long)XResGetClientPid(&values[i]);
 			XResClientIdsDestroy(count, values);
 		}
+	}
+	while (pid == 0 && d != NULL && w != 0 && !window_cardinal(d, w, "_NET_WM_PID", &pid)) {
+		children = NULL;
+		if (!XQueryTree(d, w, &root, &parent, &children, &n))
+			break;
+		if (children)
+			XFree(children);
+		w = parent == root ? 0 : parent;
 	}
 	if (process_id)
 		*process_id = (int)pid;

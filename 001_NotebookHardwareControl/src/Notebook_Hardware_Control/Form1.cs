@@ -295,14 +295,22 @@ namespace Notebook_Hardware_Control
 
 		public static void ApplySettings(string file, IWin32Window owner, bool show)
 		{
-			SettingsStore.Load(file, 0);
-			IsAdmin = IsAdministrator();
-			OsDetector.DetectOperatingSystem();
+			LoadSettingsFile(file);
 			Ӗ form = new Ӗ();
 			if ( show )
 			{
 				form.Show(owner);
 			}
+		}
+
+		/// <summary>
+		/// What the main window needs before it is made: the settings file loaded, the admin state and the OS version
+		/// </summary>
+		public static void LoadSettingsFile(string file)
+		{
+			SettingsStore.Load(file, 0);
+			IsAdmin = IsAdministrator();
+			OsDetector.DetectOperatingSystem();
 		}
 
 	}

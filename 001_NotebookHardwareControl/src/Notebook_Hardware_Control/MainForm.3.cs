@@ -218,11 +218,11 @@ namespace Notebook_Hardware_Control
 		                          break;
 
 		                      case 1:
-		                          OnThrottleLevel2Click(null, null);
+		                          OnThrottleLevel0Click(null, null);
 		                          break;
 
 		                      case 2:
-		                          OnThrottleLevel0Click(null, null);
+		                          OnThrottleLevel2Click(null, null);
 		                          break;
 
 		                      case 3:

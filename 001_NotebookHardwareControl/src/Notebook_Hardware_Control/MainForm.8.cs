@@ -373,7 +373,8 @@ namespace Notebook_Hardware_Control
             using (Font font = new Font("Tahoma", textSize, FontStyle.Bold, GraphicsUnit.Point))
             using (Brush brush = new SolidBrush(Color.FromArgb(textAlpha, Color.FromArgb((int)textColor))))
             {
-                drawing.Clear(Color.Transparent);
+                // a dark ground under the white text: Mono draws each tray icon on SystemColors.Menu (white)
+                drawing.Clear(Color.Black);
                 drawing.DrawString(text, font, brush, 0f, dpiMetric2);
             }
             Icon previous = trayIcon.Icon;

@@ -631,15 +631,15 @@ namespace Notebook_Hardware_Control
             this.toolTip.ShowAlways = true;
             this.DelayTimer.Interval = 250;
             //
-            // TrayMenu: the CPU speed items in the order of ApplyPolicyState (levels 0 to 4); the
+            // TrayMenu: the CPU speed items in the order of ApplyPolicyState (levels 0 to 4, named as GetPowerModeText names them); the
             // profile items are inserted at ڣ, between the separators np and nv
             //
             this.TrayMenu.Items.AddRange(new ToolStripItem[] {
                 this.settingsMenuItem, this.helpMenuItem, this.fanMenuItem, this.tempMenuItem, this.ramMenuItem, this.ޱ, this.BrightnessMenuItem, this.np, this.nv, this.aboutMenuItem, this.cpuMenuItem, this.ExitMenuItem });
-            this.settingsMenuItem.Text = "Battery";
-            this.helpMenuItem.Text = "Optimized";
-            this.fanMenuItem.Text = "Performance";
-            this.tempMenuItem.Text = "Dynamic";
+            this.settingsMenuItem.Text = "Max. Performance";
+            this.helpMenuItem.Text = "Battery optimized";
+            this.fanMenuItem.Text = "Max. Battery";
+            this.tempMenuItem.Text = "Dynamic switching";
             this.ramMenuItem.Text = "Default";
             this.BrightnessMenuItem.Text = "Brightness";
             this.aboutMenuItem.Text = "Help";
@@ -678,9 +678,9 @@ namespace Notebook_Hardware_Control
             // handlers send back to the stored setting
             //
             this.ࡹ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ࡹ.Items.AddRange(new object[] { "Battery", "Optimized", "Performance", "Dynamic", "Default" });
+            this.ࡹ.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
             this.ࡸ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ࡸ.Items.AddRange(new object[] { "Battery", "Optimized", "Performance", "Dynamic", "Default" });
+            this.ࡸ.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
             //
             // the standby times of ApplyIdleTime and IdleValueToIndex, index 13 = none
             //
@@ -852,7 +852,7 @@ namespace Notebook_Hardware_Control
             this.secondSwitchBox.Size = new Size(16, 16);
             this.ProfileBox.Size = new Size(16, 16);
             this.StatusIcon.Size = new Size(16, 16);
-            this.GraphBox.Size = new Size(16, 16);
+            this.GraphBox.Size = new Size(144, 72);
             this.ToggleButton.Size = new Size(16, 16);
             this.SecondaryToggleButton.Size = new Size(16, 16);
             this.showAllIcon.Size = new Size(16, 16);
@@ -1016,7 +1016,8 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// Places the children of a page or panel in rows, in the order they were added; a panel or
-        /// group box gets the size its children need.
+        /// group box gets the size its children need. A control that sizes itself gets room for the
+        /// text that it is given later (at least 280 by 26 pixels: two lines).
         /// </summary>
         private static void LayOutControls(Control parent)
         {
@@ -1026,7 +1027,7 @@ namespace Notebook_Hardware_Control
             int width = 8;
             foreach (Control control in parent.Controls)
             {
-                Size size = control.AutoSize ? control.PreferredSize : control.Size;
+                Size size = control.AutoSize ? new Size(Math.Max(control.PreferredSize.Width, 280), Math.Max(control.PreferredSize.Height, 26)) : control.Size;
                 if (x > 8 && x + size.Width > 600)
                 {
                     x = 8;

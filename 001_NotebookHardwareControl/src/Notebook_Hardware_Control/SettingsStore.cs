@@ -91,6 +91,24 @@ namespace Notebook_Hardware_Control
 
 
         /// <summary>
+        /// Finds the node of the given names below the root (a name may hold several steps joined by '/'),
+        /// appending what is missing when create is set; an empty name makes no step
+        /// </summary>
+        private static XmlNode FindNode(bool create, params string[] names)
+        {
+            XmlNode node = xmldoc.DocumentElement;
+            foreach (string step in string.Join("/", names).Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                XmlNode child = node.SelectSingleNode(step);
+                if (child == null && create) child = node.AppendChild(xmldoc.CreateElement(step));
+                if (child == null) return null;
+                node = child;
+            }
+            return node;
+        }
+
+
+        /// <summary>
         /// Clone a profile to another profile
         /// </summary>
         /// <param name="sourceProfileIndex"></param>
@@ -144,8 +162,8 @@ namespace Notebook_Hardware_Control
             if (profileNode == null)
                 return;
 
-            XmlNode deleteNode = profileNode.SelectSingleNode(section);
-            if (deleteNode != null)
+            XmlNode deleteNode = FindNode(false, notebook_ID, section);
+            if (deleteNode != null && deleteNode != profileNode)
             {
                 profileNode.RemoveChild(deleteNode);
                 Save();
@@ -159,12 +177,12 @@ namespace Notebook_Hardware_Control
         public static void RemoveSubKey(string section, string element, bool skipSave)
         {
             XmlNode mainNode = xmldoc.DocumentElement;
-            XmlNode sectionNode = mainNode.SelectSingleNode(notebook_ID + '/' + section);
+            XmlNode sectionNode = FindNode(false, notebook_ID, section);
             if (sectionNode == null)
                 return;
 
-            XmlNode deleteNode = sectionNode.SelectSingleNode(element);
-            if (deleteNode == null)
+            XmlNode deleteNode = FindNode(false, notebook_ID, section, element);
+            if (deleteNode == null || deleteNode == sectionNode)
                 return;
 
             sectionNode.RemoveChild(deleteNode);
@@ -315,12 +333,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public static string GetString(string section, string element, string defaultValue)
         {
-            XmlNode root = xmldoc.DocumentElement;
-            XmlNode sectionNode = root.SelectSingleNode(notebook_ID + '/' + section);
-            if (sectionNode == null)
-                return defaultValue;
-
-            XmlNode elementNode = sectionNode.SelectSingleNode(element);
+            XmlNode elementNode = FindNode(false, notebook_ID, section, element);
             if (elementNode == null)
                 return defaultValue;
 
@@ -362,15 +375,7 @@ namespace Notebook_Hardware_Control
 
         public static void SetString(string section, string element, string value)
         {
-            XmlNode root = xmldoc.DocumentElement;
-            XmlNode sectionNode = root.SelectSingleNode(notebook_ID);
-            if (sectionNode == null) sectionNode = root.AppendChild(xmldoc.CreateElement(notebook_ID));
-
-            XmlNode sSectionNode = sectionNode.SelectSingleNode(section);
-            if (sSectionNode == null) sSectionNode = sectionNode.AppendChild(xmldoc.CreateElement(section));
-
-            XmlNode newelement = sSectionNode.SelectSingleNode(element);
-            if (newelement == null) newelement = sSectionNode.AppendChild(xmldoc.CreateElement(element));
+            XmlNode newelement = FindNode(true, notebook_ID, section, element);
 
             XmlAttribute att = ((XmlElement)newelement).SetAttributeNode("value", "");
             att.Value = value;
@@ -413,18 +418,7 @@ namespace Notebook_Hardware_Control
 
         public static void SetString(string section, string subSection, string element, string value)
         {
-            XmlNode root = xmldoc.DocumentElement;
-            XmlNode profileNode = root.SelectSingleNode(notebook_ID);
-            if (profileNode == null) profileNode = root.AppendChild(xmldoc.CreateElement(notebook_ID));
-
-            XmlNode sectionNode = profileNode.SelectSingleNode(section);
-            if (sectionNode == null) sectionNode = profileNode.AppendChild(xmldoc.CreateElement(section));
-
-            XmlNode subSectionNode = sectionNode.SelectSingleNode(subSection);
-            if (subSectionNode == null) subSectionNode = sectionNode.AppendChild(xmldoc.CreateElement(subSection));
-
-            XmlNode newelement = subSectionNode.SelectSingleNode(element);
-            if (newelement == null) newelement = subSectionNode.AppendChild(xmldoc.CreateElement(element));
+            XmlNode newelement = FindNode(true, notebook_ID, section, subSection, element);
 
             XmlAttribute att = ((XmlElement)newelement).SetAttributeNode("value", "");
             att.Value = value;
@@ -486,24 +480,7 @@ namespace Notebook_Hardware_Control
 
         public static void SetString(string section, string subSection, string category, string item, string element, string value)
         {
-            XmlNode root = xmldoc.DocumentElement;
-            XmlNode profileNode = root.SelectSingleNode(notebook_ID);
-            if (profileNode == null) profileNode = root.AppendChild(xmldoc.CreateElement(notebook_ID));
-
-            XmlNode sectionNode = profileNode.SelectSingleNode(section);
-            if (sectionNode == null) sectionNode = profileNode.AppendChild(xmldoc.CreateElement(section));
-
-            XmlNode subSectionNode = sectionNode.SelectSingleNode(subSection);
-            if (subSectionNode == null) subSectionNode = sectionNode.AppendChild(xmldoc.CreateElement(subSection));
-
-            XmlNode categoryNode = subSectionNode.SelectSingleNode(category);
-            if (categoryNode == null) categoryNode = subSectionNode.AppendChild(xmldoc.CreateElement(category));
-
-            XmlNode itemNode = categoryNode.SelectSingleNode(item);
-            if (itemNode == null) itemNode = categoryNode.AppendChild(xmldoc.CreateElement(item));
-
-            XmlNode newelement = itemNode.SelectSingleNode(element);
-            if (newelement == null) newelement = itemNode.AppendChild(xmldoc.CreateElement(element));
+            XmlNode newelement = FindNode(true, notebook_ID, section, subSection, category, item, element);
 
             XmlAttribute att = ((XmlElement)newelement).SetAttributeNode("value", "");
             att.Value = value;
@@ -523,8 +500,7 @@ namespace Notebook_Hardware_Control
             {
                 section += '/' + "ProcessFilter";
 
-                XmlNode mainNode = xmldoc.DocumentElement;
-                XmlNode nodeHardware = mainNode.SelectSingleNode(notebook_ID + '/' + section);
+                XmlNode nodeHardware = FindNode(false, notebook_ID, section);
                 if (nodeHardware == null) return;
 
                 XmlNodeList xnl = nodeHardware.SelectNodes("Process");
@@ -578,14 +554,8 @@ namespace Notebook_Hardware_Control
             /// </summary>
             public static void SaveProcessFilter(string section, ref List<string> list_name, ref List<string> list_description, ref List<string> list_company, ref List<string> list_fileName)
             {
-                XmlNode root = xmldoc.DocumentElement; // get an XML object with the user's configuration data
-
-                XmlNode sectionNode = root.SelectSingleNode(notebook_ID);
-                if (sectionNode == null) sectionNode = root.AppendChild(xmldoc.CreateElement(notebook_ID));
-
                 // <section>
-                XmlNode sSectionNode = sectionNode.SelectSingleNode(section);
-                if (sSectionNode == null) sSectionNode = sectionNode.AppendChild(xmldoc.CreateElement(section));
+                XmlNode sSectionNode = FindNode(true, notebook_ID, section);
 
                 // clears current content of <ProcessFilter>:
                 XmlNode filterNode = sSectionNode.SelectSingleNode("ProcessFilter");

@@ -379,12 +379,15 @@ namespace Notebook_Hardware_Control
             Opacity = percent;
         }
 
+        // Mono difference: Windows' GDI text ignores the alpha of the level colours (0), Mono draws such text as nothing
+        public Color GetLevelColor(uint value, uint min, uint max) => Color.FromArgb(255, GetLevelRgb(value, min, max));
+
         /// <summary>
         /// Maps a value onto 13 steps from blue to red. Example on 40..60: 50 gives 13 * 10 / 20 =
         /// 6, which is 0xCC33FF. Level 12 and above, including any value above max, falls to
         /// 0xFF3333. A zero range always gives the first colour.
         /// </summary>
-        public Color GetLevelColor(uint value, uint min, uint max)
+        private Color GetLevelRgb(uint value, uint min, uint max)
         {
             // Clamping first keeps value - min from wrapping around as uint.
             if (value < min)

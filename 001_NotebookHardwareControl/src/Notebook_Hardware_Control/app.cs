@@ -36,6 +36,9 @@ namespace Notebook_Hardware_Control {
 								CurrentOsVersion = WindowsVersion.WindowsVista;
 							break;
 					}
+				} else if (System.Environment.OSVersion.Platform == PlatformID.Unix) {
+					// Mono difference: Mono reports Unix; the stand-ins of stubs/ answer as Windows Vista and later do
+					CurrentOsVersion = WindowsVersion.WindowsVista;
 				}
 			} catch { }
 		}
