@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Notebook_Hardware_Control;
+using Xunit;
+using Xunit.Abstractions;
+
+[assembly: TestCollectionOrderer("Tests.RunningWindowLast", "tests")]
+
+namespace Tests
+{
+	// garvetra's main window as its Main makes it (the settings file loaded, then the window built as
+	// Ӗ.Instance and run on a thread of its own), on a machine of its own: the tests of the "running
+	// window" collection go through its controls.
+	public sealed class RunningWindow : IDisposable
+	{
+		public readonly string Device = Path.Combine(Path.GetTempPath(), "nhc_running_window");
+		public readonly string Settings = Path.Combine(Path.GetTempPath(), "nhc_running_window.xml");
+		public Ӗ Window;
+		static readonly FieldInfo instance = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+
+		public RunningWindow()
+		{
+			File.Delete(Device);
+			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Device);
+			var ready = new ManualResetEvent(false);
+			var thread = new Thread(() =>
+			{
+				Ӗ.LoadSettingsFile(Settings);
+				instance.SetValue(null, null);
+				Window = Ӗ.Instance;
+				// in the tray, as after a start: the window hides itself at its first activation
+				Window.Activated += (s, e) => Window.BeginInvoke((Action)(() => ready.Set()));
+				Window.Load += (s, e) => Window.BeginInvoke((Action)Window.Activate);
+				Application.Run(Window);
+			});
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.IsBackground = true;
+			thread.Start();
+			Assert.True(ready.WaitOne(60000), "the main window did not start (a window manager activates it)");
+			for (int i = 0; i < 100 && Do(w => w.Visible || Get<bool>("ٽ")); i++)
+				Thread.Sleep(100);
+		}
+
+		// Runs on the window's thread, with the window as Ӗ.Instance again (other tests put bare ones in)
+		// and the machine of this window.
+		public T Do<T>(Func<Ӗ, T> action)
+		{
+			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Device);
+			instance.SetValue(null, Window);
+			return (T)Window.Invoke(action, Window);
+		}
+
+		public void Do(Action<Ӗ> action) => Do<object>(w => { action(w); return null; });
+
+		// A control or other member of the window, by its field name.
+		public T Get<T>(string name) => (T)typeof(Ӗ).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).GetValue(Window);
+
+		public void Dispose()
+		{
+			Do(w =>
+			{
+				// its message loop stays: its end (ApplicationExit) would end the process, as Exit does
+				w.DelayTimer.Enabled = false;
+				foreach (var icon in new[] { w.BatteryTrayIcon, w.SecondStatusIcon, w.ThirdStatusIcon, w.FirstStatusIcon, w.ChargeTrayIcon, w.DischargeTrayIcon })
+					if (icon != null)
+						icon.Visible = false;
+				w.Hide();
+			});
+			File.Delete(Device);
+		}
+	}
+
+	[CollectionDefinition("running window")]
+	public class RunningWindowCollection : ICollectionFixture<RunningWindow> { }
+
+	// The running window's tests go last: the whole program, once built in this process, keeps its
+	// statics and its window messages.
+	public class RunningWindowLast : ITestCollectionOrderer
+	{
+		public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+			collections.OrderBy(c => c.DisplayName == "running window" ? 1 : 0).ToList();
+	}
+}
