@@ -213,7 +213,8 @@ namespace Notebook_Hardware_Control
         }
         public SensorGraphOverlay()
         {
-            workerThread = new Thread(Run);
+            // Mono difference: Windows destroys a thread's windows when the thread ends, Mono does not
+            workerThread = new Thread(() => { try { Run(); } finally { overlayForm.Close(); Application.DoEvents(); } });
             ApplyThreadPriority();
             workerThread.Start();
         }
@@ -224,6 +225,7 @@ namespace Notebook_Hardware_Control
             {
                 stopRequested = true;
                 workerThread.Abort();
+                workerThread.Join();
             }
             catch
             {
