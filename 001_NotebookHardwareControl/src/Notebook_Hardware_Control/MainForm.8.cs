@@ -366,6 +366,28 @@ namespace Notebook_Hardware_Control
             SetTrayIconText(BatteryTrayIcon, BatteryMonitor.CurrentStatus.Percent.ToString());
         }
 
+        /// <summary>
+        /// The tray icon options (Options tab); the window takes up the choices when they close.
+        /// </summary>
+        private void OpenTrayIconOptions(object sender, EventArgs e)
+        {
+            trayIconOptions = new Ӡ();
+            trayIconOptions.ShowDialog(this);
+            trayIconOptions.Dispose();
+            trayIconOptions = null;
+            LoadAllSettings(true);
+        }
+
+        /// <summary>
+        /// The 3D-detection options with the process filter and the process explorer (Profiles tab).
+        /// </summary>
+        private void OpenDetectionOptions(object sender, EventArgs e)
+        {
+            serialLink = new Options3Ddetection();
+            serialLink.ShowDialog(this);
+            serialLink.Dispose();
+        }
+
         private void SetTrayIconText(NotifyIcon trayIcon, string text)
         {
             Bitmap bitmap = new Bitmap(iconSize, iconSize);

@@ -152,6 +152,7 @@ namespace Notebook_Hardware_Control
         private Label chemistryLabel;
         private Button batteryDetailsButton;
         private Button refreshBatteryButton;
+        private Button batterySettingsButton;
         private StickyTextComboBox AcStandbyCombo;
         private StickyTextComboBox BatteryStandbyCombo;
         private Label ApmLabel;
@@ -264,6 +265,8 @@ namespace Notebook_Hardware_Control
         private PictureBox PrintIcon;
         private PictureBox RefreshIcon;
         private PictureBox LogIcon;
+        private Button monitorOptionsButton;
+        private Button trayIconOptionsButton;
         public System.Windows.Forms.Timer DelayTimer;
         private ToolStripMenuItem settingsMenuItem;
         private ToolStripMenuItem helpMenuItem;
@@ -422,6 +425,7 @@ namespace Notebook_Hardware_Control
             this.chemistryLabel = new Label();
             this.batteryDetailsButton = new Button();
             this.refreshBatteryButton = new Button();
+            this.batterySettingsButton = new Button();
             this.ݱ = new StickyTextComboBox();
             this.ݮ = new StickyTextComboBox();
             this.ݫ = new StickyTextComboBox();
@@ -519,6 +523,8 @@ namespace Notebook_Hardware_Control
             this.PrintIcon = new PictureBox();
             this.RefreshIcon = new PictureBox();
             this.LogIcon = new PictureBox();
+            this.monitorOptionsButton = new Button();
+            this.trayIconOptionsButton = new Button();
             this.ࢆ = new Label();
             this.ࢇ = new Label();
             this.ࢊ = new Label();
@@ -975,11 +981,11 @@ namespace Notebook_Hardware_Control
             this.mr.Controls.AddRange(new Control[] { this.policyPanel, this.contentPanel, this.canvasPanel, this.ࡺ, this.ࡼ, this.ࡾ, this.ࢳ, this.ࡳ, this.ࡴ, this.ࡻ, this.ݣ, this.ClockPanel, this.SpeedStepBox, this.SpeedStepLabel });
             this.ms.Controls.AddRange(new Control[] { this.Core0Enabled, this.Core0Multiplier, this.Core0Voltage, this.Core1Enabled, this.Core1Multiplier, this.Core1Voltage, this.Core2Enabled, this.Core2Multiplier, this.Core2Voltage, this.Core3Enabled, this.Core3Multiplier, this.Core3Voltage, this.Core4Enabled, this.Core4Multiplier, this.Core4Voltage, this.Core5Enabled, this.Core5Multiplier, this.Core5Voltage, this.Core6Enabled, this.Core6Multiplier, this.Core6Voltage, this.Core7Enabled, this.Core7Multiplier, this.Core7Voltage, this.CustomMultiplierCheckBox, this.CustomMultiplierLabel, this.CustomVoltageLabel, this.MultiplierLabel, this.VoltageLabel, this.VoltageSpecLabel, this.VoltageTableLabel, this.FooterMultiplierLabel, this.FooterVoltageLabel, this.TrayMultiplierLabel, this.TrayVoltageLabel, this.TrayFrequencyLabel, this.TrayMultiplierBox, this.TrayVoltageBox, this.QuinaryActionBox, this.tooltipTarget, this.TertiaryActionBox, this.ݠ, this.SenaryActionBox, this.ApplyButton, this.ApplyAllButton });
             this.mt.Controls.AddRange(new Control[] { this.clockDownCheckBox, this.acpiCheckBox, this.ClockDownTempLabel, this.ShutdownTempLabel, this.clockDownCaption, this.shutdownCaption, this.throttleLabel, this.StatusLabel, this.debuggerLabel, this.configLabel, this.controlLabel, this.debuggerIcon, this.configIcon, this.controlIcon, this.statusIcon, this.statusGroupBox });
-            this.mu.Controls.AddRange(new Control[] { this.batteryList, this.taskbarIconCheck, this.ݕ, this.ݟ, this.ݡ, this.PowerLabel, this.AcStatusLabel, this.chargeStateLabel, this.currentCapacityLabel, this.designCapacityLabel, this.voltageLabel, this.technologyLabel, this.wearLevelLabel, this.manufacturerLabel, this.remainingTimeValueLabel, this.batteryVoltageLabel, this.remainingCapacityLabel, this.fullChargeCapacityLabel, this.chemistryLabel, this.batteryDetailsButton, this.refreshBatteryButton });
+            this.mu.Controls.AddRange(new Control[] { this.batteryList, this.taskbarIconCheck, this.ݕ, this.ݟ, this.ݡ, this.PowerLabel, this.AcStatusLabel, this.chargeStateLabel, this.currentCapacityLabel, this.designCapacityLabel, this.voltageLabel, this.technologyLabel, this.wearLevelLabel, this.manufacturerLabel, this.remainingTimeValueLabel, this.batteryVoltageLabel, this.remainingCapacityLabel, this.fullChargeCapacityLabel, this.chemistryLabel, this.batteryDetailsButton, this.refreshBatteryButton, this.batterySettingsButton });
             this.mv.Controls.AddRange(new Control[] { this.ݱ, this.ݮ, this.ݫ, this.AcStandbyCombo, this.BatteryStandbyCombo, this.ݘ, this.ݚ, this.ݖ, this.ݗ, this.ݙ, this.ݬ, this.ݯ, this.ݴ, this.ݶ, this.ݷ, this.ݪ, this.ݭ, this.ݵ, this.ݲ, this.ApmLabel, this.ConfigureLabel, this.TempWarningLabel, this.TempShutdownLabel, this.AcStandbyIcon, this.BatteryStandbyIcon, this.DiskIcon, this.SmartIcon, this.WarningIcon, this.ConfigureIcon });
             this.ݥ.Controls.AddRange(new Control[] { this.PositionComboBox, this.ModeComboBox, this.IdleComboBox, this.DetectionComboBox, this.enableCheckBox, this.idleCheckBox, this.autoStartCheck, this.TrayProfileLabel, this.enableLabel, this.applyLabel, this.autoStartLabel, this.profileNameLabel, this.ProfileLabel, this.ProfileSelector, this.profileLabel1, this.profileLabel2, this.profileLabel3, this.profileLabel4, this.profileLabel5, this.profileLabel6, this.profileLabel7, this.profileLabel8, this.profileLabel9, this.profileLabel10, this.profileLabel11, this.enableIcon, this.firstIconBox, this.profileIconA, this.idleIconBox, this.detectionIconBox, this.firstActiveMarker, this.secondActiveMarker, this.firstSwitchBox, this.secondSwitchBox, this.ProfileBox, this.StatusIcon, this.resetButton, this.applyButton });
             this.ӗ.Controls.AddRange(new Control[] { this.sidePanel, this.topPanel, this.brightnessGroup });
-            this.op.Controls.AddRange(new Control[] { this.GraphBox, this.ToggleButton, this.SecondaryToggleButton, this.showAllIcon, this.pendingPictureBox, this.showAllLabel, this.summaryLabel });
+            this.op.Controls.AddRange(new Control[] { this.GraphBox, this.ToggleButton, this.SecondaryToggleButton, this.showAllIcon, this.pendingPictureBox, this.showAllLabel, this.summaryLabel, this.monitorOptionsButton, this.trayIconOptionsButton });
             this.qr.Controls.AddRange(new Control[] { this.headerLabel, this.detailsLabel, this.licenseLabel, this.accentLabel, this.exitLabel, this.firstDialogLabel, this.firstDialogButton, this.secondDialogButton, this.ݺ, this.ݿ, this.GraphIcon, this.SaveIcon, this.HelpIcon, this.SettingsIcon, this.ViewIcon, this.ZoomIcon, this.ExportIcon, this.PrintIcon, this.RefreshIcon, this.LogIcon });
             LayOutControls(this.policyPanel);
             LayOutControls(this.contentPanel);
@@ -1010,6 +1016,17 @@ namespace Notebook_Hardware_Control
             this.showAllLabel.Click += new EventHandler(this.ToggleShowAllOptionsClick);
             this.ToggleButton.Click += new EventHandler(this.OnMonitorClick);
             this.SecondaryToggleButton.Click += new EventHandler(this.OnToggleClick);
+            //
+            // the openers of the battery settings, the monitoring options, the tray icon options and the
+            // 3D-detection options
+            //
+            this.batterySettingsButton.Text = "Settings";
+            this.batterySettingsButton.Click += new EventHandler(this.OnSettingsClicked2);
+            this.monitorOptionsButton.Text = "Monitoring";
+            this.monitorOptionsButton.Click += new EventHandler(this.OnOptionsClick);
+            this.trayIconOptionsButton.Text = "Tray icons";
+            this.trayIconOptionsButton.Click += new EventHandler(this.OpenTrayIconOptions);
+            this.applyButton.Click += new EventHandler(this.OpenDetectionOptions);
             this.MainTabs.ResumeLayout(false);
             this.ResumeLayout(false);
         }
