@@ -38,6 +38,8 @@ namespace Notebook_Hardware_Control
         protected override void WndProc(ref Message m)
         {
             if (m.Msg == 0x84) { m.Result = (IntPtr)2; return; }
+            // Mono difference: no non-client messages come for the caption area that 0x84 makes of the window; its double-click and right-click stand for them
+            if (m.Msg == 0x203 || m.Msg == 0x204) m.Msg -= 0x203 - 163;
             if (m.Msg == 163) { m.Result = (IntPtr)2; Interop.NativeMethods.PostMessage(Ӗ.WindowHandle, WindowMessages.ᑿ, 4294901760u, 1u); return; }
             if (m.Msg == 164) { m.Result = (IntPtr)2; bof.ShowOptionsDialog(); return; }
             base.WndProc(ref m);
