@@ -7,34 +7,10 @@ using Xunit;
 
 namespace Tests
 {
-	// The settings forms on the settings file: BatterySettingsForm, Ӡ, Options3Ddetection.
+	// The settings forms on the settings file: Ӡ, Options3Ddetection.
 	public class FormsSettingsTests
 	{
 		static void LoadSettings() => SettingsStore.Load(Path.Combine(Path.GetTempPath(), "forms-settings-" + Guid.NewGuid() + ".xml"), 0);
-
-		static CheckBox Box(Control parent, string text) =>
-			parent.Controls.OfType<CheckBox>().FirstOrDefault(c => c.Text == text)
-			?? parent.Controls.Cast<Control>().Select(c => Box(c, text)).FirstOrDefault(c => c != null);
-
-		// Ticking "Show the remaining time" saves it and clears and saves "Show the charge" (the taskbar
-		// icon shows one of them).
-		[Fact]
-		public void BatterySettingsFormSavesTaskbarChoiceToSettings()
-		{
-			LoadSettings();
-			BatterySettingsForm.tbChargeChecked = true;
-			BatterySettingsForm.tbLifeTimeChecked = false;
-			using (var form = new BatterySettingsForm())
-			{
-				Assert.True(BatterySettingsForm.isInitializing);
-				Assert.True(Box(form, "Show the charge").Checked);
-				Box(form, "Show the remaining time").Checked = true;
-			}
-			Assert.False(BatterySettingsForm.tbChargeChecked);
-			Assert.True(BatterySettingsForm.tbLifeTimeChecked);
-			Assert.False(SettingsStore.GetBool("Battery", "ShowChargeTB", true));
-			Assert.True(SettingsStore.GetBool("Battery", "ShowLifeTimeTB", false));
-		}
 
 		[Fact]
 		public void TrayIconOptionsTemperatureUnitFollowsSetting()
@@ -43,9 +19,12 @@ namespace Tests
 			SettingsStore.SetBool("UserInterface", "Fahrenheit", true);
 			using (var form = new Ӡ())
 			{
+				form.Show();
 				Assert.Equal("122°F", Ӡ.FormatTemperature(50));
 				Assert.Equal(51, Ӡ.FromDisplayUnit(Ӡ.ToDisplayUnit(51)));
 				form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<RadioButton>()).First(r => r.Text == "°C").Checked = true;
+				// closed as a user closes it: an open form's flag would stay set for the tests after
+				form.Close();
 			}
 			Assert.False(Ӡ.useFahrenheit);
 			Assert.False(SettingsStore.GetBool("UserInterface", "Fahrenheit", true));

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Runtime.Serialization;
+using System.Threading;
 using System.Windows.Forms;
 using Notebook_Hardware_Control;
 using Xunit;
@@ -11,177 +11,117 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Issue 14's jobs on the device stand-in's machine (a state file of these tests): the disk's
-	/// power settings, its temperature alarms, the SMART form and the taskbar battery gauge. The main
-	/// window never gets built (README), so the jobs run on a bare Ӗ with the controls they use.
+	/// Issue 14's jobs from the running window's own controls (issue 22), on its machine: the battery
+	/// tab, the battery settings, the taskbar battery gauge, the disk's power settings, its temperature
+	/// alarms and the SMART form.
 	/// </summary>
-	public class Issue14Tests : IDisposable
+	[Collection("running window")]
+	public class Issue14Tests
 	{
-		static readonly string Dir = Path.Combine(Path.GetTempPath(), "nhc_issue14_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-		static readonly string State = Path.Combine(Dir, "device");
-		static readonly string[] Variables = { "NHC_DEVICE_STATE", "NHC_POWRPROF_STORE", "NHC_SHUTDOWN_LOG" };
-		static readonly FieldInfo Window = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
-		const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-		readonly string[] previous = Variables.Select(Environment.GetEnvironmentVariable).ToArray();
-		readonly object window = Window.GetValue(null);
-		readonly OsDetector.WindowsVersion version = OsDetector.CurrentOsVersion;
-		readonly bool admin = Ӗ.IsAdmin;
-		readonly Type resources = Ӗ.ResourceType;
-		readonly Ӗ main;
+		static readonly MethodInfo OnClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
+		readonly RunningWindow run;
 
-		public Issue14Tests()
+		public Issue14Tests(RunningWindow run)
 		{
-			uint value = 0;
-			Directory.CreateDirectory(Dir);
-			File.Delete(State);
-			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", State);
-			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", Path.Combine(Dir, "powrprof"));
-			Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", Path.Combine(Dir, "shutdown"));
-			DeviceControl.ReadIndexedValue(0u, 0u, 0u, 0u, ref value);
-			Interop.Initialize();
-			SettingsStore.Load(Path.Combine(Dir, "settings.xml"), 0);
-			OsDetector.CurrentOsVersion = OsDetector.WindowsVersion.WindowsXp;
-			Ӗ.IsAdmin = true;
-			Ӗ.ResourceType = typeof(Ӗ);
-			main = (Ӗ)FormatterServices.GetUninitializedObject(typeof(Ӗ));
-			Set(main, "ApmLabel", new Label());
-			Set(main, "WarningIcon", new PictureBox());
-			Set(main, "ݴ", new Label());
-			main.toolTip = new ToolTip();
-			main.ݱ = new StickyTextComboBox();
-			main.ݱ.Items.Add("");
-			main.ݱ.SelectedIndex = 0;
-			Window.SetValue(null, main);
+			this.run = run;
 		}
 
-		public void Dispose()
+		void Machine(string key, string value)
 		{
-			for (int i = 0; i < Variables.Length; i++)
-				Environment.SetEnvironmentVariable(Variables[i], previous[i]);
-			Window.SetValue(null, window);
-			OsDetector.CurrentOsVersion = version;
-			Ӗ.IsAdmin = admin;
-			Ӗ.ResourceType = resources;
-			AlertService.Configure(0);
-			Directory.Delete(Dir, true);
+			var lines = File.ReadAllLines(run.Device).Select(l => l.StartsWith(key + "=") ? key + "=" + value : l);
+			File.WriteAllLines(run.Device + ".new", lines);
+			File.Delete(run.Device);
+			File.Move(run.Device + ".new", run.Device);
 		}
 
-		static void Set(object target, string field, object value) => target.GetType().GetField(field, Private | BindingFlags.Public).SetValue(target, value);
-		static T Get<T>(object target, string field) => (T)target.GetType().GetField(field, Private | BindingFlags.Public).GetValue(target);
-		static void Call(object target, string method, params object[] args) => target.GetType().GetMethods(Private).Single(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(target, args);
+		string Machine(string key) => File.ReadAllLines(run.Device).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
 
-		static void Machine(string key, string value)
+		string Text(string control) => run.Do(w => run.Get<Control>(control).Text);
+
+		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+
+		// A click on a control of the window, as a user clicks it; a dialog it opens stays open.
+		internal static void Click(RunningWindow run, string control) => run.Do(w => w.BeginInvoke((Action)(() => OnClick.Invoke(run.Get<Control>(control), new object[] { EventArgs.Empty }))));
+
+		// The open form of type T, once it is there.
+		internal static T Form<T>(RunningWindow run) where T : Form
 		{
-			var lines = File.ReadAllLines(State).Where(l => !l.StartsWith(key + "=")).ToList();
-			lines.Add(key + "=" + value);
-			File.WriteAllLines(State + ".new", lines);
-			File.Delete(State);
-			File.Move(State + ".new", State);
+			for (int i = 0; i < 100; i++, Thread.Sleep(100))
+			{
+				T form = run.Do(w => Application.OpenForms.OfType<T>().FirstOrDefault());
+				if (form != null)
+					return form;
+			}
+			throw new Exception(typeof(T).Name + " did not open");
 		}
 
-		static string Machine(string key) => File.ReadAllLines(State).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
-
-		DiskPowerControl ScanDisk()
+		// The poll's SMART step (every 100 seconds): the disks' SMART state and temperatures; then the
+		// balloons it showed are closed.
+		void Monitor() => run.Do(w =>
 		{
-			DiskPowerControl.WarningTemperature = 55;
-			DiskPowerControl.CriticalTemperature = 60;
-			var disks = new DiskPowerControl();
-			disks.ScanDrives();
-			main.ٮ = disks;
-			return disks;
+			typeof(Ӗ).GetMethod("UpdateMonitoringState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
+			foreach (Form balloon in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToList())
+				balloon.Close();
+		});
+
+		static bool Wait(Func<bool> done)
+		{
+			for (int i = 0; i < 150 && !done(); i++)
+				Thread.Sleep(100);
+			return done();
 		}
 
-		// The battery tab's charge state follows the machine's battery: low on battery, charging on AC.
+		// The battery tab and the battery tray icon follow the machine's battery: the poll shows its
+		// new state (charge, rate, AC, capacities, wear, voltage).
 		[Fact]
-		public void BatteryChargeStateFollowsTheMachine()
+		public void BatteryTabFollowsTheMachine()
 		{
-			Machine("battery.0.full", "40000");
-			Machine("battery.0.remaining", "6000");
-			Machine("battery.0.ac", "0");
-			Machine("battery.0.rate", "-9000");
-			main.Configuration = new BatteryMonitor();
-			Call(main, "UpdateChargeState");
-			Assert.Equal("Low", Ӗ.Placeholders.PlaceholderA);
-
-			Machine("battery.0.remaining", "20000");
+			Machine("battery.0.remaining", "26250");
+			Machine("battery.0.voltage", "12000");
 			Machine("battery.0.ac", "1");
 			Machine("battery.0.rate", "9000");
-			main.Configuration.UpdatePowerStatus();
-			Call(main, "UpdateChargeState");
-			Assert.Equal("Middle, charging", Ӗ.Placeholders.PlaceholderA);
-			Assert.Equal(3, BatterySettingsForm.pendingByteValue);
-		}
-
-		// On battery, the battery idle time and the APM level chosen on the disk tab go to the disk and
-		// into the settings; the AC idle time is saved but not sent while on battery.
-		[Fact]
-		public void DiskPowerChoicesAreSentToTheDiskAndSaved()
-		{
-			Machine("battery.0.ac", "0");
-			Machine("battery.0.rate", "-9000");
-			main.Configuration = new BatteryMonitor();
-			ScanDisk();
-			var apm = new StickyTextComboBox();
-			apm.Items.AddRange(new object[] { "min", "128", "max", "custom" });
-			apm.SelectedIndex = 2;
-			Set(main, "ݮ", apm);
-			Call(main, "OnApmChanged", null, EventArgs.Empty);
-			Call(main, "ApplyIdleTime", true, 0, 3);
-			Call(main, "ApplyIdleTime", false, 0, 0);
-			Assert.Equal("254", Machine("disk.0.apm"));
-			Assert.Equal("60", Machine("disk.0.standby"));
-			Assert.Equal(254, SettingsStore.GetByte("HDControl", "AdvancedPowerManagement0", 0));
-			Assert.Equal(60, SettingsStore.GetByte("HDControl", "IdleTimeBattery0", 0));
-			Assert.Equal(12, SettingsStore.GetByte("HDControl", "IdleTimeOnline0", 0));
-		}
-
-		// A disk at the warning temperature gives a balloon; at the shutdown temperature the warning
-		// balloon and the request to shut Windows down.
-		[Fact]
-		public void DiskTemperatureLimitsGiveBalloonAndShutdown()
-		{
-			var balloons = new System.Collections.Generic.List<string>();
-			main.DischargeTrayIcon = new NotifyIcon { Icon = new System.Drawing.Icon(typeof(Ӗ), ""), Visible = true };
-			// Mono shows a balloon as a window with the balloon's text.
-			main.DischargeTrayIcon.BalloonTipShown += (s, e) => balloons.Add(Application.OpenForms.Cast<Form>().Last().Text);
-			AlertService.Configure(1);
-			DiskPowerControl disks = ScanDisk();
-			Machine("disk.0.attr.C2", "0022 57 57 57");
-			disks.MonitorTemperature(0);
-			Assert.Equal(new[] { "WARNING! -> Hard Disk 0 temperature equal or higher than 55°C" }, balloons);
-			Assert.False(File.Exists(Path.Combine(Dir, "shutdown")));
-
-			Machine("disk.0.attr.C2", "0022 61 61 61");
-			disks.MonitorTemperature(0);
-			Assert.StartsWith("WARNING! -> The Hard Disk temperature reaches 60°C", balloons.Last());
-			Assert.Single(File.ReadAllLines(Path.Combine(Dir, "shutdown")));
-			main.DischargeTrayIcon.Dispose();
-		}
-
-		// The SMART form lists the disk's attributes with their thresholds (one below its threshold is
-		// a warning) and saves the power-on time unit and the balloon choice.
-		[Fact]
-		public void SmartFormListsAttributesAndSavesItsSettings()
-		{
-			Machine("disk.0.attr.5", "0033 4 4 900");
-			DiskPowerControl disks = ScanDisk();
-			disks.ReadSmartStatus(0);
-			disks.MonitorTemperature(0);
-			using (var form = new SmartForm())
+			try
 			{
-				form.Show();
-				var rows = Get<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray());
-				Assert.Equal(new[] { "01", "03", "04", "05", "09", "0C", "C2" }, rows.Keys.OrderBy(k => k, StringComparer.Ordinal));
-				Assert.Equal(new[] { "05", "Reallocated Sector Count", "5", "4", "4", "WARNING", "900", "000000000384" }, rows["05"]);
-				Assert.Equal(new[] { "62", "100", "100", "OK" }, rows["01"].Skip(2).Take(4));
-
-				Get<ComboBox>(form, "referenceComboBox").SelectedIndex = 2;
-				Assert.Equal("221 days,  14 hours", Get<Label>(form, "lifeTimeLabel").Text);
-				Get<CheckBox>(form, "showBalloonCheckBox").Checked = true;
+				Assert.True(Wait(() => Text("chargeStateLabel") == "Middle, charging"), Text("chargeStateLabel"));
+				Assert.Equal("Online", Text("AcStatusLabel"));
+				Assert.Equal("50%  +9W", Text("PowerLabel"));
+				Assert.Equal("26250 mWh", Text("currentCapacityLabel"));
+				Assert.Equal("52500 mWh", Text("designCapacityLabel"));
+				Assert.Equal("6 %", Text("wearLevelLabel"));
+				Assert.Equal("12000 mV", Text("voltageLabel"));
+				Assert.True(run.Do(w => w.BatteryTrayIcon.Visible));
 			}
-			Assert.Equal(2, SettingsStore.GetByte("SMART", "PowerOnTimeReference0", 0));
-			Assert.Equal("1", SettingsStore.GetString("SMART", "ShowSmartError", ""));
-			Assert.True(DiskPowerControl.AlertsEnabled);
+			finally
+			{
+				Machine("battery.0.remaining", "39400");
+				Machine("battery.0.voltage", "11100");
+				Machine("battery.0.ac", "0");
+				Machine("battery.0.rate", "-15200");
+				Assert.True(Wait(() => Text("AcStatusLabel") == "Offline"));
+			}
+		}
+
+		// The battery tab's settings button opens the battery settings; ticking "Show the remaining
+		// time" saves it and clears and saves "Show the charge" (the taskbar icon shows one of them).
+		[Fact]
+		public void BatterySettingsOpenFromTheTabAndSave()
+		{
+			Click(run, "batterySettingsButton");
+			var form = Form<BatterySettingsForm>(run);
+			CheckBox Box(string text) => form.Controls.OfType<GroupBox>().First().Controls.OfType<CheckBox>().First(c => c.Text == text);
+			try
+			{
+				run.Do(w => Box("Show the remaining time").Checked = true);
+				Assert.False(BatterySettingsForm.tbChargeChecked);
+				Assert.False(SettingsStore.GetBool("Battery", "ShowChargeTB", true));
+				Assert.True(SettingsStore.GetBool("Battery", "ShowLifeTimeTB", false));
+			}
+			finally
+			{
+				run.Do(w => { Box("Show the charge").Checked = true; form.Close(); });
+			}
+			Assert.True(Wait(() => !BatterySettingsForm.isInitializing));
+			Assert.True(BatterySettingsForm.tbChargeChecked && !BatterySettingsForm.tbLifeTimeChecked);
 		}
 
 		static class X
@@ -210,16 +150,17 @@ namespace Tests
 			}
 		}
 
-		// The X desktop has no Windows taskbar, so the gauge does not attach. Given one (a taskbar,
-		// its rebar and its notification area), the gauge opens in it beside the notification area,
-		// the rebar gives it room, and gets it back when the gauge goes.
+		// The X desktop has no Windows taskbar, so the gauge of the battery tab's taskbar icon box does
+		// not attach. Given one (a taskbar, its rebar and its notification area), ticking the box
+		// opens the gauge in it beside the notification area, the rebar gives it room, and gets it
+		// back when the box is unticked.
 		[Fact]
 		public void TaskbarGaugeOpensInTheTaskbarItFinds()
 		{
-			OsDetector.CurrentOsVersion = OsDetector.WindowsVersion.WindowsVista;
-			BatterySettingsForm.tbChargeChecked = true;
-			new BatteryMonitor();
-			Assert.False(TaskbarBatteryOverlay.TryAttach(new ContextMenuStrip()));
+			void Tick(bool value) => run.Do(w => run.Get<CheckBox>("taskbarIconCheck").Checked = value);
+			Tick(false);
+			Tick(true);
+			Assert.False(TaskbarBatteryOverlay.IsRunning);
 
 			IntPtr display = X.XOpenDisplay(IntPtr.Zero);
 			try
@@ -227,28 +168,110 @@ namespace Tests
 				IntPtr taskbar = X.Window(display, X.XDefaultRootWindow(display), "Shell_TrayWnd", 0, 994, 1280, 30);
 				IntPtr rebar = X.Window(display, taskbar, "ReBarWindow32", 100, 0, 1000, 30);
 				X.Window(display, taskbar, "TrayNotifyWnd", 1100, 0, 180, 30);
-				Assert.True(TaskbarBatteryOverlay.TryAttach(new ContextMenuStrip()));
-				Application.DoEvents();
-				var gauge = Application.OpenForms.OfType<OverlayForm>().Single();
+				Tick(false);
+				Tick(true);
+				Assert.True(TaskbarBatteryOverlay.IsRunning);
 				var rect = new Interop.NativeMethods.NativeRect();
-				Assert.True(Interop.NativeMethods.GetWindowRect(gauge.Handle, ref rect));
+				Assert.True(run.Do(w => Interop.NativeMethods.GetWindowRect(Application.OpenForms.OfType<OverlayForm>().Single().Handle, ref rect)));
 				var rebarRect = new Interop.NativeMethods.NativeRect();
 				Interop.NativeMethods.GetWindowRect(rebar, ref rebarRect);
 				Assert.Equal(1100 - 4, rect.ael);
 				Assert.Equal(994 + 994 + 30, rect.aek + rect.aem);
 				Assert.True(rebarRect.ael <= rect.க);
 
-				TaskbarBatteryOverlay.Release();
-				Application.DoEvents();
+				Tick(false);
 				Assert.False(TaskbarBatteryOverlay.IsRunning);
 				Interop.NativeMethods.GetWindowRect(rebar, ref rebarRect);
 				Assert.Equal(1100, rebarRect.ael);
 			}
 			finally
 			{
-				TaskbarBatteryOverlay.Release();
-				Application.DoEvents();
+				Tick(false);
 				X.XCloseDisplay(display);
+				Tick(true);
+			}
+		}
+
+		// On battery, the battery standby time, the APM and the acoustic level chosen on the disk tab
+		// go to the disk and into the settings.
+		[Fact]
+		public void DiskPowerChoicesAreSentToTheDiskAndSaved()
+		{
+			string[] combos = { "AcStandbyCombo", "ݮ", "ݫ" };
+			int[] before = run.Do(w => combos.Select(c => run.Get<ComboBox>(c).SelectedIndex).ToArray());
+			void Choose(params int[] indices) => run.Do(w => { for (int i = 0; i < combos.Length; i++) run.Get<ComboBox>(combos[i]).SelectedIndex = indices[i]; });
+			try
+			{
+				Choose(3, 2, 1);
+				Assert.Equal("60", Machine("disk.0.standby"));
+				Assert.Equal("254", Machine("disk.0.apm"));
+				Assert.Equal("128", Machine("disk.0.aam"));
+				Assert.Equal(60, SettingsStore.GetByte("HDControl", "IdleTimeBattery0", 0));
+				Assert.Equal(254, SettingsStore.GetByte("HDControl", "AdvancedPowerManagement0", 0));
+				Assert.Equal(128, SettingsStore.GetByte("HDControl", "AcousticManagement0", 0));
+			}
+			finally
+			{
+				Choose(before);
+			}
+		}
+
+		// A disk at the tab's warning temperature gives a balloon; at its shutdown temperature the
+		// warning balloon and the request to shut Windows down (the poll's SMART step).
+		[Fact]
+		public void DiskTemperatureLimitsGiveBalloonAndShutdown()
+		{
+			string log = run.Device + ".shutdown";
+			string previous = Environment.GetEnvironmentVariable("NHC_SHUTDOWN_LOG");
+			Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", log);
+			var balloons = new System.Collections.Generic.List<string>();
+			EventHandler shown = (s, e) => balloons.Add(Application.OpenForms.Cast<Form>().Last().Text);
+			run.Do(w => w.DischargeTrayIcon.BalloonTipShown += shown);
+			try
+			{
+				Assert.Equal("131°F", Text("TempWarningLabel"));
+				Machine("disk.0.attr.C2", "0022 57 57 57");
+				Monitor();
+				Assert.Equal(new[] { "WARNING! -> Hard Disk 0 temperature equal or higher than 131°F" }, balloons);
+				Assert.False(File.Exists(log));
+
+				Assert.Equal("167°F", Text("TempShutdownLabel"));
+				Machine("disk.0.attr.C2", "0022 76 76 76");
+				Monitor();
+				Assert.StartsWith("WARNING! -> The Hard Disk temperature reaches 167°F", balloons.Last());
+				Assert.Single(File.ReadAllLines(log));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", previous);
+				File.Delete(log);
+				Machine("disk.0.attr.C2", "0002 137 137 40");
+				run.Do(w => w.DischargeTrayIcon.BalloonTipShown -= shown);
+				Monitor();
+			}
+		}
+
+		// The SMART icon of the disk tab opens the SMART form: the disk's attributes with their
+		// thresholds (one below its threshold is a warning).
+		[Fact]
+		public void SmartFormOpensFromTheTabAndListsAttributes()
+		{
+			Machine("disk.0.attr.5", "0033 4 4 900");
+			Monitor();
+			Click(run, "ConfigureIcon");
+			var form = Form<SmartForm>(run);
+			try
+			{
+				var rows = run.Do(w => Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+				Assert.Equal(new[] { "01", "03", "04", "05", "09", "0C", "C2" }, rows.Keys.OrderBy(k => k, StringComparer.Ordinal));
+				Assert.Equal(new[] { "05", "Reallocated Sector Count", "5", "4", "4", "WARNING", "900", "000000000384" }, rows["05"]);
+				Assert.Equal(new[] { "62", "100", "100", "OK" }, rows["01"].Skip(2).Take(4));
+			}
+			finally
+			{
+				run.Do(w => form.Close());
+				Machine("disk.0.attr.5", "0033 100 100 0");
+				Monitor();
 			}
 		}
 	}

@@ -15,32 +15,16 @@ using Server = nhcservice::Notebook_Hardware_Control.HardwareIpcServer;
 
 namespace Tests
 {
-	// Profiles, 3D detection, the sensor graph and its options (issue 15), on a settings file and a
-	// device state of their own. The main window is a bare Ӗ (its constructor runs the real start).
-	public class Issue15Tests : IDisposable
+	// Profiles, 3D detection, the sensor graph and its options (issue 15) from the running window's
+	// own controls (issue 22).
+	[Collection("running window")]
+	public class Issue15Tests
 	{
-		readonly string dir = Path.Combine(Path.GetTempPath(), "nhc_issue15_" + Process.GetCurrentProcess().Id + "_" + Guid.NewGuid().ToString("N"));
-		readonly string device = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
-		readonly string powrprof = Environment.GetEnvironmentVariable("NHC_POWRPROF_STORE");
-		readonly string appDirectory = Ӗ.AppDirectory;
+		readonly RunningWindow run;
 
-		public Issue15Tests()
+		public Issue15Tests(RunningWindow run)
 		{
-			Directory.CreateDirectory(dir);
-			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Path.Combine(dir, "device"));
-			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", Path.Combine(dir, "powrprof"));
-			Ӗ.ResourceType = typeof(Ӗ);
-			Ӗ.AppDirectory = dir + "/";
-			CpuMachine.PutBareMainWindow();
-			SettingsStore.Load(Path.Combine(dir, "settings.xml"), 0);
-		}
-
-		public void Dispose()
-		{
-			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", device);
-			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", powrprof);
-			Ӗ.AppDirectory = appDirectory;
-			Directory.Delete(dir, true);
+			this.run = run;
 		}
 
 		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -49,105 +33,200 @@ namespace Tests
 		{
 			if (Environment.GetEnvironmentVariable("NHC_SHOTS") == null)
 				return;
-			for (int i = 0; i < 20; i++) { Application.DoEvents(); Thread.Sleep(50); }
+			Thread.Sleep(1000);
 			Process.Start("import", "-window root " + Environment.GetEnvironmentVariable("NHC_SHOTS") + "/" + name + ".png").WaitForExit();
 		}
 
-		// The profile editor adds a profile (its section is a copy of the current one), gives it an
-		// icon, and deletes another profile with its section.
+		// The licence check fails (unregistered), so the Profiles tab is never set up: the AC, DC,
+		// idle and 3D-application selectors hold no profiles, the tray menu no profile items, the
+		// profile editor's button opens nothing, and neither idle nor 3D detection switches profiles.
 		[Fact]
-		public void ProfileEditorAddsAndDeletesProfileSections()
+		public void ProfilesStayGatedByTheLicence()
 		{
-			SettingsStore.SetCurrentIndex(1);
-			SettingsStore.SetString("ProcessorPolicy", "AC", "3");
-			Ә.ProfileCount = 1;
-			Ә.ProfileNames[0] = "Default Profile";
-			Ә.ProfileIconIds[0] = 1;
-			Ә.SavedIconIds[0] = 1;
-			using (var editor = new Ә())
-			{
-				editor.Show();
-				editor.ProfileList.Items[0].Selected = true;
-				Field<ToolStripMenuItem>(editor, "addProfileMenuItem").PerformClick();
-				Assert.Equal(new[] { "Default Profile", "New Profile 2" }, editor.ProfileList.Items.Cast<ListViewItem>().Select(i => i.Text));
-				Field<ToolStripMenuItem>(editor, "iconGamesMenuItem").PerformClick();
-				Shot("profile-editor");
-				Field<Button>(editor, "okButton").PerformClick();
-			}
-			Assert.True(Ә.ProfilesModified);
-			Assert.Equal(2, Ә.ProfileCount);
-			Assert.Equal(2, Ә.ProfileIconIds[1]);
-			Assert.Equal(5, Ә.SavedIconIds[1]);
-			SettingsStore.SetCurrentIndex(2);
-			Assert.Equal("3", SettingsStore.GetString("ProcessorPolicy", "AC", ""));
-
-			using (var editor = new Ә())
-			{
-				editor.Show();
-				editor.ProfileList.Items[0].Selected = true;
-				Field<ToolStripMenuItem>(editor, "deleteProfileMenuItem").PerformClick();
-				Field<Button>(editor, "okButton").PerformClick();
-			}
-			Assert.Equal(1, Ә.ProfileCount);
-			Assert.Equal("New Profile 2", Ә.ProfileNames[0]);
-			SettingsStore.SetCurrentIndex(1);
-			Assert.Equal("", SettingsStore.GetString("ProcessorPolicy", "AC", ""));
-			SettingsStore.SetCurrentIndex(0);
+			foreach (string selector in new[] { "PositionComboBox", "ModeComboBox", "IdleComboBox", "DetectionComboBox" })
+				Assert.Equal(0, run.Do(w => run.Get<ComboBox>(selector).Items.Count));
+			Assert.Equal(1, run.Do(w => w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("nv")) - w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("np"))));
+			Issue14Tests.Click(run, "resetButton");
+			Assert.False(run.Do(w => Application.OpenForms.OfType<Ә>().Any()));
+			Assert.False(Ә.ReservedFlagA || Ә.ReservedFlagC);
 		}
 
-		// The process explorer lists this machine's processes; "Filter" puts the chosen one in the
-		// 3D-detection filter, which is written to the settings.
+		// The Profiles tab's 3D-detection options open the process explorer, which lists this
+		// machine's processes; "Filter" puts the chosen one in the 3D-detection filter, which is
+		// written to the settings.
 		[Fact]
 		public void ProcessExplorerAddsProcessToFilter()
 		{
-			Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
-			Options3Ddetection.processCompanies.Clear(); Options3Ddetection.processFilePaths.Clear();
 			using (var child = Process.Start("sleep", "60"))
-			using (var options = new Options3Ddetection())
 			{
-				options.Show();
-				Field<Button>(options, "explorerButton").PerformClick();
-				var explorer = Field<ProcessExplorer>(options, "explorer");
-				var tree = Field<TreeListView>(explorer, "treeListView1");
-				var item = tree.Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString());
-				Assert.Equal("sleep", item.Text);
-				item.Selected = true;
-				Shot("process-explorer");
-				Field<ToolStripMenuItem>(explorer, "FilterToolStripMenuItem").PerformClick();
-				Assert.Equal("Process selected by filter", tree.Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString()).SubItems[1].Text);
-				child.Kill();
-				options.Close();
+				Issue14Tests.Click(run, "applyButton");
+				var options = Issue14Tests.Form<Options3Ddetection>(run);
+				try
+				{
+					run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
+					var explorer = Field<ProcessExplorer>(options, "explorer");
+					var tree = Field<TreeListView>(explorer, "treeListView1");
+					ListViewItem Item() => tree.Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString());
+					Assert.Equal("sleep", run.Do(w => Item().Text));
+					run.Do(w => Item().Selected = true);
+					Shot("process-explorer");
+					run.Do(w => Field<ToolStripMenuItem>(explorer, "FilterToolStripMenuItem").PerformClick());
+					Assert.Equal("Process selected by filter", run.Do(w => Item().SubItems[1].Text));
+					Options3Ddetection.LoadSettings();
+					Assert.Equal(new[] { "sleep" }, Options3Ddetection.processNames);
+				}
+				finally
+				{
+					child.Kill();
+					run.Do(w =>
+					{
+						Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
+						Options3Ddetection.processCompanies.Clear(); Options3Ddetection.processFilePaths.Clear();
+						options.RefreshProcessList(true);
+						options.Close();
+					});
+				}
 			}
-			Options3Ddetection.LoadSettings();
-			Assert.Equal(new[] { "sleep" }, Options3Ddetection.processNames);
 		}
 
-		// The properties of a process show its file and parent; "Kill Process", answered Yes, ends it.
+		// From the process explorer, a process's properties show its file; "Kill Process", answered
+		// Yes, ends it.
 		[Fact]
 		public void ProcessPropertiesKillsTheProcess()
 		{
 			var child = Process.Start("sleep", "60");
-			var info = new ProcessExplorer.ProcessInfo2 { ProcessId = child.Id, ModuleName = "sleep", FilePath = "/bin/sleep", StartTime = child.StartTime };
-			var timer = new System.Windows.Forms.Timer { Interval = 200 };
-			timer.Tick += (s, e) =>
+			Issue14Tests.Click(run, "applyButton");
+			var options = Issue14Tests.Form<Options3Ddetection>(run);
+			try
 			{
-				var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox"));
-				if (box == null)
-					return;
-				timer.Stop();
+				run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
+				var explorer = Field<ProcessExplorer>(options, "explorer");
+				run.Do(w =>
+				{
+					Field<TreeListView>(explorer, "treeListView1").Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString()).Selected = true;
+					w.BeginInvoke((Action)(() => Field<ToolStripMenuItem>(explorer, "propertiesToolStripMenuItem").PerformClick()));
+				});
+				var window = Issue14Tests.Form<ProcessProperties>(run);
+				Assert.EndsWith("bin/sleep", run.Do(w => Field<TextBox>(window, "textBox_path").Text));
+				run.Do(w => w.BeginInvoke((Action)(() => Field<Button>(window, "button_kill_process").PerformClick())));
+				Form box = null;
+				for (int i = 0; i < 50 && box == null; i++, Thread.Sleep(100))
+					box = run.Do(w => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name.Contains("MessageBox")));
 				Shot("process-properties-kill");
-				box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick();
-			};
-			using (var window = new ProcessProperties(info, child))
-			{
-				window.Shown += (s, e) => { timer.Start(); Field<Button>(window, "button_kill_process").PerformClick(); };
-				window.ShowDialog();
-				Assert.Equal("/bin/sleep", Field<TextBox>(window, "textBox_path").Text);
+				run.Do(w => box.Controls.OfType<Button>().First(b => b.Text.Replace("&", "") == "Yes").PerformClick());
+				Assert.True(child.WaitForExit(5000));
 			}
-			timer.Dispose();
-			Assert.True(child.WaitForExit(5000));
+			finally
+			{
+				if (!child.HasExited)
+					child.Kill();
+				run.Do(w => options.Close());
+			}
 		}
 
+		// The Options tab's monitoring button opens the monitoring options (on a thread of their own):
+		// they save the interval, transparency and chosen sensors.
+		[Fact]
+		public void MonitorOptionsSaveIntervalTransparencyAndSensors()
+		{
+			Issue14Tests.Click(run, "monitorOptionsButton");
+			var options = Issue14Tests.Form<MonitorOptions>(run);
+			void Set(int interval, int transparency, bool load) => options.Invoke((Action)(() =>
+			{
+				options.IntervalComboBox.SelectedIndex = interval;
+				options.TransparencyComboBox.SelectedIndex = transparency;
+				Field<CheckBox>(options, "cpuLoadCheckBox").Checked = load;
+			}));
+			int before = (int)options.Invoke((Func<int>)(() => options.TransparencyComboBox.SelectedIndex));
+			try
+			{
+				Set(1, 3, false);
+				Shot("monitor-options");
+				Assert.Equal(2000, SensorGraphOverlay.RefreshIntervalMs);
+				Assert.Equal(178, SensorGraphOverlay.Channels[1].Color.A);
+				Assert.Equal("1", SettingsStore.GetString("Monitoring", "Interval", ""));
+				Assert.Equal("3", SettingsStore.GetString("Monitoring", "Transparency", ""));
+				Assert.Equal('0', SettingsStore.GetString("Monitoring", "Enable", "")[1]);
+			}
+			finally
+			{
+				Set(0, before, true);
+				options.Invoke((Action)options.Close);
+			}
+		}
+
+		// The Options tab's monitoring button starts the sensor graph: it draws the chosen sensors on
+		// the desktop and logs each reading to a CSV file named after the day (a German date here:
+		// the en-US one has slashes); pressed again, it stops and the graph goes.
+		[Fact]
+		public void SensorGraphLogsReadingsToCsv()
+		{
+			string appDirectory = Ӗ.AppDirectory;
+			Ӗ.AppDirectory = run.Device + "_";
+			var culture = CultureInfo.DefaultThreadCurrentCulture;
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+			SensorGraphOverlay.ShowLog = true;
+			SensorGraphOverlay.RefreshIntervalMs = 200;
+			string log = Path.Combine(run.Device + "_log", DateTime.Now.ToString("d", new CultureInfo("de-DE")) + "_cpu_load.csv");
+			Issue14Tests.Click(run, "ToggleButton");
+			try
+			{
+				for (int i = 0; i < 50 && !(File.Exists(log) && File.ReadAllLines(log).Length >= 2); i++)
+					Thread.Sleep(100);
+				Shot("sensor-graph");
+				Assert.Matches(@"^\d\d:\d\d:\d\d;\d+", File.ReadAllLines(log)[0]);
+				Assert.True(run.Do(w => Application.OpenForms.OfType<NotebookControlForm>().Any()));
+			}
+			finally
+			{
+				Issue14Tests.Click(run, "ToggleButton");
+				run.Do(w => 0);
+				CultureInfo.DefaultThreadCurrentCulture = culture;
+				SensorGraphOverlay.ShowLog = false;
+				SensorGraphOverlay.RefreshIntervalMs = 1000;
+				Ӗ.AppDirectory = appDirectory;
+				Directory.Delete(run.Device + "_log", true);
+			}
+			Assert.False(run.Do(w => Application.OpenForms.OfType<NotebookControlForm>().Any()));
+		}
+
+		// The Options tab's tray icon button opens the tray icon options: a fresh settings file reads
+		// every choice as set (the value that means "on" is an emptied string); unticking the CPU load
+		// icon removes it from the tray and stores "0"; °C is the window's and the sensor graph's unit.
+		[Fact]
+		public void TrayIconOptionsChooseIconsAndTheUnit()
+		{
+			void Choose(bool load, bool fahrenheit)
+			{
+				Issue14Tests.Click(run, "trayIconOptionsButton");
+				var form = Issue14Tests.Form<Ӡ>(run);
+				run.Do(w =>
+				{
+					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<CheckBox>()).First(c => c.Text == "CPU load").Checked = load;
+					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<RadioButton>()).First(c => c.Text == (fahrenheit ? "°F" : "°C")).Checked = true;
+					form.Close();
+				});
+				Assert.Equal(load, run.Do(w => w.FirstStatusIcon.Visible));
+			}
+			Assert.True(Ӡ.showCpuLoadIcon && Ӡ.useFahrenheit);
+			Choose(false, false);
+			try
+			{
+				Assert.Equal("0", SettingsStore.GetString("Taskbar", "ShowCPUloadIcon", ""));
+				Assert.Equal("40°C", run.Do(w => run.Get<Label>("ݴ").Text));
+				Assert.Equal("°C", SensorGraphOverlay.Channels[6].Unit);
+			}
+			finally
+			{
+				Choose(true, true);
+			}
+		}
+	}
+
+	// The process jobs of issue 15 that no control of the window joins: the service's kill and the
+	// foreground monitor of 3D detection (which only the licensed Profiles tab starts).
+	public class Issue15ProcessTests
+	{
 		// In service mode the kill goes to the service: its request 6 kills the process whose id is at 3084.
 		[Fact]
 		public void ServiceKillsTheRequestedProcess()
@@ -209,80 +288,6 @@ namespace Tests
 			}
 			Options3Ddetection.filterOutProcesses = Options3Ddetection.processListChanged = false;
 			Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
-		}
-
-		// The monitoring options save the interval, transparency and chosen sensors.
-		[Fact]
-		public void MonitorOptionsSaveIntervalTransparencyAndSensors()
-		{
-			SensorGraphOverlay.InitializeChannels();
-			SensorGraphOverlay.Channels[1].HasIcon = true;
-			SensorGraphOverlay.Channels[5].Enabled = true;
-			SensorGraphOverlay.Channels[5].HasIcon = false;
-			using (var options = new MonitorOptions())
-			{
-				options.Show();
-				options.IntervalComboBox.SelectedIndex = 1;
-				options.TransparencyComboBox.SelectedIndex = 3;
-				Field<CheckBox>(options, "cpuTemperatureCheckBox").Checked = true;
-				Shot("monitor-options");
-			}
-			Assert.Equal(2000, SensorGraphOverlay.RefreshIntervalMs);
-			Assert.Equal(178, SensorGraphOverlay.Channels[5].Color.A);
-			Assert.Equal("1", SettingsStore.GetString("Monitoring", "Interval", ""));
-			Assert.Equal("3", SettingsStore.GetString("Monitoring", "Transparency", ""));
-			Assert.Equal('1', SettingsStore.GetString("Monitoring", "Enable", "")[5]);
-		}
-
-		// The sensor graph draws the chosen sensors on the desktop and logs each reading to a CSV
-		// file named after the day (a German date here: the en-US one has slashes).
-		[Fact]
-		public void SensorGraphLogsReadingsToCsv()
-		{
-			var culture = CultureInfo.DefaultThreadCurrentCulture;
-			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
-			SensorGraphOverlay.InitializeChannels();
-			for (int i = 0; i < SensorGraphOverlay.Channels.Length; i++)
-				SensorGraphOverlay.Channels[i].HasIcon = SensorGraphOverlay.Channels[i].Enabled = i == 1;
-			SensorGraphOverlay.ShowLog = true;
-			SensorGraphOverlay.ShowDesktopLayer = true;
-			SensorGraphOverlay.RefreshIntervalMs = 200;
-			string log = Path.Combine(dir, "log", DateTime.Now.ToString("d", new CultureInfo("de-DE")) + "_cpu_load.csv");
-			var graph = new SensorGraphOverlay();
-			try
-			{
-				for (int i = 0; i < 50 && !(File.Exists(log) && File.ReadAllLines(log).Length >= 2); i++)
-					Thread.Sleep(100);
-				Shot("sensor-graph");
-			}
-			finally
-			{
-				graph.StopMonitoring();
-				CultureInfo.DefaultThreadCurrentCulture = culture;
-				SensorGraphOverlay.ShowLog = SensorGraphOverlay.ShowDesktopLayer = false;
-				SensorGraphOverlay.RefreshIntervalMs = 1000;
-			}
-			Assert.Matches(@"^\d\d:\d\d:\d\d;\d+", File.ReadAllLines(log)[0]);
-		}
-	
-		// The tray icon options: a fresh settings file reads every choice as set (the value that means
-		// "on" is an emptied string); unticking an icon stores "0"; the unit is the sensor graph's too.
-		[Fact]
-		public void TrayIconOptionsChooseIconsAndTheGraphsUnit()
-		{
-			using (var form = new Ӡ())
-			{
-				form.Show();
-				Assert.True(Ӡ.showCpuLoadIcon && Ӡ.useFahrenheit);
-				form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<CheckBox>()).First(c => c.Text == "CPU load").Checked = false;
-				Shot("tray-icon-options");
-				form.Close();
-			}
-			Assert.False(Ӡ.showCpuLoadIcon);
-			Assert.Equal("0", SettingsStore.GetString("Taskbar", "ShowCPUloadIcon", ""));
-			SensorGraphOverlay.InitializeChannels();
-			Assert.Equal("°F", SensorGraphOverlay.Channels[6].Unit);
-			Ӡ.useFahrenheit = Ӡ.hideLogos = false;
 		}
 	}
 }
