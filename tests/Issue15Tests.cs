@@ -53,7 +53,7 @@ namespace Tests
 
 		// The Profiles tab's 3D-detection options open the process explorer, which lists this
 		// machine's processes; "Filter" puts the chosen one in the 3D-detection filter, which is
-		// written to the settings.
+		// written to the settings. (Its menu hides Filter here: no process's parent is known, README.)
 		[Fact]
 		public void ProcessExplorerAddsProcessToFilter()
 		{
