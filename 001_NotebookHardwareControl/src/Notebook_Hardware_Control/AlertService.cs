@@ -56,7 +56,14 @@ namespace Notebook_Hardware_Control
 			{
 				if (icons[i] != null && icons[i].Visible)
 				{
-					icons[i].ShowBalloonTip((int)Math.Min(timeout, int.MaxValue), title, text, (ToolTipIcon)icon);
+					NotifyIcon shown = icons[i];
+					MethodInvoker show = delegate { shown.ShowBalloonTip((int)Math.Min(timeout, int.MaxValue), title, text, (ToolTipIcon)icon); };
+					// Mono shows a balloon as a window of the calling thread, and the update check's
+					// thread has no message loop: it is shown on the main window's thread.
+					if (Ӗ.Instance.InvokeRequired)
+						Ӗ.Instance.BeginInvoke(show);
+					else
+						show();
 					return;
 				}
 			}
