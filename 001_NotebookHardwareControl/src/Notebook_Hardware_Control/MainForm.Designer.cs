@@ -682,6 +682,16 @@ namespace Notebook_Hardware_Control
             this.ࡸ.DropDownStyle = ComboBoxStyle.DropDownList;
             this.ࡸ.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
             //
+            // the graphics panels, hidden until LoadAllSettings shows the one of the card found, and
+            // PowerMizer's levels 1 to 3 (ATI.cs)
+            //
+            this.sidePanel.Visible = false;
+            this.topPanel.Visible = false;
+            this.acModeTrack.Minimum = 1;
+            this.acModeTrack.Maximum = 3;
+            this.dcModeTrack.Minimum = 1;
+            this.dcModeTrack.Maximum = 3;
+            //
             // the standby times of ApplyIdleTime and IdleValueToIndex, index 13 = none
             //
             this.AcStandbyCombo.Items.AddRange(new object[] { "1 min", "2 min", "3 min", "5 min", "10 min", "15 min", "20 min", "30 min", "1 hour", "2 hours", "3 hours", "4 hours", "5 hours", "Disabled" });
