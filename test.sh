@@ -17,6 +17,9 @@ if [ -z "$DISPLAY" ]; then
 	sleep 1
 fi
 export MONO_IOMAP=all
+# the vendors' graphics DLLs where the code looks for them (README, Start)
+cp bin/libnhc_atipdlxx.so /atiadlxx.dll
+cp bin/libnhc_nvcpl.so /nvcpl.dll
 mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/tests.dll -noshadow -parallel none | tee bin/test.log
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test.log | tail -1 | {
 	read total errors failed skipped
