@@ -1,10 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Notebook_Hardware_Control;
@@ -12,232 +10,266 @@ using Xunit;
 
 namespace Tests
 {
-	// Issue 16: a machine of the device stand-in in a file of these tests, a bare main window
-	// (Ӗ.Instance, never constructed), the main window's resources, and a settings file of their own.
-	public class Issue16Machine : IDisposable
+	// Issues 16 and 23: hardware information, licence, about/update/reports/help and graphics, each
+	// from its control in garvetra's running window. The graphics tests need the vendors' DLLs where
+	// the code looks for them (test.sh puts them there, README).
+	[Collection("running window")]
+	public class Issue16Tests
 	{
-		readonly string state = Path.Combine(Path.GetTempPath(), "nhc_issue16_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-		readonly string previous = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
-		readonly string previousDirectory = Ӗ.AppDirectory;
-		public readonly string AppPath;
+		readonly RunningWindow run;
 
-		public Issue16Machine()
+		public Issue16Tests(RunningWindow run)
 		{
-			File.Delete(state);
-			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", state);
-			Interop.Initialize();
-			CpuMachine.PutBareMainWindow();
-			Ӗ.ResourceType = typeof(Ӗ);
-			// Main's AppDirectory is the program's path (its separator emptied), and the licence
-			// file's name is emptied: the licence file is this path itself.
-			AppPath = state + "_app";
-			Ӗ.AppDirectory = AppPath;
-			SettingsStore.Load(state + "_settings.xml", 0);
+			this.run = run;
 		}
 
-		public void Dispose()
+		// Opens a modal dialog on the window's thread; step gets the forms then open (but the window)
+		// every 100 ms, on that thread, until it returns true.
+		void Modal(Action<Ӗ> open, Func<Form[], bool> step)
 		{
-			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", previous);
-			Ӗ.AppDirectory = previousDirectory;
-			foreach (string file in new[] { state, AppPath, state + "_settings.xml" })
-				File.Delete(file);
-		}
-	}
-
-	public class Issue16Tests : IClassFixture<Issue16Machine>
-	{
-		readonly Issue16Machine machine;
-
-		public Issue16Tests(Issue16Machine machine)
-		{
-			this.machine = machine;
-		}
-
-		// WMI throws on Mono and this host has no SMBIOS tables: the memory is this machine's.
-		[Fact]
-		public void HardwareInfoGivesThisMachinesMemory()
-		{
-			new HardwareInfo();
-			ulong kb = ulong.Parse(File.ReadLines("/proc/meminfo").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
-			Assert.Equal(HardwareInfo.FormatSize(kb * 1024), HardwareInfo.OperatingSystemInfo.TotalMemory);
-			Assert.Equal(1, HardwareInfo.DiskCount);
-		}
-
-		[Fact]
-		public void ReportsListEveryGroupWithTheMemory()
-		{
-			using (var reports = new Access_Reports())
-			{
-				string text = reports.Controls.OfType<TextBox>().Single().Text;
-				Assert.Contains("[ProcessorInfo]", text);
-				Assert.Contains("[Disk 0]", text);
-				Assert.Contains("TotalMemory".PadRight(28) + HardwareInfo.OperatingSystemInfo.TotalMemory, text);
-			}
-		}
-
-		// Fills the registration form, presses OK and gives back the message box's text.
-		static string Register(string name, string serial)
-		{
-			string shown = null;
-			using (var form = new RegistrationForm())
+			run.Do(w =>
 			{
 				var timer = new System.Windows.Forms.Timer { Interval = 100 };
 				timer.Tick += (s, e) =>
 				{
-					var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
-					if (box != null)
-					{
+					if (step(Application.OpenForms.Cast<Form>().Where(f => f != w && f.Visible).ToArray()))
 						timer.Stop();
-						shown = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
-						box.Close();
-						form.Close();
-					}
-					else if (shown == null)
-					{
-						shown = "";
-						var boxes = form.Controls.OfType<TextBox>().ToList();
-						boxes.Single(b => b.Name == "textBox_name").Text = name;
-						boxes.Single(b => b.Name == "textBox_serial").Text = serial;
-						var ok = form.Controls.OfType<Button>().Single(b => b.Name == "btnOK");
-						form.BeginInvoke((Action)(() => ok.PerformClick()));
-					}
 				};
 				timer.Start();
-				form.ShowDialog();
+				open(w);
 				timer.Dispose();
-			}
-			return shown;
-		}
-
-		[Fact]
-		public void WrongSerialIsRefusedAndNoLicenceIsWritten()
-		{
-			File.Delete(machine.AppPath);
-			Assert.Equal("The serial number is not valid.", Register("Alice Example", "0123456789AB-0123456789AB-0123456789AB-0123456789AB"));
-			Assert.Equal("The name is too short (minimum 5 character)", Register("Al", "0123456789AB-0123456789AB-0123456789AB-0123456789AB"));
-			Assert.False(File.Exists(machine.AppPath));
-		}
-
-		// Unregistered: a licence file that does not check out is deleted, nothing is registered and
-		// the start's licence worker (and the kill loop behind it) is not started.
-		[Fact]
-		public void UnregisteredStartDeletesABadLicenceAndStartsNoWorker()
-		{
-			File.WriteAllBytes(machine.AppPath, new byte[400]);
-			LicenseManager.LoadLicense(ref RegistrationForm.SavedName, ref RegistrationForm.SavedCompany, ref RegistrationForm.SavedSerial, ref RegistrationForm.StatusCode, ref RegistrationForm.SavedKey);
-			Assert.False(File.Exists(machine.AppPath));
-			Assert.Equal(0, RegistrationForm.StatusCode);
-
-			Ӗ main = Ӗ.Instance;
-			typeof(Ӗ).GetMethod("InitializeAndStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, null);
-			Assert.False((bool)typeof(Ӗ).GetField("workerStarted", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main));
-			Assert.Null(typeof(Ӗ).GetField("workerThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main));
-		}
-
-		[Fact]
-		public void AboutOpensAndTheUpdateCheckReadsTheVersionText()
-		{
-			using (var about = new AboutForm())
-			{
-				about.Show();
-				Assert.Equal("check for updates", about.Controls.OfType<Button>().Single(b => b.Name == "button_checkupdates").Text);
-			}
-
-			// The version text of a server on this machine (test data).
-			var listener = new TcpListener(IPAddress.Loopback, 0);
-			listener.Start();
-			var server = new Thread(() =>
-			{
-				using (var client = listener.AcceptTcpClient())
-				{
-					var stream = client.GetStream();
-					stream.Read(new byte[4096], 0, 4096);
-					byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.0 200 OK\r\nContent-Length: 9\r\n\r\n2.0.0.1\r\n");
-					stream.Write(reply, 0, reply.Length);
-				}
 			});
-			server.Start();
-			Assert.Equal("2.0.0.1", AlertHelper.GetVersion("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/garvetra_ver.txt", 5));
-			server.Join();
-			listener.Stop();
-
-			// The check as the About button runs it: the code's URL is emptied, so no version is read;
-			// it ends without a throw on Mono (the working-set calls).
-			Assert.Equal("", AlertHelper.GetVersion("", 30));
-			Ӗ main = Ӗ.Instance;
-			typeof(Ӗ).GetField("ٹ", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, true);
-			main.CheckForUpdate();
-			Assert.False((bool)typeof(Ӗ).GetField("ٸ", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main));
 		}
 
-		// The ATI card of the device stand-in: found on the PCI bus, its clocks read from the PLL, a
-		// clock override entered in ClockDialog set in the card and reported back by atipdlxx.dll.
+		// Clicks a button of the Info tab as a user does, on the shown window; back to the tray after.
+		void ClickOnInfoTab(Ӗ w, string button)
+		{
+			w.ShowMainWindow();
+			try
+			{
+				run.Get<TabControl>("MainTabs").SelectedTab = run.Get<TabPage>("qr");
+				run.Get<Button>(button).PerformClick();
+			}
+			finally
+			{
+				w.HideMainWindow();
+			}
+		}
+
+		static T Control<T>(Form form, string name) where T : Control =>
+			(T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+
+		static void Raise(Control control, string handler) =>
+			control.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+
+		// WMI throws on Mono and this host has no SMBIOS tables: the overview shows this machine's
+		// processors and memory.
+		[Fact]
+		public void OverviewShowsThisMachinesCoresAndMemory()
+		{
+			ulong kb = ulong.Parse(File.ReadLines("/proc/meminfo").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]);
+			string text = run.Do(w => run.Get<Label>("systemInfoLabel").Text);
+			Assert.Contains(Environment.ProcessorCount + " CPU core", text);
+			Assert.EndsWith(HardwareInfo.FormatSize(kb * 1024) + " RAM", text);
+		}
+
+		// The Info tab's buttons open About and the reports; its icons and the tray's Help hand the
+		// support page and the help file to the desktop (none here: the code's catch goes on).
+		[Fact]
+		public void InfoTabOpensAboutReportsAndHelp()
+		{
+			string about = null, report = null;
+			Modal(w => ClickOnInfoTab(w, "firstDialogButton"), forms =>
+			{
+				AboutForm form = forms.OfType<AboutForm>().SingleOrDefault();
+				about = form?.Controls.OfType<Button>().Single(b => b.Name == "button_checkupdates").Text;
+				form?.Close();
+				return form != null;
+			});
+			Assert.Equal("check for updates", about);
+			Modal(w => ClickOnInfoTab(w, "secondDialogButton"), forms =>
+			{
+				Access_Reports form = forms.OfType<Access_Reports>().SingleOrDefault();
+				report = form?.Controls.OfType<TextBox>().Single().Text;
+				form?.Close();
+				return form != null;
+			});
+			Assert.Contains("[ProcessorInfo]", report);
+			Assert.Contains("[Disk 0]", report);
+			Assert.Contains("TotalMemory".PadRight(28) + HardwareInfo.OperatingSystemInfo.TotalMemory, report);
+			run.Do(w =>
+			{
+				Raise(run.Get<PictureBox>("HelpIcon"), "OnClick");
+				run.Get<ToolStripMenuItem>("aboutMenuItem").PerformClick();
+			});
+		}
+
+		// The tray's Registration opens RegistrationForm, which refuses a wrong serial with its own
+		// message; the licence check stays failed and its worker (and kill loop) unstarted.
+		[Fact]
+		public void RegistrationRefusesAWrongSerial()
+		{
+			string shown = null;
+			Modal(w => run.Get<ToolStripMenuItem>("cpuMenuItem").PerformClick(), forms =>
+			{
+				Form box = forms.FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+				RegistrationForm form = forms.OfType<RegistrationForm>().SingleOrDefault();
+				if (box != null)
+				{
+					shown = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
+					box.Close();
+					form.Close();
+				}
+				else if (form != null && shown == null)
+				{
+					shown = "";
+					form.Controls.OfType<TextBox>().Single(b => b.Name == "textBox_name").Text = "Alice Example";
+					form.Controls.OfType<TextBox>().Single(b => b.Name == "textBox_serial").Text = "0123456789AB-0123456789AB-0123456789AB-0123456789AB";
+					form.BeginInvoke((Action)form.Controls.OfType<Button>().Single(b => b.Name == "btnOK").PerformClick);
+				}
+				return box != null;
+			});
+			Assert.Equal("The serial number is not valid.", shown);
+			Assert.Equal(0, RegistrationForm.StatusCode);
+			Assert.False(run.Get<bool>("workerStarted"));
+		}
+
+		// A licence file that does not check out is deleted at the start.
+		[Fact]
+		public void UnregisteredStartDeletesABadLicence()
+		{
+			string path = Path.Combine(Path.GetTempPath(), "nhc_issue16_licence");
+			run.Do(w =>
+			{
+				string directory = Ӗ.AppDirectory;
+				// the licence file's name is emptied: the file is AppDirectory itself
+				Ӗ.AppDirectory = path;
+				File.WriteAllBytes(path, new byte[400]);
+				LicenseManager.LoadLicense(ref RegistrationForm.SavedName, ref RegistrationForm.SavedCompany, ref RegistrationForm.SavedSerial, ref RegistrationForm.StatusCode, ref RegistrationForm.SavedKey);
+				Ӗ.AppDirectory = directory;
+			});
+			Assert.False(File.Exists(path));
+			Assert.Equal(0, RegistrationForm.StatusCode);
+		}
+
+		// About's "check for updates": the code's URL is emptied, so no version is read, and the
+		// balloon says so (after the start's own check, which waits 30 s).
+		[Fact]
+		public void AboutChecksForUpdatesWithABalloon()
+		{
+			for (var watch = Stopwatch.StartNew(); run.Get<bool>("ٸ") && watch.Elapsed.TotalSeconds < 60;)
+				Thread.Sleep(500);
+			Modal(w => ClickOnInfoTab(w, "firstDialogButton"), forms =>
+			{
+				AboutForm form = forms.OfType<AboutForm>().SingleOrDefault();
+				form?.Controls.OfType<Button>().Single(b => b.Name == "button_checkupdates").PerformClick();
+				form?.Close();
+				return form != null;
+			});
+			string balloon = null;
+			for (var watch = Stopwatch.StartNew(); balloon == null && watch.Elapsed.TotalSeconds < 30; Thread.Sleep(200))
+				balloon = run.Do(w =>
+				{
+					// shown by this thread's message loop, as on the screen
+					Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "BalloonWindow" && !f.InvokeRequired);
+					shown?.Close();
+					return shown?.Text;
+				});
+			Assert.Equal("\nFor news and program updates, visit the web page at: http://www.notebook-tools.example", balloon);
+		}
+
+		// PowerPlay of the ATI card (atipdlxx.dll) on the Graphics tab: the AC power-saving level and
+		// PowerPlay itself, as the stand-in keeps them; the OEM bridge's ATI flag is set.
+		[Fact]
+		public void AtiPowerPlayFollowsTheGraphicsTab()
+		{
+			bool on = false;
+			int ac = -1, dc = -1, low = -1;
+			run.Do(w =>
+			{
+				Assert.True(run.Get<CheckBox>("powerplayEnableCheck").Enabled);
+				Assert.True(OemBridge.AtiGraphics);
+				TrackBar online = run.Get<TrackBar>("onlineTrack");
+				online.Value = 1;
+				Raise(online, "OnScroll");
+				Assert.Equal("Balanced", run.Get<Label>("onlineValueLabel").Text);
+				run.Get<CheckBox>("powerplayCheck").Checked = false;
+			});
+			Assert.True(ClockControl.AtiPowerPlay.ReadPowerPlay(ref on));
+			Assert.False(on);
+			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = true);
+			Assert.True(ClockControl.AtiPowerPlay.ReadPowerPlay(ref on));
+			Assert.True(on);
+			Assert.True(ClockControl.AtiPowerPlay.ReadPerformanceStates(ref ac, ref dc, ref low));
+			Assert.Equal(1, ac);
+		}
+
+		// With PowerPlay off, the clock of the power source in use entered in ClockDialog is set in
+		// the card by the poll, as the card's clock reports show.
 		[Fact]
 		public void AtiClockOverrideIsSetInTheCard()
 		{
-			DeviceConfigurator.ConfigureDevice();
-			Assert.Equal(GraphicsAdapter.VendorKind.Ati, GraphicsAdapter.Vendor);
-			Assert.Equal(0x71C5, AtiClockControl.State.DeviceId);
-			AtiClockControl.Initialize();
-			Assert.Equal(47025u, AtiClockControl.State.DefaultXClk);
-			Assert.Equal(38925u, AtiClockControl.State.DefaultMClk);
-
-			// as the main window's settings load sets them (ATI.cs), from an empty settings file
-			AtiClockControl.Targets.Clock01XClk = AtiClockControl.State.DefaultXClk;
-			AtiClockControl.Targets.Clock01MClk = AtiClockControl.State.DefaultMClk;
-			using (var dialog = new ClockDialog(1))
+			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = false);
+			string label = BatteryMonitor.NeedsRefresh ? "clock01FrequencyLabel" : "clock02FrequencyLabel";
+			Modal(w => Raise(run.Get<Label>(label), "OnClick"), forms =>
 			{
-				dialog.Show();
-				dialog.Controls.OfType<NumericUpDown>().First().Value = 500m;
-				dialog.Controls.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
-			}
-			Assert.Equal(50000u, AtiClockControl.Targets.Clock01XClk);
-			Assert.Equal("50000", SettingsStore.GetString("ATI", "Clock01XCLK", ""));
-
-			AtiClockControl.Targets.OverrideActive = true;
-			AtiClockControl.Targets.UseClock01 = true;
-			BatteryMonitor.NeedsRefresh = true;
-			AtiClockControl.ApplyFanPolicy(true);
-			Assert.True(ClockControl.AtiPowerPlay.ReadClockInfo());
-			// the feedback divider is whole: 500 MHz becomes 499.50 MHz
-			Assert.Equal(49950u, ClockControl.Clocks.EngineClock);
-			Assert.Equal(38925u, ClockControl.Clocks.MemoryClock);
+				ClockDialog dialog = forms.OfType<ClockDialog>().SingleOrDefault();
+				if (dialog != null)
+				{
+					Control<NumericUpDown>(dialog, "engineClock").Value = 400m;
+					Control<Button>(dialog, "okButton").PerformClick();
+				}
+				return dialog != null;
+			});
+			Assert.StartsWith("400.00 MHz / ", run.Do(w => run.Get<Label>(label).Text));
+			// the feedback divider is whole: 400 MHz becomes 398.25 MHz
+			for (var watch = Stopwatch.StartNew(); ClockControl.AtiPowerPlay.ReadClockInfo() && ClockControl.Clocks.EngineClock != 39825 && watch.Elapsed.TotalSeconds < 20;)
+				Thread.Sleep(200);
+			Assert.Equal(39825u, ClockControl.Clocks.EngineClock);
+			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = true);
 		}
 
-		[Fact]
-		public void AtiPowerPlayAndPerformanceStatesAreKept()
+		// The window's machine as a new state file, which the stand-in reads again.
+		void Machine(string text)
 		{
-			bool on = false;
-			byte states = 0;
-			Assert.True(ClockControl.AtiPowerPlay.ReadPowerCaps(ref states));
-			Assert.Equal(3, states);
-			Assert.True(ClockControl.AtiPowerPlay.SetPowerPlay(false, ref on));
-			Assert.True(ClockControl.AtiPowerPlay.ReadPowerPlay(ref on));
-			Assert.False(on);
-			Assert.True(ClockControl.AtiPowerPlay.SetPowerPlay(true, ref on));
-			Assert.True(on);
-			Assert.True(ClockControl.AtiPowerPlay.SetPerformanceStates(2, 0, 1));
-			int ac = -1, dc = -1, low = -1;
-			Assert.True(ClockControl.AtiPowerPlay.ReadPerformanceStates(ref ac, ref dc, ref low));
-			Assert.Equal((2, 0, 1), (ac, dc, low));
+			File.WriteAllText(run.Device + ".new", text);
+			File.Delete(run.Device);
+			File.Move(run.Device + ".new", run.Device);
 		}
 
 		// nvcpl.dll's own levels, as the NVIDIA driver holds them: battery, AC
 		[System.Runtime.InteropServices.DllImport("nvcpl.dll")]
 		static extern bool nvGetPwrMzrLevel(ref uint battery, ref uint ac);
 
+		// The window's machine with an NVIDIA card: the start's NVIDIA branch (LoadAllSettings) loads
+		// PowerMizer's controls, and the DC track sets the driver's level.
 		[Fact]
-		public void PowerMizerLevelsFollowTheTargets()
+		public void PowerMizerLevelFollowsTheGraphicsTab()
 		{
-			PowerModeController.targetBatteryLevel = PowerModeController.PowerLevel.LevelTwo;
-			PowerModeController.targetAcLevel = PowerModeController.PowerLevel.LevelOne;
-			PowerModeController.autoApply = true;
-			PowerModeController.SyncLevels();
-			Assert.Equal(PowerModeController.PowerLevel.LevelTwo, PowerModeController.batteryLevel);
-			Assert.Equal(PowerModeController.PowerLevel.LevelOne, PowerModeController.acLevel);
 			uint battery = 0, ac = 0;
-			Assert.True(nvGetPwrMzrLevel(ref battery, ref ac));
-			Assert.Equal((2u, 1u), (battery, ac));
+			string[] levels = run.Do(w =>
+			{
+				string ati = File.ReadAllText(run.Device);
+				try
+				{
+					Machine(ati.Replace("pci.1.0.0.0=71C51002", "pci.1.0.0.0=042810DE"));
+					DeviceConfigurator.ConfigureDevice();
+					Assert.True(PowerModeController.TryReadLevels());
+					typeof(Ӗ).GetMethod("LoadPowerMizerSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
+					TrackBar dc = run.Get<TrackBar>("dcModeTrack");
+					dc.Value = 2;
+					Raise(dc, "OnScroll");
+					Assert.True(nvGetPwrMzrLevel(ref battery, ref ac));
+					return new[] { run.Get<Label>("dcModeValueLabel").Text, ac.ToString() };
+				}
+				finally
+				{
+					Machine(ati);
+					DeviceConfigurator.ConfigureDevice();
+				}
+			});
+			Assert.Equal(new[] { "Balanced", "2" }, levels);
+			Assert.Equal(GraphicsAdapter.VendorKind.Ati, GraphicsAdapter.Vendor);
 		}
 	}
 }
