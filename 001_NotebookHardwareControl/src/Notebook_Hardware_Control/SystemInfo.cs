@@ -72,6 +72,8 @@ namespace Notebook_Hardware_Control
                     cpu.Model += ((eax >> 16) & 0xF) << 4;
                 cpu.Eist = (r.Ecx & 0x80) != 0;
                 cpu.HyperThreading = (r.Edx & 0x10000000) != 0;
+                // Software controlled clock modulation, MSR 0x19A (EDX bit 22, ACPI)
+                PerfStateHelper.ServiceEnabled = (r.Edx & 0x400000) != 0;
             }
             if (maxLeaf >= 4 && r.WriteRegister(4))
                 cpu.Cores = (int)(r.RegisterValue >> 26) + 1;
