@@ -20,17 +20,21 @@ namespace Tests
 	{
 		public readonly string Device = Path.Combine(Path.GetTempPath(), "nhc_running_window");
 		public readonly string Settings = Path.Combine(Path.GetTempPath(), "nhc_running_window.xml");
+		public readonly string PowerPlans = Path.Combine(Path.GetTempPath(), "nhc_running_window.powrprof");
 		public Ӗ Window;
 		static readonly FieldInfo instance = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 
 		public RunningWindow()
 		{
 			File.Delete(Device);
+			File.Delete(PowerPlans);
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Device);
+			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", PowerPlans);
 			var ready = new ManualResetEvent(false);
 			var thread = new Thread(() =>
 			{
 				Ӗ.LoadSettingsFile(Settings);
+				Ӡ.isFormActive = false; // no tray options form is open at a start (FormsSettingsTests leaves its flag set)
 				instance.SetValue(null, null);
 				Window = Ӗ.Instance;
 				// in the tray, as after a start: the window hides itself at its first activation
@@ -47,10 +51,11 @@ namespace Tests
 		}
 
 		// Runs on the window's thread, with the window as Ӗ.Instance again (other tests put bare ones in)
-		// and the machine of this window.
+		// and the machine and power plans of this window.
 		public T Do<T>(Func<Ӗ, T> action)
 		{
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Device);
+			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", PowerPlans);
 			instance.SetValue(null, Window);
 			return (T)Window.Invoke(action, Window);
 		}
@@ -72,6 +77,7 @@ namespace Tests
 				w.Hide();
 			});
 			File.Delete(Device);
+			File.Delete(PowerPlans);
 		}
 	}
 
