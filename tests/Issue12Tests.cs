@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -86,49 +87,6 @@ namespace Tests
 			Assert.Equal(1, ActiveScheme().ProcessorPolicyDc.DynamicThrottle);
 		}
 
-		// §1.9, Vista+ path: a preset sets the plan's minimum and maximum processor state.
-		[Fact]
-		public void SpeedPresetSetsThePlansProcessorStates()
-		{
-			PowerPlanManager.RegisterPowerNotifications(IntPtr.Zero);
-			Assert.True(PowerPlanManager.WritePlanValues(true, 2));
-			Assert.True(PowerPlanManager.WritePlanValues(false, 0));
-
-			PowerPlanManager.RegisterPowerNotifications(IntPtr.Zero);
-			var plan = PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane];
-			Assert.Equal(0, plan.MaxDynamicAc);
-			Assert.Equal(100, plan.MinDynamicDc);
-			Assert.Equal(2, PowerPolicy.AcPolicyValue);
-			Assert.Equal(0, PowerPolicy.DcPolicyValue);
-		}
-
-		// §1.9/§1.23: the popup of a preset shows and fades away.
-		[Fact]
-		public void SpeedPresetPopupShowsAndGoes()
-		{
-			Ӗ.ResourceType = typeof(Ӗ);
-			Ӡ.hideLogos = false;
-			BatteryOverlayController.UpdateDisplayState(1);
-			Assert.True(SpinWait.SpinUntil(() => Application.OpenForms.Cast<Form>().Any(f => f is AlphaOverlayForm && f.Visible), 5000));
-			Assert.True(SpinWait.SpinUntil(() => Interlocked.Read(ref BatteryOverlayController.SharedState.WorkerActive) == 0, 10000));
-		}
-
-		// §1.10: clock modulation (MSR 0x19A) of the AC setting halves the effective clock only.
-		[Fact]
-		public void ClockModulationOfThePowerSourceSlowsTheClock()
-		{
-			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
-			Assert.True(PerfStateHelper.CalculateVidStep(4, true));
-			Assert.True(PerfStateHelper.SetPerformanceLimit());
-			ᆭ.ᇏ();
-			Assert.Equal(ᆭ.ᆰ / 2, ᆭ.ᆯ);
-
-			Assert.False(PerfStateHelper.CalculateVidStep(8, true));
-			Assert.True(PerfStateHelper.SetPerformanceLimit());
-			ᆭ.ᇏ();
-			Assert.Equal(ᆭ.ᆰ, ᆭ.ᆯ);
-		}
-
 		// §1.10: with dynamic switching the multiplier follows the load.
 		[Fact]
 		public void DynamicSwitchingFollowsTheLoad()
@@ -165,29 +123,6 @@ namespace Tests
 			Assert.Equal(ᆭ.ᆻ, ᆭ.ᆽ);
 		}
 
-		// §1.12: while cpucheck runs, the poll holds the multiplier and voltage of the row under test
-		// in state 0, also when row 0 itself is off.
-		[Fact]
-		public void VoltageTestHoldsTheStateUnderTest()
-		{
-			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
-			ᆭ.ᇃ[0] = false;
-			ᆭ.ᇄ = true;
-			ᆭ.StateValues[0] = 7;
-			ᆭ.StateLevels[0] = 2;
-			try
-			{
-				Cpu.Poll();
-			}
-			finally
-			{
-				ᆭ.ᇄ = false;
-			}
-			ᆭ.ᇏ();
-			Assert.Equal(7, ᆭ.ᆾ);
-			Assert.Equal("1.0125V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆽ));
-		}
-
 		// §1.13: the overview's memory and uptime figures are this machine's.
 		[Fact]
 		public void OverviewMemoryAndUptimeAreThisMachines()
@@ -202,6 +137,218 @@ namespace Tests
 			string[] parts = AlertHelper.bai().Split(new[] { " days, ", ":" }, StringSplitOptions.None);
 			double shown = int.Parse(parts[0]) * 86400 + int.Parse(parts[1]) * 3600 + int.Parse(parts[2]) * 60 + int.Parse(parts[3]);
 			Assert.InRange(shown, up - 3, up + 3);
+		}
+	}
+
+	// What a user's hand does on the running window: a click on a label or picture (what its Click
+	// handlers get), and a click that opens a modal dialog, which is then found on the screen.
+	static class WindowInput
+	{
+		public static void Click(Control control) =>
+			typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
+
+		// The dialog is used once it has the focus, when it is shown in full.
+		public static T OpenDialog<T>(RunningWindow run, Control control) where T : Form
+		{
+			run.Do(w => w.BeginInvoke((Action)(() => Click(control))));
+			return WaitFor<T>(f => f.ContainsFocus);
+		}
+
+		public static T WaitFor<T>(Func<T, bool> match) where T : Form
+		{
+			T found = null;
+			Assert.True(SpinWait.SpinUntil(() => (found = Forms().OfType<T>().FirstOrDefault(f => f.Visible && match(f))) != null, 20000), typeof(T).Name + " did not show");
+			return found;
+		}
+
+		// Closes the message boxes of the program (its error messages), as their OK does.
+		public static void CloseMessageBoxes()
+		{
+			foreach (Form box in Forms().Where(f => f.GetType().Name == "MessageBoxForm"))
+				box.Invoke((Action)box.Close);
+		}
+
+		public static void WaitClosed(Form form) =>
+			Assert.True(SpinWait.SpinUntil(() => !Forms().Contains(form), 20000), form.GetType().Name + " did not close");
+
+		static Form[] Forms()
+		{
+			try
+			{
+				return Application.OpenForms.Cast<Form>().ToArray();
+			}
+			catch (InvalidOperationException)
+			{
+				return new Form[0];
+			}
+		}
+	}
+
+	// The CPU jobs (issue 21) from garvetra's running window, on its Vista path (OsDetector takes
+	// Mono as Vista).
+	[Collection("running window")]
+	public class Issue12WindowTests
+	{
+		readonly RunningWindow run;
+		readonly ComboBox selector;
+
+		public Issue12WindowTests(RunningWindow run)
+		{
+			this.run = run;
+			selector = run.Get<ComboBox>("modeCombo");
+		}
+
+		// The active plan's minimum and maximum processor state of the power source in use, as the
+		// program reads them back from the power plans.
+		int[] PlanStates(bool ac) => run.Do(w =>
+		{
+			PowerPlanManager.TryApplyPlan();
+			var plan = PowerPlanManager.PlanSettingsList[PowerPlanManager.CurrentPowerPlane];
+			return ac ? new[] { (int)plan.MinDynamicAc, (int)plan.MaxDynamicAc, (int)plan.AcValue, (int)plan.AcDefault }
+				: new[] { (int)plan.MinDynamicDc, (int)plan.MaxDynamicDc, (int)plan.DcValue, (int)plan.DcDefault };
+		});
+
+		// Clicks a label of the CPU Speed tab; its selector opens over it, 4 pixels up and left.
+		void OpenSelector(Ӗ w, Label label)
+		{
+			w.ShowMainWindow();
+			run.Get<TabControl>("MainTabs").SelectedIndex = 1;
+			WindowInput.Click(label);
+			Assert.Equal(label.PointToScreen(new Point(-4, -4)), selector.PointToScreen(Point.Empty));
+		}
+
+		// §1.9, §1.11, §1.23: the mode label of the power source in use opens the selector, and a
+		// preset sets the plan's minimum and maximum processor state (saved under ProcessorPolicy);
+		// Default from the tray menu (the one CPU speed item the licence check leaves) sets the
+		// plan's defaults, and the popup shows while the logos are not hidden.
+		[Fact]
+		public void SpeedPresetSetsThePlansProcessorStates()
+		{
+			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
+			Label mode = run.Get<Label>(ac ? "acModeLabel" : "dcModeLabel");
+			bool hideLogos = Ӡ.hideLogos;
+			try
+			{
+				run.Do(w =>
+				{
+					OpenSelector(w, mode);
+					selector.SelectedIndex = 1;
+				});
+				Assert.Equal("Battery optimized", mode.Text);
+				Assert.Equal(new[] { 5, 50 }, PlanStates(ac).Take(2));
+				Assert.Equal(50, run.Do(w => SettingsStore.GetByte("ProcessorPolicy", ac ? "LastMaxStateBatOptAC" : "LastMaxStateBatOptDC", 0)));
+
+				Ӡ.hideLogos = false;
+				run.Do(w => run.Get<ToolStripMenuItem>("ramMenuItem").PerformClick());
+				int[] states = PlanStates(ac);
+				Assert.Equal(states.Skip(2), states.Take(2));
+				Assert.Equal("Dynamic switching", mode.Text);
+				WindowInput.WaitFor<AlphaOverlayForm>(f => true);
+				Assert.True(SpinWait.SpinUntil(() => Interlocked.Read(ref BatteryOverlayController.SharedState.WorkerActive) == 0, 10000));
+			}
+			finally
+			{
+				Ӡ.hideLogos = hideLogos;
+			}
+		}
+
+		// §1.11: a plan chosen in the plan list becomes the active plan and is saved; its processor
+		// states show.
+		[Fact]
+		public void PowerPlanListSetsTheActivePlan()
+		{
+			ComboBox plans = run.Get<ComboBox>("ࢃ");
+			try
+			{
+				run.Do(w => plans.SelectedIndex = 1);
+				Assert.Equal(1, run.Do(w =>
+				{
+					PowerPlanManager.TryApplyPlan();
+					return PowerPlanManager.CurrentPowerPlane;
+				}));
+				Assert.Equal(1, run.Do(w => SettingsStore.GetInt("ProcessorPolicy", "CurrentPowerPlane", -1)));
+				Assert.Equal(PlanStates(true)[1] + "%", run.Get<Label>("ࢊ").Text);
+			}
+			finally
+			{
+				run.Do(w => plans.SelectedIndex = 0);
+			}
+		}
+
+		// §1.10: the clock modulation label of the power source in use opens its selector; 50 % is
+		// saved, and the poll writes it to MSR 0x19A, which halves the effective clock.
+		[Fact]
+		public void ClockModulationOfThePowerSourceSlowsTheClock()
+		{
+			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
+			// LoadClockModulation shows the AC setting in DcThrottleLabel and the DC one in AcThrottleLabel.
+			Label label = run.Get<Label>(ac ? "DcThrottleLabel" : "AcThrottleLabel");
+			try
+			{
+				run.Do(w =>
+				{
+					OpenSelector(w, label);
+					selector.SelectedIndex = 4;
+				});
+				Assert.Equal("50%", label.Text);
+				Assert.Equal(4, run.Do(w => SettingsStore.GetByte("ProcessorPolicy", ac ? "ClockModulationAC" : "ClockModulationDC", 0)));
+				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
+				{
+					ᆭ.ᇏ();
+					return ᆭ.ᆯ == ᆭ.ᆰ / 2;
+				}), 10000));
+			}
+			finally
+			{
+				run.Do(w =>
+				{
+					OpenSelector(w, label);
+					selector.SelectedIndex = 0;
+				});
+			}
+		}
+
+		// §1.12: Apply of a ticked row starts the stability test under the progress dialog, and the
+		// poll holds the row's voltage and multiplier (MSR 0x199, read back from 0x198) while it
+		// runs. The test program's name is emptied: AppDirectory plus it is the mono binary (as Main
+		// computes it), which ends at once on the process id it is given, so the program reports
+		// calculation errors and the row is not saved.
+		[Fact]
+		public void VoltageTestHoldsTheStateUnderTest()
+		{
+			string directory = Ӗ.AppDirectory;
+			TabControl tabs = run.Get<TabControl>("MainTabs");
+			try
+			{
+				run.Do(w =>
+				{
+					typeof(Ӗ).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					w.ShowMainWindow();
+					tabs.SelectedIndex = 2;
+					w.Core0Enabled.Checked = true;
+					w.Core0Multiplier.SelectedIndex = 3;
+					w.Core0Voltage.SelectedIndex = 1;
+					w.BeginInvoke((Action)run.Get<Button>("ApplyButton").PerformClick);
+				});
+				Ӛ progress = WindowInput.WaitFor<Ӛ>(f => true);
+				WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
+				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
+				{
+					ᆭ.ᇏ();
+					return ᆭ.ᆾ == ᆭ.ᆹ + 1 && ᆭ.ᆽ == 3;
+				}), 5000));
+				WindowInput.CloseMessageBoxes();
+				WindowInput.WaitClosed(progress);
+				Assert.False(ᆭ.ᇃ[0]);
+				Assert.Equal("", run.Do(w => SettingsStore.GetString("CPUVoltage", "Multiplier0", "")));
+			}
+			finally
+			{
+				WindowInput.CloseMessageBoxes();
+				Ӗ.AppDirectory = directory;
+				// leaving the tab unticks the row that did not pass
+				run.Do(w => tabs.SelectedIndex = 0);
+			}
 		}
 	}
 }

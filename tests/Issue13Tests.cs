@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Threading;
 using System.Windows.Forms;
 using Notebook_Hardware_Control;
 using Xunit;
@@ -10,15 +11,14 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Thermal and ACPI jobs (issue 13) on the device stand-in's machine in a state file of these
-	/// tests, with a settings file and a shutdown log of their own and a bare main window as Ӗ.Instance.
+	/// The ACPI profile (issue 13) on the device stand-in's machine in a state file of these tests,
+	/// with a settings file of their own and a bare main window as Ӗ.Instance.
 	/// </summary>
 	public class Issue13Tests : IDisposable
 	{
 		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_issue13_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		static readonly FieldInfo Window = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly string previousState = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
-		readonly string previousLog = Environment.GetEnvironmentVariable("NHC_SHUTDOWN_LOG");
 		readonly object window = Window.GetValue(null);
 		readonly Ӗ form = (Ӗ)FormatterServices.GetUninitializedObject(typeof(Ӗ));
 
@@ -26,9 +26,7 @@ namespace Tests
 		{
 			uint value = 0;
 			File.Delete(State);
-			File.Delete(State + ".shutdown");
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", State);
-			Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", State + ".shutdown");
 			DeviceControl.ReadIndexedValue(0u, 0u, 0u, 0u, ref value);
 			Notebook_Hardware_Control.Interop.Initialize();
 			SystemInfo.Read();
@@ -42,90 +40,21 @@ namespace Tests
 			Window.SetValue(null, window);
 			ThermalController.ResetState();
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", previousState);
-			Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", previousLog);
-			foreach (string file in new[] { State, State + ".lock", State + ".shutdown", State + ".xml" })
+			foreach (string file in new[] { State, State + ".lock", State + ".xml" })
 				File.Delete(file);
 		}
 
-		// A new file, so the stand-in reads the machine again.
-		static void Set(string key, string value)
+		// The stand-in reads the file at every request and writes it through a rename: the new
+		// file comes in by a rename too, and again when a write of a running program came between.
+		public static void Set(string file, string key, string value)
 		{
-			var lines = File.ReadAllLines(State).Where(l => !l.StartsWith(key + "=")).ToList();
-			lines.Add(key + "=" + value);
-			File.WriteAllLines(State + ".new", lines);
-			File.Delete(State);
-			File.Move(State + ".new", State);
-		}
-
-		static int Zone(string label) => Array.FindIndex(ThermalController.CoreZoneIndices, z => ThermalController.Zones[z].Label == label);
-
-		// The ACPI thermal zone \_TZ_.THRM (_TMP in 1/10 K) and the two cores (MSR 0x19C) give the
-		// CPU temperatures; a change of the machine shows on the next refresh.
-		[Fact]
-		public void ThermalZoneAndCoreSensorsGiveTheTemperatures()
-		{
-			Assert.True(HardwareAccess.EnumerateDevices());
-			Assert.True(ThermalController.InitializeCoreZones());
-			Assert.Equal(52, ThermalController.CoreTemperatures[Zone("THRM")]);
-			Assert.Equal(52, ThermalController.CoreTemperatures[Zone("Core 0")]);
-			Set("acpi._TZ_.THRM._TMP", "method 3532");
-			Set("cpu.temperature.0", "61");
-			ThermalController.RefreshTemperatures();
-			Assert.Equal(80, ThermalController.CoreTemperatures[Zone("THRM")]);
-			Assert.Equal(61, ThermalController.CoreTemperatures[Zone("Core 0")]);
-		}
-
-		// Past the shut-down limit WarningNotifier asks Windows to shut down (power off, forced if
-		// hung, reason hardware/environment); the user32 stand-in records the request.
-		[Fact]
-		public void ShutDownLimitAsksWindowsToShutDown()
-		{
-			Set("cpu.temperature", "97");
-			Assert.True(ThermalController.InitializeCoreZones());
-			ThermalController.ReservedFlagA = 99;
-			ThermalController.ReservedFlagB = 98;
-			CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), form);
-			Assert.False(File.Exists(State + ".shutdown"));
-			ThermalController.ReservedFlagB = 95;
-			CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), form);
-			Assert.Equal(new[] { "ExitWindowsEx flags=0x19 reason=0x1000C" }, File.ReadAllLines(State + ".shutdown"));
-		}
-
-		// The configuration dialog lists the zones with their temperatures; the zone chosen is the
-		// CPU temperature and is saved.
-		[Fact]
-		public void ConfigurationDialogSavesTheChosenZone()
-		{
-			Assert.True(HardwareAccess.EnumerateDevices());
-			Assert.True(ThermalController.InitializeCoreZones());
-			using (var dialog = new Ӟ())
+			while (!File.ReadLines(file).Contains(key + "=" + value))
 			{
-				var combo = dialog.Controls.OfType<ComboBox>().Single();
-				Assert.Equal("THRM: 52°C", combo.Items[Zone("THRM")]);
-				combo.SelectedIndex = Zone("Core 0");
-			}
-			Assert.Equal(Zone("Core 0"), ThermalController.CurrentCoreIndex);
-			Assert.Equal(Zone("Core 0"), SettingsStore.GetInt("CPUTemperatureStates", "CPUTempIndex", -1));
-		}
-
-		// As the code computes it, the loader's folder is AppDirectory plus an emptied name: under
-		// Mono the mono binary itself, no folder, so nothing is loaded.
-		[Fact]
-		public void LoaderFindsNoProfileInTheFolderTheCodeComputes()
-		{
-			string directory = Ӗ.AppDirectory;
-			try
-			{
-				typeof(Ӗ).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-				Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, Ӗ.AppDirectory);
-				ProfileLoader.IsLoadRequested = true;
-				Assert.False(ProfileLoader.TryLoad());
-				Assert.False(ProfileLoader.IsReady);
-			}
-			finally
-			{
-				ProfileLoader.IsLoadRequested = false;
-				Ӗ.AppDirectory = directory;
+				var lines = File.ReadAllLines(file).Where(l => !l.StartsWith(key + "=")).ToList();
+				lines.Add(key + "=" + value);
+				File.WriteAllLines(file + ".new", lines);
+				File.Replace(file + ".new", file, null);
+				Thread.Sleep(50);
 			}
 		}
 
@@ -154,7 +83,7 @@ namespace Tests
 				ProfileLoader.StartPolling();
 				FieldInfo speed = assembly.GetType("Stand_in+Notebook+Fan").GetField("speed");
 				Assert.Equal(2, speed.GetValue(null));
-				Set("acpi._SB_.PCI0.LPCB.EC0_.FANS", "method 5");
+				Set(State, "acpi._SB_.PCI0.LPCB.EC0_.FANS", "method 5");
 				ProfileLoader.TickDevices();
 				Assert.Equal(5, speed.GetValue(null));
 				Assert.False(ProfileLoader.IsUpdatePending);
@@ -165,6 +94,172 @@ namespace Tests
 				ӟ.DebugLog.StopLogging();
 				ProfileLoader.Reset();
 				File.Delete(output);
+			}
+		}
+	}
+
+	// The thermal and ACPI jobs (issue 21) from the ACPI tab of garvetra's running window. Its
+	// disable box starts ticked (a missing yes/no setting reads as yes): each test unticks it and
+	// ticks it again at its end.
+	[Collection("running window")]
+	public class Issue13WindowTests
+	{
+		readonly RunningWindow run;
+
+		public Issue13WindowTests(RunningWindow run)
+		{
+			this.run = run;
+		}
+
+		void Disable(bool disabled) => run.Do(w => run.Get<CheckBox>("clockDownCheckBox").Checked = disabled);
+
+		// The CPU temperature of the machine, in the thermal zone and in the cores.
+		void SetTemperature(int celsius)
+		{
+			Issue13Tests.Set(run.Device, "acpi._TZ_.THRM._TMP", "method " + (celsius * 10 + 2732));
+			Issue13Tests.Set(run.Device, "cpu.temperature", celsius.ToString());
+		}
+
+		static int Zone(string label) => Array.FindIndex(ThermalController.CoreZoneIndices, z => ThermalController.Zones[z].Label == label);
+
+		// §1.14: unticking the disable box turns the thermal control on, and is saved; the CPU
+		// temperature shows on the overview and in the tray icons' tooltip, each zone's in the
+		// sensor's tooltip, and they follow the machine.
+		[Fact]
+		public void ThermalZoneAndCoreSensorsGiveTheTemperatures()
+		{
+			try
+			{
+				Disable(false);
+				Assert.Equal("0", run.Do(w => SettingsStore.GetString("DriverStates", "Disabled", "")));
+				run.Do(w => w.ShowMainWindow());
+				Issue13Tests.Set(run.Device, "acpi._TZ_.THRM._TMP", "method 3432");
+				Issue13Tests.Set(run.Device, "cpu.temperature", "61");
+				run.Do(w => ThermalController.CurrentCoreIndex = Zone("THRM"));
+				string shown = Ӡ.FormatTemperature(70);
+				Assert.True(SpinWait.SpinUntil(() => run.Get<Label>("temperatureLabel").Text == shown, 10000));
+				// the tray icons' tooltip line (the tooltip keeps its first 63 characters)
+				Assert.True(SpinWait.SpinUntil(() => run.Get<string>("ڶ") == "CPU Temp: " + shown, 10000));
+				Assert.Contains("Core 0: " + Ӡ.FormatTemperature(61), run.Do(w => run.Get<ToolTip>("toolTip").GetToolTip(run.Get<PictureBox>("sensorIcon"))));
+			}
+			finally
+			{
+				SetTemperature(52);
+				Disable(true);
+			}
+		}
+
+		// Sets a limit as the user does: a click on its label, the value (in the unit shown) in
+		// the InputBox, OK.
+		void SetLimit(string label, int celsius)
+		{
+			InputBox box = WindowInput.OpenDialog<InputBox>(run, run.Get<Label>(label));
+			box.Invoke((Action)(() =>
+			{
+				box.Controls.OfType<TextBox>().Single().Text = Ӡ.ToDisplayUnit((byte)celsius).ToString();
+				box.DialogResult = ((Button)box.AcceptButton).DialogResult;
+			}));
+			WindowInput.WaitClosed(box);
+		}
+
+		// §1.14: the clock-down and shut-down limits, set through their InputBox, are saved; past
+		// the first the CPU is clocked down to its lowest state, past the second WarningNotifier
+		// asks Windows to shut down (power off, forced if hung, reason hardware/environment), which
+		// the user32 stand-in records.
+		[Fact]
+		public void TemperatureLimitsClockDownAndShutDown()
+		{
+			string log = run.Device + ".shutdown";
+			string previousLog = Environment.GetEnvironmentVariable("NHC_SHUTDOWN_LOG");
+			File.Delete(log);
+			Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", log);
+			try
+			{
+				Disable(false);
+				SetLimit("ClockDownTempLabel", 60);
+				SetLimit("ShutdownTempLabel", 90);
+				Assert.Equal(new byte[] { 60, 90 }, run.Do(w => new[] { SettingsStore.GetByte("CPUTemperature", "CPUTempClockDown", 0), SettingsStore.GetByte("CPUTemperature", "CPUTempShutDown", 0) }));
+				run.Do(w => w.CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ));
+				SetTemperature(70);
+				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
+				{
+					ᆭ.ᇏ();
+					return ᆭ.ᆾ == ᆭ.ᆹ;
+				}), 10000));
+				Assert.False(File.Exists(log));
+				SetTemperature(92);
+				Assert.True(SpinWait.SpinUntil(() => File.Exists(log), 10000));
+				Assert.Equal("ExitWindowsEx flags=0x19 reason=0x1000C", File.ReadLines(log).First());
+			}
+			finally
+			{
+				SetTemperature(52);
+				SetLimit("ClockDownTempLabel", 80);
+				SetLimit("ShutdownTempLabel", 95);
+				Disable(true);
+				Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", previousLog);
+				File.Delete(log);
+			}
+		}
+
+		// §1.14: the configuration icon of the ACPI tab opens Ӟ, which lists the zones with their
+		// temperatures; the zone chosen is the CPU temperature from then on, and is saved.
+		[Fact]
+		public void ConfigurationDialogSavesTheChosenZone()
+		{
+			try
+			{
+				Disable(false);
+				Ӟ dialog = WindowInput.OpenDialog<Ӟ>(run, run.Get<PictureBox>("configIcon"));
+				int core = Zone("Core 0");
+				object thrm = dialog.Invoke((Func<object>)(() =>
+				{
+					ComboBox combo = dialog.Controls.OfType<ComboBox>().Single();
+					combo.SelectedIndex = core;
+					dialog.DialogResult = dialog.Controls.OfType<Button>().Single().DialogResult;
+					return combo.Items[Zone("THRM")];
+				}));
+				WindowInput.WaitClosed(dialog);
+				Assert.Equal("THRM: " + Ӡ.FormatTemperature(52), thrm);
+				Assert.Equal(core, ThermalController.CurrentCoreIndex);
+				Assert.Equal(core, run.Do(w => SettingsStore.GetInt("CPUTemperatureStates", "CPUTempIndex", -1)));
+			}
+			finally
+			{
+				Disable(true);
+			}
+		}
+
+		// §1.15: with the thermal control on, the auto-configure box asks the loader for this
+		// machine's profile, and is saved. As the code computes it (AppDirectory as Main sets it),
+		// the loader's folder is AppDirectory plus an emptied name: under Mono the mono binary
+		// itself, no folder, so nothing is loaded, the tab says so and the debugger's icon stays
+		// disabled.
+		[Fact]
+		public void LoaderFindsNoProfileInTheFolderTheCodeComputes()
+		{
+			string directory = Ӗ.AppDirectory;
+			CheckBox acpi = run.Get<CheckBox>("acpiCheckBox");
+			try
+			{
+				Disable(false);
+				Assert.True(acpi.Enabled);
+				run.Do(w =>
+				{
+					typeof(Ӗ).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					acpi.Checked = true;
+				});
+				Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, Ӗ.AppDirectory);
+				Assert.Equal("1", run.Do(w => SettingsStore.GetString("Options", "AutoACPIsystemConf", "")));
+				Assert.False(ProfileLoader.IsReady);
+				Assert.Equal("ACPI Control System is not yet configurated for this system.", run.Get<Label>("StatusLabel").Text);
+				Assert.False(run.Get<PictureBox>("debuggerIcon").Enabled);
+			}
+			finally
+			{
+				run.Do(w => acpi.Checked = false);
+				Ӗ.AppDirectory = directory;
+				Disable(true);
 			}
 		}
 	}
