@@ -34,7 +34,6 @@ namespace Tests
 			var thread = new Thread(() =>
 			{
 				Ӗ.LoadSettingsFile(Settings);
-				Ӡ.isFormActive = false; // no tray options form is open at a start (FormsSettingsTests leaves its flag set)
 				instance.SetValue(null, null);
 				Window = Ӗ.Instance;
 				// in the tray, as after a start: the window hides itself at its first activation
