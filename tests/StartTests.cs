@@ -144,14 +144,18 @@ namespace Tests
 			Tool("xdotool", "mousemove --sync " + (x >= 0 ? r.க + x : r.ael + x) + " " + (y >= 0 ? r.aek + y : r.aem + y) + " " + click);
 		}
 
+		// Whether the process's main window is shown; its X window is looked up each time, as Mono makes
+		// it anew when the window changes its border (HideMainWindow).
+		static bool Shown(Process owner) => Viewable(TopWindow(Title, owner));
+
 		// A double-click on the process's first tray icon, again (as a user does) while the start still
 		// hides the window at its first activation.
-		static bool DoubleClickShows(IntPtr window, Process owner)
+		static bool DoubleClickShows(Process owner)
 		{
 			for (int i = 0; i < 3; i++)
 			{
 				Click(TrayIcons(owner)[0], 12, 11, "click --repeat 2 --delay 100 1");
-				if (Until(() => Viewable(window), owner, 5000))
+				if (Until(() => Shown(owner), owner, 5000))
 					return true;
 			}
 			return false;
@@ -164,19 +168,19 @@ namespace Tests
 			using (var garvetra = new Run("garvetra.exe", ""))
 			{
 				Assert.True(Until(() => TrayIcons(garvetra.Process).Length > 0, garvetra.Process), "no tray icons");
-				IntPtr window = TopWindow(Title, garvetra.Process);
-				Assert.NotEqual(IntPtr.Zero, window);
-				Assert.True(DoubleClickShows(window, garvetra.Process), "a double-click did not show the window");
+				Assert.NotEqual(IntPtr.Zero, TopWindow(Title, garvetra.Process));
+				Assert.True(DoubleClickShows(garvetra.Process), "a double-click did not show the window");
 
 				// -cb: maximum battery, level 2 (0 % processor state) of the active plan in the powrprof stand-in
 				Tool("mono", Path.Combine(NhcmsgTests.Bin, "nhcmsg.exe") + " -cb");
 				Assert.True(Until(() => File.ReadAllLines(garvetra.PowerStore).Any(l => l.Contains("bc5038f7-23e0-4960-96da-33abaf5935ec") && l.Split(' ').Skip(4).Take(2).Contains("0")), garvetra.Process, 20000), "-cb did not set the CPU speed");
 
+				IntPtr window = TopWindow(Title, garvetra.Process);
 				PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: back to the tray
-				Assert.True(Until(() => !Viewable(window), garvetra.Process), "closing did not hide the window");
+				Assert.True(Until(() => !Shown(garvetra.Process), garvetra.Process), "closing did not hide the window");
 				Click(TrayIcons(garvetra.Process)[0], 12, 11, "click 3");
 				IntPtr menu = IntPtr.Zero;
-				Assert.True(Until(() => (menu = TopWindow(null, garvetra.Process, window)) != IntPtr.Zero, garvetra.Process, 10000), "no tray menu");
+				Assert.True(Until(() => (menu = TopWindow(null, garvetra.Process, TopWindow(Title, garvetra.Process))) != IntPtr.Zero, garvetra.Process, 10000), "no tray menu");
 				Click(menu, 30, -12, "click 1"); // Exit, the last item
 				Assert.True(garvetra.Process.WaitForExit(30000), "Exit did not end garvetra");
 				Assert.Equal(137, garvetra.Process.ExitCode); // Shutdown: the hardware released, then Process.Kill of itself
@@ -251,8 +255,7 @@ namespace Tests
 			using (var taltetec = new Run("TalteTec.exe", ""))
 			{
 				Assert.True(Until(() => TrayIcons(taltetec.Process).Length > 0, taltetec.Process), "no tray icons");
-				IntPtr window = TopWindow(Title, taltetec.Process);
-				Assert.True(DoubleClickShows(window, taltetec.Process), "a double-click did not show the window");
+				Assert.True(DoubleClickShows(taltetec.Process), "a double-click did not show the window");
 				Thread.Sleep(3000); // the poll loop runs in it without an error box
 				Assert.Empty(Boxes(Title, taltetec.Process));
 				Assert.False(taltetec.Process.HasExited);
