@@ -172,7 +172,8 @@ namespace Tests
 				Tick(true);
 				Assert.True(TaskbarBatteryOverlay.IsRunning);
 				var rect = new Interop.NativeMethods.NativeRect();
-				Assert.True(run.Do(w => Interop.NativeMethods.GetWindowRect(Application.OpenForms.OfType<OverlayForm>().Single().Handle, ref rect)));
+				// the gauge is moved into the taskbar's room once its window is made
+				SpinWait.SpinUntil(() => run.Do(w => Interop.NativeMethods.GetWindowRect(Application.OpenForms.OfType<OverlayForm>().Single().Handle, ref rect)) && rect.ael == 1100 - 4, 5000);
 				var rebarRect = new Interop.NativeMethods.NativeRect();
 				Interop.NativeMethods.GetWindowRect(rebar, ref rebarRect);
 				Assert.Equal(1100 - 4, rect.ael);
