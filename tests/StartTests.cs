@@ -134,7 +134,7 @@ namespace Tests
 			}
 		}
 
-		static bool Viewable(IntPtr window) => Tool("xwininfo", "-id " + window).Contains("IsViewable");
+		static bool Viewable(IntPtr window) => window != IntPtr.Zero && Tool("xwininfo", "-id " + window).Contains("IsViewable"); // -id 0 waits for a click
 
 		// A user's click on the window (xdotool), at offsets from its top left corner (negative: from its bottom right).
 		static void Click(IntPtr window, int x, int y, string click)
