@@ -116,8 +116,8 @@ namespace Tests
 		// The CPU temperature of the machine, in the thermal zone and in the cores.
 		void SetTemperature(int celsius)
 		{
-			Issue13Tests.Set(run.Device, "acpi._TZ_.THRM._TMP", "method " + (celsius * 10 + 2732));
-			Issue13Tests.Set(run.Device, "cpu.temperature", celsius.ToString());
+			run.Machine("acpi._TZ_.THRM._TMP", "method " + (celsius * 10 + 2732));
+			run.Machine("cpu.temperature", celsius.ToString());
 		}
 
 		static int Zone(string label) => Array.FindIndex(ThermalController.CoreZoneIndices, z => ThermalController.Zones[z].Label == label);
@@ -133,8 +133,8 @@ namespace Tests
 				Disable(false);
 				Assert.Equal("0", run.Do(w => SettingsStore.GetString("DriverStates", "Disabled", "")));
 				run.Do(w => w.ShowMainWindow());
-				Issue13Tests.Set(run.Device, "acpi._TZ_.THRM._TMP", "method 3432");
-				Issue13Tests.Set(run.Device, "cpu.temperature", "61");
+				run.Machine("acpi._TZ_.THRM._TMP", "method 3432");
+				run.Machine("cpu.temperature", "61");
 				run.Do(w => ThermalController.CurrentCoreIndex = Zone("THRM"));
 				string shown = Ӡ.FormatTemperature(70);
 				Assert.True(SpinWait.SpinUntil(() => run.Get<Label>("temperatureLabel").Text == shown, 10000));

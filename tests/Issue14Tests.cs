@@ -26,16 +26,6 @@ namespace Tests
 			this.run = run;
 		}
 
-		void Machine(string key, string value)
-		{
-			var lines = File.ReadAllLines(run.Device).Select(l => l.StartsWith(key + "=") ? key + "=" + value : l);
-			File.WriteAllLines(run.Device + ".new", lines);
-			File.Delete(run.Device);
-			File.Move(run.Device + ".new", run.Device);
-		}
-
-		string Machine(string key) => File.ReadAllLines(run.Device).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
-
 		string Text(string control) => run.Do(w => run.Get<Control>(control).Text);
 
 		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
@@ -76,10 +66,10 @@ namespace Tests
 		[Fact]
 		public void BatteryTabFollowsTheMachine()
 		{
-			Machine("battery.0.remaining", "26250");
-			Machine("battery.0.voltage", "12000");
-			Machine("battery.0.ac", "1");
-			Machine("battery.0.rate", "9000");
+			run.Machine("battery.0.remaining", "26250");
+			run.Machine("battery.0.voltage", "12000");
+			run.Machine("battery.0.ac", "1");
+			run.Machine("battery.0.rate", "9000");
 			try
 			{
 				Assert.True(Wait(() => Text("chargeStateLabel") == "Middle, charging"), Text("chargeStateLabel"));
@@ -93,10 +83,10 @@ namespace Tests
 			}
 			finally
 			{
-				Machine("battery.0.remaining", "39400");
-				Machine("battery.0.voltage", "11100");
-				Machine("battery.0.ac", "0");
-				Machine("battery.0.rate", "-15200");
+				run.Machine("battery.0.remaining", "39400");
+				run.Machine("battery.0.voltage", "11100");
+				run.Machine("battery.0.ac", "0");
+				run.Machine("battery.0.rate", "-15200");
 				Assert.True(Wait(() => Text("AcStatusLabel") == "Offline"));
 			}
 		}
@@ -204,9 +194,9 @@ namespace Tests
 			try
 			{
 				Choose(3, 2, 1);
-				Assert.Equal("60", Machine("disk.0.standby"));
-				Assert.Equal("254", Machine("disk.0.apm"));
-				Assert.Equal("128", Machine("disk.0.aam"));
+				Assert.Equal("60", run.Machine("disk.0.standby"));
+				Assert.Equal("254", run.Machine("disk.0.apm"));
+				Assert.Equal("128", run.Machine("disk.0.aam"));
 				Assert.Equal(60, SettingsStore.GetByte("HDControl", "IdleTimeBattery0", 0));
 				Assert.Equal(254, SettingsStore.GetByte("HDControl", "AdvancedPowerManagement0", 0));
 				Assert.Equal(128, SettingsStore.GetByte("HDControl", "AcousticManagement0", 0));
@@ -231,13 +221,13 @@ namespace Tests
 			try
 			{
 				Assert.Equal("131°F", Text("TempWarningLabel"));
-				Machine("disk.0.attr.C2", "0022 57 57 57");
+				run.Machine("disk.0.attr.C2", "0022 57 57 57");
 				Monitor();
 				Assert.Equal(new[] { "WARNING! -> Hard Disk 0 temperature equal or higher than 131°F" }, balloons);
 				Assert.False(File.Exists(log));
 
 				Assert.Equal("167°F", Text("TempShutdownLabel"));
-				Machine("disk.0.attr.C2", "0022 76 76 76");
+				run.Machine("disk.0.attr.C2", "0022 76 76 76");
 				Monitor();
 				Assert.StartsWith("WARNING! -> The Hard Disk temperature reaches 167°F", balloons.Last());
 				Assert.Single(File.ReadAllLines(log));
@@ -246,7 +236,7 @@ namespace Tests
 			{
 				Environment.SetEnvironmentVariable("NHC_SHUTDOWN_LOG", previous);
 				File.Delete(log);
-				Machine("disk.0.attr.C2", "0002 137 137 40");
+				run.Machine("disk.0.attr.C2", "0002 137 137 40");
 				run.Do(w => w.DischargeTrayIcon.BalloonTipShown -= shown);
 				Monitor();
 			}
@@ -257,7 +247,7 @@ namespace Tests
 		[Fact]
 		public void SmartFormOpensFromTheTabAndListsAttributes()
 		{
-			Machine("disk.0.attr.5", "0033 4 4 900");
+			run.Machine("disk.0.attr.5", "0033 4 4 900");
 			Monitor();
 			Click(run, "ConfigureIcon");
 			var form = Form<SmartForm>(run);
@@ -271,7 +261,7 @@ namespace Tests
 			finally
 			{
 				run.Do(w => form.Close());
-				Machine("disk.0.attr.5", "0033 100 100 0");
+				run.Machine("disk.0.attr.5", "0033 100 100 0");
 				Monitor();
 			}
 		}

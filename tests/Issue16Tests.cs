@@ -229,14 +229,6 @@ namespace Tests
 			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = true);
 		}
 
-		// The window's machine as a new state file, which the stand-in reads again.
-		void Machine(string text)
-		{
-			File.WriteAllText(run.Device + ".new", text);
-			File.Delete(run.Device);
-			File.Move(run.Device + ".new", run.Device);
-		}
-
 		// nvcpl.dll's own levels, as the NVIDIA driver holds them: battery, AC
 		[System.Runtime.InteropServices.DllImport("nvcpl.dll")]
 		static extern bool nvGetPwrMzrLevel(ref uint battery, ref uint ac);
@@ -249,10 +241,9 @@ namespace Tests
 			uint battery = 0, ac = 0;
 			string[] levels = run.Do(w =>
 			{
-				string ati = File.ReadAllText(run.Device);
 				try
 				{
-					Machine(ati.Replace("pci.1.0.0.0=71C51002", "pci.1.0.0.0=042810DE"));
+					run.Machine("pci.1.0.0.0", "042810DE");
 					DeviceConfigurator.ConfigureDevice();
 					Assert.True(PowerModeController.TryReadLevels());
 					typeof(Ӗ).GetMethod("LoadPowerMizerSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
@@ -264,7 +255,7 @@ namespace Tests
 				}
 				finally
 				{
-					Machine(ati);
+					run.Machine("pci.1.0.0.0", "71C51002");
 					DeviceConfigurator.ConfigureDevice();
 				}
 			});

@@ -61,6 +61,25 @@ namespace Tests
 
 		public void Do(Action<Ӗ> action) => Do<object>(w => { action(w); return null; });
 
+		// Sets key=value on the window's machine. The stand-in reads its file at every request and
+		// writes it through a rename: the new file comes in by a rename too, again when a write of
+		// the running program came between.
+		public void Machine(string key, string value)
+		{
+			while (!File.ReadLines(Device).Contains(key + "=" + value))
+			{
+				// in its place: the SMART attributes come in the file's order
+				var lines = File.ReadAllLines(Device).Select(l => l.StartsWith(key + "=") ? key + "=" + value : l).ToList();
+				if (!lines.Contains(key + "=" + value))
+					lines.Add(key + "=" + value);
+				File.WriteAllLines(Device + ".new", lines);
+				File.Replace(Device + ".new", Device, null);
+				Thread.Sleep(50);
+			}
+		}
+
+		public string Machine(string key) => File.ReadAllLines(Device).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
+
 		// A control or other member of the window, by its field name.
 		public T Get<T>(string name) => (T)typeof(Ӗ).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).GetValue(Window);
 

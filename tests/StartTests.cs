@@ -104,6 +104,15 @@ namespace Tests
 			return icons.ToArray();
 		}
 
+		// The process's first tray icon, once there is one (the program makes its icons anew as it shows
+		// and hides them).
+		static IntPtr FirstTrayIcon(Process owner)
+		{
+			IntPtr[] icons = null;
+			Until(() => (icons = TrayIcons(owner)).Length > 0, owner, 10000);
+			return icons.FirstOrDefault();
+		}
+
 		static bool Until(Func<bool> condition, Process process, int milliseconds = 60000)
 		{
 			var watch = Stopwatch.StartNew();
@@ -154,7 +163,7 @@ namespace Tests
 		{
 			for (int i = 0; i < 3; i++)
 			{
-				Click(TrayIcons(owner)[0], 12, 11, "click --repeat 2 --delay 100 1");
+				Click(FirstTrayIcon(owner), 12, 11, "click --repeat 2 --delay 100 1");
 				if (Until(() => Shown(owner), owner, 5000))
 					return true;
 			}
@@ -178,7 +187,7 @@ namespace Tests
 				IntPtr window = TopWindow(Title, garvetra.Process);
 				PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: back to the tray
 				Assert.True(Until(() => !Shown(garvetra.Process), garvetra.Process), "closing did not hide the window");
-				Click(TrayIcons(garvetra.Process)[0], 12, 11, "click 3");
+				Click(FirstTrayIcon(garvetra.Process), 12, 11, "click 3");
 				IntPtr menu = IntPtr.Zero;
 				Assert.True(Until(() => (menu = TopWindow(null, garvetra.Process, TopWindow(Title, garvetra.Process))) != IntPtr.Zero, garvetra.Process, 10000), "no tray menu");
 				Click(menu, 30, -12, "click 1"); // Exit, the last item
