@@ -206,7 +206,8 @@ namespace Tests
 					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<RadioButton>()).First(c => c.Text == (fahrenheit ? "°F" : "°C")).Checked = true;
 					form.Close();
 				});
-				Assert.Equal(load, run.Do(w => w.FirstStatusIcon.Visible));
+				// the window takes up the choices once ShowDialog has returned
+				Assert.True(SpinWait.SpinUntil(() => run.Do(w => w.FirstStatusIcon.Visible) == load, 10000));
 			}
 			Assert.True(Ӡ.showCpuLoadIcon && Ӡ.useFahrenheit);
 			Choose(false, false);
