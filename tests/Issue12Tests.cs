@@ -171,15 +171,18 @@ namespace Tests
 		public static void WaitClosed(Form form) =>
 			Assert.True(SpinWait.SpinUntil(() => !Forms().Contains(form), 20000), form.GetType().Name + " did not close");
 
+		// The list as it stands (read again when the window's thread changed it while it was read).
 		static Form[] Forms()
 		{
-			try
+			while (true)
 			{
-				return Application.OpenForms.Cast<Form>().ToArray();
-			}
-			catch (InvalidOperationException)
-			{
-				return new Form[0];
+				try
+				{
+					return Application.OpenForms.Cast<Form>().ToArray();
+				}
+				catch (InvalidOperationException)
+				{
+				}
 			}
 		}
 	}
