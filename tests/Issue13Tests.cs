@@ -160,6 +160,8 @@ namespace Tests
 				box.DialogResult = ((Button)box.AcceptButton).DialogResult;
 			}));
 			WindowInput.WaitClosed(box);
+			// the click's handler saves the value after the box is gone, then shows it
+			Assert.True(SpinWait.SpinUntil(() => run.Do(w => run.Get<Label>(label).Text) == Ӡ.FormatTemperature((byte)celsius), 10000));
 		}
 
 		// §1.14: the clock-down and shut-down limits, set through their InputBox, are saved; past

@@ -145,12 +145,15 @@ namespace Tests
 
 		static bool Viewable(IntPtr window) => window != IntPtr.Zero && Tool("xwininfo", "-id " + window).Contains("IsViewable"); // -id 0 waits for a click
 
-		// A user's click on the window (xdotool), at offsets from its top left corner (negative: from its bottom right).
-		static void Click(IntPtr window, int x, int y, string click)
+		// A user's click on the window (xdotool), at offsets from its top left corner (negative: from its
+		// bottom right); false when the window is gone (the program makes its tray icons anew).
+		static bool Click(IntPtr window, int x, int y, string click)
 		{
 			var r = new Interop.NativeMethods.NativeRect();
-			Assert.True(Interop.NativeMethods.GetWindowRect(window, ref r)); // left, top, right, bottom
+			if (!Interop.NativeMethods.GetWindowRect(window, ref r)) // left, top, right, bottom
+				return false;
 			Tool("xdotool", "mousemove --sync " + (x >= 0 ? r.க + x : r.ael + x) + " " + (y >= 0 ? r.aek + y : r.aem + y) + " " + click);
+			return true;
 		}
 
 		// Whether the process's main window is shown; its X window is looked up each time, as Mono makes
@@ -161,12 +164,9 @@ namespace Tests
 		// hides the window at its first activation.
 		static bool DoubleClickShows(Process owner)
 		{
-			for (int i = 0; i < 3; i++)
-			{
-				Click(FirstTrayIcon(owner), 12, 11, "click --repeat 2 --delay 100 1");
-				if (Until(() => Shown(owner), owner, 5000))
+			for (int i = 0; i < 5; i++)
+				if (Click(FirstTrayIcon(owner), 12, 11, "click --repeat 2 --delay 100 1") && Until(() => Shown(owner), owner, 5000))
 					return true;
-			}
 			return false;
 		}
 
@@ -187,10 +187,12 @@ namespace Tests
 				IntPtr window = TopWindow(Title, garvetra.Process);
 				PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: back to the tray
 				Assert.True(Until(() => !Shown(garvetra.Process), garvetra.Process), "closing did not hide the window");
-				Click(FirstTrayIcon(garvetra.Process), 12, 11, "click 3");
 				IntPtr menu = IntPtr.Zero;
-				Assert.True(Until(() => (menu = TopWindow(null, garvetra.Process, TopWindow(Title, garvetra.Process))) != IntPtr.Zero, garvetra.Process, 10000), "no tray menu");
-				Click(menu, 30, -12, "click 1"); // Exit, the last item
+				for (int i = 0; i < 5 && menu == IntPtr.Zero; i++)
+					if (Click(FirstTrayIcon(garvetra.Process), 12, 11, "click 3"))
+						Until(() => (menu = TopWindow(null, garvetra.Process, TopWindow(Title, garvetra.Process))) != IntPtr.Zero, garvetra.Process, 5000);
+				Assert.True(menu != IntPtr.Zero, "no tray menu");
+				Assert.True(Click(menu, 30, -12, "click 1")); // Exit, the last item
 				Assert.True(garvetra.Process.WaitForExit(30000), "Exit did not end garvetra");
 				Assert.Equal(137, garvetra.Process.ExitCode); // Shutdown: the hardware released, then Process.Kill of itself
 			}
