@@ -184,9 +184,15 @@ namespace Tests
 				Tool("mono", Path.Combine(NhcmsgTests.Bin, "nhcmsg.exe") + " -cb");
 				Assert.True(Until(() => File.ReadAllLines(garvetra.PowerStore).Any(l => l.Contains("bc5038f7-23e0-4960-96da-33abaf5935ec") && l.Split(' ').Skip(4).Take(2).Contains("0")), garvetra.Process, 20000), "-cb did not set the CPU speed");
 
-				IntPtr window = TopWindow(Title, garvetra.Process);
-				PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero); // WM_CLOSE: back to the tray
-				Assert.True(Until(() => !Shown(garvetra.Process), garvetra.Process), "closing did not hide the window");
+				// WM_CLOSE: back to the tray (again when it went to an X window that Mono has made anew since)
+				for (int i = 0; i < 5 && Shown(garvetra.Process); i++)
+				{
+					IntPtr window = TopWindow(Title, garvetra.Process);
+					if (window != IntPtr.Zero)
+						PostMessage(FindWindowEx(window, IntPtr.Zero, null, null), 0x10, IntPtr.Zero, IntPtr.Zero);
+					Until(() => !Shown(garvetra.Process), garvetra.Process, 10000);
+				}
+				Assert.False(Shown(garvetra.Process), "closing did not hide the window");
 				IntPtr menu = IntPtr.Zero;
 				for (int i = 0; i < 5 && menu == IntPtr.Zero; i++)
 					if (Click(FirstTrayIcon(garvetra.Process), 12, 11, "click 3"))
