@@ -45,6 +45,17 @@ static int post(Display *dpy, Window target, intptr_t hwnd, unsigned int msg, ui
 	return XSendEvent(dpy, target, False, NoEventMask, &ev) != 0;
 }
 
+/* Appends w to the list; 0 when there is no memory for it. */
+static int append(Window **list, unsigned int *n, Window w)
+{
+	Window *grown = realloc(*list, (*n + 1) * sizeof(Window));
+	if (grown == NULL)
+		return 0;
+	*list = grown;
+	(*list)[(*n)++] = w;
+	return 1;
+}
+
 /* Adds to list the windows at or below w (to depth 3) that carry WM_STATE: a program's top-level
    window that a window manager holds in its frame. */
 static void add_framed(Display *dpy, Window w, Atom wm_state, int depth, Window **list, unsigned int *n)
@@ -59,11 +70,7 @@ static void add_framed(Display *dpy, Window w, Atom wm_state, int depth, Window 
 	if (data != NULL)
 		XFree(data);
 	if (type != None) {
-		Window *grown = realloc(*list, (*n + 1) * sizeof(Window));
-		if (grown != NULL) {
-			*list = grown;
-			(*list)[(*n)++] = w;
-		}
+		append(list, n, w);
 		return;
 	}
 	if (depth >= 3 || !XQueryTree(dpy, w, &root, &parent, &children, &count))
@@ -87,13 +94,8 @@ unsigned int nhc_top_level_windows(Display *dpy, Window **list)
 	for (i = 0; i < count; i++) {
 		before = n;
 		add_framed(dpy, children[i], wm_state, 0, list, &n);
-		if (n == before) {
-			Window *grown = realloc(*list, (n + 1) * sizeof(Window));
-			if (grown == NULL)
-				break;
-			*list = grown;
-			(*list)[n++] = children[i];
-		}
+		if (n == before && !append(list, &n, children[i]))
+			break;
 	}
 	if (children != NULL)
 		XFree(children);

@@ -130,18 +130,9 @@ uintptr_t FindWindowEx(uintptr_t parent, uintptr_t after, const char *class_name
 	int started;
 	if (d == NULL)
 		return 0;
-	if (parent == 0) {
+	if (parent == 0)
 		n = nhc_top_level_windows(d, &children);
-		for (i = 0, started = after == 0; i < n && found == 0; i++) {
-			if (!started)
-				started = children[i] == (Window)after;
-			else if (matches(d, children[i], class_name, title))
-				found = children[i];
-		}
-		free(children);
-		return (uintptr_t)found;
-	}
-	if (!XQueryTree(d, (Window)parent, &root, &up, &children, &n))
+	else if (!XQueryTree(d, (Window)parent, &root, &up, &children, &n))
 		return 0;
 	started = after == 0;
 	for (i = 0; i < n && found == 0; i++) {
@@ -152,7 +143,9 @@ uintptr_t FindWindowEx(uintptr_t parent, uintptr_t after, const char *class_name
 		if (matches(d, children[i], class_name, title))
 			found = children[i];
 	}
-	if (children)
+	if (parent == 0)
+		free(children);
+	else if (children)
 		XFree(children);
 	return (uintptr_t)found;
 }

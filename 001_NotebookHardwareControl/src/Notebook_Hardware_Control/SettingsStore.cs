@@ -176,7 +176,6 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public static void RemoveSubKey(string section, string element, bool skipSave)
         {
-            XmlNode mainNode = xmldoc.DocumentElement;
             XmlNode sectionNode = FindNode(false, notebook_ID, section);
             if (sectionNode == null)
                 return;
