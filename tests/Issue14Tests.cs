@@ -18,7 +18,6 @@ namespace Tests
 	[Collection("running window")]
 	public class Issue14Tests
 	{
-		static readonly MethodInfo OnClick = typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance);
 		readonly RunningWindow run;
 
 		public Issue14Tests(RunningWindow run)
@@ -28,10 +27,8 @@ namespace Tests
 
 		string Text(string control) => run.Do(w => run.Get<Control>(control).Text);
 
-		static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-
 		// A click on a control of the window, as a user clicks it; a dialog it opens stays open.
-		internal static void Click(RunningWindow run, string control) => run.Do(w => w.BeginInvoke((Action)(() => OnClick.Invoke(run.Get<Control>(control), new object[] { EventArgs.Empty }))));
+		internal static void Click(RunningWindow run, string control) => run.Do(w => w.BeginInvoke((Action)(() => WindowInput.Click(run.Get<Control>(control)))));
 
 		// The open form of type T, once it is there.
 		internal static T Form<T>(RunningWindow run) where T : Form
@@ -253,7 +250,7 @@ namespace Tests
 			var form = Form<SmartForm>(run);
 			try
 			{
-				var rows = run.Do(w => Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+				var rows = run.Do(w => Issue15Tests.Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
 				Assert.Equal(new[] { "01", "03", "04", "05", "09", "0C", "C2" }, rows.Keys.OrderBy(k => k, StringComparer.Ordinal));
 				Assert.Equal(new[] { "05", "Reallocated Sector Count", "5", "4", "4", "WARNING", "900", "000000000384" }, rows["05"]);
 				Assert.Equal(new[] { "62", "100", "100", "OK" }, rows["01"].Skip(2).Take(4));

@@ -56,9 +56,6 @@ namespace Tests
 			}
 		}
 
-		static T Control<T>(Form form, string name) where T : Control =>
-			(T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-
 		static void Raise(Control control, string handler) =>
 			control.GetType().GetMethod(handler, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty });
 
@@ -99,7 +96,7 @@ namespace Tests
 			Assert.Contains("TotalMemory".PadRight(28) + HardwareInfo.OperatingSystemInfo.TotalMemory, report);
 			run.Do(w =>
 			{
-				Raise(run.Get<PictureBox>("HelpIcon"), "OnClick");
+				WindowInput.Click(run.Get<PictureBox>("HelpIcon"));
 				run.Get<ToolStripMenuItem>("aboutMenuItem").PerformClick();
 			});
 		}
@@ -211,13 +208,13 @@ namespace Tests
 		{
 			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = false);
 			string label = BatteryMonitor.NeedsRefresh ? "clock01FrequencyLabel" : "clock02FrequencyLabel";
-			Modal(w => Raise(run.Get<Label>(label), "OnClick"), forms =>
+			Modal(w => WindowInput.Click(run.Get<Label>(label)), forms =>
 			{
 				ClockDialog dialog = forms.OfType<ClockDialog>().SingleOrDefault();
 				if (dialog != null)
 				{
-					Control<NumericUpDown>(dialog, "engineClock").Value = 400m;
-					Control<Button>(dialog, "okButton").PerformClick();
+					Issue15Tests.Field<NumericUpDown>(dialog, "engineClock").Value = 400m;
+					Issue15Tests.Field<Button>(dialog, "okButton").PerformClick();
 				}
 				return dialog != null;
 			});
