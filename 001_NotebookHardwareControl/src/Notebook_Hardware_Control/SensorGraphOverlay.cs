@@ -225,7 +225,10 @@ namespace Notebook_Hardware_Control
             {
                 stopRequested = true;
                 workerThread.Abort();
-                workerThread.Join();
+                // this thread's messages go on while it waits: an abort inside the graph window's WndProc
+                // makes Mono's Application.Exit close the forms of the other threads from the graph's thread
+                while (!workerThread.Join(50))
+                    Application.DoEvents();
             }
             catch
             {
