@@ -51,13 +51,6 @@ namespace Tests
 				balloon.Close();
 		});
 
-		static bool Wait(Func<bool> done)
-		{
-			for (int i = 0; i < 150 && !done(); i++)
-				Thread.Sleep(100);
-			return done();
-		}
-
 		// The battery tab and the battery tray icon follow the machine's battery: the poll shows its
 		// new state (charge, rate, AC, capacities, wear, voltage).
 		[Fact]
@@ -69,7 +62,7 @@ namespace Tests
 			run.Machine("battery.0.rate", "9000");
 			try
 			{
-				Assert.True(Wait(() => Text("chargeStateLabel") == "Middle, charging"), Text("chargeStateLabel"));
+				Assert.True(SpinWait.SpinUntil(() => Text("chargeStateLabel") == "Middle, charging", 15000), Text("chargeStateLabel"));
 				Assert.Equal("Online", Text("AcStatusLabel"));
 				Assert.Equal("50%  +9W", Text("PowerLabel"));
 				Assert.Equal("26250 mWh", Text("currentCapacityLabel"));
@@ -84,7 +77,7 @@ namespace Tests
 				run.Machine("battery.0.voltage", "11100");
 				run.Machine("battery.0.ac", "0");
 				run.Machine("battery.0.rate", "-15200");
-				Assert.True(Wait(() => Text("AcStatusLabel") == "Offline"));
+				Assert.True(SpinWait.SpinUntil(() => Text("AcStatusLabel") == "Offline", 15000));
 			}
 		}
 
@@ -107,7 +100,7 @@ namespace Tests
 			{
 				run.Do(w => { Box("Show the charge").Checked = true; form.Close(); });
 			}
-			Assert.True(Wait(() => !BatterySettingsForm.isInitializing));
+			Assert.True(SpinWait.SpinUntil(() => !BatterySettingsForm.isInitializing, 15000));
 			Assert.True(BatterySettingsForm.tbChargeChecked && !BatterySettingsForm.tbLifeTimeChecked);
 		}
 
