@@ -8,14 +8,7 @@
 #include <string.h>
 #include <time.h>
 
-static Display *services_display;
-
-static Display *display_of_services(void)
-{
-	if (services_display == NULL)
-		services_display = XOpenDisplay(NULL);
-	return services_display;
-}
+Display *nhc_display(void); /* user32.c */
 
 /* The top-level X window that holds a handle (Mono's client window sits inside its frame). */
 static Window top_level(Display *dpy, Window w)
@@ -35,7 +28,7 @@ static Window top_level(Display *dpy, Window w)
 
 int SetForegroundWindow(intptr_t hwnd)
 {
-	Display *dpy = display_of_services();
+	Display *dpy = nhc_display();
 	Window top;
 	XEvent ev;
 	if (dpy == NULL || hwnd == 0)
@@ -63,7 +56,7 @@ typedef struct {
 
 int GetLastInputInfo(LASTINPUTINFO *info)
 {
-	Display *dpy = display_of_services();
+	Display *dpy = nhc_display();
 	XScreenSaverInfo *saver;
 	struct timespec now;
 	int event_base, error_base;
