@@ -8,7 +8,14 @@
 #include <string.h>
 #include <time.h>
 
-Display *nhc_display(void); /* user32.c */
+static Display *services_display;
+
+static Display *display_of_services(void)
+{
+	if (services_display == NULL)
+		services_display = XOpenDisplay(NULL);
+	return services_display;
+}
 
 /* The top-level X window that holds a handle (Mono's client window sits inside its frame). */
 static Window top_level(Display *dpy, Window w)
@@ -28,7 +35,7 @@ static Window top_level(Display *dpy, Window w)
 
 int SetForegroundWindow(intptr_t hwnd)
 {
-	Display *dpy = nhc_display();
+	Display *dpy = display_of_services();
 	Window top;
 	XEvent ev;
 	if (dpy == NULL || hwnd == 0)
@@ -56,7 +63,7 @@ typedef struct {
 
 int GetLastInputInfo(LASTINPUTINFO *info)
 {
-	Display *dpy = nhc_display();
+	Display *dpy = display_of_services();
 	XScreenSaverInfo *saver;
 	struct timespec now;
 	int event_base, error_base;

@@ -14,30 +14,17 @@
 #define HWND_BROADCAST ((intptr_t)0xFFFF)
 
 static Display *display;
-static XErrorHandler earlier_handler;
 
-/* An X error on the stand-in's connection (a window gone between two calls) fails that call, as
-   Windows' calls fail for a destroyed window; an error on another connection goes to the handler
-   that was set before (Xlib's own ends the process). */
-static int on_error(Display *d, XErrorEvent *e)
+static Display *get_display(void)
 {
-	return d == display || earlier_handler == NULL ? 0 : earlier_handler(d, e);
-}
-
-/* The stand-in's one connection to the display (user32.c, windows.c, services.c). */
-Display *nhc_display(void)
-{
-	if (display == NULL) {
+	if (display == NULL)
 		display = XOpenDisplay(NULL);
-		if (display != NULL)
-			earlier_handler = XSetErrorHandler(on_error);
-	}
 	return display;
 }
 
 unsigned int RegisterWindowMessage(const char *name)
 {
-	Display *dpy = nhc_display();
+	Display *dpy = get_display();
 	if (dpy == NULL || name == NULL || name[0] == 0)
 		return 0;
 	return 0xC000 + (unsigned int)XInternAtom(dpy, name, False);
@@ -117,7 +104,7 @@ unsigned int nhc_top_level_windows(Display *dpy, Window **list)
 
 int PostMessage(intptr_t hwnd, unsigned int msg, uintptr_t wparam, uintptr_t lparam)
 {
-	Display *dpy = nhc_display();
+	Display *dpy = get_display();
 	Window root, parent, *windows = NULL, *inner = NULL;
 	unsigned int count = 0, inner_count = 0, i;
 	int ok = 0;

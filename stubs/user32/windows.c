@@ -18,7 +18,14 @@
 
 typedef int BOOL;
 
-Display *nhc_display(void); /* user32.c */
+static Display *dpy;
+
+static Display *display(void)
+{
+	if (dpy == NULL)
+		dpy = XOpenDisplay(NULL);
+	return dpy;
+}
 
 struct rect {
 	int32_t left, top, right, bottom;
@@ -26,7 +33,7 @@ struct rect {
 
 BOOL GetWindowRect(uintptr_t hwnd, struct rect *r)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	XWindowAttributes a;
 	Window child;
 	int x, y;
@@ -42,7 +49,7 @@ BOOL GetWindowRect(uintptr_t hwnd, struct rect *r)
 
 BOOL MoveWindow(uintptr_t hwnd, int x, int y, int width, int height, BOOL repaint)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	if (d == NULL || hwnd == 0 || width <= 0 || height <= 0)
 		return 0;
 	XMoveResizeWindow(d, (Window)hwnd, x, y, (unsigned int)width, (unsigned int)height);
@@ -71,7 +78,7 @@ static Window frame_of(Display *d, Window w)
 /* Returns the previous parent; a null new parent means the desktop (the root window). */
 uintptr_t SetParent(uintptr_t child, uintptr_t parent)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	Window root, old, *children = NULL;
 	unsigned int n;
 	if (d == NULL || child == 0)
@@ -117,7 +124,7 @@ unsigned int nhc_top_level_windows(Display *dpy, Window **list);
 
 uintptr_t FindWindowEx(uintptr_t parent, uintptr_t after, const char *class_name, const char *title)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	Window root, up, *children = NULL, found = 0;
 	unsigned int n, i;
 	int started;
@@ -177,7 +184,7 @@ static int window_cardinal(Display *d, Window w, const char *atom, unsigned long
 
 uintptr_t GetForegroundWindow(void)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	unsigned long w = 0;
 	if (d == NULL || !window_cardinal(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", &w))
 		return 0;
@@ -189,7 +196,7 @@ uintptr_t GetForegroundWindow(void)
    parents (Mono's WinForms sets none). */
 unsigned int GetWindowThreadProcessId(uintptr_t hwnd, int *process_id)
 {
-	Display *d = nhc_display();
+	Display *d = display();
 	Window w = (Window)hwnd, root, parent, *children;
 	unsigned int n;
 	unsigned long pid = 0;
