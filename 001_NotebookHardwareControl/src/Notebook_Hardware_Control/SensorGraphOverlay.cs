@@ -213,8 +213,8 @@ namespace Notebook_Hardware_Control
         }
         public SensorGraphOverlay()
         {
-            // Mono difference: Windows destroys a thread's windows when the thread ends, Mono does not
-            workerThread = new Thread(() => { try { Run(); } finally { overlayForm.Close(); Application.DoEvents(); } });
+            // Mono difference: Windows destroys a thread's windows when the thread ends, Mono does not (none yet when the abort came first)
+            workerThread = new Thread(() => { try { Run(); } finally { overlayForm?.Close(); Application.DoEvents(); } });
             ApplyThreadPriority();
             workerThread.Start();
         }
