@@ -30,6 +30,18 @@ namespace Tests
 		// A click on a control of the window, as a user clicks it; a dialog it opens stays open.
 		internal static void Click(RunningWindow run, string control) => run.Do(w => w.BeginInvoke((Action)(() => WindowInput.Click(run.Get<Control>(control)))));
 
+		// The open form of type T, once it is there.
+		internal static T Form<T>(RunningWindow run) where T : Form
+		{
+			for (int i = 0; i < 100; i++, Thread.Sleep(100))
+			{
+				T form = run.Do(w => Application.OpenForms.OfType<T>().FirstOrDefault());
+				if (form != null)
+					return form;
+			}
+			throw new Exception(typeof(T).Name + " did not open");
+		}
+
 		// The poll's SMART step (every 100 seconds): the disks' SMART state and temperatures; then the
 		// balloons it showed are closed.
 		void Monitor() => run.Do(w =>
@@ -75,7 +87,7 @@ namespace Tests
 		public void BatterySettingsOpenFromTheTabAndSave()
 		{
 			Click(run, "batterySettingsButton");
-			var form = WindowInput.WaitFor<BatterySettingsForm>(f => true);
+			var form = Form<BatterySettingsForm>(run);
 			CheckBox Box(string text) => form.Controls.OfType<GroupBox>().First().Controls.OfType<CheckBox>().First(c => c.Text == text);
 			try
 			{
@@ -228,7 +240,7 @@ namespace Tests
 			run.Machine("disk.0.attr.5", "0033 4 4 900");
 			Monitor();
 			Click(run, "ConfigureIcon");
-			var form = WindowInput.WaitFor<SmartForm>(f => true);
+			var form = Form<SmartForm>(run);
 			try
 			{
 				var rows = run.Do(w => Issue15Tests.Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));

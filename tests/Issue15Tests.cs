@@ -60,7 +60,7 @@ namespace Tests
 			using (var child = Process.Start("sleep", "60"))
 			{
 				Issue14Tests.Click(run, "applyButton");
-				var options = WindowInput.WaitFor<Options3Ddetection>(f => true);
+				var options = Issue14Tests.Form<Options3Ddetection>(run);
 				try
 				{
 					run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
@@ -96,7 +96,7 @@ namespace Tests
 		{
 			var child = Process.Start("sleep", "60");
 			Issue14Tests.Click(run, "applyButton");
-			var options = WindowInput.WaitFor<Options3Ddetection>(f => true);
+			var options = Issue14Tests.Form<Options3Ddetection>(run);
 			try
 			{
 				run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
@@ -106,7 +106,7 @@ namespace Tests
 					Field<TreeListView>(explorer, "treeListView1").Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString()).Selected = true;
 					w.BeginInvoke((Action)(() => Field<ToolStripMenuItem>(explorer, "propertiesToolStripMenuItem").PerformClick()));
 				});
-				var window = WindowInput.WaitFor<ProcessProperties>(f => true);
+				var window = Issue14Tests.Form<ProcessProperties>(run);
 				Assert.EndsWith("bin/sleep", run.Do(w => Field<TextBox>(window, "textBox_path").Text));
 				run.Do(w => w.BeginInvoke((Action)(() => Field<Button>(window, "button_kill_process").PerformClick())));
 				Form box = null;
@@ -130,7 +130,7 @@ namespace Tests
 		public void MonitorOptionsSaveIntervalTransparencyAndSensors()
 		{
 			Issue14Tests.Click(run, "monitorOptionsButton");
-			var options = WindowInput.WaitFor<MonitorOptions>(f => true);
+			var options = Issue14Tests.Form<MonitorOptions>(run);
 			void Set(int interval, int transparency, bool load) => options.Invoke((Action)(() =>
 			{
 				options.IntervalComboBox.SelectedIndex = interval;
@@ -199,7 +199,7 @@ namespace Tests
 			void Choose(bool load, bool fahrenheit)
 			{
 				Issue14Tests.Click(run, "trayIconOptionsButton");
-				var form = WindowInput.WaitFor<Ӡ>(f => true);
+				var form = Issue14Tests.Form<Ӡ>(run);
 				run.Do(w =>
 				{
 					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<CheckBox>()).First(c => c.Text == "CPU load").Checked = load;
