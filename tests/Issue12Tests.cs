@@ -234,6 +234,10 @@ namespace Tests
 			{
 				run.Do(w =>
 				{
+					// the preset as a start has it: the poll stores the states of any plan in use as the preset
+					// (the plan list test's second plan, when a poll came while it was active)
+					foreach (string preset in new[] { "LastMinStateBatOptAC", "LastMinStateBatOptDC" })
+						typeof(PowerPlanManager).GetField(preset, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, (byte)5);
 					OpenSelector(w, mode);
 					selector.SelectedIndex = 1;
 				});
