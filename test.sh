@@ -8,10 +8,11 @@ if [ -z "$DISPLAY" ]; then
 	xvfb=$!
 	export DISPLAY=:97
 	sleep 1
-	# the desktop that Windows gives: a window manager and a tray host for the tray icons (README)
+	# the desktop that Windows gives: a window manager and a tray host for the tray icons (README), at the
+	# right: Mono makes its tooltip and menu windows at the top left before it places them
 	openbox >/dev/null 2>&1 &
 	wm=$!
-	trayer --edge top --align left --widthtype request --height 24 >/dev/null 2>&1 &
+	trayer --edge top --align right --widthtype request --height 24 >/dev/null 2>&1 &
 	tray=$!
 	trap 'kill $tray $wm $xvfb' EXIT
 	sleep 1
