@@ -343,10 +343,17 @@ namespace Notebook_Hardware_Control
                     batteryList.Items.Add("Battery " + index);
                 }
 
-                // This assumes at least one battery. With a count of 0 the list is empty, so
-                // setting index 0 throws.
-                batteryList.SelectedIndex = 0;
+                // The first battery is selected when there is one. With a count of 0 the list
+                // stays empty.
+                if (BatteryMonitor.BatteryCount > 0)
+                    batteryList.SelectedIndex = 0;
                 batteryList.SelectedIndexChanged += OnRefreshClick;
+            }
+
+            if (BatteryMonitor.BatteryCount == 0)
+            {
+                BuildTooltipText();
+                return;
             }
 
             // With no selection, battery 0 is shown. A value of 0 or null means the value is not
