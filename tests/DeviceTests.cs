@@ -116,6 +116,26 @@ namespace Tests
 			Assert.True(BatteryMonitor.NeedsRefresh);
 		}
 
+		// With the alternative mode the system gives no overall time, so the batteries' times are
+		// summed, also when two are equal: 39400 mWh at 15200 mW is 9331 s each.
+		[Fact]
+		public void BatteryTimesAreSummedWhenTheSystemGivesNone()
+		{
+			Set("battery.count", "2");
+			Set("battery.1.remaining", "39400");
+			Set("battery.1.rate", "-15200");
+			BatterySettingsForm.useAlternativeFunctionChecked = true;
+			try
+			{
+				new BatteryMonitor();
+				Assert.Equal(2 * 9331u, BatteryMonitor.CurrentStatus.TimeRemaining);
+			}
+			finally
+			{
+				BatterySettingsForm.useAlternativeFunctionChecked = false;
+			}
+		}
+
 		// Wear is the full-charge capacity against the design capacity: 45000 of 50000 is 10 %.
 		[Fact]
 		public void BatteryWearComesFromDesignAndFullCapacity()

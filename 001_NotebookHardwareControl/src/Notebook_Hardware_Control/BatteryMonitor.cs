@@ -664,7 +664,7 @@ namespace Notebook_Hardware_Control
         CurrentStatus.Flags |= BatteryInfos[i].Capabilities;
         // Battery times are summed only while the system gives no overall time. The first valid
         // value replaces the uint.MaxValue placeholder with 0.
-        if (SystemPower.ת == -1 && Batteries[i].TimeLeft != CurrentStatus.TimeRemaining)
+        if (SystemPower.ת == -1 && Batteries[i].TimeLeft != uint.MaxValue)
         {
           if (CurrentStatus.TimeRemaining == uint.MaxValue)
           {
