@@ -674,8 +674,8 @@ namespace Notebook_Hardware_Control
             else
             {
                 // The counting pass sizes the arrays to the codes that fall within the AC
-                // thresholds. If none qualify, the arrays are empty and BuildStepTooltip fails on
-                // index -1.
+                // thresholds. If none qualify, the arrays are empty and the tooltip lists no
+                // steps.
                 int count = 0;
                 for (int i = 0; i < CodeTable.Length; i++)
                 {
@@ -757,6 +757,8 @@ namespace Notebook_Hardware_Control
         private static string BuildStepTooltip(string title, byte speedUpSteps, byte slowDownSteps, int interval, byte[] codes, byte[] percents, byte lowPercent, byte highPercent)
         {
             int last = percents.Length - 1;
+            if (last < 0)
+                return title + speedUpSteps * interval + "ms\n   Switching delay for slow down:  " + slowDownSteps * interval + "ms\n   - - - - - - - - - - - - - - - - - - - - - - - - - - -";
             percents[0] = lowPercent;
             percents[last] = highPercent;
             string firstLine = "";
