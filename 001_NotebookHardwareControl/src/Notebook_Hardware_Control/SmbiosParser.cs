@@ -204,8 +204,8 @@ namespace Notebook_Hardware_Control
                 // "2.5".
                 if (structLength >= 24)
                 {
-                    BootCapabilities.EmbeddedControllerVersion = sd[index + 20] + "." + sd[index + 21];
-                    BootCapabilities.ExtendedBiosVersion = sd[index + 22] + "." + sd[index + 23];
+                    BootCapabilities.EmbeddedControllerVersion = sd[index + 22] + "." + sd[index + 23];
+                    BootCapabilities.ExtendedBiosVersion = sd[index + 20] + "." + sd[index + 21];
                 }
 
                 // Only the first three strings are read. A string number above 3 makes GetString
@@ -329,9 +329,9 @@ namespace Notebook_Hardware_Control
                     // taken, so later boards are ignored.
                     if ((PortInfo.PortTypeCode & 1) != 0)
                         return;
-                    PortInfo.PortStatusCode = sd[index + 13];
-                    PortInfo.PortTypeCode = sd[index + 9];
                 }
+                PortInfo.PortStatusCode = sd[index + 13];
+                PortInfo.PortTypeCode = sd[index + 9];
                 stringCount = 6;
             }
 
@@ -862,7 +862,7 @@ namespace Notebook_Hardware_Control
                 FirmwareTableCache.TableSize = (uint)Marshal.ReadInt32(Interop.OutputBuffer, 4);
                 // The entry point structure starts 8 bytes into the reply, after the status and
                 // size words.
-                var structureOffset = new IntPtr(Interop.OutputBuffer.ToInt32() + 8);
+                var structureOffset = new IntPtr(Interop.OutputBuffer.ToInt64() + 8);
                 FirmwareTableCache.EntryPoint = (FirmwareTableCache.RawSmbiosEntryPoint)Marshal.PtrToStructure(structureOffset, typeof(FirmwareTableCache.RawSmbiosEntryPoint));
                 FirmwareTableCache.IsTableLoaded = true;
                 return retVal;
@@ -896,7 +896,7 @@ namespace Notebook_Hardware_Control
                     return null;
 
                 var data = new byte[length];
-                var dataOffset = new IntPtr(Interop.OutputBuffer.ToInt32() + 12);
+                var dataOffset = new IntPtr(Interop.OutputBuffer.ToInt64() + 12);
                 Marshal.Copy(dataOffset, data, 0, length);
                 return data;
             }
