@@ -138,6 +138,8 @@ namespace Tests
 				run.Do(w => ThermalController.CurrentCoreIndex = Zone("THRM"));
 				string shown = Ӡ.FormatTemperature(70);
 				Assert.True(SpinWait.SpinUntil(() => run.Get<Label>("temperatureLabel").Text == shown, 10000));
+				// in its level's colour, opaque: text of alpha 0 is not drawn
+				Assert.Equal(255, run.Get<Label>("temperatureLabel").ForeColor.A);
 				// the tray icons' tooltip line (the tooltip keeps its first 63 characters)
 				Assert.True(SpinWait.SpinUntil(() => run.Get<string>("ڶ") == "CPU Temp: " + shown, 10000));
 				Assert.Contains("Core 0: " + Ӡ.FormatTemperature(61), run.Do(w => run.Get<ToolTip>("toolTip").GetToolTip(run.Get<PictureBox>("sensorIcon"))));

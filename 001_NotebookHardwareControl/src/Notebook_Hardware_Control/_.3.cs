@@ -379,15 +379,12 @@ namespace Notebook_Hardware_Control
             Opacity = percent;
         }
 
-        // Mono difference: Windows' GDI text ignores the alpha of the level colours (0), Mono draws such text as nothing
-        public Color GetLevelColor(uint value, uint min, uint max) => Color.FromArgb(255, GetLevelRgb(value, min, max));
-
         /// <summary>
         /// Maps a value onto 13 steps from blue to red. Example on 40..60: 50 gives 13 * 10 / 20 =
         /// 6, which is 0xCC33FF. Level 12 and above, including any value above max, falls to
         /// 0xFF3333. A zero range always gives the first colour.
         /// </summary>
-        private Color GetLevelRgb(uint value, uint min, uint max)
+        public Color GetLevelColor(uint value, uint min, uint max)
         {
             // Clamping first keeps value - min from wrapping around as uint.
             if (value < min)
@@ -404,31 +401,31 @@ namespace Notebook_Hardware_Control
             switch (level)
             {
                 case 0:
-                    return Color.FromArgb(0x3399FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x3399FF));
                 case 1:
-                    return Color.FromArgb(0x3366FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x3366FF));
                 case 2:
-                    return Color.FromArgb(0x3333FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x3333FF));
                 case 3:
-                    return Color.FromArgb(0x3333FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x3333FF));
                 case 4:
-                    return Color.FromArgb(0x6633FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x6633FF));
                 case 5:
-                    return Color.FromArgb(0x9933FF);
+                    return Color.FromArgb(255, Color.FromArgb(0x9933FF));
                 case 6:
-                    return Color.FromArgb(0xCC33FF);
+                    return Color.FromArgb(255, Color.FromArgb(0xCC33FF));
                 case 7:
-                    return Color.FromArgb(0xFF33FF);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF33FF));
                 case 8:
-                    return Color.FromArgb(0xFF33CC);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF33CC));
                 case 9:
-                    return Color.FromArgb(0xFF3399);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF3399));
                 case 10:
-                    return Color.FromArgb(0xFF3399);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF3399));
                 case 11:
-                    return Color.FromArgb(0xFF3366);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF3366));
                 default:
-                    return Color.FromArgb(0xFF3333);
+                    return Color.FromArgb(255, Color.FromArgb(0xFF3333));
             }
         }
 
