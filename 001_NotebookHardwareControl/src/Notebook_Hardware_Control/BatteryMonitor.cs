@@ -340,8 +340,8 @@ namespace Notebook_Hardware_Control
           break;
         }
         // Skips the leading 4-byte size field of the detail structure to reach the device path
-        // string. The int cast assumes addresses fit in 32 bits.
-        IntPtr devicePath = (IntPtr)((int)Interop.OutputBuffer + 4);
+        // string.
+        IntPtr devicePath = (IntPtr)((long)Interop.OutputBuffer + 4);
         BatteryCount++;
         // Grows the array by one while keeping the existing paths. For example, with 1 slot and a
         // count of 2, the array becomes 2 slots.
