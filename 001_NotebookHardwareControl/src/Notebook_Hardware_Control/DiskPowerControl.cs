@@ -512,7 +512,7 @@ namespace Notebook_Hardware_Control
             bool result = IssueDeviceControl(driveHandle, SmartReceiveDriveDataCode, sendBuffer, Request.BufferSize, receiveBuffer, Header.DataOffset, ref bytesReturned, System.IntPtr.Zero);
             if (result)
             {
-                System.Runtime.InteropServices.Marshal.Copy((nint)(long)(uint)((int)receiveBuffer + (int)Header.DataOffset - 512 - 1), buffer, 0, 512);
+                System.Runtime.InteropServices.Marshal.Copy((nint)((long)receiveBuffer + (int)Header.DataOffset - 512 - 1), buffer, 0, 512);
                 Header = (DiskPowerControl.SectorHeader)System.Runtime.InteropServices.Marshal.PtrToStructure(receiveBuffer, typeof(DiskPowerControl.SectorHeader));
                 if (Header.Status.Active != 0)
                     result = false;
