@@ -276,6 +276,8 @@ namespace Tests
 			using (var form = new Form())
 			{
 				form.Show();
+				// the window manager activates the new window in its own time: that is waited for first
+				SpinWait.SpinUntil(ForegroundProcessMonitor.Update, 5000);
 				Activate(IntPtr.Zero);
 				Assert.False(ForegroundProcessMonitor.Update());
 				Activate(form.Handle);
