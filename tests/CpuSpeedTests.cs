@@ -11,16 +11,16 @@ using Xunit;
 
 namespace Tests
 {
-	// The machine of the CPU jobs (issue 12): the device stand-in's Core 2 Duo, the power schemes and
+	// The machine of the CPU jobs: the device stand-in's Core 2 Duo, the power schemes and
 	// plans and the settings, each in a file of these tests.
-	public class Issue12Machine : IDisposable
+	public class CpuSpeedMachine : IDisposable
 	{
-		readonly string prefix = Path.Combine(Path.GetTempPath(), "nhc_issue12_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+		readonly string prefix = Path.Combine(Path.GetTempPath(), "nhc_cpu_speed_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		readonly string previousDevice = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly string previousStore = Environment.GetEnvironmentVariable("NHC_POWRPROF_STORE");
 		public readonly ᆭ Cpu;
 
-		public Issue12Machine()
+		public CpuSpeedMachine()
 		{
 			Dispose(false);
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", prefix + "_device");
@@ -49,11 +49,11 @@ namespace Tests
 		}
 	}
 
-	public class Issue12Tests : IClassFixture<Issue12Machine>
+	public class CpuSpeedTests : IClassFixture<CpuSpeedMachine>
 	{
 		readonly ᆭ Cpu;
 
-		public Issue12Tests(Issue12Machine machine)
+		public CpuSpeedTests(CpuSpeedMachine machine)
 		{
 			Cpu = machine.Cpu;
 			BatteryMonitor.NeedsRefresh = true;
@@ -68,7 +68,7 @@ namespace Tests
 			return policy;
 		}
 
-		// §1.9, XP path: the AC and DC speed of a preset go into the active power scheme's processor policy.
+		// XP path: the AC and DC speed of a preset go into the active power scheme's processor policy.
 		[Fact]
 		public void SpeedPresetIsWrittenToTheActivePowerScheme()
 		{
@@ -87,7 +87,7 @@ namespace Tests
 			Assert.Equal(1, ActiveScheme().ProcessorPolicyDc.DynamicThrottle);
 		}
 
-		// §1.10: with dynamic switching the multiplier follows the load.
+		// With dynamic switching the multiplier follows the load.
 		[Fact]
 		public void DynamicSwitchingFollowsTheLoad()
 		{
@@ -123,7 +123,7 @@ namespace Tests
 			Assert.Equal(ᆭ.ᆻ, ᆭ.ᆽ);
 		}
 
-		// §1.13: the overview's memory and uptime figures are this machine's.
+		// The overview's memory and uptime figures are this machine's.
 		[Fact]
 		public void OverviewMemoryAndUptimeAreThisMachines()
 		{
@@ -187,15 +187,15 @@ namespace Tests
 		}
 	}
 
-	// The CPU jobs (issue 21) from garvetra's running window, on its Vista path (OsDetector takes
+	// The CPU jobs from garvetra's running window, on its Vista path (OsDetector takes
 	// Mono as Vista).
 	[Collection("running window")]
-	public class Issue12WindowTests
+	public class CpuSpeedWindowTests
 	{
 		readonly RunningWindow run;
 		readonly ComboBox selector;
 
-		public Issue12WindowTests(RunningWindow run)
+		public CpuSpeedWindowTests(RunningWindow run)
 		{
 			this.run = run;
 			selector = run.Get<ComboBox>("modeCombo");
@@ -220,7 +220,7 @@ namespace Tests
 			Assert.Equal(label.PointToScreen(new Point(-4, -4)), selector.PointToScreen(Point.Empty));
 		}
 
-		// §1.9, §1.11, §1.23: the mode label of the power source in use opens the selector, and a
+		// The mode label of the power source in use opens the selector, and a
 		// preset sets the plan's minimum and maximum processor state (saved under ProcessorPolicy);
 		// Default from the tray menu (the one CPU speed item the licence check leaves) sets the
 		// plan's defaults, and the popup shows while the logos are not hidden.
@@ -259,7 +259,7 @@ namespace Tests
 			}
 		}
 
-		// §1.11: a plan chosen in the plan list becomes the active plan and is saved; its processor
+		// A plan chosen in the plan list becomes the active plan and is saved; its processor
 		// states show.
 		[Fact]
 		public void PowerPlanListSetsTheActivePlan()
@@ -282,7 +282,7 @@ namespace Tests
 			}
 		}
 
-		// §1.10: the clock modulation label of the power source in use opens its selector; 50 % is
+		// The clock modulation label of the power source in use opens its selector; 50 % is
 		// saved, and the poll writes it to MSR 0x19A, which halves the effective clock.
 		[Fact]
 		public void ClockModulationOfThePowerSourceSlowsTheClock()
@@ -315,7 +315,7 @@ namespace Tests
 			}
 		}
 
-		// §1.12: Apply of a ticked row starts the stability test under the progress dialog, and the
+		// Apply of a ticked row starts the stability test under the progress dialog, and the
 		// poll holds the row's voltage and multiplier (MSR 0x199, read back from 0x198) while it
 		// runs. The test program's name is emptied: AppDirectory plus it is the mono binary (as Main
 		// computes it), which ends at once on the process id it is given, so the program reports

@@ -10,15 +10,15 @@ using Xunit;
 
 namespace Tests
 {
-	// Issues 16 and 23: hardware information, licence, about/update/reports/help and graphics, each
+	// Hardware information, licence, about/update/reports/help and graphics, each
 	// from its control in garvetra's running window. The graphics tests need the vendors' DLLs where
 	// the code looks for them (test.sh puts them there, README).
 	[Collection("running window")]
-	public class Issue16Tests
+	public class InfoGraphicsWindowTests
 	{
 		readonly RunningWindow run;
 
-		public Issue16Tests(RunningWindow run)
+		public InfoGraphicsWindowTests(RunningWindow run)
 		{
 			this.run = run;
 		}
@@ -135,7 +135,7 @@ namespace Tests
 		[Fact]
 		public void UnregisteredStartDeletesABadLicence()
 		{
-			string path = Path.Combine(Path.GetTempPath(), "nhc_issue16_licence");
+			string path = Path.Combine(Path.GetTempPath(), "nhc_bad_licence");
 			run.Do(w =>
 			{
 				string directory = Ӗ.AppDirectory;
@@ -213,8 +213,8 @@ namespace Tests
 				ClockDialog dialog = forms.OfType<ClockDialog>().SingleOrDefault();
 				if (dialog != null)
 				{
-					Issue15Tests.Field<NumericUpDown>(dialog, "engineClock").Value = 400m;
-					Issue15Tests.Field<Button>(dialog, "okButton").PerformClick();
+					ProfilesMonitoringWindowTests.Field<NumericUpDown>(dialog, "engineClock").Value = 400m;
+					ProfilesMonitoringWindowTests.Field<Button>(dialog, "okButton").PerformClick();
 				}
 				return dialog != null;
 			});

@@ -11,16 +11,16 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Issue 14's jobs from the running window's own controls (issue 22), on its machine: the battery
+	/// The battery and disk jobs from the running window's own controls, on its machine: the battery
 	/// tab, the battery settings, the taskbar battery gauge, the disk's power settings, its temperature
 	/// alarms and the SMART form.
 	/// </summary>
 	[Collection("running window")]
-	public class Issue14Tests
+	public class BatteryDiskWindowTests
 	{
 		readonly RunningWindow run;
 
-		public Issue14Tests(RunningWindow run)
+		public BatteryDiskWindowTests(RunningWindow run)
 		{
 			this.run = run;
 		}
@@ -243,7 +243,7 @@ namespace Tests
 			var form = Form<SmartForm>(run);
 			try
 			{
-				var rows = run.Do(w => Issue15Tests.Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
+				var rows = run.Do(w => ProfilesMonitoringWindowTests.Field<ListView>(form, "attributesListView").Items.Cast<ListViewItem>().ToDictionary(i => i.Text, i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray()));
 				Assert.Equal(new[] { "01", "03", "04", "05", "09", "0C", "C2" }, rows.Keys.OrderBy(k => k, StringComparer.Ordinal));
 				Assert.Equal(new[] { "05", "Reallocated Sector Count", "5", "4", "4", "WARNING", "900", "000000000384" }, rows["05"]);
 				Assert.Equal(new[] { "62", "100", "100", "OK" }, rows["01"].Skip(2).Take(4));

@@ -15,14 +15,14 @@ using Server = nhcservice::Notebook_Hardware_Control.HardwareIpcServer;
 
 namespace Tests
 {
-	// Profiles, 3D detection, the sensor graph and its options (issue 15) from the running window's
-	// own controls (issue 22).
+	// Profiles, 3D detection, the sensor graph and its options from the running window's
+	// own controls.
 	[Collection("running window")]
-	public class Issue15Tests
+	public class ProfilesMonitoringWindowTests
 	{
 		readonly RunningWindow run;
 
-		public Issue15Tests(RunningWindow run)
+		public ProfilesMonitoringWindowTests(RunningWindow run)
 		{
 			this.run = run;
 		}
@@ -46,7 +46,7 @@ namespace Tests
 			foreach (string selector in new[] { "PositionComboBox", "ModeComboBox", "IdleComboBox", "DetectionComboBox" })
 				Assert.Equal(0, run.Do(w => run.Get<ComboBox>(selector).Items.Count));
 			Assert.Equal(1, run.Do(w => w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("nv")) - w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("np"))));
-			Issue14Tests.Click(run, "resetButton");
+			BatteryDiskWindowTests.Click(run, "resetButton");
 			Assert.False(run.Do(w => Application.OpenForms.OfType<Ә>().Any()));
 			Assert.False(Ә.ReservedFlagA || Ә.ReservedFlagC);
 		}
@@ -59,8 +59,8 @@ namespace Tests
 		{
 			using (var child = Process.Start("sleep", "60"))
 			{
-				Issue14Tests.Click(run, "applyButton");
-				var options = Issue14Tests.Form<Options3Ddetection>(run);
+				BatteryDiskWindowTests.Click(run, "applyButton");
+				var options = BatteryDiskWindowTests.Form<Options3Ddetection>(run);
 				try
 				{
 					run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
@@ -95,8 +95,8 @@ namespace Tests
 		public void ProcessPropertiesKillsTheProcess()
 		{
 			var child = Process.Start("sleep", "60");
-			Issue14Tests.Click(run, "applyButton");
-			var options = Issue14Tests.Form<Options3Ddetection>(run);
+			BatteryDiskWindowTests.Click(run, "applyButton");
+			var options = BatteryDiskWindowTests.Form<Options3Ddetection>(run);
 			try
 			{
 				run.Do(w => Field<Button>(options, "explorerButton").PerformClick());
@@ -106,7 +106,7 @@ namespace Tests
 					Field<TreeListView>(explorer, "treeListView1").Items.Cast<ListViewItem>().First(i => i.SubItems[4].Text == child.Id.ToString()).Selected = true;
 					w.BeginInvoke((Action)(() => Field<ToolStripMenuItem>(explorer, "propertiesToolStripMenuItem").PerformClick()));
 				});
-				var window = Issue14Tests.Form<ProcessProperties>(run);
+				var window = BatteryDiskWindowTests.Form<ProcessProperties>(run);
 				Assert.EndsWith("bin/sleep", run.Do(w => Field<TextBox>(window, "textBox_path").Text));
 				run.Do(w => w.BeginInvoke((Action)(() => Field<Button>(window, "button_kill_process").PerformClick())));
 				Form box = null;
@@ -129,8 +129,8 @@ namespace Tests
 		[Fact]
 		public void MonitorOptionsSaveIntervalTransparencyAndSensors()
 		{
-			Issue14Tests.Click(run, "monitorOptionsButton");
-			var options = Issue14Tests.Form<MonitorOptions>(run);
+			BatteryDiskWindowTests.Click(run, "monitorOptionsButton");
+			var options = BatteryDiskWindowTests.Form<MonitorOptions>(run);
 			void Set(int interval, int transparency, bool load) => options.Invoke((Action)(() =>
 			{
 				options.IntervalComboBox.SelectedIndex = interval;
@@ -168,7 +168,7 @@ namespace Tests
 			SensorGraphOverlay.ShowLog = true;
 			SensorGraphOverlay.RefreshIntervalMs = 200;
 			string log = Path.Combine(run.Device + "_log", DateTime.Now.ToString("d", new CultureInfo("de-DE")) + "_cpu_load.csv");
-			Issue14Tests.Click(run, "ToggleButton");
+			BatteryDiskWindowTests.Click(run, "ToggleButton");
 			try
 			{
 				for (int i = 0; i < 50 && !(File.Exists(log) && File.ReadAllLines(log).Length >= 2); i++)
@@ -179,7 +179,7 @@ namespace Tests
 			}
 			finally
 			{
-				Issue14Tests.Click(run, "ToggleButton");
+				BatteryDiskWindowTests.Click(run, "ToggleButton");
 				run.Do(w => 0);
 				CultureInfo.DefaultThreadCurrentCulture = culture;
 				SensorGraphOverlay.ShowLog = false;
@@ -198,8 +198,8 @@ namespace Tests
 		{
 			void Choose(bool load, bool fahrenheit)
 			{
-				Issue14Tests.Click(run, "trayIconOptionsButton");
-				var form = Issue14Tests.Form<Ӡ>(run);
+				BatteryDiskWindowTests.Click(run, "trayIconOptionsButton");
+				var form = BatteryDiskWindowTests.Form<Ӡ>(run);
 				run.Do(w =>
 				{
 					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<CheckBox>()).First(c => c.Text == "CPU load").Checked = load;
@@ -224,9 +224,9 @@ namespace Tests
 		}
 	}
 
-	// The process jobs of issue 15 that no control of the window joins: the service's kill and the
+	// The process jobs that no control of the window joins: the service's kill and the
 	// foreground monitor of 3D detection (which only the licensed Profiles tab starts).
-	public class Issue15ProcessTests
+	public class ProcessTests
 	{
 		// In service mode the kill goes to the service: its request 6 kills the process whose id is at 3084.
 		[Fact]

@@ -11,18 +11,18 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// The ACPI profile (issue 13) on the device stand-in's machine in a state file of these tests,
+	/// The ACPI profile on the device stand-in's machine in a state file of these tests,
 	/// with a settings file of their own and a bare main window as Ӗ.Instance.
 	/// </summary>
-	public class Issue13Tests : IDisposable
+	public class AcpiProfileTests : IDisposable
 	{
-		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_issue13_" + System.Diagnostics.Process.GetCurrentProcess().Id);
+		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_acpi_profile_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		static readonly FieldInfo Window = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly string previousState = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly object window = Window.GetValue(null);
 		readonly Ӗ form = (Ӗ)FormatterServices.GetUninitializedObject(typeof(Ӗ));
 
-		public Issue13Tests()
+		public AcpiProfileTests()
 		{
 			uint value = 0;
 			File.Delete(State);
@@ -67,7 +67,7 @@ namespace Tests
 		[Fact]
 		public void ProfileScriptCompilesAndItsDevicesRunOnTheDriver()
 		{
-			string profile = Path.Combine(Path.GetDirectoryName(typeof(Issue13Tests).Assembly.Location), "..", "tests", "profile");
+			string profile = Path.Combine(Path.GetDirectoryName(typeof(AcpiProfileTests).Assembly.Location), "..", "tests", "profile");
 			string output = State + ".dll";
 			try
 			{
@@ -98,15 +98,15 @@ namespace Tests
 		}
 	}
 
-	// The thermal and ACPI jobs (issue 21) from the ACPI tab of garvetra's running window. Its
+	// The thermal and ACPI jobs from the ACPI tab of garvetra's running window. Its
 	// disable box starts ticked (a missing yes/no setting reads as yes): each test unticks it and
 	// ticks it again at its end.
 	[Collection("running window")]
-	public class Issue13WindowTests
+	public class AcpiWindowTests
 	{
 		readonly RunningWindow run;
 
-		public Issue13WindowTests(RunningWindow run)
+		public AcpiWindowTests(RunningWindow run)
 		{
 			this.run = run;
 		}
@@ -122,7 +122,7 @@ namespace Tests
 
 		static int Zone(string label) => Array.FindIndex(ThermalController.CoreZoneIndices, z => ThermalController.Zones[z].Label == label);
 
-		// §1.14: unticking the disable box turns the thermal control on, and is saved; the CPU
+		// Unticking the disable box turns the thermal control on, and is saved; the CPU
 		// temperature shows on the overview and in the tray icons' tooltip, each zone's in the
 		// sensor's tooltip, and they follow the machine.
 		[Fact]
@@ -166,7 +166,7 @@ namespace Tests
 			Assert.True(SpinWait.SpinUntil(() => run.Do(w => run.Get<Label>(label).Text) == Ӡ.FormatTemperature((byte)celsius), 10000));
 		}
 
-		// §1.14: the clock-down and shut-down limits, set through their InputBox, are saved; past
+		// The clock-down and shut-down limits, set through their InputBox, are saved; past
 		// the first the CPU is clocked down to its lowest state, past the second WarningNotifier
 		// asks Windows to shut down (power off, forced if hung, reason hardware/environment), which
 		// the user32 stand-in records.
@@ -206,7 +206,7 @@ namespace Tests
 			}
 		}
 
-		// §1.14: the configuration icon of the ACPI tab opens Ӟ, which lists the zones with their
+		// The configuration icon of the ACPI tab opens Ӟ, which lists the zones with their
 		// temperatures; the zone chosen is the CPU temperature from then on, and is saved.
 		[Fact]
 		public void ConfigurationDialogSavesTheChosenZone()
@@ -234,7 +234,7 @@ namespace Tests
 			}
 		}
 
-		// §1.15: with the thermal control on, the auto-configure box asks the loader for this
+		// With the thermal control on, the auto-configure box asks the loader for this
 		// machine's profile, and is saved. As the code computes it (AppDirectory as Main sets it),
 		// the loader's folder is AppDirectory plus an emptied name: under Mono the mono binary
 		// itself, no folder, so nothing is loaded, the tab says so and the debugger's icon stays
