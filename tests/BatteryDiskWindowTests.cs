@@ -104,7 +104,7 @@ namespace Tests
 			Assert.True(BatterySettingsForm.tbChargeChecked && !BatterySettingsForm.tbLifeTimeChecked);
 		}
 
-		static class X
+		static class Xlib
 		{
 			[DllImport("libX11.so.6")] public static extern IntPtr XOpenDisplay(IntPtr name);
 			[DllImport("libX11.so.6")] public static extern int XCloseDisplay(IntPtr display);
@@ -142,12 +142,12 @@ namespace Tests
 			Tick(true);
 			Assert.False(TaskbarBatteryOverlay.IsRunning);
 
-			IntPtr display = X.XOpenDisplay(IntPtr.Zero);
+			IntPtr display = Xlib.XOpenDisplay(IntPtr.Zero);
 			try
 			{
-				IntPtr taskbar = X.Window(display, X.XDefaultRootWindow(display), "Shell_TrayWnd", 0, 994, 1280, 30);
-				IntPtr rebar = X.Window(display, taskbar, "ReBarWindow32", 100, 0, 1000, 30);
-				X.Window(display, taskbar, "TrayNotifyWnd", 1100, 0, 180, 30);
+				IntPtr taskbar = Xlib.Window(display, Xlib.XDefaultRootWindow(display), "Shell_TrayWnd", 0, 994, 1280, 30);
+				IntPtr rebar = Xlib.Window(display, taskbar, "ReBarWindow32", 100, 0, 1000, 30);
+				Xlib.Window(display, taskbar, "TrayNotifyWnd", 1100, 0, 180, 30);
 				Tick(false);
 				Tick(true);
 				Assert.True(TaskbarBatteryOverlay.IsRunning);
@@ -168,7 +168,7 @@ namespace Tests
 			finally
 			{
 				Tick(false);
-				X.XCloseDisplay(display);
+				Xlib.XCloseDisplay(display);
 				Tick(true);
 			}
 		}
