@@ -12,15 +12,15 @@ namespace Tests
 {
 	/// <summary>
 	/// The ACPI profile on the device stand-in's machine in a state file of these tests,
-	/// with a settings file of their own and a bare main window as Ӗ.Instance.
+	/// with a settings file of their own and a bare main window as MainForm.Instance.
 	/// </summary>
 	public class AcpiProfileTests : IDisposable
 	{
 		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_acpi_profile_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-		static readonly FieldInfo Window = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		static readonly FieldInfo Window = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly string previousState = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly object window = Window.GetValue(null);
-		readonly Ӗ form = (Ӗ)FormatterServices.GetUninitializedObject(typeof(Ӗ));
+		readonly MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
 
 		public AcpiProfileTests()
 		{
@@ -79,7 +79,7 @@ namespace Tests
 				int fan = Array.FindIndex(ProfileLoader.Devices, d => d.DeviceName == "Fan");
 				Assert.Equal("Fan of the embedded controller", ProfileLoader.Devices[fan].DescriptionText);
 				ProfileLoader.Devices[fan].IsActive = true;
-				ӟ.DebugLog.StartLogging();
+				DebuggerWindow.DebugLog.StartLogging();
 				ProfileLoader.StartPolling();
 				FieldInfo speed = assembly.GetType("Stand_in+Notebook+Fan").GetField("speed");
 				Assert.Equal(2, speed.GetValue(null));
@@ -87,11 +87,11 @@ namespace Tests
 				ProfileLoader.TickDevices();
 				Assert.Equal(5, speed.GetValue(null));
 				Assert.False(ProfileLoader.IsUpdatePending);
-				Assert.Contains(ӟ.DebugLog.Entries.Take(ӟ.DebugLog.Count), e => e.Path == "Stand_in.Notebook.Fan" && e.Kind == ӟ.DebugLog.EntryKind.Operation24);
+				Assert.Contains(DebuggerWindow.DebugLog.Entries.Take(DebuggerWindow.DebugLog.Count), e => e.Path == "Stand_in.Notebook.Fan" && e.Kind == DebuggerWindow.DebugLog.EntryKind.Operation24);
 			}
 			finally
 			{
-				ӟ.DebugLog.StopLogging();
+				DebuggerWindow.DebugLog.StopLogging();
 				ProfileLoader.Reset();
 				File.Delete(output);
 			}
@@ -136,13 +136,13 @@ namespace Tests
 				run.Machine("acpi._TZ_.THRM._TMP", "method 3432");
 				run.Machine("cpu.temperature", "61");
 				run.Do(w => ThermalController.CurrentCoreIndex = Zone("THRM"));
-				string shown = Ӡ.FormatTemperature(70);
+				string shown = TrayIconOptions.FormatTemperature(70);
 				Assert.True(SpinWait.SpinUntil(() => run.Get<Label>("temperatureLabel").Text == shown, 10000));
 				// in its level's colour, opaque: text of alpha 0 is not drawn
 				Assert.Equal(255, run.Get<Label>("temperatureLabel").ForeColor.A);
 				// the tray icons' tooltip line (the tooltip keeps its first 63 characters)
 				Assert.True(SpinWait.SpinUntil(() => run.Get<string>("ڶ") == "CPU Temp: " + shown, 10000));
-				Assert.Contains("Core 0: " + Ӡ.FormatTemperature(61), run.Do(w => run.Get<ToolTip>("toolTip").GetToolTip(run.Get<PictureBox>("sensorIcon"))));
+				Assert.Contains("Core 0: " + TrayIconOptions.FormatTemperature(61), run.Do(w => run.Get<ToolTip>("toolTip").GetToolTip(run.Get<PictureBox>("sensorIcon"))));
 			}
 			finally
 			{
@@ -158,12 +158,12 @@ namespace Tests
 			InputBox box = WindowInput.OpenDialog<InputBox>(run, run.Get<Label>(label));
 			box.Invoke((Action)(() =>
 			{
-				box.Controls.OfType<TextBox>().Single().Text = Ӡ.ToDisplayUnit((byte)celsius).ToString();
+				box.Controls.OfType<TextBox>().Single().Text = TrayIconOptions.ToDisplayUnit((byte)celsius).ToString();
 				box.DialogResult = ((Button)box.AcceptButton).DialogResult;
 			}));
 			WindowInput.WaitClosed(box);
 			// the click's handler saves the value after the box is gone, then shows it
-			Assert.True(SpinWait.SpinUntil(() => run.Do(w => run.Get<Label>(label).Text) == Ӡ.FormatTemperature((byte)celsius), 10000));
+			Assert.True(SpinWait.SpinUntil(() => run.Do(w => run.Get<Label>(label).Text) == TrayIconOptions.FormatTemperature((byte)celsius), 10000));
 		}
 
 		// The clock-down and shut-down limits, set through their InputBox, are saved; past
@@ -183,12 +183,12 @@ namespace Tests
 				SetLimit("ClockDownTempLabel", 60);
 				SetLimit("ShutdownTempLabel", 90);
 				Assert.Equal(new byte[] { 60, 90 }, run.Do(w => new[] { SettingsStore.GetByte("CPUTemperature", "CPUTempClockDown", 0), SettingsStore.GetByte("CPUTemperature", "CPUTempShutDown", 0) }));
-				run.Do(w => w.CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ));
+				run.Do(w => w.CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ));
 				SetTemperature(70);
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					ᆭ.ᇏ();
-					return ᆭ.ᆾ == ᆭ.ᆹ;
+					CpuControl.ᇏ();
+					return CpuControl.ᆾ == CpuControl.ᆹ;
 				}), 10000));
 				Assert.False(File.Exists(log));
 				SetTemperature(92);
@@ -206,7 +206,7 @@ namespace Tests
 			}
 		}
 
-		// The configuration icon of the ACPI tab opens Ӟ, which lists the zones with their
+		// The configuration icon of the ACPI tab opens ThermalConfigDialog, which lists the zones with their
 		// temperatures; the zone chosen is the CPU temperature from then on, and is saved.
 		[Fact]
 		public void ConfigurationDialogSavesTheChosenZone()
@@ -214,7 +214,7 @@ namespace Tests
 			try
 			{
 				Disable(false);
-				Ӟ dialog = WindowInput.OpenDialog<Ӟ>(run, run.Get<PictureBox>("configIcon"));
+				ThermalConfigDialog dialog = WindowInput.OpenDialog<ThermalConfigDialog>(run, run.Get<PictureBox>("configIcon"));
 				int core = Zone("Core 0");
 				object thrm = dialog.Invoke((Func<object>)(() =>
 				{
@@ -224,7 +224,7 @@ namespace Tests
 					return combo.Items[Zone("THRM")];
 				}));
 				WindowInput.WaitClosed(dialog);
-				Assert.Equal("THRM: " + Ӡ.FormatTemperature(52), thrm);
+				Assert.Equal("THRM: " + TrayIconOptions.FormatTemperature(52), thrm);
 				Assert.Equal(core, ThermalController.CurrentCoreIndex);
 				Assert.Equal(core, run.Do(w => SettingsStore.GetInt("CPUTemperatureStates", "CPUTempIndex", -1)));
 			}
@@ -242,7 +242,7 @@ namespace Tests
 		[Fact]
 		public void LoaderFindsNoProfileInTheFolderTheCodeComputes()
 		{
-			string directory = Ӗ.AppDirectory;
+			string directory = MainForm.AppDirectory;
 			CheckBox acpi = run.Get<CheckBox>("acpiCheckBox");
 			try
 			{
@@ -250,10 +250,10 @@ namespace Tests
 				Assert.True(acpi.Enabled);
 				run.Do(w =>
 				{
-					typeof(Ӗ).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					typeof(MainForm).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 					acpi.Checked = true;
 				});
-				Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, Ӗ.AppDirectory);
+				Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName, MainForm.AppDirectory);
 				Assert.Equal("1", run.Do(w => SettingsStore.GetString("Options", "AutoACPIsystemConf", "")));
 				Assert.False(ProfileLoader.IsReady);
 				Assert.Equal("ACPI Control System is not yet configurated for this system.", run.Get<Label>("StatusLabel").Text);
@@ -262,7 +262,7 @@ namespace Tests
 			finally
 			{
 				run.Do(w => acpi.Checked = false);
-				Ӗ.AppDirectory = directory;
+				MainForm.AppDirectory = directory;
 				Disable(true);
 			}
 		}

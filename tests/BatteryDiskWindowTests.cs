@@ -46,7 +46,7 @@ namespace Tests
 		// balloons it showed are closed.
 		void Monitor() => run.Do(w =>
 		{
-			typeof(Ӗ).GetMethod("UpdateMonitoringState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
+			typeof(MainForm).GetMethod("UpdateMonitoringState", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
 			foreach (Form balloon in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "BalloonWindow").ToList())
 				balloon.Close();
 		});

@@ -18,7 +18,7 @@ namespace Tests
 		readonly string prefix = Path.Combine(Path.GetTempPath(), "nhc_cpu_speed_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		readonly string previousDevice = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly string previousStore = Environment.GetEnvironmentVariable("NHC_POWRPROF_STORE");
-		public readonly ᆭ Cpu;
+		public readonly CpuControl Cpu;
 
 		public CpuSpeedMachine()
 		{
@@ -27,9 +27,9 @@ namespace Tests
 			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", prefix + "_powrprof");
 			SettingsStore.Load(prefix + "_settings.xml", 0);
 			Interop.Initialize();
-			// ᆭ's voltage control takes Ӗ.Instance: a bare window, as in CpuTests.
+			// CpuControl's voltage control takes MainForm.Instance: a bare window, as in CpuTests.
 			CpuMachine.PutBareMainWindow();
-			Cpu = new ᆭ();
+			Cpu = new CpuControl();
 		}
 
 		void Dispose(bool restore)
@@ -51,7 +51,7 @@ namespace Tests
 
 	public class CpuSpeedTests : IClassFixture<CpuSpeedMachine>
 	{
-		readonly ᆭ Cpu;
+		readonly CpuControl Cpu;
 
 		public CpuSpeedTests(CpuSpeedMachine machine)
 		{
@@ -72,7 +72,7 @@ namespace Tests
 		[Fact]
 		public void SpeedPresetIsWrittenToTheActivePowerScheme()
 		{
-			Ӗ.IsAdmin = true;
+			MainForm.IsAdmin = true;
 			Assert.True(PowerPolicy.CanWritePolicy());
 			PowerPolicy.AcPolicyValue = 2;
 			PowerPolicy.DcPolicyValue = 1;
@@ -91,13 +91,13 @@ namespace Tests
 		[Fact]
 		public void DynamicSwitchingFollowsTheLoad()
 		{
-			var window = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
+			var window = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
 			window.CpuMonitor = Cpu;
-			MethodInfo apply = typeof(Ӗ).GetMethod("ApplyPerformanceState", BindingFlags.NonPublic | BindingFlags.Instance);
+			MethodInfo apply = typeof(MainForm).GetMethod("ApplyPerformanceState", BindingFlags.NonPublic | BindingFlags.Instance);
 			PowerPolicy.AcPolicyValue = 3;
 			// The monitor that CpuLoadMonitor.GetInstance takes here (its single instance is left to PlatformTests).
-			Ӗ.ٷ = new CpuLoadByNtQuery(ref Ӗ.IsLocked);
-			Ӗ.ٷ.getCpuLoad();
+			MainForm.ٷ = new CpuLoadByNtQuery(ref MainForm.IsLocked);
+			MainForm.ٷ.getCpuLoad();
 			bool stop = false;
 			var threads = Enumerable.Range(0, Environment.ProcessorCount)
 				.Select(_ => new Thread(() => { while (!Volatile.Read(ref stop)) { } }) { IsBackground = true }).ToList();
@@ -112,15 +112,15 @@ namespace Tests
 				Volatile.Write(ref stop, true);
 				threads.ForEach(t => t.Join());
 			}
-			ᆭ.ᇏ();
-			Assert.Equal(ᆭ.ᆺ, ᆭ.ᆾ);
+			CpuControl.ᇏ();
+			Assert.Equal(CpuControl.ᆺ, CpuControl.ᆾ);
 
 			// No load measured (the monitor not valid) counts as idle.
-			Ӗ.IsLocked = false;
+			MainForm.IsLocked = false;
 			apply.Invoke(window, null);
-			ᆭ.ᇏ();
-			Assert.Equal(ᆭ.ᆹ, ᆭ.ᆾ);
-			Assert.Equal(ᆭ.ᆻ, ᆭ.ᆽ);
+			CpuControl.ᇏ();
+			Assert.Equal(CpuControl.ᆹ, CpuControl.ᆾ);
+			Assert.Equal(CpuControl.ᆻ, CpuControl.ᆽ);
 		}
 
 		// The overview's memory and uptime figures are this machine's.
@@ -212,7 +212,7 @@ namespace Tests
 		});
 
 		// Clicks a label of the CPU Speed tab; its selector opens over it, 4 pixels up and left.
-		void OpenSelector(Ӗ w, Label label)
+		void OpenSelector(MainForm w, Label label)
 		{
 			w.ShowMainWindow();
 			run.Get<TabControl>("MainTabs").SelectedIndex = 1;
@@ -229,7 +229,7 @@ namespace Tests
 		{
 			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
 			Label mode = run.Get<Label>(ac ? "acModeLabel" : "dcModeLabel");
-			bool hideLogos = Ӡ.hideLogos;
+			bool hideLogos = TrayIconOptions.hideLogos;
 			try
 			{
 				run.Do(w =>
@@ -245,7 +245,7 @@ namespace Tests
 				Assert.Equal(new[] { 5, 50 }, PlanStates(ac).Take(2));
 				Assert.Equal(50, run.Do(w => SettingsStore.GetByte("ProcessorPolicy", ac ? "LastMaxStateBatOptAC" : "LastMaxStateBatOptDC", 0)));
 
-				Ӡ.hideLogos = false;
+				TrayIconOptions.hideLogos = false;
 				run.Do(w => run.Get<ToolStripMenuItem>("ramMenuItem").PerformClick());
 				int[] states = PlanStates(ac);
 				Assert.Equal(states.Skip(2), states.Take(2));
@@ -255,7 +255,7 @@ namespace Tests
 			}
 			finally
 			{
-				Ӡ.hideLogos = hideLogos;
+				TrayIconOptions.hideLogos = hideLogos;
 			}
 		}
 
@@ -301,8 +301,8 @@ namespace Tests
 				Assert.Equal(4, run.Do(w => SettingsStore.GetByte("ProcessorPolicy", ac ? "ClockModulationAC" : "ClockModulationDC", 0)));
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					ᆭ.ᇏ();
-					return ᆭ.ᆯ == ᆭ.ᆰ / 2;
+					CpuControl.ᇏ();
+					return CpuControl.ᆯ == CpuControl.ᆰ / 2;
 				}), 10000));
 			}
 			finally
@@ -323,13 +323,13 @@ namespace Tests
 		[Fact]
 		public void VoltageTestHoldsTheStateUnderTest()
 		{
-			string directory = Ӗ.AppDirectory;
+			string directory = MainForm.AppDirectory;
 			TabControl tabs = run.Get<TabControl>("MainTabs");
 			try
 			{
 				run.Do(w =>
 				{
-					typeof(Ӗ).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+					typeof(MainForm).GetMethod("GetAppLocation", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
 					w.ShowMainWindow();
 					tabs.SelectedIndex = 2;
 					w.Core0Enabled.Checked = true;
@@ -337,22 +337,22 @@ namespace Tests
 					w.Core0Voltage.SelectedIndex = 1;
 					w.BeginInvoke((Action)run.Get<Button>("ApplyButton").PerformClick);
 				});
-				Ӛ progress = WindowInput.WaitFor<Ӛ>(f => true);
+				VoltageTestDialog progress = WindowInput.WaitFor<VoltageTestDialog>(f => true);
 				WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					ᆭ.ᇏ();
-					return ᆭ.ᆾ == ᆭ.ᆹ + 1 && ᆭ.ᆽ == 3;
+					CpuControl.ᇏ();
+					return CpuControl.ᆾ == CpuControl.ᆹ + 1 && CpuControl.ᆽ == 3;
 				}), 5000));
 				WindowInput.CloseMessageBoxes();
 				WindowInput.WaitClosed(progress);
-				Assert.False(ᆭ.ᇃ[0]);
+				Assert.False(CpuControl.ᇃ[0]);
 				Assert.Equal("", run.Do(w => SettingsStore.GetString("CPUVoltage", "Multiplier0", "")));
 			}
 			finally
 			{
 				WindowInput.CloseMessageBoxes();
-				Ӗ.AppDirectory = directory;
+				MainForm.AppDirectory = directory;
 				// leaving the tab unticks the row that did not pass
 				run.Do(w => tabs.SelectedIndex = 0);
 			}

@@ -14,23 +14,23 @@ namespace Tests
 
 		// The CPU control, made once the machine is there: MSR 0x198 06160C26_00000C26 gives
 		// multipliers 6..12 and voltage ids 0x16..0x26.
-		public readonly ᆭ Cpu;
+		public readonly CpuControl Cpu;
 
 		public CpuMachine()
 		{
 			File.Delete(state);
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", state);
 			Interop.Initialize();
-			// ᆭ's voltage control takes Ӗ.Instance, which would build a whole main window: a bare one.
+			// CpuControl's voltage control takes MainForm.Instance, which would build a whole main window: a bare one.
 			CpuMachine.PutBareMainWindow();
-			Cpu = new ᆭ();
+			Cpu = new CpuControl();
 		}
 
-		// A main window without its constructor (which starts the whole program), put in as Ӗ.Instance.
-		internal static Ӗ PutBareMainWindow()
+		// A main window without its constructor (which starts the whole program), put in as MainForm.Instance.
+		internal static MainForm PutBareMainWindow()
 		{
-			var window = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
-			typeof(Ӗ).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, window);
+			var window = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
+			typeof(MainForm).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, window);
 			return window;
 		}
 
@@ -66,40 +66,40 @@ namespace Tests
 			Cpu = machine.Cpu;
 		}
 
-		readonly ᆭ Cpu;
+		readonly CpuControl Cpu;
 
 		[Fact]
 		public void DetectsTheCore2WithItsMultipliersAndVoltages()
 		{
-			Assert.Equal(ᆭ.ᇠ.ᇥ, ᆭ.ᇌ);
-			Assert.Equal(6, ᆭ.ᆹ);
-			Assert.Equal(12, ᆭ.ᆺ);
-			Assert.Equal("0.9875V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆻ));
-			Assert.Equal("1.1875V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆼ));
-			Assert.Equal("Intel Core 2 Duo Processor 2000MHz (666MHz FSB)", ᆭ.ᆳ);
+			Assert.Equal(CpuControl.CpuFamily.ᇥ, CpuControl.ᇌ);
+			Assert.Equal(6, CpuControl.ᆹ);
+			Assert.Equal(12, CpuControl.ᆺ);
+			Assert.Equal("0.9875V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆻ));
+			Assert.Equal("1.1875V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆼ));
+			Assert.Equal("Intel Core 2 Duo Processor 2000MHz (666MHz FSB)", CpuControl.ᆳ);
 		}
 
 		[Fact]
 		public void TargetStateReadsBack()
 		{
 			Cpu.ᆮ.setTargetPerformanceState(3, 8);
-			ᆭ.ᇏ();
-			Assert.Equal(8, ᆭ.ᆾ);
-			Assert.Equal(3, ᆭ.ᆽ);
-			Assert.Equal("1.0250V", Cpu.ᆮ.convertNumberVoltage(ᆭ.ᆽ));
-			Assert.Equal(1333u, ᆭ.ᆰ);
+			CpuControl.ᇏ();
+			Assert.Equal(8, CpuControl.ᆾ);
+			Assert.Equal(3, CpuControl.ᆽ);
+			Assert.Equal("1.0250V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆽ));
+			Assert.Equal(1333u, CpuControl.ᆰ);
 		}
 
 		[Fact]
 		public void ClockModulationLowersTheEffectiveClockOnly()
 		{
-			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
 			machine.Set("msr.19A", "0000000000000018");
 			try
 			{
-				ᆭ.ᇏ();
-				Assert.Equal(2000u, ᆭ.ᆰ);
-				Assert.Equal(1000u, ᆭ.ᆯ);
+				CpuControl.ᇏ();
+				Assert.Equal(2000u, CpuControl.ᆰ);
+				Assert.Equal(1000u, CpuControl.ᆯ);
 			}
 			finally
 			{
@@ -110,9 +110,9 @@ namespace Tests
 		[Fact]
 		public void TemperaturePastTheClockDownLimitClocksDown()
 		{
-			var form = (Ӗ)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Ӗ));
+			var form = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
 			form.CpuMonitor = Cpu;
-			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
 			ThermalController.ReservedFlagA = 80;
 			ThermalController.ReservedFlagB = 95;
 			machine.Set("cpu.temperature", "85");
@@ -122,9 +122,9 @@ namespace Tests
 				ThermalController.RefreshTemperatures();
 				Assert.Equal(85, ThermalController.GetCurrentCoreTemperature());
 				CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), form);
-				ᆭ.ᇏ();
-				Assert.Equal(ᆭ.ᆹ, ᆭ.ᆾ);
-				Assert.Equal(ᆭ.ᆻ, ᆭ.ᆽ);
+				CpuControl.ᇏ();
+				Assert.Equal(CpuControl.ᆹ, CpuControl.ᆾ);
+				Assert.Equal(CpuControl.ᆻ, CpuControl.ᆽ);
 			}
 			finally
 			{
@@ -135,20 +135,20 @@ namespace Tests
 		[Fact]
 		public void PollKeepsTheVoltageOfAStateThatIsOn()
 		{
-			Cpu.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, 10);
-			ᆭ.StateValues[1] = 10;
-			ᆭ.StateLevels[1] = 5;
-			ᆭ.ᇃ[1] = true;
+			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, 10);
+			CpuControl.StateValues[1] = 10;
+			CpuControl.StateLevels[1] = 5;
+			CpuControl.ᇃ[1] = true;
 			try
 			{
 				Cpu.Poll();
-				ᆭ.ᇏ();
-				Assert.Equal(10, ᆭ.ᆾ);
-				Assert.Equal(5, ᆭ.ᆽ);
+				CpuControl.ᇏ();
+				Assert.Equal(10, CpuControl.ᆾ);
+				Assert.Equal(5, CpuControl.ᆽ);
 			}
 			finally
 			{
-				ᆭ.ᇃ[1] = false;
+				CpuControl.ᇃ[1] = false;
 			}
 		}
 

@@ -18,8 +18,8 @@ namespace Tests
 		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_device_tests_" + System.Diagnostics.Process.GetCurrentProcess().Id);
 		readonly string previous = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly OsDetector.WindowsVersion version = OsDetector.CurrentOsVersion;
-		readonly bool admin = Ӗ.IsAdmin;
-		static readonly FieldInfo Window = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		readonly bool admin = MainForm.IsAdmin;
+		static readonly FieldInfo Window = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly object window = Window.GetValue(null);
 
 		public DeviceTests()
@@ -36,7 +36,7 @@ namespace Tests
 		{
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", previous);
 			OsDetector.CurrentOsVersion = version;
-			Ӗ.IsAdmin = admin;
+			MainForm.IsAdmin = admin;
 			Window.SetValue(null, window);
 			File.Delete(State);
 			File.Delete(State + ".lock");
@@ -156,15 +156,15 @@ namespace Tests
 			Assert.Equal(1u, BatteryMonitor.CurrentStatus.Flags);
 		}
 
-		// DiskPowerControl reports to the main window (Ӗ.Instance), which would build a whole one: a bare
+		// DiskPowerControl reports to the main window (MainForm.Instance), which would build a whole one: a bare
 		// window with the controls of its disk temperature.
 		static void BareMainWindow()
 		{
-			var window = (Ӗ)FormatterServices.GetUninitializedObject(typeof(Ӗ));
+			var window = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
 			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
-			typeof(Ӗ).GetField("ApmLabel", flags).SetValue(window, new Label());
-			typeof(Ӗ).GetField("WarningIcon", flags).SetValue(window, new PictureBox());
-			typeof(Ӗ).GetField("ݴ", flags).SetValue(window, new Label());
+			typeof(MainForm).GetField("ApmLabel", flags).SetValue(window, new Label());
+			typeof(MainForm).GetField("WarningIcon", flags).SetValue(window, new PictureBox());
+			typeof(MainForm).GetField("ݴ", flags).SetValue(window, new Label());
 			window.toolTip = new ToolTip();
 			window.ݱ = new StickyTextComboBox();
 			window.ݱ.Items.Add("");
@@ -177,7 +177,7 @@ namespace Tests
 			BareMainWindow();
 			// OsDetector knows only Windows versions; the disk jobs run from Windows 2000 on.
 			OsDetector.CurrentOsVersion = OsDetector.WindowsVersion.WindowsXp;
-			Ӗ.IsAdmin = true;
+			MainForm.IsAdmin = true;
 			DiskPowerControl.WarningTemperature = 55;
 			DiskPowerControl.CriticalTemperature = 60;
 			var disks = new DiskPowerControl();

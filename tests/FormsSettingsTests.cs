@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Tests
 {
-	// The settings forms on the settings file: Ӡ, Options3Ddetection.
+	// The settings forms on the settings file: TrayIconOptions, Options3Ddetection.
 	public class FormsSettingsTests
 	{
 		static void LoadSettings() => SettingsStore.Load(Path.Combine(Path.GetTempPath(), "forms-settings-" + Guid.NewGuid() + ".xml"), 0);
@@ -17,18 +17,18 @@ namespace Tests
 		{
 			LoadSettings();
 			SettingsStore.SetBool("UserInterface", "Fahrenheit", true);
-			using (var form = new Ӡ())
+			using (var form = new TrayIconOptions())
 			{
 				form.Show();
-				Assert.Equal("122°F", Ӡ.FormatTemperature(50));
-				Assert.Equal(51, Ӡ.FromDisplayUnit(Ӡ.ToDisplayUnit(51)));
+				Assert.Equal("122°F", TrayIconOptions.FormatTemperature(50));
+				Assert.Equal(51, TrayIconOptions.FromDisplayUnit(TrayIconOptions.ToDisplayUnit(51)));
 				form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<RadioButton>()).First(r => r.Text == "°C").Checked = true;
 				// closed as a user closes it: an open form's flag would stay set for the tests after
 				form.Close();
 			}
-			Assert.False(Ӡ.useFahrenheit);
+			Assert.False(TrayIconOptions.useFahrenheit);
 			Assert.False(SettingsStore.GetBool("UserInterface", "Fahrenheit", true));
-			Assert.Equal("50°C", Ӡ.FormatTemperature(50));
+			Assert.Equal("50°C", TrayIconOptions.FormatTemperature(50));
 		}
 
 		// An emptied (hidden) section or element name makes no step: the value sits in the node above it,

@@ -25,7 +25,7 @@ namespace Tests
 
 		// Opens a modal dialog on the window's thread; step gets the forms then open (but the window)
 		// every 100 ms, on that thread, until it returns true.
-		void Modal(Action<Ӗ> open, Func<Form[], bool> step)
+		void Modal(Action<MainForm> open, Func<Form[], bool> step)
 		{
 			run.Do(w =>
 			{
@@ -42,7 +42,7 @@ namespace Tests
 		}
 
 		// Clicks a button of the Info tab as a user does, on the shown window; back to the tray after.
-		void ClickOnInfoTab(Ӗ w, string button)
+		void ClickOnInfoTab(MainForm w, string button)
 		{
 			w.ShowMainWindow();
 			try
@@ -138,12 +138,12 @@ namespace Tests
 			string path = Path.Combine(Path.GetTempPath(), "nhc_bad_licence");
 			run.Do(w =>
 			{
-				string directory = Ӗ.AppDirectory;
+				string directory = MainForm.AppDirectory;
 				// the licence file's name is emptied: the file is AppDirectory itself
-				Ӗ.AppDirectory = path;
+				MainForm.AppDirectory = path;
 				File.WriteAllBytes(path, new byte[400]);
 				LicenseManager.LoadLicense(ref RegistrationForm.SavedName, ref RegistrationForm.SavedCompany, ref RegistrationForm.SavedSerial, ref RegistrationForm.StatusCode, ref RegistrationForm.SavedKey);
-				Ӗ.AppDirectory = directory;
+				MainForm.AppDirectory = directory;
 			});
 			Assert.False(File.Exists(path));
 			Assert.Equal(0, RegistrationForm.StatusCode);
@@ -243,7 +243,7 @@ namespace Tests
 					run.Machine("pci.1.0.0.0", "042810DE");
 					DeviceConfigurator.ConfigureDevice();
 					Assert.True(PowerModeController.TryReadLevels());
-					typeof(Ӗ).GetMethod("LoadPowerMizerSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
+					typeof(MainForm).GetMethod("LoadPowerMizerSettings", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(w, null);
 					TrackBar dc = run.Get<TrackBar>("dcModeTrack");
 					dc.Value = 2;
 					Raise(dc, "OnScroll");

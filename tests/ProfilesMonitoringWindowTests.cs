@@ -47,8 +47,8 @@ namespace Tests
 				Assert.Equal(0, run.Do(w => run.Get<ComboBox>(selector).Items.Count));
 			Assert.Equal(1, run.Do(w => w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("nv")) - w.TrayMenu.Items.IndexOf(run.Get<ToolStripItem>("np"))));
 			BatteryDiskWindowTests.Click(run, "resetButton");
-			Assert.False(run.Do(w => Application.OpenForms.OfType<Ә>().Any()));
-			Assert.False(Ә.ReservedFlagA || Ә.ReservedFlagC);
+			Assert.False(run.Do(w => Application.OpenForms.OfType<ProfileEditorForm>().Any()));
+			Assert.False(ProfileEditorForm.ReservedFlagA || ProfileEditorForm.ReservedFlagC);
 		}
 
 		// The Profiles tab's 3D-detection options open the process explorer, which lists this
@@ -161,8 +161,8 @@ namespace Tests
 		[Fact]
 		public void SensorGraphLogsReadingsToCsv()
 		{
-			string appDirectory = Ӗ.AppDirectory;
-			Ӗ.AppDirectory = run.Device + "_";
+			string appDirectory = MainForm.AppDirectory;
+			MainForm.AppDirectory = run.Device + "_";
 			var culture = CultureInfo.DefaultThreadCurrentCulture;
 			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
 			SensorGraphOverlay.ShowLog = true;
@@ -184,7 +184,7 @@ namespace Tests
 				CultureInfo.DefaultThreadCurrentCulture = culture;
 				SensorGraphOverlay.ShowLog = false;
 				SensorGraphOverlay.RefreshIntervalMs = 1000;
-				Ӗ.AppDirectory = appDirectory;
+				MainForm.AppDirectory = appDirectory;
 				Directory.Delete(run.Device + "_log", true);
 			}
 			Assert.False(run.Do(w => Application.OpenForms.OfType<NotebookControlForm>().Any()));
@@ -199,7 +199,7 @@ namespace Tests
 			void Choose(bool load, bool fahrenheit)
 			{
 				BatteryDiskWindowTests.Click(run, "trayIconOptionsButton");
-				var form = BatteryDiskWindowTests.Form<Ӡ>(run);
+				var form = BatteryDiskWindowTests.Form<TrayIconOptions>(run);
 				run.Do(w =>
 				{
 					form.Controls.OfType<GroupBox>().SelectMany(g => g.Controls.OfType<CheckBox>()).First(c => c.Text == "CPU load").Checked = load;
@@ -209,7 +209,7 @@ namespace Tests
 				// the window takes up the choices once ShowDialog has returned
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w => w.FirstStatusIcon.Visible) == load, 10000));
 			}
-			Assert.True(Ӡ.showCpuLoadIcon && Ӡ.useFahrenheit);
+			Assert.True(TrayIconOptions.showCpuLoadIcon && TrayIconOptions.useFahrenheit);
 			Choose(false, false);
 			try
 			{

@@ -14,15 +14,15 @@ using Xunit.Abstractions;
 namespace Tests
 {
 	// garvetra's main window as its Main makes it (the settings file loaded, then the window built as
-	// Ӗ.Instance and run on a thread of its own), on a machine of its own: the tests of the "running
+	// MainForm.Instance and run on a thread of its own), on a machine of its own: the tests of the "running
 	// window" collection go through its controls.
 	public sealed class RunningWindow : IDisposable
 	{
 		public readonly string Device = Path.Combine(Path.GetTempPath(), "nhc_running_window");
 		public readonly string Settings = Path.Combine(Path.GetTempPath(), "nhc_running_window.xml");
 		public readonly string PowerPlans = Path.Combine(Path.GetTempPath(), "nhc_running_window.powrprof");
-		public Ӗ Window;
-		static readonly FieldInfo instance = typeof(Ӗ).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		public MainForm Window;
+		static readonly FieldInfo instance = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
 
 		public RunningWindow()
 		{
@@ -33,9 +33,9 @@ namespace Tests
 			var ready = new ManualResetEvent(false);
 			var thread = new Thread(() =>
 			{
-				Ӗ.LoadSettingsFile(Settings);
+				MainForm.LoadSettingsFile(Settings);
 				instance.SetValue(null, null);
-				Window = Ӗ.Instance;
+				Window = MainForm.Instance;
 				// in the tray, as after a start: the window hides itself at its first activation
 				Window.Activated += (s, e) => Window.BeginInvoke((Action)(() => ready.Set()));
 				Window.Load += (s, e) => Window.BeginInvoke((Action)Window.Activate);
@@ -49,9 +49,9 @@ namespace Tests
 				Thread.Sleep(100);
 		}
 
-		// Runs on the window's thread, with the window as Ӗ.Instance again (other tests put bare ones in)
+		// Runs on the window's thread, with the window as MainForm.Instance again (other tests put bare ones in)
 		// and the machine and power plans of this window.
-		public T Do<T>(Func<Ӗ, T> action)
+		public T Do<T>(Func<MainForm, T> action)
 		{
 			Environment.SetEnvironmentVariable("NHC_DEVICE_STATE", Device);
 			Environment.SetEnvironmentVariable("NHC_POWRPROF_STORE", PowerPlans);
@@ -59,7 +59,7 @@ namespace Tests
 			return (T)Window.Invoke(action, Window);
 		}
 
-		public void Do(Action<Ӗ> action) => Do<object>(w => { action(w); return null; });
+		public void Do(Action<MainForm> action) => Do<object>(w => { action(w); return null; });
 
 		// Sets key=value on the window's machine. The stand-in reads its file at every request and
 		// writes it through a rename: the new file comes in by a rename too, again when a write of
@@ -81,7 +81,7 @@ namespace Tests
 		public string Machine(string key) => File.ReadAllLines(Device).First(l => l.StartsWith(key + "=")).Substring(key.Length + 1);
 
 		// A control or other member of the window, by its field name.
-		public T Get<T>(string name) => (T)typeof(Ӗ).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).GetValue(Window);
+		public T Get<T>(string name) => (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).GetValue(Window);
 
 		public void Dispose()
 		{

@@ -51,10 +51,10 @@ namespace Tests
 				var watch = Stopwatch.StartNew();
 				while (ObjectsOf(service.Id).Length < 4 && watch.ElapsedMilliseconds < 30000 && !service.HasExited)
 					Thread.Sleep(200);
-				// Three semaphores and the shared memory; ӫ.Ӱ opened the driver's device on the stand-in machine.
+				// Three semaphores and the shared memory; HardwareSubsystem.Ӱ opened the driver's device on the stand-in machine.
 				Assert.Equal(4, ObjectsOf(service.Id).Length);
 				Assert.True(File.Exists(state));
-				// ฎ opens the objects under the same emptied names, which name nothing, as on Windows.
+				// ServiceChannel opens the objects under the same emptied names, which name nothing, as on Windows.
 				Assert.Equal(0u, Interop.Kernel32.OpenSemaphore(0x00100002, false, Literals.StringUnpacker.Unpack("", 1365961014)));
 				Assert.Equal(123, Marshal.GetLastWin32Error());
 				Assert.False(service.HasExited);

@@ -20,7 +20,7 @@ namespace Tests
 				try
 				{
 					string cmdline = File.ReadAllText(Path.Combine(dir, "cmdline")).Replace('\0', ' ');
-					if (cmdline.Contains("mono-service.exe") && cmdline.Contains(Ӗ.ix))
+					if (cmdline.Contains("mono-service.exe") && cmdline.Contains(MainForm.ix))
 						return true;
 				}
 				catch (IOException) { }
@@ -32,21 +32,21 @@ namespace Tests
 		[Fact]
 		public void EnsureServiceStartedRunsTheInstalledServiceUnderMonoService()
 		{
-			Assert.True(File.Exists(Path.Combine(NhcmsgTests.Bin, Ӗ.ix)), Ӗ.ix + " is not built");
+			Assert.True(File.Exists(Path.Combine(NhcmsgTests.Bin, MainForm.ix)), MainForm.ix + " is not built");
 			ServiceLauncher.StopAndDeleteService();
 			Assert.False(ServiceLauncher.EnsureServiceStarted());
 			Assert.True(new ServiceLauncher().EnsureServiceExecutable());
 			try
 			{
 				Assert.True(ServiceLauncher.EnsureServiceStarted());
-				Assert.True(AlertHelper.IsRunning(Ӗ.iw));
+				Assert.True(AlertHelper.IsRunning(MainForm.iw));
 				Assert.True(ServiceProcessRuns());
 			}
 			finally
 			{
 				ServiceLauncher.StopAndDeleteService();
 			}
-			Assert.False(AlertHelper.IsRunning(Ӗ.iw));
+			Assert.False(AlertHelper.IsRunning(MainForm.iw));
 			Assert.False(ServiceProcessRuns());
 		}
 

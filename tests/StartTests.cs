@@ -232,10 +232,10 @@ namespace Tests
 				using (var first = new Run("garvetra.exe", ""))
 				{
 					// Main starts the service; its per-user instance mutex is a named one, but the IPC objects'
-					// names are emptied, so ฎ.ฟ fails at OpenSemaphore (error 123) and shows it.
+					// names are emptied, so ServiceChannel.ฟ fails at OpenSemaphore (error 123) and shows it.
 					IntPtr[] boxes = WaitForBoxes(null, 1, first.Process);
 					Assert.Single(boxes);
-					Assert.True(AlertHelper.IsRunning(Ӗ.iw));
+					Assert.True(AlertHelper.IsRunning(MainForm.iw));
 					using (var second = new Run("garvetra.exe", ""))
 					{
 						Assert.True(second.Process.WaitForExit(30000), "the second start did not end");

@@ -3,7 +3,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using MainForm = Notebook_Hardware_Control.Ӗ;
+using Notebook_Hardware_Control;
 
 namespace TalteTec
 {

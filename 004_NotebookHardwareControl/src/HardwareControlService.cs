@@ -125,7 +125,7 @@ namespace Notebook_Hardware_Control
         {
             MaintenanceTimer.Enabled = false;
             HardwareIpcServer.Shutdown();
-            ӫ.ӷ();
+            HardwareSubsystem.ӷ();
             if (RunMutex != null)
             {
                 RunMutex.Close();
@@ -137,7 +137,7 @@ namespace Notebook_Hardware_Control
         protected override void OnStart(string[] args)
         {
             #region load the hardware access subsystem (if available)
-            ӫ.Ӱ();
+            HardwareSubsystem.Ӱ();
             #endregion
             #region try to open the Inter-Process Communication (IPC)
             int errorCode = HardwareIpcServer.CreateSharedResources();
@@ -177,7 +177,7 @@ namespace Notebook_Hardware_Control
         private static void OnTimerElapsed(object sender, ElapsedEventArgs e)
         {
             MaintenanceTimer.Enabled = false;
-            ӫ.Ӳ();
+            HardwareSubsystem.Ӳ();
             TickCount++;
             if (TickCount > 100)
             {

@@ -7,8 +7,8 @@ namespace Notebook_Hardware_Control
 
     /// <summary>
     /// The service's side of the Inter-Process Communication (IPC) with the program, whose side is
-    /// ฎ (_.7.cs): the request, reply and "shared memory free" semaphores (ControlServiceHost's
-    /// FirstHandle, SecondHandle and ThirdHandle) and the shared memory, under the names ฎ opens.
+    /// ServiceChannel (_.7.cs): the request, reply and "shared memory free" semaphores (ControlServiceHost's
+    /// FirstHandle, SecondHandle and ThirdHandle) and the shared memory, under the names ServiceChannel opens.
     /// The worker thread waits for a request, carries out the command at 3076 with its parameters
     /// from 3084 on (text and buffers at +1024 and +2048), marks the result at 3080 done and
     /// releases the reply.
@@ -22,7 +22,7 @@ namespace Notebook_Hardware_Control
         private const uint INFINITE = 0xFFFFFFFF;
         private const uint VIEW_SIZE = 3136;
 
-        // Layout of the shared memory, as ฎ writes it.
+        // Layout of the shared memory, as ServiceChannel writes it.
         private const int FIRST_BUFFER_OFFSET = 1024;
         private const int SECOND_BUFFER_OFFSET = 2048;
         private const int COMMAND_OFFSET = 3076;
@@ -132,7 +132,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// Carries out one request of ฎ on the shared memory at memory; false for a command it does
+        /// Carries out one request of ServiceChannel on the shared memory at memory; false for a command it does
         /// not know, whose result then stays pending.
         /// </summary>
         public static bool CarryOut(IntPtr memory, uint command)
@@ -140,7 +140,7 @@ namespace Notebook_Hardware_Control
             switch (command)
             {
                 case 5:
-                    // Handshake (ฎ.ฟ): process id, show-message flag, and without it user and domain.
+                    // Handshake (ServiceChannel.ฟ): process id, show-message flag, and without it user and domain.
                     ClientProcessId = Marshal.ReadInt32(memory, 3084);
                     ClientShowsMessages = Convert.ToBoolean(Marshal.ReadInt32(memory, 3088));
                     if (!ClientShowsMessages)
@@ -151,7 +151,7 @@ namespace Notebook_Hardware_Control
                     return true;
 
                 case 6:
-                    // Kill a process (ฎ.KillProcess): its id at 3084.
+                    // Kill a process (ServiceChannel.KillProcess): its id at 3084.
                     try
                     {
                         Process.GetProcessById(Marshal.ReadInt32(memory, 3084)).Kill();
@@ -176,7 +176,7 @@ namespace Notebook_Hardware_Control
                     return true;
 
                 case 2560:
-                    // Boot clear (Ӗ.QuickBootClear): the .NET Framework set-up, on or off at 3092.
+                    // Boot clear (MainForm.QuickBootClear): the .NET Framework set-up, on or off at 3092.
                     Marshal.WriteInt32(memory, 3084, Convert.ToInt32(FrameworkInstaller.RunFrameworkSetup(Convert.ToBoolean(Marshal.ReadInt32(memory, 3092)))));
                     return true;
             }

@@ -112,9 +112,9 @@ namespace Notebook_Hardware_Control
                 if (Devices[index].HasInit)
                 {
                     bool initResult = (bool)Devices[index].InitMethod.Invoke(null, null);
-                    if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !initResult))
+                    if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !initResult))
                     {
-                        ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation22, initResult, ToDottedName(Devices[index].InitMethod.ReflectedType.FullName), null, 0, 0, 0);
+                        DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation22, initResult, ToDottedName(Devices[index].InitMethod.ReflectedType.FullName), null, 0, 0, 0);
                     }
                     if (!initResult)
                     {
@@ -169,9 +169,9 @@ namespace Notebook_Hardware_Control
                 if (Devices[index].HasClose)
                 {
                     bool closeResult = (bool)Devices[index].CloseMethod.Invoke(null, null);
-                    if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !closeResult))
+                    if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !closeResult))
                     {
-                        ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation23, closeResult, ToDottedName(Devices[index].CloseMethod.ReflectedType.FullName), null, 0, 0, 0);
+                        DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation23, closeResult, ToDottedName(Devices[index].CloseMethod.ReflectedType.FullName), null, 0, 0, 0);
                     }
                 }
                 if (Devices[index].HasHighspeedRefresh)
@@ -207,9 +207,9 @@ namespace Notebook_Hardware_Control
                     {
                         Devices[i].RefreshCounter = 0;
                         bool result = (bool)Devices[i].RefreshMethod.Invoke(null, null);
-                        if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !result))
+                        if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !result))
                         {
-                            ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation24, result, ToDottedName(Devices[i].RefreshMethod.ReflectedType.FullName), null, 0, 0, 0);
+                            DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation24, result, ToDottedName(Devices[i].RefreshMethod.ReflectedType.FullName), null, 0, 0, 0);
                         }
                         if (!result)
                         {
@@ -232,9 +232,9 @@ namespace Notebook_Hardware_Control
                 if (Devices[i].IsActive && Devices[i].HasClose)
                 {
                     bool result = (bool)Devices[i].CloseMethod.Invoke(null, null);
-                    if (!suppressLog && ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !result))
+                    if (!suppressLog && DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !result))
                     {
-                        ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation23, result, ToDottedName(Devices[i].CloseMethod.ReflectedType.FullName), null, 0, 0, 0);
+                        DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation23, result, ToDottedName(Devices[i].CloseMethod.ReflectedType.FullName), null, 0, 0, 0);
                     }
                 }
             }
@@ -245,9 +245,9 @@ namespace Notebook_Hardware_Control
             if (Devices[index].Children[child].Accessor.HasMethod)
             {
                 bool result = (bool)Devices[index].Children[child].Accessor.ReadMethod.Invoke(null, null);
-                if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !result))
+                if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !result))
                 {
-                    ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation25, result, ToDottedName(Devices[index].Children[child].Accessor.ReadMethod.ReflectedType.FullName), null, 0, 0, 0);
+                    DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation25, result, ToDottedName(Devices[index].Children[child].Accessor.ReadMethod.ReflectedType.FullName), null, 0, 0, 0);
                 }
                 if (!result)
                 {
@@ -644,13 +644,13 @@ namespace Notebook_Hardware_Control
                     }
                     else
                     {
-                        Ӗ.ShowStaticError(string.Concat("ERROR! -> Can't find the product class '", ProductClassName, "' in the dll file: ", outputPath));
+                        MainForm.ShowStaticError(string.Concat("ERROR! -> Can't find the product class '", ProductClassName, "' in the dll file: ", outputPath));
                         result = false;
                     }
                 }
                 else
                 {
-                    Ӗ.ShowStaticError(string.Concat("ERROR! -> Can't find the manufacturer class '", ManufacturerName, "' in the dll file: ", outputPath));
+                    MainForm.ShowStaticError(string.Concat("ERROR! -> Can't find the manufacturer class '", ManufacturerName, "' in the dll file: ", outputPath));
                     result = false;
                 }
             }
@@ -663,7 +663,7 @@ namespace Notebook_Hardware_Control
 
         private static bool FindProfileSource(ref string outputPath)
         {
-            string directory = string.Concat(Ӗ.AppDirectory, string.Intern(Literals.StringUnpacker.Unpack("", 395574451)));
+            string directory = string.Concat(MainForm.AppDirectory, string.Intern(Literals.StringUnpacker.Unpack("", 395574451)));
             if (!Directory.Exists(directory))
             {
                 return false;
@@ -729,7 +729,7 @@ namespace Notebook_Hardware_Control
             string sourceFile = string.Concat(directory, ConfigFileName);
             if (!File.Exists(sourceFile))
             {
-                Ӗ.ShowStaticError(string.Concat("ERROR! -> Can't find the source file: ", sourceFile));
+                MainForm.ShowStaticError(string.Concat("ERROR! -> Can't find the source file: ", sourceFile));
                 return false;
             }
             outputPath = string.Concat(directory, ConfigFileName.Remove(ConfigFileName.Length - 3, 3), string.Intern(Literals.StringUnpacker.Unpack("", 37043160)));
@@ -763,7 +763,7 @@ namespace Notebook_Hardware_Control
                 document.Load(path);
                 if (document.DocumentElement.Name.ToLower() != ManufacturerName.ToLower())
                 {
-                    Ӗ.ShowStaticError(string.Concat(new string[] { "ERROR! -> The XML root name of '", path, "' must be '", ManufacturerName, "'" }));
+                    MainForm.ShowStaticError(string.Concat(new string[] { "ERROR! -> The XML root name of '", path, "' must be '", ManufacturerName, "'" }));
                     return false;
                 }
                 XmlNodeList models = document.DocumentElement.ChildNodes;
@@ -829,7 +829,7 @@ namespace Notebook_Hardware_Control
                     }
                     if (!isSourceFile)
                     {
-                        Ӗ.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 998157057)), path, "\n\nThe attribute file=\"", file, string.Intern(Literals.StringUnpacker.Unpack("", 1308308266)) }));
+                        MainForm.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 998157057)), path, "\n\nThe attribute file=\"", file, string.Intern(Literals.StringUnpacker.Unpack("", 1308308266)) }));
                         return false;
                     }
                     ProductName = name;
@@ -841,7 +841,7 @@ namespace Notebook_Hardware_Control
             }
             catch
             {
-                Ӗ.ShowStaticError(string.Concat("ERROR! -> The XML File '", ManufacturerName, string.Intern(Literals.StringUnpacker.Unpack("", 37129276))));
+                MainForm.ShowStaticError(string.Concat("ERROR! -> The XML File '", ManufacturerName, string.Intern(Literals.StringUnpacker.Unpack("", 37129276))));
                 return false;
             }
         }
@@ -940,7 +940,7 @@ namespace Notebook_Hardware_Control
                         }
                         if (!letterBefore && !letterAfter)
                         {
-                            Ӗ.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1634663167)), removeOperator[keyword], string.Intern(Literals.StringUnpacker.Unpack("", 2042923969))));
+                            MainForm.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1634663167)), removeOperator[keyword], string.Intern(Literals.StringUnpacker.Unpack("", 2042923969))));
                             return false;
                         }
                     }
@@ -949,7 +949,7 @@ namespace Notebook_Hardware_Control
                     {
                         if (source.IndexOf(nameSpaceOperator[prefix]) != -1)
                         {
-                            Ӗ.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 571506627)), nameSpaceOperator[prefix].Remove(nameSpaceOperator[prefix].Length - 1, 1), string.Intern(Literals.StringUnpacker.Unpack("", 952747861))));
+                            MainForm.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 571506627)), nameSpaceOperator[prefix].Remove(nameSpaceOperator[prefix].Length - 1, 1), string.Intern(Literals.StringUnpacker.Unpack("", 952747861))));
                             return false;
                         }
                     }
@@ -996,7 +996,7 @@ namespace Notebook_Hardware_Control
                                 }
                                 name = string.Concat(name, (char)character);
                             }
-                            Ӗ.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1074034771)), name, string.Intern(Literals.StringUnpacker.Unpack("", 1540634690))));
+                            MainForm.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1074034771)), name, string.Intern(Literals.StringUnpacker.Unpack("", 1540634690))));
                             return false;
                         }
                     }
@@ -1007,7 +1007,7 @@ namespace Notebook_Hardware_Control
             }
             catch (Exception ex)
             {
-                Ӗ.ShowStaticError(string.Concat("ERROR! -> Can't read the source file: ", sourcePath, "\n", ex.Message));
+                MainForm.ShowStaticError(string.Concat("ERROR! -> Can't read the source file: ", sourcePath, "\n", ex.Message));
                 return false;
             }
 
@@ -1048,7 +1048,7 @@ namespace Notebook_Hardware_Control
                 catch
                 {
                 }
-                Ӗ.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 419010747)), sourcePath, "' into '", outputPath, "'\n\nFor more information refer to the error output file:\n", errorFile }));
+                MainForm.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 419010747)), sourcePath, "' into '", outputPath, "'\n\nFor more information refer to the error output file:\n", errorFile }));
                 return false;
             }
             try
@@ -1081,14 +1081,14 @@ namespace Notebook_Hardware_Control
                 IsArmed = true;
                 for (int i = 0; i < ActiveIndices.Length; i++)
                 {
-                    ӟ.DebugLog.PauseLogging();
+                    DebuggerWindow.DebugLog.PauseLogging();
                     bool result = (bool)ProfileLoader.Devices[ActiveIndices[i]].HighspeedRefreshMethod.Invoke(null, null);
                     if (!result)
                     {
                         ProfileLoader.IsUpdatePending = true;
                         CurrentIndex = i;
                     }
-                    ӟ.DebugLog.ResumeLogging();
+                    DebuggerWindow.DebugLog.ResumeLogging();
                 }
                 IsArmed = false;
             }
@@ -1265,15 +1265,15 @@ namespace Notebook_Hardware_Control
                 try
                 {
                     bool success = (bool)setMethod.Invoke(null, new object[] { level });
-                    if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !success))
+                    if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !success))
                     {
-                        ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation27, success, ProfileLoader.ToDottedName(setMethod.ReflectedType.FullName), null, level, 0, 0);
+                        DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation27, success, ProfileLoader.ToDottedName(setMethod.ReflectedType.FullName), null, level, 0, 0);
                     }
                     result = success;
                 }
                 catch
                 {
-                    Ӗ.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 1423607753)), setMethod.Module.Name, " -> ", ProfileLoader.ToDottedName(setMethod.ReflectedType.FullName), ".", setMethod.Name }));
+                    MainForm.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 1423607753)), setMethod.Module.Name, " -> ", ProfileLoader.ToDottedName(setMethod.ReflectedType.FullName), ".", setMethod.Name }));
                     result = false;
                 }
                 return result;
@@ -1292,15 +1292,15 @@ namespace Notebook_Hardware_Control
                     arguments[0] = level;
                     bool success = (bool)getMethod.Invoke(null, arguments);
                     level = (int)arguments[0];
-                    if (ӟ.DebugLog.IsLoggingEnabled && (!ӟ.DebugLog.ShowOnlyErrors || !success))
+                    if (DebuggerWindow.DebugLog.IsLoggingEnabled && (!DebuggerWindow.DebugLog.ShowOnlyErrors || !success))
                     {
-                        ӟ.DebugLog.AddEntry(ӟ.DebugLog.EntryKind.Operation28, success, ProfileLoader.ToDottedName(getMethod.ReflectedType.FullName), null, level, 0, 0);
+                        DebuggerWindow.DebugLog.AddEntry(DebuggerWindow.DebugLog.EntryKind.Operation28, success, ProfileLoader.ToDottedName(getMethod.ReflectedType.FullName), null, level, 0, 0);
                     }
                     result = success;
                 }
                 catch
                 {
-                    Ӗ.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 1434798806)), getMethod.Module.Name, " -> ", ProfileLoader.ToDottedName(getMethod.ReflectedType.FullName), ".", getMethod.Name }));
+                    MainForm.ShowStaticError(string.Concat(new string[] { string.Intern(Literals.StringUnpacker.Unpack("", 1434798806)), getMethod.Module.Name, " -> ", ProfileLoader.ToDottedName(getMethod.ReflectedType.FullName), ".", getMethod.Name }));
                     result = false;
                 }
                 return result;

@@ -7,7 +7,7 @@ namespace Notebook_Hardware_Control
   /// <summary>
   /// Class ATI
   /// </summary>
-  public partial class Ӗ : Form
+  public partial class MainForm : Form
   {
     /// <summary>
     /// Enables the ATI controls according to the POWERPLAY state and shows whether clock control is locked.

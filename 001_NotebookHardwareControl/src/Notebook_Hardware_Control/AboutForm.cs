@@ -13,7 +13,7 @@ namespace Notebook_Hardware_Control
 { 
     public class AboutForm : System.Windows.Forms.Form
     {
-        private Ӗ mainForm = Ӗ.Instance;
+        private MainForm mainForm = MainForm.Instance;
         private System.Windows.Forms.Button okButton; 
         public System.Windows.Forms.PictureBox LogoPictureBox;
         private System.Windows.Forms.Label infoLabel;
@@ -32,7 +32,7 @@ namespace Notebook_Hardware_Control
             // Required for Windows Form Designer support
             //
             InitializeComponent();
-            Icon = new System.Drawing.Icon(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 1861961312));
+            Icon = new System.Drawing.Icon(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 1861961312));
         }
 
         /// <summary>
@@ -189,12 +189,12 @@ namespace Notebook_Hardware_Control
 
         private void LogoPictureBox_MouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
         {
-            this.LogoPictureBox.BackgroundImage = new Bitmap(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 2076522179));
+            this.LogoPictureBox.BackgroundImage = new Bitmap(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 2076522179));
         }
 
         private void LogoPictureBox_MouseLeave(object sender, System.EventArgs e)
         {
-            this.LogoPictureBox.BackgroundImage = new Bitmap(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 384384450));
+            this.LogoPictureBox.BackgroundImage = new Bitmap(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 384384450));
         }
 
         private void CheckUpdatesButton_Click(object sender, System.EventArgs e)

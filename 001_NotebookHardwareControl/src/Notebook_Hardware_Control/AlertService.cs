@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
 		{
 			get
 			{
-				Ӗ form = Ӗ.Instance;
+				MainForm form = MainForm.Instance;
 				return new NotifyIcon[] { form.DischargeTrayIcon, form.FirstStatusIcon, form.ThirdStatusIcon, form.SecondStatusIcon, form.ChargeTrayIcon };
 			}
 		}
@@ -60,8 +60,8 @@ namespace Notebook_Hardware_Control
 					MethodInvoker show = delegate { shown.ShowBalloonTip((int)Math.Min(timeout, int.MaxValue), title, text, (ToolTipIcon)icon); };
 					// Mono shows a balloon as a window of the calling thread, and the update check's
 					// thread has no message loop: it is shown on the main window's thread.
-					if (Ӗ.Instance.InvokeRequired)
-						Ӗ.Instance.BeginInvoke(show);
+					if (MainForm.Instance.InvokeRequired)
+						MainForm.Instance.BeginInvoke(show);
 					else
 						show();
 					return;

@@ -260,7 +260,7 @@ namespace Notebook_Hardware_Control
 
     public static BatteryMonitor.BatteryInfo[] BatteryInfos;
 
-    public static Interop.Kernel32.ץ SystemPower = default(Interop.Kernel32.ץ);
+    public static Interop.Kernel32.SYSTEM_POWER_STATUS SystemPower = default(Interop.Kernel32.SYSTEM_POWER_STATUS);
 
     private static BatteryMonitor.BatteryTagQuery waitStatus = default(BatteryMonitor.BatteryTagQuery);
 
@@ -309,7 +309,7 @@ namespace Notebook_Hardware_Control
       // Starts with one slot and grows by exactly one per battery found, so the last slot is
       // always the newest path.
       DevicePaths = new string[1];
-      Interop.SetupApi.ᆊ classGuid = default(Interop.SetupApi.ᆊ);
+      Interop.SetupApi.GUID classGuid = default(Interop.SetupApi.GUID);
       classGuid = Interop.SetupApi.ᅾ(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
       Marshal.StructureToPtr((object)classGuid, Interop.QueryBuffer, fDeleteOld: true);
       int deviceInfo = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
@@ -317,8 +317,8 @@ namespace Notebook_Hardware_Control
       {
         return;
       }
-      Interop.SetupApi._Ꮱ interfaceData = default(Interop.SetupApi._Ꮱ);
-      interfaceData.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮱ));
+      Interop.SetupApi.SP_DEVICE_INTERFACE_DATA interfaceData = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
+      interfaceData.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
       Marshal.StructureToPtr((object)interfaceData, Interop.InputBuffer, fDeleteOld: true);
       // BatteryCount doubles as the enumeration index, so interfaces are visited 0, 1, 2 and so on
       // until the call fails.
@@ -332,8 +332,8 @@ namespace Notebook_Hardware_Control
         {
           break;
         }
-        Interop.SetupApi._Ꮴ detail = default(Interop.SetupApi._Ꮴ);
-        detail.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮴ));
+        Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA detail = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA);
+        detail.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
         Marshal.StructureToPtr((object)detail, Interop.OutputBuffer, fDeleteOld: true);
         if (!Interop.SetupApi.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.InputBuffer, Interop.OutputBuffer, requiredSize, out requiredSize, IntPtr.Zero))
         {
@@ -371,14 +371,14 @@ namespace Notebook_Hardware_Control
     public bool TryRefreshDevices()
     {
       uint count = 0u;
-      Interop.SetupApi.ᆊ structure = default(Interop.SetupApi.ᆊ);
+      Interop.SetupApi.GUID structure = default(Interop.SetupApi.GUID);
       structure = Interop.SetupApi.ᅾ(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
       Marshal.StructureToPtr((object)structure, Interop.QueryBuffer, fDeleteOld: true);
       int num = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (num != -1)
       {
-        Interop.SetupApi._Ꮱ structure2 = default(Interop.SetupApi._Ꮱ);
-        structure2.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi._Ꮱ));
+        Interop.SetupApi.SP_DEVICE_INTERFACE_DATA structure2 = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
+        structure2.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
         Marshal.StructureToPtr((object)structure2, Interop.InputBuffer, fDeleteOld: true);
         while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(num, IntPtr.Zero, Interop.QueryBuffer, count, Interop.InputBuffer))
         {
@@ -469,7 +469,7 @@ namespace Notebook_Hardware_Control
         // Converts the device reading, dividing by 10 after subtracting 2732. For example, 3032
         // becomes 30.
         value = (value - 2732) / 10;
-        Batteries[index].Temperature = Ӡ.FormatTemperature((int)value);
+        Batteries[index].Temperature = TrayIconOptions.FormatTemperature((int)value);
       }
       uint num2 = (uint)Marshal.SizeOf(typeof(ManufactureDate));
       ManufactureDate structure2 = default(ManufactureDate);

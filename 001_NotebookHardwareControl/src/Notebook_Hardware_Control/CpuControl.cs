@@ -8,10 +8,10 @@ namespace Notebook_Hardware_Control
     /// figures below. StateLevels/StateValues hold the voltage ID and multiplier of the eight
     /// user states, ᇃ which of them are on.
     /// </summary>
-    public class ᆭ
+    public class CpuControl
     {
         /// <summary>Processor kinds; ᇌ == 0 means no voltage control.</summary>
-        public enum ᇠ
+        public enum CpuFamily
         {
             None,
             ᇡ, // Pentium M Banias
@@ -23,7 +23,7 @@ namespace Notebook_Hardware_Control
             ᇧ  // Mobile Pentium 4
         }
 
-        /// <summary>The model within ᇠ.ᇦ.</summary>
+        /// <summary>The model within CpuFamily.ᇦ.</summary>
         public enum ProcessorType
         {
             None,
@@ -35,7 +35,7 @@ namespace Notebook_Hardware_Control
             XeonDualCore
         }
 
-        public static ᇠ ᇌ = ᇠ.None;
+        public static CpuFamily ᇌ = CpuFamily.None;
         public static ProcessorType processorType = ProcessorType.None;
         public static string ᆳ = "";
 
@@ -79,10 +79,10 @@ namespace Notebook_Hardware_Control
             get { return control; }
         }
 
-        public ᆭ()
+        public CpuControl()
         {
             ᇌ = Detect();
-            if (ᇌ == ᇠ.None)
+            if (ᇌ == CpuFamily.None)
                 return;
             control = CpuPerformanceControl.GetInstance();
             ClockMonitoringSupported = true;
@@ -124,7 +124,7 @@ namespace Notebook_Hardware_Control
         /// <summary>The voltage specifications exist for the Pentium M kinds.</summary>
         public static bool HasVoltageSpecLink
         {
-            get { return ᇌ == ᇠ.ᇡ || ᇌ == ᇠ.ᇢ || ᇌ == ᇠ.ᇣ; }
+            get { return ᇌ == CpuFamily.ᇡ || ᇌ == CpuFamily.ᇢ || ᇌ == CpuFamily.ᇣ; }
         }
 
         /// <summary>
@@ -196,34 +196,34 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>Finds the processor kind from CPUID.</summary>
-        private static ᇠ Detect()
+        private static CpuFamily Detect()
         {
             SystemInfo.Read();
             SystemInfo.CpuId cpu = SystemInfo.HardwareInfo;
             if (cpu.VendorId != 1u || !cpu.Eist)
-                return ᇠ.None;
+                return CpuFamily.None;
             if (cpu.Family == 6u)
             {
                 switch (cpu.Model)
                 {
                     case 9u:
-                        return ᇠ.ᇡ;
+                        return CpuFamily.ᇡ;
                     case 13u:
-                        return cpu.Stepping >= 8u ? ᇠ.ᇣ : ᇠ.ᇢ;
+                        return cpu.Stepping >= 8u ? CpuFamily.ᇣ : CpuFamily.ᇢ;
                     case 14u:
-                        return ᇠ.ᇤ;
+                        return CpuFamily.ᇤ;
                     case 15u:
                     case 22u:
                     case 23u:
-                        return ᇠ.ᇥ;
+                        return CpuFamily.ᇥ;
                 }
-                return ᇠ.None;
+                return CpuFamily.None;
             }
             if (cpu.Family != 15u)
-                return ᇠ.None;
+                return CpuFamily.None;
             string brand = cpu.BrandString;
             if (cpu.Model < 3u)
-                return brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0 ? ᇠ.ᇧ : ᇠ.None;
+                return brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0 ? CpuFamily.ᇧ : CpuFamily.None;
             if (brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0)
                 processorType = ProcessorType.MobilePentium4;
             else if (brand.IndexOf("Xeon", StringComparison.Ordinal) >= 0)
@@ -234,7 +234,7 @@ namespace Notebook_Hardware_Control
                 processorType = ProcessorType.Pentium4_6x1;
             else
                 processorType = ProcessorType.Pentium4HT;
-            return ᇠ.ᇦ;
+            return CpuFamily.ᇦ;
         }
     }
 }

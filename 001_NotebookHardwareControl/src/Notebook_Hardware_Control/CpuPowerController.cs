@@ -57,27 +57,27 @@ namespace Notebook_Hardware_Control
             return ShouldSwitch;
         }
 
-        public static void RefreshControlStates(Ӗ form)
+        public static void RefreshControlStates(MainForm form)
         {
-            switch (ᆭ.ᇌ)
+            switch (CpuControl.ᇌ)
             {
-                case ᆭ.ᇠ.ᇡ:
+                case CpuControl.CpuFamily.ᇡ:
                     LoadFamily1Tables();
                     break;
-                case ᆭ.ᇠ.ᇢ:
+                case CpuControl.CpuFamily.ᇢ:
                     LoadFamily2Tables();
                     break;
-                case ᆭ.ᇠ.ᇣ:
+                case CpuControl.CpuFamily.ᇣ:
                     LoadFamily3Tables();
                     break;
-                case ᆭ.ᇠ.ᇤ:
-                case ᆭ.ᇠ.ᇥ:
+                case CpuControl.CpuFamily.ᇤ:
+                case CpuControl.CpuFamily.ᇥ:
                     LoadFamily4Tables();
                     break;
-                case ᆭ.ᇠ.ᇦ:
+                case CpuControl.CpuFamily.ᇦ:
                     LoadFamily6Tables();
                     break;
-                case ᆭ.ᇠ.ᇧ:
+                case CpuControl.CpuFamily.ᇧ:
                     LoadFamily7Tables();
                     break;
                 default:
@@ -128,12 +128,12 @@ namespace Notebook_Hardware_Control
         {
             if (enabledBox.CheckState != CheckState.Unchecked)
                 return;
-            ᆭ.StateLevels[index] = StepTable[index];
-            ᆭ.StateValues[index] = CodeTable[index];
+            CpuControl.StateLevels[index] = StepTable[index];
+            CpuControl.StateValues[index] = CodeTable[index];
             // The voltage list is indexed from MinMultiplier, so a code of 8 with MinMultiplier 6
             // selects item 2. The code must not be below MinMultiplier, or the index would be
             // negative.
-            voltageBox.SelectedIndex = CodeTable[index] - ᆭ.ᆹ;
+            voltageBox.SelectedIndex = CodeTable[index] - CpuControl.ᆹ;
             // The multiplier box is indexed directly by the level value, not by an offset.
             multiplierBox.SelectedIndex = StepTable[index];
             voltageBox.Enabled = false;
@@ -152,7 +152,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily2Tables()
         {
-            switch (ᆭ.ᆺ)
+            switch (CpuControl.ᆺ)
             {
                 case 10:
                     CodeTable = new byte[] { 6, 8, 9, 10 };
@@ -168,7 +168,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 15:
                     CodeTable = new byte[] { 6, 8, 10, 12, 15 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 26, 30, 36 };
@@ -186,7 +186,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 16:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 26, 29, 33, 36 };
@@ -204,7 +204,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 17:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 17 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 25, 28, 32, 36 };
@@ -222,7 +222,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 18:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 21, 24, 27, 30, 33, 36 };
@@ -240,7 +240,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 20:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18, 20 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 21, 24, 26, 29, 31, 34, 36 };
@@ -258,7 +258,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 21:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18, 21 };
-                    switch (ᆭ.ᆼ)
+                    switch (CpuControl.ᆼ)
                     {
                         case 38:
                             StepTable = new byte[] { 18, 21, 24, 26, 29, 32, 34, 38 };
@@ -290,7 +290,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily1Tables()
         {
-            switch (ᆭ.ᆺ)
+            switch (CpuControl.ᆺ)
             {
                 case 9:
                     CodeTable = new byte[] { 6, 8, 9 };
@@ -302,7 +302,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 11:
                     CodeTable = new byte[] { 6, 8, 9, 10, 11 };
-                    if (ᆭ.ᆼ == 19)
+                    if (CpuControl.ᆼ == 19)
                         StepTable = new byte[] { 9, 16, 17, 18, 19 };
                     else
                         StepTable = new byte[] { 16, 20, 25, 29, 30 };
@@ -312,7 +312,7 @@ namespace Notebook_Hardware_Control
                     StepTable = new byte[] { 16, 19, 20, 25, 29, 30 };
                     break;
                 case 13:
-                    if (ᆭ.ᆼ == 30)
+                    if (CpuControl.ᆼ == 30)
                     {
                         CodeTable = new byte[] { 6, 8, 9, 10, 11, 12, 13 };
                         StepTable = new byte[] { 16, 18, 19, 20, 25, 29, 30 };
@@ -352,9 +352,9 @@ namespace Notebook_Hardware_Control
         {
             for (int i = 0; i < StepTable.Length; i++)
             {
-                if (StepTable[i] > ᆭ.ᆼ)
+                if (StepTable[i] > CpuControl.ᆼ)
                     return false;
-                if (StepTable[i] < ᆭ.ᆻ)
+                if (StepTable[i] < CpuControl.ᆻ)
                     return false;
             }
             return true;
@@ -364,9 +364,9 @@ namespace Notebook_Hardware_Control
         {
             // A bus speed other than 100 selects different multiplier lists for the same maximum
             // multiplier.
-            if (ᆭ.ᇆ != 100u)
+            if (CpuControl.ᇆ != 100u)
             {
-                switch (ᆭ.ᆺ)
+                switch (CpuControl.ᆺ)
                 {
                     case 12:
                         SetCodes(6, 8, 9, 10, 11, 12);
@@ -393,7 +393,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                switch (ᆭ.ᆺ)
+                switch (CpuControl.ᆺ)
                 {
                     case 10:
                         SetCodes(6, 8, 9, 10);
@@ -423,7 +423,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily4Tables()
         {
-            switch (ᆭ.ᆺ)
+            switch (CpuControl.ᆺ)
             {
                 case 8:
                     SetCodes(6, 7, 8);
@@ -455,7 +455,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily6Tables()
         {
-            switch (ᆭ.ᆺ)
+            switch (CpuControl.ᆺ)
             {
                 case 21:
                     SetCodes(14, 15, 16, 17, 18, 19, 20, 21);
@@ -481,7 +481,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily7Tables()
         {
-            switch (ᆭ.ᆺ)
+            switch (CpuControl.ᆺ)
             {
                 case 18:
                     SetCodes(12, 13, 14, 15, 16, 17, 18);
@@ -511,15 +511,15 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private static void BuildLinearCodes()
         {
-            int span = ᆭ.ᆺ - ᆭ.ᆹ;
+            int span = CpuControl.ᆺ - CpuControl.ᆹ;
             // When the span is wider than 7, the list is spread over 8 evenly spaced, rounded
             // points. Example: min 6 and max 20 give step 2.0, producing 6, 8, 10, ..., 18, 20.
             if (span > 7)
             {
                 CodeTable = new byte[8];
                 StepTable = new byte[8];
-                CodeTable[0] = ᆭ.ᆹ;
-                CodeTable[7] = ᆭ.ᆺ;
+                CodeTable[0] = CpuControl.ᆹ;
+                CodeTable[7] = CpuControl.ᆺ;
                 float step = span;
                 step /= 7f;
                 float current = CodeTable[0];
@@ -536,13 +536,13 @@ namespace Notebook_Hardware_Control
             {
                 CodeTable = new byte[1];
                 StepTable = new byte[1];
-                CodeTable[0] = ᆭ.ᆹ;
+                CodeTable[0] = CpuControl.ᆹ;
                 return;
             }
             CodeTable = new byte[span + 1];
             StepTable = new byte[span + 1];
-            CodeTable[0] = ᆭ.ᆹ;
-            CodeTable[span] = ᆭ.ᆺ;
+            CodeTable[0] = CpuControl.ᆹ;
+            CodeTable[span] = CpuControl.ᆺ;
             for (int i = 1; i < span; i++)
                 CodeTable[i] = (byte)(CodeTable[0] + i);
         }
@@ -555,19 +555,19 @@ namespace Notebook_Hardware_Control
         private static void InterpolateSteps()
         {
             int last = CodeTable.Length - 1;
-            StepTable[0] = ᆭ.ᆻ;
-            StepTable[last] = ᆭ.ᆼ;
-            uint span = (uint)ᆭ.ᆺ - (uint)ᆭ.ᆹ;
+            StepTable[0] = CpuControl.ᆻ;
+            StepTable[last] = CpuControl.ᆼ;
+            uint span = (uint)CpuControl.ᆺ - (uint)CpuControl.ᆹ;
             // When the span is zero there is nothing to interpolate, and without this check the
             // division below would divide by zero.
             if (span == 0u)
                 return;
-            uint range = (uint)ᆭ.ᆼ - (uint)ᆭ.ᆻ;
+            uint range = (uint)CpuControl.ᆼ - (uint)CpuControl.ᆻ;
             // Scaling by 100 keeps two decimal places in the integer division. Example: MinVid 18,
             // MaxVid 40, multipliers 6..16 give range 2200 and step 220 per multiplier.
             range *= 100u;
             uint step = range / span;
-            uint value = ᆭ.ᆻ * 100u;
+            uint value = CpuControl.ᆻ * 100u;
             int index = 1;
             for (int multiplier = 1; multiplier < span; multiplier++)
             {
@@ -576,7 +576,7 @@ namespace Notebook_Hardware_Control
                 // the multiplier is an actual CodeTable entry, so tables with gaps (6, 8, 10, ...)
                 // still get the level matching their own multiplier. This relies on CodeTable
                 // being ascending and starting at MinMultiplier.
-                if (ᆭ.ᆹ + multiplier != CodeTable[index])
+                if (CpuControl.ᆹ + multiplier != CodeTable[index])
                     continue;
                 uint level = value / 100u;
                 // Rounds half up. With the example above, multiplier 8 gives 1800+440=2240, which
@@ -646,13 +646,13 @@ namespace Notebook_Hardware_Control
         {
             for (int state = 0; state < 8; state++)
             {
-                if (ᆭ.ᇃ[state] && ᆭ.StateValues[state] == code)
-                    return ᆭ.StateLevels[state];
+                if (CpuControl.ᇃ[state] && CpuControl.StateValues[state] == code)
+                    return CpuControl.StateLevels[state];
             }
             return fallback;
         }
 
-        public static void UpdateAcTooltip(Ӗ form)
+        public static void UpdateAcTooltip(MainForm form)
         {
             // In this mode only the two threshold codes are listed. Entries whose code matches
             // neither threshold stay 0.
@@ -702,7 +702,7 @@ namespace Notebook_Hardware_Control
             form.toolTip.SetToolTip(form.PrimaryActionBox, AcTooltipText);
         }
 
-        public static void UpdateDcTooltip(Ӗ form)
+        public static void UpdateDcTooltip(MainForm form)
         {
             if (IsInitialized)
             {
@@ -767,8 +767,8 @@ namespace Notebook_Hardware_Control
             // The 0% line is left out when the first band already starts at 0, because the range
             // 0..-1 would be meaningless.
             if (percents[0] != 0)
-                firstLine = "\n   0%   -   " + (percents[0] - 1) + "%    -->    " + ᆭ.ToMhz(codes[0] * (int)ᆭ.ᇆ) + "MHz  (" + codes[0] + "x)";
-            lastLine = "\n   " + percents[last] + "%   -   100%    -->    " + ᆭ.ToMhz(codes[last] * (int)ᆭ.ᇆ) + "MHz  (" + codes[last] + "x)";
+                firstLine = "\n   0%   -   " + (percents[0] - 1) + "%    -->    " + CpuControl.ToMhz(codes[0] * (int)CpuControl.ᇆ) + "MHz  (" + codes[0] + "x)";
+            lastLine = "\n   " + percents[last] + "%   -   100%    -->    " + CpuControl.ToMhz(codes[last] * (int)CpuControl.ᇆ) + "MHz  (" + codes[last] + "x)";
             if (last > 1)
             {
                 // Inner boundaries are spaced evenly. Example: 20..80 with last = 3 gives step 30,
@@ -781,7 +781,7 @@ namespace Notebook_Hardware_Control
                     percents[i] = RoundToByte(current);
                     // Each line covers the range from the previous boundary up to one below the
                     // current boundary.
-                    middleLines = middleLines + "\n   " + percents[i - 1] + "%   -   " + (percents[i] - 1) + "%    -->    " + ᆭ.ToMhz(codes[i] * (int)ᆭ.ᇆ) + "MHz  (" + codes[i] + "x)";
+                    middleLines = middleLines + "\n   " + percents[i - 1] + "%   -   " + (percents[i] - 1) + "%    -->    " + CpuControl.ToMhz(codes[i] * (int)CpuControl.ᇆ) + "MHz  (" + codes[i] + "x)";
                     current += step;
                 }
             }

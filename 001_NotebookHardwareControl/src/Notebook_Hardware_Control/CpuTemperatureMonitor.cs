@@ -15,11 +15,11 @@ namespace Notebook_Hardware_Control
             alertArmed = true;
         }
 
-        public static void MonitorCpuTemperature(int temperature, Ӗ form)
+        public static void MonitorCpuTemperature(int temperature, MainForm form)
         {
             if (temperature >= ThermalController.ReservedFlagB)
             {
-                new WarningNotifier().Show("WARNING! -> The CPU temperature reaches " + Ӡ.FormatTemperature(ThermalController.ReservedFlagB), "\nTo avoid CPU overheating Windows ");
+                new WarningNotifier().Show("WARNING! -> The CPU temperature reaches " + TrayIconOptions.FormatTemperature(ThermalController.ReservedFlagB), "\nTo avoid CPU overheating Windows ");
                 return;
             }
             if (temperature < ThermalController.ReservedFlagA)
@@ -29,11 +29,11 @@ namespace Notebook_Hardware_Control
             if (alertArmed)
             {
                 alertArmed = false;
-                AlertService.ShowBalloon(form.Text, "WARNING! -> CPU temperature equal or higher than " + Ӡ.FormatTemperature(ThermalController.ReservedFlagA), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
+                AlertService.ShowBalloon(form.Text, "WARNING! -> CPU temperature equal or higher than " + TrayIconOptions.FormatTemperature(ThermalController.ReservedFlagA), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
             }
-            if (ᆭ.ᇌ != 0)
+            if (CpuControl.ᇌ != 0)
             {
-                form.CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆻ, ᆭ.ᆹ);
+                form.CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
             }
         }
     }

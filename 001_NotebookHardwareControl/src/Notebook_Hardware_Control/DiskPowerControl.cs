@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
         public DiskPowerControl.SmartSector SmartBlock;
         public DiskPowerControl.DeviceControlBlock ControlBlock;
 
-        private Ӗ mainForm = Ӗ.Instance;
+        private MainForm mainForm = MainForm.Instance;
         private uint RescanBusCode = Interop.IoControl.CtlCode(4u, 1031u, 0u, 0u);
         private uint AtaPassThroughCode = Interop.IoControl.CtlCode(4u, 1035u, 0u, 3u);
         private uint AtaPassThroughDirectCode = Interop.IoControl.CtlCode(4u, 1036u, 0u, 3u);
@@ -171,75 +171,75 @@ namespace Notebook_Hardware_Control
 
         public static int OpenDrive(string fileName, uint desiredAccess, uint shareMode, nint securityAttributes, uint creationDisposition, uint flagsAndAttributes, nint templateFile)
         {
-            if (Ӗ.IsAdmin)
+            if (MainForm.IsAdmin)
                 return Interop.Kernel32.CreateFile(fileName, desiredAccess, shareMode, securityAttributes, creationDisposition, flagsAndAttributes, templateFile);
 
             int handle = -1;
             int previousCount = 0;
-            Interop.Kernel32.WaitForSingleObject(ฎ.ฝ, uint.MaxValue);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
+            Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, uint.MaxValue);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
             char[] name = fileName.ToCharArray();
             int terminator = name.Length * 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, terminator, 0);
-            System.Runtime.InteropServices.Marshal.Copy(name, 0, ฎ.ท, name.Length);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, (int)desiredAccess);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3092, (int)shareMode);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3100, (int)creationDisposition);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3104, (int)flagsAndAttributes);
-            if (ฎ.ม(512u))
-                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, terminator, 0);
+            System.Runtime.InteropServices.Marshal.Copy(name, 0, ServiceChannel.ท, name.Length);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)desiredAccess);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3092, (int)shareMode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3100, (int)creationDisposition);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3104, (int)flagsAndAttributes);
+            if (ServiceChannel.ม(512u))
+                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084);
             if (handle == -1)
-                Interop.Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+                Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return handle;
         }
 
         public static bool IssueDeviceControl(int handle, uint ioControlCode, nint inBuffer, uint inBufferSize, [System.Runtime.InteropServices.Out] nint outBuffer, uint outBufferSize, ref uint bytesReturned, nint overlapped)
         {
-            if (Ӗ.IsAdmin)
+            if (MainForm.IsAdmin)
                 return Interop.Kernel32.DeviceIoControl(handle, ioControlCode, inBuffer, inBufferSize, outBuffer, outBufferSize, ref bytesReturned, overlapped);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, handle);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3092, (int)ioControlCode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, handle);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3092, (int)ioControlCode);
 
             int inKind = 0;
             if (inBuffer == sendBuffer)
                 inKind = 1;
             else if (inBuffer == receiveBuffer)
                 inKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3096, inKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3100, (int)inBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3096, inKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3100, (int)inBufferSize);
 
             int outKind = 0;
             if (outBuffer == sendBuffer)
                 outKind = 1;
             else if (outBuffer == receiveBuffer)
                 outKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3104, outKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3108, (int)outBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3104, outKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3108, (int)outBufferSize);
 
             bool result = false;
-            if (ฎ.ม(514u))
+            if (ServiceChannel.ม(514u))
             {
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084));
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084));
                 if (result)
-                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3112);
+                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3112);
             }
             return result;
         }
 
         public static bool CloseDrive(int handle)
         {
-            if (Ӗ.IsAdmin)
+            if (MainForm.IsAdmin)
                 return Interop.Kernel32.CloseHandle(handle);
 
             bool result = false;
             int previousCount = 0;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ฎ.ท, 3088, handle);
-            if (ฎ.ม(513u))
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ฎ.ท, 3084));
-            Interop.Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, handle);
+            if (ServiceChannel.ม(513u))
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084));
+            Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return result;
         }
 
@@ -268,15 +268,15 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                if (Ӗ.IsAdmin)
+                if (MainForm.IsAdmin)
                 {
                     sendBuffer = Interop.InputBuffer;
                     receiveBuffer = Interop.OutputBuffer;
                 }
                 else
                 {
-                    sendBuffer = ฎ.ธ;
-                    receiveBuffer = ฎ.น;
+                    sendBuffer = ServiceChannel.ธ;
+                    receiveBuffer = ServiceChannel.น;
                 }
 
                 InitializeDrives();
@@ -399,11 +399,11 @@ namespace Notebook_Hardware_Control
                         if (Drives[drive].Temperature >= CriticalTemperature)
                         {
                             WarningNotifier notifier = new WarningNotifier();
-                            notifier.Show("WARNING! -> The Hard Disk temperature reaches " + Ӡ.FormatTemperature(CriticalTemperature), "\nTo avoid Hard Disk overheating Windows ");
+                            notifier.Show("WARNING! -> The Hard Disk temperature reaches " + TrayIconOptions.FormatTemperature(CriticalTemperature), "\nTo avoid Hard Disk overheating Windows ");
                         }
                         else if (Drives[drive].Temperature >= WarningTemperature && (!Drives[drive].TemperatureAlarm || !AlertsEnabled))
                         {
-                            AlertService.ShowBalloon(mainForm.Text, "WARNING! -> Hard Disk " + Drives[drive].Number + " temperature equal or higher than " + Ӡ.FormatTemperature(WarningTemperature), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
+                            AlertService.ShowBalloon(mainForm.Text, "WARNING! -> Hard Disk " + Drives[drive].Number + " temperature equal or higher than " + TrayIconOptions.FormatTemperature(WarningTemperature), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
                         }
                     }
                 }

@@ -5,11 +5,11 @@ using System.Windows.Forms;
 namespace Notebook_Hardware_Control
 {
 
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         /// <summary>
         /// Shows a stored pair in row `row`'s combo boxes. `level` is used as the multiplier index
-        /// as it is. `value` is moved down by ᆭ.ᆹ to get the voltage index. For example, with an
+        /// as it is. `value` is moved down by CpuControl.ᆹ to get the voltage index. For example, with an
         /// offset of 5, a value of 12 selects voltage index 7. A value below the offset gives a
         /// negative index, which the combo box refuses. Rows outside 0 to 7 do nothing.
         /// </summary>
@@ -19,36 +19,36 @@ namespace Notebook_Hardware_Control
             {
                 case 7:
                     Core7Multiplier.SelectedIndex = level;
-                    // The voltage list starts at ᆭ.ᆹ, so index 0 stands for that stored value.
-                    Core7Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    // The voltage list starts at CpuControl.ᆹ, so index 0 stands for that stored value.
+                    Core7Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 6:
                     Core6Multiplier.SelectedIndex = level;
-                    Core6Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core6Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 5:
                     Core5Multiplier.SelectedIndex = level;
-                    Core5Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core5Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 4:
                     Core4Multiplier.SelectedIndex = level;
-                    Core4Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core4Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 3:
                     Core3Multiplier.SelectedIndex = level;
-                    Core3Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core3Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 2:
                     Core2Multiplier.SelectedIndex = level;
-                    Core2Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core2Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 1:
                     Core1Multiplier.SelectedIndex = level;
-                    Core1Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core1Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
                 case 0:
                     Core0Multiplier.SelectedIndex = level;
-                    Core0Voltage.SelectedIndex = value - ᆭ.ᆹ;
+                    Core0Voltage.SelectedIndex = value - CpuControl.ᆹ;
                     break;
             }
         }
@@ -124,7 +124,7 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// This is the reverse of ApplyRowValues. It reads both combo boxes of the row back into
-        /// StateLevels and StateValues and adds ᆭ.ᆹ back onto the voltage index. The byte cast
+        /// StateLevels and StateValues and adds CpuControl.ᆹ back onto the voltage index. The byte cast
         /// wraps any sum above 255, and an unselected box (index -1) gives a wrapped value too.
         /// </summary>
         private void SaveRowValues(int row)
@@ -132,36 +132,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    ᆭ.StateLevels[row] = (byte)(Core7Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core7Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 6:
-                    ᆭ.StateLevels[row] = (byte)(Core6Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core6Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 5:
-                    ᆭ.StateLevels[row] = (byte)(Core5Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core5Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 4:
-                    ᆭ.StateLevels[row] = (byte)(Core4Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core4Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 3:
-                    ᆭ.StateLevels[row] = (byte)(Core3Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core3Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 2:
-                    ᆭ.StateLevels[row] = (byte)(Core2Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core2Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 1:
-                    ᆭ.StateLevels[row] = (byte)(Core1Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core1Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 case 0:
-                    ᆭ.StateLevels[row] = (byte)(Core0Multiplier.SelectedIndex);
-                    ᆭ.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = (byte)(Core0Multiplier.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + CpuControl.ᆹ);
                     break;
                 default:
                     break;
@@ -174,14 +174,14 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void SaveVoltageSetting(int row)
         {
-            if (!ᆭ.ᇃ[row])
+            if (!CpuControl.ᇃ[row])
             {
                 SettingsStore.SetString("CPUVoltage", "Enable" + row.ToString(), "0");
                 return;
             }
             SettingsStore.SetString("CPUVoltage", "Enable" + row.ToString(), string.Intern(global::Literals.StringUnpacker.Unpack("obda", 786957037)));
-            SettingsStore.SetByte("CPUVoltage", "Multiplier" + row.ToString(), ᆭ.StateValues[row]);
-            SettingsStore.SetByte("CPUVoltage", "Value" + row.ToString(), ᆭ.StateLevels[row]);
+            SettingsStore.SetByte("CPUVoltage", "Multiplier" + row.ToString(), CpuControl.StateValues[row]);
+            SettingsStore.SetByte("CPUVoltage", "Value" + row.ToString(), CpuControl.StateLevels[row]);
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// Besides unlocking the row, this turns on the apply button, ݠ and ᆭ.ᆸ. One ticked row is
+        /// Besides unlocking the row, this turns on the apply button, ݠ and CpuControl.ᆸ. One ticked row is
         /// enough for them to be on. DisableRowControls does not undo them; SetRowEnabled checks
         /// all eight boxes first.
         /// </summary>
@@ -309,7 +309,7 @@ namespace Notebook_Hardware_Control
             }
             ApplyButton.Enabled = true;
             ݠ.Enabled = true;
-            ᆭ.ᆸ = true;
+            CpuControl.ᆸ = true;
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace Notebook_Hardware_Control
             }
             // The flag is cleared before anything else so that SaveVoltageSetting at the end
             // writes "0" for this row and skips its multiplier and value.
-            ᆭ.ᇃ[row] = false;
+            CpuControl.ᇃ[row] = false;
             DisableRowControls(row);
             // The apply button and ݠ are turned off only when every one of the eight boxes is
             // clear, so unticking one row leaves them on while any other row is still ticked.
@@ -466,38 +466,38 @@ namespace Notebook_Hardware_Control
             {
                 ApplyButton.Enabled = false;
                 ݠ.Enabled = false;
-                ᆭ.ᆸ = false;
+                CpuControl.ᆸ = false;
             }
-            // Which defaults are used depends on PowerPolicy.Succeeded and ᆭ.ᇌ. When both checks
+            // Which defaults are used depends on PowerPolicy.Succeeded and CpuControl.ᇌ. When both checks
             // fail, row 0 gets one pair of values and every other row gets a second pair.
-            if (!PowerPolicy.Succeeded && ᆭ.ᇌ == 0)
+            if (!PowerPolicy.Succeeded && CpuControl.ᇌ == 0)
             {
                 if (row == 0)
                 {
-                    ᆭ.StateLevels[row] = ᆭ.ᆻ;
-                    ᆭ.StateValues[row] = ᆭ.ᆹ;
-                    ApplyRowValues(row, ᆭ.ᆻ, ᆭ.ᆹ);
+                    CpuControl.StateLevels[row] = CpuControl.ᆻ;
+                    CpuControl.StateValues[row] = CpuControl.ᆹ;
+                    ApplyRowValues(row, CpuControl.ᆻ, CpuControl.ᆹ);
                 }
                 else
                 {
-                    ᆭ.StateLevels[row] = ᆭ.ᆼ;
-                    ᆭ.StateValues[row] = ᆭ.ᆺ;
-                    ApplyRowValues(row, ᆭ.ᆼ, ᆭ.ᆺ);
+                    CpuControl.StateLevels[row] = CpuControl.ᆼ;
+                    CpuControl.StateValues[row] = CpuControl.ᆺ;
+                    ApplyRowValues(row, CpuControl.ᆼ, CpuControl.ᆺ);
                 }
             }
             else if (row < CpuPowerController.CodeTable.Length)
             {
                 // The stored arrays and the combo boxes get the same pair of values, so the saved
                 // state and the screen agree before ApplyPerformanceState runs.
-                ᆭ.StateLevels[row] = CpuPowerController.StepTable[row];
-                ᆭ.StateValues[row] = CpuPowerController.CodeTable[row];
+                CpuControl.StateLevels[row] = CpuPowerController.StepTable[row];
+                CpuControl.StateValues[row] = CpuPowerController.CodeTable[row];
                 ApplyRowValues(row, CpuPowerController.StepTable[row], CpuPowerController.CodeTable[row]);
             }
             else
             {
-                ᆭ.StateLevels[row] = ᆭ.ᆼ;
-                ᆭ.StateValues[row] = ᆭ.ᆺ;
-                ApplyRowValues(row, ᆭ.ᆼ, ᆭ.ᆺ);
+                CpuControl.StateLevels[row] = CpuControl.ᆼ;
+                CpuControl.StateValues[row] = CpuControl.ᆺ;
+                ApplyRowValues(row, CpuControl.ᆼ, CpuControl.ᆺ);
             }
             ApplyPerformanceState();
             // Unticking row 0 also resets the custom multiplier setting, and the value "0" is
@@ -511,7 +511,7 @@ namespace Notebook_Hardware_Control
                 CustomMultiplierCheckBox.CheckedChanged -= new EventHandler(OnCustomMultiplierChanged);
                 CustomMultiplierCheckBox.CheckState = CheckState.Unchecked;
                 CustomMultiplierCheckBox.CheckedChanged += new EventHandler(OnCustomMultiplierChanged);
-                ᆭ.ᇄ = false;
+                CpuControl.ᇄ = false;
                 EnableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "0");
             }

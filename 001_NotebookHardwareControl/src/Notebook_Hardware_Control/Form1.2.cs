@@ -3,7 +3,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private void ApplyAllSettings(object sender, EventArgs e)
         {
@@ -77,20 +77,20 @@ namespace Notebook_Hardware_Control
 
 
         /// <summary>
-        /// The checked state is stored as "1" or "0" under CPUVoltage/CustomMultiplier, and ᆭ.ᇄ
+        /// The checked state is stored as "1" or "0" under CPUVoltage/CustomMultiplier, and CpuControl.ᇄ
         /// mirrors it in memory.
         /// </summary>
         private void OnCustomMultiplierChanged(object sender, EventArgs e)
         {
             if (CustomMultiplierCheckBox.CheckState == CheckState.Checked)
             {
-                ᆭ.ᇄ = true;
+                CpuControl.ᇄ = true;
                 DisableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "1");
             }
             else
             {
-                ᆭ.ᇄ = false;
+                CpuControl.ᇄ = false;
                 EnableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "0");
                 // The performance state is chosen again only when custom multiplier mode is turned
@@ -177,14 +177,14 @@ namespace Notebook_Hardware_Control
             Core7Enabled.Enabled = true;
         }
         /// <summary>
-        /// Only OS versions below 3 pick a performance state here, and only when ᆭ.ᇌ is nonzero.
+        /// Only OS versions below 3 pick a performance state here, and only when CpuControl.ᇌ is nonzero.
         /// Versions 3 and up hand the choice to the saved power plan settings.
         /// </summary>
         private void ApplyPerformanceState()
         {
             if ((int)OsDetector.CurrentOsVersion < 3)
             {
-                if (ᆭ.ᇌ != 0)
+                if (CpuControl.ᇌ != 0)
                 {
                     // The true branch reads the AC policy and the false branch reads the DC
                     // policy. Policy 0 always picks the (ᆼ, ᆺ) pair, policy 3 chooses by load, and
@@ -193,7 +193,7 @@ namespace Notebook_Hardware_Control
                     {
                         if (PowerPolicy.AcPolicyValue == 0)
                         {
-                            CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+                            CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
                         }
                         else
                         {
@@ -204,13 +204,13 @@ namespace Notebook_Hardware_Control
                                 // load at or above it picks (ᆼ, ᆺ). The load is sampled once per
                                 // call, so the state changes only when this method runs again.
                                 if (CpuLoad < ج)
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆻ, ᆭ.ᆹ);
+                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
                                 else
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
                             }
                             else
                             {
-                                CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆻ, ᆭ.ᆹ);
+                                CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
                             }
                         }
                     }
@@ -218,7 +218,7 @@ namespace Notebook_Hardware_Control
                     {
                         if (PowerPolicy.DcPolicyValue == 0)
                         {
-                            CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+                            CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
                         }
                         else
                         {
@@ -226,13 +226,13 @@ namespace Notebook_Hardware_Control
                             {
                                 CpuLoad = GetCpuLoad();
                                 if (CpuLoad < ج)
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆻ, ᆭ.ᆹ);
+                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
                                 else
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆼ, ᆭ.ᆺ);
+                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
                             }
                             else
                             {
-                                CpuMonitor.ᆮ.setTargetPerformanceState(ᆭ.ᆻ, ᆭ.ᆹ);
+                                CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
                             }
                         }
                     }

@@ -12,7 +12,7 @@ using Literals;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : System.Windows.Forms.Form
+	public partial class MainForm : System.Windows.Forms.Form
 	{
 		public void CheckForUpdate() 
 		{
@@ -36,7 +36,7 @@ namespace Notebook_Hardware_Control
 				}
 			}
 
-			if ( Ӗ.autoUpdateEnabled || ٹ )
+			if ( MainForm.autoUpdateEnabled || ٹ )
 			{
 				try
 				{
@@ -93,23 +93,23 @@ namespace Notebook_Hardware_Control
 			int x = 0;
 
 			// Acquire the semaphore
-			Kernel32.WaitForSingleObject(ฎ.ฝ, UInt32.MaxValue);
+			Kernel32.WaitForSingleObject(ServiceChannel.ฝ, UInt32.MaxValue);
 
-			// Serialize access to the shared memory portion of ฎ.ท
-			Marshal.WriteInt32(ฎ.ท, 3084, 0);
-			Marshal.WriteInt32(ฎ.ท, 3088, 0xe005); // Write "request"
+			// Serialize access to the shared memory portion of ServiceChannel.ท
+			Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+			Marshal.WriteInt32(ServiceChannel.ท, 3088, 0xe005); // Write "request"
 
 			// Write new value
-			Marshal.WriteInt32(ฎ.ท, 3092, Convert.ToInt32(Signal)); 
+			Marshal.WriteInt32(ServiceChannel.ท, 3092, Convert.ToInt32(Signal)); 
 
-			if ( ฎ.ม(2560u) )
+			if ( ServiceChannel.ม(2560u) )
 			{
-				Result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+				Result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
 			}
 
-			// Finished serializing access to the shared memory portion of ฎ.ท
+			// Finished serializing access to the shared memory portion of ServiceChannel.ท
 
-			Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out x);
+			Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out x);
 
 			return Result;
 
@@ -222,7 +222,7 @@ namespace Notebook_Hardware_Control
 				return;
 			}
 
-			if ( IsConnected && ฎ.ฟ(IsAdmin) == false )
+			if ( IsConnected && ServiceChannel.ฟ(IsAdmin) == false )
 			{
 				ShowStaticError("ERROR! -> Can't start IPC service!");
 				KillProcess();
@@ -236,7 +236,7 @@ namespace Notebook_Hardware_Control
 
 			if ( TestFonts() )
 			{
-				Application.Run(new Ӗ());
+				Application.Run(new MainForm());
 			}
 		}
 
@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
 		public static void ApplySettings(string file, IWin32Window owner, bool show)
 		{
 			LoadSettingsFile(file);
-			Ӗ form = new Ӗ();
+			MainForm form = new MainForm();
 			if ( show )
 			{
 				form.Show(owner);

@@ -4,7 +4,7 @@ using System.Drawing;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private void SetupControls()
         {
@@ -57,8 +57,8 @@ namespace Notebook_Hardware_Control
                 acpiCheckBox.CheckState = CheckState.Checked;
             }
 
-            ClockDownTempLabel.Text = Ӡ.FormatTemperature(ThermalController.ReservedFlagA);
-            ShutdownTempLabel.Text = Ӡ.FormatTemperature(ThermalController.ReservedFlagB);
+            ClockDownTempLabel.Text = TrayIconOptions.FormatTemperature(ThermalController.ReservedFlagA);
+            ShutdownTempLabel.Text = TrayIconOptions.FormatTemperature(ThermalController.ReservedFlagB);
 
             clockDownCheckBox.CheckedChanged += this.OnClockDownCheckChanged;
             acpiCheckBox.CheckedChanged += this.OnAcpiCheckChanged;
@@ -154,14 +154,14 @@ namespace Notebook_Hardware_Control
                     f = SettingsStore.GetBool("Driver", "AC97Available", false);
                     if (f)
                     {
-                        if (ӟ.DebugLog.IsLoggingEnabled == false)
+                        if (DebuggerWindow.DebugLog.IsLoggingEnabled == false)
                         {
-                            ӟ.DebugLog.StartLogging();
+                            DebuggerWindow.DebugLog.StartLogging();
                         }
                     }
-                    else if (ӟ.DebugLog.IsLoggingEnabled)
+                    else if (DebuggerWindow.DebugLog.IsLoggingEnabled)
                     {
-                        ӟ.DebugLog.StopLogging();
+                        DebuggerWindow.DebugLog.StopLogging();
                     }
                     for (int i = 0; i < ProfileLoader.Devices.Length; i++)
                     {
@@ -251,11 +251,11 @@ namespace Notebook_Hardware_Control
 
         private void OpenDebugger()
         {
-            this.DebuggerDialog = new ӟ();
+            this.DebuggerDialog = new DebuggerWindow();
             this.DebuggerDialog.ShowDialog();
             this.DebuggerDialog.Dispose();
             this.DebuggerDialog = null;
-            ӟ.KeepRunning = false;
+            DebuggerWindow.KeepRunning = false;
         }
 
         private void OnClockDownTempClick(Object sender, EventArgs e)
@@ -266,7 +266,7 @@ namespace Notebook_Hardware_Control
             {
                 ThermalController.ReservedFlagA = c;
                 SettingsStore.SetByte("CPUTemperature", "CPUTempClockDown", c);
-                ClockDownTempLabel.Text = Ӡ.FormatTemperature(c);
+                ClockDownTempLabel.Text = TrayIconOptions.FormatTemperature(c);
                 CpuTemperatureMonitor.ArmAlert();
             }
         }
@@ -279,7 +279,7 @@ namespace Notebook_Hardware_Control
             {
                 ThermalController.ReservedFlagB = c;
                 SettingsStore.SetByte("CPUTemperature", "CPUTempShutDown", c);
-                ShutdownTempLabel.Text = Ӡ.FormatTemperature(c);
+                ShutdownTempLabel.Text = TrayIconOptions.FormatTemperature(c);
                 CpuTemperatureMonitor.ArmAlert();
             }
         }
@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
 
         private void OpenConfiguration()
         {
-            Ӟ f = new Ӟ();
+            ThermalConfigDialog f = new ThermalConfigDialog();
             f.ShowDialog(this);
             f.Dispose();
             ReapplyWorkingSet();
@@ -319,7 +319,7 @@ namespace Notebook_Hardware_Control
                 statusIcon.Visible = true;
                 if (ProfileLoader.IsUpdatePending == false)
                 {
-                    if (ӟ.DebugLog.IsLoggingEnabled)
+                    if (DebuggerWindow.DebugLog.IsLoggingEnabled)
                     {
                         StatusLabel.Text = "ACPI Control System debug Log is not enabled.";
                         StatusLabel.ForeColor = Color.Orange;

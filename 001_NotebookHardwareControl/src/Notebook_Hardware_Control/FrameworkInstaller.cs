@@ -42,16 +42,16 @@ namespace Notebook_Hardware_Control
 				NETFXInstallRoot = String.Concat(new object[] { NETFXInstallRoot, "v", Environment.Version.Major, ".", Environment.Version.Minor, ".", Environment.Version.Build });
 
 				//execute .NET Framework tool to register service
-				System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(NETFXInstallRoot + Literals.StringUnpacker.Unpack("", 1517816811), " " + path + " \"" + Ӗ.AppDirectory + Literals.StringUnpacker.Unpack("", 796164497));
+				System.Diagnostics.ProcessStartInfo info = new System.Diagnostics.ProcessStartInfo(NETFXInstallRoot + Literals.StringUnpacker.Unpack("", 1517816811), " " + path + " \"" + MainForm.AppDirectory + Literals.StringUnpacker.Unpack("", 796164497));
 
 				info.UseShellExecute = true;
 				info.WindowStyle = ProcessWindowStyle.Hidden ;
 
 				System.Diagnostics.Process.Start(info);
 
-				if (File.Exists(Ӗ.AppDirectory + Literals.StringUnpacker.Unpack("", 1130447343)) || !install)
+				if (File.Exists(MainForm.AppDirectory + Literals.StringUnpacker.Unpack("", 1130447343)) || !install)
 				{
-					System.Diagnostics.ProcessStartInfo infoo = new System.Diagnostics.ProcessStartInfo(NETFXInstallRoot  + Literals.StringUnpacker.Unpack("", 1476598292),  " " +  path  + " \"" + Ӗ.AppDirectory + Literals.StringUnpacker.Unpack("", 1396734939));
+					System.Diagnostics.ProcessStartInfo infoo = new System.Diagnostics.ProcessStartInfo(NETFXInstallRoot  + Literals.StringUnpacker.Unpack("", 1476598292),  " " +  path  + " \"" + MainForm.AppDirectory + Literals.StringUnpacker.Unpack("", 1396734939));
 
 					infoo.UseShellExecute = true;
 					infoo.WindowStyle = ProcessWindowStyle.Hidden ;

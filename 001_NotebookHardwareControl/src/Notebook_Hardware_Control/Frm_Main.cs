@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         #region commons
         private void AlarmsToolTipUpdate()

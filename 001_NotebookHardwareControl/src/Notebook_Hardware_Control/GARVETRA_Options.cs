@@ -8,7 +8,7 @@ using System.Management;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private void UpdateGraphToggleImage(bool show)
         {
@@ -99,15 +99,15 @@ namespace Notebook_Hardware_Control
         {
             try
             {
-                switch (ᆭ.ᇌ)
+                switch (CpuControl.ᇌ)
                 {
-                    case ᆭ.ᇠ.ᇣ:
+                    case CpuControl.CpuFamily.ᇣ:
                         Help_CPU("Voltage_Sonoma.htm");
                         break;
-                    case ᆭ.ᇠ.ᇢ:
+                    case CpuControl.CpuFamily.ᇢ:
                         Help_CPU("Voltage_Dothan.htm");
                         break;
-                    case ᆭ.ᇠ.ᇡ:
+                    case CpuControl.CpuFamily.ᇡ:
                         Help_CPU("Voltage_Banias.htm");
                         break;
                 }

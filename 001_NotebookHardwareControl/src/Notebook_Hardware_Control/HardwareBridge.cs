@@ -1,7 +1,7 @@
 using System;
 using System.Reflection;
 using Notebook_Hardware_Control;
-using DebugLog = Notebook_Hardware_Control.ӟ.DebugLog;
+using DebugLog = Notebook_Hardware_Control.DebuggerWindow.DebugLog;
 
 namespace Notebook_Hardware_Control
 {

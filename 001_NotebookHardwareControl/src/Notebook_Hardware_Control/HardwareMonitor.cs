@@ -2,7 +2,7 @@ namespace Notebook_Hardware_Control
 {
     /// <summary>
     /// The CPU figures while the window or the clock graph shows them. PollPending is set once
-    /// the CPU control has started (ᆭ.Start), so the poll loop keeps the user states.
+    /// the CPU control has started (CpuControl.Start), so the poll loop keeps the user states.
     /// </summary>
     public static class HardwareMonitor
     {
@@ -13,7 +13,7 @@ namespace Notebook_Hardware_Control
 
         public static void Update()
         {
-            ᆭ.ᇏ();
+            CpuControl.ᇏ();
         }
     }
 }

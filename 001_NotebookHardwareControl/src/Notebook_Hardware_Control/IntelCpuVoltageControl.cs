@@ -28,7 +28,7 @@ namespace Notebook_Hardware_Control
             get { return _voltageStrings; }
         }
 
-        Ӗ mainController = Ӗ.Instance;
+        MainForm mainController = MainForm.Instance;
 
         #region Voltage ID Table
 
@@ -202,73 +202,73 @@ namespace Notebook_Hardware_Control
                 mainController.Shutdown();
             }
 
-            if (ᆭ.processorType == ᆭ.ProcessorType.MobilePentium4)
+            if (CpuControl.processorType == CpuControl.ProcessorType.MobilePentium4)
             {
-                ᆭ.ᆹ = 14;
-                ᆭ.ᆺ = (byte)(read2 >> 8);
-                ᆭ.ᆻ = (byte)(read2 >> 16);
-                ᆭ.ᆼ = (byte)read2;
-                ᆭ._ᇓ();
+                CpuControl.ᆹ = 14;
+                CpuControl.ᆺ = (byte)(read2 >> 8);
+                CpuControl.ᆻ = (byte)(read2 >> 16);
+                CpuControl.ᆼ = (byte)read2;
+                CpuControl._ᇓ();
 
-                if (ratio != 0 && ratio <= ᆭ.ᆺ)
-                    ᆭ.ᆹ = ratio;
+                if (ratio != 0 && ratio <= CpuControl.ᆺ)
+                    CpuControl.ᆹ = ratio;
 
-                ᆭ.ᇅ = 1860u;
-                ᆭ.ᇆ = 133u;
-                ᆭ.ᇇ = 533u;
+                CpuControl.ᇅ = 1860u;
+                CpuControl.ᇆ = 133u;
+                CpuControl.ᇇ = 533u;
 
                 if (SystemInfo.HardwareInfo.HyperThreading)
-                    ᆭ.ᆳ = MobilePentium4HT;
+                    CpuControl.ᆳ = MobilePentium4HT;
                 else
-                    ᆭ.ᆳ = MobilePentium4_90nm;
+                    CpuControl.ᆳ = MobilePentium4_90nm;
             }
-            else if (ᆭ.processorType == ᆭ.ProcessorType.PentiumD ||
-                ᆭ.processorType == ᆭ.ProcessorType.Pentium4_6x1 ||
-                ᆭ.processorType == ᆭ.ProcessorType.Pentium4HT ||
-                ᆭ.processorType == ᆭ.ProcessorType.Xeon ||
-                ᆭ.processorType == ᆭ.ProcessorType.XeonDualCore)
+            else if (CpuControl.processorType == CpuControl.ProcessorType.PentiumD ||
+                CpuControl.processorType == CpuControl.ProcessorType.Pentium4_6x1 ||
+                CpuControl.processorType == CpuControl.ProcessorType.Pentium4HT ||
+                CpuControl.processorType == CpuControl.ProcessorType.Xeon ||
+                CpuControl.processorType == CpuControl.ProcessorType.XeonDualCore)
             {
-                ᆭ.ᆹ = 14;
-                ᆭ.ᆺ = (byte)(read2 >> 8);
-                ᆭ.ᆻ = (byte)(read2 >> 16);
-                ᆭ.ᆼ = (byte)read2;
-                ᆭ._ᇓ();
+                CpuControl.ᆹ = 14;
+                CpuControl.ᆺ = (byte)(read2 >> 8);
+                CpuControl.ᆻ = (byte)(read2 >> 16);
+                CpuControl.ᆼ = (byte)read2;
+                CpuControl._ᇓ();
 
-                if (ratio != 0 && ratio <= ᆭ.ᆺ)
-                    ᆭ.ᆹ = ratio;
+                if (ratio != 0 && ratio <= CpuControl.ᆺ)
+                    CpuControl.ᆹ = ratio;
 
-                ᆭ.ᇅ = ᆭ.ᆹ * 200u;
-                ᆭ.ᇆ = 200u;
-                ᆭ.ᇇ = 800u;
+                CpuControl.ᇅ = CpuControl.ᆹ * 200u;
+                CpuControl.ᇆ = 200u;
+                CpuControl.ᇇ = 800u;
 
-                if (ᆭ.processorType == ᆭ.ProcessorType.PentiumD)
-                    ᆭ.ᆳ = PentiumD;
-                else if (ᆭ.processorType == ᆭ.ProcessorType.Pentium4_6x1)
-                    ᆭ.ᆳ = Pentium4_6x1;
-                else if (ᆭ.processorType == ᆭ.ProcessorType.Pentium4HT)
-                    ᆭ.ᆳ = Pentium4HT;
-                else if (ᆭ.processorType == ᆭ.ProcessorType.Xeon)
+                if (CpuControl.processorType == CpuControl.ProcessorType.PentiumD)
+                    CpuControl.ᆳ = PentiumD;
+                else if (CpuControl.processorType == CpuControl.ProcessorType.Pentium4_6x1)
+                    CpuControl.ᆳ = Pentium4_6x1;
+                else if (CpuControl.processorType == CpuControl.ProcessorType.Pentium4HT)
+                    CpuControl.ᆳ = Pentium4HT;
+                else if (CpuControl.processorType == CpuControl.ProcessorType.Xeon)
                 {
                     if (!SystemInfo.HardwareInfo.Em64t)
-                        ᆭ.ᆳ = Xeon;
+                        CpuControl.ᆳ = Xeon;
                     else
-                        ᆭ.ᆳ = Xeon64;
+                        CpuControl.ᆳ = Xeon64;
                 }
                 else
                 {
-                    ᆭ.ᆳ = XeonDualCore;
+                    CpuControl.ᆳ = XeonDualCore;
 
-                    if (ᆭ.ᆺ >= 16)
+                    if (CpuControl.ᆺ >= 16)
                     {
-                        ᆭ.ᇅ = (uint)(ᆭ.ᆹ * 166.666f);
-                        ᆭ.ᇆ = 166u;
-                        ᆭ.ᇇ = 666u;
+                        CpuControl.ᇅ = (uint)(CpuControl.ᆹ * 166.666f);
+                        CpuControl.ᇆ = 166u;
+                        CpuControl.ᇇ = 666u;
                     }
                 }
             }
 
-            ᆭ.ᆳ = ᆭ.ᆳ + " " + ᆭ.ᆱ +
-                "MHz (" + ᆭ.ᇇ + "MHz FSB)";
+            CpuControl.ᆳ = CpuControl.ᆳ + " " + CpuControl.ᆱ +
+                "MHz (" + CpuControl.ᇇ + "MHz FSB)";
         }
 
         /// <summary>
@@ -292,13 +292,13 @@ namespace Notebook_Hardware_Control
             byte leastsignificant = (byte)read1;
 
             // Multiplier
-            ᆭ.ᆾ = (byte)(read1 >> 8);
+            CpuControl.ᆾ = (byte)(read1 >> 8);
 
             // Voltage VR Output OFF, Pentium 4 Based
             if (leastsignificant == 31 || leastsignificant > 62)
             {
                 voltageVROFF = true;
-                ᆭ.ᆽ = (byte)
+                CpuControl.ᆽ = (byte)
                      (_voltageStrings.Length - 1);
                 return;
             }
@@ -306,7 +306,7 @@ namespace Notebook_Hardware_Control
             voltageVROFF = false;
 
             // Voltage ID
-            ᆭ.ᆽ = voltageIdIndex[leastsignificant];
+            CpuControl.ᆽ = voltageIdIndex[leastsignificant];
         }
 
         /// <summary>
@@ -316,8 +316,8 @@ namespace Notebook_Hardware_Control
         {
             if (!MsrAccess.TryCopyState(
                 0x198u,
-                ref ᆭ.ᇁ,
-                ref ᆭ.ᇂ))
+                ref CpuControl.ᇁ,
+                ref CpuControl.ᇂ))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -325,22 +325,22 @@ namespace Notebook_Hardware_Control
                 mainController.Shutdown();
             }
 
-            ᆭ.ᆾ = 0;
+            CpuControl.ᆾ = 0;
 
             // Processor Loop
-            for (int processors = 0; processors < ᆭ.ᇁ.Length; processors++)
+            for (int processors = 0; processors < CpuControl.ᇁ.Length; processors++)
             {
-                byte leastsignificant = (byte)ᆭ.ᇁ[processors];
+                byte leastsignificant = (byte)CpuControl.ᇁ[processors];
 
                 // Multiplier
-                ᆭ.ᇀ[processors] =
-                      (byte)(ᆭ.ᇁ[processors] >> 8);
+                CpuControl.ᇀ[processors] =
+                      (byte)(CpuControl.ᇁ[processors] >> 8);
 
                 // Voltage VR Output OFF, Pentium 4 Based
                 if (leastsignificant == 31 || leastsignificant > 62)
                 {
                     voltageVROFF = true;
-                    ᆭ.ᆿ[processors] =
+                    CpuControl.ᆿ[processors] =
                         (byte)(_voltageStrings.Length - 1);
                 }
                 else
@@ -348,15 +348,15 @@ namespace Notebook_Hardware_Control
                     voltageVROFF = false;
 
                     // Voltage ID
-                    ᆭ.ᆿ[processors] =
+                    CpuControl.ᆿ[processors] =
                          voltageIdIndex[leastsignificant];
                 }
 
                 // Report the processor with the highest multiplier
-                if (ᆭ.ᆾ < ᆭ.ᇀ[processors])
+                if (CpuControl.ᆾ < CpuControl.ᇀ[processors])
                 {
-                    ᆭ.ᆾ = ᆭ.ᇀ[processors];
-                    ᆭ.ᆽ = ᆭ.ᆿ[processors];
+                    CpuControl.ᆾ = CpuControl.ᇀ[processors];
+                    CpuControl.ᆽ = CpuControl.ᆿ[processors];
                 }
             }
         }
@@ -424,9 +424,9 @@ namespace Notebook_Hardware_Control
                     Voltagecalc = voltageIdCodes[voltageIdCodes.Length - 1];
                 else Voltagecalc = voltageIdCodes[(byte)Voltage[processors]];
 
-                ᆭ.ᇁ[processors] =
+                CpuControl.ᇁ[processors] =
                     (uint)Voltagecalc | ((uint)Multiplier[processors] << 8);
-                ᆭ.ᇂ[processors] = 0;
+                CpuControl.ᇂ[processors] = 0;
 
                 #endregion
             }
@@ -434,8 +434,8 @@ namespace Notebook_Hardware_Control
             // IA32_PERF_CTL
             if (!MsrAccess.TryStoreState(
                 0x199u, 
-                ᆭ.ᇁ, 
-                ᆭ.ᇂ))
+                CpuControl.ᇁ, 
+                CpuControl.ᇂ))
             {
                 mainController.ShowError(
                     string.Intern(

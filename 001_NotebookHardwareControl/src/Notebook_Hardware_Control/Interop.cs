@@ -83,7 +83,7 @@ namespace Notebook_Hardware_Control
 			/// then the seconds left and the seconds of a full battery (-1 when unknown).
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential)]
-			public struct ץ
+			public struct SYSTEM_POWER_STATUS
 			{
 				public byte צ;
 				public byte BatteryFlag;
@@ -133,7 +133,7 @@ namespace Notebook_Hardware_Control
 			public static extern bool GetSystemTimes(ref ulong lpIdleTime, ref ulong lpKernelTime, ref ulong lpUserTime);
 
 			[DllImport("kernel32.dll", SetLastError = true)]
-			public static extern bool GetSystemPowerStatus(ref ץ lpSystemPowerStatus);
+			public static extern bool GetSystemPowerStatus(ref SYSTEM_POWER_STATUS lpSystemPowerStatus);
 
 			[DllImport("kernel32.dll", SetLastError = true)]
 			public static extern IntPtr LocalFree(IntPtr hMem);
@@ -217,7 +217,7 @@ namespace Notebook_Hardware_Control
 			/// GUID.
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential)]
-			public struct ᆊ
+			public struct GUID
 			{
 				public uint Data1;
 				public ushort Data2;
@@ -230,7 +230,7 @@ namespace Notebook_Hardware_Control
 			/// SP_DEVICE_INTERFACE_DATA; ஒ is its size field.
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential)]
-			public struct _Ꮱ
+			public struct SP_DEVICE_INTERFACE_DATA
 			{
 				public uint ஒ;
 				public Guid InterfaceClassGuid;
@@ -242,7 +242,7 @@ namespace Notebook_Hardware_Control
 			/// The head of SP_DEVICE_INTERFACE_DETAIL_DATA; the device path follows the size field ஒ.
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential, Pack = 1)]
-			public struct _Ꮴ
+			public struct SP_DEVICE_INTERFACE_DETAIL_DATA
 			{
 				public uint ஒ;
 				public ushort DevicePath;
@@ -251,7 +251,7 @@ namespace Notebook_Hardware_Control
 			/// <summary>
 			/// Fills a GUID from its parts.
 			/// </summary>
-			public static ᆊ ᅾ(ᆊ guid, uint a, int b, int c, int d, int e, int f, int g, int h, int i, int j, int k)
+			public static GUID ᅾ(GUID guid, uint a, int b, int c, int d, int e, int f, int g, int h, int i, int j, int k)
 			{
 				guid.Data1 = a;
 				guid.Data2 = (ushort)b;

@@ -15,7 +15,7 @@ namespace Notebook_Hardware_Control
 
 		private const int MaxSerialCount = 1000;
 
-		private Ӗ application = Ӗ.Instance;
+		private MainForm application = MainForm.Instance;
 
 		public LicenseManager()
 		{
@@ -222,10 +222,10 @@ namespace Notebook_Hardware_Control
 			bool valid = false;
 			try
 			{
-				if (File.Exists(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1856637445))))
+				if (File.Exists(MainForm.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1856637445))))
 				{
 					LicenseFromFile = true;
-					using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1129861882)), FileMode.Open, FileAccess.Read, FileShare.Read))
+					using (FileStream fileStream = new FileStream(MainForm.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 1129861882)), FileMode.Open, FileAccess.Read, FileShare.Read))
 					{
 						using (BinaryReader binaryReader = new BinaryReader(fileStream))
 						{
@@ -275,9 +275,9 @@ namespace Notebook_Hardware_Control
 		{
 			try
 			{
-				string file = Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 583530519));
+				string file = MainForm.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 583530519));
 				// Mono: Windows refuses to delete a running program's file, Linux does not; this path can name the mono binary
-				if (file != Ӗ.CurrentProcess.MainModule.FileName)
+				if (file != MainForm.CurrentProcess.MainModule.FileName)
 					File.Delete(file);
 			}
 			catch
@@ -376,7 +376,7 @@ namespace Notebook_Hardware_Control
 			bool saved;
 			try
 			{
-				using (FileStream fileStream = new FileStream(Ӗ.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 202973837)), FileMode.Create, FileAccess.Write, FileShare.None))
+				using (FileStream fileStream = new FileStream(MainForm.AppDirectory + string.Intern(Literals.StringUnpacker.Unpack("", 202973837)), FileMode.Create, FileAccess.Write, FileShare.None))
 				{
 					using (BinaryWriter binaryWriter = new BinaryWriter(fileStream))
 					{

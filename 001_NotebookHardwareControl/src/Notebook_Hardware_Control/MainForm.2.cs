@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : Form
+	public partial class MainForm : Form
 	{
 		public void LoadAllSettings(bool reload)
 		{
@@ -18,7 +18,7 @@ namespace Notebook_Hardware_Control
 					this.DelayTimer.Enabled = false;
 					this.Enabled = false;
 					this.TrayMenu.Enabled = false;
-					if (Ӡ.isFormActive)
+					if (TrayIconOptions.isFormActive)
 					{
 						this.trayIconOptions.Enabled = false;
 					}
@@ -26,7 +26,7 @@ namespace Notebook_Hardware_Control
 					{
 						this.ٶ.Enabled = false;
 					}
-					if (ӟ.KeepRunning)
+					if (DebuggerWindow.KeepRunning)
 					{
 						this.DebuggerDialog.Enabled = false;
 					}
@@ -142,7 +142,7 @@ namespace Notebook_Hardware_Control
 
 				LoadSettings2();
 				LoadSettings3();
-				if (ᆭ.ᇌ != 0)
+				if (CpuControl.ᇌ != 0)
 				{
 					LoadMultiplierRange();
 					CpuMonitor.Start();
@@ -150,10 +150,10 @@ namespace Notebook_Hardware_Control
 
 				if (!reload)
 				{
-					if (ᆭ.ᇌ != 0)
+					if (CpuControl.ᇌ != 0)
 					{
-						this.VoltageSpecLabel.Text = ᆭ.VoltageSpecText;
-						if (ᆭ.HasVoltageSpecLink)
+						this.VoltageSpecLabel.Text = CpuControl.VoltageSpecText;
+						if (CpuControl.HasVoltageSpecLink)
 						{
 							this.VoltageSpecLabel.Font = new Font("Verdana", 8.25f, FontStyle.Underline);
 							this.QuinaryActionBox.Cursor = Cursors.Hand;
@@ -189,7 +189,7 @@ namespace Notebook_Hardware_Control
 					}
 				}
 
-				if (Ә.ProfileCount != 0)
+				if (ProfileEditorForm.ProfileCount != 0)
 				{
 					Interlocked.Exchange(ref BatteryOverlayController.SharedState.ModeChanged, 1L);
 				}
@@ -200,7 +200,7 @@ namespace Notebook_Hardware_Control
 					this.contentPanel.Visible = false;
 					this.canvasPanel.Visible = false;
 					LoadPolicyAndBindEvents();
-					Ӡ.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
+					TrayIconOptions.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
 				}
 				else
 				{
@@ -208,10 +208,10 @@ namespace Notebook_Hardware_Control
 					this.contentPanel.Visible = true;
 					this.canvasPanel.Visible = true;
 					PowerPolicy.Initialize();
-					if (PowerPolicy.Succeeded || ᆭ.ᇌ != 0)
+					if (PowerPolicy.Succeeded || CpuControl.ᇌ != 0)
 					{
 						InitializePowerSettings();
-						Ӡ.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
+						TrayIconOptions.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
 					}
 					else
 					{
@@ -244,7 +244,7 @@ namespace Notebook_Hardware_Control
 					this.pageGroup.Enabled = false;
 				}
 
-				if (ᆭ.ᇌ != 0)
+				if (CpuControl.ᇌ != 0)
 				{
 					LoadVoltageTable();
 					this.VoltageSpecLabel.Click += OpenVoltageHelpClick;
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
 
 				if ((int)OsDetector.CurrentOsVersion < 3)
 				{
-					if (ᆭ.ᇌ != 0)
+					if (CpuControl.ᇌ != 0)
 					{
 						LoadDynamicSwitchingSettings();
 					}
@@ -291,7 +291,7 @@ namespace Notebook_Hardware_Control
 						SetControlsEnabled2(false);
 					}
 				}
-				else if (ᆭ.ᇌ != 0)
+				else if (CpuControl.ᇌ != 0)
 				{
 					CpuPowerController.RefreshControlStates(this);
 				}
@@ -320,19 +320,19 @@ namespace Notebook_Hardware_Control
 					this.toolTip.SetToolTip(this.wearLevelLabel, "Indicates how much Full Charge Capacity has become less compared with\nDesigned Capacity. A battery wears gradually as it goes through charge\nand discharge cycles or secular charge, and its capacity decreases.");
 				}
 
-				this.DischargeTrayIcon.Visible = Ӡ.showCpuClockIcon;
+				this.DischargeTrayIcon.Visible = TrayIconOptions.showCpuClockIcon;
 
-				if (PowerPolicy.Succeeded || ᆭ.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+				if (PowerPolicy.Succeeded || CpuControl.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
 				{
-					this.ChargeTrayIcon.Visible = Ӡ.showCpuSpeedIcon;
+					this.ChargeTrayIcon.Visible = TrayIconOptions.showCpuSpeedIcon;
 				}
-				this.FirstStatusIcon.Visible = Ӡ.showCpuLoadIcon;
-				this.ThirdStatusIcon.Visible = Ӡ.showCpuTempIcon;
-				this.SecondStatusIcon.Visible = Ӡ.showHdTempIcon;
+				this.FirstStatusIcon.Visible = TrayIconOptions.showCpuLoadIcon;
+				this.ThirdStatusIcon.Visible = TrayIconOptions.showCpuTempIcon;
+				this.SecondStatusIcon.Visible = TrayIconOptions.showHdTempIcon;
 
-				if (!Ӡ.showCpuClockIcon && !Ӡ.showCpuLoadIcon && !Ӡ.showCpuSpeedIcon && !Ӡ.showCpuTempIcon && !Ӡ.showHdTempIcon)
+				if (!TrayIconOptions.showCpuClockIcon && !TrayIconOptions.showCpuLoadIcon && !TrayIconOptions.showCpuSpeedIcon && !TrayIconOptions.showCpuTempIcon && !TrayIconOptions.showHdTempIcon)
 				{
-					Ӡ.showCpuClockIcon = true;
+					TrayIconOptions.showCpuClockIcon = true;
 					this.DischargeTrayIcon.Visible = true;
 					SettingsStore.SetString("Taskbar", "ShowCPUclockIcon", string.Intern(global::Literals.StringUnpacker.Unpack("", 1955140260)));
 					ResetThresholds(true);
@@ -344,7 +344,7 @@ namespace Notebook_Hardware_Control
 
 				if (!reload)
 				{
-					if (Ә.ProfileCount != 0)
+					if (ProfileEditorForm.ProfileCount != 0)
 					{
 						ShowProfileMenu();
 						ShowProfileButtons();
@@ -475,7 +475,7 @@ namespace Notebook_Hardware_Control
 
 				if (Initialized)
 				{
-					if (Ӡ.isFormActive)
+					if (TrayIconOptions.isFormActive)
 					{
 						this.trayIconOptions.ApplySettings();
 						this.trayIconOptions.Enabled = true;
@@ -485,7 +485,7 @@ namespace Notebook_Hardware_Control
 						this.ٶ.LoadSettingsIntoControls();
 						this.ٶ.Enabled = true;
 					}
-					if (ӟ.KeepRunning)
+					if (DebuggerWindow.KeepRunning)
 					{
 						if (ProfileLoader.IsLoadRequested)
 						{

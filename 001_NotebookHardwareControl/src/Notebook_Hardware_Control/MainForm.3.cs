@@ -6,7 +6,7 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         void OnMainFormLoad(object sender, EventArgs e)
         {
@@ -101,10 +101,10 @@ namespace Notebook_Hardware_Control
 
              ConfirmDialogs = true;
 
-             if (ᆭ.ᇌ != 0)
+             if (CpuControl.ᇌ != 0)
                   UpdateVoltageDisplay();
 
-             ᆭ.ᇏ();
+             CpuControl.ᇏ();
 
              UpdateMemoryDisplay();
              RefreshPowerState();
@@ -352,7 +352,7 @@ namespace Notebook_Hardware_Control
 
 	if (unloadDriver)
 	{
-		ฎ.remove_࣒();
+		ServiceChannel.remove_࣒();
 	}
 
 		try{base.Dispose();}
@@ -388,7 +388,7 @@ namespace Notebook_Hardware_Control
             if (removeService && IsConnected)
             {
                 QuickBootClear(false);
-                ฎ.remove_࣒();
+                ServiceChannel.remove_࣒();
 
                 LaunchGarvetraProcess();
                 ServiceLauncher.StopAndDeleteService();
@@ -465,7 +465,7 @@ namespace Notebook_Hardware_Control
 		   if(PowerPolicy.Succeeded)
 		   {
 			   UpdateThrottleState(false);
-			    if(ᆭ.ᇌ == 0)
+			    if(CpuControl.ᇌ == 0)
 			    {
                        if (BatteryMonitor.NeedsRefresh)
                        {

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private void RunPollLoop(object sender, EventArgs e)
         {
@@ -51,7 +51,7 @@ namespace Notebook_Hardware_Control
                 {
                     ProfileLoader.TickDevices();
                     this.UpdateStatus(false);
-                    if (ӟ.KeepRunning)
+                    if (DebuggerWindow.KeepRunning)
                     {
                         this.DebuggerDialog.RefreshAll();
                     }
@@ -71,67 +71,67 @@ namespace Notebook_Hardware_Control
                 this.RefreshSensors();
                 this.AddSample();
 
-                if (Ә.ReservedFlagC)
+                if (ProfileEditorForm.ReservedFlagC)
                 {
                     bool probeResult = ForegroundProcessMonitor.Update();
                     if (probeResult)
                     {
                         if (BatteryMonitor.NeedsRefresh)
                         {
-                            if (Ә.ReservedByteA != Ә.ReservedByteD)
+                            if (ProfileEditorForm.ReservedByteA != ProfileEditorForm.ReservedByteD)
                             {
-                                Ә.ReservedByteA = Ә.ReservedByteD;
-                                Ә.ReservedFlagD = true;
+                                ProfileEditorForm.ReservedByteA = ProfileEditorForm.ReservedByteD;
+                                ProfileEditorForm.ReservedFlagD = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
                                 this.LoadAllSettings(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
-                        else if (Ә.ReservedByteB != Ә.ReservedByteD)
+                        else if (ProfileEditorForm.ReservedByteB != ProfileEditorForm.ReservedByteD)
                         {
-                            Ә.ReservedByteB = Ә.ReservedByteD;
-                            Ә.ReservedFlagD = true;
+                            ProfileEditorForm.ReservedByteB = ProfileEditorForm.ReservedByteD;
+                            ProfileEditorForm.ReservedFlagD = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
                             this.LoadAllSettings(true);
                             this.ReapplyWorkingSet();
                         }
                     }
-                    else if (Ә.ReservedFlagD)
+                    else if (ProfileEditorForm.ReservedFlagD)
                     {
                         this.RefreshSelections2();
                     }
                 }
 
-                if (Ә.ReservedFlagA && !Ә.ReservedFlagD)
+                if (ProfileEditorForm.ReservedFlagA && !ProfileEditorForm.ReservedFlagD)
                 {
                     int counter = AlertHelper.ReadCounter();
-                    if (counter >= Ә.ReservedInt / ن)
+                    if (counter >= ProfileEditorForm.ReservedInt / ن)
                     {
                         if (BatteryMonitor.NeedsRefresh)
                         {
-                            if (Ә.ReservedByteA != Ә.ReservedByteC)
+                            if (ProfileEditorForm.ReservedByteA != ProfileEditorForm.ReservedByteC)
                             {
-                                Ә.ReservedByteA = Ә.ReservedByteC;
-                                Ә.ReservedFlagB = true;
+                                ProfileEditorForm.ReservedByteA = ProfileEditorForm.ReservedByteC;
+                                ProfileEditorForm.ReservedFlagB = true;
                                 this.ApplySelectedProfile();
                                 this.ShowFirstProfile();
                                 this.LoadAllSettings(true);
                                 this.ReapplyWorkingSet();
                             }
                         }
-                        else if (Ә.ReservedByteB != Ә.ReservedByteC)
+                        else if (ProfileEditorForm.ReservedByteB != ProfileEditorForm.ReservedByteC)
                         {
-                            Ә.ReservedByteB = Ә.ReservedByteC;
-                            Ә.ReservedFlagB = true;
+                            ProfileEditorForm.ReservedByteB = ProfileEditorForm.ReservedByteC;
+                            ProfileEditorForm.ReservedFlagB = true;
                             this.ApplySelectedProfile();
                             this.ShowSecondProfile();
                             this.LoadAllSettings(true);
                             this.ReapplyWorkingSet();
                         }
                     }
-                    else if (Ә.ReservedFlagB)
+                    else if (ProfileEditorForm.ReservedFlagB)
                     {
                         this.RefreshSelections();
                     }
@@ -340,7 +340,7 @@ namespace Notebook_Hardware_Control
                 case 2:
                     return SensorGraphOverlay.ShowLog;
                 case 4:
-                    return Ӡ.isFormActive;
+                    return TrayIconOptions.isFormActive;
                 case 5:
                     return HardwareMonitor.StatusFlagC;
                 case 6:
@@ -350,7 +350,7 @@ namespace Notebook_Hardware_Control
                 case 8:
                     return CpuPowerController.ShouldSwitch;
                 case 9:
-                    return Ә.ReservedFlagA;
+                    return ProfileEditorForm.ReservedFlagA;
                 case 10:
                     return enabledFlag;
                 case 11:
@@ -358,7 +358,7 @@ namespace Notebook_Hardware_Control
                 case 12:
                     return checkFlag;
                 case 13:
-                    return Ӡ.showCpuClockIcon;
+                    return TrayIconOptions.showCpuClockIcon;
                 case 14:
                     return CpuPowerController.ChangePending;
                 case 15:

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private static bool SignatureMatches
         {
@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
                             InstanceMutex = null;
                             SetConnectionState(IsConnected);
 
-                            if (!ฎ.ฟ(IsAdmin))
+                            if (!ServiceChannel.ฟ(IsAdmin))
                             {
                                 ShowError("ERROR! -> Can't start IPC service!");
                                 KillProcess();

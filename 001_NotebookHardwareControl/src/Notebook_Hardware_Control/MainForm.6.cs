@@ -5,7 +5,7 @@ using Interop;
 using Microsoft.Win32;
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private void LoadClockModulation()
         {

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         public static class Placeholders
         {
@@ -69,7 +69,7 @@ namespace Notebook_Hardware_Control
 
         private delegate bool ActiveCheck();
 
-        public static Ӗ Instance
+        public static MainForm Instance
         {
             get
             {
@@ -80,7 +80,7 @@ namespace Notebook_Hardware_Control
                     // This flag is raised only while the constructor runs and is cleared right
                     // after. If the constructor throws, it stays true.
                     ޑ = true;
-                    ސ = new Ӗ();
+                    ސ = new MainForm();
                     ޑ = false;
                 }
                 return ސ;
@@ -132,7 +132,7 @@ namespace Notebook_Hardware_Control
 
         private static bool keyLoaded = false;
 
-        private static IndexCheck indexCheck = new IndexCheck(Ӗ.GetFlag);
+        private static IndexCheck indexCheck = new IndexCheck(MainForm.GetFlag);
 
         /// <summary>
         /// Each delegate built from another delegate's Invoke binds to the instance already stored
@@ -140,11 +140,11 @@ namespace Notebook_Hardware_Control
         /// declared above its user. Moving one below makes the type initializer throw a
         /// NullReferenceException.
         /// </summary>
-        private static ByteCondition byteCondition = new ByteCondition(Ӗ.indexCheck.Invoke);
+        private static ByteCondition byteCondition = new ByteCondition(MainForm.indexCheck.Invoke);
 
-        private static KeyProvider keyProvider = new KeyProvider(Ӗ.GetBuffer);
+        private static KeyProvider keyProvider = new KeyProvider(MainForm.GetBuffer);
 
-        private static KeyReader keyReader = new KeyReader(Ӗ.keyProvider.Invoke);
+        private static KeyReader keyReader = new KeyReader(MainForm.keyProvider.Invoke);
 
         private static byte[] xorBuffer = null;
 
@@ -154,16 +154,16 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private static XorByteTransform xorTransform = new XorByteTransform(LicenseManager.NextKeyCallback.Invoke);
 
-        private static KeyUpdater keyUpdater = new KeyUpdater(Ӗ.SetBuffer);
+        private static KeyUpdater keyUpdater = new KeyUpdater(MainForm.SetBuffer);
 
         /// <summary>
         /// The buffer is fixed at 24 bytes and starts all zero.
         /// </summary>
         private static byte[] signatureBuffer = new byte[24];
 
-        private static ReadyCheck readyCheck = new ReadyCheck(Ӗ.ProcessBuffer);
+        private static ReadyCheck readyCheck = new ReadyCheck(MainForm.ProcessBuffer);
 
-        private static BoolCondition boolCondition = new BoolCondition(Ӗ.readyCheck.Invoke);
+        private static BoolCondition boolCondition = new BoolCondition(MainForm.readyCheck.Invoke);
 
         private static bool pollingStarted = false;
 
@@ -171,36 +171,36 @@ namespace Notebook_Hardware_Control
 
         private static bool firstRun = true;
 
-        private static LockCheck lockCheck = new LockCheck(Ӗ.CheckLock);
+        private static LockCheck lockCheck = new LockCheck(MainForm.CheckLock);
 
-        private static UnlockCheck unlockCheck = new UnlockCheck(Ӗ.lockCheck.Invoke);
+        private static UnlockCheck unlockCheck = new UnlockCheck(MainForm.lockCheck.Invoke);
 
-        private static DoneCheck doneCheck = new DoneCheck(Ӗ.unlockCheck.Invoke);
+        private static DoneCheck doneCheck = new DoneCheck(MainForm.unlockCheck.Invoke);
 
-        private static ValidCheck validCheck = new ValidCheck(Ӗ.MatchesSignature);
+        private static ValidCheck validCheck = new ValidCheck(MainForm.MatchesSignature);
 
-        private static ProfileFlagSource profileFlagSource = new ProfileFlagSource(Ӗ.validCheck.Invoke);
+        private static ProfileFlagSource profileFlagSource = new ProfileFlagSource(MainForm.validCheck.Invoke);
 
-        private static StateQuery stateQuery = new StateQuery(Ӗ.profileFlagSource.Invoke);
+        private static StateQuery stateQuery = new StateQuery(MainForm.profileFlagSource.Invoke);
 
-        private static ActiveCheck activeCheck = new ActiveCheck(Ӗ.ValidateBuffer);
+        private static ActiveCheck activeCheck = new ActiveCheck(MainForm.ValidateBuffer);
 
-        private static ConditionCheck conditionCheck = new ConditionCheck(Ӗ.activeCheck.Invoke);
+        private static ConditionCheck conditionCheck = new ConditionCheck(MainForm.activeCheck.Invoke);
 
-        private static ResetAction resetAction = new ResetAction(Ӗ.RunPollingLoop);
+        private static ResetAction resetAction = new ResetAction(MainForm.RunPollingLoop);
 
-        private static ApplyAction applyAction = new ApplyAction(Ӗ.resetAction.Invoke);
+        private static ApplyAction applyAction = new ApplyAction(MainForm.resetAction.Invoke);
 
-        private static RefreshAction2 refreshAction2 = new RefreshAction2(Ӗ.applyAction.Invoke);
+        private static RefreshAction2 refreshAction2 = new RefreshAction2(MainForm.applyAction.Invoke);
 
-        private static FlushAction flushAction = new FlushAction(Ӗ.refreshAction2.Invoke);
+        private static FlushAction flushAction = new FlushAction(MainForm.refreshAction2.Invoke);
 
-        private static DetectionResetAction detectionResetAction = new DetectionResetAction(Ӗ.flushAction.Invoke);
+        private static DetectionResetAction detectionResetAction = new DetectionResetAction(MainForm.flushAction.Invoke);
 
         /// <summary>
         /// This is the end of a chain that runs to RunPollingLoop through five delegates.
         /// Reordering any link has the same declaration-order risk as above.
         /// </summary>
-        private static RefreshAction refreshAction = new RefreshAction(Ӗ.detectionResetAction.Invoke);
+        private static RefreshAction refreshAction = new RefreshAction(MainForm.detectionResetAction.Invoke);
     }
 }

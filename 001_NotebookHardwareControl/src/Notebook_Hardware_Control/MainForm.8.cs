@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         public static bool autoUpdateEnabled = false;
 
@@ -176,12 +176,12 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void LoadSettings2()
         {
-            Ӡ.showCpuClockIcon = SettingsStore.GetBool("Taskbar", "ShowCPUclockIcon", true);
-            Ӡ.showCpuLoadIcon = SettingsStore.GetBool("Taskbar", "ShowCPUloadIcon", false);
-            Ӡ.showCpuTempIcon = SettingsStore.GetBool("Taskbar", "ShowCPUtempIcon", false);
-            Ӡ.showHdTempIcon = SettingsStore.GetBool("Taskbar", "ShowHDtempIcon", false);
-            Ӡ.hideLogos = SettingsStore.GetBool("UserInterface", "HideLogos", false);
-            Ӡ.useFahrenheit = SettingsStore.GetBool("UserInterface", "Fahrenheit", false);
+            TrayIconOptions.showCpuClockIcon = SettingsStore.GetBool("Taskbar", "ShowCPUclockIcon", true);
+            TrayIconOptions.showCpuLoadIcon = SettingsStore.GetBool("Taskbar", "ShowCPUloadIcon", false);
+            TrayIconOptions.showCpuTempIcon = SettingsStore.GetBool("Taskbar", "ShowCPUtempIcon", false);
+            TrayIconOptions.showHdTempIcon = SettingsStore.GetBool("Taskbar", "ShowHDtempIcon", false);
+            TrayIconOptions.hideLogos = SettingsStore.GetBool("UserInterface", "HideLogos", false);
+            TrayIconOptions.useFahrenheit = SettingsStore.GetBool("UserInterface", "Fahrenheit", false);
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void UpdateIconControls()
         {
-            if (Ә.ReservedFlagC)
+            if (ProfileEditorForm.ReservedFlagC)
             {
                 DetectionComboBox.Enabled = true;
                 detectionIconBox.Visible = true;
@@ -260,13 +260,13 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void SaveDetectionSettings(object sender, EventArgs e)
         {
-            Ә.ReservedFlagC = autoStartCheck.Checked;
-            if (!Ә.ReservedFlagC && Ә.ReservedFlagD)
+            ProfileEditorForm.ReservedFlagC = autoStartCheck.Checked;
+            if (!ProfileEditorForm.ReservedFlagC && ProfileEditorForm.ReservedFlagD)
                 RefreshSelections2();
             UpdateIconControls();
             byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetBool("Process3Ddetection", "Enable", Ә.ReservedFlagC);
+            SettingsStore.SetBool("Process3Ddetection", "Enable", ProfileEditorForm.ReservedFlagC);
             SettingsStore.SetCurrentIndex(tmp);
         }
 
@@ -275,11 +275,11 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void OnIconIndexChanged(object sender, EventArgs e)
         {
-            Ә.ReservedByteD = (byte)DetectionComboBox.SelectedIndex;
-            detectionIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteD]);
+            ProfileEditorForm.ReservedByteD = (byte)DetectionComboBox.SelectedIndex;
+            detectionIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteD]);
             byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetByte("Process3Ddetection", "Index", Ә.ReservedByteD);
+            SettingsStore.SetByte("Process3Ddetection", "Index", ProfileEditorForm.ReservedByteD);
             SettingsStore.SetCurrentIndex(tmp);
         }
 
@@ -288,17 +288,17 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void RefreshSelections2()
         {
-            Ә.ReservedFlagD = false;
-            if (PositionComboBox.SelectedIndex != Ә.ReservedByteA)
+            ProfileEditorForm.ReservedFlagD = false;
+            if (PositionComboBox.SelectedIndex != ProfileEditorForm.ReservedByteA)
                 OnProfileSelectionChanged(null, null);
-            if (ModeComboBox.SelectedIndex != Ә.ReservedByteB)
+            if (ModeComboBox.SelectedIndex != ProfileEditorForm.ReservedByteB)
                 OnModeSelectionChanged(null, null);
         }
 
         /// <summary>
         /// Fills the rows of the CPU voltage page as ApplyRowValues and CpuPowerController.LockState
-        /// index them: the CoreNVoltage lists hold the multipliers from ᆭ.ᆹ to ᆭ.ᆺ (index = value -
-        /// ᆭ.ᆹ), the CoreNMultiplier lists the voltage levels from 0 to ᆭ.ᆼ (index = level).
+        /// index them: the CoreNVoltage lists hold the multipliers from CpuControl.ᆹ to CpuControl.ᆺ (index = value -
+        /// CpuControl.ᆹ), the CoreNMultiplier lists the voltage levels from 0 to CpuControl.ᆼ (index = level).
         /// </summary>
         private void FillCoreLists()
         {
@@ -315,12 +315,12 @@ namespace Notebook_Hardware_Control
             for (int row = 0; row < multipliers.Length; row++)
             {
                 multipliers[row].Items.Clear();
-                for (int value = ᆭ.ᆹ; value <= ᆭ.ᆺ; value++)
+                for (int value = CpuControl.ᆹ; value <= CpuControl.ᆺ; value++)
                 {
                     multipliers[row].Items.Add(value + "x");
                 }
                 levels[row].Items.Clear();
-                for (int level = 0; level <= ᆭ.ᆼ; level++)
+                for (int level = 0; level <= CpuControl.ᆼ; level++)
                 {
                     levels[row].Items.Add(level.ToString());
                 }
@@ -332,7 +332,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void UpdatePercentIcon()
         {
-            SetTrayIconText(DischargeTrayIcon, ᆭ.ᆰ.ToString());
+            SetTrayIconText(DischargeTrayIcon, CpuControl.ᆰ.ToString());
         }
 
         /// <summary>
@@ -350,11 +350,11 @@ namespace Notebook_Hardware_Control
         {
             if (cpu)
             {
-                SetTrayIconText(ThirdStatusIcon, Ӡ.ToDisplayUnit((byte)ThermalController.GetCurrentCoreTemperature()).ToString());
+                SetTrayIconText(ThirdStatusIcon, TrayIconOptions.ToDisplayUnit((byte)ThermalController.GetCurrentCoreTemperature()).ToString());
             }
             else
             {
-                SetTrayIconText(SecondStatusIcon, Ӡ.ToDisplayUnit((byte)ڽ).ToString());
+                SetTrayIconText(SecondStatusIcon, TrayIconOptions.ToDisplayUnit((byte)ڽ).ToString());
             }
         }
 
@@ -371,7 +371,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void OpenTrayIconOptions(object sender, EventArgs e)
         {
-            trayIconOptions = new Ӡ();
+            trayIconOptions = new TrayIconOptions();
             trayIconOptions.ShowDialog(this);
             trayIconOptions.Dispose();
             trayIconOptions = null;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         private Label systemInfoLabel;
         private Label clockLabel;
@@ -1020,7 +1020,7 @@ namespace Notebook_Hardware_Control
             LayOutControls(this.op);
             LayOutControls(this.qr);
             //
-            // Ӗ
+            // MainForm
             //
             this.AutoScaleMode = AutoScaleMode.Font;
             this.ClientSize = new Size(640, 480);

@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace Notebook_Hardware_Control;
 
-public partial class Ӗ : Form
+public partial class MainForm : Form
 {
     private byte iconSize = 16;
     private float dpiMetric1 = 6f;
@@ -54,7 +54,7 @@ public partial class Ӗ : Form
     private uint dimColor = 3221225471u;
     private uint[] history = new uint[20];
 
-    public Ӗ()
+    public MainForm()
     {
         ResourceType = GetType();
         if (ސ == null)
@@ -93,7 +93,7 @@ public partial class Ӗ : Form
             SystemInfo = new HardwareInfo();
             licenseManager = new LicenseManager();
             Configuration = new BatteryMonitor();
-            CpuMonitor = new ᆭ();
+            CpuMonitor = new CpuControl();
             ٮ = new DiskPowerControl();
             InitializeAndStart();
             driverChannel = null;
@@ -150,7 +150,7 @@ public partial class Ӗ : Form
         UpdateStatusLoop();
         LoadAllSettings(false);
         WindowMessages.Register();
-        if (ᆭ.ᇌ == 0)
+        if (CpuControl.ᇌ == 0)
         {
             systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + ",\n" + HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
@@ -158,7 +158,7 @@ public partial class Ӗ : Form
         {
             int coreCount = MsrAccess.CoreCount;
             string coreText = coreCount <= 1 ? "\n1 CPU core, " : "\n" + coreCount + " CPU cores, ";
-            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + ᆭ.ᇇ + "MHz FSB, " +
+            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + CpuControl.ᇇ + "MHz FSB, " +
                                    HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
 

@@ -16,7 +16,7 @@ namespace Notebook_Hardware_Control
     /// </summary>
     public class MonitorOptions : Form
     {
-        private Ӗ settings = Ӗ.Instance;
+        private MainForm settings = MainForm.Instance;
 
         public static bool CloseRequested;
 
@@ -91,10 +91,10 @@ namespace Notebook_Hardware_Control
         public MonitorOptions()
         {
             this.InitializeComponent();
-            this.Icon = new Icon(Ӗ.ResourceType, string.Intern(StringUnpacker.Unpack("", 101593386)));
+            this.Icon = new Icon(MainForm.ResourceType, string.Intern(StringUnpacker.Unpack("", 101593386)));
             this.LoadSettings();
-            this.toolTip.SetToolTip((Control)this.hdLoggingCheckBox, "The logging data will be safed in the directory: " + Ӗ.AppDirectory + "log\\\n\nINFO: Logging data older than 10 days will be removed automatically!\n ");
-            this.toolTip.SetToolTip((Control)this.logButton, "Open logging data directory: " + Ӗ.AppDirectory + "log\\");
+            this.toolTip.SetToolTip((Control)this.hdLoggingCheckBox, "The logging data will be safed in the directory: " + MainForm.AppDirectory + "log\\\n\nINFO: Logging data older than 10 days will be removed automatically!\n ");
+            this.toolTip.SetToolTip((Control)this.logButton, "Open logging data directory: " + MainForm.AppDirectory + "log\\");
         }
 
         private void LoadSettings()
@@ -721,15 +721,15 @@ namespace Notebook_Hardware_Control
 
             if (!SensorGraphOverlay.ShowLog && !SensorGraphOverlay.ShowDesktopLayer)
             {
-                NativeMethods.PostMessage(Ӗ.WindowHandle, WindowMessages.ᑿ, 4294901760u, 655361u);
+                NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 4294901760u, 655361u);
             }
         }
 
         private void LogButton_Click(object sender, EventArgs e)
         {
-            if (!Directory.Exists(Ӗ.AppDirectory + "log\\"))
-                Directory.CreateDirectory(Ӗ.AppDirectory + "log\\");
-            Process.Start("explorer.exe", Ӗ.AppDirectory + "log\\");
+            if (!Directory.Exists(MainForm.AppDirectory + "log\\"))
+                Directory.CreateDirectory(MainForm.AppDirectory + "log\\");
+            Process.Start("explorer.exe", MainForm.AppDirectory + "log\\");
         }
 
         private void RequestGraphReset()

@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         ///<summary>
         /// method by selecting a profile in PositionComboBox
@@ -19,10 +19,10 @@ namespace Notebook_Hardware_Control
                 applyAction();
                 return;
             }
-            Ә.ReservedByteA = (byte)PositionComboBox.SelectedIndex;
-            firstIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteA]);
+            ProfileEditorForm.ReservedByteA = (byte)PositionComboBox.SelectedIndex;
+            firstIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteA]);
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 1200501395)), string.Intern(Literals.StringUnpacker.Unpack("", 1150194854)), Ә.ReservedByteA);
+            SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 1200501395)), string.Intern(Literals.StringUnpacker.Unpack("", 1150194854)), ProfileEditorForm.ReservedByteA);
             ApplySelectedProfile();
             Configuration.UpdatePowerStatus();
             if (BatteryMonitor.NeedsRefresh)
@@ -48,10 +48,10 @@ namespace Notebook_Hardware_Control
                 applyAction();
                 return;
             }
-            Ә.ReservedByteB = (byte)ModeComboBox.SelectedIndex;
-            profileIconA.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteB]);
+            ProfileEditorForm.ReservedByteB = (byte)ModeComboBox.SelectedIndex;
+            profileIconA.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteB]);
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 815552024)), string.Intern(Literals.StringUnpacker.Unpack("", 1848113771)), Ә.ReservedByteB);
+            SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 815552024)), string.Intern(Literals.StringUnpacker.Unpack("", 1848113771)), ProfileEditorForm.ReservedByteB);
             ApplySelectedProfile();
             Configuration.UpdatePowerStatus();
             if (!BatteryMonitor.NeedsRefresh)
@@ -80,11 +80,11 @@ namespace Notebook_Hardware_Control
                 detectionResetAction();
             }
 
-            Ә editor = new Ә();
+            ProfileEditorForm editor = new ProfileEditorForm();
             editor.ShowDialog(this);
             editor.Dispose();
 
-            if (Ә.ProfilesModified && doneCheck())
+            if (ProfileEditorForm.ProfilesModified && doneCheck())
             {
                 SettingsStore.SetCurrentIndex(0);
                 for (int c = 0; c < ن; c++)
@@ -93,16 +93,16 @@ namespace Notebook_Hardware_Control
                     SettingsStore.RemoveSubKey(string.Intern(Literals.StringUnpacker.Unpack("", 1921462829)), "Number" + c, false);
                     SettingsStore.RemoveSubKey(string.Intern(Literals.StringUnpacker.Unpack("", 1848928943)), "Icon" + c, false);
                 }
-                for (int d = 0; d < Ә.ProfileCount; d++)
+                for (int d = 0; d < ProfileEditorForm.ProfileCount; d++)
                 {
-                    SettingsStore.SetString(string.Intern(Literals.StringUnpacker.Unpack("", 355230587)), "Name" + d, Ә.ProfileNames[d]);
-                    SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 2005148667)), "Number" + d, Ә.ProfileIconIds[d]);
-                    SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 1879213213)), "Icon" + d, Ә.SavedIconIds[d]);
+                    SettingsStore.SetString(string.Intern(Literals.StringUnpacker.Unpack("", 355230587)), "Name" + d, ProfileEditorForm.ProfileNames[d]);
+                    SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 2005148667)), "Number" + d, ProfileEditorForm.ProfileIconIds[d]);
+                    SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 1879213213)), "Icon" + d, ProfileEditorForm.SavedIconIds[d]);
                 }
-                if (Ә.ReservedByteA >= Ә.ProfileCount)
-                    Ә.ReservedByteA = 0;
-                if (Ә.ReservedByteB >= Ә.ProfileCount)
-                    Ә.ReservedByteB = 0;
+                if (ProfileEditorForm.ReservedByteA >= ProfileEditorForm.ProfileCount)
+                    ProfileEditorForm.ReservedByteA = 0;
+                if (ProfileEditorForm.ReservedByteB >= ProfileEditorForm.ProfileCount)
+                    ProfileEditorForm.ReservedByteB = 0;
                 RebuildProfileMenu(false);
                 LoadAllSettings(true);
             }
@@ -116,7 +116,7 @@ namespace Notebook_Hardware_Control
             bool changed = false;
             if (BatteryMonitor.NeedsRefresh)
             {
-                if (Ә.ReservedByteA != ڧ)
+                if (ProfileEditorForm.ReservedByteA != ڧ)
                 {
                     ShowFirstProfile();
                     changed = true;
@@ -129,7 +129,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                if (Ә.ReservedByteB == ڧ)
+                if (ProfileEditorForm.ReservedByteB == ڧ)
                 {
                     firstActiveMarker.Visible = false;
                     secondActiveMarker.Visible = true;
@@ -235,29 +235,29 @@ namespace Notebook_Hardware_Control
         }
         private void SaveProfileSlot(object sender, EventArgs e)
         {
-            PublishSlot(Ә.ReservedByteA);
+            PublishSlot(ProfileEditorForm.ReservedByteA);
         }
         private void SaveModeSlot(object sender, EventArgs e)
         {
-            PublishSlot(Ә.ReservedByteB);
+            PublishSlot(ProfileEditorForm.ReservedByteB);
         }
         private void SaveDetectionSlot(object sender, EventArgs e)
         {
-            PublishSlot(Ә.ReservedByteD);
+            PublishSlot(ProfileEditorForm.ReservedByteD);
         }
         private void SaveIdleSlot(object sender, EventArgs e)
         {
-            PublishSlot(Ә.ReservedByteC);
+            PublishSlot(ProfileEditorForm.ReservedByteC);
         }
         ///<summary>
         /// hand icon and name of a profile to the overlay
         ///</summary>
         private void PublishSlot(byte slot)
         {
-            Interlocked.Exchange(ref BatteryOverlayController.SharedState.CurrentLevel, Ә.SavedIconIds[slot]);
+            Interlocked.Exchange(ref BatteryOverlayController.SharedState.CurrentLevel, ProfileEditorForm.SavedIconIds[slot]);
             lock (BatteryOverlayController.SharedState.StatusText)
             {
-                BatteryOverlayController.SharedState.StatusText = Ә.ProfileNames[slot];
+                BatteryOverlayController.SharedState.StatusText = ProfileEditorForm.ProfileNames[slot];
             }
             BatteryOverlayController.UpdateDisplayState(6);
         }
@@ -266,14 +266,14 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void LoadIdleSettings()
         {
-            Ә.ReservedFlagA = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1523662429)), "Enable", false);
-            Ә.ReservedByteC = SettingsStore.GetByte(string.Intern(Literals.StringUnpacker.Unpack("", 2079403814)), "Index", (byte)0, (byte)0, (byte)(Ә.ProfileCount - 1));
+            ProfileEditorForm.ReservedFlagA = SettingsStore.GetBool(string.Intern(Literals.StringUnpacker.Unpack("", 1523662429)), "Enable", false);
+            ProfileEditorForm.ReservedByteC = SettingsStore.GetByte(string.Intern(Literals.StringUnpacker.Unpack("", 2079403814)), "Index", (byte)0, (byte)0, (byte)(ProfileEditorForm.ProfileCount - 1));
             ushort t = SettingsStore.GetUShort(string.Intern(Literals.StringUnpacker.Unpack("", 530890906)), "IdleTime", (ushort)5, (ushort)1, (ushort)9999);
             ApplyIdleTime(t);
-            idleCheckBox.Checked = Ә.ReservedFlagA;
+            idleCheckBox.Checked = ProfileEditorForm.ReservedFlagA;
             UpdateIdleControls();
-            IdleComboBox.SelectedIndex = Ә.ReservedByteC;
-            idleIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteC]);
+            IdleComboBox.SelectedIndex = ProfileEditorForm.ReservedByteC;
+            idleIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteC]);
         }
         ///<summary>
         /// method by clicking button for setting the idle time
@@ -284,9 +284,9 @@ namespace Notebook_Hardware_Control
             bool flag = false;               // tag to signal error
             try
             {
-                string item0 = InputBox.ShowInputBox("Set User Idle Time", "(set user idle time in minutes)", "Set User Idle Time", Ә.ReservedUShort.ToString());
+                string item0 = InputBox.ShowInputBox("Set User Idle Time", "(set user idle time in minutes)", "Set User Idle Time", ProfileEditorForm.ReservedUShort.ToString());
                 if (item0 == "")
-                    t = Ә.ReservedUShort;
+                    t = ProfileEditorForm.ReservedUShort;
                 else
                     t = Convert.ToUInt16(item0);
                 if (t < 1 || t > 9999)
@@ -312,8 +312,8 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void ApplyIdleTime(ushort t)
         {
-            Ә.ReservedUShort = t;
-            Ә.ReservedInt = 60000 * t;
+            ProfileEditorForm.ReservedUShort = t;
+            ProfileEditorForm.ReservedInt = 60000 * t;
             applyLabel.ForeColor = GetLevelColor(t, 1u, 50u);
             applyLabel.Text = t.ToString() + " min";
         }
@@ -322,13 +322,13 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void OnIdleEnabledChanged(object sender, EventArgs e)
         {
-            Ә.ReservedFlagA = idleCheckBox.Checked;
-            if (!Ә.ReservedFlagA && Ә.ReservedFlagB)
+            ProfileEditorForm.ReservedFlagA = idleCheckBox.Checked;
+            if (!ProfileEditorForm.ReservedFlagA && ProfileEditorForm.ReservedFlagB)
                 RefreshSelections();
             UpdateIdleControls();
             byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetBool("Software\\notebook_hardware_control", "Enable", Ә.ReservedFlagA);
+            SettingsStore.SetBool("Software\\notebook_hardware_control", "Enable", ProfileEditorForm.ReservedFlagA);
             SettingsStore.SetCurrentIndex(tmp);
         }
         ///<summary>
@@ -336,7 +336,7 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void UpdateIdleControls()
         {
-            if (Ә.ReservedFlagA)
+            if (ProfileEditorForm.ReservedFlagA)
             {
                 IdleComboBox.Enabled = true;
                 idleIconBox.Visible = true;
@@ -350,10 +350,10 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void RefreshSelections()
         {
-            Ә.ReservedFlagB = false;
-            if (PositionComboBox.SelectedIndex != Ә.ReservedByteA)
+            ProfileEditorForm.ReservedFlagB = false;
+            if (PositionComboBox.SelectedIndex != ProfileEditorForm.ReservedByteA)
                 OnProfileSelectionChanged(null, null);
-            if (ModeComboBox.SelectedIndex != Ә.ReservedByteB)
+            if (ModeComboBox.SelectedIndex != ProfileEditorForm.ReservedByteB)
                 OnModeSelectionChanged(null, null);
         }
         ///<summary>
@@ -361,11 +361,11 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void OnIdleIndexChanged(object sender, EventArgs e)
         {
-            Ә.ReservedByteC = (byte)IdleComboBox.SelectedIndex;
-            idleIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteC]);
+            ProfileEditorForm.ReservedByteC = (byte)IdleComboBox.SelectedIndex;
+            idleIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteC]);
             byte tmp = SettingsStore.m_lastStoredProfileID;
             SettingsStore.SetCurrentIndex(0);
-            SettingsStore.SetByte("Software\\notebook_hardware_control", "Index", Ә.ReservedByteC);
+            SettingsStore.SetByte("Software\\notebook_hardware_control", "Index", ProfileEditorForm.ReservedByteC);
             SettingsStore.SetCurrentIndex(tmp);
         }
         ///<summary>
@@ -373,12 +373,12 @@ namespace Notebook_Hardware_Control
         ///</summary>
         private void LoadDetectionSettings()
         {
-            Ә.ReservedFlagC = SettingsStore.GetBool("Process3Ddetection", "Enable", false);
-            Ә.ReservedByteD = SettingsStore.GetByte("Process3Ddetection", "Index", (byte)0, (byte)0, (byte)(Ә.ProfileCount - 1));
-            autoStartCheck.Checked = Ә.ReservedFlagC;
+            ProfileEditorForm.ReservedFlagC = SettingsStore.GetBool("Process3Ddetection", "Enable", false);
+            ProfileEditorForm.ReservedByteD = SettingsStore.GetByte("Process3Ddetection", "Index", (byte)0, (byte)0, (byte)(ProfileEditorForm.ProfileCount - 1));
+            autoStartCheck.Checked = ProfileEditorForm.ReservedFlagC;
             UpdateIconControls();
-            DetectionComboBox.SelectedIndex = Ә.ReservedByteD;
-            detectionIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteD]);
+            DetectionComboBox.SelectedIndex = ProfileEditorForm.ReservedByteD;
+            detectionIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteD]);
             Options3Ddetection.LoadSettings();
         }
     }

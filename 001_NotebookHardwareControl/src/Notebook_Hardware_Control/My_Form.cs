@@ -5,7 +5,7 @@ using Microsoft.Win32;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         void ApplyPolicyState(byte state, bool force)
         {
@@ -149,24 +149,24 @@ namespace Notebook_Hardware_Control
                 CheckBox_Low_Min_Speedup.CheckState = CheckState.Checked;
             }
 
-            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", ᆭ.ᆹ);
-            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", ᆭ.ᆺ);
+            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.ᆹ);
+            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.ᆺ);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.AcLowThreshold, CpuPowerController.AcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", ᆭ.ᆹ);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", ᆭ.ᆺ);
-                CpuPowerController.AcLowThreshold = ᆭ.ᆹ;
-                CpuPowerController.AcHighThreshold = ᆭ.ᆺ;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.ᆹ);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.ᆺ);
+                CpuPowerController.AcLowThreshold = CpuControl.ᆹ;
+                CpuPowerController.AcHighThreshold = CpuControl.ᆺ;
             }
 
-            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", ᆭ.ᆹ);
-            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", ᆭ.ᆺ);
+            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.ᆹ);
+            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.ᆺ);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.DcLowThreshold, CpuPowerController.DcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", ᆭ.ᆹ);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", ᆭ.ᆺ);
-                CpuPowerController.DcLowThreshold = ᆭ.ᆹ;
-                CpuPowerController.DcHighThreshold = ᆭ.ᆺ;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.ᆹ);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.ᆺ);
+                CpuPowerController.DcLowThreshold = CpuControl.ᆹ;
+                CpuPowerController.DcHighThreshold = CpuControl.ᆺ;
             }
 
             CpuPowerController.MinFrequency = SettingsStore.GetByte("CustomDynamicSwitching", "MinLoadAC", (byte)DefaultMinLoadAC);

@@ -5,7 +5,7 @@ namespace Notebook_Hardware_Control
 {
     public class NotebookControlForm : FormBase
     {
-        readonly Ӗ bof = Ӗ.Instance;
+        readonly MainForm bof = MainForm.Instance;
 
         public NotebookControlForm(int formWidth, int formHeight, bool _TopMost)
         {
@@ -20,7 +20,7 @@ namespace Notebook_Hardware_Control
             this.Width = formWidth;
             this.Height = formHeight;
             WindowState = FormWindowState.Normal;
-            Icon = new Icon(Ӗ.ResourceType, "2.ico");
+            Icon = new Icon(MainForm.ResourceType, "2.ico");
             var originalScreensRect = Screen.PrimaryScreen.WorkingArea;
             int minLeft = originalScreensRect.X;
             int minTop = originalScreensRect.Y;
@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
             if (m.Msg == 0x84) { m.Result = (IntPtr)2; return; }
             // Mono difference: no non-client messages come for the caption area that 0x84 makes of the window; its double-click and right-click stand for them
             if (m.Msg == 0x203 || m.Msg == 0x204) m.Msg -= 0x203 - 163;
-            if (m.Msg == 163) { m.Result = (IntPtr)2; Interop.NativeMethods.PostMessage(Ӗ.WindowHandle, WindowMessages.ᑿ, 4294901760u, 1u); return; }
+            if (m.Msg == 163) { m.Result = (IntPtr)2; Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 4294901760u, 1u); return; }
             if (m.Msg == 164) { m.Result = (IntPtr)2; bof.ShowOptionsDialog(); return; }
             base.WndProc(ref m);
         }

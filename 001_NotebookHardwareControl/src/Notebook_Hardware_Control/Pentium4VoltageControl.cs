@@ -11,7 +11,7 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 		get { return VoltageStrings; }
 	}
 
-	private Ӗ controller = Ӗ.Instance;
+	private MainForm controller = MainForm.Instance;
 	public string[] VoltageStrings = new string[] {"1.100V", "1.125V", "1.150V", "1.175V", "1.200V", "1.225V", "1.250V", "1.275V", "1.300V", "1.325V", "1.350V", "1.375V", "1.400V", "1.425V", "1.450V", "1.475V", "1.500V", "1.525V", "1.550V", "1.575V", "1.600V", "1.625V", "1.650V"};
 
 	public float[] VoltageFloats = new float[] {1.100f, 1.125f, 1.150f, 1.175f, 1.200f, 1.225f, 1.250f, 1.275f, 1.300f, 1.325f, 1.350f, 1.375f, 1.400f, 1.425f, 1.450f, 1.475f, 1.500f, 1.525f, 1.550f, 1.575f, 1.600f, 1.625f, 1.650f};
@@ -30,14 +30,14 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 			controller.Shutdown();
 		}
 
-		ᆭ.ᆹ = 12;
-		ᆭ.ᆺ = (byte) (high >> 8);
-		ᆭ.ᆻ = (byte) (high >> 0x10);
-		ᆭ.ᆼ = (byte) high;
-		ᆭ.ᇅ = 0x640;
-		ᆭ.ᇆ = 133;
-		ᆭ.ᇇ = 533;
-		ᆭ.ᆳ = "Mobile Intel Pentium 4 " + ᆭ.ᆱ + "MHz (" + ᆭ.ᇇ +
+		CpuControl.ᆹ = 12;
+		CpuControl.ᆺ = (byte) (high >> 8);
+		CpuControl.ᆻ = (byte) (high >> 0x10);
+		CpuControl.ᆼ = (byte) high;
+		CpuControl.ᇅ = 0x640;
+		CpuControl.ᇆ = 133;
+		CpuControl.ᇇ = 533;
+		CpuControl.ᆳ = "Mobile Intel Pentium 4 " + CpuControl.ᆱ + "MHz (" + CpuControl.ᇇ +
 			"MHz FSB)";
 	}
 
@@ -52,16 +52,16 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 		}
 
 		byte vid = (byte) low;
-		ᆭ.ᆾ = (byte) (low >> 8);
+		CpuControl.ᆾ = (byte) (low >> 8);
 		if (vid > 30)
 		{
 			regulatorOff = true;
-			ᆭ.ᆽ = (byte) (VoltageStrings.Length - 1);
+			CpuControl.ᆽ = (byte) (VoltageStrings.Length - 1);
 		}
 		else
 		{
 			regulatorOff = false;
-			ᆭ.ᆽ = vidToIndex[vid];
+			CpuControl.ᆽ = vidToIndex[vid];
 		}
 	}
 
@@ -110,32 +110,32 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 	public override void getCurrentPerformanceStateVista()
 	{
-		if (!MsrAccess.TryCopyState(0x198, ref ᆭ.ᇁ, ref ᆭ.ᇂ))
+		if (!MsrAccess.TryCopyState(0x198, ref CpuControl.ᇁ, ref CpuControl.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!k!ؑ", 1319496612)));
 			controller.Shutdown();
 		}
 
-		ᆭ.ᆾ = 0;
-		for (int i = 0; i < ᆭ.ᇁ.Length; i++)
+		CpuControl.ᆾ = 0;
+		for (int i = 0; i < CpuControl.ᇁ.Length; i++)
 		{
-			byte vid = (byte) ᆭ.ᇁ[i];
-			ᆭ.ᇀ[i] = (byte) (ᆭ.ᇁ[i] >> 8);
+			byte vid = (byte) CpuControl.ᇁ[i];
+			CpuControl.ᇀ[i] = (byte) (CpuControl.ᇁ[i] >> 8);
 			if (vid > 30)
 			{
 				regulatorOff = true;
-				ᆭ.ᆿ[i] = (byte) (VoltageStrings.Length - 1);
+				CpuControl.ᆿ[i] = (byte) (VoltageStrings.Length - 1);
 			}
 			else
 			{
 				regulatorOff = false;
-				ᆭ.ᆿ[i] = vidToIndex[vid];
+				CpuControl.ᆿ[i] = vidToIndex[vid];
 			}
 
-			if (ᆭ.ᆾ < ᆭ.ᇀ[i])
+			if (CpuControl.ᆾ < CpuControl.ᇀ[i])
 			{
-				ᆭ.ᆾ = ᆭ.ᇀ[i];
-				ᆭ.ᆽ = ᆭ.ᆿ[i];
+				CpuControl.ᆾ = CpuControl.ᇀ[i];
+				CpuControl.ᆽ = CpuControl.ᆿ[i];
 			}
 		}
 	}
@@ -154,11 +154,11 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 				vid = vidTable[vidTable.Length - 1];
 			}
 
-			ᆭ.ᇁ[i] = vid | ((uint) Multiplier[i]) << 8;
-			ᆭ.ᇂ[i] = 0;
+			CpuControl.ᇁ[i] = vid | ((uint) Multiplier[i]) << 8;
+			CpuControl.ᇂ[i] = 0;
 		}
 
-		if (!MsrAccess.TryStoreState(0x199, ᆭ.ᇁ, ᆭ.ᇂ))
+		if (!MsrAccess.TryStoreState(0x199, CpuControl.ᇁ, CpuControl.ᇂ))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU%Z!ؑ", 1688506819)));
 			controller.Shutdown();

@@ -23,45 +23,45 @@ namespace Notebook_Hardware_Control
 	
 	public abstract void setTargetPerformanceStateVista(byte[] Voltage, byte[] Multiplier);
 	
-	// The CPU state of ᆭ under the names ProcessorVoltageControl reads as base.X.
-	protected byte CurrentVoltage { get { return ᆭ.ᆽ; } set { ᆭ.ᆽ = value; } }
-	protected byte CurrentMultiplier { get { return ᆭ.ᆾ; } set { ᆭ.ᆾ = value; } }
-	protected byte MinMultiplier { get { return ᆭ.ᆹ; } set { ᆭ.ᆹ = value; } }
-	protected byte MaxMultiplier { get { return ᆭ.ᆺ; } set { ᆭ.ᆺ = value; } }
-	protected byte MinVoltage { get { return ᆭ.ᆻ; } set { ᆭ.ᆻ = value; } }
-	protected byte MaxVoltage { get { return ᆭ.ᆼ; } set { ᆭ.ᆼ = value; } }
-	protected uint BaseFrequency { get { return ᆭ.ᇅ; } set { ᆭ.ᇅ = value; } }
-	protected uint BusClock { get { return ᆭ.ᇆ; } set { ᆭ.ᇆ = value; } }
-	protected uint FsbClock { get { return ᆭ.ᇇ; } set { ᆭ.ᇇ = value; } }
-	protected uint MaxFrequency { get { return ᆭ.ᆱ; } }
-	protected string ProcessorName { get { return ᆭ.ᆳ; } set { ᆭ.ᆳ = value; } }
-	protected ᆭ.ᇠ Family { get { return ᆭ.ᇌ; } }
+	// The CPU state of CpuControl under the names ProcessorVoltageControl reads as base.X.
+	protected byte CurrentVoltage { get { return CpuControl.ᆽ; } set { CpuControl.ᆽ = value; } }
+	protected byte CurrentMultiplier { get { return CpuControl.ᆾ; } set { CpuControl.ᆾ = value; } }
+	protected byte MinMultiplier { get { return CpuControl.ᆹ; } set { CpuControl.ᆹ = value; } }
+	protected byte MaxMultiplier { get { return CpuControl.ᆺ; } set { CpuControl.ᆺ = value; } }
+	protected byte MinVoltage { get { return CpuControl.ᆻ; } set { CpuControl.ᆻ = value; } }
+	protected byte MaxVoltage { get { return CpuControl.ᆼ; } set { CpuControl.ᆼ = value; } }
+	protected uint BaseFrequency { get { return CpuControl.ᇅ; } set { CpuControl.ᇅ = value; } }
+	protected uint BusClock { get { return CpuControl.ᇆ; } set { CpuControl.ᇆ = value; } }
+	protected uint FsbClock { get { return CpuControl.ᇇ; } set { CpuControl.ᇇ = value; } }
+	protected uint MaxFrequency { get { return CpuControl.ᆱ; } }
+	protected string ProcessorName { get { return CpuControl.ᆳ; } set { CpuControl.ᆳ = value; } }
+	protected CpuControl.CpuFamily Family { get { return CpuControl.ᇌ; } }
 	protected SystemInfo.CpuId Cpu { get { return SystemInfo.HardwareInfo; } }
-	protected byte[] CoreVoltages { get { return ᆭ.ᆿ; } }
-	protected byte[] CoreMultipliers { get { return ᆭ.ᇀ; } }
-	protected ref uint[] _registerLow { get { return ref ᆭ.ᇁ; } }
-	protected ref uint[] _registerHigh { get { return ref ᆭ.ᇂ; } }
-	protected void InitializeStates() { ᆭ._ᇓ(); }
+	protected byte[] CoreVoltages { get { return CpuControl.ᆿ; } }
+	protected byte[] CoreMultipliers { get { return CpuControl.ᇀ; } }
+	protected ref uint[] _registerLow { get { return ref CpuControl.ᇁ; } }
+	protected ref uint[] _registerHigh { get { return ref CpuControl.ᇂ; } }
+	protected void InitializeStates() { CpuControl._ᇓ(); }
 	
 	public static CpuPerformanceControl GetInstance()
 	{
 		if (null == _instance)
 		{
-			switch (ᆭ.ᇌ)
+			switch (CpuControl.ᇌ)
 			{
-			case ᆭ.ᇠ.ᇤ:
-			case ᆭ.ᇠ.ᇥ:
+			case CpuControl.CpuFamily.ᇤ:
+			case CpuControl.CpuFamily.ᇥ:
 				_instance = new ProcessorVoltageControl();
 				break;
-			case ᆭ.ᇠ.ᇡ:
-			case ᆭ.ᇠ.ᇢ:
-			case ᆭ.ᇠ.ᇣ:
+			case CpuControl.CpuFamily.ᇡ:
+			case CpuControl.CpuFamily.ᇢ:
+			case CpuControl.CpuFamily.ᇣ:
 				_instance = new PentiumMVoltageControl();
 				break;
-			case ᆭ.ᇠ.ᇦ:
+			case CpuControl.CpuFamily.ᇦ:
 				_instance = new IntelCpuVoltageControl();
 				break;
-			case ᆭ.ᇠ.ᇧ:
+			case CpuControl.CpuFamily.ᇧ:
 				_instance = new Pentium4VoltageControl();
 				break;
 			default:
@@ -81,7 +81,7 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	#endregion
 	
 	#region Felder
-	private Ӗ _application = Ӗ.Instance;
+	private MainForm _application = MainForm.Instance;
 	// Die Tabelle
 	private string[] _voltageTable = new string[] { "0.700V", "0.716V", "0.732V", "0.748V", "0.764V", "0.780V", "0.796V", "0.812V", "0.828V", "0.844V", "0.860V", "0.876V", "0.892V", "0.908V", "0.924V", "0.940V", "0.956V", "0.972V", "0.988V", "1.004V", "1.020V", "1.036V", "1.052V", "1.068V", "1.084V", "1.100V", "1.116V", "1.132V", "1.148V", "1.164V", "1.180V", "1.196V", "1.212V", "1.228V", "1.244V", "1.260V", "1.276V", "1.292V", "1.308V", "1.324V", "1.340V", "1.356V", "1.372V", "1.388V", "1.404V", "1.420V", "1.436V", "1.452V", "1.468V", "1.484V", "1.500V", "1.516V", "1.532V", "1.548V", "1.564V", "1.580V", "1.596V", "1.612V", "1.628V", "1.644V", "1.660V", "1.676V", "1.692V", "1.708V" };
 	
@@ -103,51 +103,51 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 			_application.ShowError(string.Intern(StringUnpacker.Unpack("", 357198764)));
 			_application.Shutdown();
 		}
-		ᆭ.ᆽ = (byte) eax;
-		ᆭ.ᆾ = (byte) (eax >> 8);
-		ᆭ.ᆹ = (byte) (edx >> 24);
-		ᆭ.ᆺ = (byte) (edx >> 8);
-		ᆭ.ᆻ = (byte) (edx >> 16);
-		ᆭ.ᆼ = (byte) edx;
-		ᆭ._ᇓ();
+		CpuControl.ᆽ = (byte) eax;
+		CpuControl.ᆾ = (byte) (eax >> 8);
+		CpuControl.ᆹ = (byte) (edx >> 24);
+		CpuControl.ᆺ = (byte) (edx >> 8);
+		CpuControl.ᆻ = (byte) (edx >> 16);
+		CpuControl.ᆼ = (byte) edx;
+		CpuControl._ᇓ();
 		
-		switch (ᆭ.ᇌ)
+		switch (CpuControl.ᇌ)
 		{
-		case ᆭ.ᇠ.ᇡ:
-		case ᆭ.ᇠ.ᇢ:
-			ᆭ.ᇅ = 600;
-			ᆭ.ᇆ = 100;
-			ᆭ.ᇇ = 400;
+		case CpuControl.CpuFamily.ᇡ:
+		case CpuControl.CpuFamily.ᇢ:
+			CpuControl.ᇅ = 600;
+			CpuControl.ᇆ = 100;
+			CpuControl.ᇇ = 400;
 			break;
-		case ᆭ.ᇠ.ᇣ:
-			if (ᆭ.ᆼ >= 35)
+		case CpuControl.CpuFamily.ᇣ:
+			if (CpuControl.ᆼ >= 35)
 			{
-				ᆭ.ᇅ = 800;
-				ᆭ.ᇆ = 133;
-				ᆭ.ᇇ = 533;
+				CpuControl.ᇅ = 800;
+				CpuControl.ᇆ = 133;
+				CpuControl.ᇇ = 533;
 			}
 			else
 			{
-				ᆭ.ᇅ = 600;
-				ᆭ.ᇆ = 100;
-				ᆭ.ᇇ = 400;
+				CpuControl.ᇅ = 600;
+				CpuControl.ᇆ = 100;
+				CpuControl.ᇇ = 400;
 			}
 			break;
 		}
 		
-		switch (ᆭ.ᇌ)
+		switch (CpuControl.ᇌ)
 		{
-		case ᆭ.ᇠ.ᇡ:
-			ᆭ.ᆳ = BaniasName;
+		case CpuControl.CpuFamily.ᇡ:
+			CpuControl.ᆳ = BaniasName;
 			break;
-		case ᆭ.ᇠ.ᇢ:
-			ᆭ.ᆳ = DothanName;
+		case CpuControl.CpuFamily.ᇢ:
+			CpuControl.ᆳ = DothanName;
 			break;
-		case ᆭ.ᇠ.ᇣ:
-			ᆭ.ᆳ = SonomaName;
+		case CpuControl.CpuFamily.ᇣ:
+			CpuControl.ᆳ = SonomaName;
 			break;
 		}
-		ᆭ.ᆳ = string.Concat(ᆭ.ᆳ, "\n", ᆭ.ᆱ, "MHz (", ᆭ.ᇇ, "MHz FSB)");
+		CpuControl.ᆳ = string.Concat(CpuControl.ᆳ, "\n", CpuControl.ᆱ, "MHz (", CpuControl.ᇇ, "MHz FSB)");
 	}
 	
 	public override void getCurrentPerformanceState()
@@ -158,8 +158,8 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 			_application.ShowError(string.Intern("Read MSR 0x198 "));
 			_application.Shutdown();
 		}
-		ᆭ.ᆽ = (byte) eax;
-		ᆭ.ᆾ = (byte) (eax >> 8);
+		CpuControl.ᆽ = (byte) eax;
+		CpuControl.ᆾ = (byte) (eax >> 8);
 	}
 	
 	public override void setTargetPerformanceState(byte Voltage, byte Multiplier)
@@ -194,8 +194,8 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	public override void getCurrentPerformanceStateVista()
 	{
 		getCurrentPerformanceState();
-		ᆭ.ᆿ[0] = ᆭ.ᆽ;
-		ᆭ.ᇀ[0] = ᆭ.ᆾ;
+		CpuControl.ᆿ[0] = CpuControl.ᆽ;
+		CpuControl.ᇀ[0] = CpuControl.ᆾ;
 	}
 	
 	public override void setTargetPerformanceStateVista(byte[] Voltage, byte[] Multiplier)

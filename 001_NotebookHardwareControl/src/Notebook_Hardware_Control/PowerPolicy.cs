@@ -33,7 +33,7 @@ namespace Notebook_Hardware_Control
             // An admin always uses the API directly, even when the write check fails. Otherwise
             // direct access is used only when the user can already write schemes, and the helper
             // is asked as a fallback.
-            if (Ӗ.IsAdmin)
+            if (MainForm.IsAdmin)
             {
                 directAccess = true;
                 return NativePowerApi.CanUserWritePwrScheme();
@@ -48,16 +48,16 @@ namespace Notebook_Hardware_Control
             // Every helper request holds the semaphore with an infinite wait, because all requests
             // share one buffer. Offset 3084 is cleared first so that a request the helper never
             // answers reads back as false, not as the last result.
-            Kernel32.WaitForSingleObject(ฎ.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
 
-            Marshal.WriteInt32(ฎ.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
 
-            if (ฎ.ม(0x100))
+            if (ServiceChannel.ม(0x100))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
             }
 
-            Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return result;
         }
         public static bool GetActiveScheme(ref uint schemeIndex)
@@ -71,21 +71,21 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.GetActivePwrScheme(ref schemeIndex);
             }
 
-            Kernel32.WaitForSingleObject(ฎ.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
 
-            Marshal.WriteInt32(ฎ.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
 
-            if (ฎ.ม(0x101))
+            if (ServiceChannel.ม(0x101))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
 
                 if (result)
                 {
-                    schemeIndex = (uint)Marshal.ReadInt32(ฎ.ท, 3088);
+                    schemeIndex = (uint)Marshal.ReadInt32(ServiceChannel.ท, 3088);
                 }
             }
 
-            Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return result;
         }
         public static bool ReadProcessorPolicy(uint schemeIndex, ref NativePowerApi.ProcessorPowerPolicy policy)
@@ -99,25 +99,25 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.ReadProcessorPwrScheme(schemeIndex, ref policy);
             }
 
-            Kernel32.WaitForSingleObject(ฎ.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
 
-            Marshal.WriteInt32(ฎ.ท, 3084, 0);
-            Marshal.WriteInt32(ฎ.ท, 3088, (int)schemeIndex);
+            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
 
-            if (ฎ.ม(0x102))
+            if (ServiceChannel.ม(0x102))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
 
                 if (result)
                 {
                     // The helper returns the policy struct at offset 0 of the shared memory, so
                     // the struct must stay small enough not to reach the status word at 3084 or
                     // the index at 3088.
-                    policy = (NativePowerApi.ProcessorPowerPolicy)Marshal.PtrToStructure(ฎ.ท, typeof(NativePowerApi.ProcessorPowerPolicy));
+                    policy = (NativePowerApi.ProcessorPowerPolicy)Marshal.PtrToStructure(ServiceChannel.ท, typeof(NativePowerApi.ProcessorPowerPolicy));
                 }
             }
 
-            Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return result;
         }
         public static bool WriteProcessorPolicy(uint schemeIndex, ref NativePowerApi.ProcessorPowerPolicy policy)
@@ -131,20 +131,20 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.WriteProcessorPwrScheme(schemeIndex, ref policy);
             }
 
-            Kernel32.WaitForSingleObject(ฎ.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
 
-            Marshal.WriteInt32(ฎ.ท, 3084, 0);
-            Marshal.WriteInt32(ฎ.ท, 3088, (int)schemeIndex);
+            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
             // The struct is copied to offset 0 after the index is written to 3088; the index
             // survives only while the struct layout stays below that offset.
-            Marshal.StructureToPtr(policy, ฎ.ท, true);
+            Marshal.StructureToPtr(policy, ServiceChannel.ท, true);
 
-            if (ฎ.ม(0x103))
+            if (ServiceChannel.ม(0x103))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
             }
 
-            Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             return result;
         }
         public static bool SetActiveScheme(uint schemeIndex)
@@ -159,17 +159,17 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                Kernel32.WaitForSingleObject(ฎ.ฝ, 0xffffffff);
+                Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
 
-                Marshal.WriteInt32(ฎ.ท, 3084, 0);
-                Marshal.WriteInt32(ฎ.ท, 3088, (int)schemeIndex);
+                Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+                Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
 
-                if (ฎ.ม(0x104))
+                if (ServiceChannel.ม(0x104))
                 {
-                    result = Convert.ToBoolean(Marshal.ReadInt32(ฎ.ท, 3084));
+                    result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
                 }
 
-                Kernel32.ReleaseSemaphore(ฎ.ฝ, 1, out previousCount);
+                Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
             }
 
             // Runs after both the direct and the helper paths, so the CurrentPowerPolicy registry
@@ -437,8 +437,8 @@ namespace Notebook_Hardware_Control
 
             // A failed read is treated as fatal: the error is shown and the process is killed, so
             // the false return is only reached if KillProcess returns.
-            Ӗ.ShowStaticError("ERROR! -> Read Processor Policy failed!");
-            Ӗ.KillProcess();
+            MainForm.ShowStaticError("ERROR! -> Read Processor Policy failed!");
+            MainForm.KillProcess();
             return false;
         }
         public static void ApplyProcessorPolicy(bool refreshScheme)
@@ -534,8 +534,8 @@ namespace Notebook_Hardware_Control
             }
             catch { }
 
-            Ӗ.ShowStaticError("ERROR! -> Processor Policy change failed!");
-            Ӗ.KillProcess();
+            MainForm.ShowStaticError("ERROR! -> Processor Policy change failed!");
+            MainForm.KillProcess();
         }
     }
 }

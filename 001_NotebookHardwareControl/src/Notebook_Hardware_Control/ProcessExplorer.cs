@@ -39,15 +39,15 @@ namespace Notebook_Hardware_Control
         private Options3Ddetection parent;
         private int[] tind;
         private int[] eind;
-        private Ӗ main_garvetra = Ӗ.Instance;
+        private MainForm main_garvetra = MainForm.Instance;
         private ShellMethods.ShellFileInfo shfi = new ShellMethods.ShellFileInfo();
 
         public ProcessExplorer(Options3Ddetection _Options3Ddetection)
         {
             parent = _Options3Ddetection;
             this.InitializeComponent();
-            Icon = new Icon(Ӗ.ResourceType, "garvetra2.ico");
-            nE_xpm = new Bitmap(Ӗ.ResourceType, "nE.png");
+            Icon = new Icon(MainForm.ResourceType, "garvetra2.ico");
+            nE_xpm = new Bitmap(MainForm.ResourceType, "nE.png");
             this.ClientSize = this.treeListView1.Size;
             this.Left = Screen.PrimaryScreen.WorkingArea.X + this.Left;
             this.Top = Screen.PrimaryScreen.WorkingArea.Y + this.Top;
@@ -562,9 +562,9 @@ namespace Notebook_Hardware_Control
             {
                 return;
             }
-            if (Ӗ.IsActive)
+            if (MainForm.IsActive)
             {
-                ฎ.KillProcess(this.processes[index].Id);
+                ServiceChannel.KillProcess(this.processes[index].Id);
             }
             else
             {

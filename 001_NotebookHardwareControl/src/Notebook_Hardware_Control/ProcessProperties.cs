@@ -53,7 +53,7 @@ namespace Notebook_Hardware_Control
             if (ProcessInfo.Icon != null)
                 Icon = Icon.FromHandle(((Bitmap)ProcessInfo.Icon).GetHicon());
             else
-                Icon = Icon.FromHandle((new Bitmap(Ӗ.ResourceType, "process_blank.ico")).GetHicon());
+                Icon = Icon.FromHandle((new Bitmap(MainForm.ResourceType, "process_blank.ico")).GetHicon());
             this.Text = ProcessInfo.ModuleName+" ("+ProcessInfo.ProcessId+")";
 
             /* Detailed File Information */
@@ -73,7 +73,7 @@ namespace Notebook_Hardware_Control
                 catch { }
             }
             if (pictureBox_process.Image == null)
-                pictureBox_process.Image = new Bitmap(Ӗ.ResourceType, "UNREADABLE_RESOURCE");
+                pictureBox_process.Image = new Bitmap(MainForm.ResourceType, "UNREADABLE_RESOURCE");
             textBox_path.Text = ValueOrNa(ProcessInfo.FilePath);
             label_date.Text = ValueOrNa(fileDate);
             label_name.Text = ValueOrNa(ProcessInfo.ModuleName);
@@ -137,7 +137,7 @@ namespace Notebook_Hardware_Control
         {
             if (MessageBox.Show("Are you sure you want kill " + this.Text + "?", this.Text, MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button2) == DialogResult.Yes)
             {
-                if (!Ӗ.IsActive)
+                if (!MainForm.IsActive)
                 {
                     try
                     {
@@ -146,7 +146,7 @@ namespace Notebook_Hardware_Control
                     catch { }
                 }
                 else
-                    ฎ.KillProcess(process.Id);
+                    ServiceChannel.KillProcess(process.Id);
                 Close();
             }
         }

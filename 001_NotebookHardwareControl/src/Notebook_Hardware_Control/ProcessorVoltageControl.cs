@@ -12,7 +12,7 @@ namespace Notebook_Hardware_Control
 				return this._voltageNames;
 			}
 		}
-		private Ӗ bns = Ӗ.Instance;
+		private MainForm bns = MainForm.Instance;
 		private string[] _voltageNames = new string[]
 		{
 			"0.7125V",
@@ -193,7 +193,7 @@ namespace Notebook_Hardware_Control
 			{
 				base.ProcessorName = CoreSoloName + " " + base.MaxFrequency + "MHz (" + base.FsbClock + "MHz FSB)";
 			}
-			else if (base.Family != ᆭ.ᇠ.ᇥ)
+			else if (base.Family != CpuControl.CpuFamily.ᇥ)
 			{
 				base.ProcessorName = CoreDuoName + " " + base.MaxFrequency + "MHz (" + base.FsbClock + "MHz FSB)";
 			}

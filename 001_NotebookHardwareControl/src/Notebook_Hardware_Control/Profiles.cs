@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace Notebook_Hardware_Control
 {
-	public class Ә : System.Windows.Forms.Form
+	public class ProfileEditorForm : System.Windows.Forms.Form
 	{
 		// constants
 		public const int MaxProfileCount = 10;
@@ -86,13 +86,13 @@ namespace Notebook_Hardware_Control
 		private bool[] removedSections = new bool[11];
 		private bool isEditing = false;
 		private string[] originalNames = new string[10];
-		public Ә()
+		public ProfileEditorForm()
 		{
 			//
 			// Erforderlich für die Windows Form-Designerunterstützung
 			//
 			InitializeComponent();
-			Icon = new Icon(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 1234513101));
+			Icon = new Icon(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 1234513101));
 			ProfilesModified = false;
 			LoadProfiles();
 		}
@@ -116,7 +116,7 @@ namespace Notebook_Hardware_Control
 		private void InitializeComponent()
 		{
 			this.components = new Container();
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Ә));
+			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ProfileEditorForm));
 			this.profilesGroupBox = new System.Windows.Forms.GroupBox();
 			this.CurrentProfilesLabel = new System.Windows.Forms.Label();
 			this.ProfileList = new System.Windows.Forms.ListView();
@@ -502,7 +502,7 @@ namespace Notebook_Hardware_Control
 			this.HintLabel.TabIndex = 208;
 			this.HintLabel.Text = Literals.StringUnpacker.Unpack("", 1679494196);
 			// 
-			// Ә
+			// ProfileEditorForm
 			// 
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
@@ -569,7 +569,7 @@ namespace Notebook_Hardware_Control
 					iconName = Literals.StringUnpacker.Unpack("", 1052426722);
 					break;
 			}
-			return new Bitmap(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 522436778) + iconName);
+			return new Bitmap(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 522436778) + iconName);
 		}
 
 		public static Bitmap LoadAltIconBitmap(byte iconId)
@@ -608,7 +608,7 @@ namespace Notebook_Hardware_Control
 					iconName = Literals.StringUnpacker.Unpack("", 1898040760);
 					break;
 			}	
-			return new Bitmap(Ӗ.ResourceType, Literals.StringUnpacker.Unpack("", 2017831595) + iconName);
+			return new Bitmap(MainForm.ResourceType, Literals.StringUnpacker.Unpack("", 2017831595) + iconName);
 		}
 
 		public void ShowMessage(string message)
@@ -618,27 +618,27 @@ namespace Notebook_Hardware_Control
 
 		private void LoadProfiles()
 		{
-			this.iconSnowballMenuItem.Image = Ә.LoadIconBitmap(0);
-			this.iconAcBatteryMenuItem.Image = Ә.LoadIconBitmap(1);
-			this.iconBatteryLevelMenuItem.Image = Ә.LoadIconBitmap(2);
-			this.iconFlashMenuItem.Image = Ә.LoadIconBitmap(3);
-			this.iconInternetMenuItem.Image = Ә.LoadIconBitmap(4);
-			this.iconGamesMenuItem.Image = Ә.LoadIconBitmap(5);
-			this.iconMusicMenuItem.Image = Ә.LoadIconBitmap(6);
-			this.iconMovieMenuItem.Image = Ә.LoadIconBitmap(7);
-			this.iconPenguinMenuItem.Image = Ә.LoadIconBitmap(8);
-			this.iconMozillaMenuItem.Image = Ә.LoadIconBitmap(9);
+			this.iconSnowballMenuItem.Image = ProfileEditorForm.LoadIconBitmap(0);
+			this.iconAcBatteryMenuItem.Image = ProfileEditorForm.LoadIconBitmap(1);
+			this.iconBatteryLevelMenuItem.Image = ProfileEditorForm.LoadIconBitmap(2);
+			this.iconFlashMenuItem.Image = ProfileEditorForm.LoadIconBitmap(3);
+			this.iconInternetMenuItem.Image = ProfileEditorForm.LoadIconBitmap(4);
+			this.iconGamesMenuItem.Image = ProfileEditorForm.LoadIconBitmap(5);
+			this.iconMusicMenuItem.Image = ProfileEditorForm.LoadIconBitmap(6);
+			this.iconMovieMenuItem.Image = ProfileEditorForm.LoadIconBitmap(7);
+			this.iconPenguinMenuItem.Image = ProfileEditorForm.LoadIconBitmap(8);
+			this.iconMozillaMenuItem.Image = ProfileEditorForm.LoadIconBitmap(9);
 
-			this.ProfileList.Items.Add(Ә.ProfileNames[0]);
-			this.ProfileList.Items[0].Tag = Ә.ProfileIconIds[0];
-			this.AddIconBox(Ә.SavedIconIds[0]);
+			this.ProfileList.Items.Add(ProfileEditorForm.ProfileNames[0]);
+			this.ProfileList.Items[0].Tag = ProfileEditorForm.ProfileIconIds[0];
+			this.AddIconBox(ProfileEditorForm.SavedIconIds[0]);
 
-			for (int index = 1; index < Ә.ProfileCount; index++)
+			for (int index = 1; index < ProfileEditorForm.ProfileCount; index++)
 			{
-				this.ProfileList.Items.Add(Ә.ProfileNames[index]);
-				this.ProfileList.Items[index].Tag = Ә.ProfileIconIds[index];
+				this.ProfileList.Items.Add(ProfileEditorForm.ProfileNames[index]);
+				this.ProfileList.Items[index].Tag = ProfileEditorForm.ProfileIconIds[index];
 				this.ProfileList.Height += RowHeight;
-				this.AddIconBox(Ә.SavedIconIds[index]);
+				this.AddIconBox(ProfileEditorForm.SavedIconIds[index]);
 			}
 
 			this.UpdateMenuState();
@@ -656,7 +656,7 @@ namespace Notebook_Hardware_Control
 			pItem.Left = IconLeft;
 			pItem.Width = 16;
 			pItem.Height = 16;
-			pItem.Image = Ә.LoadIconBitmap(iconId);
+			pItem.Image = ProfileEditorForm.LoadIconBitmap(iconId);
 			pItem.Tag = iconId;
 			this.profilesGroupBox.Controls.Add(pItem);
 		}
@@ -862,7 +862,7 @@ namespace Notebook_Hardware_Control
 		{
 
 			int selectedIndex = this.ProfileList.SelectedIndices[0];
-			this.iconMenuItem.Image = Ә.LoadIconBitmap(iconId);
+			this.iconMenuItem.Image = ProfileEditorForm.LoadIconBitmap(iconId);
 			((System.Windows.Forms.PictureBox)this.iconBoxes[selectedIndex]).Image = this.iconMenuItem.Image;
 			((System.Windows.Forms.PictureBox)this.iconBoxes[selectedIndex]).Tag = iconId;
 			Interlocked.Exchange(ref BatteryOverlayController.SharedState.CurrentLevel, iconId);
@@ -945,36 +945,36 @@ namespace Notebook_Hardware_Control
 			this.validationTimer.Enabled = false;
 			this.ValidateNames();
 			if (
-				Ә.ProfileCount == this.ProfileList.Items.Count)
+				ProfileEditorForm.ProfileCount == this.ProfileList.Items.Count)
 			{
 
 				for (int i = 0; i < this.ProfileList.Items.Count; i++)
 				{
 					if (
-						Ә.ProfileIconIds[i] != (byte)this.ProfileList.Items[i].Tag)
+						ProfileEditorForm.ProfileIconIds[i] != (byte)this.ProfileList.Items[i].Tag)
 					{
-						Ә.ProfilesModified = true;
+						ProfileEditorForm.ProfilesModified = true;
 						break;
 					}
 					else if (
-						Ә.ProfileNames[i] != this.ProfileList.Items[i].Text)
+						ProfileEditorForm.ProfileNames[i] != this.ProfileList.Items[i].Text)
 					{
-						Ә.ProfilesModified = true;
+						ProfileEditorForm.ProfilesModified = true;
 						break;
 					}
 					else if (
-						Ә.SavedIconIds[i] != (byte)((System.Windows.Forms.PictureBox)this.iconBoxes[i]).Tag)
+						ProfileEditorForm.SavedIconIds[i] != (byte)((System.Windows.Forms.PictureBox)this.iconBoxes[i]).Tag)
 					{
-						Ә.ProfilesModified = true;
+						ProfileEditorForm.ProfilesModified = true;
 						break;
 					}
 				}
 			}
 			else
 			{
-				Ә.ProfilesModified = true;
+				ProfileEditorForm.ProfilesModified = true;
 			}
-			if (!Ә.ProfilesModified)
+			if (!ProfileEditorForm.ProfilesModified)
 			{
 				this.Close();
 				return;
@@ -984,10 +984,10 @@ namespace Notebook_Hardware_Control
 		}
 		private void SaveProfiles()
 		{
-			byte oldCount = Ә.ProfileCount;
-			Ә.ProfileCount = (byte)this.ProfileList.Items.Count;
+			byte oldCount = ProfileEditorForm.ProfileCount;
+			ProfileEditorForm.ProfileCount = (byte)this.ProfileList.Items.Count;
 
-			for (int i = 0; i < Ә.ProfileCount; i++)
+			for (int i = 0; i < ProfileEditorForm.ProfileCount; i++)
 			{
 				byte tag = (byte)this.ProfileList.Items[i].Tag;
 				if (i >= oldCount)
@@ -995,9 +995,9 @@ namespace Notebook_Hardware_Control
 					this.removedSections[tag] = false;
 					SettingsStore.CopySection(SettingsStore.m_lastStoredProfileID, tag);
 				}
-				Ә.ProfileIconIds[i] = tag;
-				Ә.ProfileNames[i] = this.ProfileList.Items[i].Text;
-				Ә.SavedIconIds[i] = (byte)
+				ProfileEditorForm.ProfileIconIds[i] = tag;
+				ProfileEditorForm.ProfileNames[i] = this.ProfileList.Items[i].Text;
+				ProfileEditorForm.SavedIconIds[i] = (byte)
 					((System.Windows.Forms.PictureBox)this.iconBoxes[i]).Tag;
 			}
 			this.RemoveDeletedSections();

@@ -68,7 +68,7 @@ namespace Notebook_Hardware_Control
             return null;
         }
 
-        private Ӗ mainForm = Ӗ.Instance;
+        private MainForm mainForm = MainForm.Instance;
 
         public delegate void ClearHandler2();
 
@@ -99,7 +99,7 @@ namespace Notebook_Hardware_Control
         public RegistrationForm()
         {
             this.InitializeComponent();
-            base.Icon = new Icon(Ӗ.ResourceType, "Untitled.ico");
+            base.Icon = new Icon(MainForm.ResourceType, "Untitled.ico");
         }
 
         protected override void Dispose(bool disposing)

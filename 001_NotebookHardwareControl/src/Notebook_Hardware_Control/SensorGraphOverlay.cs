@@ -65,7 +65,7 @@ namespace Notebook_Hardware_Control
         private float baselineY;
         private ushort logCounter;
         private bool stopRequested;
-        private Ӗ controller = Ӗ.Instance;
+        private MainForm controller = MainForm.Instance;
         private Pen gridPen = new Pen(Color.FromArgb(200, 255, 255, 255), 1.0f);
         private Pen gridShadowPen = new Pen(Color.FromArgb(50, 0, 0, 0), 1.0f);
         private SolidBrush shadowBrush = new SolidBrush(Color.FromArgb(60, 0, 0, 0));
@@ -79,12 +79,12 @@ namespace Notebook_Hardware_Control
 
         public static void InitializeChannels()
         {
-            if (ᆭ.ClockMonitoringSupported)
+            if (CpuControl.ClockMonitoringSupported)
             {
                 Channels[0].Enabled = true;
             }
             Channels[1].Enabled = true;
-            if (ᆭ.ᇌ != ᆭ.ᇠ.None)
+            if (CpuControl.ᇌ != CpuControl.CpuFamily.None)
             {
                 Channels[2].Enabled = true;
             }
@@ -111,7 +111,7 @@ namespace Notebook_Hardware_Control
 			});
             Channels[0].FileName = "_cpu_clock.csv";
             Channels[0].MinValue = 0f;
-            Channels[0].CurrentValue = (float)ᆭ.ᆱ;
+            Channels[0].CurrentValue = (float)CpuControl.ᆱ;
             Channels[0].Color = Color.FromArgb(ColorAlpha, 102, 102, 255);
             Channels[1].Label = "CPU Load: ";
             Channels[1].Unit = "%";
@@ -163,7 +163,7 @@ namespace Notebook_Hardware_Control
             Channels[4].Color = Color.FromArgb(ColorAlpha, 102, 153, 51);
             Channels[4].IsReversed = true;
             Channels[5].Label = "CPU Temperature: ";
-            if (Ӡ.useFahrenheit)
+            if (TrayIconOptions.useFahrenheit)
             {
                 Channels[5].Unit = "°F";
             }
@@ -187,7 +187,7 @@ namespace Notebook_Hardware_Control
             }
             Channels[5].Color = Color.FromArgb(ColorAlpha, 255, 102, 255);
             Channels[6].Label = "HD Temperature: ";
-            if (Ӡ.useFahrenheit)
+            if (TrayIconOptions.useFahrenheit)
             {
                 Channels[6].Unit = "°F";
             }
@@ -321,11 +321,11 @@ namespace Notebook_Hardware_Control
             {
                 if (Channels[2].MinValue == 0.7f)
                 {
-                    Channels[2].MinValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆻ);
+                    Channels[2].MinValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆻ);
                 }
                 if (Channels[2].CurrentValue == 2f)
                 {
-                    Channels[2].CurrentValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆼ);
+                    Channels[2].CurrentValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆼ);
                 }
             }
         }
@@ -364,7 +364,7 @@ namespace Notebook_Hardware_Control
                 {
                     continue;
                 }
-                Image icon = new Bitmap(Ӗ.ResourceType, Channels[i].Key);
+                Image icon = new Bitmap(MainForm.ResourceType, Channels[i].Key);
                 graphics.DrawImage(icon, (cursorX + GraphWidth - icon.Width) / 2f, cursorY);
                 DrawGridLine(cursorX + GraphWidth, cursorY, cursorX + GraphWidth, cursorY + GraphHeight);
                 DrawShadowText(ConvertTemperature(Channels[i].CurrentValue, i) + Channels[i].Unit, scaleFont, textBrush, cursorX + GraphWidth + TextGap, cursorY, defaultFormat);
@@ -471,7 +471,7 @@ namespace Notebook_Hardware_Control
         }
         private static float ConvertTemperature(float value, int channel)
         {
-            if (Ӡ.useFahrenheit)
+            if (TrayIconOptions.useFahrenheit)
             {
                 switch (channel)
                 {
@@ -495,7 +495,7 @@ namespace Notebook_Hardware_Control
             if (ShowDesktopLayer)
             {
                 cursorY += 12.5f;
-                Image image = new Bitmap(Ӗ.ResourceType, "mainfree.jpg");
+                Image image = new Bitmap(MainForm.ResourceType, "mainfree.jpg");
                 graphics.DrawImage(image, cursorX, cursorY);
                 DrawShadowText(LoggingEnabledText, labelFont, highlightBrush, cursorX + image.Width + TextGap, cursorY - 1f, defaultFormat);
                 DrawShadowText("\n" + LogSizeText + GetLogSize(), labelFont, textBrush, cursorX + image.Width + TextGap, cursorY, defaultFormat);
@@ -506,15 +506,15 @@ namespace Notebook_Hardware_Control
         {
             try
             {
-                if (!Directory.Exists(Ӗ.AppDirectory + LogFolder))
+                if (!Directory.Exists(MainForm.AppDirectory + LogFolder))
                 {
-                    Directory.CreateDirectory(Ӗ.AppDirectory + LogFolder);
+                    Directory.CreateDirectory(MainForm.AppDirectory + LogFolder);
                 }
                 if (!Channels[channel].HasIcon)
                 {
                     return;
                 }
-                using (StreamWriter writer = new StreamWriter(Ӗ.AppDirectory + LogFolder + DateTime.Now.ToShortDateString() + Channels[channel].FileName, true))
+                using (StreamWriter writer = new StreamWriter(MainForm.AppDirectory + LogFolder + DateTime.Now.ToShortDateString() + Channels[channel].FileName, true))
                 {
                     writer.WriteLine(string.Format("{0:D2}", DateTime.Now.Hour) + ":" + string.Format("{0:D2}", DateTime.Now.Minute) + ":" + string.Format("{0:D2}", DateTime.Now.Second) + ";" + samples[channel, sampleIndex]);
                 }
@@ -522,7 +522,7 @@ namespace Notebook_Hardware_Control
                 {
                     try
                     {
-                        DirectoryInfo directoryInfo = new DirectoryInfo(Ӗ.AppDirectory + LogFolder);
+                        DirectoryInfo directoryInfo = new DirectoryInfo(MainForm.AppDirectory + LogFolder);
                         FileInfo[] files = directoryInfo.GetFiles("*.*");
                         if (files != null)
                         {
@@ -536,7 +536,7 @@ namespace Notebook_Hardware_Control
                                         DateTime dateTime = DateTime.Parse(s).AddDays(10.0);
                                         if (dateTime < DateTime.Now)
                                         {
-                                            File.Delete(Ӗ.AppDirectory + LogFolder + files[num].Name);
+                                            File.Delete(MainForm.AppDirectory + LogFolder + files[num].Name);
                                         }
                                     }
                                     catch
@@ -567,7 +567,7 @@ namespace Notebook_Hardware_Control
                 {
                     if (Channels[i].HasIcon)
                     {
-                        FileInfo fileInfo = new FileInfo(Ӗ.AppDirectory + LogFolder + text + Channels[i].FileName);
+                        FileInfo fileInfo = new FileInfo(MainForm.AppDirectory + LogFolder + text + Channels[i].FileName);
                         num += fileInfo.Length;
                     }
                 }
@@ -581,7 +581,7 @@ namespace Notebook_Hardware_Control
         {
             if (Channels[0].HasIcon)
             {
-                samples[0, sampleIndex] = (float)ᆭ.ᆯ;
+                samples[0, sampleIndex] = (float)CpuControl.ᆯ;
                 if (!(Channels[0].CurrentValue >= samples[0, sampleIndex]) && samples[0, sampleIndex] <= 100000f)
                 {
                     uint tens = (uint)samples[0, sampleIndex] / 10u;
@@ -599,7 +599,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[1].HasIcon)
             {
-                samples[1, sampleIndex] = Ӗ.CpuLoad;
+                samples[1, sampleIndex] = MainForm.CpuLoad;
             }
             else
             {
@@ -607,7 +607,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[2].HasIcon)
             {
-                samples[2, sampleIndex] = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(ᆭ.ᆽ);
+                samples[2, sampleIndex] = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆽ);
                 if (!(Channels[2].CurrentValue >= samples[2, sampleIndex]))
                 {
                     Channels[2].CurrentValue = samples[2, sampleIndex];

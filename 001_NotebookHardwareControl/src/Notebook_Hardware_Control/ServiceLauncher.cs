@@ -26,7 +26,7 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// The name the service is installed under; the settings' CustomName replaces it.
 		/// </summary>
-		public static string DisplayName = Ӗ.iw;
+		public static string DisplayName = MainForm.iw;
 
 		/// <summary>
 		/// Run when the licence check fails without a connection to the service: the service goes.
@@ -35,7 +35,7 @@ namespace Notebook_Hardware_Control
 
 		private static string ServicePath
 		{
-			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Ӗ.ix); }
+			get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, MainForm.ix); }
 		}
 
 		/// <summary>
@@ -52,10 +52,10 @@ namespace Notebook_Hardware_Control
 			{
 				return false;
 			}
-			IntPtr service = OpenService(manager, Ӗ.iw, ServiceAllAccess);
+			IntPtr service = OpenService(manager, MainForm.iw, ServiceAllAccess);
 			if (service == IntPtr.Zero)
 			{
-				service = CreateService(manager, Ӗ.iw, DisplayName, ServiceAllAccess, ServiceWin32OwnProcess, ServiceAutoStart, ServiceErrorNormal, "\"" + ServicePath + "\"", null, IntPtr.Zero, null, null, null);
+				service = CreateService(manager, MainForm.iw, DisplayName, ServiceAllAccess, ServiceWin32OwnProcess, ServiceAutoStart, ServiceErrorNormal, "\"" + ServicePath + "\"", null, IntPtr.Zero, null, null, null);
 			}
 			bool installed = service != IntPtr.Zero;
 			if (installed)
@@ -78,7 +78,7 @@ namespace Notebook_Hardware_Control
 				return false;
 			}
 			bool running = false;
-			IntPtr service = OpenService(manager, Ӗ.iw, ServiceAllAccess);
+			IntPtr service = OpenService(manager, MainForm.iw, ServiceAllAccess);
 			if (service != IntPtr.Zero)
 			{
 				running = Start(service);
@@ -115,7 +115,7 @@ namespace Notebook_Hardware_Control
 			{
 				return;
 			}
-			IntPtr service = OpenService(manager, Ӗ.iw, ServiceAllAccess);
+			IntPtr service = OpenService(manager, MainForm.iw, ServiceAllAccess);
 			if (service != IntPtr.Zero)
 			{
 				ServiceStatus status = new ServiceStatus();

@@ -63,7 +63,7 @@ namespace Notebook_Hardware_Control
                 {
                     if (i >= 100)
                     {
-                        Ӗ.ShowStaticError("Problem with saving the XML configuration file settings.xml\n" + excep.Message);
+                        MainForm.ShowStaticError("Problem with saving the XML configuration file settings.xml\n" + excep.Message);
                         return;
                     }
                     System.Threading.Thread.Sleep(10);

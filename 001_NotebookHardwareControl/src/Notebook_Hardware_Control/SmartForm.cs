@@ -40,12 +40,12 @@ namespace Notebook_Hardware_Control
 		private System.Windows.Forms.Label referenceLabel;
 		private System.Windows.Forms.StickyTextComboBox referenceComboBox;
 		private System.ComponentModel.IContainer components;
-		private Ӗ controller = Ӗ.Instance;
+		private MainForm controller = MainForm.Instance;
 		private float correctionValue = 1f;
 		public SmartForm()
 		{
 			this.InitializeComponent();
-			this.Icon = new System.Drawing.Icon(Ӗ.ResourceType, "tool");
+			this.Icon = new System.Drawing.Icon(MainForm.ResourceType, "tool");
 		}
 		protected override void Dispose(bool disposing)
 		{
@@ -480,7 +480,7 @@ namespace Notebook_Hardware_Control
 				this.smartStatusTextLabel.ForeColor = System.Drawing.Color.Green;
 			}
 			this.temperatureLabel.ForeColor = this.controller.GetLevelColor(DiskPowerControl.Drives[driveIndex].Temperature, 20u, DiskPowerControl.WarningTemperature);
-			this.temperatureLabel.Text = Ӡ.FormatTemperature((int)DiskPowerControl.Drives[driveIndex].Temperature);
+			this.temperatureLabel.Text = TrayIconOptions.FormatTemperature((int)DiskPowerControl.Drives[driveIndex].Temperature);
 			this.attributesListView.Items.Clear();
 			int num = driveIndex * 30;
 			for (int i = num; i < num + 30; i++)

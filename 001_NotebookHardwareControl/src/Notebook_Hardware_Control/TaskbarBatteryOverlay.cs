@@ -67,14 +67,14 @@ namespace Notebook_Hardware_Control
                 mLastLevel = -1;
                 IsSingleLayout = OsDetector.IsAtLeast(OsDetector.WindowsVersion.WindowsVista);
 
-                topimg = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 980813808)));
-                levelMarker = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1172041506)));
-                emptySegment = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1543989755)));
-                filledSegment = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 562315429)));
-                chargingIcon = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 966363354)));
-                idleIcon = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1230070538)));
-                alertIcon = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 575901381)));
-                dig_light = new Bitmap(Ӗ.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 760200582)));
+                topimg = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 980813808)));
+                levelMarker = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1172041506)));
+                emptySegment = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1543989755)));
+                filledSegment = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 562315429)));
+                chargingIcon = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 966363354)));
+                idleIcon = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1230070538)));
+                alertIcon = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 575901381)));
+                dig_light = new Bitmap(MainForm.ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 760200582)));
 
                 if (!IsSingleLayout)
                 {
@@ -108,7 +108,7 @@ namespace Notebook_Hardware_Control
 
                 mTimer.Tick += new EventHandler(MTimer_Tick);
                 mTimer.Interval = 500;
-                ᒁ.set_ᒃ(TaskbarHandle);
+                AttachedTaskbar.set_ᒃ(TaskbarHandle);
                 attached = true;
             }
             catch
@@ -179,7 +179,7 @@ namespace Notebook_Hardware_Control
                 catch
                 {
                 }
-                ᒁ.remove_ᒅ();
+                AttachedTaskbar.remove_ᒅ();
             }
         }
 
@@ -239,13 +239,13 @@ namespace Notebook_Hardware_Control
                 mTime = 0;
                 mTimer.Stop();
                 mTimer.Enabled = false;
-                if (Ӗ.ConfirmDialogs)
+                if (MainForm.ConfirmDialogs)
                 {
-                    Interop.NativeMethods.PostMessage(Ӗ.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 2u);
+                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 2u);
                 }
                 else
                 {
-                    Interop.NativeMethods.PostMessage(Ӗ.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 1u);
+                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 1u);
                 }
             }
             catch
@@ -295,10 +295,10 @@ namespace Notebook_Hardware_Control
                     return;
                 }
 
-                string text = "Battery Status: " + Ӗ.Placeholders.PlaceholderA
-                    + "\nBattery Charge: " + Ӗ.Placeholders.PlaceholderB + Ӗ.Placeholders.PlaceholderC
-                    + "\nBattery Life Time: " + Ӗ.Placeholders.PlaceholderD
-                    + "\nAC Line Status: " + Ӗ.Placeholders.PlaceholderE;
+                string text = "Battery Status: " + MainForm.Placeholders.PlaceholderA
+                    + "\nBattery Charge: " + MainForm.Placeholders.PlaceholderB + MainForm.Placeholders.PlaceholderC
+                    + "\nBattery Life Time: " + MainForm.Placeholders.PlaceholderD
+                    + "\nAC Line Status: " + MainForm.Placeholders.PlaceholderE;
 
                 int offset = isHorizontal ? -13 : 2;
                 int icon = 1;

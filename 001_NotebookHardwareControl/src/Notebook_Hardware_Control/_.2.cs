@@ -6,7 +6,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : Form
+	public partial class MainForm : Form
 	{
 		private void OnEnableCheckChanged(object sender, EventArgs e)
 		{
@@ -65,7 +65,7 @@ namespace Notebook_Hardware_Control
 				return;
 			}
 			SettingsStore.SetCurrentIndex(0);
-			Ә.ProfileCount = 0;
+			ProfileEditorForm.ProfileCount = 0;
 			for (int cached = 0; cached < ن; cached++)
 			{
 				string text = SettingsStore.GetString(Resources.RegKey5, "Name" + cached, "");
@@ -73,16 +73,16 @@ namespace Notebook_Hardware_Control
 				{
 					break;
 				}
-				Ә.ProfileNames[cached] = text;
-				Ә.ProfileIconIds[cached] = SettingsStore.GetByte(Resources.RegKey2, "Number" + cached, 1, 1, ن);
-				Ә.SavedIconIds[cached] = SettingsStore.GetByte(Resources.RegKey3, "Icon" + cached, 1, 0, 9);
-				Ә.ProfileCount++;
+				ProfileEditorForm.ProfileNames[cached] = text;
+				ProfileEditorForm.ProfileIconIds[cached] = SettingsStore.GetByte(Resources.RegKey2, "Number" + cached, 1, 1, ن);
+				ProfileEditorForm.SavedIconIds[cached] = SettingsStore.GetByte(Resources.RegKey3, "Icon" + cached, 1, 0, 9);
+				ProfileEditorForm.ProfileCount++;
 			}
 			bool unique = HasDuplicateProfiles();
-			if (unique && Ә.ProfileCount != 0)
+			if (unique && ProfileEditorForm.ProfileCount != 0)
 			{
-				Ә.ReservedByteA = SettingsStore.GetByte(Resources.RegKey2, "Number0", 0, 0, (byte)(Ә.ProfileCount - 1));
-				Ә.ReservedByteB = SettingsStore.GetByte(Resources.RegKey3, "Icon0", 0, 0, (byte)(Ә.ProfileCount - 1));
+				ProfileEditorForm.ReservedByteA = SettingsStore.GetByte(Resources.RegKey2, "Number0", 0, 0, (byte)(ProfileEditorForm.ProfileCount - 1));
+				ProfileEditorForm.ReservedByteB = SettingsStore.GetByte(Resources.RegKey3, "Icon0", 0, 0, (byte)(ProfileEditorForm.ProfileCount - 1));
 			}
 			else
 			{
@@ -98,12 +98,12 @@ namespace Notebook_Hardware_Control
 				SettingsStore.SetString(Resources.RegKey3, "Icon0", Resources.Text);
 				SettingsStore.SetString(Resources.RegKey4, "24Hour", "0");
 				SettingsStore.SetString(Resources.RegKey4, "NumberNumLock", "0");
-				Ә.ProfileIconIds[0] = 1;
-				Ә.ProfileNames[0] = "Default Profile";
-				Ә.SavedIconIds[0] = 1;
-				Ә.ReservedByteA = 0;
-				Ә.ReservedByteB = 0;
-				Ә.ProfileCount = 1;
+				ProfileEditorForm.ProfileIconIds[0] = 1;
+				ProfileEditorForm.ProfileNames[0] = "Default Profile";
+				ProfileEditorForm.SavedIconIds[0] = 1;
+				ProfileEditorForm.ReservedByteA = 0;
+				ProfileEditorForm.ReservedByteB = 0;
+				ProfileEditorForm.ProfileCount = 1;
 			}
 			RebuildProfileMenu(true);
 			byte b = SettingsStore.m_lastStoredProfileID;
@@ -131,12 +131,12 @@ namespace Notebook_Hardware_Control
 
 		private bool HasDuplicateProfiles()
 		{
-			for (int i = 0; i < Ә.ProfileCount; i++)
+			for (int i = 0; i < ProfileEditorForm.ProfileCount; i++)
 			{
 				byte b = 0;
-				for (int num = 0; num < Ә.ProfileCount; num++)
+				for (int num = 0; num < ProfileEditorForm.ProfileCount; num++)
 				{
-					if (Ә.ProfileIconIds[i] == Ә.ProfileIconIds[num])
+					if (ProfileEditorForm.ProfileIconIds[i] == ProfileEditorForm.ProfileIconIds[num])
 					{
 						b++;
 					}
@@ -202,20 +202,20 @@ namespace Notebook_Hardware_Control
 				TrayMenu.Items.RemoveAt(ڣ);
 			}
 			int index = 0;
-			for (int i = Ә.ProfileCount - 1; i >= 0; i--)
+			for (int i = ProfileEditorForm.ProfileCount - 1; i >= 0; i--)
 			{
 				ڦ++;
-				TrayMenu.Items.Insert(ڣ, new ToolStripMenuItem(Ә.ProfileNames[i], Ә.LoadIconBitmap(Ә.SavedIconIds[i]), OnProfileMenuItemClick));
-				PositionComboBox.Items.Add(Ә.ProfileNames[index]);
-				ModeComboBox.Items.Add(Ә.ProfileNames[index]);
-				IdleComboBox.Items.Add(Ә.ProfileNames[index]);
-				DetectionComboBox.Items.Add(Ә.ProfileNames[index]);
+				TrayMenu.Items.Insert(ڣ, new ToolStripMenuItem(ProfileEditorForm.ProfileNames[i], ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[i]), OnProfileMenuItemClick));
+				PositionComboBox.Items.Add(ProfileEditorForm.ProfileNames[index]);
+				ModeComboBox.Items.Add(ProfileEditorForm.ProfileNames[index]);
+				IdleComboBox.Items.Add(ProfileEditorForm.ProfileNames[index]);
+				DetectionComboBox.Items.Add(ProfileEditorForm.ProfileNames[index]);
 				index++;
 			}
-			PositionComboBox.SelectedIndex = Ә.ReservedByteA;
-			ModeComboBox.SelectedIndex = Ә.ReservedByteB;
-			firstIconBox.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteA]);
-			profileIconA.Image = Ә.LoadIconBitmap(Ә.SavedIconIds[Ә.ReservedByteB]);
+			PositionComboBox.SelectedIndex = ProfileEditorForm.ReservedByteA;
+			ModeComboBox.SelectedIndex = ProfileEditorForm.ReservedByteB;
+			firstIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteA]);
+			profileIconA.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteB]);
 			if (BatteryMonitor.NeedsRefresh)
 			{
 				ShowFirstProfile();
@@ -225,18 +225,18 @@ namespace Notebook_Hardware_Control
 				ShowSecondProfile();
 			}
 			ApplySelectedProfile();
-			if (Ә.ReservedByteC >= Ә.ProfileCount)
+			if (ProfileEditorForm.ReservedByteC >= ProfileEditorForm.ProfileCount)
 			{
-				Ә.ReservedByteC = 0;
-				SettingsStore.SetByte(Resources.RegKey6, "Index", Ә.ReservedByteC);
+				ProfileEditorForm.ReservedByteC = 0;
+				SettingsStore.SetByte(Resources.RegKey6, "Index", ProfileEditorForm.ReservedByteC);
 			}
-			IdleComboBox.SelectedIndex = Ә.ReservedByteC;
-			if (Ә.ReservedByteD >= Ә.ProfileCount)
+			IdleComboBox.SelectedIndex = ProfileEditorForm.ReservedByteC;
+			if (ProfileEditorForm.ReservedByteD >= ProfileEditorForm.ProfileCount)
 			{
-				Ә.ReservedByteD = 0;
-				SettingsStore.SetByte("Process3Ddetection", "Index", Ә.ReservedByteD);
+				ProfileEditorForm.ReservedByteD = 0;
+				SettingsStore.SetByte("Process3Ddetection", "Index", ProfileEditorForm.ReservedByteD);
 			}
-			DetectionComboBox.SelectedIndex = Ә.ReservedByteD;
+			DetectionComboBox.SelectedIndex = ProfileEditorForm.ReservedByteD;
 			if (!initial)
 			{
 				PositionComboBox.SelectedIndexChanged += new EventHandler(OnProfileSelectionChanged);
@@ -251,8 +251,8 @@ namespace Notebook_Hardware_Control
 			Interlocked.Exchange(ref BatteryOverlayController.SharedState.ModeChanged, 1L);
 			firstActiveMarker.Visible = true;
 			secondActiveMarker.Visible = false;
-			CheckProfileMenuItem(Ә.ReservedByteA);
-			SetLabelsText(PositionComboBox.Items[Ә.ReservedByteA].ToString());
+			CheckProfileMenuItem(ProfileEditorForm.ReservedByteA);
+			SetLabelsText(PositionComboBox.Items[ProfileEditorForm.ReservedByteA].ToString());
 		}
 
 		private void ShowSecondProfile()
@@ -260,8 +260,8 @@ namespace Notebook_Hardware_Control
 			Interlocked.Exchange(ref BatteryOverlayController.SharedState.ModeChanged, 1L);
 			firstActiveMarker.Visible = false;
 			secondActiveMarker.Visible = true;
-			CheckProfileMenuItem(Ә.ReservedByteB);
-			SetLabelsText(ModeComboBox.Items[Ә.ReservedByteB].ToString());
+			CheckProfileMenuItem(ProfileEditorForm.ReservedByteB);
+			SetLabelsText(ModeComboBox.Items[ProfileEditorForm.ReservedByteB].ToString());
 		}
 
 		private void SetLabelsText(string text)
@@ -282,13 +282,13 @@ namespace Notebook_Hardware_Control
 		{
 			if (BatteryMonitor.NeedsRefresh)
 			{
-				ڧ = Ә.ReservedByteA;
+				ڧ = ProfileEditorForm.ReservedByteA;
 			}
 			else
 			{
-				ڧ = Ә.ReservedByteB;
+				ڧ = ProfileEditorForm.ReservedByteB;
 			}
-			SettingsStore.SetCurrentIndex(Ә.ProfileIconIds[ڧ]);
+			SettingsStore.SetCurrentIndex(ProfileEditorForm.ProfileIconIds[ڧ]);
 		}
 
 		private void OnProfileMenuItemClick(object sender, EventArgs e)

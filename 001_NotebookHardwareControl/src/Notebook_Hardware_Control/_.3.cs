@@ -4,32 +4,32 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-    public partial class Ӗ : System.Windows.Forms.Form
+    public partial class MainForm : System.Windows.Forms.Form
     {
 
         #region Methods
         private void RefreshSensors()
         {
-            if (Ӡ.showCpuClockIcon || Ӡ.showCpuLoadIcon || Ӡ.showCpuTempIcon || Ӡ.showHdTempIcon)
+            if (TrayIconOptions.showCpuClockIcon || TrayIconOptions.showCpuLoadIcon || TrayIconOptions.showCpuTempIcon || TrayIconOptions.showHdTempIcon)
             {
                 // The poll is skipped while dialogs are pending or while the overlay runs with its
                 // first channel's boe set. The cached figures are then reused.
                 if (!ConfirmDialogs && !(SensorGraphOverlay.Channels[0].HasIcon && SensorGraphOverlay.IsRunning))
                 {
-                    ᆭ.ᇏ();
+                    CpuControl.ᇏ();
                 }
 
-                if (ڹ != ᆭ.ᆰ)
+                if (ڹ != CpuControl.ᆰ)
                 {
-                    ڹ = ᆭ.ᆰ;
+                    ڹ = CpuControl.ᆰ;
                     // The bracketed figure appears only when the two clocks differ.
-                    if (ᆭ.ᆯ != ᆭ.ᆰ)
+                    if (CpuControl.ᆯ != CpuControl.ᆰ)
                     {
-                        ڳ = "CPU Clock: " + ᆭ.ᆯ.ToString() + "MHz [" + ᆭ.ᆰ.ToString() + "MHz]";
+                        ڳ = "CPU Clock: " + CpuControl.ᆯ.ToString() + "MHz [" + CpuControl.ᆰ.ToString() + "MHz]";
                     }
                     else
                     {
-                        ڳ = "CPU Clock: " + ᆭ.ᆯ.ToString() + "MHz";
+                        ڳ = "CPU Clock: " + CpuControl.ᆯ.ToString() + "MHz";
                     }
                     ڲ = true;
                 }
@@ -41,14 +41,14 @@ namespace Notebook_Hardware_Control
                     ڲ = true;
                 }
 
-                if ((int)ᆭ.ᇌ == 0)
+                if ((int)CpuControl.ᇌ == 0)
                 {
                     ڵ = "";
                 }
-                else if (ڻ != ᆭ.ᆽ)
+                else if (ڻ != CpuControl.ᆽ)
                 {
-                    ڻ = ᆭ.ᆽ;
-                    ڵ = "CPU Voltage: " + CpuMonitor.ᆮ.convertNumberVoltage(ᆭ.ᆽ) + " (" + ᆭ.ᆾ + "x)";
+                    ڻ = CpuControl.ᆽ;
+                    ڵ = "CPU Voltage: " + CpuMonitor.ᆮ.convertNumberVoltage(CpuControl.ᆽ) + " (" + CpuControl.ᆾ + "x)";
                     ڲ = true;
                 }
 
@@ -59,7 +59,7 @@ namespace Notebook_Hardware_Control
                 else if (ڼ != ThermalController.GetCurrentCoreTemperature())
                 {
                     ڼ = ThermalController.GetCurrentCoreTemperature();
-                    ڶ = "CPU Temp: " + Ӡ.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
+                    ڶ = "CPU Temp: " + TrayIconOptions.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
                     ڲ = true;
                 }
 
@@ -70,7 +70,7 @@ namespace Notebook_Hardware_Control
                     if (ڽ != hdTemp)
                     {
                         ڽ = hdTemp;
-                        ڷ = "HD Temp: " + Ӡ.FormatTemperature(hdTemp);
+                        ڷ = "HD Temp: " + TrayIconOptions.FormatTemperature(hdTemp);
                         ڲ = true;
                     }
                 }
@@ -111,17 +111,17 @@ namespace Notebook_Hardware_Control
                     text = text + "\n-->" + extra;
                 }
 
-                if (Ӡ.showCpuClockIcon)
+                if (TrayIconOptions.showCpuClockIcon)
                 {
                     UpdatePercentIcon();
                     AlertService.set_ၢ(AlertService.TrayIconMode.CpuClock, text);
                 }
-                if (Ӡ.showCpuLoadIcon)
+                if (TrayIconOptions.showCpuLoadIcon)
                 {
                     DrawLoadIcon();
                     AlertService.set_ၢ(AlertService.TrayIconMode.CpuLoad, text);
                 }
-                if (Ӡ.showCpuTempIcon)
+                if (TrayIconOptions.showCpuTempIcon)
                 {
                     if (ThermalController.IsInitialized)
                     {
@@ -129,7 +129,7 @@ namespace Notebook_Hardware_Control
                     }
                     AlertService.set_ၢ(AlertService.TrayIconMode.CpuTemperature, text);
                 }
-                if (Ӡ.showHdTempIcon)
+                if (TrayIconOptions.showHdTempIcon)
                 {
                     if (DiskPowerControl.SmartSupported)
                     {
@@ -141,7 +141,7 @@ namespace Notebook_Hardware_Control
 
             // Same condition as in UpdateCpuDisplay: without any of these there is no power scheme
             // to show.
-            if (!PowerPolicy.Succeeded && (int)ᆭ.ᇌ == 0 && (int)OsDetector.CurrentOsVersion < 3)
+            if (!PowerPolicy.Succeeded && (int)CpuControl.ᇌ == 0 && (int)OsDetector.CurrentOsVersion < 3)
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace Notebook_Hardware_Control
             {
                 UpdateTemperatureDisplay();
             }
-            if ((int)ᆭ.ᇌ != 0)
+            if ((int)CpuControl.ᇌ != 0)
             {
                 CopyVoltageToTray();
             }
@@ -253,7 +253,7 @@ namespace Notebook_Hardware_Control
         private void UpdateTemperatureDisplay()
         {
             temperatureLabel.ForeColor = GetLevelColor((uint)ThermalController.GetCurrentCoreTemperature(), 40u, 60u);
-            temperatureLabel.Text = Ӡ.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
+            temperatureLabel.Text = TrayIconOptions.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
 
             string tip = null;
             // tip starts as null so the first line gets no leading newline. CoreZoneIndices must
@@ -264,7 +264,7 @@ namespace Notebook_Hardware_Control
                 {
                     tip += "\n";
                 }
-                tip = tip + ThermalController.Zones[ThermalController.CoreZoneIndices[i]].Label + ": " + Ӡ.FormatTemperature(ThermalController.CoreTemperatures[i]);
+                tip = tip + ThermalController.Zones[ThermalController.CoreZoneIndices[i]].Label + ": " + TrayIconOptions.FormatTemperature(ThermalController.CoreTemperatures[i]);
             }
 
             // With no core readings the tooltip is left alone and the icon is hidden.
@@ -302,25 +302,25 @@ namespace Notebook_Hardware_Control
             StatusLabel2.ForeColor = cpuLoadLabel.ForeColor;
             StatusLabel2.Text = cpuLoadLabel.Text;
 
-            clockLabel.ForeColor = GetLevelColor(ᆭ.ᆯ, ᆭ.ᇅ, ᆭ.ᆱ);
-            clockLabel.Text = ᆭ.ᆯ.ToString() + "MHz";
+            clockLabel.ForeColor = GetLevelColor(CpuControl.ᆯ, CpuControl.ᇅ, CpuControl.ᆱ);
+            clockLabel.Text = CpuControl.ᆯ.ToString() + "MHz";
             clockMaxLabel.ForeColor = clockLabel.ForeColor;
             clockSummaryLabel.ForeColor = clockLabel.ForeColor;
             clockSummaryMirror.ForeColor = clockLabel.ForeColor;
 
-            if (ᆭ.ᆯ == ᆭ.ᆰ)
+            if (CpuControl.ᆯ == CpuControl.ᆰ)
             {
                 clockMaxLabel.Text = clockLabel.Text;
                 clockSummaryLabel.Text = clockLabel.Text;
             }
             else
             {
-                clockMaxLabel.Text = ᆭ.ᆰ + "MHz";
+                clockMaxLabel.Text = CpuControl.ᆰ + "MHz";
                 clockSummaryLabel.Text = clockLabel.Text + " [" + clockMaxLabel.Text + "]";
             }
             clockSummaryMirror.Text = clockSummaryLabel.Text;
 
-            if (PowerPolicy.Succeeded || (int)ᆭ.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+            if (PowerPolicy.Succeeded || (int)CpuControl.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
             {
                 if (BatteryMonitor.NeedsRefresh)
                 {
@@ -362,12 +362,12 @@ namespace Notebook_Hardware_Control
 
         public void UpdateVoltageDisplay()
         {
-            VoltageLabel.ForeColor = GetLevelColor(ᆭ.ᆽ, 0u, ᆭ.ᆼ);
-            VoltageLabel.Text = CpuMonitor.ᆮ.convertNumberVoltage(ᆭ.ᆽ);
+            VoltageLabel.ForeColor = GetLevelColor(CpuControl.ᆽ, 0u, CpuControl.ᆼ);
+            VoltageLabel.Text = CpuMonitor.ᆮ.convertNumberVoltage(CpuControl.ᆽ);
             TrayVoltageLabel.ForeColor = VoltageLabel.ForeColor;
             TrayVoltageLabel.Text = VoltageLabel.Text;
-            MultiplierLabel.ForeColor = GetLevelColor(ᆭ.ᆾ, ᆭ.ᆹ, ᆭ.ᆺ);
-            MultiplierLabel.Text = ᆭ.ᆾ.ToString() + "x";
+            MultiplierLabel.ForeColor = GetLevelColor(CpuControl.ᆾ, CpuControl.ᆹ, CpuControl.ᆺ);
+            MultiplierLabel.Text = CpuControl.ᆾ.ToString() + "x";
             TrayMultiplierLabel.ForeColor = MultiplierLabel.ForeColor;
             TrayMultiplierLabel.Text = MultiplierLabel.Text;
         }
@@ -432,7 +432,7 @@ namespace Notebook_Hardware_Control
         /// <summary>
         /// ۃ still holds the previous tab index here, so this block runs only when tab 2 is being
         /// left. Only enabled rows whose multiplier box is ForestGreen are handled: applied when
-        /// ᆭ.ᇃ has that core, otherwise its checkbox is cleared.
+        /// CpuControl.ᇃ has that core, otherwise its checkbox is cleared.
         /// </summary>
         private void OnTabChanged(object sender, EventArgs e)
         {
@@ -448,13 +448,13 @@ namespace Notebook_Hardware_Control
                     Core0Enabled, Core1Enabled, Core2Enabled, Core3Enabled,
                     Core4Enabled, Core5Enabled, Core6Enabled, Core7Enabled
                 };
-                // Eight fixed rows, so ᆭ.ᇃ, ᆭ.StateLevels and ᆭ.StateValues need at least eight
+                // Eight fixed rows, so CpuControl.ᇃ, CpuControl.StateLevels and CpuControl.StateValues need at least eight
                 // entries.
                 for (int row = 0; row < multipliers.Length; row++)
                 {
                     if (multipliers[row].Enabled && multipliers[row].ForeColor == Color.ForestGreen)
                     {
-                        if (ᆭ.ᇃ[row])
+                        if (CpuControl.ᇃ[row])
                         {
                             ApplyRow(row);
                         }
@@ -472,7 +472,7 @@ namespace Notebook_Hardware_Control
 
         private void ApplyRow(int row)
         {
-            ApplyRowValues(row, ᆭ.StateLevels[row], ᆭ.StateValues[row]);
+            ApplyRowValues(row, CpuControl.StateLevels[row], CpuControl.StateValues[row]);
             SetRowDisabledColor(row);
         }
         #endregion

@@ -6,7 +6,7 @@ using Literals;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : Form
+	public partial class MainForm : Form
 	{
 		private const int WrongArgumentExitCode = 43690;
 		private const int LibraryMissingExitCode = 56797;
@@ -23,7 +23,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(0, (byte)Core0Multiplier.SelectedIndex, (byte)Core0Voltage.SelectedIndex);
 				if (ێ[0] == 0)
 				{
-					ᆭ.ᇃ[0] = true;
+					CpuControl.ᇃ[0] = true;
 					SetRowDisabledColor(0);
 					SetControlsEnabled(true);
 				}
@@ -33,7 +33,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(1, (byte)Core1Multiplier.SelectedIndex, (byte)Core1Voltage.SelectedIndex);
 				if (ێ[1] == 0)
 				{
-					ᆭ.ᇃ[1] = true;
+					CpuControl.ᇃ[1] = true;
 					SetRowDisabledColor(1);
 				}
 			}
@@ -42,7 +42,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(2, (byte)Core2Multiplier.SelectedIndex, (byte)Core2Voltage.SelectedIndex);
 				if (ێ[2] == 0)
 				{
-					ᆭ.ᇃ[2] = true;
+					CpuControl.ᇃ[2] = true;
 					SetRowDisabledColor(2);
 				}
 			}
@@ -51,7 +51,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(3, (byte)Core3Multiplier.SelectedIndex, (byte)Core3Voltage.SelectedIndex);
 				if (ێ[3] == 0)
 				{
-					ᆭ.ᇃ[3] = true;
+					CpuControl.ᇃ[3] = true;
 					SetRowDisabledColor(3);
 				}
 			}
@@ -60,7 +60,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(4, (byte)Core4Multiplier.SelectedIndex, (byte)Core4Voltage.SelectedIndex);
 				if (ێ[4] == 0)
 				{
-					ᆭ.ᇃ[4] = true;
+					CpuControl.ᇃ[4] = true;
 					SetRowDisabledColor(4);
 				}
 			}
@@ -69,7 +69,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(5, (byte)Core5Multiplier.SelectedIndex, (byte)Core5Voltage.SelectedIndex);
 				if (ێ[5] == 0)
 				{
-					ᆭ.ᇃ[5] = true;
+					CpuControl.ᇃ[5] = true;
 					SetRowDisabledColor(5);
 				}
 			}
@@ -78,7 +78,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(6, (byte)Core6Multiplier.SelectedIndex, (byte)Core6Voltage.SelectedIndex);
 				if (ێ[6] == 0)
 				{
-					ᆭ.ᇃ[6] = true;
+					CpuControl.ᇃ[6] = true;
 					SetRowDisabledColor(6);
 				}
 			}
@@ -87,7 +87,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(7, (byte)Core7Multiplier.SelectedIndex, (byte)Core7Voltage.SelectedIndex);
 				if (ێ[7] == 0)
 				{
-					ᆭ.ᇃ[7] = true;
+					CpuControl.ᇃ[7] = true;
 					SetRowDisabledColor(7);
 				}
 			}
@@ -113,21 +113,21 @@ namespace Notebook_Hardware_Control
 			byte[] unusedMultipliers = new byte[8];
 			for (int core = 0; core < 8; core++)
 			{
-				if (!ᆭ.ᇃ[core])
+				if (!CpuControl.ᇃ[core])
 				{
 					continue;
 				}
 				bool found = false;
 				for (int i = 0; i < CpuPowerController.CodeTable.Length; i++)
 				{
-					if (ᆭ.StateValues[core] == CpuPowerController.CodeTable[i])
+					if (CpuControl.StateValues[core] == CpuPowerController.CodeTable[i])
 					{
 						found = true;
 					}
 				}
 				if (!found)
 				{
-					unusedMultipliers[unusedCount] = ᆭ.StateValues[core];
+					unusedMultipliers[unusedCount] = CpuControl.StateValues[core];
 					unusedCount++;
 				}
 			}
@@ -150,19 +150,19 @@ namespace Notebook_Hardware_Control
 
 		private void ConfigureCoreAndStart(int core, byte multiplier, byte voltage)
 		{
-			voltage = (byte)(voltage + ᆭ.ᆹ);
-			if (ᆭ.StateLevels[core] == multiplier && ᆭ.StateValues[core] == voltage && !ې)
+			voltage = (byte)(voltage + CpuControl.ᆹ);
+			if (CpuControl.StateLevels[core] == multiplier && CpuControl.StateValues[core] == voltage && !ې)
 			{
 				return;
 			}
 			ۇ = core;
-			bool savedFlag = ᆭ.ᇄ;
-			byte savedValue = ᆭ.StateValues[0];
-			byte savedLevel = ᆭ.StateLevels[0];
-			ᆭ.ᇄ = true;
-			ᆭ.StateValues[0] = voltage;
-			ᆭ.StateLevels[0] = multiplier;
-			ٳ = new Ӛ();
+			bool savedFlag = CpuControl.ᇄ;
+			byte savedValue = CpuControl.StateValues[0];
+			byte savedLevel = CpuControl.StateLevels[0];
+			CpuControl.ᇄ = true;
+			CpuControl.StateValues[0] = voltage;
+			CpuControl.StateLevels[0] = multiplier;
+			ٳ = new VoltageTestDialog();
 			ٳ.Closing += new CancelEventHandler(OnProgressDialogClosing);
 			ٳ.ApplyTestMode(ې);
 			ۈ = false;
@@ -215,9 +215,9 @@ namespace Notebook_Hardware_Control
 			ٳ = null;
 			cpuCheckProcess.Dispose();
 			cpuCheckProcess = null;
-			ᆭ.ᇄ = savedFlag;
-			ᆭ.StateValues[0] = savedValue;
-			ᆭ.StateLevels[0] = savedLevel;
+			CpuControl.ᇄ = savedFlag;
+			CpuControl.StateValues[0] = savedValue;
+			CpuControl.StateLevels[0] = savedLevel;
 			ApplyPerformanceState();
 		}
 

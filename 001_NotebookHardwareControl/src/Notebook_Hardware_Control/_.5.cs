@@ -4,7 +4,7 @@ namespace Notebook_Hardware_Control
     using System.Drawing;
     using System.Windows.Forms;
 
-    public partial class Ӗ : Form
+    public partial class MainForm : Form
     {
         /// <summary>
         /// Opens the drop-down for the minimum frequency on AC or DC. The choices stop ن below the

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : Form
+	public partial class MainForm : Form
 	{
 		private void ApplyPendingCommand(object sender, EventArgs e)
 		{

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 
 namespace Notebook_Hardware_Control {
-    public class ฎ {
+    public class ServiceChannel {
         #region Private Variables
         private const string ERROR =
             "ERROR -> Inter-Process Communication (IPC) failed! \n\n";
@@ -82,7 +82,7 @@ namespace Notebook_Hardware_Control {
 
             if (_requestSemaphore == 0 || _replySemaphore == 0 || ฝ == 0) {
                 semaphoreError = Marshal.GetLastWin32Error();
-                Ӗ.ShowStaticError(OPEN_SEMAPHORE_ERROR + semaphoreError.ToString());
+                MainForm.ShowStaticError(OPEN_SEMAPHORE_ERROR + semaphoreError.ToString());
 
                 return false;
             }
@@ -98,7 +98,7 @@ namespace Notebook_Hardware_Control {
 
             if (_fileMapping == 0) {
                 mappingError = Marshal.GetLastWin32Error();
-                Ӗ.ShowStaticError(OPEN_FILE_MAPPING_ERROR + mappingError.ToString());
+                MainForm.ShowStaticError(OPEN_FILE_MAPPING_ERROR + mappingError.ToString());
 
                 return false;
             }
@@ -113,7 +113,7 @@ namespace Notebook_Hardware_Control {
 
             if (ท == IntPtr.Zero) {
                 viewError = Marshal.GetLastWin32Error();
-                Ӗ.ShowStaticError(MAP_VIEW_OF_FILE_ERROR + viewError.ToString());
+                MainForm.ShowStaticError(MAP_VIEW_OF_FILE_ERROR + viewError.ToString());
 
                 return false;
             }
@@ -129,7 +129,7 @@ namespace Notebook_Hardware_Control {
             // Write the PID to the shared memory.
             Marshal.WriteInt32(
                 ท,
-                PROCESS_ID_OFFSET, Ӗ.CurrentProcess.Id);
+                PROCESS_ID_OFFSET, MainForm.CurrentProcess.Id);
 
             // Write the ShowMsg flag to the shared memory.
             Marshal.WriteInt32(
@@ -159,7 +159,7 @@ namespace Notebook_Hardware_Control {
             result = ม(5);
 
             if (!result)
-                Ӗ.ShowStaticError(ERROR + SENDING_THREAD_ID_ERROR);
+                MainForm.ShowStaticError(ERROR + SENDING_THREAD_ID_ERROR);
 
             Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
 
@@ -186,9 +186,9 @@ namespace Notebook_Hardware_Control {
 
             // Both semaphores must be unsignaled before a command is sent.
             if (requestWait != WAIT_TIMEOUT || replyWait != WAIT_TIMEOUT) {
-                Ӗ.ShowStaticError(SEMAPHORE_ERROR);
+                MainForm.ShowStaticError(SEMAPHORE_ERROR);
                 Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
-                Ӗ.KillProcess();
+                MainForm.KillProcess();
 
                 return false;
             }
@@ -200,9 +200,9 @@ namespace Notebook_Hardware_Control {
             // Signals the service to process the command.
             if (!Interop.Kernel32.ReleaseSemaphore(_requestSemaphore, 1, out previousCount)) {
                 lastError = Marshal.GetLastWin32Error();
-                Ӗ.ShowStaticError(RELEASE_SEMAPHORE_ERROR + lastError.ToString());
+                MainForm.ShowStaticError(RELEASE_SEMAPHORE_ERROR + lastError.ToString());
                 Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
-                Ӗ.KillProcess();
+                MainForm.KillProcess();
 
                 return false;
             }
@@ -217,9 +217,9 @@ namespace Notebook_Hardware_Control {
             if (commandValue == command && resultValue == 1)
                 return true;
 
-            Ӗ.ShowStaticError(ERROR + INVALID_COMMAND_RESULT_ERROR);
+            MainForm.ShowStaticError(ERROR + INVALID_COMMAND_RESULT_ERROR);
             Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
-            Ӗ.KillProcess();
+            MainForm.KillProcess();
 
             return false;
         }

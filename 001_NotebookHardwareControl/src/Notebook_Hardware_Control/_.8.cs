@@ -9,7 +9,7 @@ using Literals;
 
 namespace Notebook_Hardware_Control
 {
-    public class ӟ : Form
+    public class DebuggerWindow : Form
     {
         public static bool KeepRunning = false;
 
@@ -52,7 +52,7 @@ namespace Notebook_Hardware_Control
         private CheckBox checkBox_debugWindow_ShowOnlyErrors;
         private Label label_File;
         private Label label_Class;
-        private Ӗ mainForm = Ӗ.Instance;
+        private MainForm mainForm = MainForm.Instance;
         private List<CheckBox> enableCheckBoxes = new List<CheckBox>(0);
         private List<TreeView> configTrees = new List<TreeView>(0);
         private string panelStates = "";
@@ -72,10 +72,10 @@ namespace Notebook_Hardware_Control
         }
 
 
-        public ӟ()
+        public DebuggerWindow()
         {
             InitializeComponent();
-            Icon = new Icon(Ӗ.ResourceType, string.Intern(StringUnpacker.Unpack("", 871885926)));
+            Icon = new Icon(MainForm.ResourceType, string.Intern(StringUnpacker.Unpack("", 871885926)));
             Shown += new EventHandler(Form_Shown);
             panel_status.Click += new EventHandler(Form_Shown);
             FormClosing += new FormClosingEventHandler(Form_Closing);
@@ -111,7 +111,7 @@ namespace Notebook_Hardware_Control
                     rows += ProfileLoader.Devices[device].Children.Length * 2;
                 }
 
-                panelStack.AddPanel(panel_status, description, new Bitmap(Ӗ.ResourceType, icon), rows, 10, null);
+                panelStack.AddPanel(panel_status, description, new Bitmap(MainForm.ResourceType, icon), rows, 10, null);
                 AddEnableCheckBox(device, device + 1);
 
                 if (ProfileLoader.Devices[device].HasChildren)
@@ -229,19 +229,19 @@ namespace Notebook_Hardware_Control
             {
                 label_acpi_form_status.Text = string.Intern(StringUnpacker.Unpack("", 1871708239));
                 label_acpi_form_status.ForeColor = Color.Coral;
-                panelStack.Panels[0].SetIcon(new Bitmap(Ӗ.ResourceType, string.Intern(StringUnpacker.Unpack("", 1617648849))));
+                panelStack.Panels[0].SetIcon(new Bitmap(MainForm.ResourceType, string.Intern(StringUnpacker.Unpack("", 1617648849))));
             }
             else if (DebugLog.IsLoggingEnabled)
             {
                 label_acpi_form_status.Text = string.Intern(StringUnpacker.Unpack("", 1325090930));
                 label_acpi_form_status.ForeColor = Color.Orange;
-                panelStack.Panels[0].SetIcon(new Bitmap(Ӗ.ResourceType, string.Intern(StringUnpacker.Unpack("", 1625189022))));
+                panelStack.Panels[0].SetIcon(new Bitmap(MainForm.ResourceType, string.Intern(StringUnpacker.Unpack("", 1625189022))));
             }
             else
             {
                 label_acpi_form_status.Text = string.Intern(StringUnpacker.Unpack("", 1236254702));
                 label_acpi_form_status.ForeColor = Color.FromArgb(0, 192, 0);
-                panelStack.Panels[0].SetIcon(new Bitmap(Ӗ.ResourceType, string.Intern(StringUnpacker.Unpack("", 1079419103))));
+                panelStack.Panels[0].SetIcon(new Bitmap(MainForm.ResourceType, string.Intern(StringUnpacker.Unpack("", 1079419103))));
             }
         }
 
@@ -1573,7 +1573,7 @@ namespace Notebook_Hardware_Control
 
         private void InitializeComponent()
         {
-            ComponentResourceManager resources = new ComponentResourceManager(typeof(ӟ));
+            ComponentResourceManager resources = new ComponentResourceManager(typeof(DebuggerWindow));
             pictureBox_status = new PictureBox();
             panel_status = new Panel();
             pictureBox1 = new PictureBox();

@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 namespace Notebook_Hardware_Control
 {
-	public partial class Ӗ : Form
+	public partial class MainForm : Form
 	{
 		/// <summary>
 		/// These public names are shared with other classes. Changing one changes which file,
@@ -114,13 +114,13 @@ namespace Notebook_Hardware_Control
 		/// </summary>
 		private System.Windows.Forms.Timer jm;
 		public static byte jp;
-		public ᆭ CpuMonitor;
+		public CpuControl CpuMonitor;
 		public DiskPowerControl ٮ;
 		public SmartForm ٯ;
-		public ӟ DebuggerDialog;
-		private Ӛ ٳ;
+		public DebuggerWindow DebuggerDialog;
+		private VoltageTestDialog ٳ;
 		public SensorGraphOverlay ٴ;
-		private Ӡ trayIconOptions;
+		private TrayIconOptions trayIconOptions;
 		private BatterySettingsForm ٶ;
 		public static CpuLoadMonitor ٷ;
 		private System.Drawing.Size ٻ;
@@ -363,7 +363,7 @@ namespace Notebook_Hardware_Control
 		/// A single static reference to a form instance. It outlives the form unless it is cleared,
 		/// which keeps a closed form reachable.
 		/// </summary>
-		private static Ӗ ސ;
+		private static MainForm ސ;
 		/// <summary>
 		/// A static flag shared across all instances and threads. Reads and writes are not
 		/// synchronised by this declaration.

@@ -1,6 +1,6 @@
 namespace Notebook_Hardware_Control
 {
-  public partial class Ӗ : System.Windows.Forms.Form
+  public partial class MainForm : System.Windows.Forms.Form
   {
 
     // COMBOBOXES
@@ -222,9 +222,9 @@ namespace Notebook_Hardware_Control
     private void LoadSmartSettings()
     {
       DiskPowerControl.WarningTemperature = SettingsStore.GetByte("SMART", "HDTempWarning", 55, 0, 100);
-      TempWarningLabel.Text = Ӡ.FormatTemperature(DiskPowerControl.WarningTemperature);
+      TempWarningLabel.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.WarningTemperature);
       DiskPowerControl.CriticalTemperature = SettingsStore.GetByte("SMART", "HDTempShutDown", 75, 0, 110);
-      TempShutdownLabel.Text = Ӡ.FormatTemperature(DiskPowerControl.CriticalTemperature);
+      TempShutdownLabel.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.CriticalTemperature);
       DiskPowerControl.AlertsEnabled = SettingsStore.GetBool("SMART", "ShowSmartError", true);
       DiskPowerControl.PowerManagementEnabled = SettingsStore.GetBool("SMART", "EnableMonitoring", true);
 
@@ -277,7 +277,7 @@ namespace Notebook_Hardware_Control
       {
         DiskPowerControl.WarningTemperature = temperature;
         SettingsStore.SetByte("SMART", "HDTempWarning", temperature);
-        TempWarningLabel.Text = Ӡ.FormatTemperature(temperature);
+        TempWarningLabel.Text = TrayIconOptions.FormatTemperature(temperature);
         UpdateMonitoringState();
       }
     }
@@ -290,7 +290,7 @@ namespace Notebook_Hardware_Control
       {
         DiskPowerControl.CriticalTemperature = temperature;
         SettingsStore.SetByte("SMART", "HDTempShutDown", temperature);
-        TempShutdownLabel.Text = Ӡ.FormatTemperature(temperature);
+        TempShutdownLabel.Text = TrayIconOptions.FormatTemperature(temperature);
         UpdateMonitoringState();
       }
     }
@@ -303,13 +303,13 @@ namespace Notebook_Hardware_Control
       try
       {
         string input = InputBox.ShowInputBox(title,
-                          "Default: " + Ӡ.FormatTemperature(defaultValue) +
-                          "  Maximum: " + Ӡ.FormatTemperature(maximum),
+                          "Default: " + TrayIconOptions.FormatTemperature(defaultValue) +
+                          "  Maximum: " + TrayIconOptions.FormatTemperature(maximum),
                            title,
-                          Ӡ.ToDisplayUnit(temperature).ToString());
+                          TrayIconOptions.ToDisplayUnit(temperature).ToString());
 
         if (input != "")
-          temperature = System.Convert.ToByte(Ӡ.FromDisplayUnit(System.Convert.ToInt32(input)));
+          temperature = System.Convert.ToByte(TrayIconOptions.FromDisplayUnit(System.Convert.ToInt32(input)));
         if (temperature <= maximum)
           accepted = true;
       }
@@ -331,7 +331,7 @@ namespace Notebook_Hardware_Control
       int count = 0;
       string details = null;
 
-      ApmLabel.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[0].Temperature);
+      ApmLabel.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.Drives[0].Temperature);
 
       for (int index = 0; index < DiskPowerControl.Drives.Length; index++)
       {
@@ -341,7 +341,7 @@ namespace Notebook_Hardware_Control
 
         if (details != null)
           details += "\n";
-        details = details + DiskPowerControl.Drives[index].Model + ": " + Ӡ.FormatTemperature(DiskPowerControl.Drives[index].Temperature);
+        details = details + DiskPowerControl.Drives[index].Model + ": " + TrayIconOptions.FormatTemperature(DiskPowerControl.Drives[index].Temperature);
       }
 
       ApmLabel.ForeColor = GetLevelColor(maximum, 20u, DiskPowerControl.WarningTemperature);
@@ -356,7 +356,7 @@ namespace Notebook_Hardware_Control
 
       int selected = ݱ.SelectedIndex;
       ݴ.ForeColor = GetLevelColor(DiskPowerControl.Drives[selected].Temperature, 20u, DiskPowerControl.WarningTemperature);
-      ݴ.Text = Ӡ.FormatTemperature(DiskPowerControl.Drives[selected].Temperature);
+      ݴ.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.Drives[selected].Temperature);
 
       if (DialogOpen)
         ٯ.LoadAttributes(ٯ.driveComboBox.SelectedIndex);

@@ -30,7 +30,7 @@ namespace Notebook_Hardware_Control
 
         public static void UpdateDisplayState(byte a)
         {
-            if (Ӡ.hideLogos)
+            if (TrayIconOptions.hideLogos)
                 return;
 
             Interlocked.Exchange(ref SharedState.PendingMode, a);
@@ -78,15 +78,15 @@ namespace Notebook_Hardware_Control
                 if (mode == 4)
                 {
                     if (BatteryMonitor.NeedsRefresh)
-                        index = Ә.ReservedByteA;
+                        index = ProfileEditorForm.ReservedByteA;
                     else
-                        index = Ә.ReservedByteB;
-                    overlayBitmap = Ә.LoadAltIconBitmap(Ә.SavedIconIds[index]);
+                        index = ProfileEditorForm.ReservedByteB;
+                    overlayBitmap = ProfileEditorForm.LoadAltIconBitmap(ProfileEditorForm.SavedIconIds[index]);
                 }
                 else if (mode == 5 || mode == 6)
                 {
                     level = (byte)Interlocked.Read(ref SharedState.CurrentLevel);
-                    overlayBitmap = Ә.LoadAltIconBitmap(level);
+                    overlayBitmap = ProfileEditorForm.LoadAltIconBitmap(level);
                 }
                 else
                 {
@@ -110,7 +110,7 @@ namespace Notebook_Hardware_Control
                             caption += "Dynamic switching";
                             break;
                     }
-                    overlayBitmap = new Bitmap(Ӗ.ResourceType, string.Intern(global::Literals.StringUnpacker.Unpack("", 804210723)) + fileName);
+                    overlayBitmap = new Bitmap(MainForm.ResourceType, string.Intern(global::Literals.StringUnpacker.Unpack("", 804210723)) + fileName);
                 }
 
                 if (mode != 5)
@@ -126,12 +126,12 @@ namespace Notebook_Hardware_Control
 
                     if (mode == 4)
                     {
-                        while (MeasureTextWidth(graphicsSplash, Ә.ProfileNames[index], font) >= 195)
+                        while (MeasureTextWidth(graphicsSplash, ProfileEditorForm.ProfileNames[index], font) >= 195)
                         {
                             fontSize -= 0.1f;
                             font = new Font("Arial", fontSize, FontStyle.Bold);
                         }
-                        graphicsSplash.DrawString(Ә.ProfileNames[index], font, brush, overlayBitmap.Width / 2, 80f, format);
+                        graphicsSplash.DrawString(ProfileEditorForm.ProfileNames[index], font, brush, overlayBitmap.Width / 2, 80f, format);
                     }
                     else if (mode == 6)
                     {
@@ -234,7 +234,7 @@ namespace Notebook_Hardware_Control
             ControlBox = false;
             Width = formWidth;
             Height = formHeight;
-            Icon = new System.Drawing.Icon(Ӗ.ResourceType, "/file_update");
+            Icon = new System.Drawing.Icon(MainForm.ResourceType, "/file_update");
         }
 
         protected override void WndProc(ref Message m)

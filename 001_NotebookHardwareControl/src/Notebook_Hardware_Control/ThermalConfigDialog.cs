@@ -9,13 +9,13 @@ namespace Notebook_Hardware_Control
     /// temperature. The choice is ThermalController.CurrentCoreIndex, saved as
     /// "CPUTemperatureStates"/"CPUTempIndex".
     /// </summary>
-    public class Ӟ : Form
+    public class ThermalConfigDialog : Form
     {
         private Label zoneLabel;
         private ComboBox zoneCombo;
         private Button closeButton;
 
-        public Ӟ()
+        public ThermalConfigDialog()
         {
             this.zoneLabel = new Label();
             this.zoneCombo = new ComboBox();
@@ -46,7 +46,7 @@ namespace Notebook_Hardware_Control
             this.ResumeLayout(false);
             for (int i = 0; i < ThermalController.CoreTemperatures.Length; i++)
             {
-                this.zoneCombo.Items.Add(ThermalController.Zones[ThermalController.CoreZoneIndices[i]].Label + ": " + Ӡ.FormatTemperature(ThermalController.CoreTemperatures[i]));
+                this.zoneCombo.Items.Add(ThermalController.Zones[ThermalController.CoreZoneIndices[i]].Label + ": " + TrayIconOptions.FormatTemperature(ThermalController.CoreTemperatures[i]));
             }
             if (ThermalController.CurrentCoreIndex < this.zoneCombo.Items.Count)
             {

@@ -9,7 +9,7 @@ namespace Notebook_Hardware_Control
     /// hidden, and the temperature unit. Its statics hold the choices and format temperatures in the
     /// chosen unit.
     /// </summary>
-    public class Ӡ : Form
+    public class TrayIconOptions : Form
     {
         public static bool showCpuClockIcon;
         public static bool showCpuSpeedIcon;
@@ -35,7 +35,7 @@ namespace Notebook_Hardware_Control
         private RadioButton fahrenheitRadio;
         private Button closeButton;
 
-        public Ӡ()
+        public TrayIconOptions()
         {
             isFormActive = true;
             this.iconGroup = new GroupBox();

@@ -8,7 +8,7 @@ namespace Notebook_Hardware_Control
     /// Progress dialog of the CPU voltage test: the multiplier, voltage and load under test and the
     /// time left, which the main window updates while cpucheck runs.
     /// </summary>
-    public class Ӛ : Form
+    public class VoltageTestDialog : Form
     {
         public Label CpuMultiplierValueLabel;
         public Label CpuVoltageValueLabel;
@@ -20,7 +20,7 @@ namespace Notebook_Hardware_Control
         private Label cpuLoadLabel;
         private Label timeOutLabel;
 
-        public Ӛ()
+        public VoltageTestDialog()
         {
             this.testModeLabel = new Label();
             this.cpuMultiplierLabel = new Label();

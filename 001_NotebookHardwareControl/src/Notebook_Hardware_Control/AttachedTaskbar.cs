@@ -5,7 +5,7 @@ namespace Notebook_Hardware_Control
 	/// <summary>
 	/// The taskbar window the battery overlay is attached to (ᒃ); remove_ᒅ lets it go again.
 	/// </summary>
-	public static class ᒁ
+	public static class AttachedTaskbar
 	{
 		private static IntPtr ᒂ = IntPtr.Zero;
 

@@ -6,7 +6,7 @@ namespace Notebook_Hardware_Control
     /// The service's hardware access subsystem: the buffers of the driver's requests (Interop), the
     /// driver (DriverInstaller) and its device (DeviceControl).
     /// </summary>
-    public class ӫ
+    public class HardwareSubsystem
     {
         // True once the subsystem is loaded and the driver's device is open.
         private static bool ӹ = false;
