@@ -122,7 +122,7 @@ namespace Notebook_Hardware_Control
                     // The percent thresholds run when ACLineStatus is known or BatteryFlag is
                     // unknown. Below ه is Low (2), below 60 is Middle (3), and any other value
                     // except 255 is High (4). A percent of 255 leaves the state at 0.
-                    if (BatteryMonitor.SystemPower.צ != 255 || BatteryMonitor.SystemPower.BatteryFlag == 255)
+                    if (BatteryMonitor.SystemPower.ACLineStatus != 255 || BatteryMonitor.SystemPower.BatteryFlag == 255)
                     {
                         if (BatteryMonitor.CurrentStatus.Percent < ه)
                             BatterySettingsForm.auxByteValue = 2;

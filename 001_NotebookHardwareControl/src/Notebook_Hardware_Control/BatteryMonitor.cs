@@ -310,7 +310,7 @@ namespace Notebook_Hardware_Control
       // always the newest path.
       DevicePaths = new string[1];
       Interop.SetupApi.GUID classGuid = default(Interop.SetupApi.GUID);
-      classGuid = Interop.SetupApi.ᅾ(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
+      classGuid = Interop.SetupApi.MakeGuid(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
       Marshal.StructureToPtr((object)classGuid, Interop.QueryBuffer, fDeleteOld: true);
       int deviceInfo = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (deviceInfo == -1)
@@ -318,7 +318,7 @@ namespace Notebook_Hardware_Control
         return;
       }
       Interop.SetupApi.SP_DEVICE_INTERFACE_DATA interfaceData = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
-      interfaceData.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
+      interfaceData.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
       Marshal.StructureToPtr((object)interfaceData, Interop.InputBuffer, fDeleteOld: true);
       // BatteryCount doubles as the enumeration index, so interfaces are visited 0, 1, 2 and so on
       // until the call fails.
@@ -333,7 +333,7 @@ namespace Notebook_Hardware_Control
           break;
         }
         Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA detail = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA);
-        detail.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
+        detail.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
         Marshal.StructureToPtr((object)detail, Interop.OutputBuffer, fDeleteOld: true);
         if (!Interop.SetupApi.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.InputBuffer, Interop.OutputBuffer, requiredSize, out requiredSize, IntPtr.Zero))
         {
@@ -372,13 +372,13 @@ namespace Notebook_Hardware_Control
     {
       uint count = 0u;
       Interop.SetupApi.GUID structure = default(Interop.SetupApi.GUID);
-      structure = Interop.SetupApi.ᅾ(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
+      structure = Interop.SetupApi.MakeGuid(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
       Marshal.StructureToPtr((object)structure, Interop.QueryBuffer, fDeleteOld: true);
       int num = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (num != -1)
       {
         Interop.SetupApi.SP_DEVICE_INTERFACE_DATA structure2 = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
-        structure2.ஒ = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
+        structure2.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
         Marshal.StructureToPtr((object)structure2, Interop.InputBuffer, fDeleteOld: true);
         while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(num, IntPtr.Zero, Interop.QueryBuffer, count, Interop.InputBuffer))
         {
@@ -649,7 +649,7 @@ namespace Notebook_Hardware_Control
       }
       if (BatteryCount == 0)
       {
-        NeedsRefresh = SystemPower.צ != 0;
+        NeedsRefresh = SystemPower.ACLineStatus != 0;
         CurrentStatus.Flags = 1u;
         return;
       }
@@ -664,7 +664,7 @@ namespace Notebook_Hardware_Control
         CurrentStatus.Flags |= BatteryInfos[i].Capabilities;
         // Battery times are summed only while the system gives no overall time. The first valid
         // value replaces the uint.MaxValue placeholder with 0.
-        if (SystemPower.ת == -1 && Batteries[i].TimeLeft != uint.MaxValue)
+        if (SystemPower.BatteryLifeTime == -1 && Batteries[i].TimeLeft != uint.MaxValue)
         {
           if (CurrentStatus.TimeRemaining == uint.MaxValue)
           {
@@ -678,11 +678,11 @@ namespace Notebook_Hardware_Control
       }
       // The system's own value of 1 or 0 takes precedence. Otherwise, NeedsRefresh is true if
       // every battery failed, or if any battery reported capability bit 0.
-      if (SystemPower.צ == 1)
+      if (SystemPower.ACLineStatus == 1)
       {
         NeedsRefresh = true;
       }
-      else if (SystemPower.צ == 0)
+      else if (SystemPower.ACLineStatus == 0)
       {
         NeedsRefresh = false;
       }
@@ -694,9 +694,9 @@ namespace Notebook_Hardware_Control
       {
         NeedsRefresh = (CurrentStatus.Flags & 1u) != 0;
       }
-      if (SystemPower.ת != -1)
+      if (SystemPower.BatteryLifeTime != -1)
       {
-        CurrentStatus.TimeRemaining = (uint)SystemPower.ת;
+        CurrentStatus.TimeRemaining = (uint)SystemPower.BatteryLifeTime;
       }
       // RateOffset values are summed and divided by 1000. For example, a total of 11100 gives
       // 11.1.
@@ -704,9 +704,9 @@ namespace Notebook_Hardware_Control
       CurrentStatus.Voltage = CurrentStatus.Voltage / 1000f;
       // A known system percentage wins and is clamped to 100. Otherwise the percentage comes from
       // the summed capacities, with rounding.
-      if (SystemPower.ר != byte.MaxValue)
+      if (SystemPower.BatteryLifePercent != byte.MaxValue)
       {
-        CurrentStatus.Percent = SystemPower.ר;
+        CurrentStatus.Percent = SystemPower.BatteryLifePercent;
         if (CurrentStatus.Percent > 100)
         {
           CurrentStatus.Percent = 100;
@@ -758,11 +758,11 @@ namespace Notebook_Hardware_Control
     /// </summary>
     private void ResetPowerStatus()
     {
-      SystemPower.צ = byte.MaxValue;
+      SystemPower.ACLineStatus = byte.MaxValue;
       SystemPower.BatteryFlag = byte.MaxValue;
-      SystemPower.ר = byte.MaxValue;
-      SystemPower.ת = -1;
-      SystemPower.hl = -1;
+      SystemPower.BatteryLifePercent = byte.MaxValue;
+      SystemPower.BatteryLifeTime = -1;
+      SystemPower.BatteryFullLifeTime = -1;
     }
 
     private bool RefreshBattery(int index)
@@ -833,7 +833,7 @@ namespace Notebook_Hardware_Control
         Batteries[index].TimeLeft = uint.MaxValue;
         ResetBattery(index);
       }
-      else if (SystemPower.ת != -1)
+      else if (SystemPower.BatteryLifeTime != -1)
       {
         ResetBattery(index);
       }

@@ -85,12 +85,12 @@ namespace Notebook_Hardware_Control
 			[StructLayout(LayoutKind.Sequential)]
 			public struct SYSTEM_POWER_STATUS
 			{
-				public byte צ;
+				public byte ACLineStatus;
 				public byte BatteryFlag;
-				public byte ר;
+				public byte BatteryLifePercent;
 				public byte SystemStatusFlag;
-				public int ת;
-				public int hl;
+				public int BatteryLifeTime;
+				public int BatteryFullLifeTime;
 			}
 
 			[DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
@@ -227,31 +227,31 @@ namespace Notebook_Hardware_Control
 			}
 
 			/// <summary>
-			/// SP_DEVICE_INTERFACE_DATA; ஒ is its size field.
+			/// SP_DEVICE_INTERFACE_DATA; cbSize is its size field.
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential)]
 			public struct SP_DEVICE_INTERFACE_DATA
 			{
-				public uint ஒ;
+				public uint cbSize;
 				public Guid InterfaceClassGuid;
 				public uint Flags;
 				public IntPtr Reserved;
 			}
 
 			/// <summary>
-			/// The head of SP_DEVICE_INTERFACE_DETAIL_DATA; the device path follows the size field ஒ.
+			/// The head of SP_DEVICE_INTERFACE_DETAIL_DATA; the device path follows the size field cbSize.
 			/// </summary>
 			[StructLayout(LayoutKind.Sequential, Pack = 1)]
 			public struct SP_DEVICE_INTERFACE_DETAIL_DATA
 			{
-				public uint ஒ;
+				public uint cbSize;
 				public ushort DevicePath;
 			}
 
 			/// <summary>
 			/// Fills a GUID from its parts.
 			/// </summary>
-			public static GUID ᅾ(GUID guid, uint a, int b, int c, int d, int e, int f, int g, int h, int i, int j, int k)
+			public static GUID MakeGuid(GUID guid, uint a, int b, int c, int d, int e, int f, int g, int h, int i, int j, int k)
 			{
 				guid.Data1 = a;
 				guid.Data2 = (ushort)b;
