@@ -7,7 +7,7 @@ namespace Notebook_Hardware_Control
 
     /// <summary>
     /// The service's side of the Inter-Process Communication (IPC) with the program, whose side is
-    /// ServiceChannel (_.7.cs): the request, reply and "shared memory free" semaphores (ControlServiceHost's
+    /// ServiceChannel (ServiceChannel.cs): the request, reply and "shared memory free" semaphores (ControlServiceHost's
     /// FirstHandle, SecondHandle and ThirdHandle) and the shared memory, under the names ServiceChannel opens.
     /// The worker thread waits for a request, carries out the command at 3076 with its parameters
     /// from 3084 on (text and buffers at +1024 and +2048), marks the result at 3080 done and

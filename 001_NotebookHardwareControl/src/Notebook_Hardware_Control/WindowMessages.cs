@@ -5,7 +5,7 @@ namespace Notebook_Hardware_Control
 {
 	/// <summary>
 	/// The registered window message through which nhcmsg.exe, a second garvetra start, the tray
-	/// overlays and the options dialogs command the main window (its WndProc in MainForm.3.cs).
+	/// overlays and the options dialogs command the main window (its WndProc in MainForm.Lifecycle.cs).
 	/// The wParam selects the group: 0x10000 CPU speed, 0x20000 profile, 0xFFFF0000 window/monitor.
 	/// </summary>
 	public static class WindowMessages
