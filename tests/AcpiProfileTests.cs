@@ -183,12 +183,12 @@ namespace Tests
 				SetLimit("ClockDownTempLabel", 60);
 				SetLimit("ShutdownTempLabel", 90);
 				Assert.Equal(new byte[] { 60, 90 }, run.Do(w => new[] { SettingsStore.GetByte("CPUTemperature", "CPUTempClockDown", 0), SettingsStore.GetByte("CPUTemperature", "CPUTempShutDown", 0) }));
-				run.Do(w => w.CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ));
+				run.Do(w => w.CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier));
 				SetTemperature(70);
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					CpuControl.ᇏ();
-					return CpuControl.ᆾ == CpuControl.ᆹ;
+					CpuControl.ReadState();
+					return CpuControl.CurrentMultiplier == CpuControl.MinMultiplier;
 				}), 10000));
 				Assert.False(File.Exists(log));
 				SetTemperature(92);

@@ -112,15 +112,15 @@ namespace Tests
 				Volatile.Write(ref stop, true);
 				threads.ForEach(t => t.Join());
 			}
-			CpuControl.ᇏ();
-			Assert.Equal(CpuControl.ᆺ, CpuControl.ᆾ);
+			CpuControl.ReadState();
+			Assert.Equal(CpuControl.MaxMultiplier, CpuControl.CurrentMultiplier);
 
 			// No load measured (the monitor not valid) counts as idle.
 			MainForm.IsLocked = false;
 			apply.Invoke(window, null);
-			CpuControl.ᇏ();
-			Assert.Equal(CpuControl.ᆹ, CpuControl.ᆾ);
-			Assert.Equal(CpuControl.ᆻ, CpuControl.ᆽ);
+			CpuControl.ReadState();
+			Assert.Equal(CpuControl.MinMultiplier, CpuControl.CurrentMultiplier);
+			Assert.Equal(CpuControl.MinVoltage, CpuControl.CurrentVoltage);
 		}
 
 		// The overview's memory and uptime figures are this machine's.
@@ -301,8 +301,8 @@ namespace Tests
 				Assert.Equal(4, run.Do(w => SettingsStore.GetByte("ProcessorPolicy", ac ? "ClockModulationAC" : "ClockModulationDC", 0)));
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					CpuControl.ᇏ();
-					return CpuControl.ᆯ == CpuControl.ᆰ / 2;
+					CpuControl.ReadState();
+					return CpuControl.CurrentClock == CpuControl.MultiplierClock / 2;
 				}), 10000));
 			}
 			finally
@@ -341,12 +341,12 @@ namespace Tests
 				WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
-					CpuControl.ᇏ();
-					return CpuControl.ᆾ == CpuControl.ᆹ + 1 && CpuControl.ᆽ == 3;
+					CpuControl.ReadState();
+					return CpuControl.CurrentMultiplier == CpuControl.MinMultiplier + 1 && CpuControl.CurrentVoltage == 3;
 				}), 5000));
 				WindowInput.CloseMessageBoxes();
 				WindowInput.WaitClosed(progress);
-				Assert.False(CpuControl.ᇃ[0]);
+				Assert.False(CpuControl.StateEnabled[0]);
 				Assert.Equal("", run.Do(w => SettingsStore.GetString("CPUVoltage", "Multiplier0", "")));
 			}
 			finally

@@ -71,35 +71,35 @@ namespace Tests
 		[Fact]
 		public void DetectsTheCore2WithItsMultipliersAndVoltages()
 		{
-			Assert.Equal(CpuControl.CpuFamily.ᇥ, CpuControl.ᇌ);
-			Assert.Equal(6, CpuControl.ᆹ);
-			Assert.Equal(12, CpuControl.ᆺ);
-			Assert.Equal("0.9875V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆻ));
-			Assert.Equal("1.1875V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆼ));
-			Assert.Equal("Intel Core 2 Duo Processor 2000MHz (666MHz FSB)", CpuControl.ᆳ);
+			Assert.Equal(CpuControl.CpuFamily.ᇥ, CpuControl.Family);
+			Assert.Equal(6, CpuControl.MinMultiplier);
+			Assert.Equal(12, CpuControl.MaxMultiplier);
+			Assert.Equal("0.9875V", Cpu.Driver.convertNumberVoltage(CpuControl.MinVoltage));
+			Assert.Equal("1.1875V", Cpu.Driver.convertNumberVoltage(CpuControl.MaxVoltage));
+			Assert.Equal("Intel Core 2 Duo Processor 2000MHz (666MHz FSB)", CpuControl.ProcessorName);
 		}
 
 		[Fact]
 		public void TargetStateReadsBack()
 		{
-			Cpu.ᆮ.setTargetPerformanceState(3, 8);
-			CpuControl.ᇏ();
-			Assert.Equal(8, CpuControl.ᆾ);
-			Assert.Equal(3, CpuControl.ᆽ);
-			Assert.Equal("1.0250V", Cpu.ᆮ.convertNumberVoltage(CpuControl.ᆽ));
-			Assert.Equal(1333u, CpuControl.ᆰ);
+			Cpu.Driver.setTargetPerformanceState(3, 8);
+			CpuControl.ReadState();
+			Assert.Equal(8, CpuControl.CurrentMultiplier);
+			Assert.Equal(3, CpuControl.CurrentVoltage);
+			Assert.Equal("1.0250V", Cpu.Driver.convertNumberVoltage(CpuControl.CurrentVoltage));
+			Assert.Equal(1333u, CpuControl.MultiplierClock);
 		}
 
 		[Fact]
 		public void ClockModulationLowersTheEffectiveClockOnly()
 		{
-			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+			Cpu.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
 			machine.Set("msr.19A", "0000000000000018");
 			try
 			{
-				CpuControl.ᇏ();
-				Assert.Equal(2000u, CpuControl.ᆰ);
-				Assert.Equal(1000u, CpuControl.ᆯ);
+				CpuControl.ReadState();
+				Assert.Equal(2000u, CpuControl.MultiplierClock);
+				Assert.Equal(1000u, CpuControl.CurrentClock);
 			}
 			finally
 			{
@@ -112,7 +112,7 @@ namespace Tests
 		{
 			var form = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
 			form.CpuMonitor = Cpu;
-			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+			Cpu.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
 			ThermalController.ReservedFlagA = 80;
 			ThermalController.ReservedFlagB = 95;
 			machine.Set("cpu.temperature", "85");
@@ -122,9 +122,9 @@ namespace Tests
 				ThermalController.RefreshTemperatures();
 				Assert.Equal(85, ThermalController.GetCurrentCoreTemperature());
 				CpuTemperatureMonitor.MonitorCpuTemperature(ThermalController.GetCurrentCoreTemperature(), form);
-				CpuControl.ᇏ();
-				Assert.Equal(CpuControl.ᆹ, CpuControl.ᆾ);
-				Assert.Equal(CpuControl.ᆻ, CpuControl.ᆽ);
+				CpuControl.ReadState();
+				Assert.Equal(CpuControl.MinMultiplier, CpuControl.CurrentMultiplier);
+				Assert.Equal(CpuControl.MinVoltage, CpuControl.CurrentVoltage);
 			}
 			finally
 			{
@@ -135,20 +135,20 @@ namespace Tests
 		[Fact]
 		public void PollKeepsTheVoltageOfAStateThatIsOn()
 		{
-			Cpu.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, 10);
+			Cpu.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, 10);
 			CpuControl.StateValues[1] = 10;
 			CpuControl.StateLevels[1] = 5;
-			CpuControl.ᇃ[1] = true;
+			CpuControl.StateEnabled[1] = true;
 			try
 			{
 				Cpu.Poll();
-				CpuControl.ᇏ();
-				Assert.Equal(10, CpuControl.ᆾ);
-				Assert.Equal(5, CpuControl.ᆽ);
+				CpuControl.ReadState();
+				Assert.Equal(10, CpuControl.CurrentMultiplier);
+				Assert.Equal(5, CpuControl.CurrentVoltage);
 			}
 			finally
 			{
-				CpuControl.ᇃ[1] = false;
+				CpuControl.StateEnabled[1] = false;
 			}
 		}
 

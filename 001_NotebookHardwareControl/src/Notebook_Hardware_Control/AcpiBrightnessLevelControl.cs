@@ -436,7 +436,7 @@ namespace Notebook_Hardware_Control
 
                     // A stored zero is ignored and the current MinMultiplier is kept.
                     if (tmpValue != 0)
-                        CpuControl.ᆹ = tmpValue;
+                        CpuControl.MinMultiplier = tmpValue;
                 }
                 catch { }
             }
@@ -453,8 +453,8 @@ namespace Notebook_Hardware_Control
 
                     // A maximum that is equal to or below the minimum is dropped, so MaxMultiplier
                     // keeps its previous value.
-                    if (cpuVoltageMax > CpuControl.ᆹ)
-                        CpuControl.ᆺ = cpuVoltageMax;
+                    if (cpuVoltageMax > CpuControl.MinMultiplier)
+                        CpuControl.MaxMultiplier = cpuVoltageMax;
                 }
                 catch { }
             }
@@ -479,10 +479,10 @@ namespace Notebook_Hardware_Control
             // number as a suffix.
             for (i = 0; i < 8; i++)
             {
-                CpuControl.ᇃ[i] = SettingsStore.GetBool("CPUVoltage", "Enable" + Convert.ToString(i), false);
+                CpuControl.StateEnabled[i] = SettingsStore.GetBool("CPUVoltage", "Enable" + Convert.ToString(i), false);
 
                 // Disabled rows are cleared and greyed without reading their values.
-                if (!CpuControl.ᇃ[i])
+                if (!CpuControl.StateEnabled[i])
                 {
                     ClearEnableChecks(i);
                     DisableRowControls(i);
@@ -503,10 +503,10 @@ namespace Notebook_Hardware_Control
                     // MinMultiplier..MaxMultiplier, both ends included, and the voltage value is
                     // at most MaxVoltageValue. This relies on LoadMultiplierRange having run
                     // first.
-                    if (tmpValue < CpuControl.ᆹ || tmpValue > CpuControl.ᆺ)
+                    if (tmpValue < CpuControl.MinMultiplier || tmpValue > CpuControl.MaxMultiplier)
                         invalid = true;
                     else
-                        invalid = cpuV > CpuControl.ᆼ;
+                        invalid = cpuV > CpuControl.MaxVoltage;
                 }
                 catch
                 {
@@ -517,7 +517,7 @@ namespace Notebook_Hardware_Control
                 {
                     // An invalid row is turned off in memory, and its stored Enable flag is not
                     // rewritten here.
-                    CpuControl.ᇃ[i] = false;
+                    CpuControl.StateEnabled[i] = false;
                     ClearEnableChecks(i);
                     DisableRowControls(i);
                 }
@@ -529,18 +529,18 @@ namespace Notebook_Hardware_Control
                     // Valid rows are written back after they are applied, so the store holds what
                     // the page shows.
                     SaveRowValues(i);
-                    CpuControl.ᇃ[i] = true;
+                    CpuControl.StateEnabled[i] = true;
                     SetRowDisabledColor(i);
                 }
             }
 
             #endregion
 
-            CpuControl.ᇄ = SettingsStore.GetBool("CPUVoltage", "CustomMultiplier", false);
+            CpuControl.CustomMultiplier = SettingsStore.GetBool("CPUVoltage", "CustomMultiplier", false);
 
             // CustomMultiplier takes effect only when row 0 is enabled. Otherwise the box is
             // unchecked and all controls stay enabled.
-            if (CpuControl.ᇄ && CpuControl.ᇃ[0])
+            if (CpuControl.CustomMultiplier && CpuControl.StateEnabled[0])
             {
                 CustomMultiplierCheckBox.CheckState = System.Windows.Forms.CheckState.Checked;
                 DisableAllControls();
@@ -552,7 +552,7 @@ namespace Notebook_Hardware_Control
             }
 
             // The custom multiplier checkbox and label are usable only while row 0 is enabled.
-            SetControlsEnabled(CpuControl.ᇃ[0]);
+            SetControlsEnabled(CpuControl.StateEnabled[0]);
         }
 
         #endregion

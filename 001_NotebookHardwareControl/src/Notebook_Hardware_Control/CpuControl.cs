@@ -3,14 +3,14 @@ using System;
 namespace Notebook_Hardware_Control
 {
     /// <summary>
-    /// CPU state and control. The constructor finds the processor kind by CPUID (ᇌ) and takes
-    /// the CpuPerformanceControl that fits it (ᆮ); that control decodes MSR 0x198 into the
+    /// CPU state and control. The constructor finds the processor kind by CPUID (Family) and takes
+    /// the CpuPerformanceControl that fits it (Driver); that control decodes MSR 0x198 into the
     /// figures below. StateLevels/StateValues hold the voltage ID and multiplier of the eight
-    /// user states, ᇃ which of them are on.
+    /// user states, StateEnabled which of them are on.
     /// </summary>
     public class CpuControl
     {
-        /// <summary>Processor kinds; ᇌ == 0 means no voltage control.</summary>
+        /// <summary>Processor kinds; Family == 0 means no voltage control.</summary>
         public enum CpuFamily
         {
             None,
@@ -35,64 +35,64 @@ namespace Notebook_Hardware_Control
             XeonDualCore
         }
 
-        public static CpuFamily ᇌ = CpuFamily.None;
+        public static CpuFamily Family = CpuFamily.None;
         public static ProcessorType processorType = ProcessorType.None;
-        public static string ᆳ = "";
+        public static string ProcessorName = "";
 
-        // MSR 0x198: multiplier range ᆹ..ᆺ, voltage ID range ᆻ..ᆼ, current voltage ID ᆽ and multiplier ᆾ.
-        public static byte ᆹ;
-        public static byte ᆺ;
-        public static byte ᆻ;
-        public static byte ᆼ;
-        public static byte ᆽ;
-        public static byte ᆾ;
+        // MSR 0x198: multiplier range MinMultiplier..MaxMultiplier, voltage ID range MinVoltage..MaxVoltage, current voltage ID CurrentVoltage and multiplier CurrentMultiplier.
+        public static byte MinMultiplier;
+        public static byte MaxMultiplier;
+        public static byte MinVoltage;
+        public static byte MaxVoltage;
+        public static byte CurrentVoltage;
+        public static byte CurrentMultiplier;
 
         // Per processor: voltage IDs, multipliers and the raw MSR words (Vista path).
-        public static byte[] ᆿ = new byte[1];
-        public static byte[] ᇀ = new byte[1];
-        public static uint[] ᇁ = new uint[1];
-        public static uint[] ᇂ = new uint[1];
+        public static byte[] CoreVoltages = new byte[1];
+        public static byte[] CoreMultipliers = new byte[1];
+        public static uint[] RegisterLow = new uint[1];
+        public static uint[] RegisterHigh = new uint[1];
 
         // The eight user states.
-        public static bool[] ᇃ = new bool[8];
+        public static bool[] StateEnabled = new bool[8];
         public static byte[] StateLevels = new byte[8];
         public static byte[] StateValues = new byte[8];
-        public static bool ᆸ;
+        public static bool AnyStateEnabled;
         // Custom multiplier: state 0 is held.
-        public static bool ᇄ;
+        public static bool CustomMultiplier;
 
         // Clock at the lowest multiplier, bus clock and FSB in MHz.
-        public static uint ᇅ;
-        public static uint ᇆ;
-        public static uint ᇇ;
+        public static uint BaseFrequency;
+        public static uint BusClock;
+        public static uint FsbClock;
 
         // Effective clock (after clock modulation, MSR 0x19A) and the clock of the multiplier.
-        public static uint ᆯ;
-        public static uint ᆰ;
+        public static uint CurrentClock;
+        public static uint MultiplierClock;
 
         public static bool ClockMonitoringSupported;
 
         private static CpuPerformanceControl control;
 
-        public CpuPerformanceControl ᆮ
+        public CpuPerformanceControl Driver
         {
             get { return control; }
         }
 
         public CpuControl()
         {
-            ᇌ = Detect();
-            if (ᇌ == CpuFamily.None)
+            Family = Detect();
+            if (Family == CpuFamily.None)
                 return;
             control = CpuPerformanceControl.GetInstance();
             ClockMonitoringSupported = true;
-            ᇏ();
+            ReadState();
         }
 
         /// <summary>Clock at the highest multiplier.</summary>
-        public static uint ᆱ
+        public static uint MaxFrequency
         {
-            get { return ToMhz(ᆺ * (int)ᇆ); }
+            get { return ToMhz(MaxMultiplier * (int)BusClock); }
         }
 
         /// <summary>
@@ -101,14 +101,14 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public static uint ToMhz(int clock)
         {
-            if (ᇆ == 0)
+            if (BusClock == 0)
                 return (uint)clock;
-            double bus = ᇆ;
-            if (ᇆ % 100 == 33)
+            double bus = BusClock;
+            if (BusClock % 100 == 33)
                 bus += 1.0 / 3.0;
-            else if (ᇆ % 100 == 66)
+            else if (BusClock % 100 == 66)
                 bus += 2.0 / 3.0;
-            return (uint)Math.Round(clock * bus / ᇆ);
+            return (uint)Math.Round(clock * bus / BusClock);
         }
 
         public static string VoltageSpecText
@@ -117,36 +117,36 @@ namespace Notebook_Hardware_Control
             {
                 if (control == null)
                     return "";
-                return control.convertNumberVoltage(ᆻ) + " - " + control.convertNumberVoltage(ᆼ);
+                return control.convertNumberVoltage(MinVoltage) + " - " + control.convertNumberVoltage(MaxVoltage);
             }
         }
 
         /// <summary>The voltage specifications exist for the Pentium M kinds.</summary>
         public static bool HasVoltageSpecLink
         {
-            get { return ᇌ == CpuFamily.ᇡ || ᇌ == CpuFamily.ᇢ || ᇌ == CpuFamily.ᇣ; }
+            get { return Family == CpuFamily.ᇡ || Family == CpuFamily.ᇢ || Family == CpuFamily.ᇣ; }
         }
 
         /// <summary>
         /// Called once the ranges are decoded: sizes the per-processor arrays and sets every
         /// user state to the highest voltage ID and multiplier.
         /// </summary>
-        public static void _ᇓ()
+        public static void InitializeStates()
         {
             int count = MsrAccess.ProcessorCount;
-            ᆿ = new byte[count];
-            ᇀ = new byte[count];
-            ᇁ = new uint[count];
-            ᇂ = new uint[count];
+            CoreVoltages = new byte[count];
+            CoreMultipliers = new byte[count];
+            RegisterLow = new uint[count];
+            RegisterHigh = new uint[count];
             for (int i = 0; i < StateLevels.Length; i++)
             {
-                StateLevels[i] = ᆼ;
-                StateValues[i] = ᆺ;
+                StateLevels[i] = MaxVoltage;
+                StateValues[i] = MaxMultiplier;
             }
         }
 
         /// <summary>Reads the current state and clocks.</summary>
-        public static void ᇏ()
+        public static void ReadState()
         {
             if (control == null)
                 return;
@@ -154,12 +154,12 @@ namespace Notebook_Hardware_Control
                 control.getCurrentPerformanceStateVista();
             else
                 control.getCurrentPerformanceState();
-            ᆰ = ToMhz(ᆾ * (int)ᇆ);
-            ᆯ = ᆰ;
+            MultiplierClock = ToMhz(CurrentMultiplier * (int)BusClock);
+            CurrentClock = MultiplierClock;
             uint low = 0, high = 0;
             // Clock modulation on: bits 1-3 give the duty cycle in eighths.
             if (MsrAccess.TryGetResult(0x19A, ref low, ref high) && (low & 0x10) != 0 && (low & 0x0E) != 0)
-                ᆯ = ᆰ * ((low & 0x0E) >> 1) / 8;
+                CurrentClock = MultiplierClock * ((low & 0x0E) >> 1) / 8;
         }
 
         /// <summary>Starts the polling of the user states.</summary>
@@ -178,17 +178,17 @@ namespace Notebook_Hardware_Control
             if (control == null)
                 return;
             control.getCurrentPerformanceState();
-            if (ᇄ)
+            if (CustomMultiplier)
             {
-                if (ᆾ != StateValues[0] || ᆽ != StateLevels[0])
+                if (CurrentMultiplier != StateValues[0] || CurrentVoltage != StateLevels[0])
                     control.setTargetPerformanceState(StateLevels[0], StateValues[0]);
                 return;
             }
             for (int i = 0; i < StateValues.Length; i++)
             {
-                if (ᇃ[i] && StateValues[i] == ᆾ)
+                if (StateEnabled[i] && StateValues[i] == CurrentMultiplier)
                 {
-                    if (StateLevels[i] != ᆽ)
+                    if (StateLevels[i] != CurrentVoltage)
                         control.setTargetPerformanceState(StateLevels[i], StateValues[i]);
                     return;
                 }

@@ -59,7 +59,7 @@ namespace Notebook_Hardware_Control
 
         public static void RefreshControlStates(MainForm form)
         {
-            switch (CpuControl.ᇌ)
+            switch (CpuControl.Family)
             {
                 case CpuControl.CpuFamily.ᇡ:
                     LoadFamily1Tables();
@@ -133,7 +133,7 @@ namespace Notebook_Hardware_Control
             // The voltage list is indexed from MinMultiplier, so a code of 8 with MinMultiplier 6
             // selects item 2. The code must not be below MinMultiplier, or the index would be
             // negative.
-            voltageBox.SelectedIndex = CodeTable[index] - CpuControl.ᆹ;
+            voltageBox.SelectedIndex = CodeTable[index] - CpuControl.MinMultiplier;
             // The multiplier box is indexed directly by the level value, not by an offset.
             multiplierBox.SelectedIndex = StepTable[index];
             voltageBox.Enabled = false;
@@ -152,7 +152,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily2Tables()
         {
-            switch (CpuControl.ᆺ)
+            switch (CpuControl.MaxMultiplier)
             {
                 case 10:
                     CodeTable = new byte[] { 6, 8, 9, 10 };
@@ -168,7 +168,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 15:
                     CodeTable = new byte[] { 6, 8, 10, 12, 15 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 26, 30, 36 };
@@ -186,7 +186,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 16:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 26, 29, 33, 36 };
@@ -204,7 +204,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 17:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 17 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 22, 25, 28, 32, 36 };
@@ -222,7 +222,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 18:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 21, 24, 27, 30, 33, 36 };
@@ -240,7 +240,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 20:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18, 20 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 36:
                             StepTable = new byte[] { 18, 21, 24, 26, 29, 31, 34, 36 };
@@ -258,7 +258,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 21:
                     CodeTable = new byte[] { 6, 8, 10, 12, 14, 16, 18, 21 };
-                    switch (CpuControl.ᆼ)
+                    switch (CpuControl.MaxVoltage)
                     {
                         case 38:
                             StepTable = new byte[] { 18, 21, 24, 26, 29, 32, 34, 38 };
@@ -290,7 +290,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily1Tables()
         {
-            switch (CpuControl.ᆺ)
+            switch (CpuControl.MaxMultiplier)
             {
                 case 9:
                     CodeTable = new byte[] { 6, 8, 9 };
@@ -302,7 +302,7 @@ namespace Notebook_Hardware_Control
                     break;
                 case 11:
                     CodeTable = new byte[] { 6, 8, 9, 10, 11 };
-                    if (CpuControl.ᆼ == 19)
+                    if (CpuControl.MaxVoltage == 19)
                         StepTable = new byte[] { 9, 16, 17, 18, 19 };
                     else
                         StepTable = new byte[] { 16, 20, 25, 29, 30 };
@@ -312,7 +312,7 @@ namespace Notebook_Hardware_Control
                     StepTable = new byte[] { 16, 19, 20, 25, 29, 30 };
                     break;
                 case 13:
-                    if (CpuControl.ᆼ == 30)
+                    if (CpuControl.MaxVoltage == 30)
                     {
                         CodeTable = new byte[] { 6, 8, 9, 10, 11, 12, 13 };
                         StepTable = new byte[] { 16, 18, 19, 20, 25, 29, 30 };
@@ -352,9 +352,9 @@ namespace Notebook_Hardware_Control
         {
             for (int i = 0; i < StepTable.Length; i++)
             {
-                if (StepTable[i] > CpuControl.ᆼ)
+                if (StepTable[i] > CpuControl.MaxVoltage)
                     return false;
-                if (StepTable[i] < CpuControl.ᆻ)
+                if (StepTable[i] < CpuControl.MinVoltage)
                     return false;
             }
             return true;
@@ -364,9 +364,9 @@ namespace Notebook_Hardware_Control
         {
             // A bus speed other than 100 selects different multiplier lists for the same maximum
             // multiplier.
-            if (CpuControl.ᇆ != 100u)
+            if (CpuControl.BusClock != 100u)
             {
-                switch (CpuControl.ᆺ)
+                switch (CpuControl.MaxMultiplier)
                 {
                     case 12:
                         SetCodes(6, 8, 9, 10, 11, 12);
@@ -393,7 +393,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                switch (CpuControl.ᆺ)
+                switch (CpuControl.MaxMultiplier)
                 {
                     case 10:
                         SetCodes(6, 8, 9, 10);
@@ -423,7 +423,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily4Tables()
         {
-            switch (CpuControl.ᆺ)
+            switch (CpuControl.MaxMultiplier)
             {
                 case 8:
                     SetCodes(6, 7, 8);
@@ -455,7 +455,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily6Tables()
         {
-            switch (CpuControl.ᆺ)
+            switch (CpuControl.MaxMultiplier)
             {
                 case 21:
                     SetCodes(14, 15, 16, 17, 18, 19, 20, 21);
@@ -481,7 +481,7 @@ namespace Notebook_Hardware_Control
 
         private static void LoadFamily7Tables()
         {
-            switch (CpuControl.ᆺ)
+            switch (CpuControl.MaxMultiplier)
             {
                 case 18:
                     SetCodes(12, 13, 14, 15, 16, 17, 18);
@@ -511,15 +511,15 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private static void BuildLinearCodes()
         {
-            int span = CpuControl.ᆺ - CpuControl.ᆹ;
+            int span = CpuControl.MaxMultiplier - CpuControl.MinMultiplier;
             // When the span is wider than 7, the list is spread over 8 evenly spaced, rounded
             // points. Example: min 6 and max 20 give step 2.0, producing 6, 8, 10, ..., 18, 20.
             if (span > 7)
             {
                 CodeTable = new byte[8];
                 StepTable = new byte[8];
-                CodeTable[0] = CpuControl.ᆹ;
-                CodeTable[7] = CpuControl.ᆺ;
+                CodeTable[0] = CpuControl.MinMultiplier;
+                CodeTable[7] = CpuControl.MaxMultiplier;
                 float step = span;
                 step /= 7f;
                 float current = CodeTable[0];
@@ -536,13 +536,13 @@ namespace Notebook_Hardware_Control
             {
                 CodeTable = new byte[1];
                 StepTable = new byte[1];
-                CodeTable[0] = CpuControl.ᆹ;
+                CodeTable[0] = CpuControl.MinMultiplier;
                 return;
             }
             CodeTable = new byte[span + 1];
             StepTable = new byte[span + 1];
-            CodeTable[0] = CpuControl.ᆹ;
-            CodeTable[span] = CpuControl.ᆺ;
+            CodeTable[0] = CpuControl.MinMultiplier;
+            CodeTable[span] = CpuControl.MaxMultiplier;
             for (int i = 1; i < span; i++)
                 CodeTable[i] = (byte)(CodeTable[0] + i);
         }
@@ -555,19 +555,19 @@ namespace Notebook_Hardware_Control
         private static void InterpolateSteps()
         {
             int last = CodeTable.Length - 1;
-            StepTable[0] = CpuControl.ᆻ;
-            StepTable[last] = CpuControl.ᆼ;
-            uint span = (uint)CpuControl.ᆺ - (uint)CpuControl.ᆹ;
+            StepTable[0] = CpuControl.MinVoltage;
+            StepTable[last] = CpuControl.MaxVoltage;
+            uint span = (uint)CpuControl.MaxMultiplier - (uint)CpuControl.MinMultiplier;
             // When the span is zero there is nothing to interpolate, and without this check the
             // division below would divide by zero.
             if (span == 0u)
                 return;
-            uint range = (uint)CpuControl.ᆼ - (uint)CpuControl.ᆻ;
+            uint range = (uint)CpuControl.MaxVoltage - (uint)CpuControl.MinVoltage;
             // Scaling by 100 keeps two decimal places in the integer division. Example: MinVid 18,
             // MaxVid 40, multipliers 6..16 give range 2200 and step 220 per multiplier.
             range *= 100u;
             uint step = range / span;
-            uint value = CpuControl.ᆻ * 100u;
+            uint value = CpuControl.MinVoltage * 100u;
             int index = 1;
             for (int multiplier = 1; multiplier < span; multiplier++)
             {
@@ -576,7 +576,7 @@ namespace Notebook_Hardware_Control
                 // the multiplier is an actual CodeTable entry, so tables with gaps (6, 8, 10, ...)
                 // still get the level matching their own multiplier. This relies on CodeTable
                 // being ascending and starting at MinMultiplier.
-                if (CpuControl.ᆹ + multiplier != CodeTable[index])
+                if (CpuControl.MinMultiplier + multiplier != CodeTable[index])
                     continue;
                 uint level = value / 100u;
                 // Rounds half up. With the example above, multiplier 8 gives 1800+440=2240, which
@@ -646,7 +646,7 @@ namespace Notebook_Hardware_Control
         {
             for (int state = 0; state < 8; state++)
             {
-                if (CpuControl.ᇃ[state] && CpuControl.StateValues[state] == code)
+                if (CpuControl.StateEnabled[state] && CpuControl.StateValues[state] == code)
                     return CpuControl.StateLevels[state];
             }
             return fallback;
@@ -767,8 +767,8 @@ namespace Notebook_Hardware_Control
             // The 0% line is left out when the first band already starts at 0, because the range
             // 0..-1 would be meaningless.
             if (percents[0] != 0)
-                firstLine = "\n   0%   -   " + (percents[0] - 1) + "%    -->    " + CpuControl.ToMhz(codes[0] * (int)CpuControl.ᇆ) + "MHz  (" + codes[0] + "x)";
-            lastLine = "\n   " + percents[last] + "%   -   100%    -->    " + CpuControl.ToMhz(codes[last] * (int)CpuControl.ᇆ) + "MHz  (" + codes[last] + "x)";
+                firstLine = "\n   0%   -   " + (percents[0] - 1) + "%    -->    " + CpuControl.ToMhz(codes[0] * (int)CpuControl.BusClock) + "MHz  (" + codes[0] + "x)";
+            lastLine = "\n   " + percents[last] + "%   -   100%    -->    " + CpuControl.ToMhz(codes[last] * (int)CpuControl.BusClock) + "MHz  (" + codes[last] + "x)";
             if (last > 1)
             {
                 // Inner boundaries are spaced evenly. Example: 20..80 with last = 3 gives step 30,
@@ -781,7 +781,7 @@ namespace Notebook_Hardware_Control
                     percents[i] = RoundToByte(current);
                     // Each line covers the range from the previous boundary up to one below the
                     // current boundary.
-                    middleLines = middleLines + "\n   " + percents[i - 1] + "%   -   " + (percents[i] - 1) + "%    -->    " + CpuControl.ToMhz(codes[i] * (int)CpuControl.ᇆ) + "MHz  (" + codes[i] + "x)";
+                    middleLines = middleLines + "\n   " + percents[i - 1] + "%   -   " + (percents[i] - 1) + "%    -->    " + CpuControl.ToMhz(codes[i] * (int)CpuControl.BusClock) + "MHz  (" + codes[i] + "x)";
                     current += step;
                 }
             }

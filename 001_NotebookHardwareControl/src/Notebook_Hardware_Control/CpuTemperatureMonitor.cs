@@ -31,9 +31,9 @@ namespace Notebook_Hardware_Control
                 alertArmed = false;
                 AlertService.ShowBalloon(form.Text, "WARNING! -> CPU temperature equal or higher than " + TrayIconOptions.FormatTemperature(ThermalController.ReservedFlagA), ShellMethods.BalloonIcon.Warning, uint.MaxValue);
             }
-            if (CpuControl.ᇌ != 0)
+            if (CpuControl.Family != 0)
             {
-                form.CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
+                form.CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MinVoltage, CpuControl.MinMultiplier);
             }
         }
     }

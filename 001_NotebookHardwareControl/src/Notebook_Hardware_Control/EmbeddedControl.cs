@@ -9,7 +9,7 @@ namespace Notebook_Hardware_Control
     {
         /// <summary>
         /// Shows a stored pair in row `row`'s combo boxes. `level` is used as the multiplier index
-        /// as it is. `value` is moved down by CpuControl.ᆹ to get the voltage index. For example, with an
+        /// as it is. `value` is moved down by CpuControl.MinMultiplier to get the voltage index. For example, with an
         /// offset of 5, a value of 12 selects voltage index 7. A value below the offset gives a
         /// negative index, which the combo box refuses. Rows outside 0 to 7 do nothing.
         /// </summary>
@@ -19,36 +19,36 @@ namespace Notebook_Hardware_Control
             {
                 case 7:
                     Core7Multiplier.SelectedIndex = level;
-                    // The voltage list starts at CpuControl.ᆹ, so index 0 stands for that stored value.
-                    Core7Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    // The voltage list starts at CpuControl.MinMultiplier, so index 0 stands for that stored value.
+                    Core7Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 6:
                     Core6Multiplier.SelectedIndex = level;
-                    Core6Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core6Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 5:
                     Core5Multiplier.SelectedIndex = level;
-                    Core5Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core5Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 4:
                     Core4Multiplier.SelectedIndex = level;
-                    Core4Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core4Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 3:
                     Core3Multiplier.SelectedIndex = level;
-                    Core3Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core3Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 2:
                     Core2Multiplier.SelectedIndex = level;
-                    Core2Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core2Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 1:
                     Core1Multiplier.SelectedIndex = level;
-                    Core1Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core1Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 0:
                     Core0Multiplier.SelectedIndex = level;
-                    Core0Voltage.SelectedIndex = value - CpuControl.ᆹ;
+                    Core0Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
             }
         }
@@ -124,7 +124,7 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// This is the reverse of ApplyRowValues. It reads both combo boxes of the row back into
-        /// StateLevels and StateValues and adds CpuControl.ᆹ back onto the voltage index. The byte cast
+        /// StateLevels and StateValues and adds CpuControl.MinMultiplier back onto the voltage index. The byte cast
         /// wraps any sum above 255, and an unselected box (index -1) gives a wrapped value too.
         /// </summary>
         private void SaveRowValues(int row)
@@ -133,35 +133,35 @@ namespace Notebook_Hardware_Control
             {
                 case 7:
                     CpuControl.StateLevels[row] = (byte)(Core7Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 6:
                     CpuControl.StateLevels[row] = (byte)(Core6Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 5:
                     CpuControl.StateLevels[row] = (byte)(Core5Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 4:
                     CpuControl.StateLevels[row] = (byte)(Core4Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 3:
                     CpuControl.StateLevels[row] = (byte)(Core3Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 2:
                     CpuControl.StateLevels[row] = (byte)(Core2Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 1:
                     CpuControl.StateLevels[row] = (byte)(Core1Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 0:
                     CpuControl.StateLevels[row] = (byte)(Core0Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + CpuControl.ᆹ);
+                    CpuControl.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 default:
                     break;
@@ -169,12 +169,12 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// The Enable key is always written. The two byte keys are written only while the row's ᇃ
+        /// The Enable key is always written. The two byte keys are written only while the row's StateEnabled
         /// flag is set, so a disabled row keeps whatever bytes were saved before.
         /// </summary>
         private void SaveVoltageSetting(int row)
         {
-            if (!CpuControl.ᇃ[row])
+            if (!CpuControl.StateEnabled[row])
             {
                 SettingsStore.SetString("CPUVoltage", "Enable" + row.ToString(), "0");
                 return;
@@ -266,7 +266,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// Besides unlocking the row, this turns on the apply button, ݠ and CpuControl.ᆸ. One ticked row is
+        /// Besides unlocking the row, this turns on the apply button, ݠ and CpuControl.AnyStateEnabled. One ticked row is
         /// enough for them to be on. DisableRowControls does not undo them; SetRowEnabled checks
         /// all eight boxes first.
         /// </summary>
@@ -309,7 +309,7 @@ namespace Notebook_Hardware_Control
             }
             ApplyButton.Enabled = true;
             ݠ.Enabled = true;
-            CpuControl.ᆸ = true;
+            CpuControl.AnyStateEnabled = true;
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace Notebook_Hardware_Control
             }
             // The flag is cleared before anything else so that SaveVoltageSetting at the end
             // writes "0" for this row and skips its multiplier and value.
-            CpuControl.ᇃ[row] = false;
+            CpuControl.StateEnabled[row] = false;
             DisableRowControls(row);
             // The apply button and ݠ are turned off only when every one of the eight boxes is
             // clear, so unticking one row leaves them on while any other row is still ticked.
@@ -466,23 +466,23 @@ namespace Notebook_Hardware_Control
             {
                 ApplyButton.Enabled = false;
                 ݠ.Enabled = false;
-                CpuControl.ᆸ = false;
+                CpuControl.AnyStateEnabled = false;
             }
-            // Which defaults are used depends on PowerPolicy.Succeeded and CpuControl.ᇌ. When both checks
+            // Which defaults are used depends on PowerPolicy.Succeeded and CpuControl.Family. When both checks
             // fail, row 0 gets one pair of values and every other row gets a second pair.
-            if (!PowerPolicy.Succeeded && CpuControl.ᇌ == 0)
+            if (!PowerPolicy.Succeeded && CpuControl.Family == 0)
             {
                 if (row == 0)
                 {
-                    CpuControl.StateLevels[row] = CpuControl.ᆻ;
-                    CpuControl.StateValues[row] = CpuControl.ᆹ;
-                    ApplyRowValues(row, CpuControl.ᆻ, CpuControl.ᆹ);
+                    CpuControl.StateLevels[row] = CpuControl.MinVoltage;
+                    CpuControl.StateValues[row] = CpuControl.MinMultiplier;
+                    ApplyRowValues(row, CpuControl.MinVoltage, CpuControl.MinMultiplier);
                 }
                 else
                 {
-                    CpuControl.StateLevels[row] = CpuControl.ᆼ;
-                    CpuControl.StateValues[row] = CpuControl.ᆺ;
-                    ApplyRowValues(row, CpuControl.ᆼ, CpuControl.ᆺ);
+                    CpuControl.StateLevels[row] = CpuControl.MaxVoltage;
+                    CpuControl.StateValues[row] = CpuControl.MaxMultiplier;
+                    ApplyRowValues(row, CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
                 }
             }
             else if (row < CpuPowerController.CodeTable.Length)
@@ -495,9 +495,9 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                CpuControl.StateLevels[row] = CpuControl.ᆼ;
-                CpuControl.StateValues[row] = CpuControl.ᆺ;
-                ApplyRowValues(row, CpuControl.ᆼ, CpuControl.ᆺ);
+                CpuControl.StateLevels[row] = CpuControl.MaxVoltage;
+                CpuControl.StateValues[row] = CpuControl.MaxMultiplier;
+                ApplyRowValues(row, CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
             }
             ApplyPerformanceState();
             // Unticking row 0 also resets the custom multiplier setting, and the value "0" is
@@ -511,7 +511,7 @@ namespace Notebook_Hardware_Control
                 CustomMultiplierCheckBox.CheckedChanged -= new EventHandler(OnCustomMultiplierChanged);
                 CustomMultiplierCheckBox.CheckState = CheckState.Unchecked;
                 CustomMultiplierCheckBox.CheckedChanged += new EventHandler(OnCustomMultiplierChanged);
-                CpuControl.ᇄ = false;
+                CpuControl.CustomMultiplier = false;
                 EnableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "0");
             }

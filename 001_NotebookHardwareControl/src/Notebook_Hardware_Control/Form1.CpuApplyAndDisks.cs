@@ -77,20 +77,20 @@ namespace Notebook_Hardware_Control
 
 
         /// <summary>
-        /// The checked state is stored as "1" or "0" under CPUVoltage/CustomMultiplier, and CpuControl.ᇄ
+        /// The checked state is stored as "1" or "0" under CPUVoltage/CustomMultiplier, and CpuControl.CustomMultiplier
         /// mirrors it in memory.
         /// </summary>
         private void OnCustomMultiplierChanged(object sender, EventArgs e)
         {
             if (CustomMultiplierCheckBox.CheckState == CheckState.Checked)
             {
-                CpuControl.ᇄ = true;
+                CpuControl.CustomMultiplier = true;
                 DisableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "1");
             }
             else
             {
-                CpuControl.ᇄ = false;
+                CpuControl.CustomMultiplier = false;
                 EnableAllControls();
                 SettingsStore.SetString("CPUVoltage", "CustomMultiplier", "0");
                 // The performance state is chosen again only when custom multiplier mode is turned
@@ -177,40 +177,40 @@ namespace Notebook_Hardware_Control
             Core7Enabled.Enabled = true;
         }
         /// <summary>
-        /// Only OS versions below 3 pick a performance state here, and only when CpuControl.ᇌ is nonzero.
+        /// Only OS versions below 3 pick a performance state here, and only when CpuControl.Family is nonzero.
         /// Versions 3 and up hand the choice to the saved power plan settings.
         /// </summary>
         private void ApplyPerformanceState()
         {
             if ((int)OsDetector.CurrentOsVersion < 3)
             {
-                if (CpuControl.ᇌ != 0)
+                if (CpuControl.Family != 0)
                 {
                     // The true branch reads the AC policy and the false branch reads the DC
-                    // policy. Policy 0 always picks the (ᆼ, ᆺ) pair, policy 3 chooses by load, and
-                    // any other value picks (ᆻ, ᆹ).
+                    // policy. Policy 0 always picks the (MaxVoltage, MaxMultiplier) pair, policy 3 chooses by load, and
+                    // any other value picks (MinVoltage, MinMultiplier).
                     if (BatteryMonitor.NeedsRefresh)
                     {
                         if (PowerPolicy.AcPolicyValue == 0)
                         {
-                            CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+                            CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
                         }
                         else
                         {
                             if (PowerPolicy.AcPolicyValue == 3)
                             {
                                 CpuLoad = GetCpuLoad();
-                                // With policy 3, a load under the ج threshold picks (ᆻ, ᆹ) and a
-                                // load at or above it picks (ᆼ, ᆺ). The load is sampled once per
+                                // With policy 3, a load under the ج threshold picks (MinVoltage, MinMultiplier) and a
+                                // load at or above it picks (MaxVoltage, MaxMultiplier). The load is sampled once per
                                 // call, so the state changes only when this method runs again.
                                 if (CpuLoad < ج)
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
+                                    CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MinVoltage, CpuControl.MinMultiplier);
                                 else
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+                                    CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
                             }
                             else
                             {
-                                CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
+                                CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MinVoltage, CpuControl.MinMultiplier);
                             }
                         }
                     }
@@ -218,7 +218,7 @@ namespace Notebook_Hardware_Control
                     {
                         if (PowerPolicy.DcPolicyValue == 0)
                         {
-                            CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+                            CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
                         }
                         else
                         {
@@ -226,13 +226,13 @@ namespace Notebook_Hardware_Control
                             {
                                 CpuLoad = GetCpuLoad();
                                 if (CpuLoad < ج)
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
+                                    CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MinVoltage, CpuControl.MinMultiplier);
                                 else
-                                    CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆼ, CpuControl.ᆺ);
+                                    CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MaxVoltage, CpuControl.MaxMultiplier);
                             }
                             else
                             {
-                                CpuMonitor.ᆮ.setTargetPerformanceState(CpuControl.ᆻ, CpuControl.ᆹ);
+                                CpuMonitor.Driver.setTargetPerformanceState(CpuControl.MinVoltage, CpuControl.MinMultiplier);
                             }
                         }
                     }

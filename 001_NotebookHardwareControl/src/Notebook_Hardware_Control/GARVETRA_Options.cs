@@ -99,7 +99,7 @@ namespace Notebook_Hardware_Control
         {
             try
             {
-                switch (CpuControl.ᇌ)
+                switch (CpuControl.Family)
                 {
                     case CpuControl.CpuFamily.ᇣ:
                         Help_CPU("Voltage_Sonoma.htm");

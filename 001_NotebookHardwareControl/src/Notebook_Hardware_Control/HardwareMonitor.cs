@@ -13,7 +13,7 @@ namespace Notebook_Hardware_Control
 
         public static void Update()
         {
-            CpuControl.ᇏ();
+            CpuControl.ReadState();
         }
     }
 }

@@ -204,23 +204,23 @@ namespace Notebook_Hardware_Control
 
             if (CpuControl.processorType == CpuControl.ProcessorType.MobilePentium4)
             {
-                CpuControl.ᆹ = 14;
-                CpuControl.ᆺ = (byte)(read2 >> 8);
-                CpuControl.ᆻ = (byte)(read2 >> 16);
-                CpuControl.ᆼ = (byte)read2;
-                CpuControl._ᇓ();
+                CpuControl.MinMultiplier = 14;
+                CpuControl.MaxMultiplier = (byte)(read2 >> 8);
+                CpuControl.MinVoltage = (byte)(read2 >> 16);
+                CpuControl.MaxVoltage = (byte)read2;
+                CpuControl.InitializeStates();
 
-                if (ratio != 0 && ratio <= CpuControl.ᆺ)
-                    CpuControl.ᆹ = ratio;
+                if (ratio != 0 && ratio <= CpuControl.MaxMultiplier)
+                    CpuControl.MinMultiplier = ratio;
 
-                CpuControl.ᇅ = 1860u;
-                CpuControl.ᇆ = 133u;
-                CpuControl.ᇇ = 533u;
+                CpuControl.BaseFrequency = 1860u;
+                CpuControl.BusClock = 133u;
+                CpuControl.FsbClock = 533u;
 
                 if (SystemInfo.HardwareInfo.HyperThreading)
-                    CpuControl.ᆳ = MobilePentium4HT;
+                    CpuControl.ProcessorName = MobilePentium4HT;
                 else
-                    CpuControl.ᆳ = MobilePentium4_90nm;
+                    CpuControl.ProcessorName = MobilePentium4_90nm;
             }
             else if (CpuControl.processorType == CpuControl.ProcessorType.PentiumD ||
                 CpuControl.processorType == CpuControl.ProcessorType.Pentium4_6x1 ||
@@ -228,47 +228,47 @@ namespace Notebook_Hardware_Control
                 CpuControl.processorType == CpuControl.ProcessorType.Xeon ||
                 CpuControl.processorType == CpuControl.ProcessorType.XeonDualCore)
             {
-                CpuControl.ᆹ = 14;
-                CpuControl.ᆺ = (byte)(read2 >> 8);
-                CpuControl.ᆻ = (byte)(read2 >> 16);
-                CpuControl.ᆼ = (byte)read2;
-                CpuControl._ᇓ();
+                CpuControl.MinMultiplier = 14;
+                CpuControl.MaxMultiplier = (byte)(read2 >> 8);
+                CpuControl.MinVoltage = (byte)(read2 >> 16);
+                CpuControl.MaxVoltage = (byte)read2;
+                CpuControl.InitializeStates();
 
-                if (ratio != 0 && ratio <= CpuControl.ᆺ)
-                    CpuControl.ᆹ = ratio;
+                if (ratio != 0 && ratio <= CpuControl.MaxMultiplier)
+                    CpuControl.MinMultiplier = ratio;
 
-                CpuControl.ᇅ = CpuControl.ᆹ * 200u;
-                CpuControl.ᇆ = 200u;
-                CpuControl.ᇇ = 800u;
+                CpuControl.BaseFrequency = CpuControl.MinMultiplier * 200u;
+                CpuControl.BusClock = 200u;
+                CpuControl.FsbClock = 800u;
 
                 if (CpuControl.processorType == CpuControl.ProcessorType.PentiumD)
-                    CpuControl.ᆳ = PentiumD;
+                    CpuControl.ProcessorName = PentiumD;
                 else if (CpuControl.processorType == CpuControl.ProcessorType.Pentium4_6x1)
-                    CpuControl.ᆳ = Pentium4_6x1;
+                    CpuControl.ProcessorName = Pentium4_6x1;
                 else if (CpuControl.processorType == CpuControl.ProcessorType.Pentium4HT)
-                    CpuControl.ᆳ = Pentium4HT;
+                    CpuControl.ProcessorName = Pentium4HT;
                 else if (CpuControl.processorType == CpuControl.ProcessorType.Xeon)
                 {
                     if (!SystemInfo.HardwareInfo.Em64t)
-                        CpuControl.ᆳ = Xeon;
+                        CpuControl.ProcessorName = Xeon;
                     else
-                        CpuControl.ᆳ = Xeon64;
+                        CpuControl.ProcessorName = Xeon64;
                 }
                 else
                 {
-                    CpuControl.ᆳ = XeonDualCore;
+                    CpuControl.ProcessorName = XeonDualCore;
 
-                    if (CpuControl.ᆺ >= 16)
+                    if (CpuControl.MaxMultiplier >= 16)
                     {
-                        CpuControl.ᇅ = (uint)(CpuControl.ᆹ * 166.666f);
-                        CpuControl.ᇆ = 166u;
-                        CpuControl.ᇇ = 666u;
+                        CpuControl.BaseFrequency = (uint)(CpuControl.MinMultiplier * 166.666f);
+                        CpuControl.BusClock = 166u;
+                        CpuControl.FsbClock = 666u;
                     }
                 }
             }
 
-            CpuControl.ᆳ = CpuControl.ᆳ + " " + CpuControl.ᆱ +
-                "MHz (" + CpuControl.ᇇ + "MHz FSB)";
+            CpuControl.ProcessorName = CpuControl.ProcessorName + " " + CpuControl.MaxFrequency +
+                "MHz (" + CpuControl.FsbClock + "MHz FSB)";
         }
 
         /// <summary>
@@ -292,13 +292,13 @@ namespace Notebook_Hardware_Control
             byte leastsignificant = (byte)read1;
 
             // Multiplier
-            CpuControl.ᆾ = (byte)(read1 >> 8);
+            CpuControl.CurrentMultiplier = (byte)(read1 >> 8);
 
             // Voltage VR Output OFF, Pentium 4 Based
             if (leastsignificant == 31 || leastsignificant > 62)
             {
                 voltageVROFF = true;
-                CpuControl.ᆽ = (byte)
+                CpuControl.CurrentVoltage = (byte)
                      (_voltageStrings.Length - 1);
                 return;
             }
@@ -306,7 +306,7 @@ namespace Notebook_Hardware_Control
             voltageVROFF = false;
 
             // Voltage ID
-            CpuControl.ᆽ = voltageIdIndex[leastsignificant];
+            CpuControl.CurrentVoltage = voltageIdIndex[leastsignificant];
         }
 
         /// <summary>
@@ -316,8 +316,8 @@ namespace Notebook_Hardware_Control
         {
             if (!MsrAccess.TryCopyState(
                 0x198u,
-                ref CpuControl.ᇁ,
-                ref CpuControl.ᇂ))
+                ref CpuControl.RegisterLow,
+                ref CpuControl.RegisterHigh))
             {
                 mainController.ShowError(
                     string.Intern(
@@ -325,22 +325,22 @@ namespace Notebook_Hardware_Control
                 mainController.Shutdown();
             }
 
-            CpuControl.ᆾ = 0;
+            CpuControl.CurrentMultiplier = 0;
 
             // Processor Loop
-            for (int processors = 0; processors < CpuControl.ᇁ.Length; processors++)
+            for (int processors = 0; processors < CpuControl.RegisterLow.Length; processors++)
             {
-                byte leastsignificant = (byte)CpuControl.ᇁ[processors];
+                byte leastsignificant = (byte)CpuControl.RegisterLow[processors];
 
                 // Multiplier
-                CpuControl.ᇀ[processors] =
-                      (byte)(CpuControl.ᇁ[processors] >> 8);
+                CpuControl.CoreMultipliers[processors] =
+                      (byte)(CpuControl.RegisterLow[processors] >> 8);
 
                 // Voltage VR Output OFF, Pentium 4 Based
                 if (leastsignificant == 31 || leastsignificant > 62)
                 {
                     voltageVROFF = true;
-                    CpuControl.ᆿ[processors] =
+                    CpuControl.CoreVoltages[processors] =
                         (byte)(_voltageStrings.Length - 1);
                 }
                 else
@@ -348,15 +348,15 @@ namespace Notebook_Hardware_Control
                     voltageVROFF = false;
 
                     // Voltage ID
-                    CpuControl.ᆿ[processors] =
+                    CpuControl.CoreVoltages[processors] =
                          voltageIdIndex[leastsignificant];
                 }
 
                 // Report the processor with the highest multiplier
-                if (CpuControl.ᆾ < CpuControl.ᇀ[processors])
+                if (CpuControl.CurrentMultiplier < CpuControl.CoreMultipliers[processors])
                 {
-                    CpuControl.ᆾ = CpuControl.ᇀ[processors];
-                    CpuControl.ᆽ = CpuControl.ᆿ[processors];
+                    CpuControl.CurrentMultiplier = CpuControl.CoreMultipliers[processors];
+                    CpuControl.CurrentVoltage = CpuControl.CoreVoltages[processors];
                 }
             }
         }
@@ -424,9 +424,9 @@ namespace Notebook_Hardware_Control
                     Voltagecalc = voltageIdCodes[voltageIdCodes.Length - 1];
                 else Voltagecalc = voltageIdCodes[(byte)Voltage[processors]];
 
-                CpuControl.ᇁ[processors] =
+                CpuControl.RegisterLow[processors] =
                     (uint)Voltagecalc | ((uint)Multiplier[processors] << 8);
-                CpuControl.ᇂ[processors] = 0;
+                CpuControl.RegisterHigh[processors] = 0;
 
                 #endregion
             }
@@ -434,8 +434,8 @@ namespace Notebook_Hardware_Control
             // IA32_PERF_CTL
             if (!MsrAccess.TryStoreState(
                 0x199u, 
-                CpuControl.ᇁ, 
-                CpuControl.ᇂ))
+                CpuControl.RegisterLow, 
+                CpuControl.RegisterHigh))
             {
                 mainController.ShowError(
                     string.Intern(

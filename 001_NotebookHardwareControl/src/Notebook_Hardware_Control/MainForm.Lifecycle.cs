@@ -101,10 +101,10 @@ namespace Notebook_Hardware_Control
 
              ConfirmDialogs = true;
 
-             if (CpuControl.ᇌ != 0)
+             if (CpuControl.Family != 0)
                   UpdateVoltageDisplay();
 
-             CpuControl.ᇏ();
+             CpuControl.ReadState();
 
              UpdateMemoryDisplay();
              RefreshPowerState();
@@ -465,7 +465,7 @@ namespace Notebook_Hardware_Control
 		   if(PowerPolicy.Succeeded)
 		   {
 			   UpdateThrottleState(false);
-			    if(CpuControl.ᇌ == 0)
+			    if(CpuControl.Family == 0)
 			    {
                        if (BatteryMonitor.NeedsRefresh)
                        {

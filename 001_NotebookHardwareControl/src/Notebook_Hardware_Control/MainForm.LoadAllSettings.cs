@@ -142,7 +142,7 @@ namespace Notebook_Hardware_Control
 
 				LoadSettings2();
 				LoadSettings3();
-				if (CpuControl.ᇌ != 0)
+				if (CpuControl.Family != 0)
 				{
 					LoadMultiplierRange();
 					CpuMonitor.Start();
@@ -150,7 +150,7 @@ namespace Notebook_Hardware_Control
 
 				if (!reload)
 				{
-					if (CpuControl.ᇌ != 0)
+					if (CpuControl.Family != 0)
 					{
 						this.VoltageSpecLabel.Text = CpuControl.VoltageSpecText;
 						if (CpuControl.HasVoltageSpecLink)
@@ -208,7 +208,7 @@ namespace Notebook_Hardware_Control
 					this.contentPanel.Visible = true;
 					this.canvasPanel.Visible = true;
 					PowerPolicy.Initialize();
-					if (PowerPolicy.Succeeded || CpuControl.ᇌ != 0)
+					if (PowerPolicy.Succeeded || CpuControl.Family != 0)
 					{
 						InitializePowerSettings();
 						TrayIconOptions.showCpuSpeedIcon = SettingsStore.GetBool("ProcessorPolicy", "ShowCPUspeedIcon", true);
@@ -244,7 +244,7 @@ namespace Notebook_Hardware_Control
 					this.pageGroup.Enabled = false;
 				}
 
-				if (CpuControl.ᇌ != 0)
+				if (CpuControl.Family != 0)
 				{
 					LoadVoltageTable();
 					this.VoltageSpecLabel.Click += OpenVoltageHelpClick;
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
 
 				if ((int)OsDetector.CurrentOsVersion < 3)
 				{
-					if (CpuControl.ᇌ != 0)
+					if (CpuControl.Family != 0)
 					{
 						LoadDynamicSwitchingSettings();
 					}
@@ -291,7 +291,7 @@ namespace Notebook_Hardware_Control
 						SetControlsEnabled2(false);
 					}
 				}
-				else if (CpuControl.ᇌ != 0)
+				else if (CpuControl.Family != 0)
 				{
 					CpuPowerController.RefreshControlStates(this);
 				}
@@ -322,7 +322,7 @@ namespace Notebook_Hardware_Control
 
 				this.DischargeTrayIcon.Visible = TrayIconOptions.showCpuClockIcon;
 
-				if (PowerPolicy.Succeeded || CpuControl.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+				if (PowerPolicy.Succeeded || CpuControl.Family != 0 || (int)OsDetector.CurrentOsVersion >= 3)
 				{
 					this.ChargeTrayIcon.Visible = TrayIconOptions.showCpuSpeedIcon;
 				}

@@ -16,20 +16,20 @@ namespace Notebook_Hardware_Control
                 // first channel's boe set. The cached figures are then reused.
                 if (!ConfirmDialogs && !(SensorGraphOverlay.Channels[0].HasIcon && SensorGraphOverlay.IsRunning))
                 {
-                    CpuControl.ᇏ();
+                    CpuControl.ReadState();
                 }
 
-                if (ڹ != CpuControl.ᆰ)
+                if (ڹ != CpuControl.MultiplierClock)
                 {
-                    ڹ = CpuControl.ᆰ;
+                    ڹ = CpuControl.MultiplierClock;
                     // The bracketed figure appears only when the two clocks differ.
-                    if (CpuControl.ᆯ != CpuControl.ᆰ)
+                    if (CpuControl.CurrentClock != CpuControl.MultiplierClock)
                     {
-                        ڳ = "CPU Clock: " + CpuControl.ᆯ.ToString() + "MHz [" + CpuControl.ᆰ.ToString() + "MHz]";
+                        ڳ = "CPU Clock: " + CpuControl.CurrentClock.ToString() + "MHz [" + CpuControl.MultiplierClock.ToString() + "MHz]";
                     }
                     else
                     {
-                        ڳ = "CPU Clock: " + CpuControl.ᆯ.ToString() + "MHz";
+                        ڳ = "CPU Clock: " + CpuControl.CurrentClock.ToString() + "MHz";
                     }
                     ڲ = true;
                 }
@@ -41,14 +41,14 @@ namespace Notebook_Hardware_Control
                     ڲ = true;
                 }
 
-                if ((int)CpuControl.ᇌ == 0)
+                if ((int)CpuControl.Family == 0)
                 {
                     ڵ = "";
                 }
-                else if (ڻ != CpuControl.ᆽ)
+                else if (ڻ != CpuControl.CurrentVoltage)
                 {
-                    ڻ = CpuControl.ᆽ;
-                    ڵ = "CPU Voltage: " + CpuMonitor.ᆮ.convertNumberVoltage(CpuControl.ᆽ) + " (" + CpuControl.ᆾ + "x)";
+                    ڻ = CpuControl.CurrentVoltage;
+                    ڵ = "CPU Voltage: " + CpuMonitor.Driver.convertNumberVoltage(CpuControl.CurrentVoltage) + " (" + CpuControl.CurrentMultiplier + "x)";
                     ڲ = true;
                 }
 
@@ -141,7 +141,7 @@ namespace Notebook_Hardware_Control
 
             // Same condition as in UpdateCpuDisplay: without any of these there is no power scheme
             // to show.
-            if (!PowerPolicy.Succeeded && (int)CpuControl.ᇌ == 0 && (int)OsDetector.CurrentOsVersion < 3)
+            if (!PowerPolicy.Succeeded && (int)CpuControl.Family == 0 && (int)OsDetector.CurrentOsVersion < 3)
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace Notebook_Hardware_Control
             {
                 UpdateTemperatureDisplay();
             }
-            if ((int)CpuControl.ᇌ != 0)
+            if ((int)CpuControl.Family != 0)
             {
                 CopyVoltageToTray();
             }
@@ -302,25 +302,25 @@ namespace Notebook_Hardware_Control
             StatusLabel2.ForeColor = cpuLoadLabel.ForeColor;
             StatusLabel2.Text = cpuLoadLabel.Text;
 
-            clockLabel.ForeColor = GetLevelColor(CpuControl.ᆯ, CpuControl.ᇅ, CpuControl.ᆱ);
-            clockLabel.Text = CpuControl.ᆯ.ToString() + "MHz";
+            clockLabel.ForeColor = GetLevelColor(CpuControl.CurrentClock, CpuControl.BaseFrequency, CpuControl.MaxFrequency);
+            clockLabel.Text = CpuControl.CurrentClock.ToString() + "MHz";
             clockMaxLabel.ForeColor = clockLabel.ForeColor;
             clockSummaryLabel.ForeColor = clockLabel.ForeColor;
             clockSummaryMirror.ForeColor = clockLabel.ForeColor;
 
-            if (CpuControl.ᆯ == CpuControl.ᆰ)
+            if (CpuControl.CurrentClock == CpuControl.MultiplierClock)
             {
                 clockMaxLabel.Text = clockLabel.Text;
                 clockSummaryLabel.Text = clockLabel.Text;
             }
             else
             {
-                clockMaxLabel.Text = CpuControl.ᆰ + "MHz";
+                clockMaxLabel.Text = CpuControl.MultiplierClock + "MHz";
                 clockSummaryLabel.Text = clockLabel.Text + " [" + clockMaxLabel.Text + "]";
             }
             clockSummaryMirror.Text = clockSummaryLabel.Text;
 
-            if (PowerPolicy.Succeeded || (int)CpuControl.ᇌ != 0 || (int)OsDetector.CurrentOsVersion >= 3)
+            if (PowerPolicy.Succeeded || (int)CpuControl.Family != 0 || (int)OsDetector.CurrentOsVersion >= 3)
             {
                 if (BatteryMonitor.NeedsRefresh)
                 {
@@ -362,12 +362,12 @@ namespace Notebook_Hardware_Control
 
         public void UpdateVoltageDisplay()
         {
-            VoltageLabel.ForeColor = GetLevelColor(CpuControl.ᆽ, 0u, CpuControl.ᆼ);
-            VoltageLabel.Text = CpuMonitor.ᆮ.convertNumberVoltage(CpuControl.ᆽ);
+            VoltageLabel.ForeColor = GetLevelColor(CpuControl.CurrentVoltage, 0u, CpuControl.MaxVoltage);
+            VoltageLabel.Text = CpuMonitor.Driver.convertNumberVoltage(CpuControl.CurrentVoltage);
             TrayVoltageLabel.ForeColor = VoltageLabel.ForeColor;
             TrayVoltageLabel.Text = VoltageLabel.Text;
-            MultiplierLabel.ForeColor = GetLevelColor(CpuControl.ᆾ, CpuControl.ᆹ, CpuControl.ᆺ);
-            MultiplierLabel.Text = CpuControl.ᆾ.ToString() + "x";
+            MultiplierLabel.ForeColor = GetLevelColor(CpuControl.CurrentMultiplier, CpuControl.MinMultiplier, CpuControl.MaxMultiplier);
+            MultiplierLabel.Text = CpuControl.CurrentMultiplier.ToString() + "x";
             TrayMultiplierLabel.ForeColor = MultiplierLabel.ForeColor;
             TrayMultiplierLabel.Text = MultiplierLabel.Text;
         }
@@ -432,7 +432,7 @@ namespace Notebook_Hardware_Control
         /// <summary>
         /// ۃ still holds the previous tab index here, so this block runs only when tab 2 is being
         /// left. Only enabled rows whose multiplier box is ForestGreen are handled: applied when
-        /// CpuControl.ᇃ has that core, otherwise its checkbox is cleared.
+        /// CpuControl.StateEnabled has that core, otherwise its checkbox is cleared.
         /// </summary>
         private void OnTabChanged(object sender, EventArgs e)
         {
@@ -448,13 +448,13 @@ namespace Notebook_Hardware_Control
                     Core0Enabled, Core1Enabled, Core2Enabled, Core3Enabled,
                     Core4Enabled, Core5Enabled, Core6Enabled, Core7Enabled
                 };
-                // Eight fixed rows, so CpuControl.ᇃ, CpuControl.StateLevels and CpuControl.StateValues need at least eight
+                // Eight fixed rows, so CpuControl.StateEnabled, CpuControl.StateLevels and CpuControl.StateValues need at least eight
                 // entries.
                 for (int row = 0; row < multipliers.Length; row++)
                 {
                     if (multipliers[row].Enabled && multipliers[row].ForeColor == Color.ForestGreen)
                     {
-                        if (CpuControl.ᇃ[row])
+                        if (CpuControl.StateEnabled[row])
                         {
                             ApplyRow(row);
                         }

@@ -297,8 +297,8 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// Fills the rows of the CPU voltage page as ApplyRowValues and CpuPowerController.LockState
-        /// index them: the CoreNVoltage lists hold the multipliers from CpuControl.ᆹ to CpuControl.ᆺ (index = value -
-        /// CpuControl.ᆹ), the CoreNMultiplier lists the voltage levels from 0 to CpuControl.ᆼ (index = level).
+        /// index them: the CoreNVoltage lists hold the multipliers from CpuControl.MinMultiplier to CpuControl.MaxMultiplier (index = value -
+        /// CpuControl.MinMultiplier), the CoreNMultiplier lists the voltage levels from 0 to CpuControl.MaxVoltage (index = level).
         /// </summary>
         private void FillCoreLists()
         {
@@ -315,12 +315,12 @@ namespace Notebook_Hardware_Control
             for (int row = 0; row < multipliers.Length; row++)
             {
                 multipliers[row].Items.Clear();
-                for (int value = CpuControl.ᆹ; value <= CpuControl.ᆺ; value++)
+                for (int value = CpuControl.MinMultiplier; value <= CpuControl.MaxMultiplier; value++)
                 {
                     multipliers[row].Items.Add(value + "x");
                 }
                 levels[row].Items.Clear();
-                for (int level = 0; level <= CpuControl.ᆼ; level++)
+                for (int level = 0; level <= CpuControl.MaxVoltage; level++)
                 {
                     levels[row].Items.Add(level.ToString());
                 }
@@ -332,7 +332,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void UpdatePercentIcon()
         {
-            SetTrayIconText(DischargeTrayIcon, CpuControl.ᆰ.ToString());
+            SetTrayIconText(DischargeTrayIcon, CpuControl.MultiplierClock.ToString());
         }
 
         /// <summary>

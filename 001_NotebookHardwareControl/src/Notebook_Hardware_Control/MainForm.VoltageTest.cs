@@ -23,7 +23,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(0, (byte)Core0Multiplier.SelectedIndex, (byte)Core0Voltage.SelectedIndex);
 				if (ێ[0] == 0)
 				{
-					CpuControl.ᇃ[0] = true;
+					CpuControl.StateEnabled[0] = true;
 					SetRowDisabledColor(0);
 					SetControlsEnabled(true);
 				}
@@ -33,7 +33,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(1, (byte)Core1Multiplier.SelectedIndex, (byte)Core1Voltage.SelectedIndex);
 				if (ێ[1] == 0)
 				{
-					CpuControl.ᇃ[1] = true;
+					CpuControl.StateEnabled[1] = true;
 					SetRowDisabledColor(1);
 				}
 			}
@@ -42,7 +42,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(2, (byte)Core2Multiplier.SelectedIndex, (byte)Core2Voltage.SelectedIndex);
 				if (ێ[2] == 0)
 				{
-					CpuControl.ᇃ[2] = true;
+					CpuControl.StateEnabled[2] = true;
 					SetRowDisabledColor(2);
 				}
 			}
@@ -51,7 +51,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(3, (byte)Core3Multiplier.SelectedIndex, (byte)Core3Voltage.SelectedIndex);
 				if (ێ[3] == 0)
 				{
-					CpuControl.ᇃ[3] = true;
+					CpuControl.StateEnabled[3] = true;
 					SetRowDisabledColor(3);
 				}
 			}
@@ -60,7 +60,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(4, (byte)Core4Multiplier.SelectedIndex, (byte)Core4Voltage.SelectedIndex);
 				if (ێ[4] == 0)
 				{
-					CpuControl.ᇃ[4] = true;
+					CpuControl.StateEnabled[4] = true;
 					SetRowDisabledColor(4);
 				}
 			}
@@ -69,7 +69,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(5, (byte)Core5Multiplier.SelectedIndex, (byte)Core5Voltage.SelectedIndex);
 				if (ێ[5] == 0)
 				{
-					CpuControl.ᇃ[5] = true;
+					CpuControl.StateEnabled[5] = true;
 					SetRowDisabledColor(5);
 				}
 			}
@@ -78,7 +78,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(6, (byte)Core6Multiplier.SelectedIndex, (byte)Core6Voltage.SelectedIndex);
 				if (ێ[6] == 0)
 				{
-					CpuControl.ᇃ[6] = true;
+					CpuControl.StateEnabled[6] = true;
 					SetRowDisabledColor(6);
 				}
 			}
@@ -87,7 +87,7 @@ namespace Notebook_Hardware_Control
 				ConfigureCoreAndStart(7, (byte)Core7Multiplier.SelectedIndex, (byte)Core7Voltage.SelectedIndex);
 				if (ێ[7] == 0)
 				{
-					CpuControl.ᇃ[7] = true;
+					CpuControl.StateEnabled[7] = true;
 					SetRowDisabledColor(7);
 				}
 			}
@@ -113,7 +113,7 @@ namespace Notebook_Hardware_Control
 			byte[] unusedMultipliers = new byte[8];
 			for (int core = 0; core < 8; core++)
 			{
-				if (!CpuControl.ᇃ[core])
+				if (!CpuControl.StateEnabled[core])
 				{
 					continue;
 				}
@@ -150,16 +150,16 @@ namespace Notebook_Hardware_Control
 
 		private void ConfigureCoreAndStart(int core, byte multiplier, byte voltage)
 		{
-			voltage = (byte)(voltage + CpuControl.ᆹ);
+			voltage = (byte)(voltage + CpuControl.MinMultiplier);
 			if (CpuControl.StateLevels[core] == multiplier && CpuControl.StateValues[core] == voltage && !ې)
 			{
 				return;
 			}
 			ۇ = core;
-			bool savedFlag = CpuControl.ᇄ;
+			bool savedFlag = CpuControl.CustomMultiplier;
 			byte savedValue = CpuControl.StateValues[0];
 			byte savedLevel = CpuControl.StateLevels[0];
-			CpuControl.ᇄ = true;
+			CpuControl.CustomMultiplier = true;
 			CpuControl.StateValues[0] = voltage;
 			CpuControl.StateLevels[0] = multiplier;
 			ٳ = new VoltageTestDialog();
@@ -215,7 +215,7 @@ namespace Notebook_Hardware_Control
 			ٳ = null;
 			cpuCheckProcess.Dispose();
 			cpuCheckProcess = null;
-			CpuControl.ᇄ = savedFlag;
+			CpuControl.CustomMultiplier = savedFlag;
 			CpuControl.StateValues[0] = savedValue;
 			CpuControl.StateLevels[0] = savedLevel;
 			ApplyPerformanceState();

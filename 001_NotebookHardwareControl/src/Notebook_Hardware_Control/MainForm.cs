@@ -150,7 +150,7 @@ public partial class MainForm : Form
         UpdateStatusLoop();
         LoadAllSettings(false);
         WindowMessages.Register();
-        if (CpuControl.ᇌ == 0)
+        if (CpuControl.Family == 0)
         {
             systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + ",\n" + HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
@@ -158,7 +158,7 @@ public partial class MainForm : Form
         {
             int coreCount = MsrAccess.CoreCount;
             string coreText = coreCount <= 1 ? "\n1 CPU core, " : "\n" + coreCount + " CPU cores, ";
-            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + CpuControl.ᇇ + "MHz FSB, " +
+            systemInfoLabel.Text = HardwareInfo.ProcessorInfo.Name + coreText + CpuControl.FsbClock + "MHz FSB, " +
                                    HardwareInfo.OperatingSystemInfo.TotalMemory + " RAM";
         }
 

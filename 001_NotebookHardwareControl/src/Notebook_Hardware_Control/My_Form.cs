@@ -149,24 +149,24 @@ namespace Notebook_Hardware_Control
                 CheckBox_Low_Min_Speedup.CheckState = CheckState.Checked;
             }
 
-            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.ᆹ);
-            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.ᆺ);
+            CpuPowerController.AcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.MinMultiplier);
+            CpuPowerController.AcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.MaxMultiplier);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.AcLowThreshold, CpuPowerController.AcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.ᆹ);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.ᆺ);
-                CpuPowerController.AcLowThreshold = CpuControl.ᆹ;
-                CpuPowerController.AcHighThreshold = CpuControl.ᆺ;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiAC", CpuControl.MinMultiplier);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiAC", CpuControl.MaxMultiplier);
+                CpuPowerController.AcLowThreshold = CpuControl.MinMultiplier;
+                CpuPowerController.AcHighThreshold = CpuControl.MaxMultiplier;
             }
 
-            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.ᆹ);
-            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.ᆺ);
+            CpuPowerController.DcLowThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.MinMultiplier);
+            CpuPowerController.DcHighThreshold = SettingsStore.GetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.MaxMultiplier);
             if (!CpuPowerController.ContainsCodePair(CpuPowerController.DcLowThreshold, CpuPowerController.DcHighThreshold))
             {
-                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.ᆹ);
-                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.ᆺ);
-                CpuPowerController.DcLowThreshold = CpuControl.ᆹ;
-                CpuPowerController.DcHighThreshold = CpuControl.ᆺ;
+                SettingsStore.SetByte("CustomDynamicSwitching", "MinMultiDC", CpuControl.MinMultiplier);
+                SettingsStore.SetByte("CustomDynamicSwitching", "MaxMultiDC", CpuControl.MaxMultiplier);
+                CpuPowerController.DcLowThreshold = CpuControl.MinMultiplier;
+                CpuPowerController.DcHighThreshold = CpuControl.MaxMultiplier;
             }
 
             CpuPowerController.MinFrequency = SettingsStore.GetByte("CustomDynamicSwitching", "MinLoadAC", (byte)DefaultMinLoadAC);

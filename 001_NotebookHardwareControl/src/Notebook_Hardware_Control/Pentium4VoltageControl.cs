@@ -30,14 +30,14 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 			controller.Shutdown();
 		}
 
-		CpuControl.ᆹ = 12;
-		CpuControl.ᆺ = (byte) (high >> 8);
-		CpuControl.ᆻ = (byte) (high >> 0x10);
-		CpuControl.ᆼ = (byte) high;
-		CpuControl.ᇅ = 0x640;
-		CpuControl.ᇆ = 133;
-		CpuControl.ᇇ = 533;
-		CpuControl.ᆳ = "Mobile Intel Pentium 4 " + CpuControl.ᆱ + "MHz (" + CpuControl.ᇇ +
+		CpuControl.MinMultiplier = 12;
+		CpuControl.MaxMultiplier = (byte) (high >> 8);
+		CpuControl.MinVoltage = (byte) (high >> 0x10);
+		CpuControl.MaxVoltage = (byte) high;
+		CpuControl.BaseFrequency = 0x640;
+		CpuControl.BusClock = 133;
+		CpuControl.FsbClock = 533;
+		CpuControl.ProcessorName = "Mobile Intel Pentium 4 " + CpuControl.MaxFrequency + "MHz (" + CpuControl.FsbClock +
 			"MHz FSB)";
 	}
 
@@ -52,16 +52,16 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 		}
 
 		byte vid = (byte) low;
-		CpuControl.ᆾ = (byte) (low >> 8);
+		CpuControl.CurrentMultiplier = (byte) (low >> 8);
 		if (vid > 30)
 		{
 			regulatorOff = true;
-			CpuControl.ᆽ = (byte) (VoltageStrings.Length - 1);
+			CpuControl.CurrentVoltage = (byte) (VoltageStrings.Length - 1);
 		}
 		else
 		{
 			regulatorOff = false;
-			CpuControl.ᆽ = vidToIndex[vid];
+			CpuControl.CurrentVoltage = vidToIndex[vid];
 		}
 	}
 
@@ -110,32 +110,32 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 	public override void getCurrentPerformanceStateVista()
 	{
-		if (!MsrAccess.TryCopyState(0x198, ref CpuControl.ᇁ, ref CpuControl.ᇂ))
+		if (!MsrAccess.TryCopyState(0x198, ref CpuControl.RegisterLow, ref CpuControl.RegisterHigh))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU!k!ؑ", 1319496612)));
 			controller.Shutdown();
 		}
 
-		CpuControl.ᆾ = 0;
-		for (int i = 0; i < CpuControl.ᇁ.Length; i++)
+		CpuControl.CurrentMultiplier = 0;
+		for (int i = 0; i < CpuControl.RegisterLow.Length; i++)
 		{
-			byte vid = (byte) CpuControl.ᇁ[i];
-			CpuControl.ᇀ[i] = (byte) (CpuControl.ᇁ[i] >> 8);
+			byte vid = (byte) CpuControl.RegisterLow[i];
+			CpuControl.CoreMultipliers[i] = (byte) (CpuControl.RegisterLow[i] >> 8);
 			if (vid > 30)
 			{
 				regulatorOff = true;
-				CpuControl.ᆿ[i] = (byte) (VoltageStrings.Length - 1);
+				CpuControl.CoreVoltages[i] = (byte) (VoltageStrings.Length - 1);
 			}
 			else
 			{
 				regulatorOff = false;
-				CpuControl.ᆿ[i] = vidToIndex[vid];
+				CpuControl.CoreVoltages[i] = vidToIndex[vid];
 			}
 
-			if (CpuControl.ᆾ < CpuControl.ᇀ[i])
+			if (CpuControl.CurrentMultiplier < CpuControl.CoreMultipliers[i])
 			{
-				CpuControl.ᆾ = CpuControl.ᇀ[i];
-				CpuControl.ᆽ = CpuControl.ᆿ[i];
+				CpuControl.CurrentMultiplier = CpuControl.CoreMultipliers[i];
+				CpuControl.CurrentVoltage = CpuControl.CoreVoltages[i];
 			}
 		}
 	}
@@ -154,11 +154,11 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 				vid = vidTable[vidTable.Length - 1];
 			}
 
-			CpuControl.ᇁ[i] = vid | ((uint) Multiplier[i]) << 8;
-			CpuControl.ᇂ[i] = 0;
+			CpuControl.RegisterLow[i] = vid | ((uint) Multiplier[i]) << 8;
+			CpuControl.RegisterHigh[i] = 0;
 		}
 
-		if (!MsrAccess.TryStoreState(0x199, CpuControl.ᇁ, CpuControl.ᇂ))
+		if (!MsrAccess.TryStoreState(0x199, CpuControl.RegisterLow, CpuControl.RegisterHigh))
 		{
 			controller.ShowError(string.Intern(StringUnpacker.Unpack("bUU%Z!ؑ", 1688506819)));
 			controller.Shutdown();

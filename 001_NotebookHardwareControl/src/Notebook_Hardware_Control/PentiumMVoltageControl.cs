@@ -24,30 +24,30 @@ namespace Notebook_Hardware_Control
 	public abstract void setTargetPerformanceStateVista(byte[] Voltage, byte[] Multiplier);
 	
 	// The CPU state of CpuControl under the names ProcessorVoltageControl reads as base.X.
-	protected byte CurrentVoltage { get { return CpuControl.ᆽ; } set { CpuControl.ᆽ = value; } }
-	protected byte CurrentMultiplier { get { return CpuControl.ᆾ; } set { CpuControl.ᆾ = value; } }
-	protected byte MinMultiplier { get { return CpuControl.ᆹ; } set { CpuControl.ᆹ = value; } }
-	protected byte MaxMultiplier { get { return CpuControl.ᆺ; } set { CpuControl.ᆺ = value; } }
-	protected byte MinVoltage { get { return CpuControl.ᆻ; } set { CpuControl.ᆻ = value; } }
-	protected byte MaxVoltage { get { return CpuControl.ᆼ; } set { CpuControl.ᆼ = value; } }
-	protected uint BaseFrequency { get { return CpuControl.ᇅ; } set { CpuControl.ᇅ = value; } }
-	protected uint BusClock { get { return CpuControl.ᇆ; } set { CpuControl.ᇆ = value; } }
-	protected uint FsbClock { get { return CpuControl.ᇇ; } set { CpuControl.ᇇ = value; } }
-	protected uint MaxFrequency { get { return CpuControl.ᆱ; } }
-	protected string ProcessorName { get { return CpuControl.ᆳ; } set { CpuControl.ᆳ = value; } }
-	protected CpuControl.CpuFamily Family { get { return CpuControl.ᇌ; } }
+	protected byte CurrentVoltage { get { return CpuControl.CurrentVoltage; } set { CpuControl.CurrentVoltage = value; } }
+	protected byte CurrentMultiplier { get { return CpuControl.CurrentMultiplier; } set { CpuControl.CurrentMultiplier = value; } }
+	protected byte MinMultiplier { get { return CpuControl.MinMultiplier; } set { CpuControl.MinMultiplier = value; } }
+	protected byte MaxMultiplier { get { return CpuControl.MaxMultiplier; } set { CpuControl.MaxMultiplier = value; } }
+	protected byte MinVoltage { get { return CpuControl.MinVoltage; } set { CpuControl.MinVoltage = value; } }
+	protected byte MaxVoltage { get { return CpuControl.MaxVoltage; } set { CpuControl.MaxVoltage = value; } }
+	protected uint BaseFrequency { get { return CpuControl.BaseFrequency; } set { CpuControl.BaseFrequency = value; } }
+	protected uint BusClock { get { return CpuControl.BusClock; } set { CpuControl.BusClock = value; } }
+	protected uint FsbClock { get { return CpuControl.FsbClock; } set { CpuControl.FsbClock = value; } }
+	protected uint MaxFrequency { get { return CpuControl.MaxFrequency; } }
+	protected string ProcessorName { get { return CpuControl.ProcessorName; } set { CpuControl.ProcessorName = value; } }
+	protected CpuControl.CpuFamily Family { get { return CpuControl.Family; } }
 	protected SystemInfo.CpuId Cpu { get { return SystemInfo.HardwareInfo; } }
-	protected byte[] CoreVoltages { get { return CpuControl.ᆿ; } }
-	protected byte[] CoreMultipliers { get { return CpuControl.ᇀ; } }
-	protected ref uint[] _registerLow { get { return ref CpuControl.ᇁ; } }
-	protected ref uint[] _registerHigh { get { return ref CpuControl.ᇂ; } }
-	protected void InitializeStates() { CpuControl._ᇓ(); }
+	protected byte[] CoreVoltages { get { return CpuControl.CoreVoltages; } }
+	protected byte[] CoreMultipliers { get { return CpuControl.CoreMultipliers; } }
+	protected ref uint[] _registerLow { get { return ref CpuControl.RegisterLow; } }
+	protected ref uint[] _registerHigh { get { return ref CpuControl.RegisterHigh; } }
+	protected void InitializeStates() { CpuControl.InitializeStates(); }
 	
 	public static CpuPerformanceControl GetInstance()
 	{
 		if (null == _instance)
 		{
-			switch (CpuControl.ᇌ)
+			switch (CpuControl.Family)
 			{
 			case CpuControl.CpuFamily.ᇤ:
 			case CpuControl.CpuFamily.ᇥ:
@@ -103,51 +103,51 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 			_application.ShowError(string.Intern(StringUnpacker.Unpack("", 357198764)));
 			_application.Shutdown();
 		}
-		CpuControl.ᆽ = (byte) eax;
-		CpuControl.ᆾ = (byte) (eax >> 8);
-		CpuControl.ᆹ = (byte) (edx >> 24);
-		CpuControl.ᆺ = (byte) (edx >> 8);
-		CpuControl.ᆻ = (byte) (edx >> 16);
-		CpuControl.ᆼ = (byte) edx;
-		CpuControl._ᇓ();
+		CpuControl.CurrentVoltage = (byte) eax;
+		CpuControl.CurrentMultiplier = (byte) (eax >> 8);
+		CpuControl.MinMultiplier = (byte) (edx >> 24);
+		CpuControl.MaxMultiplier = (byte) (edx >> 8);
+		CpuControl.MinVoltage = (byte) (edx >> 16);
+		CpuControl.MaxVoltage = (byte) edx;
+		CpuControl.InitializeStates();
 		
-		switch (CpuControl.ᇌ)
+		switch (CpuControl.Family)
 		{
 		case CpuControl.CpuFamily.ᇡ:
 		case CpuControl.CpuFamily.ᇢ:
-			CpuControl.ᇅ = 600;
-			CpuControl.ᇆ = 100;
-			CpuControl.ᇇ = 400;
+			CpuControl.BaseFrequency = 600;
+			CpuControl.BusClock = 100;
+			CpuControl.FsbClock = 400;
 			break;
 		case CpuControl.CpuFamily.ᇣ:
-			if (CpuControl.ᆼ >= 35)
+			if (CpuControl.MaxVoltage >= 35)
 			{
-				CpuControl.ᇅ = 800;
-				CpuControl.ᇆ = 133;
-				CpuControl.ᇇ = 533;
+				CpuControl.BaseFrequency = 800;
+				CpuControl.BusClock = 133;
+				CpuControl.FsbClock = 533;
 			}
 			else
 			{
-				CpuControl.ᇅ = 600;
-				CpuControl.ᇆ = 100;
-				CpuControl.ᇇ = 400;
+				CpuControl.BaseFrequency = 600;
+				CpuControl.BusClock = 100;
+				CpuControl.FsbClock = 400;
 			}
 			break;
 		}
 		
-		switch (CpuControl.ᇌ)
+		switch (CpuControl.Family)
 		{
 		case CpuControl.CpuFamily.ᇡ:
-			CpuControl.ᆳ = BaniasName;
+			CpuControl.ProcessorName = BaniasName;
 			break;
 		case CpuControl.CpuFamily.ᇢ:
-			CpuControl.ᆳ = DothanName;
+			CpuControl.ProcessorName = DothanName;
 			break;
 		case CpuControl.CpuFamily.ᇣ:
-			CpuControl.ᆳ = SonomaName;
+			CpuControl.ProcessorName = SonomaName;
 			break;
 		}
-		CpuControl.ᆳ = string.Concat(CpuControl.ᆳ, "\n", CpuControl.ᆱ, "MHz (", CpuControl.ᇇ, "MHz FSB)");
+		CpuControl.ProcessorName = string.Concat(CpuControl.ProcessorName, "\n", CpuControl.MaxFrequency, "MHz (", CpuControl.FsbClock, "MHz FSB)");
 	}
 	
 	public override void getCurrentPerformanceState()
@@ -158,8 +158,8 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 			_application.ShowError(string.Intern("Read MSR 0x198 "));
 			_application.Shutdown();
 		}
-		CpuControl.ᆽ = (byte) eax;
-		CpuControl.ᆾ = (byte) (eax >> 8);
+		CpuControl.CurrentVoltage = (byte) eax;
+		CpuControl.CurrentMultiplier = (byte) (eax >> 8);
 	}
 	
 	public override void setTargetPerformanceState(byte Voltage, byte Multiplier)
@@ -194,8 +194,8 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 	public override void getCurrentPerformanceStateVista()
 	{
 		getCurrentPerformanceState();
-		CpuControl.ᆿ[0] = CpuControl.ᆽ;
-		CpuControl.ᇀ[0] = CpuControl.ᆾ;
+		CpuControl.CoreVoltages[0] = CpuControl.CurrentVoltage;
+		CpuControl.CoreMultipliers[0] = CpuControl.CurrentMultiplier;
 	}
 	
 	public override void setTargetPerformanceStateVista(byte[] Voltage, byte[] Multiplier)

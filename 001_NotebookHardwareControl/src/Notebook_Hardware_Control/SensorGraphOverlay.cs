@@ -84,7 +84,7 @@ namespace Notebook_Hardware_Control
                 Channels[0].Enabled = true;
             }
             Channels[1].Enabled = true;
-            if (CpuControl.ᇌ != CpuControl.CpuFamily.None)
+            if (CpuControl.Family != CpuControl.CpuFamily.None)
             {
                 Channels[2].Enabled = true;
             }
@@ -111,7 +111,7 @@ namespace Notebook_Hardware_Control
 			});
             Channels[0].FileName = "_cpu_clock.csv";
             Channels[0].MinValue = 0f;
-            Channels[0].CurrentValue = (float)CpuControl.ᆱ;
+            Channels[0].CurrentValue = (float)CpuControl.MaxFrequency;
             Channels[0].Color = Color.FromArgb(ColorAlpha, 102, 102, 255);
             Channels[1].Label = "CPU Load: ";
             Channels[1].Unit = "%";
@@ -321,11 +321,11 @@ namespace Notebook_Hardware_Control
             {
                 if (Channels[2].MinValue == 0.7f)
                 {
-                    Channels[2].MinValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆻ);
+                    Channels[2].MinValue = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuControl.MinVoltage);
                 }
                 if (Channels[2].CurrentValue == 2f)
                 {
-                    Channels[2].CurrentValue = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆼ);
+                    Channels[2].CurrentValue = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuControl.MaxVoltage);
                 }
             }
         }
@@ -581,7 +581,7 @@ namespace Notebook_Hardware_Control
         {
             if (Channels[0].HasIcon)
             {
-                samples[0, sampleIndex] = (float)CpuControl.ᆯ;
+                samples[0, sampleIndex] = (float)CpuControl.CurrentClock;
                 if (!(Channels[0].CurrentValue >= samples[0, sampleIndex]) && samples[0, sampleIndex] <= 100000f)
                 {
                     uint tens = (uint)samples[0, sampleIndex] / 10u;
@@ -607,7 +607,7 @@ namespace Notebook_Hardware_Control
             }
             if (Channels[2].HasIcon)
             {
-                samples[2, sampleIndex] = controller.CpuMonitor.ᆮ.convertNumberVoltageFloat(CpuControl.ᆽ);
+                samples[2, sampleIndex] = controller.CpuMonitor.Driver.convertNumberVoltageFloat(CpuControl.CurrentVoltage);
                 if (!(Channels[2].CurrentValue >= samples[2, sampleIndex]))
                 {
                     Channels[2].CurrentValue = samples[2, sampleIndex];
