@@ -333,8 +333,8 @@ namespace Tests
 					w.ShowMainWindow();
 					tabs.SelectedIndex = 2;
 					w.Core0Enabled.Checked = true;
-					w.Core0Multiplier.SelectedIndex = 3;
-					w.Core0Voltage.SelectedIndex = 1;
+					w.Core0Voltage.SelectedIndex = 3;
+					w.Core0Multiplier.SelectedIndex = 1;
 					w.BeginInvoke((Action)run.Get<Button>("ApplyButton").PerformClick);
 				});
 				VoltageTestDialog progress = WindowInput.WaitFor<VoltageTestDialog>(f => true);

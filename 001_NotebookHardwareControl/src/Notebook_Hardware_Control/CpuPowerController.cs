@@ -93,28 +93,28 @@ namespace Notebook_Hardware_Control
                 switch (i)
                 {
                     case 0:
-                        LockState(i, form.Core0Enabled, form.Core0Voltage, form.Core0Multiplier);
+                        LockState(i, form.Core0Enabled, form.Core0Multiplier, form.Core0Voltage);
                         break;
                     case 1:
-                        LockState(i, form.Core1Enabled, form.Core1Voltage, form.Core1Multiplier);
+                        LockState(i, form.Core1Enabled, form.Core1Multiplier, form.Core1Voltage);
                         break;
                     case 2:
-                        LockState(i, form.Core2Enabled, form.Core2Voltage, form.Core2Multiplier);
+                        LockState(i, form.Core2Enabled, form.Core2Multiplier, form.Core2Voltage);
                         break;
                     case 3:
-                        LockState(i, form.Core3Enabled, form.Core3Voltage, form.Core3Multiplier);
+                        LockState(i, form.Core3Enabled, form.Core3Multiplier, form.Core3Voltage);
                         break;
                     case 4:
-                        LockState(i, form.Core4Enabled, form.Core4Voltage, form.Core4Multiplier);
+                        LockState(i, form.Core4Enabled, form.Core4Multiplier, form.Core4Voltage);
                         break;
                     case 5:
-                        LockState(i, form.Core5Enabled, form.Core5Voltage, form.Core5Multiplier);
+                        LockState(i, form.Core5Enabled, form.Core5Multiplier, form.Core5Voltage);
                         break;
                     case 6:
-                        LockState(i, form.Core6Enabled, form.Core6Voltage, form.Core6Multiplier);
+                        LockState(i, form.Core6Enabled, form.Core6Multiplier, form.Core6Voltage);
                         break;
                     case 7:
-                        LockState(i, form.Core7Enabled, form.Core7Voltage, form.Core7Multiplier);
+                        LockState(i, form.Core7Enabled, form.Core7Multiplier, form.Core7Voltage);
                         break;
                 }
             }
@@ -124,20 +124,20 @@ namespace Notebook_Hardware_Control
         /// Only states whose checkbox is fully unchecked are forced to the table values. Checked or
         /// indeterminate states keep the user's manual settings.
         /// </summary>
-        private static void LockState(int index, CheckBox enabledBox, ComboBox voltageBox, ComboBox multiplierBox)
+        private static void LockState(int index, CheckBox enabledBox, ComboBox multiplierBox, ComboBox voltageBox)
         {
             if (enabledBox.CheckState != CheckState.Unchecked)
                 return;
             CpuControl.StateLevels[index] = StepTable[index];
             CpuControl.StateValues[index] = CodeTable[index];
-            // The voltage list is indexed from MinMultiplier, so a code of 8 with MinMultiplier 6
+            // The multiplier list is indexed from MinMultiplier, so a code of 8 with MinMultiplier 6
             // selects item 2. The code must not be below MinMultiplier, or the index would be
             // negative.
-            voltageBox.SelectedIndex = CodeTable[index] - CpuControl.MinMultiplier;
-            // The multiplier box is indexed directly by the level value, not by an offset.
-            multiplierBox.SelectedIndex = StepTable[index];
-            voltageBox.Enabled = false;
+            multiplierBox.SelectedIndex = CodeTable[index] - CpuControl.MinMultiplier;
+            // The voltage box is indexed directly by the level value, not by an offset.
+            voltageBox.SelectedIndex = StepTable[index];
             multiplierBox.Enabled = false;
+            voltageBox.Enabled = false;
         }
 
         /// <summary>

@@ -8,9 +8,9 @@ namespace Notebook_Hardware_Control
     public partial class MainForm : Form
     {
         /// <summary>
-        /// Shows a stored pair in row `row`'s combo boxes. `level` is used as the multiplier index
-        /// as it is. `value` is moved down by CpuControl.MinMultiplier to get the voltage index. For example, with an
-        /// offset of 5, a value of 12 selects voltage index 7. A value below the offset gives a
+        /// Shows a stored pair in row `row`'s combo boxes. `level` is used as the voltage index
+        /// as it is. `value` is moved down by CpuControl.MinMultiplier to get the multiplier index. For example, with an
+        /// offset of 5, a value of 12 selects multiplier index 7. A value below the offset gives a
         /// negative index, which the combo box refuses. Rows outside 0 to 7 do nothing.
         /// </summary>
         private void ApplyRowValues(int row, byte level, byte value)
@@ -18,37 +18,37 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    Core7Multiplier.SelectedIndex = level;
-                    // The voltage list starts at CpuControl.MinMultiplier, so index 0 stands for that stored value.
-                    Core7Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core7Voltage.SelectedIndex = level;
+                    // The multiplier list starts at CpuControl.MinMultiplier, so index 0 stands for that stored value.
+                    Core7Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 6:
-                    Core6Multiplier.SelectedIndex = level;
-                    Core6Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core6Voltage.SelectedIndex = level;
+                    Core6Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 5:
-                    Core5Multiplier.SelectedIndex = level;
-                    Core5Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core5Voltage.SelectedIndex = level;
+                    Core5Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 4:
-                    Core4Multiplier.SelectedIndex = level;
-                    Core4Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core4Voltage.SelectedIndex = level;
+                    Core4Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 3:
-                    Core3Multiplier.SelectedIndex = level;
-                    Core3Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core3Voltage.SelectedIndex = level;
+                    Core3Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 2:
-                    Core2Multiplier.SelectedIndex = level;
-                    Core2Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core2Voltage.SelectedIndex = level;
+                    Core2Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 1:
-                    Core1Multiplier.SelectedIndex = level;
-                    Core1Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core1Voltage.SelectedIndex = level;
+                    Core1Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
                 case 0:
-                    Core0Multiplier.SelectedIndex = level;
-                    Core0Voltage.SelectedIndex = value - CpuControl.MinMultiplier;
+                    Core0Voltage.SelectedIndex = level;
+                    Core0Multiplier.SelectedIndex = value - CpuControl.MinMultiplier;
                     break;
             }
         }
@@ -124,7 +124,7 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// This is the reverse of ApplyRowValues. It reads both combo boxes of the row back into
-        /// StateLevels and StateValues and adds CpuControl.MinMultiplier back onto the voltage index. The byte cast
+        /// StateLevels and StateValues and adds CpuControl.MinMultiplier back onto the multiplier index. The byte cast
         /// wraps any sum above 255, and an unselected box (index -1) gives a wrapped value too.
         /// </summary>
         private void SaveRowValues(int row)
@@ -132,36 +132,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    CpuControl.StateLevels[row] = (byte)(Core7Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core7Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core7Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core7Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 6:
-                    CpuControl.StateLevels[row] = (byte)(Core6Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core6Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core6Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core6Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 5:
-                    CpuControl.StateLevels[row] = (byte)(Core5Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core5Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core5Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core5Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 4:
-                    CpuControl.StateLevels[row] = (byte)(Core4Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core4Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core4Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core4Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 3:
-                    CpuControl.StateLevels[row] = (byte)(Core3Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core3Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core3Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core3Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 2:
-                    CpuControl.StateLevels[row] = (byte)(Core2Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core2Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core2Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core2Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 1:
-                    CpuControl.StateLevels[row] = (byte)(Core1Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core1Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core1Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core1Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 case 0:
-                    CpuControl.StateLevels[row] = (byte)(Core0Multiplier.SelectedIndex);
-                    CpuControl.StateValues[row] = (byte)(Core0Voltage.SelectedIndex + CpuControl.MinMultiplier);
+                    CpuControl.StateLevels[row] = (byte)(Core0Voltage.SelectedIndex);
+                    CpuControl.StateValues[row] = (byte)(Core0Multiplier.SelectedIndex + CpuControl.MinMultiplier);
                     break;
                 default:
                     break;
@@ -192,36 +192,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    Core7Voltage.ForeColor = Color.FromArgb(ك);
                     Core7Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core7Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 6:
-                    Core6Voltage.ForeColor = Color.FromArgb(ك);
                     Core6Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core6Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 5:
-                    Core5Voltage.ForeColor = Color.FromArgb(ك);
                     Core5Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core5Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 4:
-                    Core4Voltage.ForeColor = Color.FromArgb(ك);
                     Core4Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core4Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 3:
-                    Core3Voltage.ForeColor = Color.FromArgb(ك);
                     Core3Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core3Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 2:
-                    Core2Voltage.ForeColor = Color.FromArgb(ك);
                     Core2Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core2Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 1:
-                    Core1Voltage.ForeColor = Color.FromArgb(ك);
                     Core1Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core1Voltage.ForeColor = Color.FromArgb(ك);
                     break;
                 case 0:
-                    Core0Voltage.ForeColor = Color.FromArgb(ك);
                     Core0Multiplier.ForeColor = Color.FromArgb(ك);
+                    Core0Voltage.ForeColor = Color.FromArgb(ك);
                     break;
             }
         }
@@ -231,36 +231,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    Core7Voltage.ForeColor = Color.ForestGreen;
                     Core7Multiplier.ForeColor = Color.ForestGreen;
+                    Core7Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 6:
-                    Core6Voltage.ForeColor = Color.ForestGreen;
                     Core6Multiplier.ForeColor = Color.ForestGreen;
+                    Core6Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 5:
-                    Core5Voltage.ForeColor = Color.ForestGreen;
                     Core5Multiplier.ForeColor = Color.ForestGreen;
+                    Core5Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 4:
-                    Core4Voltage.ForeColor = Color.ForestGreen;
                     Core4Multiplier.ForeColor = Color.ForestGreen;
+                    Core4Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 3:
-                    Core3Voltage.ForeColor = Color.ForestGreen;
                     Core3Multiplier.ForeColor = Color.ForestGreen;
+                    Core3Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 2:
-                    Core2Voltage.ForeColor = Color.ForestGreen;
                     Core2Multiplier.ForeColor = Color.ForestGreen;
+                    Core2Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 1:
-                    Core1Voltage.ForeColor = Color.ForestGreen;
                     Core1Multiplier.ForeColor = Color.ForestGreen;
+                    Core1Voltage.ForeColor = Color.ForestGreen;
                     break;
                 case 0:
-                    Core0Voltage.ForeColor = Color.ForestGreen;
                     Core0Multiplier.ForeColor = Color.ForestGreen;
+                    Core0Voltage.ForeColor = Color.ForestGreen;
                     break;
             }
         }
@@ -275,36 +275,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    Core7Voltage.Enabled = true;
                     Core7Multiplier.Enabled = true;
+                    Core7Voltage.Enabled = true;
                     break;
                 case 6:
-                    Core6Voltage.Enabled = true;
                     Core6Multiplier.Enabled = true;
+                    Core6Voltage.Enabled = true;
                     break;
                 case 5:
-                    Core5Voltage.Enabled = true;
                     Core5Multiplier.Enabled = true;
+                    Core5Voltage.Enabled = true;
                     break;
                 case 4:
-                    Core4Voltage.Enabled = true;
                     Core4Multiplier.Enabled = true;
+                    Core4Voltage.Enabled = true;
                     break;
                 case 3:
-                    Core3Voltage.Enabled = true;
                     Core3Multiplier.Enabled = true;
+                    Core3Voltage.Enabled = true;
                     break;
                 case 2:
-                    Core2Voltage.Enabled = true;
                     Core2Multiplier.Enabled = true;
+                    Core2Voltage.Enabled = true;
                     break;
                 case 1:
-                    Core1Voltage.Enabled = true;
                     Core1Multiplier.Enabled = true;
+                    Core1Voltage.Enabled = true;
                     break;
                 case 0:
-                    Core0Voltage.Enabled = true;
                     Core0Multiplier.Enabled = true;
+                    Core0Voltage.Enabled = true;
                     break;
             }
             ApplyButton.Enabled = true;
@@ -321,36 +321,36 @@ namespace Notebook_Hardware_Control
             switch (row)
             {
                 case 7:
-                    Core7Voltage.Enabled = false;
                     Core7Multiplier.Enabled = false;
+                    Core7Voltage.Enabled = false;
                     break;
                 case 6:
-                    Core6Voltage.Enabled = false;
                     Core6Multiplier.Enabled = false;
+                    Core6Voltage.Enabled = false;
                     break;
                 case 5:
-                    Core5Voltage.Enabled = false;
                     Core5Multiplier.Enabled = false;
+                    Core5Voltage.Enabled = false;
                     break;
                 case 4:
-                    Core4Voltage.Enabled = false;
                     Core4Multiplier.Enabled = false;
+                    Core4Voltage.Enabled = false;
                     break;
                 case 3:
-                    Core3Voltage.Enabled = false;
                     Core3Multiplier.Enabled = false;
+                    Core3Voltage.Enabled = false;
                     break;
                 case 2:
-                    Core2Voltage.Enabled = false;
                     Core2Multiplier.Enabled = false;
+                    Core2Voltage.Enabled = false;
                     break;
                 case 1:
-                    Core1Voltage.Enabled = false;
                     Core1Multiplier.Enabled = false;
+                    Core1Voltage.Enabled = false;
                     break;
                 case 0:
-                    Core0Voltage.Enabled = false;
                     Core0Multiplier.Enabled = false;
+                    Core0Voltage.Enabled = false;
                     break;
                 default:
                     break;

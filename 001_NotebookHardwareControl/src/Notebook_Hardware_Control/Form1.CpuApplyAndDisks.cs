@@ -21,9 +21,9 @@ namespace Notebook_Hardware_Control
                 {
                     ۏ = true;
                     // SelectedIndex is cast to byte, so the position in the combo box is passed as
-                    // the multiplier and voltage code. An index of -1 (nothing selected) would
+                    // the voltage and multiplier code. An index of -1 (nothing selected) would
                     // become 255.
-                    ConfigureCoreAndStart(0, (byte)Core0Multiplier.SelectedIndex, (byte)Core0Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(0, (byte)Core0Voltage.SelectedIndex, (byte)Core0Multiplier.SelectedIndex);
                     // ConfigureCoreAndStart is expected to clear ۏ when it succeeds; if ۏ is still
                     // true afterwards the whole method stops at once, so later cores and later
                     // passes are not tried.
@@ -32,43 +32,43 @@ namespace Notebook_Hardware_Control
                 if (Core1Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(1, (byte)Core1Multiplier.SelectedIndex, (byte)Core1Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(1, (byte)Core1Voltage.SelectedIndex, (byte)Core1Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core2Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(2, (byte)Core2Multiplier.SelectedIndex, (byte)Core2Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(2, (byte)Core2Voltage.SelectedIndex, (byte)Core2Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core3Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(3, (byte)Core3Multiplier.SelectedIndex, (byte)Core3Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(3, (byte)Core3Voltage.SelectedIndex, (byte)Core3Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core4Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(4, (byte)Core4Multiplier.SelectedIndex, (byte)Core4Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(4, (byte)Core4Voltage.SelectedIndex, (byte)Core4Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core5Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(5, (byte)Core5Multiplier.SelectedIndex, (byte)Core5Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(5, (byte)Core5Voltage.SelectedIndex, (byte)Core5Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core6Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(6, (byte)Core6Multiplier.SelectedIndex, (byte)Core6Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(6, (byte)Core6Voltage.SelectedIndex, (byte)Core6Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 if (Core7Enabled.CheckState == CheckState.Checked)
                 {
                     ۏ = true;
-                    ConfigureCoreAndStart(7, (byte)Core7Multiplier.SelectedIndex, (byte)Core7Voltage.SelectedIndex);
+                    ConfigureCoreAndStart(7, (byte)Core7Voltage.SelectedIndex, (byte)Core7Multiplier.SelectedIndex);
                     if (ۏ) return;
                 }
                 ۑ--;
@@ -104,26 +104,26 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void DisableAllControls()
         {
-            Core1Voltage.Enabled = false;
             Core1Multiplier.Enabled = false;
+            Core1Voltage.Enabled = false;
             Core1Enabled.Enabled = false;
-            Core2Voltage.Enabled = false;
             Core2Multiplier.Enabled = false;
+            Core2Voltage.Enabled = false;
             Core2Enabled.Enabled = false;
-            Core3Voltage.Enabled = false;
             Core3Multiplier.Enabled = false;
+            Core3Voltage.Enabled = false;
             Core3Enabled.Enabled = false;
-            Core4Voltage.Enabled = false;
             Core4Multiplier.Enabled = false;
+            Core4Voltage.Enabled = false;
             Core4Enabled.Enabled = false;
-            Core5Voltage.Enabled = false;
             Core5Multiplier.Enabled = false;
+            Core5Voltage.Enabled = false;
             Core5Enabled.Enabled = false;
-            Core6Voltage.Enabled = false;
             Core6Multiplier.Enabled = false;
+            Core6Voltage.Enabled = false;
             Core6Enabled.Enabled = false;
-            Core7Voltage.Enabled = false;
             Core7Multiplier.Enabled = false;
+            Core7Voltage.Enabled = false;
             Core7Enabled.Enabled = false;
         }
 
@@ -135,44 +135,44 @@ namespace Notebook_Hardware_Control
         {
             if (Core1Enabled.CheckState == CheckState.Checked)
             {
-                Core1Voltage.Enabled = true;
                 Core1Multiplier.Enabled = true;
+                Core1Voltage.Enabled = true;
             }
             Core1Enabled.Enabled = true;
             if (Core2Enabled.CheckState == CheckState.Checked)
             {
-                Core2Voltage.Enabled = true;
                 Core2Multiplier.Enabled = true;
+                Core2Voltage.Enabled = true;
             }
             Core2Enabled.Enabled = true;
             if (Core3Enabled.CheckState == CheckState.Checked)
             {
-                Core3Voltage.Enabled = true;
                 Core3Multiplier.Enabled = true;
+                Core3Voltage.Enabled = true;
             }
             Core3Enabled.Enabled = true;
             if (Core4Enabled.CheckState == CheckState.Checked)
             {
-                Core4Voltage.Enabled = true;
                 Core4Multiplier.Enabled = true;
+                Core4Voltage.Enabled = true;
             }
             Core4Enabled.Enabled = true;
             if (Core5Enabled.CheckState == CheckState.Checked)
             {
-                Core5Voltage.Enabled = true;
                 Core5Multiplier.Enabled = true;
+                Core5Voltage.Enabled = true;
             }
             Core5Enabled.Enabled = true;
             if (Core6Enabled.CheckState == CheckState.Checked)
             {
-                Core6Voltage.Enabled = true;
                 Core6Multiplier.Enabled = true;
+                Core6Voltage.Enabled = true;
             }
             Core6Enabled.Enabled = true;
             if (Core7Enabled.CheckState == CheckState.Checked)
             {
-                Core7Voltage.Enabled = true;
                 Core7Multiplier.Enabled = true;
+                Core7Voltage.Enabled = true;
             }
             Core7Enabled.Enabled = true;
         }

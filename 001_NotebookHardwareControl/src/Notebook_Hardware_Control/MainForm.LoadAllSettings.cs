@@ -52,22 +52,22 @@ namespace Notebook_Hardware_Control
 					this.Core5Enabled.CheckedChanged -= OnEnable5Toggled;
 					this.Core6Enabled.CheckedChanged -= OnEnable6Toggled;
 					this.Core7Enabled.CheckedChanged -= OnEnable7Toggled;
-					this.Core0Multiplier.SelectedIndexChanged -= OnCore0Changed;
-					this.Core1Multiplier.SelectedIndexChanged -= OnCore1Changed;
-					this.Core2Multiplier.SelectedIndexChanged -= OnCore2Changed;
-					this.Core3Multiplier.SelectedIndexChanged -= OnCore3Changed;
-					this.Core4Multiplier.SelectedIndexChanged -= OnCore4Changed;
-					this.Core5Multiplier.SelectedIndexChanged -= OnCore5Changed;
-					this.Core6Multiplier.SelectedIndexChanged -= OnCore6Changed;
-					this.Core7Multiplier.SelectedIndexChanged -= OnCore7Changed;
-					this.Core0Voltage.SelectedIndexChanged -= OnCore0Updated;
-					this.Core1Voltage.SelectedIndexChanged -= OnCore1Updated;
-					this.Core2Voltage.SelectedIndexChanged -= OnCore2Updated;
-					this.Core3Voltage.SelectedIndexChanged -= OnCore3Updated;
-					this.Core4Voltage.SelectedIndexChanged -= OnCore4Updated;
-					this.Core5Voltage.SelectedIndexChanged -= OnCore5Updated;
-					this.Core6Voltage.SelectedIndexChanged -= OnCore6Updated;
-					this.Core7Voltage.SelectedIndexChanged -= OnCore7Updated;
+					this.Core0Voltage.SelectedIndexChanged -= OnCore0Changed;
+					this.Core1Voltage.SelectedIndexChanged -= OnCore1Changed;
+					this.Core2Voltage.SelectedIndexChanged -= OnCore2Changed;
+					this.Core3Voltage.SelectedIndexChanged -= OnCore3Changed;
+					this.Core4Voltage.SelectedIndexChanged -= OnCore4Changed;
+					this.Core5Voltage.SelectedIndexChanged -= OnCore5Changed;
+					this.Core6Voltage.SelectedIndexChanged -= OnCore6Changed;
+					this.Core7Voltage.SelectedIndexChanged -= OnCore7Changed;
+					this.Core0Multiplier.SelectedIndexChanged -= OnCore0Updated;
+					this.Core1Multiplier.SelectedIndexChanged -= OnCore1Updated;
+					this.Core2Multiplier.SelectedIndexChanged -= OnCore2Updated;
+					this.Core3Multiplier.SelectedIndexChanged -= OnCore3Updated;
+					this.Core4Multiplier.SelectedIndexChanged -= OnCore4Updated;
+					this.Core5Multiplier.SelectedIndexChanged -= OnCore5Updated;
+					this.Core6Multiplier.SelectedIndexChanged -= OnCore6Updated;
+					this.Core7Multiplier.SelectedIndexChanged -= OnCore7Updated;
 
 					if ((int)OsDetector.CurrentOsVersion < 3)
 					{
@@ -260,22 +260,22 @@ namespace Notebook_Hardware_Control
 					this.Core5Enabled.CheckedChanged += OnEnable5Toggled;
 					this.Core6Enabled.CheckedChanged += OnEnable6Toggled;
 					this.Core7Enabled.CheckedChanged += OnEnable7Toggled;
-					this.Core0Multiplier.SelectedIndexChanged += OnCore0Changed;
-					this.Core1Multiplier.SelectedIndexChanged += OnCore1Changed;
-					this.Core2Multiplier.SelectedIndexChanged += OnCore2Changed;
-					this.Core3Multiplier.SelectedIndexChanged += OnCore3Changed;
-					this.Core4Multiplier.SelectedIndexChanged += OnCore4Changed;
-					this.Core5Multiplier.SelectedIndexChanged += OnCore5Changed;
-					this.Core6Multiplier.SelectedIndexChanged += OnCore6Changed;
-					this.Core7Multiplier.SelectedIndexChanged += OnCore7Changed;
-					this.Core0Voltage.SelectedIndexChanged += OnCore0Updated;
-					this.Core1Voltage.SelectedIndexChanged += OnCore1Updated;
-					this.Core2Voltage.SelectedIndexChanged += OnCore2Updated;
-					this.Core3Voltage.SelectedIndexChanged += OnCore3Updated;
-					this.Core4Voltage.SelectedIndexChanged += OnCore4Updated;
-					this.Core5Voltage.SelectedIndexChanged += OnCore5Updated;
-					this.Core6Voltage.SelectedIndexChanged += OnCore6Updated;
-					this.Core7Voltage.SelectedIndexChanged += OnCore7Updated;
+					this.Core0Voltage.SelectedIndexChanged += OnCore0Changed;
+					this.Core1Voltage.SelectedIndexChanged += OnCore1Changed;
+					this.Core2Voltage.SelectedIndexChanged += OnCore2Changed;
+					this.Core3Voltage.SelectedIndexChanged += OnCore3Changed;
+					this.Core4Voltage.SelectedIndexChanged += OnCore4Changed;
+					this.Core5Voltage.SelectedIndexChanged += OnCore5Changed;
+					this.Core6Voltage.SelectedIndexChanged += OnCore6Changed;
+					this.Core7Voltage.SelectedIndexChanged += OnCore7Changed;
+					this.Core0Multiplier.SelectedIndexChanged += OnCore0Updated;
+					this.Core1Multiplier.SelectedIndexChanged += OnCore1Updated;
+					this.Core2Multiplier.SelectedIndexChanged += OnCore2Updated;
+					this.Core3Multiplier.SelectedIndexChanged += OnCore3Updated;
+					this.Core4Multiplier.SelectedIndexChanged += OnCore4Updated;
+					this.Core5Multiplier.SelectedIndexChanged += OnCore5Updated;
+					this.Core6Multiplier.SelectedIndexChanged += OnCore6Updated;
+					this.Core7Multiplier.SelectedIndexChanged += OnCore7Updated;
 				}
 
 				if ((int)OsDetector.CurrentOsVersion < 3)

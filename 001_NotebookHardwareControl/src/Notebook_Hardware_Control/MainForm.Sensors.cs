@@ -431,17 +431,17 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// ۃ still holds the previous tab index here, so this block runs only when tab 2 is being
-        /// left. Only enabled rows whose multiplier box is ForestGreen are handled: applied when
+        /// left. Only enabled rows whose voltage box is ForestGreen are handled: applied when
         /// CpuControl.StateEnabled has that core, otherwise its checkbox is cleared.
         /// </summary>
         private void OnTabChanged(object sender, EventArgs e)
         {
             if (ۃ == 2)
             {
-                StickyTextComboBox[] multipliers =
+                StickyTextComboBox[] voltages =
                 {
-                    Core0Multiplier, Core1Multiplier, Core2Multiplier, Core3Multiplier,
-                    Core4Multiplier, Core5Multiplier, Core6Multiplier, Core7Multiplier
+                    Core0Voltage, Core1Voltage, Core2Voltage, Core3Voltage,
+                    Core4Voltage, Core5Voltage, Core6Voltage, Core7Voltage
                 };
                 CheckBox[] enabled =
                 {
@@ -450,9 +450,9 @@ namespace Notebook_Hardware_Control
                 };
                 // Eight fixed rows, so CpuControl.StateEnabled, CpuControl.StateLevels and CpuControl.StateValues need at least eight
                 // entries.
-                for (int row = 0; row < multipliers.Length; row++)
+                for (int row = 0; row < voltages.Length; row++)
                 {
-                    if (multipliers[row].Enabled && multipliers[row].ForeColor == Color.ForestGreen)
+                    if (voltages[row].Enabled && voltages[row].ForeColor == Color.ForestGreen)
                     {
                         if (CpuControl.StateEnabled[row])
                         {

@@ -297,20 +297,20 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// Fills the rows of the CPU voltage page as ApplyRowValues and CpuPowerController.LockState
-        /// index them: the CoreNVoltage lists hold the multipliers from CpuControl.MinMultiplier to CpuControl.MaxMultiplier (index = value -
-        /// CpuControl.MinMultiplier), the CoreNMultiplier lists the voltage levels from 0 to CpuControl.MaxVoltage (index = level).
+        /// index them: the CoreNMultiplier lists hold the multipliers from CpuControl.MinMultiplier to CpuControl.MaxMultiplier (index = value -
+        /// CpuControl.MinMultiplier), the CoreNVoltage lists the voltage levels from 0 to CpuControl.MaxVoltage (index = level).
         /// </summary>
         private void FillCoreLists()
         {
             StickyTextComboBox[] multipliers =
             {
-                Core0Voltage, Core1Voltage, Core2Voltage, Core3Voltage,
-                Core4Voltage, Core5Voltage, Core6Voltage, Core7Voltage
+                Core0Multiplier, Core1Multiplier, Core2Multiplier, Core3Multiplier,
+                Core4Multiplier, Core5Multiplier, Core6Multiplier, Core7Multiplier
             };
             StickyTextComboBox[] levels =
             {
-                Core0Multiplier, Core1Multiplier, Core2Multiplier, Core3Multiplier,
-                Core4Multiplier, Core5Multiplier, Core6Multiplier, Core7Multiplier
+                Core0Voltage, Core1Voltage, Core2Voltage, Core3Voltage,
+                Core4Voltage, Core5Voltage, Core6Voltage, Core7Voltage
             };
             for (int row = 0; row < multipliers.Length; row++)
             {

@@ -20,7 +20,7 @@ namespace Notebook_Hardware_Control
 			ې = false;
 			if (Core0Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(0, (byte)Core0Multiplier.SelectedIndex, (byte)Core0Voltage.SelectedIndex);
+				ConfigureCoreAndStart(0, (byte)Core0Voltage.SelectedIndex, (byte)Core0Multiplier.SelectedIndex);
 				if (ێ[0] == 0)
 				{
 					CpuControl.StateEnabled[0] = true;
@@ -30,7 +30,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core1Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(1, (byte)Core1Multiplier.SelectedIndex, (byte)Core1Voltage.SelectedIndex);
+				ConfigureCoreAndStart(1, (byte)Core1Voltage.SelectedIndex, (byte)Core1Multiplier.SelectedIndex);
 				if (ێ[1] == 0)
 				{
 					CpuControl.StateEnabled[1] = true;
@@ -39,7 +39,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core2Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(2, (byte)Core2Multiplier.SelectedIndex, (byte)Core2Voltage.SelectedIndex);
+				ConfigureCoreAndStart(2, (byte)Core2Voltage.SelectedIndex, (byte)Core2Multiplier.SelectedIndex);
 				if (ێ[2] == 0)
 				{
 					CpuControl.StateEnabled[2] = true;
@@ -48,7 +48,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core3Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(3, (byte)Core3Multiplier.SelectedIndex, (byte)Core3Voltage.SelectedIndex);
+				ConfigureCoreAndStart(3, (byte)Core3Voltage.SelectedIndex, (byte)Core3Multiplier.SelectedIndex);
 				if (ێ[3] == 0)
 				{
 					CpuControl.StateEnabled[3] = true;
@@ -57,7 +57,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core4Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(4, (byte)Core4Multiplier.SelectedIndex, (byte)Core4Voltage.SelectedIndex);
+				ConfigureCoreAndStart(4, (byte)Core4Voltage.SelectedIndex, (byte)Core4Multiplier.SelectedIndex);
 				if (ێ[4] == 0)
 				{
 					CpuControl.StateEnabled[4] = true;
@@ -66,7 +66,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core5Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(5, (byte)Core5Multiplier.SelectedIndex, (byte)Core5Voltage.SelectedIndex);
+				ConfigureCoreAndStart(5, (byte)Core5Voltage.SelectedIndex, (byte)Core5Multiplier.SelectedIndex);
 				if (ێ[5] == 0)
 				{
 					CpuControl.StateEnabled[5] = true;
@@ -75,7 +75,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core6Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(6, (byte)Core6Multiplier.SelectedIndex, (byte)Core6Voltage.SelectedIndex);
+				ConfigureCoreAndStart(6, (byte)Core6Voltage.SelectedIndex, (byte)Core6Multiplier.SelectedIndex);
 				if (ێ[6] == 0)
 				{
 					CpuControl.StateEnabled[6] = true;
@@ -84,7 +84,7 @@ namespace Notebook_Hardware_Control
 			}
 			if (Core7Enabled.CheckState == CheckState.Checked)
 			{
-				ConfigureCoreAndStart(7, (byte)Core7Multiplier.SelectedIndex, (byte)Core7Voltage.SelectedIndex);
+				ConfigureCoreAndStart(7, (byte)Core7Voltage.SelectedIndex, (byte)Core7Multiplier.SelectedIndex);
 				if (ێ[7] == 0)
 				{
 					CpuControl.StateEnabled[7] = true;
@@ -148,10 +148,10 @@ namespace Notebook_Hardware_Control
 			AlertHelper.bao(ApplyButton, 2, "WARNING!", string.Concat("Custom dynamic switching and probably also the system dynamic switching only set the multiplier: ", usedList, unusedList), ن, 8);
 		}
 
-		private void ConfigureCoreAndStart(int core, byte multiplier, byte voltage)
+		private void ConfigureCoreAndStart(int core, byte voltage, byte multiplier)
 		{
-			voltage = (byte)(voltage + CpuControl.MinMultiplier);
-			if (CpuControl.StateLevels[core] == multiplier && CpuControl.StateValues[core] == voltage && !ې)
+			multiplier = (byte)(multiplier + CpuControl.MinMultiplier);
+			if (CpuControl.StateLevels[core] == voltage && CpuControl.StateValues[core] == multiplier && !ې)
 			{
 				return;
 			}
@@ -160,8 +160,8 @@ namespace Notebook_Hardware_Control
 			byte savedValue = CpuControl.StateValues[0];
 			byte savedLevel = CpuControl.StateLevels[0];
 			CpuControl.CustomMultiplier = true;
-			CpuControl.StateValues[0] = voltage;
-			CpuControl.StateLevels[0] = multiplier;
+			CpuControl.StateValues[0] = multiplier;
+			CpuControl.StateLevels[0] = voltage;
 			ٳ = new VoltageTestDialog();
 			ٳ.Closing += new CancelEventHandler(OnProgressDialogClosing);
 			ٳ.ApplyTestMode(ې);
