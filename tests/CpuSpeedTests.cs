@@ -288,8 +288,8 @@ namespace Tests
 		public void ClockModulationOfThePowerSourceSlowsTheClock()
 		{
 			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
-			// LoadClockModulation shows the AC setting in DcThrottleLabel and the DC one in AcThrottleLabel.
-			Label label = run.Get<Label>(ac ? "DcThrottleLabel" : "AcThrottleLabel");
+			// LoadClockModulation shows the AC setting in AcThrottleLabel and the DC one in DcThrottleLabel.
+			Label label = run.Get<Label>(ac ? "AcThrottleLabel" : "DcThrottleLabel");
 			try
 			{
 				run.Do(w =>

@@ -35,8 +35,8 @@ namespace Notebook_Hardware_Control
         private Label powerModeLabel;
         private Label AcPowerLabel;
         private Label BatteryPowerLabel;
-        private Label AcThrottleLabel;
         private Label DcThrottleLabel;
+        private Label AcThrottleLabel;
         private Label AcLabel;
         private Label BrightnessFullLabel;
         private Label BrightnessHalfLabel;
@@ -549,8 +549,8 @@ namespace Notebook_Hardware_Control
             this.powerModeLabel = new Label();
             this.AcPowerLabel = new Label();
             this.BatteryPowerLabel = new Label();
-            this.AcThrottleLabel = new Label();
             this.DcThrottleLabel = new Label();
+            this.AcThrottleLabel = new Label();
             this.AcLabel = new Label();
             this.BrightnessFullLabel = new Label();
             this.BrightnessHalfLabel = new Label();
@@ -913,8 +913,8 @@ namespace Notebook_Hardware_Control
             this.powerModeLabel.AutoSize = true;
             this.AcPowerLabel.AutoSize = true;
             this.BatteryPowerLabel.AutoSize = true;
-            this.AcThrottleLabel.AutoSize = true;
             this.DcThrottleLabel.AutoSize = true;
+            this.AcThrottleLabel.AutoSize = true;
             this.AcLabel.AutoSize = true;
             this.BrightnessFullLabel.AutoSize = true;
             this.BrightnessHalfLabel.AutoSize = true;
@@ -986,8 +986,8 @@ namespace Notebook_Hardware_Control
             this.ࡾ.Controls.AddRange(new Control[] { this.ࢆ, this.ࢇ, this.ࢊ, this.ࢋ, this.acModeLabel, this.dcModeLabel });
             this.ࡺ.Controls.AddRange(new Control[] { this.ࡾ, this.ࢃ, this.ࢅ, this.ࡻ });
             this.contentPanel.Controls.AddRange(new Control[] { this.ࡹ, this.ࡸ, this.ComboBox_TurboMode, this.throttleCheck, this.PowerSchemeCheckBox, this.powerSchemeOptionCheck, this.throttleHintLabel, this.throttleInfoLabel, this.powerSchemeLabel, this.powerModeLabel, this.AcPowerLabel, this.BatteryPowerLabel, this.AcLabel, this.BrightnessFullLabel, this.BrightnessHalfLabel, this.BrightnessDcLabel });
-            // the clock modulation group (AdjustZoomLevel places the selector at pageGroup + the label) and the XP custom dynamic switching (canvasPanel + the label)
-            this.pageGroup.Controls.AddRange(new Control[] { this.AcThrottleLabel, this.DcThrottleLabel });
+            // the clock modulation group (ShowModulationPicker places the selector at pageGroup + the label) and the XP custom dynamic switching (canvasPanel + the label)
+            this.pageGroup.Controls.AddRange(new Control[] { this.DcThrottleLabel, this.AcThrottleLabel });
             this.canvasPanel.Controls.AddRange(new Control[] { this.ࢠ, this.ࢡ, this.ࢩ, this.ࢪ, this.dynamicSwitchingGroup, this.ThrottleGroupBox, this.CheckBox_AutoTurbo_On, this.CheckBox_Low_Min_Speedup, this.TextBox_Min_Speed_AC, this.TextBox_Max_Speed_AC, this.TextBox_Min_Speed_DC, this.TextBox_Max_Speed_DC, this.TextBox_Min_Load_AC, this.TextBox_Max_Load_AC, this.TextBox_Min_Load_DC, this.TextBox_Max_Load_DC, this.Label_Custom_CPU_Min_Speed_AC, this.Label_Custom_CPU_Max_Speed_AC, this.Label_Custom_CPU_Min_Speed_DC, this.Label_Custom_CPU_Max_Speed_DC, this.Label_Custom_CPU_Min_Load_AC, this.Label_Custom_CPU_Max_Load_AC, this.Label_Custom_CPU_Min_Load_DC, this.Label_Custom_CPU_Max_Load_DC, this.Label_MinMultiplier, this.Label_Speed_Up_Delay_AC, this.Label_Slow_Down_Delay_AC, this.Label_Speed_Up_Delay_DC, this.Label_Slow_Down_Delay_DC, this.StartLabel, this.LongLabel, this.MediumLabel, this.ShortLabel, this.PrimaryActionBox, this.SecondaryActionBox, this.brandPicture });
             this.sidePanel.Controls.AddRange(new Control[] { this.powerplayGroup, this.showTrayCheck, this.powerplayEnableCheck, this.powerplayCheck, this.clock01Check, this.clock02Check, this.onlineTrack, this.highBatteryTrack, this.lowBatteryTrack, this.batterySaverLabel, this.batteryTitleLabel, this.powerplayCaption, this.powerplayDetailLabel, this.clock01Caption, this.clock01DetailLabel, this.clock01FrequencyLabel, this.clock02Caption, this.clock02FrequencyLabel, this.clockDetailLabelA, this.clockDetailLabelB, this.gpuClockMirror, this.memoryClockLabel, this.memoryClockMirror, this.onlineValueLabel, this.highBatteryValueLabel, this.lowBatteryValueLabel, this.powerplayIcon, this.clockStatusIcon, this.idleHintIcon });
             this.topPanel.Controls.AddRange(new Control[] { this.powerMizerGroup, this.powerMizerCheck, this.powerMizerLevelTrack, this.acModeTrack, this.dcModeTrack, this.powerMizerModeLabel, this.acModeValueLabel, this.dcModeValueLabel, this.powerMizerIcon });

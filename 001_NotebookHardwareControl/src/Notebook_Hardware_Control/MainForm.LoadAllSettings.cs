@@ -100,8 +100,8 @@ namespace Notebook_Hardware_Control
 						this.ࢅ.CheckedChanged -= OnRestrictedChanged;
 					}
 
-					this.DcThrottleLabel.Click -= OnZoomInClick;
-					this.AcThrottleLabel.Click -= OnZoomOutClick;
+					this.AcThrottleLabel.Click -= OnAcModulationClick;
+					this.DcThrottleLabel.Click -= OnDcModulationClick;
 					this.AcLabel.Click -= OnTrackZeroClick;
 					this.BrightnessFullLabel.Click -= OnTrackOneClick;
 					this.BrightnessHalfLabel.Click -= OnTrackTwoClick;

@@ -91,16 +91,16 @@ namespace Notebook_Hardware_Control
 					break;
 				case 100:
 					index = modeCombo.SelectedIndex;
-					PerfStateHelper.CalculateVidStep((byte)index, true);
+					PerfStateHelper.SetModulationStep((byte)index, true);
 					SettingsStore.SetByte("ProcessorPolicy", "ClockModulationAC", (byte)index);
 					// The stored value is a fraction shown as a percent, so 0.75 becomes "75%".
-					DcThrottleLabel.Text = PerfStateHelper.MaxVoltage * 100f + "%";
+					AcThrottleLabel.Text = PerfStateHelper.AcModulation * 100f + "%";
 					break;
 				case 101:
 					index = modeCombo.SelectedIndex;
-					PerfStateHelper.CalculateVidStep((byte)index, false);
+					PerfStateHelper.SetModulationStep((byte)index, false);
 					SettingsStore.SetByte("ProcessorPolicy", "ClockModulationDC", (byte)index);
-					AcThrottleLabel.Text = PerfStateHelper.MinVoltage * 100f + "%";
+					DcThrottleLabel.Text = PerfStateHelper.DcModulation * 100f + "%";
 					break;
 				case 150:
 					index = modeCombo.SelectedIndex;

@@ -12,25 +12,25 @@ namespace Notebook_Hardware_Control
             byte LastModulation = SettingsStore.GetByte("ProcessorPolicy", "ClockModulationAC", 0, 0, 7);
             // If the saved AC modulation is rejected, it is reset to 0 in the settings and
             // recomputed with 0, so a bad stored value is never retried.
-            if (!PerfStateHelper.CalculateVidStep(LastModulation, true))
+            if (!PerfStateHelper.SetModulationStep(LastModulation, true))
             {
                 SettingsStore.SetByte("ProcessorPolicy", "ClockModulationAC", 0);
-                PerfStateHelper.CalculateVidStep(0, true);
+                PerfStateHelper.SetModulationStep(0, true);
             }
             LastModulation = SettingsStore.GetByte("ProcessorPolicy", "ClockModulationDC", 0, 0, 7);
             // The DC modulation follows the same reset-to-0 rule.
-            if (!PerfStateHelper.CalculateVidStep(LastModulation, false))
+            if (!PerfStateHelper.SetModulationStep(LastModulation, false))
             {
                 SettingsStore.SetByte("ProcessorPolicy", "ClockModulationDC", 0);
-                PerfStateHelper.CalculateVidStep(0, false);
+                PerfStateHelper.SetModulationStep(0, false);
             }
             // The fractions are shown as percentages. For example, MaxVoltage 0.875 displays as
             // "87.5%".
-            DcThrottleLabel.Text = (PerfStateHelper.MaxVoltage * 100f).ToString() + "%";
-            AcThrottleLabel.Text = (PerfStateHelper.MinVoltage * 100f).ToString() + "%";
+            AcThrottleLabel.Text = (PerfStateHelper.AcModulation * 100f).ToString() + "%";
+            DcThrottleLabel.Text = (PerfStateHelper.DcModulation * 100f).ToString() + "%";
             ConfigureSelectorAppearance();
-            DcThrottleLabel.Click += new EventHandler(OnZoomInClick);
-            AcThrottleLabel.Click += new EventHandler(OnZoomOutClick);
+            AcThrottleLabel.Click += new EventHandler(OnAcModulationClick);
+            DcThrottleLabel.Click += new EventHandler(OnDcModulationClick);
         }
         private void InitializePowerSettings()
         {

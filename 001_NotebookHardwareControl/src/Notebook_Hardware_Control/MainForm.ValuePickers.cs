@@ -217,15 +217,15 @@ namespace Notebook_Hardware_Control
             }
             AttachSelectorHandlers();
         }
-        private void OnZoomInClick(object sender, EventArgs e)
+        private void OnAcModulationClick(object sender, EventArgs e)
         {
-            AdjustZoomLevel(true);
+            ShowModulationPicker(true);
         }
-        private void OnZoomOutClick(object sender, EventArgs e)
+        private void OnDcModulationClick(object sender, EventArgs e)
         {
-            AdjustZoomLevel(false);
+            ShowModulationPicker(false);
         }
-        private void AdjustZoomLevel(bool onAc)
+        private void ShowModulationPicker(bool onAc)
         {
             if (pendingStep != 0)
             {
@@ -236,13 +236,13 @@ namespace Notebook_Hardware_Control
             {
                 // Label positions are relative to their container, so the container's offset is
                 // added to place the combo over the label on the tab page.
-                modeCombo.Top = pageGroup.Top + DcThrottleLabel.Top;
-                modeCombo.Left = pageGroup.Left + DcThrottleLabel.Left;
+                modeCombo.Top = pageGroup.Top + AcThrottleLabel.Top;
+                modeCombo.Left = pageGroup.Left + AcThrottleLabel.Left;
             }
             else
             {
-                modeCombo.Top = pageGroup.Top + AcThrottleLabel.Top;
-                modeCombo.Left = pageGroup.Left + AcThrottleLabel.Left;
+                modeCombo.Top = pageGroup.Top + DcThrottleLabel.Top;
+                modeCombo.Left = pageGroup.Left + DcThrottleLabel.Left;
             }
             modeCombo.Top -= 4;
             modeCombo.Left -= 4;
@@ -265,7 +265,7 @@ namespace Notebook_Hardware_Control
             float ratio = 1f;
             if (onAc)
             {
-                while (ratio > PerfStateHelper.MaxVoltage)
+                while (ratio > PerfStateHelper.AcModulation)
                 {
                     ratio -= 0.125f;
                     selectedIndex++;
@@ -275,7 +275,7 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                while (ratio > PerfStateHelper.MinVoltage)
+                while (ratio > PerfStateHelper.DcModulation)
                 {
                     ratio -= 0.125f;
                     selectedIndex++;

@@ -4,80 +4,80 @@ namespace Notebook_Hardware_Control
     {
         public static bool ServiceEnabled = false;
 
-        public static byte MaxVidIndex = 2;
+        public static byte AcModulationCode = 2;
 
-        public static byte MinVidIndex = 2;
+        public static byte DcModulationCode = 2;
 
-        public static float MaxVoltage = 1.00f;
+        public static float AcModulation = 1.00f;
 
-        public static float MinVoltage = 1.00f;
+        public static float DcModulation = 1.00f;
 
         public static bool SetPerformanceLimit()
         {
-            uint a = MinVidIndex;
+            uint a = DcModulationCode;
             if (BatteryMonitor.NeedsRefresh)
             {
-                a = MaxVidIndex;
+                a = AcModulationCode;
             }
             return MsrAccess.TryWriteBits(0x19a, a, 0, 0x1e, 0x00);
         }
 
-        public static bool CalculateVidStep(byte step, bool maximum)
+        public static bool SetModulationStep(byte step, bool onAc)
         {
-            byte vid;
-            float voltage;
+            byte code;
+            float fraction;
             bool known = true;
 
             switch (step)
             {
                 case 0:
-                    vid = 0x02;
-                    voltage = 1.00f;
+                    code = 0x02;
+                    fraction = 1.00f;
                     break;
                 case 1:
-                    vid = 0x1e;
-                    voltage = 0.875f;
+                    code = 0x1e;
+                    fraction = 0.875f;
                     break;
                 case 2:
-                    vid = 0x1c;
-                    voltage = 0.75f;
+                    code = 0x1c;
+                    fraction = 0.75f;
                     break;
                 case 3:
-                    vid = 0x1a;
-                    voltage = 0.625f;
+                    code = 0x1a;
+                    fraction = 0.625f;
                     break;
                 case 4:
-                    vid = 0x18;
-                    voltage = 0.5f;
+                    code = 0x18;
+                    fraction = 0.5f;
                     break;
                 case 5:
-                    vid = 0x16;
-                    voltage = 0.375f;
+                    code = 0x16;
+                    fraction = 0.375f;
                     break;
                 case 6:
-                    vid = 0x14;
-                    voltage = 0.25f;
+                    code = 0x14;
+                    fraction = 0.25f;
                     break;
                 case 7:
-                    vid = 0x12;
-                    voltage = 0.125f;
+                    code = 0x12;
+                    fraction = 0.125f;
                     break;
                 default:
-                    vid = 0x02;
-                    voltage = 1.00f;
+                    code = 0x02;
+                    fraction = 1.00f;
                     known = false;
                     break;
             }
 
-            if (maximum)
+            if (onAc)
             {
-                MaxVidIndex = vid;
-                MaxVoltage = voltage;
+                AcModulationCode = code;
+                AcModulation = fraction;
             }
             else
             {
-                MinVidIndex = vid;
-                MinVoltage = voltage;
+                DcModulationCode = code;
+                DcModulation = fraction;
             }
             return known;
         }
