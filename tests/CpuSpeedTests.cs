@@ -56,7 +56,7 @@ namespace Tests
 		public CpuSpeedTests(CpuSpeedMachine machine)
 		{
 			Cpu = machine.Cpu;
-			BatteryMonitor.NeedsRefresh = true;
+			BatteryMonitor.OnAcPower = true;
 		}
 
 		static NativePowerApi.ProcessorPowerPolicy ActiveScheme()
@@ -227,7 +227,7 @@ namespace Tests
 		[Fact]
 		public void SpeedPresetSetsThePlansProcessorStates()
 		{
-			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
+			bool ac = run.Do(w => BatteryMonitor.OnAcPower);
 			Label mode = run.Get<Label>(ac ? "acModeLabel" : "dcModeLabel");
 			bool hideLogos = TrayIconOptions.hideLogos;
 			try
@@ -287,7 +287,7 @@ namespace Tests
 		[Fact]
 		public void ClockModulationOfThePowerSourceSlowsTheClock()
 		{
-			bool ac = run.Do(w => BatteryMonitor.NeedsRefresh);
+			bool ac = run.Do(w => BatteryMonitor.OnAcPower);
 			// LoadClockModulation shows the AC setting in AcThrottleLabel and the DC one in DcThrottleLabel.
 			Label label = run.Get<Label>(ac ? "AcThrottleLabel" : "DcThrottleLabel");
 			try

@@ -157,7 +157,7 @@ namespace Tests
 		[Fact]
 		public void AtiClockOverrideSetsTheEngineClockOnAc()
 		{
-			BatteryMonitor.NeedsRefresh = true; // on AC, whatever battery state an earlier test left
+			BatteryMonitor.OnAcPower = true; // on AC, whatever battery state an earlier test left
 			DeviceConfigurator.ConfigureDevice();
 			AtiClockControl.Initialize();
 			Assert.Equal(47025u, AtiClockControl.State.DefaultXClk);

@@ -104,7 +104,7 @@ namespace Tests
 			Assert.Equal(48000u, BatteryMonitor.CurrentStatus.FullCapacity);
 			Assert.Equal(36000u, BatteryMonitor.CurrentStatus.RemainingCapacity);
 			Assert.Equal(75, BatteryMonitor.CurrentStatus.Percent);
-			Assert.False(BatteryMonitor.NeedsRefresh);
+			Assert.False(BatteryMonitor.OnAcPower);
 			Assert.Equal("Lithium Ion", BatteryMonitor.Batteries[0].Chemistry);
 
 			Set("battery.0.remaining", "12000");
@@ -113,7 +113,7 @@ namespace Tests
 			monitor.UpdatePowerStatus();
 			Assert.Equal(12000u, BatteryMonitor.CurrentStatus.RemainingCapacity);
 			Assert.Equal(25, BatteryMonitor.CurrentStatus.Percent);
-			Assert.True(BatteryMonitor.NeedsRefresh);
+			Assert.True(BatteryMonitor.OnAcPower);
 		}
 
 		// With the alternative mode the system gives no overall time, so the batteries' times are

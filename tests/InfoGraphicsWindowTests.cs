@@ -207,7 +207,7 @@ namespace Tests
 		public void AtiClockOverrideIsSetInTheCard()
 		{
 			run.Do(w => run.Get<CheckBox>("powerplayCheck").Checked = false);
-			string label = BatteryMonitor.NeedsRefresh ? "clock01FrequencyLabel" : "clock02FrequencyLabel";
+			string label = BatteryMonitor.OnAcPower ? "clock01FrequencyLabel" : "clock02FrequencyLabel";
 			Modal(w => WindowInput.Click(run.Get<Label>(label)), forms =>
 			{
 				ClockDialog dialog = forms.OfType<ClockDialog>().SingleOrDefault();

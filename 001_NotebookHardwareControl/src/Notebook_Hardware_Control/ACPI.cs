@@ -1316,7 +1316,7 @@ namespace Notebook_Hardware_Control
                 {
                     powerState = 0;
                 }
-                if (BatteryMonitor.NeedsRefresh)
+                if (BatteryMonitor.OnAcPower)
                 {
                     if (powerState == 1)
                     {

@@ -488,7 +488,7 @@ namespace Notebook_Hardware_Control
     private void UpdatePowerMizerModeLabel()
     {
       byte level;
-      if (BatteryMonitor.NeedsRefresh)
+      if (BatteryMonitor.OnAcPower)
           level = (byte)PowerModeController.batteryLevel;
       else
           level = (byte)PowerModeController.acLevel;

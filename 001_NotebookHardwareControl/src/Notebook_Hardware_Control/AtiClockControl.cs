@@ -96,7 +96,7 @@ namespace Notebook_Hardware_Control
             uint xclk = State.DefaultXClk, mclk = State.DefaultMClk;
             if (Targets.OverrideActive)
             {
-                if (BatteryMonitor.NeedsRefresh)
+                if (BatteryMonitor.OnAcPower)
                 {
                     if (Targets.UseClock01)
                     {

@@ -62,8 +62,8 @@ namespace Notebook_Hardware_Control
             remainingTimeValueLabel.Text = Placeholders.PlaceholderD;
             ݟ.Text = Placeholders.PlaceholderD;
 
-            // When NeedsRefresh is true, AC is shown as "Online".
-            if (BatteryMonitor.NeedsRefresh)
+            // When OnAcPower is true, AC is shown as "Online".
+            if (BatteryMonitor.OnAcPower)
             {
                 AcStatusLabel.ForeColor = GetLevelColor(0, 0, 100);
                 Placeholders.PlaceholderE = "Online";
@@ -276,7 +276,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// The overlay is released when the taskbar icon is off, or when NeedsRefresh is true and
+        /// The overlay is released when the taskbar icon is off, or when OnAcPower is true and
         /// tbIconOnAcChecked is not set. If the overlay is already running it is refreshed,
         /// otherwise it is attached to TrayMenu.
         /// </summary>
@@ -288,7 +288,7 @@ namespace Notebook_Hardware_Control
                 return;
             }
 
-            if (BatteryMonitor.NeedsRefresh && !BatterySettingsForm.tbIconOnAcChecked)
+            if (BatteryMonitor.OnAcPower && !BatterySettingsForm.tbIconOnAcChecked)
             {
                 HideTrayIcon();
                 return;

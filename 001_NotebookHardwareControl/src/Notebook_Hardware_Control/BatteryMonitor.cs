@@ -208,7 +208,7 @@ namespace Notebook_Hardware_Control
 
     #region Fields
 
-    public static bool NeedsRefresh = true;
+    public static bool OnAcPower = true;
 
     public static uint BatteryCount = 0u;
 
@@ -282,7 +282,7 @@ namespace Notebook_Hardware_Control
       EnumerateDevices();
       if (BatteryCount == 0)
       {
-        NeedsRefresh = true;
+        OnAcPower = true;
         CurrentStatus = default(BatteryMonitor.BatteryStatus);
         CurrentStatus.Flags = 1u;
         return;
@@ -649,7 +649,7 @@ namespace Notebook_Hardware_Control
       }
       if (BatteryCount == 0)
       {
-        NeedsRefresh = SystemPower.ACLineStatus != 0;
+        OnAcPower = SystemPower.ACLineStatus != 0;
         CurrentStatus.Flags = 1u;
         return;
       }
@@ -676,23 +676,23 @@ namespace Notebook_Hardware_Control
         CurrentStatus.RemainingCapacity += BatteryInfos[i].FullChargeCapacity;
         CurrentStatus.FullCapacity += Batteries[i].RateDelta;
       }
-      // The system's own value of 1 or 0 takes precedence. Otherwise, NeedsRefresh is true if
+      // The system's own value of 1 or 0 takes precedence. Otherwise, OnAcPower is true if
       // every battery failed, or if any battery reported capability bit 0.
       if (SystemPower.ACLineStatus == 1)
       {
-        NeedsRefresh = true;
+        OnAcPower = true;
       }
       else if (SystemPower.ACLineStatus == 0)
       {
-        NeedsRefresh = false;
+        OnAcPower = false;
       }
       else if (failed >= BatteryCount)
       {
-        NeedsRefresh = true;
+        OnAcPower = true;
       }
       else
       {
-        NeedsRefresh = (CurrentStatus.Flags & 1u) != 0;
+        OnAcPower = (CurrentStatus.Flags & 1u) != 0;
       }
       if (SystemPower.BatteryLifeTime != -1)
       {

@@ -69,7 +69,7 @@ namespace Notebook_Hardware_Control
                 powerState = 0;
             int state;
             byte level;
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 state = 1;
                 level = LoadLevelHigh;

@@ -35,7 +35,7 @@ namespace Notebook_Hardware_Control
 
         /// <summary>
         /// A switch is due only while a change is pending and the policy for the current power
-        /// source equals 3. BatteryMonitor.NeedsRefresh selects whether the AC or the DC policy
+        /// source equals 3. BatteryMonitor.OnAcPower selects whether the AC or the DC policy
         /// value is checked.
         /// </summary>
         public static bool CheckAcSwitch()
@@ -44,7 +44,7 @@ namespace Notebook_Hardware_Control
             ShouldSwitch = false;
             if (ChangePending)
             {
-                if (BatteryMonitor.NeedsRefresh)
+                if (BatteryMonitor.OnAcPower)
                 {
                     if (PowerPolicy.AcPolicyValue == 3)
                         ShouldSwitch = true;

@@ -189,7 +189,7 @@ namespace Notebook_Hardware_Control
                     // The true branch reads the AC policy and the false branch reads the DC
                     // policy. Policy 0 always picks the (MaxVoltage, MaxMultiplier) pair, policy 3 chooses by load, and
                     // any other value picks (MinVoltage, MinMultiplier).
-                    if (BatteryMonitor.NeedsRefresh)
+                    if (BatteryMonitor.OnAcPower)
                     {
                         if (PowerPolicy.AcPolicyValue == 0)
                         {
@@ -361,7 +361,7 @@ namespace Notebook_Hardware_Control
             }
 
             // This runs for every drive, whether or not acoustic or APM is supported.
-            ٮ.SetPowerTimer(diskIndex, BatteryMonitor.NeedsRefresh);
+            ٮ.SetPowerTimer(diskIndex, BatteryMonitor.OnAcPower);
         }
 
         private void OnDiskSelectionChanged(object sender, EventArgs e)

@@ -65,7 +65,7 @@ namespace Notebook_Hardware_Control
                 return;
             }
 
-            if (!BatterySettingsForm.hideSystemBatteryChecked || BatteryMonitor.NeedsRefresh)
+            if (!BatterySettingsForm.hideSystemBatteryChecked || BatteryMonitor.OnAcPower)
             {
                 mode = 3;
             }

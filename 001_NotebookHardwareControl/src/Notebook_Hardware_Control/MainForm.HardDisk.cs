@@ -49,7 +49,7 @@ namespace Notebook_Hardware_Control
       SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].StandbyTime);
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.NeedsRefresh);
+      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -163,7 +163,7 @@ namespace Notebook_Hardware_Control
 
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.NeedsRefresh);
+      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -437,7 +437,7 @@ namespace Notebook_Hardware_Control
 
     private void UpdateMonitoringState()    // disabling/enabling control depending on current power source and setting options
     {
-      if (!DiskPowerControl.PowerManagementEnabled || (DiskPowerControl.IsMonitoring && BatteryMonitor.NeedsRefresh))    // monitoring disabled, or suspended while on battery
+      if (!DiskPowerControl.PowerManagementEnabled || (DiskPowerControl.IsMonitoring && BatteryMonitor.OnAcPower))    // monitoring disabled, or suspended while on battery
       {
         if (_ۓ != 1)
         {

@@ -201,7 +201,7 @@ namespace Notebook_Hardware_Control
 		                  {
 		                      case 0:
 		                          Configuration.UpdatePowerStatus();
-		                          if (BatteryMonitor.NeedsRefresh)
+		                          if (BatteryMonitor.OnAcPower)
 		                          {
 		                              int next = ࡹ.SelectedIndex + 1;
 		                              if (next >= 4)
@@ -467,7 +467,7 @@ namespace Notebook_Hardware_Control
 			   UpdateThrottleState(false);
 			    if(CpuControl.Family == 0)
 			    {
-                       if (BatteryMonitor.NeedsRefresh)
+                       if (BatteryMonitor.OnAcPower)
                        {
                            switch(PowerPolicy.AcPolicyValue)
                            {
@@ -546,10 +546,10 @@ namespace Notebook_Hardware_Control
                   int x;
                   UpdateTrayIcon();
 
-                  if(BatteryMonitor.NeedsRefresh == ٿ)
+                  if(BatteryMonitor.OnAcPower == ٿ)
                         return;
 
-                  ٿ = BatteryMonitor.NeedsRefresh;
+                  ٿ = BatteryMonitor.OnAcPower;
 
                   if(!resuming && PowerPolicy.Succeeded)
                         UpdateThrottleState(false);
@@ -564,7 +564,7 @@ namespace Notebook_Hardware_Control
                         x = 0;
                         while(x < DiskPowerControl.Drives.Length)
                         {
-                            ٮ.SetPowerTimer(x, BatteryMonitor.NeedsRefresh);
+                            ٮ.SetPowerTimer(x, BatteryMonitor.OnAcPower);
                             x++;
                         }
                   }

@@ -76,7 +76,7 @@ namespace Notebook_Hardware_Control
                     bool probeResult = ForegroundProcessMonitor.Update();
                     if (probeResult)
                     {
-                        if (BatteryMonitor.NeedsRefresh)
+                        if (BatteryMonitor.OnAcPower)
                         {
                             if (ProfileEditorForm.ReservedByteA != ProfileEditorForm.ReservedByteD)
                             {
@@ -109,7 +109,7 @@ namespace Notebook_Hardware_Control
                     int counter = AlertHelper.ReadCounter();
                     if (counter >= ProfileEditorForm.ReservedInt / ن)
                     {
-                        if (BatteryMonitor.NeedsRefresh)
+                        if (BatteryMonitor.OnAcPower)
                         {
                             if (ProfileEditorForm.ReservedByteA != ProfileEditorForm.ReservedByteC)
                             {
@@ -168,7 +168,7 @@ namespace Notebook_Hardware_Control
                         }
                         else if (highlightColor != BatteryMonitor.CurrentStatus.TimeRemaining
                             || errorCode != BatteryMonitor.CurrentStatus.DischargeRate
-                            || autoRefresh != BatteryMonitor.NeedsRefresh
+                            || autoRefresh != BatteryMonitor.OnAcPower
                             || highLevel != BatteryMonitor.CurrentStatus.Percent)
                         {
                             this.UpdateTrayIcon();
@@ -241,11 +241,11 @@ namespace Notebook_Hardware_Control
                     if (ځ == 100)
                     {
                         if (DiskPowerControl.IsAvailable && DiskPowerControl.PowerManagementEnabled
-                            && (BatteryMonitor.NeedsRefresh || !DiskPowerControl.IsMonitoring))
+                            && (BatteryMonitor.OnAcPower || !DiskPowerControl.IsMonitoring))
                         {
                             for (int drive = 0; drive < DiskPowerControl.Drives.Length; drive++)
                             {
-                                this.ٮ.SetPowerTimer(drive, BatteryMonitor.NeedsRefresh);
+                                this.ٮ.SetPowerTimer(drive, BatteryMonitor.OnAcPower);
                             }
                         }
 

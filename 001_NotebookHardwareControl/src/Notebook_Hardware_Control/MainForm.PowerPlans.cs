@@ -308,8 +308,8 @@ namespace Notebook_Hardware_Control
 		
 		private void ApplyModeEnabled(bool enabled)
 		{
-		    // When NeedsRefresh is true the AC policy value is applied, and otherwise the DC one.
-		    if (BatteryMonitor.NeedsRefresh)
+		    // When OnAcPower is true the AC policy value is applied, and otherwise the DC one.
+		    if (BatteryMonitor.OnAcPower)
 		        ApplyPolicyState(PowerPolicy.AcPolicyValue, enabled);
 		    else
 		        ApplyPolicyState(PowerPolicy.DcPolicyValue, enabled);
@@ -493,7 +493,7 @@ namespace Notebook_Hardware_Control
 		{
 			highlightColor = BatteryMonitor.CurrentStatus.TimeRemaining;
 			errorCode = BatteryMonitor.CurrentStatus.DischargeRate;
-			autoRefresh = BatteryMonitor.NeedsRefresh;
+			autoRefresh = BatteryMonitor.OnAcPower;
 			highLevel = BatteryMonitor.CurrentStatus.Percent;
 			UpdateChargeState();
 			RefreshDisplay();
@@ -508,8 +508,8 @@ namespace Notebook_Hardware_Control
 				return;
 			}
 
-			// When NeedsRefresh is true the icon shows only if stIconOnAcChecked is set.
-			if (BatteryMonitor.NeedsRefresh && !BatterySettingsForm.stIconOnAcChecked)
+			// When OnAcPower is true the icon shows only if stIconOnAcChecked is set.
+			if (BatteryMonitor.OnAcPower && !BatterySettingsForm.stIconOnAcChecked)
 			{
 				BatteryTrayIcon.Visible = false;
 				return;

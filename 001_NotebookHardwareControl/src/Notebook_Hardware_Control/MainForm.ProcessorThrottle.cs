@@ -258,10 +258,10 @@ namespace Notebook_Hardware_Control
         }
         private void ApplyThrottlePreset(int throttle)
         {
-            // UpdatePowerStatus runs first so that NeedsRefresh reflects the current power source
+            // UpdatePowerStatus runs first so that OnAcPower reflects the current power source
             // before the AC or DC path is chosen.
             Configuration.UpdatePowerStatus();
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 if (ࡹ.SelectedIndex == -1)
                 {
@@ -315,7 +315,7 @@ namespace Notebook_Hardware_Control
                         {
                             PowerPolicy.ApplyProcessorPolicy(true);
                         }
-                        else if (BatteryMonitor.NeedsRefresh
+                        else if (BatteryMonitor.OnAcPower
                             ? PowerPolicy.processorPolicy.ProcessorPolicyAc.DynamicThrottle != 0
                             : PowerPolicy.processorPolicy.ProcessorPolicyDc.DynamicThrottle != 0)
                         {
@@ -350,7 +350,7 @@ namespace Notebook_Hardware_Control
                         }
                         if (CpuPowerController.ShouldSwitch)
                         {
-                            if (BatteryMonitor.NeedsRefresh)
+                            if (BatteryMonitor.OnAcPower)
                             {
                                 // When ShouldSwitch is set, a dynamic throttle of 0 for the
                                 // current power source is raised to 3 before the policy is written
@@ -377,7 +377,7 @@ namespace Notebook_Hardware_Control
                                 // The same rule applies here: a throttle of 0 for the current
                                 // source becomes 3 before MaxSchemeIndex is written. Afterwards
                                 // the active scheme is read back into processorPolicy.
-                                if (BatteryMonitor.NeedsRefresh)
+                                if (BatteryMonitor.OnAcPower)
                                 {
                                     if (PowerPolicy.processorPolicy.ProcessorPolicyAc.DynamicThrottle == 0)
                                     {
@@ -438,7 +438,7 @@ namespace Notebook_Hardware_Control
             }
             // clockModulationState records which indicator is shown (1 for AC, 2 for DC).
             // Visibility is touched only when the state changes.
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 ApplyPolicyState(PowerPolicy.AcPolicyValue, apply);
                 if (clockModulationState != 1)

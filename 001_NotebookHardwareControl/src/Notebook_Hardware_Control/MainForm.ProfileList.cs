@@ -216,7 +216,7 @@ namespace Notebook_Hardware_Control
 			ModeComboBox.SelectedIndex = ProfileEditorForm.ReservedByteB;
 			firstIconBox.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteA]);
 			profileIconA.Image = ProfileEditorForm.LoadIconBitmap(ProfileEditorForm.SavedIconIds[ProfileEditorForm.ReservedByteB]);
-			if (BatteryMonitor.NeedsRefresh)
+			if (BatteryMonitor.OnAcPower)
 			{
 				ShowFirstProfile();
 			}
@@ -280,7 +280,7 @@ namespace Notebook_Hardware_Control
 
 		private void ApplySelectedProfile()
 		{
-			if (BatteryMonitor.NeedsRefresh)
+			if (BatteryMonitor.OnAcPower)
 			{
 				ڧ = ProfileEditorForm.ReservedByteA;
 			}
@@ -299,7 +299,7 @@ namespace Notebook_Hardware_Control
 			{
 				if (num >= ڦ)
 				{
-					if (BatteryMonitor.NeedsRefresh)
+					if (BatteryMonitor.OnAcPower)
 					{
 						PositionComboBox.SelectedIndex = i;
 					}

@@ -147,21 +147,21 @@ namespace Notebook_Hardware_Control
             }
             // The power-scheme tooltip is rewritten only when the charger flag or either policy
             // value has changed since the last pass.
-            if (ۀ == BatteryMonitor.NeedsRefresh && ہ == PowerPolicy.AcPolicyValue && ۂ == PowerPolicy.DcPolicyValue)
+            if (ۀ == BatteryMonitor.OnAcPower && ہ == PowerPolicy.AcPolicyValue && ۂ == PowerPolicy.DcPolicyValue)
             {
                 return;
             }
 
             // The caches are updated before the try, so a write that throws is not retried until
             // one of these values changes again.
-            ۀ = BatteryMonitor.NeedsRefresh;
+            ۀ = BatteryMonitor.OnAcPower;
             ہ = PowerPolicy.AcPolicyValue;
             ۂ = PowerPolicy.DcPolicyValue;
             try
             {
-                // The arrow marks the AC line when BatteryMonitor.NeedsRefresh is set, and the DC
+                // The arrow marks the AC line when BatteryMonitor.OnAcPower is set, and the DC
                 // line otherwise.
-                if (BatteryMonitor.NeedsRefresh)
+                if (BatteryMonitor.OnAcPower)
                 {
                     ChargeTrayIcon.Text = "AC: " + GetPowerModeText(PowerPolicy.AcPolicyValue) + "  <-- \nDC: " + GetPowerModeText(PowerPolicy.DcPolicyValue);
                 }
@@ -322,7 +322,7 @@ namespace Notebook_Hardware_Control
 
             if (PowerPolicy.Succeeded || (int)CpuControl.Family != 0 || (int)OsDetector.CurrentOsVersion >= 3)
             {
-                if (BatteryMonitor.NeedsRefresh)
+                if (BatteryMonitor.OnAcPower)
                 {
                     BatteryPowerLabel.Text = GetPowerModeText(PowerPolicy.AcPolicyValue);
                 }

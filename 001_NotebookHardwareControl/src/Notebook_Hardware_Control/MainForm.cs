@@ -171,7 +171,7 @@ public partial class MainForm : Form
             "If the CPU Voltage is to low, the System will become unstable.\nFor safety reason it's recommended to disable Voltage Control on BIOS/Firmware flashing.");
         Application.ApplicationExit += OnApplicationExit;
         SystemEvents.SessionEnding += OnSessionEnding;
-        needsRefresh = BatteryMonitor.NeedsRefresh;
+        needsRefresh = BatteryMonitor.OnAcPower;
         SystemEvents.PowerModeChanged += OnPowerModeChanged;
         ChargeTrayIcon.ContextMenuStrip = TrayMenu;
         DischargeTrayIcon.ContextMenuStrip = TrayMenu;

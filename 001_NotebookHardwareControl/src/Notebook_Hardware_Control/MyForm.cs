@@ -25,7 +25,7 @@ namespace Notebook_Hardware_Control
             SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 1200501395)), string.Intern(Literals.StringUnpacker.Unpack("", 1150194854)), ProfileEditorForm.ReservedByteA);
             ApplySelectedProfile();
             Configuration.UpdatePowerStatus();
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 ShowFirstProfile();
                 LoadAllSettings(true);
@@ -54,7 +54,7 @@ namespace Notebook_Hardware_Control
             SettingsStore.SetByte(string.Intern(Literals.StringUnpacker.Unpack("", 815552024)), string.Intern(Literals.StringUnpacker.Unpack("", 1848113771)), ProfileEditorForm.ReservedByteB);
             ApplySelectedProfile();
             Configuration.UpdatePowerStatus();
-            if (!BatteryMonitor.NeedsRefresh)
+            if (!BatteryMonitor.OnAcPower)
             {
                 ShowSecondProfile();
                 LoadAllSettings(true);
@@ -114,7 +114,7 @@ namespace Notebook_Hardware_Control
         private void UpdateStatusIcons()
         {
             bool changed = false;
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 if (ProfileEditorForm.ReservedByteA != ڧ)
                 {
@@ -153,7 +153,7 @@ namespace Notebook_Hardware_Control
         private void RestoreSelections()
         {
             Configuration.UpdatePowerStatus();
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 int x = PositionComboBox.SelectedIndex + 1;
                 if (x >= PositionComboBox.Items.Count)
@@ -199,7 +199,7 @@ namespace Notebook_Hardware_Control
                 if (found != -1)
                 {
                     Configuration.UpdatePowerStatus();
-                    if (BatteryMonitor.NeedsRefresh)
+                    if (BatteryMonitor.OnAcPower)
                         PositionComboBox.SelectedIndex = found;
                     else
                         ModeComboBox.SelectedIndex = found;

@@ -15,7 +15,7 @@ namespace Notebook_Hardware_Control
         public static bool SetPerformanceLimit()
         {
             uint a = DcModulationCode;
-            if (BatteryMonitor.NeedsRefresh)
+            if (BatteryMonitor.OnAcPower)
             {
                 a = AcModulationCode;
             }

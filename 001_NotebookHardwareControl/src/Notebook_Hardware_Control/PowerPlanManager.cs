@@ -268,7 +268,7 @@ namespace Notebook_Hardware_Control
 		{
 			if(PolicyAvailable == false) { return; }
 
-			if(BatteryMonitor.NeedsRefresh == false)
+			if(BatteryMonitor.OnAcPower == false)
 			{
 				NativePowerApi.PowerWriteDCValueIndex(IntPtr.Zero, PowerPlaneGUIDs[CurrentPowerPlane], GUID_PROCESSOR_SETTINGS_SUBGROUP_BYTEARRAY, MinStateGUIDs[CurrentPowerPlane], 5);
 				NativePowerApi.PowerWriteDCValueIndex(IntPtr.Zero, PowerPlaneGUIDs[CurrentPowerPlane], GUID_PROCESSOR_SETTINGS_SUBGROUP_BYTEARRAY, MaxStateGUIDs[CurrentPowerPlane], 100);

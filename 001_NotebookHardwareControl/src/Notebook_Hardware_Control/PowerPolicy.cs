@@ -453,13 +453,13 @@ namespace Notebook_Hardware_Control
                     {
                         // When one side is asked for 3, only the struct is changed here, with 0 on
                         // that side; the write at the end of the method commits it. Which side
-                        // counts is chosen by BatteryMonitor.NeedsRefresh.
-                        if (BatteryMonitor.NeedsRefresh && AcPolicyValue == 3)
+                        // counts is chosen by BatteryMonitor.OnAcPower.
+                        if (BatteryMonitor.OnAcPower && AcPolicyValue == 3)
                         {
                             processorPolicy.ProcessorPolicyAc.DynamicThrottle = 0;
                             processorPolicy.ProcessorPolicyDc.DynamicThrottle = DcPolicyValue;
                         }
-                        else if (!BatteryMonitor.NeedsRefresh && DcPolicyValue == 3)
+                        else if (!BatteryMonitor.OnAcPower && DcPolicyValue == 3)
                         {
                             processorPolicy.ProcessorPolicyAc.DynamicThrottle = AcPolicyValue;
                             processorPolicy.ProcessorPolicyDc.DynamicThrottle = 0;
@@ -487,9 +487,9 @@ namespace Notebook_Hardware_Control
                     {
                         resetThrottle = false;
 
-                        if (BatteryMonitor.NeedsRefresh)
+                        if (BatteryMonitor.OnAcPower)
                         {
-                            // A reset is needed only when the side picked by NeedsRefresh should
+                            // A reset is needed only when the side picked by OnAcPower should
                             // be 3 but the stored policy holds 1 or 2; other values are written
                             // straight through.
                             if (AcPolicyValue == 3 && (processorPolicy.ProcessorPolicyAc.DynamicThrottle == 2 || processorPolicy.ProcessorPolicyAc.DynamicThrottle == 1))

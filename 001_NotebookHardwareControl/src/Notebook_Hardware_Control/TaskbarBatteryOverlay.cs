@@ -364,10 +364,10 @@ namespace Notebook_Hardware_Control
                     force = true;
                 }
 
-                if (BatterySettingsForm.pendingByteValue != mLastState || BatteryMonitor.NeedsRefresh != mLastFlag)
+                if (BatterySettingsForm.pendingByteValue != mLastState || BatteryMonitor.OnAcPower != mLastFlag)
                 {
                     mLastState = BatterySettingsForm.pendingByteValue;
-                    mLastFlag = BatteryMonitor.NeedsRefresh;
+                    mLastFlag = BatteryMonitor.OnAcPower;
                     force = true;
                 }
 
@@ -403,7 +403,7 @@ namespace Notebook_Hardware_Control
                 {
                     graphics.DrawImage(alertIcon, 0, 0);
                 }
-                else if (!BatteryMonitor.NeedsRefresh)
+                else if (!BatteryMonitor.OnAcPower)
                 {
                     graphics.DrawImage(idleIcon, 0, 0);
                 }

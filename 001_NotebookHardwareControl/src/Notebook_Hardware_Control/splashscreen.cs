@@ -77,7 +77,7 @@ namespace Notebook_Hardware_Control
 
                 if (mode == 4)
                 {
-                    if (BatteryMonitor.NeedsRefresh)
+                    if (BatteryMonitor.OnAcPower)
                         index = ProfileEditorForm.ReservedByteA;
                     else
                         index = ProfileEditorForm.ReservedByteB;
