@@ -17,7 +17,7 @@ namespace Tests
 	public class AcpiProfileTests : IDisposable
 	{
 		static readonly string State = Path.Combine(Path.GetTempPath(), "nhc_acpi_profile_" + System.Diagnostics.Process.GetCurrentProcess().Id);
-		static readonly FieldInfo Window = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		static readonly FieldInfo Window = typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly string previousState = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly object window = Window.GetValue(null);
 		readonly MainForm form = (MainForm)FormatterServices.GetUninitializedObject(typeof(MainForm));
@@ -141,7 +141,7 @@ namespace Tests
 				// in its level's colour, opaque: text of alpha 0 is not drawn
 				Assert.Equal(255, run.Get<Label>("temperatureLabel").ForeColor.A);
 				// the tray icons' tooltip line (the tooltip keeps its first 63 characters)
-				Assert.True(SpinWait.SpinUntil(() => run.Get<string>("ڶ") == "CPU Temp: " + shown, 10000));
+				Assert.True(SpinWait.SpinUntil(() => run.Get<string>("cpuTempLine") == "CPU Temp: " + shown, 10000));
 				Assert.Contains("Core 0: " + TrayIconOptions.FormatTemperature(61), run.Do(w => run.Get<ToolTip>("toolTip").GetToolTip(run.Get<PictureBox>("sensorIcon"))));
 			}
 			finally

@@ -178,7 +178,7 @@ namespace Tests
 		[Fact]
 		public void DiskPowerChoicesAreSentToTheDiskAndSaved()
 		{
-			string[] combos = { "AcStandbyCombo", "ݮ", "ݫ" };
+			string[] combos = { "AcStandbyCombo", "apmCombo", "acousticCombo" };
 			int[] before = run.Do(w => combos.Select(c => run.Get<ComboBox>(c).SelectedIndex).ToArray());
 			void Choose(params int[] indices) => run.Do(w => { for (int i = 0; i < combos.Length; i++) run.Get<ComboBox>(combos[i]).SelectedIndex = indices[i]; });
 			try

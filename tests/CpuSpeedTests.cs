@@ -264,7 +264,7 @@ namespace Tests
 		[Fact]
 		public void PowerPlanListSetsTheActivePlan()
 		{
-			ComboBox plans = run.Get<ComboBox>("ࢃ");
+			ComboBox plans = run.Get<ComboBox>("powerPlanCombo");
 			try
 			{
 				run.Do(w => plans.SelectedIndex = 1);
@@ -274,7 +274,7 @@ namespace Tests
 					return PowerPlanManager.CurrentPowerPlane;
 				}));
 				Assert.Equal(1, run.Do(w => SettingsStore.GetInt("ProcessorPolicy", "CurrentPowerPlane", -1)));
-				Assert.Equal(PlanStates(true)[1] + "%", run.Get<Label>("ࢊ").Text);
+				Assert.Equal(PlanStates(true)[1] + "%", run.Get<Label>("acMaxStateLabel").Text);
 			}
 			finally
 			{

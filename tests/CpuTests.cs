@@ -30,7 +30,7 @@ namespace Tests
 		internal static MainForm PutBareMainWindow()
 		{
 			var window = (MainForm)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(MainForm));
-			typeof(MainForm).GetField("ސ", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, window);
+			typeof(MainForm).GetField("instance", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, window);
 			return window;
 		}
 

@@ -19,7 +19,7 @@ namespace Tests
 		readonly string previous = Environment.GetEnvironmentVariable("NHC_DEVICE_STATE");
 		readonly OsDetector.WindowsVersion version = OsDetector.CurrentOsVersion;
 		readonly bool admin = MainForm.IsAdmin;
-		static readonly FieldInfo Window = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		static readonly FieldInfo Window = typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 		readonly object window = Window.GetValue(null);
 
 		public DeviceTests()
@@ -164,11 +164,11 @@ namespace Tests
 			var flags = BindingFlags.NonPublic | BindingFlags.Instance;
 			typeof(MainForm).GetField("ApmLabel", flags).SetValue(window, new Label());
 			typeof(MainForm).GetField("WarningIcon", flags).SetValue(window, new PictureBox());
-			typeof(MainForm).GetField("ݴ", flags).SetValue(window, new Label());
+			typeof(MainForm).GetField("diskTempLabel", flags).SetValue(window, new Label());
 			window.toolTip = new ToolTip();
-			window.ݱ = new StickyTextComboBox();
-			window.ݱ.Items.Add("");
-			window.ݱ.SelectedIndex = 0;
+			window.diskCombo = new StickyTextComboBox();
+			window.diskCombo.Items.Add("");
+			window.diskCombo.SelectedIndex = 0;
 			Window.SetValue(null, window);
 		}
 

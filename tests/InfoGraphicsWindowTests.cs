@@ -154,7 +154,7 @@ namespace Tests
 		[Fact]
 		public void AboutChecksForUpdatesWithABalloon()
 		{
-			for (var watch = Stopwatch.StartNew(); run.Get<bool>("ٸ") && watch.Elapsed.TotalSeconds < 60;)
+			for (var watch = Stopwatch.StartNew(); run.Get<bool>("updateCheckRunning") && watch.Elapsed.TotalSeconds < 60;)
 				Thread.Sleep(500);
 			Modal(w => ClickOnInfoTab(w, "firstDialogButton"), forms =>
 			{

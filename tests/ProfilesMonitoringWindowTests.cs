@@ -214,7 +214,7 @@ namespace Tests
 			try
 			{
 				Assert.Equal("0", SettingsStore.GetString("Taskbar", "ShowCPUloadIcon", ""));
-				Assert.Equal("40°C", run.Do(w => run.Get<Label>("ݴ").Text));
+				Assert.Equal("40°C", run.Do(w => run.Get<Label>("diskTempLabel").Text));
 				Assert.Equal("°C", SensorGraphOverlay.Channels[6].Unit);
 			}
 			finally

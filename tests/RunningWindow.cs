@@ -22,7 +22,7 @@ namespace Tests
 		public readonly string Settings = Path.Combine(Path.GetTempPath(), "nhc_running_window.xml");
 		public readonly string PowerPlans = Path.Combine(Path.GetTempPath(), "nhc_running_window.powrprof");
 		public MainForm Window;
-		static readonly FieldInfo instance = typeof(MainForm).GetField("ސ", BindingFlags.NonPublic | BindingFlags.Static);
+		static readonly FieldInfo instance = typeof(MainForm).GetField("instance", BindingFlags.NonPublic | BindingFlags.Static);
 
 		public RunningWindow()
 		{

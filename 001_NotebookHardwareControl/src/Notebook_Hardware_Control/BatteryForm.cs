@@ -205,9 +205,9 @@ namespace Notebook_Hardware_Control
             BatterySettingsForm.extraFlagThree = SettingsStore.GetBool("Battery", "ShowIconST", true);
 
             if (BatterySettingsForm.extraFlagThree)
-                ݕ.CheckState = CheckState.Checked;
+                systemTrayIconCheck.CheckState = CheckState.Checked;
             else
-                ݕ.CheckState = CheckState.Unchecked;
+                systemTrayIconCheck.CheckState = CheckState.Unchecked;
 
             BatterySettingsForm.tbChargeChecked = SettingsStore.GetBool("Battery", "ShowChargeTB", true);
             BatterySettingsForm.tbLifeTimeChecked = SettingsStore.GetBool("Battery", "ShowLifeTimeTB", false);
@@ -235,7 +235,7 @@ namespace Notebook_Hardware_Control
                 SetTrayVisibility(true);
 
             taskbarIconCheck.CheckedChanged += OnTaskbarIconCheckedChanged;
-            ݕ.CheckedChanged += OnSystemTrayIconCheckedChanged;
+            systemTrayIconCheck.CheckedChanged += OnSystemTrayIconCheckedChanged;
         }
 
         /// <summary>
@@ -261,7 +261,7 @@ namespace Notebook_Hardware_Control
 
         private void OnSystemTrayIconCheckedChanged(object sender, EventArgs e)
         {
-            if (ݕ.CheckState == CheckState.Checked)
+            if (systemTrayIconCheck.CheckState == CheckState.Checked)
             {
                 SettingsStore.SetString("Battery", "ShowIconST", string.Intern(Literals.StringUnpacker.Unpack("hgbh", 876572982)));
                 BatterySettingsForm.extraFlagThree = true;

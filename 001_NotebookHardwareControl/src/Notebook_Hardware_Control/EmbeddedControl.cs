@@ -185,43 +185,43 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// Greys both controls of the row with the colour stored in ك.
+        /// Greys both controls of the row with the colour stored in DisabledRowColor.
         /// </summary>
         private void SetRowDisabledColor(int row)
         {
             switch (row)
             {
                 case 7:
-                    Core7Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core7Voltage.ForeColor = Color.FromArgb(ك);
+                    Core7Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core7Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 6:
-                    Core6Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core6Voltage.ForeColor = Color.FromArgb(ك);
+                    Core6Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core6Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 5:
-                    Core5Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core5Voltage.ForeColor = Color.FromArgb(ك);
+                    Core5Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core5Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 4:
-                    Core4Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core4Voltage.ForeColor = Color.FromArgb(ك);
+                    Core4Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core4Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 3:
-                    Core3Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core3Voltage.ForeColor = Color.FromArgb(ك);
+                    Core3Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core3Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 2:
-                    Core2Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core2Voltage.ForeColor = Color.FromArgb(ك);
+                    Core2Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core2Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 1:
-                    Core1Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core1Voltage.ForeColor = Color.FromArgb(ك);
+                    Core1Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core1Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
                 case 0:
-                    Core0Multiplier.ForeColor = Color.FromArgb(ك);
-                    Core0Voltage.ForeColor = Color.FromArgb(ك);
+                    Core0Multiplier.ForeColor = Color.FromArgb(DisabledRowColor);
+                    Core0Voltage.ForeColor = Color.FromArgb(DisabledRowColor);
                     break;
             }
         }
@@ -266,7 +266,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// Besides unlocking the row, this turns on the apply button, ݠ and CpuControl.AnyStateEnabled. One ticked row is
+        /// Besides unlocking the row, this turns on the apply button, QuaternaryActionBox and CpuControl.AnyStateEnabled. One ticked row is
         /// enough for them to be on. DisableRowControls does not undo them; SetRowEnabled checks
         /// all eight boxes first.
         /// </summary>
@@ -308,7 +308,7 @@ namespace Notebook_Hardware_Control
                     break;
             }
             ApplyButton.Enabled = true;
-            ݠ.Enabled = true;
+            QuaternaryActionBox.Enabled = true;
             CpuControl.AnyStateEnabled = true;
         }
 
@@ -459,13 +459,13 @@ namespace Notebook_Hardware_Control
             // writes "0" for this row and skips its multiplier and value.
             CpuControl.StateEnabled[row] = false;
             DisableRowControls(row);
-            // The apply button and ݠ are turned off only when every one of the eight boxes is
+            // The apply button and QuaternaryActionBox are turned off only when every one of the eight boxes is
             // clear, so unticking one row leaves them on while any other row is still ticked.
             if (!Core0Enabled.Checked && !Core1Enabled.Checked && !Core2Enabled.Checked && !Core3Enabled.Checked
                 && !Core4Enabled.Checked && !Core5Enabled.Checked && !Core6Enabled.Checked && !Core7Enabled.Checked)
             {
                 ApplyButton.Enabled = false;
-                ݠ.Enabled = false;
+                QuaternaryActionBox.Enabled = false;
                 CpuControl.AnyStateEnabled = false;
             }
             // Which defaults are used depends on PowerPolicy.Succeeded and CpuControl.Family. When both checks

@@ -251,12 +251,12 @@ namespace Notebook_Hardware_Control
             // already held by DiskPowerControl.
             if (!Initialized)
             {
-                ٮ.ScanDrives();
+                DiskPower.ScanDrives();
             }
 
             if (DiskPowerControl.IsAvailable)
             {
-                ݱ.Items.Clear();
+                diskCombo.Items.Clear();
                 index = 0;
                 while (index < DiskPowerControl.Drives.Length)
                 {
@@ -265,17 +265,17 @@ namespace Notebook_Hardware_Control
                 }
                 // This assumes there is at least one drive when IsAvailable is true. With an empty
                 // list, index 0 would not exist.
-                ݱ.SelectedIndex = 0;
+                diskCombo.SelectedIndex = 0;
                 UpdateDiskTooltip(0);
                 UpdateDiskControls(0);
                 // The selection handler is attached after the first drive has been filled in, so
                 // setting SelectedIndex above does not fire it.
-                ݱ.SelectedIndexChanged += new EventHandler(OnDiskSelectionChanged);
+                diskCombo.SelectedIndexChanged += new EventHandler(OnDiskSelectionChanged);
             }
             else
             {
                 ݲ.Enabled = false;
-                ݱ.Enabled = false;
+                diskCombo.Enabled = false;
             }
 
             if (DiskPowerControl.SmartSupported)
@@ -286,9 +286,9 @@ namespace Notebook_Hardware_Control
             else if (!Initialized)
             {
                 ݗ.Enabled = false;
-                ݘ.Enabled = false;
+                disableOnDcCheck.Enabled = false;
                 ݵ.Enabled = false;
-                ݚ.Enabled = false;
+                enableMonitoringCheck.Enabled = false;
                 ݙ.Enabled = false;
                 ݶ.Enabled = false;
                 ݷ.Enabled = false;
@@ -307,7 +307,7 @@ namespace Notebook_Hardware_Control
             bool resetNeeded;
             byte value;
 
-            ݱ.Items.Add(DiskPowerControl.Drives[diskIndex].Model + "  [" + DiskPowerControl.Drives[diskIndex].AlternatePath + "]");
+            diskCombo.Items.Add(DiskPowerControl.Drives[diskIndex].Model + "  [" + DiskPowerControl.Drives[diskIndex].AlternatePath + "]");
 
             value = SettingsStore.GetByte("HDControl", "IdleTimeOnline" + diskIndex, 0);
             resetNeeded = false;
@@ -339,7 +339,7 @@ namespace Notebook_Hardware_Control
                 {
                     SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].AcousticLevel);
                 }
-                else if (DiskPowerControl.Drives[diskIndex].AcousticLevel != value && !ٮ.SetAcousticLevel(value, diskIndex))
+                else if (DiskPowerControl.Drives[diskIndex].AcousticLevel != value && !DiskPower.SetAcousticLevel(value, diskIndex))
                 {
                     SettingsStore.SetByte("HDControl", "AcousticManagement" + diskIndex, DiskPowerControl.Drives[diskIndex].AcousticLevel);
                 }
@@ -361,13 +361,13 @@ namespace Notebook_Hardware_Control
             }
 
             // This runs for every drive, whether or not acoustic or APM is supported.
-            ٮ.SetPowerTimer(diskIndex, BatteryMonitor.OnAcPower);
+            DiskPower.SetPowerTimer(diskIndex, BatteryMonitor.OnAcPower);
         }
 
         private void OnDiskSelectionChanged(object sender, EventArgs e)
         {
-            UpdateDiskControls(ݱ.SelectedIndex);
-            UpdateDiskTooltip(ݱ.SelectedIndex);
+            UpdateDiskControls(diskCombo.SelectedIndex);
+            UpdateDiskTooltip(diskCombo.SelectedIndex);
         }
 
         private void UpdateDiskTooltip(int diskIndex)
@@ -396,17 +396,17 @@ namespace Notebook_Hardware_Control
             BatteryStandbyCombo.SelectedIndexChanged += new EventHandler(OnOnlineIdleChanged);
             AcStandbyCombo.SelectedIndexChanged += new EventHandler(OnBatteryIdleChanged);
             acousticSupported = false;
-            ݫ.SelectedIndexChanged -= new EventHandler(OnAcousticChanged);
-            ݫ.Items.Clear();
+            acousticCombo.SelectedIndexChanged -= new EventHandler(OnAcousticChanged);
+            acousticCombo.Items.Clear();
 
             if (DiskPowerControl.Drives[diskIndex].PowerState != 255)
             {
                 acousticSupported = true;
                 toolTip.SetToolTip(ݪ, "Change the Acoustic Management properties on Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model + "\n- default: Vendor’s recommended acoustic management value\n- quiet: Device power consumption may decrease with decreasing acoustic management levels\n- loud: Device performance may increase with increasing acoustic management levels");
-                ݫ.Items.Clear();
-                ݫ.Items.Add("default (" + DiskPowerControl.Drives[diskIndex].PowerCode + ")");
-                ݫ.Items.Add("quiet (128)");
-                ݫ.Items.Add("loud (254)");
+                acousticCombo.Items.Clear();
+                acousticCombo.Items.Add("default (" + DiskPowerControl.Drives[diskIndex].PowerCode + ")");
+                acousticCombo.Items.Add("quiet (128)");
+                acousticCombo.Items.Add("loud (254)");
                 value = DiskPowerControl.Drives[diskIndex].PowerState;
                 // ဘ values 0, 1 and 2 select default, quiet or loud. Any other value adds a fourth
                 // "custom (ဖ)" entry, sets ے to 2 and copies ဖ into ဗ.
@@ -414,31 +414,31 @@ namespace Notebook_Hardware_Control
                 {
                     case 0:
                         ے = 0;
-                        ݫ.SelectedIndex = 0;
+                        acousticCombo.SelectedIndex = 0;
                         break;
                     case 1:
                         ے = 1;
-                        ݫ.SelectedIndex = 1;
+                        acousticCombo.SelectedIndex = 1;
                         break;
                     case 2:
                         ے = 2;
-                        ݫ.SelectedIndex = 2;
+                        acousticCombo.SelectedIndex = 2;
                         break;
                     default:
-                        ݫ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].AcousticLevel + ")");
+                        acousticCombo.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].AcousticLevel + ")");
                         ے = 2;
-                        ݫ.SelectedIndex = 3;
+                        acousticCombo.SelectedIndex = 3;
                         DiskPowerControl.Drives[diskIndex].AcousticDefault = DiskPowerControl.Drives[diskIndex].AcousticLevel;
                         break;
                 }
                 // There is always a fourth "custom" entry. When the drive value was not custom, it
                 // is "custom (192)" and ဗ is set to 192.
-                if (ݫ.SelectedIndex != 3)
+                if (acousticCombo.SelectedIndex != 3)
                 {
-                    ݫ.Items.Add("custom (192)");
+                    acousticCombo.Items.Add("custom (192)");
                     DiskPowerControl.Drives[diskIndex].AcousticDefault = 192;
                 }
-                ݫ.SelectedIndexChanged += new EventHandler(OnAcousticChanged);
+                acousticCombo.SelectedIndexChanged += new EventHandler(OnAcousticChanged);
             }
             else
             {
@@ -446,43 +446,43 @@ namespace Notebook_Hardware_Control
             }
 
             apmSupported = DiskPowerControl.Drives[diskIndex].HasStandbyTimer;
-            ݮ.SelectedIndexChanged -= new EventHandler(OnApmChanged);
-            ݮ.Items.Clear();
+            apmCombo.SelectedIndexChanged -= new EventHandler(OnApmChanged);
+            apmCombo.Items.Clear();
 
             if (apmSupported)
             {
                 toolTip.SetToolTip(ݭ, "Change the Advanced Power Management value on Hard Disk " + DiskPowerControl.Drives[diskIndex].Number + ": " + DiskPowerControl.Drives[diskIndex].Model + "\n- Minimum power consumption with HD spin down (1)\n- Minimum power consumption without HD spin down (128)\n- Maximum performance (254)");
-                ݮ.Items.Add("Enable Spin Down (1)");
-                ݮ.Items.Add("Without Spin Down (128)");
-                ݮ.Items.Add("Max. Performance (254)");
+                apmCombo.Items.Add("Enable Spin Down (1)");
+                apmCombo.Items.Add("Without Spin Down (128)");
+                apmCombo.Items.Add("Max. Performance (254)");
                 // ယ values 1, 128 and 254 map to the three preset entries. Any other value, such
                 // as 200, is shown as "custom (200)" at index 3 and copied into ရ. Otherwise index
                 // 3 holds "custom (192)" and ရ is set to 192.
                 value = DiskPowerControl.Drives[diskIndex].StandbyTime;
                 if (value == 1)
                 {
-                    ݮ.SelectedIndex = 0;
+                    apmCombo.SelectedIndex = 0;
                 }
                 else if (value == 128)
                 {
-                    ݮ.SelectedIndex = 1;
+                    apmCombo.SelectedIndex = 1;
                 }
                 else if (value == 254)
                 {
-                    ݮ.SelectedIndex = 2;
+                    apmCombo.SelectedIndex = 2;
                 }
                 else
                 {
                     DiskPowerControl.Drives[diskIndex].DefaultIdleTime = DiskPowerControl.Drives[diskIndex].StandbyTime;
-                    ݮ.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].StandbyTime.ToString() + ")");
-                    ݮ.SelectedIndex = 3;
+                    apmCombo.Items.Add("custom (" + DiskPowerControl.Drives[diskIndex].StandbyTime.ToString() + ")");
+                    apmCombo.SelectedIndex = 3;
                 }
-                if (ݮ.SelectedIndex != 3)
+                if (apmCombo.SelectedIndex != 3)
                 {
-                    ݮ.Items.Add("custom (192)");
+                    apmCombo.Items.Add("custom (192)");
                     DiskPowerControl.Drives[diskIndex].DefaultIdleTime = 192;
                 }
-                ݮ.SelectedIndexChanged += new EventHandler(OnApmChanged);
+                apmCombo.SelectedIndexChanged += new EventHandler(OnApmChanged);
             }
             else
             {
@@ -493,8 +493,8 @@ namespace Notebook_Hardware_Control
             // They are evaluated again on every change of selection.
             ݬ.Enabled = acousticSupported;
             ݯ.Enabled = apmSupported;
-            ݫ.Enabled = acousticSupported;
-            ݮ.Enabled = apmSupported;
+            acousticCombo.Enabled = acousticSupported;
+            apmCombo.Enabled = apmSupported;
         }
     }
 }

@@ -21,8 +21,8 @@ namespace Notebook_Hardware_Control
 			int vIndex;
 			string cVersion = "";
 
-			if ( ٸ ) return;
-			ٸ = true;
+			if ( updateCheckRunning ) return;
+			updateCheckRunning = true;
 
 			if ( ٹ == false )
 			{
@@ -79,7 +79,7 @@ namespace Notebook_Hardware_Control
 
 			ReapplyWorkingSet();
 			ٹ = true;
-			ٸ = false;
+			updateCheckRunning = false;
 		}
 
 		private static bool QuickBootClear(bool Signal)

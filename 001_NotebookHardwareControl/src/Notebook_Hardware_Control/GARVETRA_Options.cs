@@ -346,7 +346,7 @@ namespace Notebook_Hardware_Control
 
         private void QuaternaryActionEnter(object sender, MouseEventArgs e)
         {
-            FlashPictureBox(ݠ, ه);
+            FlashPictureBox(QuaternaryActionBox, ه);
         }
 
         private void QuinaryActionLeave(object sender, EventArgs e)

@@ -332,9 +332,9 @@ namespace Notebook_Hardware_Control
             this.policyPanel = new Panel();
             this.contentPanel = new Panel();
             this.canvasPanel = new Panel();
-            this.ࡺ = new Panel();
+            this.powerPlanPanel = new Panel();
             this.ࡼ = new GroupBox();
-            this.ࡾ = new GroupBox();
+            this.powerPlanStateGroup = new GroupBox();
             this.ࢳ = new GroupBox();
             this.ࡳ = new PictureBox();
             this.ࡴ = new PictureBox();
@@ -384,7 +384,7 @@ namespace Notebook_Hardware_Control
             this.QuinaryActionBox = new PictureBox();
             this.tooltipTarget = new PictureBox();
             this.TertiaryActionBox = new PictureBox();
-            this.ݠ = new PictureBox();
+            this.QuaternaryActionBox = new PictureBox();
             this.SenaryActionBox = new PictureBox();
             this.ApplyButton = new Button();
             this.ApplyAllButton = new Button();
@@ -406,7 +406,7 @@ namespace Notebook_Hardware_Control
             this.statusGroupBox = new GroupBox();
             this.batteryList = new StickyTextComboBox();
             this.taskbarIconCheck = new CheckBox();
-            this.ݕ = new CheckBox();
+            this.systemTrayIconCheck = new CheckBox();
             this.ݟ = new Label();
             this.ݡ = new Label();
             this.PowerLabel = new Label();
@@ -426,19 +426,19 @@ namespace Notebook_Hardware_Control
             this.batteryDetailsButton = new Button();
             this.refreshBatteryButton = new Button();
             this.batterySettingsButton = new Button();
-            this.ݱ = new StickyTextComboBox();
-            this.ݮ = new StickyTextComboBox();
-            this.ݫ = new StickyTextComboBox();
+            this.diskCombo = new StickyTextComboBox();
+            this.apmCombo = new StickyTextComboBox();
+            this.acousticCombo = new StickyTextComboBox();
             this.AcStandbyCombo = new StickyTextComboBox();
             this.BatteryStandbyCombo = new StickyTextComboBox();
-            this.ݘ = new CheckBox();
-            this.ݚ = new CheckBox();
+            this.disableOnDcCheck = new CheckBox();
+            this.enableMonitoringCheck = new CheckBox();
             this.ݖ = new Label();
             this.ݗ = new Label();
             this.ݙ = new Label();
             this.ݬ = new Label();
             this.ݯ = new Label();
-            this.ݴ = new Label();
+            this.diskTempLabel = new Label();
             this.ݶ = new Label();
             this.ݷ = new Label();
             this.ݪ = new PictureBox();
@@ -525,20 +525,20 @@ namespace Notebook_Hardware_Control
             this.LogIcon = new PictureBox();
             this.monitorOptionsButton = new Button();
             this.trayIconOptionsButton = new Button();
-            this.ࢆ = new Label();
-            this.ࢇ = new Label();
-            this.ࢊ = new Label();
-            this.ࢋ = new Label();
+            this.dcMaxStateLabel = new Label();
+            this.dcMinStateLabel = new Label();
+            this.acMaxStateLabel = new Label();
+            this.acMinStateLabel = new Label();
             this.ࢠ = new Label();
             this.ࢡ = new Label();
             this.ࢩ = new Label();
             this.ࢪ = new Label();
-            this.ࢃ = new StickyTextComboBox();
+            this.powerPlanCombo = new StickyTextComboBox();
             this.ࢅ = new CheckBox();
             this.acModeLabel = new Label();
             this.dcModeLabel = new Label();
-            this.ࡹ = new StickyTextComboBox();
-            this.ࡸ = new StickyTextComboBox();
+            this.acSpeedCombo = new StickyTextComboBox();
+            this.dcSpeedCombo = new StickyTextComboBox();
             this.ComboBox_TurboMode = new StickyTextComboBox();
             this.throttleCheck = new CheckBox();
             this.PowerSchemeCheckBox = new CheckBox();
@@ -683,10 +683,10 @@ namespace Notebook_Hardware_Control
             // the AC and DC throttle selectors: levels 0 to 3, and an index of 4 that the
             // handlers send back to the stored setting
             //
-            this.ࡹ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ࡹ.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
-            this.ࡸ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ࡸ.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
+            this.acSpeedCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.acSpeedCombo.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
+            this.dcSpeedCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.dcSpeedCombo.Items.AddRange(new object[] { "Max. Performance", "Battery optimized", "Max. Battery", "Dynamic switching", "Default" });
             //
             // the graphics panels, hidden until LoadAllSettings shows the one of the card found, and
             // PowerMizer's levels 1 to 3 (ATI.cs)
@@ -719,16 +719,16 @@ namespace Notebook_Hardware_Control
             this.Core7Voltage.DropDownStyle = ComboBoxStyle.DropDownList;
             this.Core7Multiplier.DropDownStyle = ComboBoxStyle.DropDownList;
             this.batteryList.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ݱ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ݮ.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ݫ.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.diskCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.apmCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.acousticCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             this.AcStandbyCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             this.BatteryStandbyCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             this.PositionComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             this.ModeComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             this.IdleComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
             this.DetectionComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.ࢃ.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.powerPlanCombo.DropDownStyle = ComboBoxStyle.DropDownList;
             this.ComboBox_TurboMode.DropDownStyle = ComboBoxStyle.DropDownList;
             this.systemInfoLabel.AutoSize = true;
             this.clockLabel.AutoSize = true;
@@ -778,7 +778,7 @@ namespace Notebook_Hardware_Control
             this.QuinaryActionBox.Size = new Size(16, 16);
             this.tooltipTarget.Size = new Size(16, 16);
             this.TertiaryActionBox.Size = new Size(16, 16);
-            this.ݠ.Size = new Size(16, 16);
+            this.QuaternaryActionBox.Size = new Size(16, 16);
             this.SenaryActionBox.Size = new Size(16, 16);
             this.clockDownCheckBox.AutoSize = true;
             this.acpiCheckBox.AutoSize = true;
@@ -796,7 +796,7 @@ namespace Notebook_Hardware_Control
             this.controlIcon.Size = new Size(16, 16);
             this.statusIcon.Size = new Size(16, 16);
             this.taskbarIconCheck.AutoSize = true;
-            this.ݕ.AutoSize = true;
+            this.systemTrayIconCheck.AutoSize = true;
             this.ݟ.AutoSize = true;
             this.ݡ.AutoSize = true;
             this.PowerLabel.AutoSize = true;
@@ -813,14 +813,14 @@ namespace Notebook_Hardware_Control
             this.remainingCapacityLabel.AutoSize = true;
             this.fullChargeCapacityLabel.AutoSize = true;
             this.chemistryLabel.AutoSize = true;
-            this.ݘ.AutoSize = true;
-            this.ݚ.AutoSize = true;
+            this.disableOnDcCheck.AutoSize = true;
+            this.enableMonitoringCheck.AutoSize = true;
             this.ݖ.AutoSize = true;
             this.ݗ.AutoSize = true;
             this.ݙ.AutoSize = true;
             this.ݬ.AutoSize = true;
             this.ݯ.AutoSize = true;
-            this.ݴ.AutoSize = true;
+            this.diskTempLabel.AutoSize = true;
             this.ݶ.AutoSize = true;
             this.ݷ.AutoSize = true;
             this.ݪ.Size = new Size(16, 16);
@@ -893,10 +893,10 @@ namespace Notebook_Hardware_Control
             this.PrintIcon.Size = new Size(16, 16);
             this.RefreshIcon.Size = new Size(16, 16);
             this.LogIcon.Size = new Size(16, 16);
-            this.ࢆ.AutoSize = true;
-            this.ࢇ.AutoSize = true;
-            this.ࢊ.AutoSize = true;
-            this.ࢋ.AutoSize = true;
+            this.dcMaxStateLabel.AutoSize = true;
+            this.dcMinStateLabel.AutoSize = true;
+            this.acMaxStateLabel.AutoSize = true;
+            this.acMinStateLabel.AutoSize = true;
             this.ࢠ.AutoSize = true;
             this.ࢡ.AutoSize = true;
             this.ࢩ.AutoSize = true;
@@ -982,27 +982,27 @@ namespace Notebook_Hardware_Control
             //
             // controls on their pages and panels
             //
-            // the Vista power plan group: ShowModeMenu and ShowStepMenu place the selector at ࡺ + ࡾ + the label
-            this.ࡾ.Controls.AddRange(new Control[] { this.ࢆ, this.ࢇ, this.ࢊ, this.ࢋ, this.acModeLabel, this.dcModeLabel });
-            this.ࡺ.Controls.AddRange(new Control[] { this.ࡾ, this.ࢃ, this.ࢅ, this.ࡻ });
-            this.contentPanel.Controls.AddRange(new Control[] { this.ࡹ, this.ࡸ, this.ComboBox_TurboMode, this.throttleCheck, this.PowerSchemeCheckBox, this.powerSchemeOptionCheck, this.throttleHintLabel, this.throttleInfoLabel, this.powerSchemeLabel, this.powerModeLabel, this.AcPowerLabel, this.BatteryPowerLabel, this.AcLabel, this.BrightnessFullLabel, this.BrightnessHalfLabel, this.BrightnessDcLabel });
+            // the Vista power plan group: ShowModeMenu and ShowStepMenu place the selector at powerPlanPanel + powerPlanStateGroup + the label
+            this.powerPlanStateGroup.Controls.AddRange(new Control[] { this.dcMaxStateLabel, this.dcMinStateLabel, this.acMaxStateLabel, this.acMinStateLabel, this.acModeLabel, this.dcModeLabel });
+            this.powerPlanPanel.Controls.AddRange(new Control[] { this.powerPlanStateGroup, this.powerPlanCombo, this.ࢅ, this.ࡻ });
+            this.contentPanel.Controls.AddRange(new Control[] { this.acSpeedCombo, this.dcSpeedCombo, this.ComboBox_TurboMode, this.throttleCheck, this.PowerSchemeCheckBox, this.powerSchemeOptionCheck, this.throttleHintLabel, this.throttleInfoLabel, this.powerSchemeLabel, this.powerModeLabel, this.AcPowerLabel, this.BatteryPowerLabel, this.AcLabel, this.BrightnessFullLabel, this.BrightnessHalfLabel, this.BrightnessDcLabel });
             // the clock modulation group (ShowModulationPicker places the selector at pageGroup + the label) and the XP custom dynamic switching (canvasPanel + the label)
             this.pageGroup.Controls.AddRange(new Control[] { this.DcThrottleLabel, this.AcThrottleLabel });
             this.canvasPanel.Controls.AddRange(new Control[] { this.ࢠ, this.ࢡ, this.ࢩ, this.ࢪ, this.dynamicSwitchingGroup, this.ThrottleGroupBox, this.CheckBox_AutoTurbo_On, this.CheckBox_Low_Min_Speedup, this.TextBox_Min_Speed_AC, this.TextBox_Max_Speed_AC, this.TextBox_Min_Speed_DC, this.TextBox_Max_Speed_DC, this.TextBox_Min_Load_AC, this.TextBox_Max_Load_AC, this.TextBox_Min_Load_DC, this.TextBox_Max_Load_DC, this.Label_Custom_CPU_Min_Speed_AC, this.Label_Custom_CPU_Max_Speed_AC, this.Label_Custom_CPU_Min_Speed_DC, this.Label_Custom_CPU_Max_Speed_DC, this.Label_Custom_CPU_Min_Load_AC, this.Label_Custom_CPU_Max_Load_AC, this.Label_Custom_CPU_Min_Load_DC, this.Label_Custom_CPU_Max_Load_DC, this.Label_MinMultiplier, this.Label_Speed_Up_Delay_AC, this.Label_Slow_Down_Delay_AC, this.Label_Speed_Up_Delay_DC, this.Label_Slow_Down_Delay_DC, this.StartLabel, this.LongLabel, this.MediumLabel, this.ShortLabel, this.PrimaryActionBox, this.SecondaryActionBox, this.brandPicture });
             this.sidePanel.Controls.AddRange(new Control[] { this.powerplayGroup, this.showTrayCheck, this.powerplayEnableCheck, this.powerplayCheck, this.clock01Check, this.clock02Check, this.onlineTrack, this.highBatteryTrack, this.lowBatteryTrack, this.batterySaverLabel, this.batteryTitleLabel, this.powerplayCaption, this.powerplayDetailLabel, this.clock01Caption, this.clock01DetailLabel, this.clock01FrequencyLabel, this.clock02Caption, this.clock02FrequencyLabel, this.clockDetailLabelA, this.clockDetailLabelB, this.gpuClockMirror, this.memoryClockLabel, this.memoryClockMirror, this.onlineValueLabel, this.highBatteryValueLabel, this.lowBatteryValueLabel, this.powerplayIcon, this.clockStatusIcon, this.idleHintIcon });
             this.topPanel.Controls.AddRange(new Control[] { this.powerMizerGroup, this.powerMizerCheck, this.powerMizerLevelTrack, this.acModeTrack, this.dcModeTrack, this.powerMizerModeLabel, this.acModeValueLabel, this.dcModeValueLabel, this.powerMizerIcon });
             this.ԅ.Controls.AddRange(new Control[] { this.systemInfoLabel, this.clockLabel, this.clockMaxLabel, this.clockSummaryLabel, this.clockSummaryMirror, this.cpuLoadLabel, this.temperatureLabel, this.StatusLabel2, this.powerModeMirrorLabel, this.coreClockLabel, this.virtualMemoryTip, this.gpuClockLabel, this.sensorIcon, this.clockInfoIcon, this.ۺ, this.ۼ, this.ݦ });
-            this.mr.Controls.AddRange(new Control[] { this.ࡺ, this.pageGroup, this.policyPanel, this.contentPanel, this.canvasPanel, this.ࡼ, this.ࢳ, this.ࡳ, this.ࡴ, this.ݣ, this.ClockPanel, this.SpeedStepBox, this.SpeedStepLabel });
-            this.ms.Controls.AddRange(new Control[] { this.Core0Enabled, this.Core0Voltage, this.Core0Multiplier, this.Core1Enabled, this.Core1Voltage, this.Core1Multiplier, this.Core2Enabled, this.Core2Voltage, this.Core2Multiplier, this.Core3Enabled, this.Core3Voltage, this.Core3Multiplier, this.Core4Enabled, this.Core4Voltage, this.Core4Multiplier, this.Core5Enabled, this.Core5Voltage, this.Core5Multiplier, this.Core6Enabled, this.Core6Voltage, this.Core6Multiplier, this.Core7Enabled, this.Core7Voltage, this.Core7Multiplier, this.CustomMultiplierCheckBox, this.CustomMultiplierLabel, this.CustomVoltageLabel, this.MultiplierLabel, this.VoltageLabel, this.VoltageSpecLabel, this.VoltageTableLabel, this.FooterMultiplierLabel, this.FooterVoltageLabel, this.TrayMultiplierLabel, this.TrayVoltageLabel, this.TrayFrequencyLabel, this.TrayMultiplierBox, this.TrayVoltageBox, this.QuinaryActionBox, this.tooltipTarget, this.TertiaryActionBox, this.ݠ, this.SenaryActionBox, this.ApplyButton, this.ApplyAllButton });
+            this.mr.Controls.AddRange(new Control[] { this.powerPlanPanel, this.pageGroup, this.policyPanel, this.contentPanel, this.canvasPanel, this.ࡼ, this.ࢳ, this.ࡳ, this.ࡴ, this.ݣ, this.ClockPanel, this.SpeedStepBox, this.SpeedStepLabel });
+            this.ms.Controls.AddRange(new Control[] { this.Core0Enabled, this.Core0Voltage, this.Core0Multiplier, this.Core1Enabled, this.Core1Voltage, this.Core1Multiplier, this.Core2Enabled, this.Core2Voltage, this.Core2Multiplier, this.Core3Enabled, this.Core3Voltage, this.Core3Multiplier, this.Core4Enabled, this.Core4Voltage, this.Core4Multiplier, this.Core5Enabled, this.Core5Voltage, this.Core5Multiplier, this.Core6Enabled, this.Core6Voltage, this.Core6Multiplier, this.Core7Enabled, this.Core7Voltage, this.Core7Multiplier, this.CustomMultiplierCheckBox, this.CustomMultiplierLabel, this.CustomVoltageLabel, this.MultiplierLabel, this.VoltageLabel, this.VoltageSpecLabel, this.VoltageTableLabel, this.FooterMultiplierLabel, this.FooterVoltageLabel, this.TrayMultiplierLabel, this.TrayVoltageLabel, this.TrayFrequencyLabel, this.TrayMultiplierBox, this.TrayVoltageBox, this.QuinaryActionBox, this.tooltipTarget, this.TertiaryActionBox, this.QuaternaryActionBox, this.SenaryActionBox, this.ApplyButton, this.ApplyAllButton });
             this.mt.Controls.AddRange(new Control[] { this.clockDownCheckBox, this.acpiCheckBox, this.ClockDownTempLabel, this.ShutdownTempLabel, this.clockDownCaption, this.shutdownCaption, this.throttleLabel, this.StatusLabel, this.debuggerLabel, this.configLabel, this.controlLabel, this.debuggerIcon, this.configIcon, this.controlIcon, this.statusIcon, this.statusGroupBox });
-            this.mu.Controls.AddRange(new Control[] { this.batteryList, this.taskbarIconCheck, this.ݕ, this.ݟ, this.ݡ, this.PowerLabel, this.AcStatusLabel, this.chargeStateLabel, this.currentCapacityLabel, this.designCapacityLabel, this.voltageLabel, this.technologyLabel, this.wearLevelLabel, this.manufacturerLabel, this.remainingTimeValueLabel, this.batteryVoltageLabel, this.remainingCapacityLabel, this.fullChargeCapacityLabel, this.chemistryLabel, this.batteryDetailsButton, this.refreshBatteryButton, this.batterySettingsButton });
-            this.mv.Controls.AddRange(new Control[] { this.ݱ, this.ݮ, this.ݫ, this.AcStandbyCombo, this.BatteryStandbyCombo, this.ݘ, this.ݚ, this.ݖ, this.ݗ, this.ݙ, this.ݬ, this.ݯ, this.ݴ, this.ݶ, this.ݷ, this.ݪ, this.ݭ, this.ݵ, this.ݲ, this.ApmLabel, this.ConfigureLabel, this.TempWarningLabel, this.TempShutdownLabel, this.AcStandbyIcon, this.BatteryStandbyIcon, this.DiskIcon, this.SmartIcon, this.WarningIcon, this.ConfigureIcon });
+            this.mu.Controls.AddRange(new Control[] { this.batteryList, this.taskbarIconCheck, this.systemTrayIconCheck, this.ݟ, this.ݡ, this.PowerLabel, this.AcStatusLabel, this.chargeStateLabel, this.currentCapacityLabel, this.designCapacityLabel, this.voltageLabel, this.technologyLabel, this.wearLevelLabel, this.manufacturerLabel, this.remainingTimeValueLabel, this.batteryVoltageLabel, this.remainingCapacityLabel, this.fullChargeCapacityLabel, this.chemistryLabel, this.batteryDetailsButton, this.refreshBatteryButton, this.batterySettingsButton });
+            this.mv.Controls.AddRange(new Control[] { this.diskCombo, this.apmCombo, this.acousticCombo, this.AcStandbyCombo, this.BatteryStandbyCombo, this.disableOnDcCheck, this.enableMonitoringCheck, this.ݖ, this.ݗ, this.ݙ, this.ݬ, this.ݯ, this.diskTempLabel, this.ݶ, this.ݷ, this.ݪ, this.ݭ, this.ݵ, this.ݲ, this.ApmLabel, this.ConfigureLabel, this.TempWarningLabel, this.TempShutdownLabel, this.AcStandbyIcon, this.BatteryStandbyIcon, this.DiskIcon, this.SmartIcon, this.WarningIcon, this.ConfigureIcon });
             this.ݥ.Controls.AddRange(new Control[] { this.PositionComboBox, this.ModeComboBox, this.IdleComboBox, this.DetectionComboBox, this.enableCheckBox, this.idleCheckBox, this.autoStartCheck, this.TrayProfileLabel, this.enableLabel, this.applyLabel, this.autoStartLabel, this.profileNameLabel, this.ProfileLabel, this.ProfileSelector, this.profileLabel1, this.profileLabel2, this.profileLabel3, this.profileLabel4, this.profileLabel5, this.profileLabel6, this.profileLabel7, this.profileLabel8, this.profileLabel9, this.profileLabel10, this.profileLabel11, this.enableIcon, this.firstIconBox, this.profileIconA, this.idleIconBox, this.detectionIconBox, this.firstActiveMarker, this.secondActiveMarker, this.firstSwitchBox, this.secondSwitchBox, this.ProfileBox, this.StatusIcon, this.resetButton, this.applyButton });
             this.ӗ.Controls.AddRange(new Control[] { this.sidePanel, this.topPanel, this.brightnessGroup });
             this.op.Controls.AddRange(new Control[] { this.GraphBox, this.ToggleButton, this.SecondaryToggleButton, this.showAllIcon, this.pendingPictureBox, this.showAllLabel, this.summaryLabel, this.monitorOptionsButton, this.trayIconOptionsButton });
             this.qr.Controls.AddRange(new Control[] { this.headerLabel, this.detailsLabel, this.licenseLabel, this.accentLabel, this.exitLabel, this.firstDialogLabel, this.firstDialogButton, this.secondDialogButton, this.ݺ, this.ݿ, this.GraphIcon, this.SaveIcon, this.HelpIcon, this.SettingsIcon, this.ViewIcon, this.ZoomIcon, this.ExportIcon, this.PrintIcon, this.RefreshIcon, this.LogIcon });
-            LayOutControls(this.ࡾ);
-            LayOutControls(this.ࡺ);
+            LayOutControls(this.powerPlanStateGroup);
+            LayOutControls(this.powerPlanPanel);
             LayOutControls(this.pageGroup);
             LayOutControls(this.policyPanel);
             LayOutControls(this.contentPanel);

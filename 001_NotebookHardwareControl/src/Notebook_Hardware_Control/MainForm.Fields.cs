@@ -81,7 +81,7 @@ namespace Notebook_Hardware_Control
 		private const byte ـ = 255;
 		private const byte ف = 175;
 		private const byte ق = 250;
-		private const int ك = -8355585;
+		private const int DisabledRowColor = -8355585;
 		/// <summary>
 		/// These value names are matched by exact spelling, one for AC and one for DC power.
 		/// Altering either stops the matching value from being found.
@@ -115,10 +115,10 @@ namespace Notebook_Hardware_Control
 		private System.Windows.Forms.Timer jm;
 		public static byte jp;
 		public CpuControl CpuMonitor;
-		public DiskPowerControl ٮ;
+		public DiskPowerControl DiskPower;
 		public SmartForm ٯ;
 		public DebuggerWindow DebuggerDialog;
-		private VoltageTestDialog ٳ;
+		private VoltageTestDialog voltageTestDialog;
 		public SensorGraphOverlay ٴ;
 		private TrayIconOptions trayIconOptions;
 		private BatterySettingsForm ٶ;
@@ -142,7 +142,7 @@ namespace Notebook_Hardware_Control
 		/// </summary>
 		private Icon _ګ;
 		private Icon _ڰ;
-		private bool ڲ;
+		private bool trayTextChanged;
 		private bool ۀ;
 		private int ۃ;
 		private bool ۄ;
@@ -299,18 +299,18 @@ namespace Notebook_Hardware_Control
 		private Label ݒ;
 		private Label ݓ;
 		private Label ݔ;
-		private CheckBox ݕ;
+		private CheckBox systemTrayIconCheck;
 		private Label ݖ;
 		private Label ݗ;
-		private CheckBox ݘ;
+		private CheckBox disableOnDcCheck;
 		private Label ݙ;
-		private CheckBox ݚ;
+		private CheckBox enableMonitoringCheck;
 		private PictureBox SenaryActionBox;
 		private Button ݜ;
 		private PictureBox ݝ;
 		private Label ݞ;
 		private Label ݟ;
-		private PictureBox ݠ;
+		private PictureBox QuaternaryActionBox;
 		private Label ݡ;
 		private PictureBox HelpIcon;
 		private PictureBox ݣ;
@@ -321,16 +321,16 @@ namespace Notebook_Hardware_Control
 		private PictureBox ݨ;
 		private Label ݩ;
 		private PictureBox ݪ;
-		private StickyTextComboBox ݫ;
+		private StickyTextComboBox acousticCombo;
 		public Label ݬ;
 		private PictureBox ݭ;
-		private StickyTextComboBox ݮ;
+		private StickyTextComboBox apmCombo;
 		public Label ݯ;
 		private PictureBox ݰ;
-		public StickyTextComboBox ݱ;
+		public StickyTextComboBox diskCombo;
 		private GroupBox ݲ;
 		private Label ݳ;
-		private Label ݴ;
+		private Label diskTempLabel;
 		private PictureBox ݵ;
 		public Label ݶ;
 		public Label ݷ;
@@ -363,12 +363,12 @@ namespace Notebook_Hardware_Control
 		/// A single static reference to a form instance. It outlives the form unless it is cleared,
 		/// which keeps a closed form reachable.
 		/// </summary>
-		private static MainForm ސ;
+		private static MainForm instance;
 		/// <summary>
 		/// A static flag shared across all instances and threads. Reads and writes are not
 		/// synchronised by this declaration.
 		/// </summary>
-		private static bool ޑ;
+		private static bool creatingInstance;
 		private PictureBox ޒ;
 		private PictureBox ޓ;
 		public Label ޔ;
@@ -607,26 +607,26 @@ namespace Notebook_Hardware_Control
 		private PictureBox ࡵ;
 		private PictureBox ࡶ;
 		public StickyTextComboBox ComboBox_TurboMode;
-		private StickyTextComboBox ࡸ;
-		private StickyTextComboBox ࡹ;
-		private Panel ࡺ;
+		private StickyTextComboBox dcSpeedCombo;
+		private StickyTextComboBox acSpeedCombo;
+		private Panel powerPlanPanel;
 		private PictureBox ࡻ;
 		private GroupBox ࡼ;
 		private Label ࡽ;
-		private GroupBox ࡾ;
+		private GroupBox powerPlanStateGroup;
 		private PictureBox ࡿ;
 		private Label ࢀ;
 		private PictureBox ࢁ;
 		private PictureBox ࢂ;
-		private StickyTextComboBox ࢃ;
+		private StickyTextComboBox powerPlanCombo;
 		private Label ࢄ;
 		private CheckBox ࢅ;
-		private Label ࢆ;
-		private Label ࢇ;
+		private Label dcMaxStateLabel;
+		private Label dcMinStateLabel;
 		private Label rh;
 		private Label ࢉ;
-		private Label ࢊ;
-		private Label ࢋ;
+		private Label acMaxStateLabel;
+		private Label acMinStateLabel;
 		private Label ࢌ;
 		private Label ࢍ;
 		private Label ࢎ;

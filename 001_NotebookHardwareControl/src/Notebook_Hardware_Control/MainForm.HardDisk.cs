@@ -7,9 +7,9 @@ namespace Notebook_Hardware_Control
 
     private void OnApmChanged(object sender, System.EventArgs e)    // preparing to change APM
     {
-      int driveIndex = ݱ.SelectedIndex;
+      int driveIndex = diskCombo.SelectedIndex;
 
-      switch (ݮ.SelectedIndex)
+      switch (apmCombo.SelectedIndex)
       {
         case 0: DiskPowerControl.Drives[driveIndex].StandbyTime = 1; break;
         case 1: DiskPowerControl.Drives[driveIndex].StandbyTime = 128; break;
@@ -37,11 +37,11 @@ namespace Notebook_Hardware_Control
           else
           {
             DiskPowerControl.Drives[driveIndex].StandbyTime = DiskPowerControl.Drives[driveIndex].DefaultIdleTime = value;
-            ݮ.SelectedIndexChanged -= new System.EventHandler(OnApmChanged);
-            ݮ.Items.RemoveAt(3);
-            ݮ.Items.Add("custom (" + value + ")");
-            ݮ.SelectedIndex = 3;
-            ݮ.SelectedIndexChanged += new System.EventHandler(OnApmChanged);
+            apmCombo.SelectedIndexChanged -= new System.EventHandler(OnApmChanged);
+            apmCombo.Items.RemoveAt(3);
+            apmCombo.Items.Add("custom (" + value + ")");
+            apmCombo.SelectedIndex = 3;
+            apmCombo.SelectedIndexChanged += new System.EventHandler(OnApmChanged);
           }
           break;
       }
@@ -49,7 +49,7 @@ namespace Notebook_Hardware_Control
       SettingsStore.SetByte("HDControl", "AdvancedPowerManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].StandbyTime);
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
+      DiskPower.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -57,9 +57,9 @@ namespace Notebook_Hardware_Control
     private void OnAcousticChanged(object sender, System.EventArgs e)    // preparing to change AM
     {
       byte value;
-      int driveIndex = ݱ.SelectedIndex;
+      int driveIndex = diskCombo.SelectedIndex;
 
-      switch (ݫ.SelectedIndex)
+      switch (acousticCombo.SelectedIndex)
       {
         case 0: value = DiskPowerControl.Drives[driveIndex].PowerCode; break;
         case 1: value = 128; break;
@@ -87,29 +87,29 @@ namespace Notebook_Hardware_Control
           else
           {
             value = custom;
-            ݫ.SelectedIndexChanged -= new System.EventHandler(OnAcousticChanged);
-            ݫ.Items.RemoveAt(3);
-            ݫ.Items.Add("custom (" + value + ")");
-            ݫ.SelectedIndex = 3;
-            ݫ.SelectedIndexChanged += new System.EventHandler(OnAcousticChanged);
+            acousticCombo.SelectedIndexChanged -= new System.EventHandler(OnAcousticChanged);
+            acousticCombo.Items.RemoveAt(3);
+            acousticCombo.Items.Add("custom (" + value + ")");
+            acousticCombo.SelectedIndex = 3;
+            acousticCombo.SelectedIndexChanged += new System.EventHandler(OnAcousticChanged);
           }
           break;
       }
 
       DiskPowerControl.VerboseLogging = true;
-      bool applied = ٮ.SetAcousticLevel(value, driveIndex);
+      bool applied = DiskPower.SetAcousticLevel(value, driveIndex);
       DiskPowerControl.VerboseLogging = false;
 
       if (applied)
       {
-        ے = ݫ.SelectedIndex;
+        ے = acousticCombo.SelectedIndex;
         SettingsStore.SetByte("HDControl", "AcousticManagement" + driveIndex, DiskPowerControl.Drives[driveIndex].AcousticLevel);
       }
       else    // restoring the previous selection
       {
-        ݫ.SelectedIndexChanged -= new System.EventHandler(OnAcousticChanged);
-        ݫ.SelectedIndex = ے;
-        ݫ.SelectedIndexChanged += new System.EventHandler(OnAcousticChanged);
+        acousticCombo.SelectedIndexChanged -= new System.EventHandler(OnAcousticChanged);
+        acousticCombo.SelectedIndex = ے;
+        acousticCombo.SelectedIndexChanged += new System.EventHandler(OnAcousticChanged);
       }
     }
 
@@ -119,13 +119,13 @@ namespace Notebook_Hardware_Control
 
     private void OnOnlineIdleChanged(object sender, System.EventArgs e)    // changing idle time online
     {
-      ApplyIdleTime(false, ݱ.SelectedIndex, BatteryStandbyCombo.SelectedIndex);
+      ApplyIdleTime(false, diskCombo.SelectedIndex, BatteryStandbyCombo.SelectedIndex);
     }
 
 
     private void OnBatteryIdleChanged(object sender, System.EventArgs e)    // changing idle time on battery
     {
-      ApplyIdleTime(true, ݱ.SelectedIndex, AcStandbyCombo.SelectedIndex);
+      ApplyIdleTime(true, diskCombo.SelectedIndex, AcStandbyCombo.SelectedIndex);
     }
 
 
@@ -163,7 +163,7 @@ namespace Notebook_Hardware_Control
 
       Configuration.UpdatePowerStatus();
       DiskPowerControl.VerboseLogging = true;
-      ٮ.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
+      DiskPower.SetPowerTimer(driveIndex, BatteryMonitor.OnAcPower);
       DiskPowerControl.VerboseLogging = false;
     }
 
@@ -230,25 +230,25 @@ namespace Notebook_Hardware_Control
 
       if (DiskPowerControl.PowerManagementEnabled)
       {
-        ݚ.CheckState = System.Windows.Forms.CheckState.Checked;
+        enableMonitoringCheck.CheckState = System.Windows.Forms.CheckState.Checked;
         SetMonitoringControls(true);
       }
       else
       {
-        ݚ.CheckState = System.Windows.Forms.CheckState.Unchecked;
+        enableMonitoringCheck.CheckState = System.Windows.Forms.CheckState.Unchecked;
         SetMonitoringControls(false);
       }
 
       DiskPowerControl.IsMonitoring = SettingsStore.GetBool("SMART", "DisableMonitoringOnDC", false);
       if (DiskPowerControl.IsMonitoring)
-        ݘ.CheckState = System.Windows.Forms.CheckState.Checked;
+        disableOnDcCheck.CheckState = System.Windows.Forms.CheckState.Checked;
       else
-        ݘ.CheckState = System.Windows.Forms.CheckState.Unchecked;
+        disableOnDcCheck.CheckState = System.Windows.Forms.CheckState.Unchecked;
 
       ConfigureLabel.Click += new System.EventHandler(OnLabelClick);
       ConfigureIcon.Click += new System.EventHandler(OnIconClick);
-      ݚ.CheckedChanged += new System.EventHandler(OnEnableMonitoringChanged);
-      ݘ.CheckedChanged += new System.EventHandler(OnDisableOnDcChanged);
+      enableMonitoringCheck.CheckedChanged += new System.EventHandler(OnEnableMonitoringChanged);
+      disableOnDcCheck.CheckedChanged += new System.EventHandler(OnDisableOnDcChanged);
       TempWarningLabel.Click += new System.EventHandler(OnTempWarningClick);
       TempShutdownLabel.Click += new System.EventHandler(OnTempShutdownClick);
       toolTip.SetToolTip(ݗ, "In some cases, the Hard Drive does not turn off even in the idle state if SMART and the temperature is monitored.\nThis option allows the Hard Drive to turn off on battery operation");
@@ -354,9 +354,9 @@ namespace Notebook_Hardware_Control
         WarningIcon.Visible = true;
       }
 
-      int selected = ݱ.SelectedIndex;
-      ݴ.ForeColor = GetLevelColor(DiskPowerControl.Drives[selected].Temperature, 20u, DiskPowerControl.WarningTemperature);
-      ݴ.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.Drives[selected].Temperature);
+      int selected = diskCombo.SelectedIndex;
+      diskTempLabel.ForeColor = GetLevelColor(DiskPowerControl.Drives[selected].Temperature, 20u, DiskPowerControl.WarningTemperature);
+      diskTempLabel.Text = TrayIconOptions.FormatTemperature(DiskPowerControl.Drives[selected].Temperature);
 
       if (DialogOpen)
         ٯ.LoadAttributes(ٯ.driveComboBox.SelectedIndex);
@@ -395,7 +395,7 @@ namespace Notebook_Hardware_Control
 
     private void OnEnableMonitoringChanged(object sender, System.EventArgs e)    // enabling/disabling SMART monitoring
     {
-      if (ݚ.CheckState == System.Windows.Forms.CheckState.Checked)
+      if (enableMonitoringCheck.CheckState == System.Windows.Forms.CheckState.Checked)
       {
         DiskPowerControl.PowerManagementEnabled = true;
         SetMonitoringControls(true);
@@ -414,14 +414,14 @@ namespace Notebook_Hardware_Control
 
     private void SetMonitoringControls(bool enabled)
     {
-      ݘ.Enabled = enabled;
+      disableOnDcCheck.Enabled = enabled;
       ݗ.Enabled = enabled;
     }
 
 
     private void OnDisableOnDcChanged(object sender, System.EventArgs e)    // disabling SMART monitoring when running on battery
     {
-      if (ݘ.CheckState == System.Windows.Forms.CheckState.Checked)
+      if (disableOnDcCheck.CheckState == System.Windows.Forms.CheckState.Checked)
       {
         DiskPowerControl.IsMonitoring = true;
         SettingsStore.SetString("SMART", "DisableMonitoringOnDC", "1");
@@ -469,9 +469,9 @@ namespace Notebook_Hardware_Control
           if (DiskPowerControl.Drives[index].SupportsApm)
           {
             if (!DiskPowerControl.Drives[index].SmartHealthy)
-              ٮ.ReadSmartStatus(index);
+              DiskPower.ReadSmartStatus(index);
             if (DiskPowerControl.Drives[index].SmartHealthy)
-              ٮ.MonitorTemperature(index);
+              DiskPower.MonitorTemperature(index);
           }
       }
     }

@@ -174,7 +174,7 @@ namespace Notebook_Hardware_Control
             Core5Enabled.Enabled = enabled;
             Core6Enabled.Enabled = !enabled;
             Core7Enabled.Enabled = enabled;
-            ݠ.Enabled = enabled;
+            QuaternaryActionBox.Enabled = enabled;
             QuinaryActionBox.Enabled = enabled;
             ProfileBox.Enabled = enabled;
             ProfileLabel.Enabled = !enabled;

@@ -203,17 +203,17 @@ namespace Notebook_Hardware_Control
 		                          Configuration.UpdatePowerStatus();
 		                          if (BatteryMonitor.OnAcPower)
 		                          {
-		                              int next = ࡹ.SelectedIndex + 1;
+		                              int next = acSpeedCombo.SelectedIndex + 1;
 		                              if (next >= 4)
 		                                  next = 0;
-		                              ࡹ.SelectedIndex = next;
+		                              acSpeedCombo.SelectedIndex = next;
 		                          }
 		                          else
 		                          {
-		                              int next = ࡸ.SelectedIndex + 1;
+		                              int next = dcSpeedCombo.SelectedIndex + 1;
 		                              if (next >= 4)
 		                                  next = 0;
-		                              ࡸ.SelectedIndex = next;
+		                              dcSpeedCombo.SelectedIndex = next;
 		                          }
 		                          break;
 
@@ -564,7 +564,7 @@ namespace Notebook_Hardware_Control
                         x = 0;
                         while(x < DiskPowerControl.Drives.Length)
                         {
-                            ٮ.SetPowerTimer(x, BatteryMonitor.OnAcPower);
+                            DiskPower.SetPowerTimer(x, BatteryMonitor.OnAcPower);
                             x++;
                         }
                   }

@@ -31,12 +31,12 @@ namespace Notebook_Hardware_Control
 						this.DebuggerDialog.Enabled = false;
 					}
 
-					this.ݕ.CheckedChanged -= OnSystemTrayIconCheckedChanged;
+					this.systemTrayIconCheck.CheckedChanged -= OnSystemTrayIconCheckedChanged;
 					this.taskbarIconCheck.CheckedChanged -= OnTaskbarIconCheckedChanged;
 					this.batteryDetailsButton.Click -= ShowBatteryDetails;
 					this.refreshBatteryButton.Click -= RefreshReadings;
-					this.ࡹ.SelectedIndexChanged -= OnAcThrottleChanged;
-					this.ࡸ.SelectedIndexChanged -= OnDcThrottleChanged;
+					this.acSpeedCombo.SelectedIndexChanged -= OnAcThrottleChanged;
+					this.dcSpeedCombo.SelectedIndexChanged -= OnDcThrottleChanged;
 					this.PowerSchemeCheckBox.CheckedChanged -= OnSchemeToggleChanged;
 					this.ComboBox_TurboMode.SelectedIndexChanged -= OnPowerSchemeSelected;
 					this.VoltageSpecLabel.Click -= OpenVoltageHelpClick;
@@ -92,10 +92,10 @@ namespace Notebook_Hardware_Control
 					{
 						this.acModeLabel.Click -= OnAcModeClick;
 						this.dcModeLabel.Click -= OnDcModeClick;
-						this.ࢋ.Click -= OnStep0Click;
-						this.ࢊ.Click -= OnStep1Click;
-						this.ࢇ.Click -= OnStep2Click;
-						this.ࢆ.Click -= OnStep3Click;
+						this.acMinStateLabel.Click -= OnStep0Click;
+						this.acMaxStateLabel.Click -= OnStep1Click;
+						this.dcMinStateLabel.Click -= OnStep2Click;
+						this.dcMaxStateLabel.Click -= OnStep3Click;
 						this.ࡻ.Click -= OpenSystemTool;
 						this.ࢅ.CheckedChanged -= OnRestrictedChanged;
 					}
@@ -127,15 +127,15 @@ namespace Notebook_Hardware_Control
 					this.ShutdownTempLabel.Click -= OnShutdownTempClick;
 					this.configIcon.Click -= OnConfigIconClick;
 					this.configLabel.Click -= OnConfigLabelClick;
-					this.ݱ.SelectedIndexChanged -= OnDiskSelectionChanged;
-					this.ݫ.SelectedIndexChanged -= OnAcousticChanged;
-					this.ݮ.SelectedIndexChanged -= OnApmChanged;
+					this.diskCombo.SelectedIndexChanged -= OnDiskSelectionChanged;
+					this.acousticCombo.SelectedIndexChanged -= OnAcousticChanged;
+					this.apmCombo.SelectedIndexChanged -= OnApmChanged;
 					this.BatteryStandbyCombo.SelectedIndexChanged -= OnOnlineIdleChanged;
 					this.AcStandbyCombo.SelectedIndexChanged -= OnBatteryIdleChanged;
 					this.ConfigureLabel.Click -= OnLabelClick;
 					this.ConfigureIcon.Click -= OnIconClick;
-					this.ݚ.CheckedChanged -= OnEnableMonitoringChanged;
-					this.ݘ.CheckedChanged -= OnDisableOnDcChanged;
+					this.enableMonitoringCheck.CheckedChanged -= OnEnableMonitoringChanged;
+					this.disableOnDcCheck.CheckedChanged -= OnDisableOnDcChanged;
 					this.TempWarningLabel.Click -= OnTempWarningClick;
 					this.TempShutdownLabel.Click -= OnTempShutdownClick;
 				}
@@ -216,8 +216,8 @@ namespace Notebook_Hardware_Control
 					else
 					{
 						this.throttleCheck.Enabled = false;
-						this.ࡹ.Enabled = false;
-						this.ࡸ.Enabled = false;
+						this.acSpeedCombo.Enabled = false;
+						this.dcSpeedCombo.Enabled = false;
 						this.throttleHintLabel.Visible = false;
 						this.throttleInfoLabel.Visible = false;
 						this.CheckBox_AutoTurbo_On.Enabled = false;

@@ -245,7 +245,7 @@ namespace Notebook_Hardware_Control
                         {
                             for (int drive = 0; drive < DiskPowerControl.Drives.Length; drive++)
                             {
-                                this.ٮ.SetPowerTimer(drive, BatteryMonitor.OnAcPower);
+                                this.DiskPower.SetPowerTimer(drive, BatteryMonitor.OnAcPower);
                             }
                         }
 

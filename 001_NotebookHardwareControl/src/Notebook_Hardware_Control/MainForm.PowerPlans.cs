@@ -239,7 +239,7 @@ namespace Notebook_Hardware_Control
 			// Without a policy the group stays disabled and none of the click handlers are bound.
 			if (PowerPlanManager.PolicyAvailable)
 			{
-				ࡺ.Enabled = true;
+				powerPlanPanel.Enabled = true;
 				ConfigureSelectorAppearance();
 				PowerPlanManager.ApplyPending = SettingsStore.GetBool("ProcessorPolicy", "RestrictedPowerPlaneChange", true);
 				ࢅ.Checked = PowerPlanManager.ApplyPending;
@@ -256,15 +256,15 @@ namespace Notebook_Hardware_Control
 
 				acModeLabel.Click += new EventHandler(OnAcModeClick);
 				dcModeLabel.Click += new EventHandler(OnDcModeClick);
-				ࢋ.Click += new EventHandler(OnStep0Click);
-				ࢊ.Click += new EventHandler(OnStep1Click);
-				ࢇ.Click += new EventHandler(OnStep2Click);
-				ࢆ.Click += new EventHandler(OnStep3Click);
+				acMinStateLabel.Click += new EventHandler(OnStep0Click);
+				acMaxStateLabel.Click += new EventHandler(OnStep1Click);
+				dcMinStateLabel.Click += new EventHandler(OnStep2Click);
+				dcMaxStateLabel.Click += new EventHandler(OnStep3Click);
 				ࡻ.Click += new EventHandler(OpenSystemTool);
 				ࢅ.CheckedChanged += new EventHandler(OnRestrictedChanged);
 			}
 			else {
-				ࡺ.Enabled = false;
+				powerPlanPanel.Enabled = false;
 			}
 		}
 		
@@ -283,27 +283,27 @@ namespace Notebook_Hardware_Control
 			// The handler is detached while the list is rebuilt. Otherwise Clear and the
 			// SelectedIndex assignment would raise OnPowerPlaneChanged, which calls SetActivePlan
 			// and then this method again.
-			ࢃ.SelectedIndexChanged -= new EventHandler(OnPowerPlaneChanged);
+			powerPlanCombo.SelectedIndexChanged -= new EventHandler(OnPowerPlaneChanged);
 
-			ࢃ.Items.Clear();
+			powerPlanCombo.Items.Clear();
 			for (int i = 0; i < PowerPlanManager.PlanCount; i++)
 			{
-				ࢃ.Items.Add(PowerPlanManager.PlanNames[i]);
+				powerPlanCombo.Items.Add(PowerPlanManager.PlanNames[i]);
 			}
 
 			// This must lie between 0 and PlanCount - 1, or the assignment throws.
-			ࢃ.SelectedIndex = PowerPlanManager.CurrentPowerPlane;
-			ࢃ.SelectedIndexChanged += new EventHandler(OnPowerPlaneChanged);
+			powerPlanCombo.SelectedIndex = PowerPlanManager.CurrentPowerPlane;
+			powerPlanCombo.SelectedIndexChanged += new EventHandler(OnPowerPlaneChanged);
 			ApplyModeEnabled(true);
 
 			acModeLabel.Text = GetPowerModeText(PowerPolicy.AcPolicyValue);
 			dcModeLabel.Text = GetPowerModeText(PowerPolicy.DcPolicyValue);
 
 			int b = PowerPlanManager.CurrentPowerPlane;
-			ࢋ.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicAc + "%";
-			ࢊ.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicAc + "%";
-			ࢇ.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicDc + "%";
-			ࢆ.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicDc + "%";
+			acMinStateLabel.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicAc + "%";
+			acMaxStateLabel.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicAc + "%";
+			dcMinStateLabel.Text = PowerPlanManager.PlanSettingsList[b].MinDynamicDc + "%";
+			dcMaxStateLabel.Text = PowerPlanManager.PlanSettingsList[b].MaxDynamicDc + "%";
 		}
 		
 		private void ApplyModeEnabled(bool enabled)
@@ -339,7 +339,7 @@ namespace Notebook_Hardware_Control
 
 		private void OnPowerPlaneChanged(object sender, EventArgs e)
 		{
-			PowerPlanManager.SetActivePlan(ࢃ.SelectedIndex);
+			PowerPlanManager.SetActivePlan(powerPlanCombo.SelectedIndex);
 			RefreshPowerPlanUi();
 		}
 		
@@ -372,13 +372,13 @@ namespace Notebook_Hardware_Control
 
 			if (isAc)
 			{
-				modeCombo.Top = ࡺ.Top + ࡾ.Top + acModeLabel.Top;
-				modeCombo.Left = ࡺ.Left + ࡾ.Left + acModeLabel.Left;
+				modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + acModeLabel.Top;
+				modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + acModeLabel.Left;
 			}
 			else
 			{
-				modeCombo.Top = ࡺ.Top + ࡾ.Top + dcModeLabel.Top;
-				modeCombo.Left = ࡺ.Left + ࡾ.Left + dcModeLabel.Left;
+				modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + dcModeLabel.Top;
+				modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + dcModeLabel.Left;
 			}
 			// Shifted up and left by 4 so the selector lies over the clicked label.
 			modeCombo.Top -= 4;
@@ -439,20 +439,20 @@ namespace Notebook_Hardware_Control
 			switch (step)
 			{
 				case 0:
-					modeCombo.Top = ࡺ.Top + ࡾ.Top + ࢋ.Top;
-					modeCombo.Left = ࡺ.Left + ࡾ.Left + ࢋ.Left;
+					modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + acMinStateLabel.Top;
+					modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + acMinStateLabel.Left;
 					break;
 				case 1:
-					modeCombo.Top = ࡺ.Top + ࡾ.Top + ࢊ.Top;
-					modeCombo.Left = ࡺ.Left + ࡾ.Left + ࢊ.Left;
+					modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + acMaxStateLabel.Top;
+					modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + acMaxStateLabel.Left;
 					break;
 				case 2:
-					modeCombo.Top = ࡺ.Top + ࡾ.Top + ࢇ.Top;
-					modeCombo.Left = ࡺ.Left + ࡾ.Left + ࢇ.Left;
+					modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + dcMinStateLabel.Top;
+					modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + dcMinStateLabel.Left;
 					break;
 				case 3:
-					modeCombo.Top = ࡺ.Top + ࡾ.Top + ࢆ.Top;
-					modeCombo.Left = ࡺ.Left + ࡾ.Left + ࢆ.Left;
+					modeCombo.Top = powerPlanPanel.Top + powerPlanStateGroup.Top + dcMaxStateLabel.Top;
+					modeCombo.Left = powerPlanPanel.Left + powerPlanStateGroup.Left + dcMaxStateLabel.Left;
 					break;
 			}
 			modeCombo.Top -= 4;

@@ -111,15 +111,15 @@ namespace Notebook_Hardware_Control
             // The throttle state is applied before the selectors are set, so that a profile change
             // is resolved first.
             UpdateThrottleState(true);
-            ࡹ.SelectedIndex = PowerPolicy.AcPolicyValue;
-            ࡸ.SelectedIndex = PowerPolicy.DcPolicyValue;
+            acSpeedCombo.SelectedIndex = PowerPolicy.AcPolicyValue;
+            dcSpeedCombo.SelectedIndex = PowerPolicy.DcPolicyValue;
             // Removing the handlers before adding them keeps them from being attached twice if
             // this runs again. The indices are set above while the handlers are detached, so
             // loading does not write the settings back or reapply the policy.
-            ࡹ.SelectedIndexChanged -= new EventHandler(OnAcThrottleChanged);
-            ࡸ.SelectedIndexChanged -= new EventHandler(OnDcThrottleChanged);
-            ࡹ.SelectedIndexChanged += new EventHandler(OnAcThrottleChanged);
-            ࡸ.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
+            acSpeedCombo.SelectedIndexChanged -= new EventHandler(OnAcThrottleChanged);
+            dcSpeedCombo.SelectedIndexChanged -= new EventHandler(OnDcThrottleChanged);
+            acSpeedCombo.SelectedIndexChanged += new EventHandler(OnAcThrottleChanged);
+            dcSpeedCombo.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
             if (PowerPolicy.Succeeded)
             {
                 // The scheme selector handler is attached only when scheme change is enabled. With
@@ -213,31 +213,31 @@ namespace Notebook_Hardware_Control
         {
             // Only indices 0 to 3 are throttle levels. Any other index snaps the selector back to
             // the stored AC setting, which re-raises this event with a valid index.
-            if (ࡹ.SelectedIndex < 4)
+            if (acSpeedCombo.SelectedIndex < 4)
             {
-                PowerPolicy.AcPolicyValue = (byte)ࡹ.SelectedIndex;
+                PowerPolicy.AcPolicyValue = (byte)acSpeedCombo.SelectedIndex;
                 Configuration.UpdatePowerStatus();
                 UpdateThrottleState(true);
                 SettingsStore.SetByte("ProcessorPolicy", "ProcessorThrottleAC", PowerPolicy.AcPolicyValue);
             }
             else
             {
-                ࡹ.SelectedIndex = PowerPolicy.AcThrottleSetting;
+                acSpeedCombo.SelectedIndex = PowerPolicy.AcThrottleSetting;
             }
         }
         private void OnDcThrottleChanged(object sender, EventArgs e)
         {
             // Same rule as the AC selector, reverting to the stored DC setting.
-            if (ࡸ.SelectedIndex < 4)
+            if (dcSpeedCombo.SelectedIndex < 4)
             {
-                PowerPolicy.DcPolicyValue = (byte)ࡸ.SelectedIndex;
+                PowerPolicy.DcPolicyValue = (byte)dcSpeedCombo.SelectedIndex;
                 Configuration.UpdatePowerStatus();
                 UpdateThrottleState(true);
                 SettingsStore.SetByte("ProcessorPolicy", "ProcessorThrottleDC", PowerPolicy.DcPolicyValue);
             }
             else
             {
-                ࡸ.SelectedIndex = PowerPolicy.DcThrottleSetting;
+                dcSpeedCombo.SelectedIndex = PowerPolicy.DcThrottleSetting;
             }
         }
         private void OnThrottleLevel0Click(object sender, EventArgs e)
@@ -263,13 +263,13 @@ namespace Notebook_Hardware_Control
             Configuration.UpdatePowerStatus();
             if (BatteryMonitor.OnAcPower)
             {
-                if (ࡹ.SelectedIndex == -1)
+                if (acSpeedCombo.SelectedIndex == -1)
                 {
                     ApplyCpuSpeed((byte)throttle, true);
                 }
-                else if (ࡹ.SelectedIndex != throttle)
+                else if (acSpeedCombo.SelectedIndex != throttle)
                 {
-                    ࡹ.SelectedIndex = throttle;
+                    acSpeedCombo.SelectedIndex = throttle;
                 }
                 else
                 {
@@ -278,13 +278,13 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                if (ࡹ.SelectedIndex == -1)
+                if (acSpeedCombo.SelectedIndex == -1)
                 {
                     ApplyCpuSpeed((byte)throttle, false);
                 }
-                else if (ࡸ.SelectedIndex != throttle)
+                else if (dcSpeedCombo.SelectedIndex != throttle)
                 {
-                    ࡸ.SelectedIndex = throttle;
+                    dcSpeedCombo.SelectedIndex = throttle;
                 }
                 else
                 {
@@ -420,12 +420,12 @@ namespace Notebook_Hardware_Control
                     // Detaching while the selectors are resynced keeps OnAcThrottleChanged and
                     // OnDcThrottleChanged from firing. Those handlers would reapply the policy and
                     // rewrite the stored settings in the middle of a scheme switch.
-                    ࡹ.SelectedIndexChanged -= new EventHandler(OnAcThrottleChanged);
-                    ࡸ.SelectedIndexChanged -= new EventHandler(OnDcThrottleChanged);
-                    ࡹ.SelectedIndex = PowerPolicy.AcPolicyValue;
-                    ࡸ.SelectedIndex = PowerPolicy.DcPolicyValue;
-                    ࡹ.SelectedIndexChanged += new EventHandler(OnAcThrottleChanged);
-                    ࡸ.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
+                    acSpeedCombo.SelectedIndexChanged -= new EventHandler(OnAcThrottleChanged);
+                    dcSpeedCombo.SelectedIndexChanged -= new EventHandler(OnDcThrottleChanged);
+                    acSpeedCombo.SelectedIndex = PowerPolicy.AcPolicyValue;
+                    dcSpeedCombo.SelectedIndex = PowerPolicy.DcPolicyValue;
+                    acSpeedCombo.SelectedIndexChanged += new EventHandler(OnAcThrottleChanged);
+                    dcSpeedCombo.SelectedIndexChanged += new EventHandler(OnDcThrottleChanged);
                     if (ShowNotice)
                     {
                         AlertService.ShowBalloon(this.Text, "New active power profile detected!\nDefault CPU speed of the new profile has been loaded.\nActive profile: " + ComboBox_TurboMode.Text, ShellMethods.BalloonIcon.Info, uint.MaxValue);

@@ -31,14 +31,14 @@ namespace Notebook_Hardware_Control
                     {
                         ڳ = "CPU Clock: " + CpuControl.CurrentClock.ToString() + "MHz";
                     }
-                    ڲ = true;
+                    trayTextChanged = true;
                 }
 
                 if (ں != CpuLoad)
                 {
                     ں = CpuLoad;
                     ڴ = "CPU Load: " + CpuLoad + "%";
-                    ڲ = true;
+                    trayTextChanged = true;
                 }
 
                 if ((int)CpuControl.Family == 0)
@@ -49,18 +49,18 @@ namespace Notebook_Hardware_Control
                 {
                     ڻ = CpuControl.CurrentVoltage;
                     ڵ = "CPU Voltage: " + CpuMonitor.Driver.convertNumberVoltage(CpuControl.CurrentVoltage) + " (" + CpuControl.CurrentMultiplier + "x)";
-                    ڲ = true;
+                    trayTextChanged = true;
                 }
 
                 if (!ThermalController.IsInitialized)
                 {
-                    ڶ = "";
+                    cpuTempLine = "";
                 }
                 else if (ڼ != ThermalController.GetCurrentCoreTemperature())
                 {
                     ڼ = ThermalController.GetCurrentCoreTemperature();
-                    ڶ = "CPU Temp: " + TrayIconOptions.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
-                    ڲ = true;
+                    cpuTempLine = "CPU Temp: " + TrayIconOptions.FormatTemperature(ThermalController.GetCurrentCoreTemperature());
+                    trayTextChanged = true;
                 }
 
                 if (DiskPowerControl.SmartSupported)
@@ -71,7 +71,7 @@ namespace Notebook_Hardware_Control
                     {
                         ڽ = hdTemp;
                         ڷ = "HD Temp: " + TrayIconOptions.FormatTemperature(hdTemp);
-                        ڲ = true;
+                        trayTextChanged = true;
                     }
                 }
                 else
@@ -91,19 +91,19 @@ namespace Notebook_Hardware_Control
                     // 1205 as "12.05" rather than "12.5".
                     ڸ = "ATI Clock: " + ClockControl.Clocks.EngineClock / 100u + "." + string.Format("{0:D2}", ClockControl.Clocks.EngineClock % 100u)
                         + " / " + ClockControl.Clocks.MemoryClock / 100u + "." + string.Format("{0:D2}", ClockControl.Clocks.MemoryClock % 100u) + " MHz";
-                    ڲ = true;
+                    trayTextChanged = true;
                 }
             }
 
-            // ڲ collects changes from all sensors above, so the tooltips are rebuilt at most once
+            // trayTextChanged collects changes from all sensors above, so the tooltips are rebuilt at most once
             // per pass and only after something changed.
-            if (ڲ)
+            if (trayTextChanged)
             {
-                ڲ = false;
+                trayTextChanged = false;
                 // The clock line comes first without a newline. Empty lines drop out entirely
                 // through FormatLine.
                 string text = FormatLine(ڳ, false) + FormatLine(ڴ, true) + FormatLine(ڵ, true);
-                string extra = FormatLine(ڶ, true) + FormatLine(ڷ, true) + FormatLine(ڸ, true);
+                string extra = FormatLine(cpuTempLine, true) + FormatLine(ڷ, true) + FormatLine(ڸ, true);
                 // The temperature and ATI lines sit after a "\n-->" marker, and only when at least
                 // one of them has text.
                 if (extra != "")

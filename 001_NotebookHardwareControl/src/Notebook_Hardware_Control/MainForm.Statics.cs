@@ -75,15 +75,15 @@ namespace Notebook_Hardware_Control
             {
                 // A main window that was closed is disposed, so a new one is built here rather
                 // than handing back the dead instance.
-                if (ސ == null || ސ.IsDisposed)
+                if (instance == null || instance.IsDisposed)
                 {
                     // This flag is raised only while the constructor runs and is cleared right
                     // after. If the constructor throws, it stays true.
-                    ޑ = true;
-                    ސ = new MainForm();
-                    ޑ = false;
+                    creatingInstance = true;
+                    instance = new MainForm();
+                    creatingInstance = false;
                 }
-                return ސ;
+                return instance;
             }
         }
 

@@ -118,7 +118,7 @@ namespace Notebook_Hardware_Control
 
         private int pendingStep;
 
-        private bool ٸ;
+        private bool updateCheckRunning;
 
         private bool ٹ;
 
@@ -136,7 +136,7 @@ namespace Notebook_Hardware_Control
 
         private string ڵ = "";
 
-        private string ڶ = "";
+        private string cpuTempLine = "";
 
         private string ڷ = "";
 
@@ -196,12 +196,12 @@ namespace Notebook_Hardware_Control
             ڼ = ؾ;
             ڽ = ؾ;
             ResetAtiClocks();
-            ڲ = redraw;
+            trayTextChanged = redraw;
         }
 
         private void UpdateTrayState()
         {
-            ڲ = true;
+            trayTextChanged = true;
         }
 
         private void SetConnectionState(bool connected)

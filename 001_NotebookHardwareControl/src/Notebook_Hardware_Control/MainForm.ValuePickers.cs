@@ -431,8 +431,8 @@ namespace Notebook_Hardware_Control
             pageGroup.Click += CancelPendingCommand;
             contentPanel.Click += CancelPendingCommand;
             canvasPanel.Click += CancelPendingCommand;
-            ࡺ.Click += CancelPendingCommand;
-            ࡾ.Click += CancelPendingCommand;
+            powerPlanPanel.Click += CancelPendingCommand;
+            powerPlanStateGroup.Click += CancelPendingCommand;
             ࡼ.Click += CancelPendingCommand;
             ࢳ.Click += CancelPendingCommand;
             ݣ.Click += CancelPendingCommand;

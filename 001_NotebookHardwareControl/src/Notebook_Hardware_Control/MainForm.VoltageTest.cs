@@ -162,9 +162,9 @@ namespace Notebook_Hardware_Control
 			CpuControl.CustomMultiplier = true;
 			CpuControl.StateValues[0] = multiplier;
 			CpuControl.StateLevels[0] = voltage;
-			ٳ = new VoltageTestDialog();
-			ٳ.Closing += new CancelEventHandler(OnProgressDialogClosing);
-			ٳ.ApplyTestMode(ې);
+			voltageTestDialog = new VoltageTestDialog();
+			voltageTestDialog.Closing += new CancelEventHandler(OnProgressDialogClosing);
+			voltageTestDialog.ApplyTestMode(ې);
 			ۈ = false;
 			cpuCheckProcess = new Process();
 			bool startFailed = false;
@@ -189,7 +189,7 @@ namespace Notebook_Hardware_Control
 				progressTimer.Tick += new EventHandler(OnProgressTick);
 				SetupProgressDialog();
 				progressTimer.Enabled = true;
-				ٳ.ShowDialog();
+				voltageTestDialog.ShowDialog();
 				ۈ = true;
 				progressTimer.Tick -= new EventHandler(OnProgressTick);
 				progressTimer.Enabled = false;
@@ -210,9 +210,9 @@ namespace Notebook_Hardware_Control
 				progressTimer.Dispose();
 				progressTimer = null;
 			}
-			ٳ.Closing -= new CancelEventHandler(OnProgressDialogClosing);
-			ٳ.Dispose();
-			ٳ = null;
+			voltageTestDialog.Closing -= new CancelEventHandler(OnProgressDialogClosing);
+			voltageTestDialog.Dispose();
+			voltageTestDialog = null;
 			cpuCheckProcess.Dispose();
 			cpuCheckProcess = null;
 			CpuControl.CustomMultiplier = savedFlag;
@@ -223,9 +223,9 @@ namespace Notebook_Hardware_Control
 
 		private void SetupProgressDialog()
 		{
-			ٳ.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
-			ٳ.CpuVoltageValueLabel.Text = VoltageLabel.Text;
-			ٳ.CpuLoadValueLabel.Text = StatusLabel2.Text;
+			voltageTestDialog.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
+			voltageTestDialog.CpuVoltageValueLabel.Text = VoltageLabel.Text;
+			voltageTestDialog.CpuLoadValueLabel.Text = StatusLabel2.Text;
 			ۉ = 1000 / progressTimer.Interval;
 			ۋ = 0;
 			ی = 0;
@@ -233,12 +233,12 @@ namespace Notebook_Hardware_Control
 			{
 				ۊ = ۉ * ظ;
 				ۍ = ظ;
-				ٳ.TimeOutValueLabel.Text = string.Concat(new object[] { 15, "min ", 0, "sec  (", ۑ, ")" });
+				voltageTestDialog.TimeOutValueLabel.Text = string.Concat(new object[] { 15, "min ", 0, "sec  (", ۑ, ")" });
 				return;
 			}
 			ۊ = ۉ * ط;
 			ۍ = ط;
-			ٳ.TimeOutValueLabel.Text = string.Concat((object)ط, (object)" seconds");
+			voltageTestDialog.TimeOutValueLabel.Text = string.Concat((object)ط, (object)" seconds");
 		}
 
 		private void OnProgressTick(object sender, EventArgs e)
@@ -249,7 +249,7 @@ namespace Notebook_Hardware_Control
 				ۋ++;
 				ی++;
 				Application.DoEvents();
-				if (!ٳ.ControlBox)
+				if (!voltageTestDialog.ControlBox)
 				{
 					ی = ۉ;
 					ۍ = 1;
@@ -261,25 +261,25 @@ namespace Notebook_Hardware_Control
 					ۍ--;
 					if (ې)
 					{
-						ٳ.TimeOutValueLabel.Text = string.Concat(new object[] { ۍ / 60, "min ", ۍ % 60, "sec  (", ۑ, ")" });
+						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(new object[] { ۍ / 60, "min ", ۍ % 60, "sec  (", ۑ, ")" });
 					}
 					else
 					{
-						ٳ.TimeOutValueLabel.Text = string.Concat((object)ۍ, (object)" seconds");
+						voltageTestDialog.TimeOutValueLabel.Text = string.Concat((object)ۍ, (object)" seconds");
 					}
-					ٳ.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
-					ٳ.CpuVoltageValueLabel.Text = VoltageLabel.Text;
-					ٳ.CpuLoadValueLabel.Text = StatusLabel2.Text;
+					voltageTestDialog.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
+					voltageTestDialog.CpuVoltageValueLabel.Text = VoltageLabel.Text;
+					voltageTestDialog.CpuLoadValueLabel.Text = StatusLabel2.Text;
 				}
 				progressTimer.Enabled = true;
 				return;
 			}
 			ۏ = false;
 			Application.DoEvents();
-			if (ٳ.ControlBox)
+			if (voltageTestDialog.ControlBox)
 			{
 				ۈ = true;
-				ٳ.Close();
+				voltageTestDialog.Close();
 			}
 			else
 			{
@@ -303,11 +303,11 @@ namespace Notebook_Hardware_Control
 					Application.DoEvents();
 					if (!ۈ)
 					{
-						ٳ.ControlBox = false;
+						voltageTestDialog.ControlBox = false;
 						MessageBox.Show("ERROR! -> wrong argument!", string.Intern(StringUnpacker.Unpack("", 805000355)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
-						ٳ.ControlBox = true;
+						voltageTestDialog.ControlBox = true;
 						ۈ = true;
-						ٳ.Close();
+						voltageTestDialog.Close();
 					}
 				}
 				else if (exitCode == LibraryMissingExitCode)
@@ -315,11 +315,11 @@ namespace Notebook_Hardware_Control
 					Application.DoEvents();
 					if (!ۈ)
 					{
-						ٳ.ControlBox = false;
+						voltageTestDialog.ControlBox = false;
 						MessageBox.Show("ERROR! -> cpucheck.dll / cpuburn.dll not found!", string.Intern(StringUnpacker.Unpack("", 321685382)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
-						ٳ.ControlBox = true;
+						voltageTestDialog.ControlBox = true;
 						ۈ = true;
-						ٳ.Close();
+						voltageTestDialog.Close();
 					}
 				}
 				else
@@ -327,12 +327,12 @@ namespace Notebook_Hardware_Control
 					Application.DoEvents();
 					if (!ۈ)
 					{
-						ٳ.ControlBox = false;
+						voltageTestDialog.ControlBox = false;
 						ێ[ۇ] = 1;
 						MessageBox.Show("ERROR! -> The CPU made calculation errors!\n\n!!!  THE CPU IS NOT STABLE WITH THIS VOLTAGE  !!!", string.Intern(StringUnpacker.Unpack("", 1835453275)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
-						ٳ.ControlBox = true;
+						voltageTestDialog.ControlBox = true;
 						ۈ = true;
-						ٳ.Close();
+						voltageTestDialog.Close();
 					}
 				}
 			}

@@ -57,14 +57,14 @@ public partial class MainForm : Form
     public MainForm()
     {
         ResourceType = GetType();
-        if (ސ == null)
+        if (instance == null)
         {
-            if (!ޑ)
+            if (!creatingInstance)
             {
                 try
                 {
                     if (Assembly.GetExecutingAssembly().EntryPoint!.DeclaringType == ResourceType)
-                        ސ = this;
+                        instance = this;
                 }
                 catch
                 {
@@ -73,7 +73,7 @@ public partial class MainForm : Form
             }
             else
             {
-                ސ = this;
+                instance = this;
             }
         }
 
@@ -94,7 +94,7 @@ public partial class MainForm : Form
             licenseManager = new LicenseManager();
             Configuration = new BatteryMonitor();
             CpuMonitor = new CpuControl();
-            ٮ = new DiskPowerControl();
+            DiskPower = new DiskPowerControl();
             InitializeAndStart();
             driverChannel = null;
             licenseManager.ReleaseNativeBuffer();
@@ -231,8 +231,8 @@ public partial class MainForm : Form
         SecondaryActionBox.MouseLeave += SecondaryActionLeave;
         QuinaryActionBox.MouseMove += QuinaryActionEnter;
         QuinaryActionBox.MouseLeave += QuinaryActionLeave;
-        ݠ.MouseMove += QuaternaryActionEnter;
-        ݠ.MouseLeave += QuaternaryActionLeave;
+        QuaternaryActionBox.MouseMove += QuaternaryActionEnter;
+        QuaternaryActionBox.MouseLeave += QuaternaryActionLeave;
         SenaryActionBox.MouseMove += SenaryActionEnter;
         SenaryActionBox.MouseLeave += SenaryActionLeave;
         MainTabs.SelectedIndexChanged += OnTabChanged;
