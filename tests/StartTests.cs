@@ -232,7 +232,7 @@ namespace Tests
 				using (var first = new Run("garvetra.exe", ""))
 				{
 					// Main starts the service; its per-user instance mutex is a named one, but the IPC objects'
-					// names are emptied, so ServiceChannel.ฟ fails at OpenSemaphore (error 123) and shows it.
+					// names are emptied, so ServiceChannel.Open fails at OpenSemaphore (error 123) and shows it.
 					IntPtr[] boxes = WaitForBoxes(null, 1, first.Process);
 					Assert.Single(boxes);
 					Assert.True(AlertHelper.IsRunning(MainForm.iw));

@@ -140,7 +140,7 @@ namespace Notebook_Hardware_Control
             switch (command)
             {
                 case 5:
-                    // Handshake (ServiceChannel.ฟ): process id, show-message flag, and without it user and domain.
+                    // Handshake (ServiceChannel.Open): process id, show-message flag, and without it user and domain.
                     ClientProcessId = Marshal.ReadInt32(memory, 3084);
                     ClientShowsMessages = Convert.ToBoolean(Marshal.ReadInt32(memory, 3088));
                     if (!ClientShowsMessages)

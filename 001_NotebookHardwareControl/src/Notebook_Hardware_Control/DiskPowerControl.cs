@@ -176,20 +176,20 @@ namespace Notebook_Hardware_Control
 
             int handle = -1;
             int previousCount = 0;
-            Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, uint.MaxValue);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            Interop.Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, uint.MaxValue);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
             char[] name = fileName.ToCharArray();
             int terminator = name.Length * 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, terminator, 0);
-            System.Runtime.InteropServices.Marshal.Copy(name, 0, ServiceChannel.ท, name.Length);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)desiredAccess);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3092, (int)shareMode);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3100, (int)creationDisposition);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3104, (int)flagsAndAttributes);
-            if (ServiceChannel.ม(512u))
-                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, terminator, 0);
+            System.Runtime.InteropServices.Marshal.Copy(name, 0, ServiceChannel.View, name.Length);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3088, (int)desiredAccess);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3092, (int)shareMode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3100, (int)creationDisposition);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3104, (int)flagsAndAttributes);
+            if (ServiceChannel.SendCommand(512u))
+                handle = System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.View, 3084);
             if (handle == -1)
-                Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+                Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return handle;
         }
 
@@ -198,32 +198,32 @@ namespace Notebook_Hardware_Control
             if (MainForm.IsAdmin)
                 return Interop.Kernel32.DeviceIoControl(handle, ioControlCode, inBuffer, inBufferSize, outBuffer, outBufferSize, ref bytesReturned, overlapped);
 
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, handle);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3092, (int)ioControlCode);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3088, handle);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3092, (int)ioControlCode);
 
             int inKind = 0;
             if (inBuffer == sendBuffer)
                 inKind = 1;
             else if (inBuffer == receiveBuffer)
                 inKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3096, inKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3100, (int)inBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3096, inKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3100, (int)inBufferSize);
 
             int outKind = 0;
             if (outBuffer == sendBuffer)
                 outKind = 1;
             else if (outBuffer == receiveBuffer)
                 outKind = 2;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3104, outKind);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3108, (int)outBufferSize);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3104, outKind);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3108, (int)outBufferSize);
 
             bool result = false;
-            if (ServiceChannel.ม(514u))
+            if (ServiceChannel.SendCommand(514u))
             {
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.View, 3084));
                 if (result)
-                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3112);
+                    bytesReturned = (uint)System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.View, 3112);
             }
             return result;
         }
@@ -235,11 +235,11 @@ namespace Notebook_Hardware_Control
 
             bool result = false;
             int previousCount = 0;
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.ท, 3088, handle);
-            if (ServiceChannel.ม(513u))
-                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.ท, 3084));
-            Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+            System.Runtime.InteropServices.Marshal.WriteInt32(ServiceChannel.View, 3088, handle);
+            if (ServiceChannel.SendCommand(513u))
+                result = System.Convert.ToBoolean(System.Runtime.InteropServices.Marshal.ReadInt32(ServiceChannel.View, 3084));
+            Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return result;
         }
 
@@ -275,8 +275,8 @@ namespace Notebook_Hardware_Control
                 }
                 else
                 {
-                    sendBuffer = ServiceChannel.ธ;
-                    receiveBuffer = ServiceChannel.น;
+                    sendBuffer = ServiceChannel.UserNameBuffer;
+                    receiveBuffer = ServiceChannel.DomainNameBuffer;
                 }
 
                 InitializeDrives();

@@ -93,23 +93,23 @@ namespace Notebook_Hardware_Control
 			int x = 0;
 
 			// Acquire the semaphore
-			Kernel32.WaitForSingleObject(ServiceChannel.ฝ, UInt32.MaxValue);
+			Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, UInt32.MaxValue);
 
-			// Serialize access to the shared memory portion of ServiceChannel.ท
-			Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-			Marshal.WriteInt32(ServiceChannel.ท, 3088, 0xe005); // Write "request"
+			// Serialize access to the shared memory portion of ServiceChannel.View
+			Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+			Marshal.WriteInt32(ServiceChannel.View, 3088, 0xe005); // Write "request"
 
 			// Write new value
-			Marshal.WriteInt32(ServiceChannel.ท, 3092, Convert.ToInt32(Signal)); 
+			Marshal.WriteInt32(ServiceChannel.View, 3092, Convert.ToInt32(Signal)); 
 
-			if ( ServiceChannel.ม(2560u) )
+			if ( ServiceChannel.SendCommand(2560u) )
 			{
-				Result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+				Result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
 			}
 
-			// Finished serializing access to the shared memory portion of ServiceChannel.ท
+			// Finished serializing access to the shared memory portion of ServiceChannel.View
 
-			Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out x);
+			Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out x);
 
 			return Result;
 
@@ -222,7 +222,7 @@ namespace Notebook_Hardware_Control
 				return;
 			}
 
-			if ( IsConnected && ServiceChannel.ฟ(IsAdmin) == false )
+			if ( IsConnected && ServiceChannel.Open(IsAdmin) == false )
 			{
 				ShowStaticError("ERROR! -> Can't start IPC service!");
 				KillProcess();

@@ -296,7 +296,7 @@ namespace Notebook_Hardware_Control
                             InstanceMutex = null;
                             SetConnectionState(IsConnected);
 
-                            if (!ServiceChannel.ฟ(IsAdmin))
+                            if (!ServiceChannel.Open(IsAdmin))
                             {
                                 ShowError("ERROR! -> Can't start IPC service!");
                                 KillProcess();

@@ -352,7 +352,7 @@ namespace Notebook_Hardware_Control
 
 	if (unloadDriver)
 	{
-		ServiceChannel.remove_࣒();
+		ServiceChannel.Close();
 	}
 
 		try{base.Dispose();}
@@ -388,7 +388,7 @@ namespace Notebook_Hardware_Control
             if (removeService && IsConnected)
             {
                 QuickBootClear(false);
-                ServiceChannel.remove_࣒();
+                ServiceChannel.Close();
 
                 LaunchGarvetraProcess();
                 ServiceLauncher.StopAndDeleteService();

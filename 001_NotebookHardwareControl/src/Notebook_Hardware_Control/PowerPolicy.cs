@@ -48,16 +48,16 @@ namespace Notebook_Hardware_Control
             // Every helper request holds the semaphore with an infinite wait, because all requests
             // share one buffer. Offset 3084 is cleared first so that a request the helper never
             // answers reads back as false, not as the last result.
-            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
 
-            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
 
-            if (ServiceChannel.ม(0x100))
+            if (ServiceChannel.SendCommand(0x100))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
             }
 
-            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return result;
         }
         public static bool GetActiveScheme(ref uint schemeIndex)
@@ -71,21 +71,21 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.GetActivePwrScheme(ref schemeIndex);
             }
 
-            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
 
-            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
 
-            if (ServiceChannel.ม(0x101))
+            if (ServiceChannel.SendCommand(0x101))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
 
                 if (result)
                 {
-                    schemeIndex = (uint)Marshal.ReadInt32(ServiceChannel.ท, 3088);
+                    schemeIndex = (uint)Marshal.ReadInt32(ServiceChannel.View, 3088);
                 }
             }
 
-            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return result;
         }
         public static bool ReadProcessorPolicy(uint schemeIndex, ref NativePowerApi.ProcessorPowerPolicy policy)
@@ -99,25 +99,25 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.ReadProcessorPwrScheme(schemeIndex, ref policy);
             }
 
-            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
 
-            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-            Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
+            Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.View, 3088, (int)schemeIndex);
 
-            if (ServiceChannel.ม(0x102))
+            if (ServiceChannel.SendCommand(0x102))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
 
                 if (result)
                 {
                     // The helper returns the policy struct at offset 0 of the shared memory, so
                     // the struct must stay small enough not to reach the status word at 3084 or
                     // the index at 3088.
-                    policy = (NativePowerApi.ProcessorPowerPolicy)Marshal.PtrToStructure(ServiceChannel.ท, typeof(NativePowerApi.ProcessorPowerPolicy));
+                    policy = (NativePowerApi.ProcessorPowerPolicy)Marshal.PtrToStructure(ServiceChannel.View, typeof(NativePowerApi.ProcessorPowerPolicy));
                 }
             }
 
-            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return result;
         }
         public static bool WriteProcessorPolicy(uint schemeIndex, ref NativePowerApi.ProcessorPowerPolicy policy)
@@ -131,20 +131,20 @@ namespace Notebook_Hardware_Control
                 return NativePowerApi.WriteProcessorPwrScheme(schemeIndex, ref policy);
             }
 
-            Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+            Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
 
-            Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-            Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
+            Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+            Marshal.WriteInt32(ServiceChannel.View, 3088, (int)schemeIndex);
             // The struct is copied to offset 0 after the index is written to 3088; the index
             // survives only while the struct layout stays below that offset.
-            Marshal.StructureToPtr(policy, ServiceChannel.ท, true);
+            Marshal.StructureToPtr(policy, ServiceChannel.View, true);
 
-            if (ServiceChannel.ม(0x103))
+            if (ServiceChannel.SendCommand(0x103))
             {
-                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
             }
 
-            Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+            Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             return result;
         }
         public static bool SetActiveScheme(uint schemeIndex)
@@ -159,17 +159,17 @@ namespace Notebook_Hardware_Control
             }
             else
             {
-                Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+                Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
 
-                Marshal.WriteInt32(ServiceChannel.ท, 3084, 0);
-                Marshal.WriteInt32(ServiceChannel.ท, 3088, (int)schemeIndex);
+                Marshal.WriteInt32(ServiceChannel.View, 3084, 0);
+                Marshal.WriteInt32(ServiceChannel.View, 3088, (int)schemeIndex);
 
-                if (ServiceChannel.ม(0x104))
+                if (ServiceChannel.SendCommand(0x104))
                 {
-                    result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 3084));
+                    result = Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 3084));
                 }
 
-                Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+                Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
             }
 
             // Runs after both the direct and the helper paths, so the CurrentPowerPolicy registry

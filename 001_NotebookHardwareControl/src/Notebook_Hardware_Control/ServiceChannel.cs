@@ -43,20 +43,20 @@ namespace Notebook_Hardware_Control {
         #endregion Private Variables
 
         #region Variables
-        public static IntPtr ท = IntPtr.Zero;
-        public static IntPtr ธ = IntPtr.Zero;
-        public static IntPtr น = IntPtr.Zero;
+        public static IntPtr View = IntPtr.Zero;
+        public static IntPtr UserNameBuffer = IntPtr.Zero;
+        public static IntPtr DomainNameBuffer = IntPtr.Zero;
         private static uint _fileMapping = 0;
         private static uint _requestSemaphore = 0;
         private static uint _replySemaphore = 0;
-        public static uint ฝ = 0;
+        public static uint MemoryFreeSemaphore = 0;
         #endregion Variables
 
         #region Private Variables
         private static bool _isOpened = false;
         #endregion Private Variables
 
-        public static bool ฟ(bool showMessage) {
+        public static bool Open(bool showMessage) {
             int previousCount = 0, semaphoreError = 0, mappingError = 0, viewError = 0;
             byte[] userName;
             byte[] domainName;
@@ -75,19 +75,19 @@ namespace Notebook_Hardware_Control {
                 false,
                 Literals.StringUnpacker.Unpack("", 1357623953));
 
-            ฝ = Interop.Kernel32.OpenSemaphore(
+            MemoryFreeSemaphore = Interop.Kernel32.OpenSemaphore(
                 SEMAPHORE_ACCESS,
                 false,
                 Literals.StringUnpacker.Unpack("", 1259909249));
 
-            if (_requestSemaphore == 0 || _replySemaphore == 0 || ฝ == 0) {
+            if (_requestSemaphore == 0 || _replySemaphore == 0 || MemoryFreeSemaphore == 0) {
                 semaphoreError = Marshal.GetLastWin32Error();
                 MainForm.ShowStaticError(OPEN_SEMAPHORE_ERROR + semaphoreError.ToString());
 
                 return false;
             }
 
-            Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+            Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
             Interop.Kernel32.WaitForSingleObject(_replySemaphore, 0);
 
             // Opens the file mapping object.
@@ -104,36 +104,36 @@ namespace Notebook_Hardware_Control {
             }
 
             // Gets a pointer to the first byte of the mapped view.
-            ท = Interop.Kernel32.MapViewOfFile(
+            View = Interop.Kernel32.MapViewOfFile(
                 _fileMapping,
                 FILE_MAP_READ_WRITE,
                 0,
                 0,
                 VIEW_SIZE);
 
-            if (ท == IntPtr.Zero) {
+            if (View == IntPtr.Zero) {
                 viewError = Marshal.GetLastWin32Error();
                 MainForm.ShowStaticError(MAP_VIEW_OF_FILE_ERROR + viewError.ToString());
 
                 return false;
             }
 
-            ธ = new IntPtr(ท.ToInt64() +
+            UserNameBuffer = new IntPtr(View.ToInt64() +
                               USER_NAME_OFFSET);
-            น = new IntPtr(ท.ToInt64() +
+            DomainNameBuffer = new IntPtr(View.ToInt64() +
                               DOMAIN_NAME_OFFSET);
 
             // Waits until the shared memory is free.
-            Interop.Kernel32.WaitForSingleObject(ฝ, INFINITE);
+            Interop.Kernel32.WaitForSingleObject(MemoryFreeSemaphore, INFINITE);
 
             // Write the PID to the shared memory.
             Marshal.WriteInt32(
-                ท,
+                View,
                 PROCESS_ID_OFFSET, MainForm.CurrentProcess.Id);
 
             // Write the ShowMsg flag to the shared memory.
             Marshal.WriteInt32(
-                ท,
+                View,
                 SHOW_MSG_OFFSET, Convert.ToInt32(showMessage));
 
             if (!showMessage) {
@@ -142,41 +142,41 @@ namespace Notebook_Hardware_Control {
 
                 // Write the lengths of username and domain to the shared memory.
                 Marshal.WriteInt32(
-                    ท,
+                    View,
                     USER_LENGTH_OFFSET, userName.Length);
 
                 Marshal.WriteInt32(
-                    ท,
+                    View,
                     DOMAIN_LENGTH_OFFSET, domainName.Length);
 
                 // Write the username to the shared memory.
-                Marshal.Copy(userName, 0, ธ, userName.Length);
+                Marshal.Copy(userName, 0, UserNameBuffer, userName.Length);
 
                 // Write the domain to the shared memory.
-                Marshal.Copy(domainName, 0, น, domainName.Length);
+                Marshal.Copy(domainName, 0, DomainNameBuffer, domainName.Length);
             }
 
-            result = ม(5);
+            result = SendCommand(5);
 
             if (!result)
                 MainForm.ShowStaticError(ERROR + SENDING_THREAD_ID_ERROR);
 
-            Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+            Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
 
             return result;
         }
 
-        public static void remove_࣒() {
+        public static void Close() {
             if (_isOpened) {
-                Interop.Kernel32.UnmapViewOfFile(ท);
+                Interop.Kernel32.UnmapViewOfFile(View);
                 Interop.Kernel32.CloseHandle((int)_fileMapping);
                 Interop.Kernel32.CloseHandle((int)_requestSemaphore);
                 Interop.Kernel32.CloseHandle((int)_replySemaphore);
-                Interop.Kernel32.CloseHandle((int)ฝ);
+                Interop.Kernel32.CloseHandle((int)MemoryFreeSemaphore);
             }
         }
 
-        public static bool ม(uint command) {
+        public static bool SendCommand(uint command) {
             int previousCount;
             int lastError;
             uint commandValue;
@@ -187,21 +187,21 @@ namespace Notebook_Hardware_Control {
             // Both semaphores must be unsignaled before a command is sent.
             if (requestWait != WAIT_TIMEOUT || replyWait != WAIT_TIMEOUT) {
                 MainForm.ShowStaticError(SEMAPHORE_ERROR);
-                Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+                Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
                 MainForm.KillProcess();
 
                 return false;
             }
 
             // Write the command and mark the result as pending.
-            Marshal.WriteInt32(ท, COMMAND_OFFSET, (int)command);
-            Marshal.WriteInt32(ท, RESULT_OFFSET, RESULT_PENDING);
+            Marshal.WriteInt32(View, COMMAND_OFFSET, (int)command);
+            Marshal.WriteInt32(View, RESULT_OFFSET, RESULT_PENDING);
 
             // Signals the service to process the command.
             if (!Interop.Kernel32.ReleaseSemaphore(_requestSemaphore, 1, out previousCount)) {
                 lastError = Marshal.GetLastWin32Error();
                 MainForm.ShowStaticError(RELEASE_SEMAPHORE_ERROR + lastError.ToString());
-                Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+                Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
                 MainForm.KillProcess();
 
                 return false;
@@ -211,14 +211,14 @@ namespace Notebook_Hardware_Control {
             Interop.Kernel32.WaitForSingleObject(_replySemaphore, INFINITE);
             Interop.Kernel32.WaitForSingleObject(_replySemaphore, 0);
 
-            commandValue = (uint)Marshal.ReadInt32(ท, COMMAND_OFFSET);
-            resultValue = (uint)Marshal.ReadInt32(ท, RESULT_OFFSET);
+            commandValue = (uint)Marshal.ReadInt32(View, COMMAND_OFFSET);
+            resultValue = (uint)Marshal.ReadInt32(View, RESULT_OFFSET);
 
             if (commandValue == command && resultValue == 1)
                 return true;
 
             MainForm.ShowStaticError(ERROR + INVALID_COMMAND_RESULT_ERROR);
-            Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+            Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
             MainForm.KillProcess();
 
             return false;
@@ -229,10 +229,10 @@ namespace Notebook_Hardware_Control {
             int previousCount;
             bool result;
 
-            Interop.Kernel32.WaitForSingleObject(ฝ, INFINITE);
-            Marshal.WriteInt32(ท, PROCESS_ID_OFFSET, processId);
-            result = ม(6);
-            Interop.Kernel32.ReleaseSemaphore(ฝ, 1, out previousCount);
+            Interop.Kernel32.WaitForSingleObject(MemoryFreeSemaphore, INFINITE);
+            Marshal.WriteInt32(View, PROCESS_ID_OFFSET, processId);
+            result = SendCommand(6);
+            Interop.Kernel32.ReleaseSemaphore(MemoryFreeSemaphore, 1, out previousCount);
 
             return result;
         }

@@ -171,14 +171,14 @@ namespace Notebook_Hardware_Control {
         int previousCount;
         // The wait has no timeout, and every path releases the semaphore exactly once, so the
         // shared buffer has one request at a time.
-        Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
+        Interop.Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
         // Clearing the result slot first means a stale result is never returned as success.
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC0C, 0);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC10, 0x100);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC14, value);
-        if (ServiceChannel.ม(0xB00u))
-          result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 0xC0C));
-        Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC0C, 0);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC10, 0x100);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC14, value);
+        if (ServiceChannel.SendCommand(0xB00u))
+          result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 0xC0C));
+        Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
         return result;
       }
     }
@@ -190,20 +190,20 @@ namespace Notebook_Hardware_Control {
         var firstBytes = System.Text.Encoding.Unicode.GetBytes(firstText);
         var secondBytes = System.Text.Encoding.Unicode.GetBytes(secondText);
         var thirdBytes = System.Text.Encoding.Unicode.GetBytes(thirdText);
-        Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC0C, 0);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC10, 1);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC14, firstBytes.Length);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC18, secondBytes.Length);
-        Marshal.WriteInt32(ServiceChannel.ท, 0xC1C, thirdBytes.Length);
-        Marshal.Copy(firstBytes, 0, ServiceChannel.ธ, firstBytes.Length);
-        Marshal.Copy(secondBytes, 0, ServiceChannel.น, secondBytes.Length);
+        Interop.Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC0C, 0);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC10, 1);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC14, firstBytes.Length);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC18, secondBytes.Length);
+        Marshal.WriteInt32(ServiceChannel.View, 0xC1C, thirdBytes.Length);
+        Marshal.Copy(firstBytes, 0, ServiceChannel.UserNameBuffer, firstBytes.Length);
+        Marshal.Copy(secondBytes, 0, ServiceChannel.DomainNameBuffer, secondBytes.Length);
         // The third text is written from the start of Buffer, while the header starts at 0xC0C. It
         // must stay under 3084 bytes, which is 1542 characters, or it overwrites the header.
-        Marshal.Copy(thirdBytes, 0, ServiceChannel.ท, thirdBytes.Length);
-        if (ServiceChannel.ม(0x500u))
-          result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 0xC0C));
-        Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+        Marshal.Copy(thirdBytes, 0, ServiceChannel.View, thirdBytes.Length);
+        if (ServiceChannel.SendCommand(0x500u))
+          result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 0xC0C));
+        Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
         return result;
       }
     }
@@ -212,25 +212,25 @@ namespace Notebook_Hardware_Control {
       int previousCount;
       var firstBytes = System.Text.Encoding.Unicode.GetBytes(firstText);
       var secondBytes = System.Text.Encoding.Unicode.GetBytes(secondText);
-      Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
-      Marshal.WriteInt32(ServiceChannel.ท, 0xC0C, 0);
-      Marshal.WriteInt32(ServiceChannel.ท, 0xC14, firstBytes.Length);
-      Marshal.WriteInt32(ServiceChannel.ท, 0xC18, secondBytes.Length);
-      Marshal.Copy(firstBytes, 0, ServiceChannel.ธ, firstBytes.Length);
-      Marshal.Copy(secondBytes, 0, ServiceChannel.น, secondBytes.Length);
-      if (ServiceChannel.ม(0x501u))
-        result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 0xC0C));
-      Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+      Interop.Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
+      Marshal.WriteInt32(ServiceChannel.View, 0xC0C, 0);
+      Marshal.WriteInt32(ServiceChannel.View, 0xC14, firstBytes.Length);
+      Marshal.WriteInt32(ServiceChannel.View, 0xC18, secondBytes.Length);
+      Marshal.Copy(firstBytes, 0, ServiceChannel.UserNameBuffer, firstBytes.Length);
+      Marshal.Copy(secondBytes, 0, ServiceChannel.DomainNameBuffer, secondBytes.Length);
+      if (ServiceChannel.SendCommand(0x501u))
+        result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 0xC0C));
+      Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
       return result;
     }
     public static bool CheckStatus() {
       var result = false;
       int previousCount;
-      Interop.Kernel32.WaitForSingleObject(ServiceChannel.ฝ, 0xffffffff);
-      Marshal.WriteInt32(ServiceChannel.ท, 0xC0C, 0);
-      if (ServiceChannel.ม(0x9u))
-        result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.ท, 0xC0C));
-      Interop.Kernel32.ReleaseSemaphore(ServiceChannel.ฝ, 1, out previousCount);
+      Interop.Kernel32.WaitForSingleObject(ServiceChannel.MemoryFreeSemaphore, 0xffffffff);
+      Marshal.WriteInt32(ServiceChannel.View, 0xC0C, 0);
+      if (ServiceChannel.SendCommand(0x9u))
+        result = System.Convert.ToBoolean(Marshal.ReadInt32(ServiceChannel.View, 0xC0C));
+      Interop.Kernel32.ReleaseSemaphore(ServiceChannel.MemoryFreeSemaphore, 1, out previousCount);
       return result;
     }
   }
