@@ -311,7 +311,7 @@ namespace Notebook_Hardware_Control
       DevicePaths = new string[1];
       Interop.SetupApi.GUID classGuid = default(Interop.SetupApi.GUID);
       classGuid = Interop.SetupApi.MakeGuid(classGuid, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
-      Marshal.StructureToPtr((object)classGuid, Interop.QueryBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(classGuid, Interop.QueryBuffer, fDeleteOld: true);
       int deviceInfo = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (deviceInfo == -1)
       {
@@ -319,7 +319,7 @@ namespace Notebook_Hardware_Control
       }
       Interop.SetupApi.SP_DEVICE_INTERFACE_DATA interfaceData = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
       interfaceData.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
-      Marshal.StructureToPtr((object)interfaceData, Interop.InputBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(interfaceData, Interop.InputBuffer, fDeleteOld: true);
       // BatteryCount doubles as the enumeration index, so interfaces are visited 0, 1, 2 and so on
       // until the call fails.
       while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(deviceInfo, IntPtr.Zero, Interop.QueryBuffer, BatteryCount, Interop.InputBuffer))
@@ -334,7 +334,7 @@ namespace Notebook_Hardware_Control
         }
         Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA detail = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA);
         detail.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DETAIL_DATA));
-        Marshal.StructureToPtr((object)detail, Interop.OutputBuffer, fDeleteOld: true);
+        Marshal.StructureToPtr(detail, Interop.OutputBuffer, fDeleteOld: true);
         if (!Interop.SetupApi.SetupDiGetDeviceInterfaceDetail(deviceInfo, Interop.InputBuffer, Interop.OutputBuffer, requiredSize, out requiredSize, IntPtr.Zero))
         {
           break;
@@ -373,13 +373,13 @@ namespace Notebook_Hardware_Control
       uint count = 0u;
       Interop.SetupApi.GUID structure = default(Interop.SetupApi.GUID);
       structure = Interop.SetupApi.MakeGuid(structure, 1919098452u, 30884, 4560, 188, 247, 0, 170, 0, 183, 179, 42);
-      Marshal.StructureToPtr((object)structure, Interop.QueryBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(structure, Interop.QueryBuffer, fDeleteOld: true);
       int num = Interop.SetupApi.SetupDiGetClassDevs(Interop.QueryBuffer, IntPtr.Zero, IntPtr.Zero, 18u);
       if (num != -1)
       {
         Interop.SetupApi.SP_DEVICE_INTERFACE_DATA structure2 = default(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA);
         structure2.cbSize = (uint)Marshal.SizeOf(typeof(Interop.SetupApi.SP_DEVICE_INTERFACE_DATA));
-        Marshal.StructureToPtr((object)structure2, Interop.InputBuffer, fDeleteOld: true);
+        Marshal.StructureToPtr(structure2, Interop.InputBuffer, fDeleteOld: true);
         while (Interop.SetupApi.SetupDiEnumDeviceInterfaces(num, IntPtr.Zero, Interop.QueryBuffer, count, Interop.InputBuffer))
         {
           count++;
@@ -488,7 +488,7 @@ namespace Notebook_Hardware_Control
       try
       {
         request.Command = command;
-        Marshal.StructureToPtr((object)request, inBuffer, fDeleteOld: true);
+        Marshal.StructureToPtr(request, inBuffer, fDeleteOld: true);
         // The output buffer is prepared before every string request. The reply length in bytes is
         // handed to PtrToStringAuto and trailing NUL characters are trimmed.
         Interop.ZeroMemory(outBuffer, 32);
@@ -510,7 +510,7 @@ namespace Notebook_Hardware_Control
       try
       {
         request.Command = command;
-        Marshal.StructureToPtr((object)request, inBuffer, fDeleteOld: true);
+        Marshal.StructureToPtr(request, inBuffer, fDeleteOld: true);
         Interop.gs(outBuffer, (int)outSize);
         uint lpBytesReturned = 0u;
         result = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, outBuffer, outSize, ref lpBytesReturned, IntPtr.Zero);
@@ -526,7 +526,7 @@ namespace Notebook_Hardware_Control
       // Command None (0) asks for the static information block, which is read into the query buffer
       // rather than the output buffer.
       request.Command = BatteryMonitor.QueryCommand.None;
-      Marshal.StructureToPtr((object)request, inBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(request, inBuffer, fDeleteOld: true);
       uint size = (uint)Marshal.SizeOf(typeof(BatteryMonitor.BatteryStaticData));
       uint lpBytesReturned = 0u;
       if (!Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, Interop.QueryBuffer, size, ref lpBytesReturned, IntPtr.Zero))
@@ -802,7 +802,7 @@ namespace Notebook_Hardware_Control
       uint nOutBufferSize = (uint)Marshal.SizeOf(typeof(BatteryMonitor.BatteryInfo));
       waitStatus.BatteryTag = tag;
       waitStatus.InformationLevel = 0u;
-      Marshal.StructureToPtr((object)waitStatus, Interop.InputBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(waitStatus, Interop.InputBuffer, fDeleteOld: true);
       uint lpBytesReturned = 0u;
       bool num2 = Interop.Kernel32.DeviceIoControl(handle, queryStatusCode, Interop.InputBuffer, num, Interop.OutputBuffer, nOutBufferSize, ref lpBytesReturned, IntPtr.Zero);
       if (!num2)
@@ -917,7 +917,7 @@ namespace Notebook_Hardware_Control
       // read as seconds, and failure stores uint.MaxValue.
       estimatedTimeRequest.Command = BatteryMonitor.QueryCommand.Capacity;
       uint size = (uint)Marshal.SizeOf(typeof(BatteryMonitor.QueryRequest));
-      Marshal.StructureToPtr((object)estimatedTimeRequest, Interop.InputBuffer, fDeleteOld: true);
+      Marshal.StructureToPtr(estimatedTimeRequest, Interop.InputBuffer, fDeleteOld: true);
       bool flag = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, Interop.InputBuffer, size, Interop.OutputBuffer, 4u, ref lpBytesReturned, IntPtr.Zero);
       if (flag)
       {

@@ -54,7 +54,7 @@ namespace Notebook_Hardware_Control
             int lastValue = upperLimit - ن;
             for (int value = 1; value <= lastValue; value++)
             {
-                modeCombo.Items.Add((object)value);
+                modeCombo.Items.Add(value);
                 // A current value outside the listed range leaves index 0 selected.
                 if (value == currentValue)
                 {
@@ -123,7 +123,7 @@ namespace Notebook_Hardware_Control
             int firstValue = lowerLimit + ن;
             for (int value = firstValue; value <= 100; value++)
             {
-                modeCombo.Items.Add((object)value);
+                modeCombo.Items.Add(value);
                 if (value == currentValue)
                 {
                     selectedIndex = value - firstValue;
@@ -194,7 +194,7 @@ namespace Notebook_Hardware_Control
             // of 100, index 3 shows 300.
             for (int step = 0; step <= 40; step++)
             {
-                modeCombo.Items.Add((object)(step * DelayTimer.Interval));
+                modeCombo.Items.Add(step * DelayTimer.Interval);
             }
             switch (mode)
             {
@@ -253,7 +253,7 @@ namespace Notebook_Hardware_Control
             float percent = 100f;
             for (int i = 0; i < 8; i++)
             {
-                modeCombo.Items.Add((object)(percent + "%"));
+                modeCombo.Items.Add(percent + "%");
                 percent -= 12.5f;
             }
             int selectedIndex = 0;
@@ -377,7 +377,7 @@ namespace Notebook_Hardware_Control
             {
                 for (int level = 0; level < ProfileLoader.BrightnessControl.LevelCount; level++)
                 {
-                    modeCombo.Items.Add((object)ProfileLoader.BrightnessControl.FormatLevelPercent(level));
+                    modeCombo.Items.Add(ProfileLoader.BrightnessControl.FormatLevelPercent(level));
                     // Only an exact match preselects an entry. With no match, index 0 is selected.
                     // If several entries are equal, the last one wins.
                     if (currentLevel == ProfileLoader.BrightnessControl.LevelTable[level])
@@ -390,7 +390,7 @@ namespace Notebook_Hardware_Control
             {
                 for (int index = 0; index < CpuDriver.SensorBufferSize; index++)
                 {
-                    modeCombo.Items.Add((object)CpuDriver.FormatLoadPercent(CpuDriver.SensorBuffer[index]));
+                    modeCombo.Items.Add(CpuDriver.FormatLoadPercent(CpuDriver.SensorBuffer[index]));
                     if (currentLevel == CpuDriver.SensorBuffer[index])
                     {
                         selectedIndex = index;

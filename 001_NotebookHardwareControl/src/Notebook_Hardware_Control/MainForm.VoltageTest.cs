@@ -138,7 +138,7 @@ namespace Notebook_Hardware_Control
 			string usedList = CpuPowerController.CodeTable[0].ToString();
 			for (int i = 1; i < CpuPowerController.CodeTable.Length; i++)
 			{
-				usedList = string.Concat((object)usedList, (object)", ", (object)CpuPowerController.CodeTable[i]);
+				usedList = string.Concat(usedList, ", ", CpuPowerController.CodeTable[i]);
 			}
 			string unusedList = string.Concat("\n\nNot used multiplier by custom dynamic switching: ", unusedMultipliers[0].ToString());
 			for (int i = 1; i < unusedCount; i++)
@@ -238,7 +238,7 @@ namespace Notebook_Hardware_Control
 			}
 			ۊ = ۉ * ط;
 			ۍ = ط;
-			voltageTestDialog.TimeOutValueLabel.Text = string.Concat((object)ط, (object)" seconds");
+			voltageTestDialog.TimeOutValueLabel.Text = string.Concat(ط, " seconds");
 		}
 
 		private void OnProgressTick(object sender, EventArgs e)
@@ -265,7 +265,7 @@ namespace Notebook_Hardware_Control
 					}
 					else
 					{
-						voltageTestDialog.TimeOutValueLabel.Text = string.Concat((object)ۍ, (object)" seconds");
+						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(ۍ, " seconds");
 					}
 					voltageTestDialog.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
 					voltageTestDialog.CpuVoltageValueLabel.Text = VoltageLabel.Text;
