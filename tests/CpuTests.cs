@@ -71,7 +71,7 @@ namespace Tests
 		[Fact]
 		public void DetectsTheCore2WithItsMultipliersAndVoltages()
 		{
-			Assert.Equal(CpuControl.CpuFamily.ᇥ, CpuControl.Family);
+			Assert.Equal(CpuControl.CpuFamily.Core2, CpuControl.Family);
 			Assert.Equal(6, CpuControl.MinMultiplier);
 			Assert.Equal(12, CpuControl.MaxMultiplier);
 			Assert.Equal("0.9875V", Cpu.Driver.convertNumberVoltage(CpuControl.MinVoltage));

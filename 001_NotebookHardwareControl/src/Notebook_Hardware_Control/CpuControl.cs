@@ -14,16 +14,16 @@ namespace Notebook_Hardware_Control
         public enum CpuFamily
         {
             None,
-            ᇡ, // Pentium M Banias
-            ᇢ, // Pentium M Dothan
-            ᇣ, // Pentium M Sonoma (Dothan, 533 MHz FSB)
-            ᇤ, // Core Solo / Core Duo
-            ᇥ, // Core 2
-            ᇦ, // Pentium 4 (90 nm), Pentium D, Xeon
-            ᇧ  // Mobile Pentium 4
+            Banias, // Pentium M Banias
+            Dothan, // Pentium M Dothan
+            Sonoma, // Pentium M Sonoma (Dothan, 533 MHz FSB)
+            CoreDuo, // Core Solo / Core Duo
+            Core2, // Core 2
+            Pentium4, // Pentium 4 (90 nm), Pentium D, Xeon
+            MobilePentium4  // Mobile Pentium 4
         }
 
-        /// <summary>The model within CpuFamily.ᇦ.</summary>
+        /// <summary>The model within CpuFamily.Pentium4.</summary>
         public enum ProcessorType
         {
             None,
@@ -124,7 +124,7 @@ namespace Notebook_Hardware_Control
         /// <summary>The voltage specifications exist for the Pentium M kinds.</summary>
         public static bool HasVoltageSpecLink
         {
-            get { return Family == CpuFamily.ᇡ || Family == CpuFamily.ᇢ || Family == CpuFamily.ᇣ; }
+            get { return Family == CpuFamily.Banias || Family == CpuFamily.Dothan || Family == CpuFamily.Sonoma; }
         }
 
         /// <summary>
@@ -207,15 +207,15 @@ namespace Notebook_Hardware_Control
                 switch (cpu.Model)
                 {
                     case 9u:
-                        return CpuFamily.ᇡ;
+                        return CpuFamily.Banias;
                     case 13u:
-                        return cpu.Stepping >= 8u ? CpuFamily.ᇣ : CpuFamily.ᇢ;
+                        return cpu.Stepping >= 8u ? CpuFamily.Sonoma : CpuFamily.Dothan;
                     case 14u:
-                        return CpuFamily.ᇤ;
+                        return CpuFamily.CoreDuo;
                     case 15u:
                     case 22u:
                     case 23u:
-                        return CpuFamily.ᇥ;
+                        return CpuFamily.Core2;
                 }
                 return CpuFamily.None;
             }
@@ -223,7 +223,7 @@ namespace Notebook_Hardware_Control
                 return CpuFamily.None;
             string brand = cpu.BrandString;
             if (cpu.Model < 3u)
-                return brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0 ? CpuFamily.ᇧ : CpuFamily.None;
+                return brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0 ? CpuFamily.MobilePentium4 : CpuFamily.None;
             if (brand.IndexOf("Mobile", StringComparison.Ordinal) >= 0)
                 processorType = ProcessorType.MobilePentium4;
             else if (brand.IndexOf("Xeon", StringComparison.Ordinal) >= 0)
@@ -234,7 +234,7 @@ namespace Notebook_Hardware_Control
                 processorType = ProcessorType.Pentium4_6x1;
             else
                 processorType = ProcessorType.Pentium4HT;
-            return CpuFamily.ᇦ;
+            return CpuFamily.Pentium4;
         }
     }
 }

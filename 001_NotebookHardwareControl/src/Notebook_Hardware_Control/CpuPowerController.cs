@@ -61,23 +61,23 @@ namespace Notebook_Hardware_Control
         {
             switch (CpuControl.Family)
             {
-                case CpuControl.CpuFamily.ᇡ:
+                case CpuControl.CpuFamily.Banias:
                     LoadFamily1Tables();
                     break;
-                case CpuControl.CpuFamily.ᇢ:
+                case CpuControl.CpuFamily.Dothan:
                     LoadFamily2Tables();
                     break;
-                case CpuControl.CpuFamily.ᇣ:
+                case CpuControl.CpuFamily.Sonoma:
                     LoadFamily3Tables();
                     break;
-                case CpuControl.CpuFamily.ᇤ:
-                case CpuControl.CpuFamily.ᇥ:
+                case CpuControl.CpuFamily.CoreDuo:
+                case CpuControl.CpuFamily.Core2:
                     LoadFamily4Tables();
                     break;
-                case CpuControl.CpuFamily.ᇦ:
+                case CpuControl.CpuFamily.Pentium4:
                     LoadFamily6Tables();
                     break;
-                case CpuControl.CpuFamily.ᇧ:
+                case CpuControl.CpuFamily.MobilePentium4:
                     LoadFamily7Tables();
                     break;
                 default:

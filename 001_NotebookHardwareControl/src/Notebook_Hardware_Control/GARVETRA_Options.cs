@@ -101,13 +101,13 @@ namespace Notebook_Hardware_Control
             {
                 switch (CpuControl.Family)
                 {
-                    case CpuControl.CpuFamily.ᇣ:
+                    case CpuControl.CpuFamily.Sonoma:
                         Help_CPU("Voltage_Sonoma.htm");
                         break;
-                    case CpuControl.CpuFamily.ᇢ:
+                    case CpuControl.CpuFamily.Dothan:
                         Help_CPU("Voltage_Dothan.htm");
                         break;
-                    case CpuControl.CpuFamily.ᇡ:
+                    case CpuControl.CpuFamily.Banias:
                         Help_CPU("Voltage_Banias.htm");
                         break;
                 }

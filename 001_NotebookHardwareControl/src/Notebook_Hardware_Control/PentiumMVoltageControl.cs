@@ -49,19 +49,19 @@ namespace Notebook_Hardware_Control
 		{
 			switch (CpuControl.Family)
 			{
-			case CpuControl.CpuFamily.ᇤ:
-			case CpuControl.CpuFamily.ᇥ:
+			case CpuControl.CpuFamily.CoreDuo:
+			case CpuControl.CpuFamily.Core2:
 				_instance = new ProcessorVoltageControl();
 				break;
-			case CpuControl.CpuFamily.ᇡ:
-			case CpuControl.CpuFamily.ᇢ:
-			case CpuControl.CpuFamily.ᇣ:
+			case CpuControl.CpuFamily.Banias:
+			case CpuControl.CpuFamily.Dothan:
+			case CpuControl.CpuFamily.Sonoma:
 				_instance = new PentiumMVoltageControl();
 				break;
-			case CpuControl.CpuFamily.ᇦ:
+			case CpuControl.CpuFamily.Pentium4:
 				_instance = new IntelCpuVoltageControl();
 				break;
-			case CpuControl.CpuFamily.ᇧ:
+			case CpuControl.CpuFamily.MobilePentium4:
 				_instance = new Pentium4VoltageControl();
 				break;
 			default:
@@ -113,13 +113,13 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 		
 		switch (CpuControl.Family)
 		{
-		case CpuControl.CpuFamily.ᇡ:
-		case CpuControl.CpuFamily.ᇢ:
+		case CpuControl.CpuFamily.Banias:
+		case CpuControl.CpuFamily.Dothan:
 			CpuControl.BaseFrequency = 600;
 			CpuControl.BusClock = 100;
 			CpuControl.FsbClock = 400;
 			break;
-		case CpuControl.CpuFamily.ᇣ:
+		case CpuControl.CpuFamily.Sonoma:
 			if (CpuControl.MaxVoltage >= 35)
 			{
 				CpuControl.BaseFrequency = 800;
@@ -137,13 +137,13 @@ internal sealed class PentiumMVoltageControl : CpuPerformanceControl
 		
 		switch (CpuControl.Family)
 		{
-		case CpuControl.CpuFamily.ᇡ:
+		case CpuControl.CpuFamily.Banias:
 			CpuControl.ProcessorName = BaniasName;
 			break;
-		case CpuControl.CpuFamily.ᇢ:
+		case CpuControl.CpuFamily.Dothan:
 			CpuControl.ProcessorName = DothanName;
 			break;
-		case CpuControl.CpuFamily.ᇣ:
+		case CpuControl.CpuFamily.Sonoma:
 			CpuControl.ProcessorName = SonomaName;
 			break;
 		}

@@ -193,7 +193,7 @@ namespace Notebook_Hardware_Control
 			{
 				base.ProcessorName = CoreSoloName + " " + base.MaxFrequency + "MHz (" + base.FsbClock + "MHz FSB)";
 			}
-			else if (base.Family != CpuControl.CpuFamily.ᇥ)
+			else if (base.Family != CpuControl.CpuFamily.Core2)
 			{
 				base.ProcessorName = CoreDuoName + " " + base.MaxFrequency + "MHz (" + base.FsbClock + "MHz FSB)";
 			}
