@@ -7,9 +7,9 @@ namespace Notebook_Hardware_Control
     {
         private void ApplyAllSettings(object sender, EventArgs e)
         {
-            // ې is set before any core is tried and is not reset here, so it stays true even when
+            // applyingAll is set before any core is tried and is not reset here, so it stays true even when
             // the method returns early.
-            ې = true;
+            applyingAll = true;
             ۑ = 8;
 
             // Up to eight passes over the cores. Each pass offers every checked core in order 0 to

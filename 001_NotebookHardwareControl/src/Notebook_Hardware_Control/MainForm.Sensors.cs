@@ -430,13 +430,13 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>
-        /// ۃ still holds the previous tab index here, so this block runs only when tab 2 is being
+        /// previousTabIndex still holds the previous tab index here, so this block runs only when tab 2 is being
         /// left. Only enabled rows whose voltage box is ForestGreen are handled: applied when
         /// CpuControl.StateEnabled has that core, otherwise its checkbox is cleared.
         /// </summary>
         private void OnTabChanged(object sender, EventArgs e)
         {
-            if (ۃ == 2)
+            if (previousTabIndex == 2)
             {
                 StickyTextComboBox[] voltages =
                 {
@@ -467,7 +467,7 @@ namespace Notebook_Hardware_Control
             }
             // Must stay after the loop so that the next change compares against the tab being left
             // now.
-            ۃ = MainTabs.SelectedIndex;
+            previousTabIndex = MainTabs.SelectedIndex;
         }
 
         private void ApplyRow(int row)

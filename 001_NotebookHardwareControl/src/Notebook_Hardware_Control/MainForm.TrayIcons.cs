@@ -58,7 +58,7 @@ namespace Notebook_Hardware_Control
 
         private System.Windows.Forms.Timer progressTimer;
 
-        private byte[] ێ = new byte[8];
+        private byte[] coreTestFailed = new byte[8];
 
         private string batteryDetails;
 

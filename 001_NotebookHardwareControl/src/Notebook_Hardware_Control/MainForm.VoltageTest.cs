@@ -13,15 +13,15 @@ namespace Notebook_Hardware_Control
 
 		private void StartTest(object sender, EventArgs e)
 		{
-			for (int i = 0; i < ێ.Length; i++)
+			for (int i = 0; i < coreTestFailed.Length; i++)
 			{
-				ێ[i] = 0;
+				coreTestFailed[i] = 0;
 			}
-			ې = false;
+			applyingAll = false;
 			if (Core0Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(0, (byte)Core0Voltage.SelectedIndex, (byte)Core0Multiplier.SelectedIndex);
-				if (ێ[0] == 0)
+				if (coreTestFailed[0] == 0)
 				{
 					CpuControl.StateEnabled[0] = true;
 					SetRowDisabledColor(0);
@@ -31,7 +31,7 @@ namespace Notebook_Hardware_Control
 			if (Core1Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(1, (byte)Core1Voltage.SelectedIndex, (byte)Core1Multiplier.SelectedIndex);
-				if (ێ[1] == 0)
+				if (coreTestFailed[1] == 0)
 				{
 					CpuControl.StateEnabled[1] = true;
 					SetRowDisabledColor(1);
@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
 			if (Core2Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(2, (byte)Core2Voltage.SelectedIndex, (byte)Core2Multiplier.SelectedIndex);
-				if (ێ[2] == 0)
+				if (coreTestFailed[2] == 0)
 				{
 					CpuControl.StateEnabled[2] = true;
 					SetRowDisabledColor(2);
@@ -49,7 +49,7 @@ namespace Notebook_Hardware_Control
 			if (Core3Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(3, (byte)Core3Voltage.SelectedIndex, (byte)Core3Multiplier.SelectedIndex);
-				if (ێ[3] == 0)
+				if (coreTestFailed[3] == 0)
 				{
 					CpuControl.StateEnabled[3] = true;
 					SetRowDisabledColor(3);
@@ -58,7 +58,7 @@ namespace Notebook_Hardware_Control
 			if (Core4Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(4, (byte)Core4Voltage.SelectedIndex, (byte)Core4Multiplier.SelectedIndex);
-				if (ێ[4] == 0)
+				if (coreTestFailed[4] == 0)
 				{
 					CpuControl.StateEnabled[4] = true;
 					SetRowDisabledColor(4);
@@ -67,7 +67,7 @@ namespace Notebook_Hardware_Control
 			if (Core5Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(5, (byte)Core5Voltage.SelectedIndex, (byte)Core5Multiplier.SelectedIndex);
-				if (ێ[5] == 0)
+				if (coreTestFailed[5] == 0)
 				{
 					CpuControl.StateEnabled[5] = true;
 					SetRowDisabledColor(5);
@@ -76,7 +76,7 @@ namespace Notebook_Hardware_Control
 			if (Core6Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(6, (byte)Core6Voltage.SelectedIndex, (byte)Core6Multiplier.SelectedIndex);
-				if (ێ[6] == 0)
+				if (coreTestFailed[6] == 0)
 				{
 					CpuControl.StateEnabled[6] = true;
 					SetRowDisabledColor(6);
@@ -85,7 +85,7 @@ namespace Notebook_Hardware_Control
 			if (Core7Enabled.CheckState == CheckState.Checked)
 			{
 				ConfigureCoreAndStart(7, (byte)Core7Voltage.SelectedIndex, (byte)Core7Multiplier.SelectedIndex);
-				if (ێ[7] == 0)
+				if (coreTestFailed[7] == 0)
 				{
 					CpuControl.StateEnabled[7] = true;
 					SetRowDisabledColor(7);
@@ -93,7 +93,7 @@ namespace Notebook_Hardware_Control
 			}
 			for (int core = 0; core < 8; core++)
 			{
-				if (ێ[core] == 0)
+				if (coreTestFailed[core] == 0)
 				{
 					SaveRowValues(core);
 					SaveVoltageSetting(core);
@@ -151,11 +151,11 @@ namespace Notebook_Hardware_Control
 		private void ConfigureCoreAndStart(int core, byte voltage, byte multiplier)
 		{
 			multiplier = (byte)(multiplier + CpuControl.MinMultiplier);
-			if (CpuControl.StateLevels[core] == voltage && CpuControl.StateValues[core] == multiplier && !ې)
+			if (CpuControl.StateLevels[core] == voltage && CpuControl.StateValues[core] == multiplier && !applyingAll)
 			{
 				return;
 			}
-			ۇ = core;
+			testedCore = core;
 			bool savedFlag = CpuControl.CustomMultiplier;
 			byte savedValue = CpuControl.StateValues[0];
 			byte savedLevel = CpuControl.StateLevels[0];
@@ -164,7 +164,7 @@ namespace Notebook_Hardware_Control
 			CpuControl.StateLevels[0] = voltage;
 			voltageTestDialog = new VoltageTestDialog();
 			voltageTestDialog.Closing += new CancelEventHandler(OnProgressDialogClosing);
-			voltageTestDialog.ApplyTestMode(ې);
+			voltageTestDialog.ApplyTestMode(applyingAll);
 			ۈ = false;
 			cpuCheckProcess = new Process();
 			bool startFailed = false;
@@ -229,15 +229,15 @@ namespace Notebook_Hardware_Control
 			ۉ = 1000 / progressTimer.Interval;
 			ۋ = 0;
 			ی = 0;
-			if (ې)
+			if (applyingAll)
 			{
 				ۊ = ۉ * ظ;
-				ۍ = ظ;
+				secondsLeft = ظ;
 				voltageTestDialog.TimeOutValueLabel.Text = string.Concat(new object[] { 15, "min ", 0, "sec  (", ۑ, ")" });
 				return;
 			}
 			ۊ = ۉ * ط;
-			ۍ = ط;
+			secondsLeft = ط;
 			voltageTestDialog.TimeOutValueLabel.Text = string.Concat(ط, " seconds");
 		}
 
@@ -252,20 +252,20 @@ namespace Notebook_Hardware_Control
 				if (!voltageTestDialog.ControlBox)
 				{
 					ی = ۉ;
-					ۍ = 1;
+					secondsLeft = 1;
 					ۋ = ۊ;
 				}
 				if (ی >= ۉ)
 				{
 					ی = 0;
-					ۍ--;
-					if (ې)
+					secondsLeft--;
+					if (applyingAll)
 					{
-						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(new object[] { ۍ / 60, "min ", ۍ % 60, "sec  (", ۑ, ")" });
+						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(new object[] { secondsLeft / 60, "min ", secondsLeft % 60, "sec  (", ۑ, ")" });
 					}
 					else
 					{
-						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(ۍ, " seconds");
+						voltageTestDialog.TimeOutValueLabel.Text = string.Concat(secondsLeft, " seconds");
 					}
 					voltageTestDialog.CpuMultiplierValueLabel.Text = MultiplierLabel.Text;
 					voltageTestDialog.CpuVoltageValueLabel.Text = VoltageLabel.Text;
@@ -328,7 +328,7 @@ namespace Notebook_Hardware_Control
 					if (!ۈ)
 					{
 						voltageTestDialog.ControlBox = false;
-						ێ[ۇ] = 1;
+						coreTestFailed[testedCore] = 1;
 						MessageBox.Show("ERROR! -> The CPU made calculation errors!\n\n!!!  THE CPU IS NOT STABLE WITH THIS VOLTAGE  !!!", string.Intern(StringUnpacker.Unpack("", 1835453275)), MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1, MessageBoxOptions.ServiceNotification);
 						voltageTestDialog.ControlBox = true;
 						ۈ = true;
