@@ -134,7 +134,7 @@ namespace Tests
 			Assert.InRange(AlertHelper.MemoryStatus.ן, 1ul, AlertHelper.MemoryStatus.מ);
 
 			double up = double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
-			string[] parts = AlertHelper.bai().Split(new[] { " days, ", ":" }, StringSplitOptions.None);
+			string[] parts = AlertHelper.UptimeText().Split(new[] { " days, ", ":" }, StringSplitOptions.None);
 			double shown = int.Parse(parts[0]) * 86400 + int.Parse(parts[1]) * 3600 + int.Parse(parts[2]) * 60 + int.Parse(parts[3]);
 			Assert.InRange(shown, up - 3, up + 3);
 		}

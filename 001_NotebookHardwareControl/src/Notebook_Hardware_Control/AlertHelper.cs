@@ -101,7 +101,7 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// The time since the system started, as "d days, hh:mm:ss".
 		/// </summary>
-		public static string bai()
+		public static string UptimeText()
 		{
 			TimeSpan uptime = TimeSpan.FromMilliseconds((uint)Environment.TickCount);
 			return string.Format("{0} days, {1:D2}:{2:D2}:{3:D2}", uptime.Days, uptime.Hours, uptime.Minutes, uptime.Seconds);
@@ -160,7 +160,7 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// Brings the window to the front.
 		/// </summary>
-		public static void bal(Form form)
+		public static void ActivateWindow(Form form)
 		{
 			SetForegroundWindow(form.Handle);
 			form.Activate();
@@ -169,9 +169,9 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// Shows a balloon tip (icon 1 information, 2 warning, 3 error) at x, y of the control.
 		/// </summary>
-		public static void bao(Control control, int icon, string title, string text, int x, int y)
+		public static void ShowBalloonTip(Control control, int icon, string title, string text, int x, int y)
 		{
-			bap();
+			HideBalloonTip();
 			balloonTip = new ToolTip();
 			balloonTip.IsBalloon = true;
 			balloonTip.ToolTipIcon = (ToolTipIcon)icon;
@@ -181,9 +181,9 @@ namespace Notebook_Hardware_Control
 		}
 
 		/// <summary>
-		/// Hides the balloon tip that bao showed.
+		/// Hides the balloon tip that ShowBalloonTip showed.
 		/// </summary>
-		public static void bap()
+		public static void HideBalloonTip()
 		{
 			if (balloonTip == null)
 			{

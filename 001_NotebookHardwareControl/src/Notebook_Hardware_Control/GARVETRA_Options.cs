@@ -76,7 +76,7 @@ namespace Notebook_Hardware_Control
             licence.Dispose();
             if (ConfirmDialogs)
             {
-                AlertHelper.bal(this);
+                AlertHelper.ActivateWindow(this);
             }
             dialogOpen = false;
         }

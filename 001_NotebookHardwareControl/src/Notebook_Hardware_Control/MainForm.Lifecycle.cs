@@ -127,7 +127,7 @@ namespace Notebook_Hardware_Control
              Show();
              Application.DoEvents();
 
-             AlertHelper.bal(this);
+             AlertHelper.ActivateWindow(this);
 
             WindowState = FormWindowState.Normal;
             FormBorderStyle = FormBorderStyle.FixedSingle;

@@ -230,7 +230,7 @@ namespace Notebook_Hardware_Control
                 {
                     UpdateClockLabels();
                 }
-                ݦ.Text = AlertHelper.bai();
+                ݦ.Text = AlertHelper.UptimeText();
                 return;
             }
 
@@ -247,7 +247,7 @@ namespace Notebook_Hardware_Control
                 + "\nTotal virtual memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ע)
                 + "\nFree paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ס)
                 + "\nTotal paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.נ));
-            ݦ.Text = AlertHelper.bai();
+            ݦ.Text = AlertHelper.UptimeText();
         }
 
         private void UpdateTemperatureDisplay()

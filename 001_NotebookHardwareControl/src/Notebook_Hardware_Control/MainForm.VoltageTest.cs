@@ -145,7 +145,7 @@ namespace Notebook_Hardware_Control
 			{
 				unusedList = string.Concat(unusedList, ", ", unusedMultipliers[i].ToString());
 			}
-			AlertHelper.bao(ApplyButton, 2, "WARNING!", string.Concat("Custom dynamic switching and probably also the system dynamic switching only set the multiplier: ", usedList, unusedList), ن, 8);
+			AlertHelper.ShowBalloonTip(ApplyButton, 2, "WARNING!", string.Concat("Custom dynamic switching and probably also the system dynamic switching only set the multiplier: ", usedList, unusedList), ن, 8);
 		}
 
 		private void ConfigureCoreAndStart(int core, byte voltage, byte multiplier)

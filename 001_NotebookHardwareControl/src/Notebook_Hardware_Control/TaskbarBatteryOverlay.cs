@@ -309,11 +309,11 @@ namespace Notebook_Hardware_Control
 
                 if (IsSingleLayout)
                 {
-                    AlertHelper.bao(overlayForm, icon, "Battery Information", text, 8, offset);
+                    AlertHelper.ShowBalloonTip(overlayForm, icon, "Battery Information", text, 8, offset);
                 }
                 else
                 {
-                    AlertHelper.bao(transparentPanel, icon, "Battery Information", text, 8, offset);
+                    AlertHelper.ShowBalloonTip(transparentPanel, icon, "Battery Information", text, 8, offset);
                 }
                 mTipShown = true;
             }
@@ -328,7 +328,7 @@ namespace Notebook_Hardware_Control
             {
                 if (mTipShown)
                 {
-                    AlertHelper.bap();
+                    AlertHelper.HideBalloonTip();
                     mTipShown = false;
                 }
             }
