@@ -511,7 +511,7 @@ namespace Notebook_Hardware_Control
       {
         request.Command = command;
         Marshal.StructureToPtr(request, inBuffer, fDeleteOld: true);
-        Interop.gs(outBuffer, (int)outSize);
+        Interop.RtlZeroMemory(outBuffer, (int)outSize);
         uint lpBytesReturned = 0u;
         result = Interop.Kernel32.DeviceIoControl(handle, queryInformationCode, inBuffer, inSize, outBuffer, outSize, ref lpBytesReturned, IntPtr.Zero);
       }

@@ -60,8 +60,8 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// Clears size bytes.
 		/// </summary>
-		[DllImport("kernel32.dll", EntryPoint = "RtlZeroMemory")]
-		public static extern void gs(IntPtr buffer, int size);
+		[DllImport("kernel32.dll")]
+		public static extern void RtlZeroMemory(IntPtr buffer, int size);
 
 		public static class IoControl
 		{
