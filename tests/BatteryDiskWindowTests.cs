@@ -153,17 +153,17 @@ namespace Tests
 				Assert.True(TaskbarBatteryOverlay.IsRunning);
 				var rect = new Interop.NativeMethods.NativeRect();
 				// the gauge is moved into the taskbar's room once its window is made
-				SpinWait.SpinUntil(() => run.Do(w => Interop.NativeMethods.GetWindowRect(Application.OpenForms.OfType<OverlayForm>().Single().Handle, ref rect)) && rect.ael == 1100 - 4, 5000);
+				SpinWait.SpinUntil(() => run.Do(w => Interop.NativeMethods.GetWindowRect(Application.OpenForms.OfType<OverlayForm>().Single().Handle, ref rect)) && rect.Right == 1100 - 4, 5000);
 				var rebarRect = new Interop.NativeMethods.NativeRect();
 				Interop.NativeMethods.GetWindowRect(rebar, ref rebarRect);
-				Assert.Equal(1100 - 4, rect.ael);
-				Assert.Equal(994 + 994 + 30, rect.aek + rect.aem);
-				Assert.True(rebarRect.ael <= rect.க);
+				Assert.Equal(1100 - 4, rect.Right);
+				Assert.Equal(994 + 994 + 30, rect.Top + rect.Bottom);
+				Assert.True(rebarRect.Right <= rect.Left);
 
 				Tick(false);
 				Assert.False(TaskbarBatteryOverlay.IsRunning);
 				Interop.NativeMethods.GetWindowRect(rebar, ref rebarRect);
-				Assert.Equal(1100, rebarRect.ael);
+				Assert.Equal(1100, rebarRect.Right);
 			}
 			finally
 			{

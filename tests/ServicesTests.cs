@@ -27,7 +27,7 @@ static class SecondStart
 		AlertHelper.CreateMutex(args[0], ref createdNew);
 		if (createdNew)
 			return 1;
-		return WindowMessages.Register() && PostMessage((IntPtr)0xFFFF, WindowMessages.ᑿ, 0xFFFF0000u, 1u) ? 0 : 2;
+		return WindowMessages.Register() && PostMessage((IntPtr)0xFFFF, WindowMessages.MessageId, 0xFFFF0000u, 1u) ? 0 : 2;
 	}
 }";
 
@@ -54,7 +54,7 @@ static class SecondStart
 			try
 			{
 				Assert.Equal(0, NhcmsgTests.RunMono("secondstart.exe", name));
-				Message? m = window.WaitFor((int)WindowMessages.ᑿ, 10000);
+				Message? m = window.WaitFor((int)WindowMessages.MessageId, 10000);
 				Assert.True(m.HasValue, "WM_SHOWAPP did not arrive");
 				Assert.Equal(0xFFFF0000L, m.Value.WParam.ToInt64() & 0xFFFFFFFFL);
 				Assert.Equal(1, m.Value.LParam.ToInt64());

@@ -127,7 +127,7 @@ namespace Tests
 		{
 			var r = new Interop.NativeMethods.NativeRect();
 			for (IntPtr top = FindWindowEx(IntPtr.Zero, IntPtr.Zero, null, title); top != IntPtr.Zero; top = FindWindowEx(IntPtr.Zero, top, null, title))
-				if (OwnerOf(top) == owner.Id && (title != null || top != except && Viewable(top) && Interop.NativeMethods.GetWindowRect(top, ref r) && r.aem - r.aek > 80))
+				if (OwnerOf(top) == owner.Id && (title != null || top != except && Viewable(top) && Interop.NativeMethods.GetWindowRect(top, ref r) && r.Bottom - r.Top > 80))
 					return top;
 			return IntPtr.Zero;
 		}
@@ -152,7 +152,7 @@ namespace Tests
 			var r = new Interop.NativeMethods.NativeRect();
 			if (!Interop.NativeMethods.GetWindowRect(window, ref r)) // left, top, right, bottom
 				return false;
-			Tool("xdotool", "mousemove --sync " + (x >= 0 ? r.க + x : r.ael + x) + " " + (y >= 0 ? r.aek + y : r.aem + y) + " " + click);
+			Tool("xdotool", "mousemove --sync " + (x >= 0 ? r.Left + x : r.Right + x) + " " + (y >= 0 ? r.Top + y : r.Bottom + y) + " " + click);
 			return true;
 		}
 
@@ -241,7 +241,7 @@ namespace Tests
 						Assert.True(second.Process.WaitForExit(30000), "the second start did not end");
 						Assert.Equal(0, second.Process.ExitCode);
 					}
-					Message? m = window.WaitFor((int)WindowMessages.ᑿ, 10000);
+					Message? m = window.WaitFor((int)WindowMessages.MessageId, 10000);
 					Assert.True(m.HasValue, "WM_SHOWAPP did not arrive");
 					Assert.Equal(0xFFFF0000L, m.Value.WParam.ToInt64() & 0xFFFFFFFFL);
 					Assert.Equal(1, m.Value.LParam.ToInt64());

@@ -45,7 +45,7 @@ namespace Notebook_Hardware_Control
         public static void ӷ()
         {
             Interop.Shutdown();
-            MsrAccess.ᇸ();
+            MsrAccess.RestoreAffinity();
             ӹ = false;
         }
     }

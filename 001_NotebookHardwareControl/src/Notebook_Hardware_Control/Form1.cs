@@ -213,7 +213,7 @@ namespace Notebook_Hardware_Control
 					return;
 				}
 
-				if ( WindowMessages.Register() && NativeMethods.PostMessage((IntPtr)0xFFFF, WindowMessages.ᑿ, 0xFFFF0000u, 1u) )
+				if ( WindowMessages.Register() && NativeMethods.PostMessage((IntPtr)0xFFFF, WindowMessages.MessageId, 0xFFFF0000u, 1u) )
 				{
 					return;
 				}

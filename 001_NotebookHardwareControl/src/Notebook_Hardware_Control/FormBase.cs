@@ -20,7 +20,7 @@ namespace Notebook_Hardware_Control
         /// <summary>
         /// Shows the bitmap with the opacity; the window takes the bitmap's size.
         /// </summary>
-        public void ᑩ(Bitmap bitmap, byte opacity)
+        public void SetBitmap(Bitmap bitmap, byte opacity)
         {
             this.bitmap = bitmap;
             if (ClientSize != bitmap.Size)
@@ -34,10 +34,10 @@ namespace Notebook_Hardware_Control
         /// <summary>
         /// Shows the bitmap with the opacity and moves the window to (left, top).
         /// </summary>
-        public void ᑩ(Bitmap bitmap, byte opacity, int left, int top)
+        public void SetBitmap(Bitmap bitmap, byte opacity, int left, int top)
         {
             Location = new Point(left, top);
-            ᑩ(bitmap, opacity);
+            SetBitmap(bitmap, opacity);
         }
 
         protected override void OnPaint(PaintEventArgs e)

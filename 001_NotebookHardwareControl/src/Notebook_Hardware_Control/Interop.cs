@@ -159,10 +159,10 @@ namespace Notebook_Hardware_Control
 			[StructLayout(LayoutKind.Sequential)]
 			public struct NativeRect
 			{
-				public int க;
-				public int aek;
-				public int ael;
-				public int aem;
+				public int Left;
+				public int Top;
+				public int Right;
+				public int Bottom;
 			}
 
 			[DllImport("user32.dll", SetLastError = true)]

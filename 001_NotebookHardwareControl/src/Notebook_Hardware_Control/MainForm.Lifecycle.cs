@@ -191,7 +191,7 @@ namespace Notebook_Hardware_Control
 		          {
 		              پ = true;
 		          }
-		          else if (msg.Msg == (int)WindowMessages.ᑿ)
+		          else if (msg.Msg == (int)WindowMessages.MessageId)
 		          {
 		              uint command = (uint)(int)msg.WParam;
 
@@ -302,7 +302,7 @@ namespace Notebook_Hardware_Control
                 Shutdown();
             }catch{
                 Interop.Shutdown();
-		  MsrAccess.ᇸ();
+		  MsrAccess.RestoreAffinity();
                 try{
                     base.Dispose();
                 }catch{}
@@ -348,7 +348,7 @@ namespace Notebook_Hardware_Control
             }catch{}
 
 	Interop.Shutdown();
-	MsrAccess.ᇸ();
+	MsrAccess.RestoreAffinity();
 
 	if (unloadDriver)
 	{

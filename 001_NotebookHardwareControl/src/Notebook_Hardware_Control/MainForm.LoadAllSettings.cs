@@ -514,7 +514,7 @@ namespace Notebook_Hardware_Control
 				catch
 				{
 					Platform.Shutdown();
-					MsrAccess.ᇸ();
+					MsrAccess.RestoreAffinity();
 					base.Dispose();
 					KillProcess();
 				}

@@ -106,7 +106,7 @@ public partial class MainForm : Form
                             MessageBoxButtons.OK, MessageBoxIcon.Hand, MessageBoxDefaultButton.Button1,
                             MessageBoxOptions.ServiceNotification);
             Platform.Shutdown();
-            MsrAccess.ᇸ();
+            MsrAccess.RestoreAffinity();
             base.Dispose();
             KillProcess();
         }

@@ -721,7 +721,7 @@ namespace Notebook_Hardware_Control
 
             if (!SensorGraphOverlay.ShowLog && !SensorGraphOverlay.ShowDesktopLayer)
             {
-                NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 4294901760u, 655361u);
+                NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.MessageId, 4294901760u, 655361u);
             }
         }
 

@@ -50,11 +50,11 @@ namespace Notebook_Hardware_Control
             {
                 if (!BindToProcessor(i) || !TryGetResult(msr, ref low[i], ref high[i]))
                 {
-                    ᇸ();
+                    RestoreAffinity();
                     return false;
                 }
             }
-            ᇸ();
+            RestoreAffinity();
             return true;
         }
 
@@ -66,11 +66,11 @@ namespace Notebook_Hardware_Control
             {
                 if (!BindToProcessor(i) || !TryPublish(msr, low[i], high[i]))
                 {
-                    ᇸ();
+                    RestoreAffinity();
                     return false;
                 }
             }
-            ᇸ();
+            RestoreAffinity();
             return true;
         }
 
@@ -80,7 +80,7 @@ namespace Notebook_Hardware_Control
         }
 
         /// <summary>Lets the thread run on every processor again.</summary>
-        public static void ᇸ()
+        public static void RestoreAffinity()
         {
             ulong all = ProcessorCount >= 64 ? ulong.MaxValue : (1UL << ProcessorCount) - 1;
             Kernel32.SetThreadAffinityMask(Kernel32.GetCurrentThread(), (UIntPtr)all);

@@ -40,7 +40,7 @@ namespace Notebook_Hardware_Control
             if (m.Msg == 0x84) { m.Result = (IntPtr)2; return; }
             // Mono difference: no non-client messages come for the caption area that 0x84 makes of the window; its double-click and right-click stand for them
             if (m.Msg == 0x203 || m.Msg == 0x204) m.Msg -= 0x203 - 163;
-            if (m.Msg == 163) { m.Result = (IntPtr)2; Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 4294901760u, 1u); return; }
+            if (m.Msg == 163) { m.Result = (IntPtr)2; Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.MessageId, 4294901760u, 1u); return; }
             if (m.Msg == 164) { m.Result = (IntPtr)2; bof.ShowOptionsDialog(); return; }
             base.WndProc(ref m);
         }

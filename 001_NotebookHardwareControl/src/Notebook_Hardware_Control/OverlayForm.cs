@@ -18,7 +18,7 @@ namespace Notebook_Hardware_Control
         /// </summary>
         public Bitmap ᑣ
         {
-            set { ᑩ(value, 255); }
+            set { SetBitmap(value, 255); }
         }
 
         /// <summary>

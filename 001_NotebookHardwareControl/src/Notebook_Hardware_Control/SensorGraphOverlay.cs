@@ -713,7 +713,7 @@ namespace Notebook_Hardware_Control
                     }
                     if (ShowDesktopLayer)
                     {
-                        overlayForm.ᑩ(canvas, byte.MaxValue);
+                        overlayForm.SetBitmap(canvas, byte.MaxValue);
                     }
                     sampleIndex++;
                     if (sampleIndex >= GraphWidth)

@@ -241,11 +241,11 @@ namespace Notebook_Hardware_Control
                 mTimer.Enabled = false;
                 if (MainForm.ConfirmDialogs)
                 {
-                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 2u);
+                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.MessageId, 0xFFFF0000u, 2u);
                 }
                 else
                 {
-                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.ᑿ, 0xFFFF0000u, 1u);
+                    Interop.NativeMethods.PostMessage(MainForm.WindowHandle, WindowMessages.MessageId, 0xFFFF0000u, 1u);
                 }
             }
             catch
@@ -469,13 +469,13 @@ namespace Notebook_Hardware_Control
                 {
                     if (layeredOverlay != null)
                     {
-                        layeredOverlay.ᑩ(canvas, byte.MaxValue, transparentPanel.Left, transparentPanel.Top);
+                        layeredOverlay.SetBitmap(canvas, byte.MaxValue, transparentPanel.Left, transparentPanel.Top);
                     }
                     else
                     {
                         layeredOverlay = new LayeredOverlay(topimg.Width, topimg.Height);
                         Interop.NativeMethods.SetParent(layeredOverlay.Handle, TaskbarHandle);
-                        layeredOverlay.ᑩ(canvas, byte.MaxValue);
+                        layeredOverlay.SetBitmap(canvas, byte.MaxValue);
                         layeredOverlay.BringToFront();
                         layeredOverlay.Show();
                     }
@@ -568,10 +568,10 @@ namespace Notebook_Hardware_Control
 
             Interop.NativeMethods.GetWindowRect(RebarHandle, ref rebarRect);
             if (!force
-                && savedRebarRect.aem == rebarRect.aem
-                && savedRebarRect.க == rebarRect.க
-                && savedRebarRect.ael == rebarRect.ael
-                && savedRebarRect.aek == rebarRect.aek)
+                && savedRebarRect.Bottom == rebarRect.Bottom
+                && savedRebarRect.Left == rebarRect.Left
+                && savedRebarRect.Right == rebarRect.Right
+                && savedRebarRect.Top == rebarRect.Top)
             {
                 if (IsSingleLayout)
                 {
@@ -585,11 +585,11 @@ namespace Notebook_Hardware_Control
 
             if (IsHorizontal(rebarRect))
             {
-                int left = rebarRect.க + taskbarRect.க;
-                int width = trayRect.க - rebarRect.க - topimg.Width - 8;
+                int left = rebarRect.Left + taskbarRect.Left;
+                int width = trayRect.Left - rebarRect.Left - topimg.Width - 8;
                 int top = 0;
-                int height = rebarRect.aem - rebarRect.aek;
-                Point location = new Point(trayRect.க - topimg.Width - TrayMargin, (trayRect.aem - trayRect.aek - topimg.Height) / 2);
+                int height = rebarRect.Bottom - rebarRect.Top;
+                Point location = new Point(trayRect.Left - topimg.Width - TrayMargin, (trayRect.Bottom - trayRect.Top - topimg.Height) / 2);
                 if (IsSingleLayout)
                 {
                     overlayForm.Location = location;
@@ -597,17 +597,17 @@ namespace Notebook_Hardware_Control
                 else
                 {
                     transparentPanel.Location = location;
-                    layeredOverlay.Location = new Point(location.X, location.Y + trayRect.aek);
+                    layeredOverlay.Location = new Point(location.X, location.Y + trayRect.Top);
                 }
                 Interop.NativeMethods.MoveWindow(RebarHandle, left, top, width, height, true);
             }
             else
             {
                 int left = 0;
-                int width = trayRect.ael - trayRect.க;
-                int top = rebarRect.aek + taskbarRect.aek;
-                int height = trayRect.aek - rebarRect.aek - topimg.Height - 8;
-                Point location = new Point((trayRect.ael - trayRect.க - topimg.Width) / 2, trayRect.aek - topimg.Height - TrayMargin);
+                int width = trayRect.Right - trayRect.Left;
+                int top = rebarRect.Top + taskbarRect.Top;
+                int height = trayRect.Top - rebarRect.Top - topimg.Height - 8;
+                Point location = new Point((trayRect.Right - trayRect.Left - topimg.Width) / 2, trayRect.Top - topimg.Height - TrayMargin);
                 if (IsSingleLayout)
                 {
                     overlayForm.Location = location;
@@ -615,7 +615,7 @@ namespace Notebook_Hardware_Control
                 else
                 {
                     transparentPanel.Location = location;
-                    layeredOverlay.Location = new Point(location.X + trayRect.க, location.Y);
+                    layeredOverlay.Location = new Point(location.X + trayRect.Left, location.Y);
                 }
                 Interop.NativeMethods.MoveWindow(RebarHandle, left, top, width, height, true);
             }
@@ -626,16 +626,16 @@ namespace Notebook_Hardware_Control
             }
 
             Interop.NativeMethods.GetWindowRect(RebarHandle, ref rebarRect);
-            savedRebarRect.aem = rebarRect.aem;
-            savedRebarRect.aek = rebarRect.aek;
-            savedRebarRect.க = rebarRect.க;
-            savedRebarRect.ael = rebarRect.ael;
+            savedRebarRect.Bottom = rebarRect.Bottom;
+            savedRebarRect.Top = rebarRect.Top;
+            savedRebarRect.Left = rebarRect.Left;
+            savedRebarRect.Right = rebarRect.Right;
         }
 
         private static bool IsHorizontal(Interop.NativeMethods.NativeRect rect)
         {
-            int width = rect.ael - rect.க;
-            int height = rect.aem - rect.aek;
+            int width = rect.Right - rect.Left;
+            int height = rect.Bottom - rect.Top;
             if (width < height)
             {
                 isHorizontal = false;
@@ -652,18 +652,18 @@ namespace Notebook_Hardware_Control
             Interop.NativeMethods.GetWindowRect(TrayNotifyHandle, ref trayRect);
             if (IsHorizontal(rebarRect))
             {
-                int left = rebarRect.க + taskbarRect.க;
-                int width = trayRect.க - rebarRect.க;
+                int left = rebarRect.Left + taskbarRect.Left;
+                int width = trayRect.Left - rebarRect.Left;
                 int top = 0;
-                int height = rebarRect.aem - rebarRect.aek;
+                int height = rebarRect.Bottom - rebarRect.Top;
                 Interop.NativeMethods.MoveWindow(RebarHandle, left, top, width, height, true);
             }
             else
             {
                 int left = 0;
-                int width = trayRect.ael - trayRect.க;
-                int top = rebarRect.aek + taskbarRect.aek;
-                int height = trayRect.aek - rebarRect.aek;
+                int width = trayRect.Right - trayRect.Left;
+                int top = rebarRect.Top + taskbarRect.Top;
+                int height = trayRect.Top - rebarRect.Top;
                 Interop.NativeMethods.MoveWindow(RebarHandle, left, top, width, height, true);
             }
         }

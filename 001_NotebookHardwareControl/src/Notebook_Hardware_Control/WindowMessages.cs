@@ -18,7 +18,7 @@ namespace Notebook_Hardware_Control
 		/// <summary>
 		/// The registered id, 0 until Register succeeds.
 		/// </summary>
-		public static uint ᑿ = 0;
+		public static uint MessageId = 0;
 
 		[DllImport("user32.dll", SetLastError = true)]
 		private static extern uint RegisterWindowMessage(string lpString);
@@ -28,8 +28,8 @@ namespace Notebook_Hardware_Control
 		/// </summary>
 		public static bool Register()
 		{
-			ᑿ = RegisterWindowMessage(MessageName);
-			return ᑿ >= 0xC000;
+			MessageId = RegisterWindowMessage(MessageName);
+			return MessageId >= 0xC000;
 		}
 	}
 }

@@ -154,7 +154,7 @@ namespace Notebook_Hardware_Control
 
                 overlayForm = new AlphaOverlayForm(overlayBitmap.Width, overlayBitmap.Height);
                 overlayForm.Show();
-                overlayForm.ᑩ(overlayBitmap, 255);
+                overlayForm.SetBitmap(overlayBitmap, 255);
                 overlayForm.TopMost = true;
                 overlayForm.BringToFront();
 
@@ -166,11 +166,11 @@ namespace Notebook_Hardware_Control
                         Thread.Sleep(10);
                     }
 
-                    overlayForm.ᑩ(overlayBitmap, 200);
+                    overlayForm.SetBitmap(overlayBitmap, 200);
                     opacity = 200;
                     while (opacity > 0)
                     {
-                        overlayForm.ᑩ(overlayBitmap, opacity);
+                        overlayForm.SetBitmap(overlayBitmap, opacity);
                         for (int i = 0; i < 5; i++)
                         {
                             Application.DoEvents();
