@@ -130,8 +130,8 @@ namespace Tests
 			string[] meminfo = File.ReadAllLines("/proc/meminfo");
 			Func<string, ulong> kb = name => ulong.Parse(meminfo.First(l => l.StartsWith(name + ":")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)[1]) * 1024;
 			AlertHelper.UpdateMemoryStatus();
-			Assert.Equal(kb("MemTotal"), AlertHelper.MemoryStatus.מ);
-			Assert.InRange(AlertHelper.MemoryStatus.ן, 1ul, AlertHelper.MemoryStatus.מ);
+			Assert.Equal(kb("MemTotal"), AlertHelper.MemoryStatus.TotalPhysical);
+			Assert.InRange(AlertHelper.MemoryStatus.AvailablePhysical, 1ul, AlertHelper.MemoryStatus.TotalPhysical);
 
 			double up = double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture);
 			string[] parts = AlertHelper.UptimeText().Split(new[] { " days, ", ":" }, StringSplitOptions.None);

@@ -27,20 +27,19 @@ namespace Notebook_Hardware_Control
 		private const byte EnableSysTrayBatteryMeter = 1;
 
 		/// <summary>
-		/// MEMORYSTATUSEX: total and free physical memory (מ, ן), paging file (נ, ס) and virtual
-		/// memory (ע, ף), in bytes.
+		/// MEMORYSTATUSEX: total and free physical memory, paging file and virtual memory, in bytes.
 		/// </summary>
 		[StructLayout(LayoutKind.Sequential)]
 		public struct MemoryStatusEx
 		{
 			public uint Length;
 			public uint MemoryLoad;
-			public ulong מ;
-			public ulong ן;
-			public ulong נ;
-			public ulong ס;
-			public ulong ע;
-			public ulong ף;
+			public ulong TotalPhysical;
+			public ulong AvailablePhysical;
+			public ulong TotalPageFile;
+			public ulong AvailablePageFile;
+			public ulong TotalVirtual;
+			public ulong AvailableVirtual;
 			public ulong AvailableExtendedVirtual;
 		}
 

@@ -314,13 +314,13 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private void OpenSettings(object sender, EventArgs e)
         {
-            ٶ = new BatterySettingsForm();
+            batterySettingsForm = new BatterySettingsForm();
 
-            ٶ.ShowDialog();
+            batterySettingsForm.ShowDialog();
 
-            ٶ.Dispose();
+            batterySettingsForm.Dispose();
 
-            ٶ = null;
+            batterySettingsForm = null;
             BatterySettingsForm.isInitializing = false;
         }
 

@@ -438,18 +438,18 @@ namespace Notebook_Hardware_Control
             {
                 UpdateGraphToggleImage(true);
             }
-            if (ٴ == null)
+            if (sensorGraph == null)
             {
-                ٴ = new SensorGraphOverlay();
+                sensorGraph = new SensorGraphOverlay();
             }
             isMonitoring = true;
         }
         private void StopMonitoring()
         {
-            if (ٴ != null)
+            if (sensorGraph != null)
             {
-                ٴ.StopMonitoring();
-                ٴ = null;
+                sensorGraph.StopMonitoring();
+                sensorGraph = null;
             }
             ToggleButton.BackgroundImage = new Bitmap(ResourceType, string.Intern(Literals.StringUnpacker.Unpack("", 1915698160)));
             toolTip.SetToolTip(ToggleButton, "Start GARVETRA monitoring");

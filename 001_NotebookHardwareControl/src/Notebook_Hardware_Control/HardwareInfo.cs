@@ -272,7 +272,7 @@ namespace Notebook_Hardware_Control
 				}
 
 				AlertHelper.UpdateMemoryStatus();
-				ulong mz = AlertHelper.MemoryStatus.מ;
+				ulong mz = AlertHelper.MemoryStatus.TotalPhysical;
 				HardwareInfo.OperatingSystemInfo.TotalMemory = FormatSize(mz);
 				return;
 			}
@@ -319,7 +319,7 @@ namespace Notebook_Hardware_Control
 			if (totalMemory < 1048576uL)
 			{
 				AlertHelper.UpdateMemoryStatus();
-				totalMemory = AlertHelper.MemoryStatus.מ;
+				totalMemory = AlertHelper.MemoryStatus.TotalPhysical;
 			}
 			HardwareInfo.OperatingSystemInfo.TotalMemory = FormatSize(totalMemory);
 

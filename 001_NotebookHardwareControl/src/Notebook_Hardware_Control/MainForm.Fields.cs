@@ -119,9 +119,9 @@ namespace Notebook_Hardware_Control
 		public SmartForm ٯ;
 		public DebuggerWindow DebuggerDialog;
 		private VoltageTestDialog voltageTestDialog;
-		public SensorGraphOverlay ٴ;
+		public SensorGraphOverlay sensorGraph;
 		private TrayIconOptions trayIconOptions;
-		private BatterySettingsForm ٶ;
+		private BatterySettingsForm batterySettingsForm;
 		public static CpuLoadMonitor ٷ;
 		private System.Drawing.Size ٻ;
 		private double ټ;

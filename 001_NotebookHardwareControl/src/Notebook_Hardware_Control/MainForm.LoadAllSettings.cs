@@ -24,7 +24,7 @@ namespace Notebook_Hardware_Control
 					}
 					if (BatterySettingsForm.isInitializing)
 					{
-						this.ٶ.Enabled = false;
+						this.batterySettingsForm.Enabled = false;
 					}
 					if (DebuggerWindow.KeepRunning)
 					{
@@ -438,7 +438,7 @@ namespace Notebook_Hardware_Control
 
 				if (Initialized)
 				{
-					if (SensorGraphOverlay.IsRunning && ٴ != null)
+					if (SensorGraphOverlay.IsRunning && sensorGraph != null)
 					{
 						if (SensorGraphOverlay.ShowTaskbarIcon)
 						{
@@ -482,8 +482,8 @@ namespace Notebook_Hardware_Control
 					}
 					if (BatterySettingsForm.isInitializing)
 					{
-						this.ٶ.LoadSettingsIntoControls();
-						this.ٶ.Enabled = true;
+						this.batterySettingsForm.LoadSettingsIntoControls();
+						this.batterySettingsForm.Enabled = true;
 					}
 					if (DebuggerWindow.KeepRunning)
 					{

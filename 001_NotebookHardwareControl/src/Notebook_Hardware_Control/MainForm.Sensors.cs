@@ -236,17 +236,17 @@ namespace Notebook_Hardware_Control
 
             AlertHelper.UpdateMemoryStatus();
             // Multiplying before dividing keeps integer precision: 2 GiB free of 8 GiB gives 25.
-            ulong physicalPercent = AlertHelper.MemoryStatus.ן * 100ul / AlertHelper.MemoryStatus.מ;
-            gpuClockLabel.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ן) + " (" + physicalPercent + "%)";
+            ulong physicalPercent = AlertHelper.MemoryStatus.AvailablePhysical * 100ul / AlertHelper.MemoryStatus.TotalPhysical;
+            gpuClockLabel.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.AvailablePhysical) + " (" + physicalPercent + "%)";
 
-            ulong virtualPercent = AlertHelper.MemoryStatus.ף * 100ul / AlertHelper.MemoryStatus.ע;
-            ۼ.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ף) + " (" + virtualPercent + "%)";
+            ulong virtualPercent = AlertHelper.MemoryStatus.AvailableVirtual * 100ul / AlertHelper.MemoryStatus.TotalVirtual;
+            ۼ.Text = HardwareInfo.FormatSize(AlertHelper.MemoryStatus.AvailableVirtual) + " (" + virtualPercent + "%)";
 
-            toolTip.SetToolTip(ۺ, "Free physical memory: " + gpuClockLabel.Text + "\nTotal physical memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.מ));
+            toolTip.SetToolTip(ۺ, "Free physical memory: " + gpuClockLabel.Text + "\nTotal physical memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.TotalPhysical));
             toolTip.SetToolTip(virtualMemoryTip, "Free virtual memory: " + ۼ.Text
-                + "\nTotal virtual memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ע)
-                + "\nFree paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.ס)
-                + "\nTotal paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.נ));
+                + "\nTotal virtual memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.TotalVirtual)
+                + "\nFree paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.AvailablePageFile)
+                + "\nTotal paging file memory: " + HardwareInfo.FormatSize(AlertHelper.MemoryStatus.TotalPageFile));
             ݦ.Text = AlertHelper.UptimeText();
         }
 
