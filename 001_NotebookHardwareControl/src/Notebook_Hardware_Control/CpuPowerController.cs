@@ -756,9 +756,12 @@ namespace Notebook_Hardware_Control
         /// </summary>
         private static string BuildStepTooltip(string title, byte speedUpSteps, byte slowDownSteps, int interval, byte[] codes, byte[] percents, byte lowPercent, byte highPercent)
         {
+            // The delays are step counts multiplied by the timer interval in milliseconds. For
+            // example, 3 steps at 500 ms give 1500ms.
+            string header = title + speedUpSteps * interval + "ms\n   Switching delay for slow down:  " + slowDownSteps * interval + "ms\n   - - - - - - - - - - - - - - - - - - - - - - - - - - -";
             int last = percents.Length - 1;
             if (last < 0)
-                return title + speedUpSteps * interval + "ms\n   Switching delay for slow down:  " + slowDownSteps * interval + "ms\n   - - - - - - - - - - - - - - - - - - - - - - - - - - -";
+                return header;
             percents[0] = lowPercent;
             percents[last] = highPercent;
             string firstLine = "";
@@ -785,9 +788,7 @@ namespace Notebook_Hardware_Control
                     current += step;
                 }
             }
-            // The delays are step counts multiplied by the timer interval in milliseconds. For
-            // example, 3 steps at 500 ms give 1500ms.
-            return title + speedUpSteps * interval + "ms\n   Switching delay for slow down:  " + slowDownSteps * interval + "ms\n   - - - - - - - - - - - - - - - - - - - - - - - - - - -" + firstLine + middleLines + lastLine;
+            return header + firstLine + middleLines + lastLine;
         }
 
         /// <summary>
