@@ -9,14 +9,18 @@ namespace Notebook_Hardware_Control
     /// </summary>
     public static class MsrAccess
     {
+        // Mono difference: Environment.ProcessorCount counts the processors that the calling thread
+        // may run on, which binding it changes; Windows gives the machine's. It is taken before any binding.
+        private static readonly int processorCount = Environment.ProcessorCount;
+
         public static int ProcessorCount
         {
-            get { return Environment.ProcessorCount; }
+            get { return processorCount; }
         }
 
         public static int CoreCount
         {
-            get { return Environment.ProcessorCount; }
+            get { return processorCount; }
         }
 
         public static bool TryGetResult(uint msr, ref uint low, ref uint high)
