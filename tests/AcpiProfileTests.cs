@@ -96,6 +96,29 @@ namespace Tests
 				File.Delete(output);
 			}
 		}
+
+		// The loader's check reads the text that it compiles: a forbidden word after a string that
+		// holds a comment marker, or alone after a longer name that holds it, stops the profile
+		// with a message.
+		[Theory]
+		[InlineData("public class P { public static string s = \"//\"; } namespace N { }")]
+		[InlineData("public class Pnamespace { } namespace N { }")]
+		public void ProfileScriptWithAForbiddenWordIsRefused(string script)
+		{
+			File.WriteAllText(State + ".cs", script);
+			try
+			{
+				var compile = System.Threading.Tasks.Task.Run(() => (bool)Private("CompileSource", State + ".cs", State + ".dll"));
+				WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
+				WindowInput.CloseMessageBoxes();
+				Assert.False(compile.Result);
+			}
+			finally
+			{
+				File.Delete(State + ".cs");
+				File.Delete(State + ".dll");
+			}
+		}
 	}
 
 	// The thermal and ACPI jobs from the ACPI tab of garvetra's running window. Its

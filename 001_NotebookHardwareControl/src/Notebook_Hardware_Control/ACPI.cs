@@ -668,7 +668,7 @@ namespace Notebook_Hardware_Control
             {
                 return false;
             }
-            string[] files = Directory.GetFiles(directory, "*.dll", SearchOption.TopDirectoryOnly);
+            string[] files = Directory.GetFiles(directory, "*.xml", SearchOption.TopDirectoryOnly);
             if (files == null)
             {
                 return false;
@@ -851,6 +851,37 @@ namespace Notebook_Hardware_Control
             return (value > 47 && value < 58) || (value > 64 && value < 91) || (value > 96 && value < 123);
         }
 
+        // Where a comment marker begins on a line, past the string and character literals, which may hold one.
+        private static int IndexOfComment(string line, string marker)
+        {
+            char quote = '\0';
+            bool verbatim = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                if (quote != '\0')
+                {
+                    if (line[i] == '\\' && !verbatim)
+                    {
+                        i++;
+                    }
+                    else if (line[i] == quote)
+                    {
+                        quote = '\0';
+                    }
+                }
+                else if (line[i] == '"' || line[i] == '\'')
+                {
+                    quote = line[i];
+                    verbatim = i > 0 && line[i - 1] == '@';
+                }
+                else if (string.CompareOrdinal(line, i, marker, 0, marker.Length) == 0)
+                {
+                    return i;
+                }
+            }
+            return -1;
+        }
+
         private static bool CompileSource(string sourcePath, string outputPath)
         {
             string source = null;
@@ -878,8 +909,8 @@ namespace Notebook_Hardware_Control
                         {
                             continue;
                         }
-                        int lineComment = line.IndexOf("//");
-                        int blockStart = line.IndexOf("/*");
+                        int lineComment = IndexOfComment(line, "//");
+                        int blockStart = IndexOfComment(line, "/*");
                         bool hasLineComment = lineComment != -1 && (blockStart == -1 || lineComment < blockStart);
                         if (hasLineComment)
                         {
@@ -923,25 +954,23 @@ namespace Notebook_Hardware_Control
 
                     for (int keyword = 0; keyword < removeOperator.Length; keyword++)
                     {
-                        int position = source.IndexOf(removeOperator[keyword]);
-                        if (position == -1)
+                        for (int position = source.IndexOf(removeOperator[keyword]); position != -1; position = source.IndexOf(removeOperator[keyword], position + 1))
                         {
-                            continue;
-                        }
-                        bool letterBefore = false;
-                        bool letterAfter = false;
-                        if (position != 0)
-                        {
-                            letterBefore = IsAlphanumeric((byte)source[position - 1]);
-                        }
-                        if (position != source.Length - 1)
-                        {
-                            letterAfter = IsAlphanumeric((byte)source[position + removeOperator[keyword].Length]);
-                        }
-                        if (!letterBefore && !letterAfter)
-                        {
-                            MainForm.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1634663167)), removeOperator[keyword], string.Intern(Literals.StringUnpacker.Unpack("", 2042923969))));
-                            return false;
+                            bool letterBefore = false;
+                            bool letterAfter = false;
+                            if (position != 0)
+                            {
+                                letterBefore = IsAlphanumeric((byte)source[position - 1]);
+                            }
+                            if (position != source.Length - 1)
+                            {
+                                letterAfter = IsAlphanumeric((byte)source[position + removeOperator[keyword].Length]);
+                            }
+                            if (!letterBefore && !letterAfter)
+                            {
+                                MainForm.ShowStaticError(string.Concat(string.Intern(Literals.StringUnpacker.Unpack("", 1634663167)), removeOperator[keyword], string.Intern(Literals.StringUnpacker.Unpack("", 2042923969))));
+                                return false;
+                            }
                         }
                     }
 
