@@ -90,6 +90,26 @@ namespace Tests
 			Assert.Equal(1333u, CpuControl.MultiplierClock);
 		}
 
+		// A Mobile Pentium 4's voltage id 16 (a regulator that is on) reads as its table's 1.450V; the
+		// Core 2's control is made again at the end, which sets the machine's values back.
+		[Fact]
+		public void MobilePentium4VoltageIdReadsAsItsVoltage()
+		{
+			string status = machine.Get("msr.198");
+			machine.Set("msr.198", status.Substring(0, 12) + "0C10");
+			try
+			{
+				var pentium4 = new Pentium4VoltageControl();
+				Assert.Equal("1.450V", pentium4.convertNumberVoltage(CpuControl.CurrentVoltage));
+			}
+			finally
+			{
+				machine.Set("msr.198", status);
+				new ProcessorVoltageControl();
+				CpuControl.ReadState();
+			}
+		}
+
 		[Fact]
 		public void ClockModulationLowersTheEffectiveClockOnly()
 		{

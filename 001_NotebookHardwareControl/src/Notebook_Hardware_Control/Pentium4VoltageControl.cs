@@ -16,7 +16,8 @@ internal sealed class Pentium4VoltageControl : CpuPerformanceControl
 
 	public float[] VoltageFloats = new float[] {1.100f, 1.125f, 1.150f, 1.175f, 1.200f, 1.225f, 1.250f, 1.275f, 1.300f, 1.325f, 1.350f, 1.375f, 1.400f, 1.425f, 1.450f, 1.475f, 1.500f, 1.525f, 1.550f, 1.575f, 1.600f, 1.625f, 1.650f};
 	private byte[] vidTable = new byte[] {30, 29, 28, 27, 26, 25, 24, 23, 22, 21, 20, 19, 18, 17, 16, 15, 14, 13, 12, 11, 10, 9, 8};
-	private byte[] vidToIndex = new byte[] {};
+	// vidTable the other way round, for the ids 0 to 30: the ids of voltages above its top (0 to 7) take its top.
+	private byte[] vidToIndex = new byte[] {22, 22, 22, 22, 22, 22, 22, 22, 22, 21, 20, 19, 18, 17, 16, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1, 0};
 
 	public Pentium4VoltageControl()
 	{
