@@ -108,6 +108,8 @@ namespace Tests
 				});
 				var window = BatteryDiskWindowTests.Form<ProcessProperties>(run);
 				Assert.EndsWith("bin/sleep", run.Do(w => Field<TextBox>(window, "textBox_path").Text));
+				// the file's own version, which an ELF file does not hold (not this program's runtime's)
+				Assert.Equal("n/a", run.Do(w => Field<Label>(window, "label_version").Text));
 				run.Do(w => w.BeginInvoke((Action)(() => Field<Button>(window, "button_kill_process").PerformClick())));
 				Form box = null;
 				for (int i = 0; i < 50 && box == null; i++, Thread.Sleep(100))

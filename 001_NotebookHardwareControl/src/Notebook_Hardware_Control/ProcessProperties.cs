@@ -101,7 +101,7 @@ namespace Notebook_Hardware_Control
             string version = null;
             try
             {
-                version = Environment.Version.ToString();
+                version = FileVersionInfo.GetVersionInfo(ProcessInfo.FilePath).FileVersion;
             }
             catch { }
             label_version.Text = ValueOrNa(version);
