@@ -158,18 +158,18 @@ namespace Tests
 		}
 
 		// The Options tab's monitoring button starts the sensor graph: it draws the chosen sensors on
-		// the desktop and logs each reading to a CSV file named after the day (a German date here:
-		// the en-US one has slashes); pressed again, it stops and the graph goes.
+		// the desktop and logs each reading to a CSV file named after the day (the en-US date here,
+		// with dashes for its slashes); pressed again, it stops and the graph goes.
 		[Fact]
 		public void SensorGraphLogsReadingsToCsv()
 		{
 			string appDirectory = MainForm.AppDirectory;
 			MainForm.AppDirectory = run.Device + "_";
 			var culture = CultureInfo.DefaultThreadCurrentCulture;
-			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("de-DE");
+			CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-US");
 			SensorGraphOverlay.ShowLog = true;
 			SensorGraphOverlay.RefreshIntervalMs = 200;
-			string log = Path.Combine(run.Device + "_log", DateTime.Now.ToString("d", new CultureInfo("de-DE")) + "_cpu_load.csv");
+			string log = Path.Combine(run.Device + "_log", DateTime.Now.ToString("M-d-yyyy") + "_cpu_load.csv");
 			BatteryDiskWindowTests.Click(run, "ToggleButton");
 			try
 			{

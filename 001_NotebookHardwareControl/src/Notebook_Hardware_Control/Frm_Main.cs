@@ -158,6 +158,10 @@ namespace Notebook_Hardware_Control
                 }
             }
 
+            if (graphBitmap != null)
+            {
+                graphBitmap.Dispose();
+            }
             graphBitmap = (Bitmap)graphTemplate.Clone();
             graphics = Graphics.FromImage(graphBitmap);
             graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -180,6 +184,7 @@ namespace Notebook_Hardware_Control
                 graphics.DrawLine(ۦ, line1x, line1y, line2x, line2y);
                 graphics.DrawLine(ۥ, line1x, line1y, line2x, line2y);
             }
+            graphics.Dispose();
             return graphBitmap;
         }
 

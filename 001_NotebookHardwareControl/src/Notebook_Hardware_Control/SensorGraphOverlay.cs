@@ -366,6 +366,7 @@ namespace Notebook_Hardware_Control
                 }
                 Image icon = new Bitmap(MainForm.ResourceType, Channels[i].Key);
                 graphics.DrawImage(icon, (cursorX + GraphWidth - icon.Width) / 2f, cursorY);
+                icon.Dispose();
                 DrawGridLine(cursorX + GraphWidth, cursorY, cursorX + GraphWidth, cursorY + GraphHeight);
                 DrawShadowText(ConvertTemperature(Channels[i].CurrentValue, i) + Channels[i].Unit, scaleFont, textBrush, cursorX + GraphWidth + TextGap, cursorY, defaultFormat);
                 Thread.Sleep(1);
@@ -499,6 +500,7 @@ namespace Notebook_Hardware_Control
                 graphics.DrawImage(image, cursorX, cursorY);
                 DrawShadowText(LoggingEnabledText, labelFont, highlightBrush, cursorX + image.Width + TextGap, cursorY - 1f, defaultFormat);
                 DrawShadowText("\n" + LogSizeText + GetLogSize(), labelFont, textBrush, cursorX + image.Width + TextGap, cursorY, defaultFormat);
+                image.Dispose();
                 Thread.Sleep(1);
             }
         }
@@ -514,7 +516,7 @@ namespace Notebook_Hardware_Control
                 {
                     return;
                 }
-                using (StreamWriter writer = new StreamWriter(MainForm.AppDirectory + LogFolder + DateTime.Now.ToShortDateString() + Channels[channel].FileName, true))
+                using (StreamWriter writer = new StreamWriter(MainForm.AppDirectory + LogFolder + DateTime.Now.ToShortDateString().Replace('/', '-') + Channels[channel].FileName, true))
                 {
                     writer.WriteLine(string.Format("{0:D2}", DateTime.Now.Hour) + ":" + string.Format("{0:D2}", DateTime.Now.Minute) + ":" + string.Format("{0:D2}", DateTime.Now.Second) + ";" + samples[channel, sampleIndex]);
                 }
