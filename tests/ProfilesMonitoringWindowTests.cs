@@ -265,16 +265,20 @@ namespace Tests
 		}
 
 		// The foreground monitor finds the active window's process (here this one) and takes it as a 3D
-		// application when it is in the process filter, unless the filter excludes its processes.
+		// application when it is in the process filter (by its name, and by its product name where the
+		// filter has a description), for as long as it stays in the foreground, unless the filter
+		// excludes its processes; a tracked process that still runs keeps the state too.
 		[Fact]
 		public void ForegroundMonitorPicksActiveWindowsProcess()
 		{
 			var self = Process.GetCurrentProcess();
 			Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
 			Options3Ddetection.processNames.Add(self.MainModule.ModuleName);
-			Options3Ddetection.processDescriptions.Add("Mono");
+			Options3Ddetection.processDescriptions.Add("");
 			Options3Ddetection.processListChanged = true;
 			Options3Ddetection.filterOutProcesses = false;
+			bool onlyActiveApp = Options3Ddetection.onlyActiveApp;
+			Options3Ddetection.onlyActiveApp = false;
 			using (var form = new Form())
 			{
 				form.Show();
@@ -284,6 +288,17 @@ namespace Tests
 				Assert.False(ForegroundProcessMonitor.Update());
 				Activate(form.Handle);
 				Assert.True(ForegroundProcessMonitor.Update());
+				Assert.True(ForegroundProcessMonitor.Update());
+				Options3Ddetection.processDescriptions[0] = "Another product";
+				Activate(IntPtr.Zero);
+				ForegroundProcessMonitor.Update();
+				Activate(form.Handle);
+				Assert.False(ForegroundProcessMonitor.Update());
+				Activate(IntPtr.Zero);
+				ForegroundProcessMonitor.TrackedProcessIds.AddRange(new[] { int.MaxValue, int.MaxValue - 1, int.MaxValue - 2, self.Id });
+				Assert.True(ForegroundProcessMonitor.Update());
+				ForegroundProcessMonitor.TrackedProcessIds.Clear();
+				Options3Ddetection.processDescriptions[0] = "";
 				Options3Ddetection.filterOutProcesses = true;
 				Activate(IntPtr.Zero);
 				ForegroundProcessMonitor.Update();
@@ -292,6 +307,7 @@ namespace Tests
 				Activate(IntPtr.Zero);
 			}
 			Options3Ddetection.filterOutProcesses = Options3Ddetection.processListChanged = false;
+			Options3Ddetection.onlyActiveApp = onlyActiveApp;
 			Options3Ddetection.processNames.Clear(); Options3Ddetection.processDescriptions.Clear();
 		}
 	}

@@ -74,7 +74,7 @@ namespace Notebook_Hardware_Control {
 			IntPtr window = Interop.NativeMethods.GetForegroundWindow();
 			Interop.NativeMethods.GetWindowThreadProcessId(window, ref processId);
 			// The foreground process is only examined when its id changes, so repeat calls for the
-			// same window skip straight to the tracked-id check.
+			// same window take the result of its examination.
 			if (lastProcessId != processId) {
 				lastProcessId = processId;
 				ActiveProcessId = 0;
@@ -87,9 +87,9 @@ namespace Notebook_Hardware_Control {
 								text = process.MainModule.ModuleName;
 								for (int i = 0; i < Options3Ddetection.processNames.Count; i++) {
 									if (Options3Ddetection.processNames[i] != text) continue;
-									// With a non-empty description, a name match is enough. With
-									// an empty one, the product name must also equal it.
-									if (Options3Ddetection.processDescriptions[i] != "") {
+									// With an empty description, a name match is enough. With
+									// a non-empty one, the product name must also equal it.
+									if (Options3Ddetection.processDescriptions[i] == "") {
 										matched = true;
 										break;
 									}
@@ -132,11 +132,15 @@ namespace Notebook_Hardware_Control {
 						}
 					} catch { }
 				}
+				examinedResult = flag;
+			} else {
+				flag = examinedResult;
 			}
 			// When the foreground process did not set the flag, ids whose process can no longer be
 			// opened are dropped from the tracked list.
 			if (!flag && !Options3Ddetection.onlyActiveApp && TrackedProcessIds.Count > 0) {
 				int removed = 0;
+				int tracked = TrackedProcessIds.Count;
 				for (int i = 0; i < TrackedProcessIds.Count; i++) {
 					Process process = null;
 					try {
@@ -150,16 +154,17 @@ namespace Notebook_Hardware_Control {
 						} catch { }
 						process = null;
 					} else {
-						TrackedProcessIds.RemoveAt(i);
+						TrackedProcessIds.RemoveAt(i--);
 						removed++;
 					}
 				}
-				if (removed < TrackedProcessIds.Count) flag = true;
+				if (removed < tracked) flag = true;
 			}
 			IsActive = flag;
 			return IsActive;
 		}
 		private static int lastProcessId = 0;
+		private static bool examinedResult = false;
 		public static int ActiveProcessId = 0;
 		public static bool IsActive = false;
 		public static List<int> TrackedProcessIds = new List<int>(0);
