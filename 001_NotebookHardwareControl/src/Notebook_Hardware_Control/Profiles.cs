@@ -837,9 +837,9 @@ namespace Notebook_Hardware_Control
 		}
 		private void RenameProfile_Click(object sender, System.EventArgs e)
 		{
-			while (this.isEditing)
+			if (this.isEditing)
 			{
-				Thread.Sleep(100);
+				this.ValidateNames();
 			}
 			this.editIndex = this.ProfileList.SelectedIndices[0];
 			this.originalNames[this.editIndex] = this.ProfileList.Items[this.editIndex].Text;
@@ -985,12 +985,14 @@ namespace Notebook_Hardware_Control
 		private void SaveProfiles()
 		{
 			byte oldCount = ProfileEditorForm.ProfileCount;
+			byte[] oldTags = (byte[])ProfileEditorForm.ProfileIconIds.Clone();
 			ProfileEditorForm.ProfileCount = (byte)this.ProfileList.Items.Count;
 
 			for (int i = 0; i < ProfileEditorForm.ProfileCount; i++)
 			{
 				byte tag = (byte)this.ProfileList.Items[i].Tag;
-				if (i >= oldCount)
+				// a new profile: its section was none of the saved ones, or a deleted one's
+				if (this.removedSections[tag] || Array.IndexOf(oldTags, tag, 0, oldCount) == -1)
 				{
 					this.removedSections[tag] = false;
 					SettingsStore.CopySection(SettingsStore.m_lastStoredProfileID, tag);
