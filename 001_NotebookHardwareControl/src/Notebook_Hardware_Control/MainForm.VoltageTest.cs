@@ -170,6 +170,7 @@ namespace Notebook_Hardware_Control
 			bool startFailed = false;
 			try
 			{
+				cpuCheckProcess.SynchronizingObject = this;
 				cpuCheckProcess.Exited += new EventHandler(OnCpuCheckExited);
 				cpuCheckProcess.EnableRaisingEvents = true;
 				cpuCheckProcess.StartInfo.FileName = string.Concat(AppDirectory, string.Intern(StringUnpacker.Unpack("", 283885170)));
