@@ -47,7 +47,12 @@ namespace Notebook_Hardware_Control
 				info.UseShellExecute = true;
 				info.WindowStyle = ProcessWindowStyle.Hidden ;
 
-				System.Diagnostics.Process.Start(info);
+				System.Diagnostics.Process setup = System.Diagnostics.Process.Start(info);
+				setup.WaitForExit();
+				if (setup.ExitCode != 0)
+				{
+					return false;
+				}
 
 				if (File.Exists(MainForm.AppDirectory + Literals.StringUnpacker.Unpack("", 1130447343)) || !install)
 				{
@@ -56,7 +61,12 @@ namespace Notebook_Hardware_Control
 					infoo.UseShellExecute = true;
 					infoo.WindowStyle = ProcessWindowStyle.Hidden ;
 
-					System.Diagnostics.Process.Start(infoo);
+					System.Diagnostics.Process registration = System.Diagnostics.Process.Start(infoo);
+					registration.WaitForExit();
+					if (registration.ExitCode != 0)
+					{
+						return false;
+					}
 				}
 
 				return true ;
