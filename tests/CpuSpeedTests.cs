@@ -195,6 +195,8 @@ namespace Tests
 		readonly RunningWindow run;
 		readonly ComboBox selector;
 
+		static void User(string xdotool) => System.Diagnostics.Process.Start("xdotool", xdotool).WaitForExit();
+
 		public CpuSpeedWindowTests(RunningWindow run)
 		{
 			this.run = run;
@@ -338,14 +340,22 @@ namespace Tests
 					w.BeginInvoke((Action)run.Get<Button>("ApplyButton").PerformClick);
 				});
 				VoltageTestDialog progress = WindowInput.WaitFor<VoltageTestDialog>(f => true);
-				WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
+				Form box = WindowInput.WaitFor<Form>(f => f.GetType().Name == "MessageBoxForm");
 				Assert.True(SpinWait.SpinUntil(() => run.Do(w =>
 				{
 					CpuControl.ReadState();
 					return CpuControl.CurrentMultiplier == CpuControl.MinMultiplier + 1 && CpuControl.CurrentVoltage == 3;
 				}), 5000));
-				WindowInput.CloseMessageBoxes();
-				WindowInput.WaitClosed(progress);
+				// The user's click on OK, then the mouse on the main window: Mono ends a modal loop that
+				// was closed from within its wait at the next event of the display.
+				Point ok = run.Do(w => { Button button = box.Controls.OfType<Button>().First(); return button.PointToScreen(new Point(button.Width / 2, button.Height / 2)); });
+				Point main = run.Do(w => w.PointToScreen(new Point(w.ClientSize.Width / 2, w.ClientSize.Height / 2)));
+				User("mousemove --sync " + ok.X + " " + ok.Y + " click 1");
+				Assert.True(SpinWait.SpinUntil(() =>
+				{
+					User("mousemove --sync " + main.X + " " + main.Y + " mousemove_relative --sync 1 1");
+					return run.Do(w => !Application.OpenForms.Cast<Form>().Contains(progress));
+				}, 20000), "VoltageTestDialog did not close");
 				Assert.False(CpuControl.StateEnabled[0]);
 				Assert.Equal("", run.Do(w => SettingsStore.GetString("CPUVoltage", "Multiplier0", "")));
 			}
