@@ -87,12 +87,15 @@ namespace Tests
 		{
 			Do(w =>
 			{
-				// its message loop stays: its end (ApplicationExit) would end the process, as Exit does
 				w.DelayTimer.Enabled = false;
 				foreach (var icon in new[] { w.BatteryTrayIcon, w.SecondStatusIcon, w.ThirdStatusIcon, w.FirstStatusIcon, w.ChargeTrayIcon, w.DischargeTrayIcon })
 					if (icon != null)
 						icon.Visible = false;
 				w.Hide();
+				// its message loop ends without the program's handler of its end (ApplicationExit), which
+				// would end the process as Exit does: a loop that stays keeps the unload of the tests' domain waiting
+				Application.ApplicationExit -= (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), w, "OnApplicationExit");
+				Application.ExitThread();
 			});
 			File.Delete(Device);
 			File.Delete(PowerPlans);
