@@ -362,6 +362,7 @@ namespace Tests
 			finally
 			{
 				WindowInput.CloseMessageBoxes();
+				User("mousemove 1279 1023"); // the hand off the windows again
 				MainForm.AppDirectory = directory;
 				// leaving the tab unticks the row that did not pass
 				run.Do(w => tabs.SelectedIndex = 0);
