@@ -195,8 +195,6 @@ namespace Tests
 		readonly RunningWindow run;
 		readonly ComboBox selector;
 
-		static void User(string xdotool) => System.Diagnostics.Process.Start("xdotool", xdotool).WaitForExit();
-
 		public CpuSpeedWindowTests(RunningWindow run)
 		{
 			this.run = run;
@@ -350,10 +348,10 @@ namespace Tests
 				// was closed from within its wait at the next event of the display.
 				Point ok = run.Do(w => { Button button = box.Controls.OfType<Button>().First(); return button.PointToScreen(new Point(button.Width / 2, button.Height / 2)); });
 				Point main = run.Do(w => w.PointToScreen(new Point(w.ClientSize.Width / 2, w.ClientSize.Height / 2)));
-				User("mousemove --sync " + ok.X + " " + ok.Y + " click 1");
+				StartTests.Tool("xdotool", "mousemove --sync " + ok.X + " " + ok.Y + " click 1");
 				Assert.True(SpinWait.SpinUntil(() =>
 				{
-					User("mousemove --sync " + main.X + " " + main.Y + " mousemove_relative --sync 1 1");
+					StartTests.Tool("xdotool", "mousemove --sync " + main.X + " " + main.Y + " mousemove_relative --sync 1 1");
 					return run.Do(w => !Application.OpenForms.Cast<Form>().Contains(progress));
 				}, 20000), "VoltageTestDialog did not close");
 				Assert.False(CpuControl.StateEnabled[0]);
@@ -362,7 +360,7 @@ namespace Tests
 			finally
 			{
 				WindowInput.CloseMessageBoxes();
-				User("mousemove 1279 1023"); // the hand off the windows again
+				StartTests.Tool("xdotool", "mousemove 1279 1023"); // the hand off the windows again
 				MainForm.AppDirectory = directory;
 				// leaving the tab unticks the row that did not pass
 				run.Do(w => tabs.SelectedIndex = 0);

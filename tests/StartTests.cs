@@ -132,7 +132,7 @@ namespace Tests
 			return IntPtr.Zero;
 		}
 
-		static string Tool(string tool, string args)
+		internal static string Tool(string tool, string args)
 		{
 			var info = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardOutput = true };
 			using (var process = Process.Start(info))
