@@ -21,7 +21,24 @@ export MONO_IOMAP=all
 # the vendors' graphics DLLs where the code looks for them (README, Start)
 cp bin/libnhc_atipdlxx.so /atiadlxx.dll
 cp bin/libnhc_nvcpl.so /nvcpl.dll
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/tests.dll -noshadow -parallel none | tee bin/test.log
+mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" bin/tests.dll -noshadow -parallel none > bin/test.log &
+runner=$!
+tail -f --pid=$runner bin/test.log &
+# Mono difference: the unload of the tests' domain, after "Finished:" (every result is in by then), can
+# wait for ever on a thread that waits for the display; the runner gets a minute to end after it.
+waited=0
+while kill -0 $runner 2>/dev/null && [ $waited -lt 60 ]; do
+	grep -q "^  Finished:" bin/test.log && waited=$((waited + 1))
+	sleep 1
+done
+if kill -0 $runner 2>/dev/null; then
+	kill $runner
+	failed=$(grep -c '\[FAIL\]' bin/test.log || true)
+	echo "the runner did not end after its last test and is ended: $failed failed, by the results above"
+	[ "$failed" = 0 ]
+	exit
+fi
+wait $runner || true
 sed -n 's/.*Total: \([0-9]*\), Errors: \([0-9]*\), Failed: \([0-9]*\), Skipped: \([0-9]*\).*/\1 \2 \3 \4/p' bin/test.log | tail -1 | {
 	read total errors failed skipped
 	echo "$((total - failed - skipped)) passed, $((failed + errors)) failed, $skipped skipped"
